@@ -1,0 +1,5 @@
+using System.Text.Json;
+
+namespace talriNix.Shared.Fiscal;
+
+public enum FiscalPaymentKind{Cash,Card,Check,WireTransfer,Voucher}

@@ -1,0 +1,7 @@
+namespace talriNix.Models;
+
+public enum AccessGkImportMode
+{
+    OpeningBalance = 0,
+    FullHistory = 1,
+}

@@ -1,0 +1,8 @@
+namespace talriNix.Models;
+
+public enum DataImportMode
+{
+    ValidateOnly,
+    AddOnly,
+    AddAndUpdate,
+}

@@ -1,0 +1,13 @@
+using TALRINIX.Finansije;
+using quadaTec.Services;
+using System.Windows;
+
+namespace FinansWpf;
+
+public partial class MainWindow
+{
+    private async void Window_Loaded(object sender, RoutedEventArgs e)
+    {
+        await InitAsync();
+    }
+}

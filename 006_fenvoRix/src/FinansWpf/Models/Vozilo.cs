@@ -1,0 +1,8 @@
+namespace FinansWpf.Models;
+
+public enum PoreskiRezimVozila
+{
+    Marza,
+    RedovniPdv,
+    FirmaVanPdv
+}

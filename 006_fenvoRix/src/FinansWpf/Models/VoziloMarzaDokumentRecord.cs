@@ -1,0 +1,8 @@
+namespace FinansWpf.Services;
+
+public enum PdvTroskaIzvor
+{
+    Osnovica,
+    Ukupno,
+    Pdv
+}

@@ -1,0 +1,11 @@
+using Microsoft.Data.SqlClient;
+using FinansWpf.Models;
+
+namespace FinansWpf.Services;
+
+public enum StockControlMode
+{
+    Allow,
+    Warn,
+    Block
+}
