@@ -10,7 +10,7 @@ namespace ERPUpdater;
 public static class UpdatePackage
 {
     public static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true, WriteIndented = true };
-    public static readonly Dictionary<string,(string Key,string File)> Modules = new(StringComparer.OrdinalIgnoreCase)
+    public static readonly Dictionary<string,(string Registry,string File)> Modules = new(StringComparer.OrdinalIgnoreCase)
     {
         ["eSRobno"] = ("RobnoExe", "eSRobno.exe"),
         ["GlavnaKnjiga"] = ("GlavnaKnjigaExe", "GlavnaKnjiga.exe"),
