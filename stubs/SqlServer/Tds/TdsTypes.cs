@@ -215,7 +215,7 @@ public static class TdsTypes
                 return;
             case Guid:
                 if (v == null) { w.Byte(0); return; }
-                w.Byte(16); w.Bytes((v is System.Guid g ? g : System.Guid.Parse(v.ToString()!)).ToByteArray());
+                w.Byte(16); w.Bytes((v is System.Guid g ? g : v is byte[] b ? new System.Guid(b) : System.Guid.Parse(v.ToString()!)).ToByteArray());
                 return;
             case Xml:
                 WritePlp(w, v == null ? null : Encoding.Unicode.GetBytes(Convert.ToString(v, CultureInfo.InvariantCulture)!));
@@ -224,8 +224,10 @@ public static class TdsTypes
                 {
                     byte[]? bytes = v == null ? null : i.Code switch
                     {
-                        NVarChar or NChar => Encoding.Unicode.GetBytes(ToText(v)),
-                        BigVarChr or BigChar => EncodingOf(i.Collation).GetBytes(ToText(v)),
+                        NVarChar => Encoding.Unicode.GetBytes(ToText(v)),
+                        NChar => Encoding.Unicode.GetBytes(ToText(v).PadRight(i.MaxLength / 2)),   // char(n) comes back padded, as from SQL Server
+                        BigVarChr => EncodingOf(i.Collation).GetBytes(ToText(v)),
+                        BigChar => EncodingOf(i.Collation).GetBytes(ToText(v).PadRight(i.MaxLength)),
                         _ => v as byte[] ?? throw new InvalidCastException("binary column got " + v.GetType().Name),
                     };
                     if (i.MaxLength == 0xFFFF) { WritePlp(w, bytes); return; }
