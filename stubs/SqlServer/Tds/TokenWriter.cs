@@ -23,6 +23,7 @@ public sealed class TokenWriter : IResultSink
 
     public void ResultSet(IReadOnlyList<ResultColumn> columns, IReadOnlyList<object?[]> rows)
     {
+        if (columns.Count == 0) { StatementDone(null); return; }
         var infos = WriteColumns(columns);
         foreach (var row in rows)
         {
