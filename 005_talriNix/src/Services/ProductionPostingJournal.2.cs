@@ -1,5 +1,4 @@
 using talriNix.Models;
-using talriNix.Shared.Models;
 using System;
 using System.Collections.Concurrent;
 using System.Data.Common;
@@ -14,7 +13,7 @@ namespace talriNix.Services
 {
     public static partial class ProductionPostingJournal
     {
-        static async Task<int> Next2(Microsoft.Data.SqlClient.SqlConnection cn, Microsoft.Data.SqlClient.SqlTransaction tx, string column, string table, string where, params (string, object)[] args)
+        static async Task<int> NextNumberAsync(Microsoft.Data.SqlClient.SqlConnection cn, Microsoft.Data.SqlClient.SqlTransaction tx, string table, string column, string where = "1=1", params (string, object)[] args)
         {
             await using var c = new Microsoft.Data.SqlClient.SqlCommand($"SELECT ISNULL(MAX({Q(column)}),0)+1 FROM dbo.{Q(table)} WITH(UPDLOCK,HOLDLOCK) WHERE {where}", cn, tx);
             foreach (var (n, v) in args) c.Parameters.AddWithValue(n, v);

@@ -20,7 +20,7 @@ public partial class ConnectionSetupWindow:Window
         }
         TypeChanged(null,null); AuthChanged(null,null);
     }
-    DatabaseConfig Config()=>new(){EngineType=rbLocalDb.IsChecked==true?DatabaseEngineType.LocalDb:DatabaseEngineType.Sql,Server=txtServer.Text.Trim(),
+    DatabaseConfig Config()=>new(){EngineType=rbLocalDb.IsChecked==true?DatabaseEngineType.LocalDb:DatabaseEngineType.SqlServer,Server=txtServer.Text.Trim(),
         SettingsDatabase=txtSettings.Text.Trim(),IntegratedSecurity=chkIntegrated.IsChecked==true,SqlUser=txtUser.Text.Trim(),SqlPassword=txtPassword.Password};
     private void TypeChanged(object? s,RoutedEventArgs? e)
     {

@@ -75,7 +75,7 @@ public partial class UsersWindow : Window
     {
         if (!AppSession.User.Admin) { MessageBox.Show("Samo administrator može mijenjati lozinku drugom korisniku."); return; }
         if (grid.SelectedItem is not UserRow row) { MessageBox.Show("Odaberite korisnika."); return; }
-        new ChangePasswordWindow(row, adminReset: true) { Owner = this }.ShowDialog();
+        new ChangePasswordWindow(row, isAdminReset: true) { Owner = this }.ShowDialog();
     }
 
     private void Close_Click(object s, RoutedEventArgs e) => Close();

@@ -9,7 +9,7 @@ await using var cmd=new SqlCommand("SELECT Baza,BazaPrefix,BazaGodina,Opis,Firma
 await using var rd=await cmd.ExecuteReaderAsync();
 while(await rd.ReadAsync())list.Add(new Firma{FirmaIDf=Convert.ToInt32(rd["FirmaIDf"]),Baza=rd["Baza"].ToString()??"",BazaPrefix=rd["BazaPrefix"].ToString()??"",BazaGodina=Convert.ToInt32(rd["BazaGodina"]),Opis=rd["Opis"]?.ToString()??"",Firma1=rd["Firma1"]?.ToString()??"",Verzija=rd["Firma8"]?.ToString()??""});return list;}
 
-public async Task<(bool ok,string error)> OpenAsync(DatabaseConfig cfg,Firma firma,UserSession user){await using var cn=DbConnectionFactory.Create(cfg,firma.Baza);await cn.OpenAsync();
+public async Task<(bool Success,string Message)> OpenAsync(DatabaseConfig cfg,Firma firma,UserSession user){await using var cn=DbConnectionFactory.Create(cfg,firma.Baza);await cn.OpenAsync();
 if(user.Admin){await ActivateAsync(firma);return(true, "");}
 await using var cmd=new SqlCommand("SELECT TOP 1 * FROM dbo.Korisnici WHERE UserName=@u",cn);cmd.Parameters.AddWithValue("@u",user.UserName);
 await using var rd=await cmd.ExecuteReaderAsync();

@@ -6,7 +6,7 @@ namespace talriNix.Services;
 
 public static partial class ProductionPostingJournal
 {
-    public static async Task<string> ReverseAsync(SqlConnection cn, SqlTransaction tx, ProductionPosting op, DateTime date, string reason, string fiscal)
+    public static async Task<string> StornoAsync(SqlConnection cn, SqlTransaction tx, Operation op, DateTime date, string reason, string fiscal)
     {
         var newGk = await NextNumberAsync(cn, tx, "OpisNaloga", "BRNAL");
         await using (var command = new SqlCommand("SELECT ISNULL(MAX(BrNalGK),0)+1 FROM dbo.talriNix_ProizvodnjaKnjizenje WITH(UPDLOCK,HOLDLOCK)", cn, tx))

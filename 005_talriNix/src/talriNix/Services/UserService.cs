@@ -52,7 +52,7 @@ public sealed class UserService
     public async Task SetPasswordAsync(DatabaseConfig cfg,int userId,string userName,string newPassword)
     {
         if(string.IsNullOrWhiteSpace(newPassword) || newPassword.Length<4) throw new ArgumentException("Lozinka mora imati najmanje 4 znaka.");
-        await DemandAdministratorAsync(cfg);
+        if (userId != AppSession.User.ID) await DemandAdministratorAsync(cfg);
         string v2Hash=PasswordHasher.Hash(newPassword);
         await using var s=DbConnectionFactory.Create(cfg,cfg.SettingsDatabase);await s.OpenAsync();
         using (var ensure=new SqlCommand("IF COL_LENGTH('dbo.Korisnici','PasswordV2') IS NULL ALTER TABLE dbo.Korisnici ADD PasswordV2 nvarchar(255) NULL;",s))

@@ -31,7 +31,7 @@ public static partial class ProductionPostingJournal
     private static async Task<int> ScalarIntAsync(SqlConnection cn,SqlTransaction tx,string column,string table,string @where="",params (string name,object value)[] args)
     {var sql=$"SELECT ISNULL(MAX({Q(column)}),0)+1 FROM {Q(table)} {@where}";await using var cmd=new SqlCommand(sql,cn,tx);cmd.CommandTimeout=120;foreach(var a in args)cmd.Parameters.AddWithValue(a.name,a.value);return Convert.ToInt32(await cmd.ExecuteScalarAsync());}
 
-    private static async Task<string> BuildJson(string sql,SqlConnection cn,SqlTransaction tx,params (string,object?)[] args)
+    private static async Task<string> JsonAsync(SqlConnection cn,SqlTransaction tx,string sql,params (string,object?)[] args)
     {
         sql=sql.Replace(" FOR JSON PATH,INCLUDE_NULL_VALUES","");
         await using var cmd=new SqlCommand(sql,cn,tx);cmd.CommandTimeout=120;foreach(var a in args)cmd.Parameters.AddWithValue(a.Item1,a.Item2);

@@ -49,7 +49,7 @@ IF NOT EXISTS(SELECT 1 FROM sys.indexes WHERE name='IX_talriNix_Usluge_Naziv' AN
  }
  public async Task SaveAsync(ServiceCatalogItem x)
  {
-  await ModuleAccess.DemandAsync("Ostalo1",x.ID==0?talriNix.Shared.Security.RightAction.Unos:talriNix.Shared.Security.RightAction.Promjena);
+  await ModuleAccess.DemandAsync("Ostalo1",x.ID==0?talriNix.Shared.Security.RightAction.Create:talriNix.Shared.Security.RightAction.Edit);
   await EnsureAsync();if(string.IsNullOrWhiteSpace(x.Naziv))throw new InvalidOperationException("Naziv usluge je obavezan.");if(!string.IsNullOrWhiteSpace(x.KontoPrihoda)&&!await AccountExistsAsync(x.KontoPrihoda))throw new InvalidOperationException($"Konto prihoda '{x.KontoPrihoda}' ne postoji u kontnom planu.");
   await using var cn=DbConnectionFactory.Create(AppSession.Config,AppSession.Firma.Baza);await cn.OpenAsync();
   var sql=x.ID==0?"INSERT dbo.talriNix_Usluge(Sifra,Naziv,Opis,KontoPrihoda,Cijena,PdvStopa,Aktivna) VALUES(@s,@n,@o,@k,@c,@p,@a); SELECT CAST(SCOPE_IDENTITY() AS int);":"UPDATE dbo.talriNix_Usluge SET Sifra=@s,Naziv=@n,Opis=@o,KontoPrihoda=@k,Cijena=@c,PdvStopa=@p,Aktivna=@a WHERE ID=@id; SELECT @id;";
@@ -80,7 +80,9 @@ IF NOT EXISTS(SELECT 1 FROM sys.indexes WHERE name='IX_talriNix_Usluge_Naziv' AN
 public static partial class SqlScriptRunner
 {
  [GeneratedRegex(@"^\s*GO\s*(?:--.*)?$",RegexOptions.IgnoreCase|RegexOptions.Multiline)] private static partial Regex GoRegex();
- public static async Task<string?> ExecuteFileAsync(SqlConnection cn,string path,bool hasLegacyHeader=true,bool stopOnError=true)
+ // dbo.Dokumenta (postavke dokumenata) pripada Settings bazi i vodi ga TransferDocumentSettings: skripte baze firme ga preskaču.
+ [GeneratedRegex(@"\bDokumenta\b",RegexOptions.IgnoreCase)] private static partial Regex DocumentSettingsRegex();
+ public static async Task<string?> ExecuteFileAsync(SqlConnection cn,string path,bool hasLegacyHeader=true,bool stopOnError=true,bool skipDocumentSettings=false)
  {
   var text=await File.ReadAllTextAsync(path);string? version=null;
   if(hasLegacyHeader)
@@ -92,7 +94,7 @@ public static partial class SqlScriptRunner
     if(version!=null)text=sr.ReadToEnd();
    }
   }
-  foreach(var raw in GoRegex().Split(text)){if(string.IsNullOrWhiteSpace(raw))continue;try{await using var cmd=new SqlCommand(raw,cn){CommandTimeout=180};await cmd.ExecuteNonQueryAsync();}catch when(!stopOnError){}}
+  foreach(var raw in GoRegex().Split(text)){if(string.IsNullOrWhiteSpace(raw)||skipDocumentSettings&&DocumentSettingsRegex().IsMatch(raw))continue;try{await using var cmd=new SqlCommand(raw,cn){CommandTimeout=180};await cmd.ExecuteNonQueryAsync();}catch when(!stopOnError){}}
   return version;
  }
 }
