@@ -68,7 +68,7 @@ namespace talriNix.Shared.Support
             PanelPoruka.Children.Clear();
             PanelPoruka.Children.Add(new TextBlock { Text = "Učitavam…", Foreground = Brushes.Gray });
 
-            var (okP, statusP, poruke) = await PodrskaService.Poruke(t.Id);
+            var (naslovP, statusP, poruke) = await PodrskaService.Poruke(t.Id);
             PanelPoruka.Children.Clear();
 
             foreach (var p in poruke)
@@ -77,7 +77,7 @@ namespace talriNix.Shared.Support
             SkrolPoruka.ScrollToEnd();
 
             // status se osvježio na serveru — pokaži ga
-            if (!string.IsNullOrWhiteSpace(statusP)) lblStatus.Text = statusP;
+            if (!string.IsNullOrWhiteSpace(statusP)) { t.Status = statusP; lblStatus.Text = t.StatusPrikaz; }
 
             // odmah spusti u listi da više nije „nov”
             t.Neprocitano = false;
@@ -158,7 +158,7 @@ namespace talriNix.Shared.Support
                     if (odg != MessageBoxResult.Yes) return;
 
                     string exeDir = AppDomain.CurrentDomain.BaseDirectory;
-                    string updaterFileName = SharedRuntime.AppName + "Updater.exe";
+                    string updaterFileName = "ERPUpdater.exe";
                     string updaterPath = Path.Combine(exeDir, updaterFileName);
                     if (!File.Exists(updaterPath))
                     {
@@ -169,6 +169,7 @@ namespace talriNix.Shared.Support
                     var psi = new System.Diagnostics.ProcessStartInfo(updaterPath)
                     {
                         WorkingDirectory = exeDir,
+                        Arguments = "--parent-pid " + System.Diagnostics.Process.GetCurrentProcess().Id,
                         UseShellExecute = true
                     };
                     System.Diagnostics.Process.Start(psi);

@@ -11,7 +11,8 @@ namespace talriNix.Shared.Security
     public static class LegacyRights
     {
         /// <summary>p%4: 0 zabranjeno, 1 svi objekti, 2 samo odabrani objekti, 3 zabranjeno.
-        /// p/4: 0 sve uključujući rasknjižavanje, 1 do izmjene i storna, 2 do kreiranja, 3 i 4 samo pregled.</summary>
+        /// p/4: 0 sve uključujući rasknjižavanje, 1 do izmjene i storna, 2 do kreiranja, 3 i 4 samo pregled.
+        /// Knjiženje stoji uz izmjenu (nivo 1), brisanje uz rasknjižavanje (nivo 0).</summary>
         public static bool Allows(int value, RightAction action)
         {
             if (value < 0 || ((value & 3) != 1 && (value & 3) != 2)) return false;
@@ -21,8 +22,8 @@ namespace talriNix.Shared.Security
             {
                 RightAction.View => true,
                 RightAction.Create => crud <= 2,
-                RightAction.Edit or RightAction.Storno => crud <= 1,
-                RightAction.Unpost => crud == 0,
+                RightAction.Edit or RightAction.Storno or RightAction.Post => crud <= 1,
+                RightAction.Unpost or RightAction.Delete => crud == 0,
                 _ => false
             };
         }
