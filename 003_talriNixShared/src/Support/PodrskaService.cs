@@ -299,7 +299,7 @@ namespace talriNix.Shared.Support
 
                 var linije = File.ReadAllLines(putanja);
                 var uzmi = Math.Max(0, linije.Length - koliko);
-                var sadrzaj = string.Join(Environment.NewLine, linije[uzmi..]);
+                var sadrzaj = string.Join(Environment.NewLine, linije.Skip(uzmi));
 
                 // Šalje se najviše zadnjih 7500 znakova.
                 if (sadrzaj.Length > 7500) sadrzaj = "…" + sadrzaj[^7500..];

@@ -63,7 +63,7 @@ namespace talriNix.Shared.Licensing
                 return "";
 
             using var sha = SHA256.Create();
-            return Convert.ToHexString(sha.ComputeHash(Encoding.UTF8.GetBytes("talriNix|" + izvor)))[..16];
+            return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes("talriNix|" + izvor))).Replace("-", "")[..16];
         }
 
         public static void OsvjeziInstalacijaId()
@@ -181,7 +181,7 @@ namespace talriNix.Shared.Licensing
                     (string.IsNullOrWhiteSpace(stariId) ? "" : $"&stariId={Uri.EscapeDataString(stariId)}");
 
                 using var req = new HttpRequestMessage(HttpMethod.Get, url);
-                using var resp = Http.Send(req);
+                using var resp = Http.SendAsync(req).GetAwaiter().GetResult();
                 string body = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                 // Obrađuje se samo uspješan odgovor.
                 if (!resp.IsSuccessStatusCode) return;
