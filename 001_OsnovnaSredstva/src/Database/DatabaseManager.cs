@@ -425,7 +425,7 @@ INSERT INTO OS_Lokacije (Naziv) VALUES
         // Javno dostupan connection string
         public static string ConnectionString => _connectionString;
 
-        public DataTable IzvrsiUpit(string sql, SqlParameter[] p = null)
+        public DataTable IzvrsiUpit(string sql, params SqlParameter[] p)
         {
             var dt = new DataTable();
             using var conn = GetConnection();
@@ -435,7 +435,7 @@ INSERT INTO OS_Lokacije (Naziv) VALUES
             return dt;
         }
 
-        public int IzvrsiNaredbu(string sql, SqlParameter[] p = null)
+        public int IzvrsiNaredbu(string sql, params SqlParameter[] p)
         {
             using var conn = GetConnection();
             using var cmd  = new SqlCommand(sql, conn);

@@ -527,6 +527,27 @@ END
 GO";
 
         // ════════════════════════════════════════════════════════════════
+        // RASHOD / PRODAJA — red u RashodSredstava koji KnjiziRashodUGK veže za GK nalog
+        // ════════════════════════════════════════════════════════════════
+        public int KnjiziRashod(int osID, DateTime datum, int nacinRashoda, decimal prodajnaCijena,
+            decimal ostatakVrijednosti, string napomena, string brojDok, Func<int, int> knjiziUGK)
+        {
+            int rashodID = (int)_db.UmetniIVratiID(@"
+                INSERT INTO RashodSredstava
+                    (OsnovnoSredstvoID,DatumRashoda,NacinRashoda,ProdajnaCijena,OstatakVrijednosti,Napomena,BrojTemeljnice)
+                VALUES (@os,@d,@n,@c,@o,@nap,@br)",
+                new[] { new SqlParameter("@os", osID), new SqlParameter("@d", datum.Date), new SqlParameter("@n", nacinRashoda),
+                        new SqlParameter("@c", prodajnaCijena), new SqlParameter("@o", ostatakVrijednosti),
+                        new SqlParameter("@nap", napomena ?? ""), new SqlParameter("@br", brojDok ?? "") });
+            try { return knjiziUGK(rashodID); }
+            catch
+            {
+                _db.IzvrsiNaredbu("DELETE FROM RashodSredstava WHERE ID=@id", new SqlParameter("@id", rashodID));
+                throw;
+            }
+        }
+
+        // ════════════════════════════════════════════════════════════════
         // BRISANJE STAVKI AMORTIZACIJE
         // ════════════════════════════════════════════════════════════════
         public void ObrisiAmortizaciju(int stavkaID)

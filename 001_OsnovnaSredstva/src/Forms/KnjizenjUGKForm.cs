@@ -292,6 +292,8 @@ namespace OsnovnaSredstva.Forms
                 grid.Columns.Add(c);
             }
 
+            if (grid.Tag != null) return; // formatiranje se dodaje samo pri prvom učitavanju
+            grid.Tag = "formatirano";
             grid.CellFormatting += (s, e) =>
             {
                 if (e.RowIndex < 0 || e.Value == null) return;
@@ -503,7 +505,7 @@ namespace OsnovnaSredstva.Forms
                         dr["InvBroj"].ToString(), dr["Naziv"].ToString());
 
                     var bi = _gk.ProvjeriBilans(brnal);
-                    MessageBox.Show($"✅ Proknjiženo! BRNAL: {brnal}\nBilans: {(bi.Ok ? "✅ OK" : $"⚠️ razlika {Math.Abs(bi.Duguje-bi.Potrazuje):N2}")}","GK Knjiženje",MessageBoxButtons.OK,MessageBoxIcon.Information);
+                    MessageBox.Show($"✅ Proknjiženo! BRNAL: {brnal}\nBilans: {(bi.Balancirano ? "✅ OK" : $"⚠️ razlika {Math.Abs(bi.Duguje-bi.Potrazuje):N2}")}","GK Knjiženje",MessageBoxButtons.OK,MessageBoxIcon.Information);
                     ucitajRev();
                 }
                 catch(Exception ex){ MessageBox.Show("❌ "+ex.Message,"Greška",MessageBoxButtons.OK,MessageBoxIcon.Error); }
@@ -608,8 +610,8 @@ namespace OsnovnaSredstva.Forms
                 if(!int.TryParse(txt.Text,out int br)){MessageBox.Show("Unesite broj naloga!","Upozorenje",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
                 try{grid.DataSource=_gk.StavkeNaloga(br);
                     var bi=_gk.ProvjeriBilans(br);
-                    lblZag.Text=$"  Nalog {br}  |  Duguje: {bi.Duguje:N2} KM  |  Potražuje: {bi.Potrazuje:N2} KM  |  "+(bi.Ok?"✅ Bilans OK":$"⚠️ RAZLIKA: {Math.Abs(bi.Duguje-bi.Potrazuje):N2}");
-                    lblZag.ForeColor=bi.Ok?Color.DarkGreen:Color.Red;}
+                    lblZag.Text=$"  Nalog {br}  |  Duguje: {bi.Duguje:N2} KM  |  Potražuje: {bi.Potrazuje:N2} KM  |  "+(bi.Balancirano?"✅ Bilans OK":$"⚠️ RAZLIKA: {Math.Abs(bi.Duguje-bi.Potrazuje):N2}");
+                    lblZag.ForeColor=bi.Balancirano?Color.DarkGreen:Color.Red;}
                 catch(Exception ex){MessageBox.Show(ex.Message,"Greška",MessageBoxButtons.OK,MessageBoxIcon.Error);}
             };
             filter.Controls.Add(btn);

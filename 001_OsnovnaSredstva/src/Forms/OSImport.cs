@@ -1,6 +1,4 @@
-using OsnovnaSredstva.Data;
 using ClosedXML.Excel;
-using talriNix.Shared.Data;
 using System;
 using System.Windows.Forms;
 

@@ -6,7 +6,7 @@ namespace OsnovnaSredstva.Forms
 {
     public class RegistryDebugForm : Form
     {
-        private const string REG_PATH = @"Software\Ixlevik\Finans\Server";
+        private const string REG_PATH = @"Software\Elsoftdoo\Finans\Server";
 
         public RegistryDebugForm()
         {
@@ -19,7 +19,7 @@ namespace OsnovnaSredstva.Forms
             // Naslov
             p.Controls.Add(new Label
             {
-                Text = "Registry vrijednosti — Ixlevik Finans konekcija",
+                Text = "Registry vrijednosti — Elsoftdoo Finans konekcija",
                 Font = new Font("Segoe UI", 11, FontStyle.Bold),
                 ForeColor = Color.FromArgb(30, 64, 115),
                 Location = new Point(20, 15),
@@ -28,7 +28,7 @@ namespace OsnovnaSredstva.Forms
 
             p.Controls.Add(new Label
             {
-                Text = @"Putanja: HKEY_CURRENT_USER\Software\Ixlevik\Finans\Server",
+                Text = @"Putanja: HKEY_CURRENT_USER\Software\Elsoftdoo\Finans\Server",
                 ForeColor = Color.Gray,
                 Font = new Font("Courier New", 8.5f),
                 Location = new Point(20, 42),

@@ -19,6 +19,7 @@ namespace OsnovnaSredstva.Forms
         Panel        _pnlEdit;
         TextBox      txtSifra, txtNaziv, txtOpis;
         NumericUpDown numStopa, numVijek;
+        bool _vezaStopaVijek; // stopa i vijek se preračunavaju jedno iz drugog samo jednom, bez povratnog kruga
         TextBox txtKontoNab, txtKontoAmo, txtKontoIsp;
         Button  btnOdaberiNab, btnOdaberiAmo, btnOdaberiIsp;
         Label   lblNaslovEdit;
@@ -140,8 +141,8 @@ namespace OsnovnaSredstva.Forms
             numStopa=new NumericUpDown { Location=new Point(90,y),
                 Width=85, DecimalPlaces=2, Maximum=100 };
             numStopa.ValueChanged += (s,e) => {
-                if (numStopa.Value>0)
-                    numVijek.Value = Math.Round(100m / numStopa.Value);
+                if (numStopa.Value>0 && !_vezaStopaVijek)
+                { _vezaStopaVijek=true; numVijek.Value = Math.Round(100m / numStopa.Value); _vezaStopaVijek=false; }
             };
             _pnlEdit.Controls.Add(numStopa);
 
@@ -149,8 +150,8 @@ namespace OsnovnaSredstva.Forms
             numVijek=new NumericUpDown { Location=new Point(265,y),
                 Width=65, Maximum=500 };
             numVijek.ValueChanged += (s,e) => {
-                if (numVijek.Value>0)
-                    numStopa.Value = Math.Round(100m / numVijek.Value,2);
+                if (numVijek.Value>0 && !_vezaStopaVijek)
+                { _vezaStopaVijek=true; numStopa.Value = Math.Round(100m / numVijek.Value,2); _vezaStopaVijek=false; }
             };
             _pnlEdit.Controls.Add(numVijek);
             y+=40;

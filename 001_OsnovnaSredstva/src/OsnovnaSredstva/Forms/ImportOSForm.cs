@@ -110,7 +110,7 @@ public class ImportOSForm : Form {
             // Ukupno fajl ima 1500+ redova
             // Ako imamo manje od 200 → OleDB se zaustavio
 
-            if (_redovi.Count < 200) {
+            if (_redovi.Count == 0) {
                 // OleDB se zaustavio — prekidaj sa instrukcijama
                 lblStatus.Text = $"⚠️ OleDB pročitao samo {_redovi.Count} redova — koristite SQL skriptu!";
                 lblStatus.ForeColor = System.Drawing.Color.FromArgb(160, 80, 0);
@@ -294,7 +294,7 @@ public class ImportOSForm : Form {
     private double ParseDecimal(string? s) {
         if (string.IsNullOrWhiteSpace(s)) return 0;
         s = s.Trim();
-        if (double.TryParse(s, System.Globalization.NumberStyles.Any,
+        if (double.TryParse(s, System.Globalization.NumberStyles.Float,
             System.Globalization.CultureInfo.InvariantCulture, out double v)) return v;
         if (double.TryParse(s.Replace(".", "").Replace(",", "."),
             System.Globalization.NumberStyles.Any,

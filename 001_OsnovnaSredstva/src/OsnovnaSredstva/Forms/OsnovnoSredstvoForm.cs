@@ -494,7 +494,7 @@ namespace OsnovnaSredstva.Forms
                         red["SIFRA"]?.ToString()?.Trim(),
                         red["Naziv"]?.ToString()?.Trim(),
                         red["PDVBroj"]?.ToString()?.Trim(),
-                        red["PROTUKONTO"]?.ToString()?.Trim());
+                        red["KontoDobavljaca"]?.ToString()?.Trim());
                 }
                 else
                 {
@@ -837,7 +837,7 @@ namespace OsnovnaSredstva.Forms
                     {
                         txtDobavljacNaziv.Text = red["Naziv"].ToString().Trim();
                         txtDobavljacPDV.Text = red["PDVBroj"].ToString().Trim();
-                        string intKonto = red["PROTUKONTO"]?.ToString()?.Trim() ?? "";
+                        string intKonto = red["KontoDobavljaca"]?.ToString()?.Trim() ?? "";
                         _dobavljacKonto = intKonto;
                         if (!string.IsNullOrWhiteSpace(intKonto) && _txtKontoDobTab5 != null)
                             _txtKontoDobTab5.Text = intKonto;
@@ -864,6 +864,8 @@ namespace OsnovnaSredstva.Forms
             txtKontoNabavke.Text = row["KontoNabavke"].ToString();
             txtKontoAmortizacije.Text = row["KontoAmortizacije"].ToString();
             txtKontoIspravke.Text = row["KontoIspravke"].ToString();
+            if (decimal.TryParse(row["StopaAmortizacije"].ToString(), out st)) numStopa.Value = st;
+            if (int.TryParse(row["VijekTrajanja"].ToString(), out vij)) numVijek.Value = vij;
 
             AzurirajSadašnju();
         }
@@ -1250,7 +1252,7 @@ namespace OsnovnaSredstva.Forms
                         var red = new Database.KomitentiDAL().DobaviDobavljacaPoSifri(sifra);
                         if (red != null)
                         {
-                            string proTu = red["PROTUKONTO"]?.ToString()?.Trim();
+                            string proTu = red["KontoDobavljaca"]?.ToString()?.Trim();
                             if (!string.IsNullOrWhiteSpace(proTu)) txtKontoDob.Text = proTu;
                         }
                     }
@@ -1288,6 +1290,10 @@ namespace OsnovnaSredstva.Forms
             btnKnjiziGK.FlatAppearance.BorderSize = 0;
             btnKnjiziGK.Click += BtnKnjiziGK_Click;
             pnl.Controls.Add(btnKnjiziGK);
+            var btnUlazni = new Button { Text = "🖨️  Ulazni dokument", Location = new Point(238, y), Size = new Size(170, 34), BackColor = Color.FromArgb(30, 64, 115), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 9, FontStyle.Bold) };
+            btnUlazni.FlatAppearance.BorderSize = 0;
+            btnUlazni.Click += (s, e) => new UlazniDokumentForm { InvBroj = txtInvBroj.Text.Trim(), NazivOS = txtNaziv.Text.Trim(), OpisOS = txtOpis.Text.Trim(), DatNabavke = dtpNabavke.Value, DatAktivacije = dtpAktivacije.Value, LokacijaOS = txtLokacija.Text.Trim(), OdgovornoLice = txtOdgovornoLice.Text.Trim(), GrupaOS = cmbGrupa.Text, KategorijaOS = cmbKategorija.Text, StatusOS = cmbStatus.Text, NacinNabavkeOS = cmbNacinNabavke.Text, KontoNabavkeOS = txtKontoNabavke.Text.Trim(), KontoAmortizacijeOS = txtKontoAmortizacije.Text.Trim(), KontoIspravkeOS = txtKontoIspravke.Text.Trim(), DobavljacSifra = txtDobavljacSifra.Text.Trim(), DobavljacNaziv = txtDobavljacNaziv.Text.Trim(), DobavljacPDVBroj = txtDobavljacPDV.Text.Trim(), BrojRacuna = _txtBrojRacunaTab5.Text.Trim(), DatumRacuna = _dtpRacunTab5.Value, NapomenaOS = txtNapomena.Text.Trim(), NabavnaVr = numNabavna.Value, IspravkaVr = numIspravka.Value, SadanjaVr = numNabavna.Value - numIspravka.Value, StopaAmortizacije = numStopa.Value, VijekTrajanjaGod = (int)numVijek.Value }.ShowDialog(this);
+            pnl.Controls.Add(btnUlazni);
 
             // Sinkronizuj broj računa Tab1 → Tab5
             if (txtBrojRacuna != null)

@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using OsnovnaSredstva.Models;
 using OsnovnaSredstva.Database;
 using OsnovnaSredstva.Helpers;
-using talriNix.Shared.Helpers;
 
 namespace OsnovnaSredstva.Forms
 {

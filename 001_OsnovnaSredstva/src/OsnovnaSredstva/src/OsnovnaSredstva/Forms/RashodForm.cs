@@ -289,13 +289,15 @@ public class RashodForm : Form
                 decimal nabavna  = Convert.ToDecimal(dtOs.Rows[0]["NabavnaVrijednost"]);
                 decimal ispravka = Convert.ToDecimal(dtOs.Rows[0]["IspravkaVrijednosti"]);
 
-                int brnal = _gk.KnjiziRashodUGK(selID, dtpRashod.Value,
+                string napomena = cmbNacin.Text + (txtNap.Text.Trim().Length > 0 ? ": " + txtNap.Text.Trim() : "");
+                int brnal = _dal.KnjiziRashod(selID, dtpRashod.Value, 2, 0, nabavna - ispravka, napomena, txtBrojRashoda.Text.Trim(),
+                    rashodID => _gk.KnjiziRashodUGK(rashodID, dtpRashod.Value,
                     selKontoNab,
                     selKontoIsp,
                     txtKontoRashoda.Text.Trim(), "", "",
                     nabavna, ispravka, 0,
                     txtOS.Text.Split('—')[0].Trim(),
-                    txtOS.Text.Contains("—") ? txtOS.Text.Split('—')[1].Trim() : txtOS.Text);
+                    txtOS.Text.Contains("—") ? txtOS.Text.Split('—')[1].Trim() : txtOS.Text));
 
                 _db.IzvrsiNaredbu("UPDATE OsnovnaSredstva SET Status=3 WHERE ID=@id",
                     new SqlParameter("@id", selID));
@@ -345,7 +347,7 @@ public class RashodForm : Form
         var txtKKupca     = new TextBox { Width=90 };
         var btnKupac = new Button { Text="🔍 ...", Location=new Point(611,y-1), Size=new Size(60,26), BackColor=Color.FromArgb(52,152,219), ForeColor=Color.White, FlatStyle=FlatStyle.Flat };
         btnKupac.FlatAppearance.BorderSize=0;
-        btnKupac.Click += (s,e) => { try { var f=new OdaberiDobavljacaForm(); if(f.ShowDialog(this)==DialogResult.OK) { txtKupacSifra.Text=f.OdabranaSifra; txtKupacNaziv.Text=f.OdabranNaziv; try { var k=_kom.DobaviDobavljacaPoSifri(f.OdabranaSifra); if(k!=null) { if(!string.IsNullOrWhiteSpace(k["KONTO"]?.ToString())) txtKKupca.Text=k["KONTO"].ToString()!.Trim(); } } catch { } } } catch (Exception ex) { MessageBox.Show(ex.Message,"Greška",MessageBoxButtons.OK,MessageBoxIcon.Error); } };
+        btnKupac.Click += (s,e) => { try { var f=new OdaberiDobavljacaForm(); if(f.ShowDialog(this)==DialogResult.OK) { txtKupacSifra.Text=f.OdabranaSifra; txtKupacNaziv.Text=f.OdabranNaziv; try { var k=_kom.DobaviDobavljacaPoSifri(f.OdabranaSifra); if(k!=null) { if(!string.IsNullOrWhiteSpace(k["KontoKupca"]?.ToString())) txtKKupca.Text=k["KontoKupca"].ToString()!.Trim(); } } catch { } } } catch (Exception ex) { MessageBox.Show(ex.Message,"Greška",MessageBoxButtons.OK,MessageBoxIcon.Error); } };
         pnl.Controls.AddRange(new Control[] { txtKupacSifra, txtKupacNaziv, btnKupac });
         y += 32;
 
@@ -400,7 +402,7 @@ public class RashodForm : Form
                 // Prvo pokusaj iz selektovanog komitenta
                 if (!string.IsNullOrEmpty(txtKupacSifra.Text)) {
                     var k=_kom.DobaviDobavljacaPoSifri(txtKupacSifra.Text.Trim());
-                    if (k!=null) { string? p=k["PROTUKONTO"]?.ToString()?.Trim(); if (string.IsNullOrEmpty(p)) p=k["Konto"]?.ToString()?.Trim(); if(!string.IsNullOrEmpty(p)) { txtKKupca.Text=p; return; } }
+                    if (k!=null) { string? p=k["KontoDobavljaca"]?.ToString()?.Trim(); if (string.IsNullOrEmpty(p)) p=k["KontoKupca"]?.ToString()?.Trim(); if(!string.IsNullOrEmpty(p)) { txtKKupca.Text=p; return; } }
                 }
                 // Fallback: globalni KontoKupaca iz Obrotia-a
                 var pod=_db.DobaviObrotiaPodatke();
@@ -460,7 +462,8 @@ public class RashodForm : Form
                 decimal nabavna   = sNabavnaP;
                 decimal ispravka  = sIspravkaP;
 
-                int brnal = _gk.KnjiziRashodUGK(selIDP, dtpFaktura.Value, sKontoNabP, sKontoIspP, txtKRashodP.Text.Trim(), txtKPrihoda.Text.Trim(), txtKKupca.Text.Trim(), nabavna, ispravka, cijena, sInvBrojP, sNazivP, txtKupacSifra.Text.Trim());
+                int brnal = _dal.KnjiziRashod(selIDP, dtpFaktura.Value, 1, cijena, nabavna - ispravka, txtKupacNaziv.Text.Trim(), txtBrFakture.Text.Trim(),
+                    rashodID => _gk.KnjiziRashodUGK(rashodID, dtpFaktura.Value, sKontoNabP, sKontoIspP, txtKRashodP.Text.Trim(), txtKPrihoda.Text.Trim(), txtKKupca.Text.Trim(), nabavna, ispravka, cijena, sInvBrojP, sNazivP, txtKupacSifra.Text.Trim()));
 
                 // Postavi TipAnalitike='K' i analitika=šifra kupca za D kupac stavku
                 if (!string.IsNullOrWhiteSpace(kSifra))
