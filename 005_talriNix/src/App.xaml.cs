@@ -15,8 +15,8 @@ public partial class App : Application
         base.OnStartup(e);
         talriNix.Shared.Licensing.SharedRuntime.Configure("talriNix");
         LicencaService.RegistrujPokretanje(); LicencaService.PokusajProvjeru(); var lic=LicencaService.Status();
-        if(lic==StatusLicence.Istekla){MessageBox.Show(LicencaService.Poruka(),"talriNix • Licenca",MessageBoxButton.OK,MessageBoxImage.Stop);Shutdown();return;}
-        if(lic==StatusLicence.UpozorenjeIstice||lic==StatusLicence.DozvolaOffline)MessageBox.Show(LicencaService.Poruka(),"talriNix • Licenca",MessageBoxButton.OK,MessageBoxImage.Warning);
+        if(lic==StatusLicence.IsteklaTvrdo){MessageBox.Show(LicencaService.Poruka(),"talriNix • Licenca",MessageBoxButton.OK,MessageBoxImage.Stop);Shutdown();return;}
+        if(lic==StatusLicence.UskoroIstice||lic==StatusLicence.IsteklaMeko)MessageBox.Show(LicencaService.Poruka(),"talriNix • Licenca",MessageBoxButton.OK,MessageBoxImage.Warning);
         try
         {
             ExternalModuleLauncher.EnsureInstalledModulePaths(null);

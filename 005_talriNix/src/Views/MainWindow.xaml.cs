@@ -144,14 +144,14 @@ public partial class MainWindow : Window
             var isTrial = !LicencaService.JeAktivirano;
             licenseStatusBadgeText.Text = status switch
             {
-                StatusLicence.Aktivna => isTrial ? "Probni rad" : "Aktivna",
+                StatusLicence.Ok => isTrial ? "Probni rad" : "Aktivna",
                 StatusLicence.UskoroIstice => "Uskoro ističe",
-                StatusLicence.Istekla => "Istekla",
-                StatusLicence.Blokirana => "Blokirana",
+                StatusLicence.IsteklaTvrdo when !LicencaService.JeRucnoBlokirano => "Istekla",
+                StatusLicence.IsteklaTvrdo => "Blokirana",
                 _ => status.ToString()
             };
 
-            if (status == StatusLicence.Aktivna)
+            if (status == StatusLicence.Ok)
             {
                 licenseStatusBadge.Background = new SolidColorBrush(Color.FromRgb(220, 252, 231));
                 licenseStatusBadgeText.Foreground = new SolidColorBrush(Color.FromRgb(21, 128, 61));
@@ -178,8 +178,8 @@ public partial class MainWindow : Window
                 licenseRemaining.Foreground = Brushes.Firebrick;
             }
 
-            licenseSupport.Text = status == StatusLicence.Blokirana ? "Kontaktirajte VELTRANO" : "VELTRANO podrška";
-            licenseSupport.Foreground = status == StatusLicence.Blokirana ? Brushes.Firebrick : Brushes.SeaGreen;
+            licenseSupport.Text = LicencaService.JeRucnoBlokirano ? "Kontaktirajte VELTRANO" : "VELTRANO podrška";
+            licenseSupport.Foreground = LicencaService.JeRucnoBlokirano ? Brushes.Firebrick : Brushes.SeaGreen;
         }
         catch
         {
@@ -217,7 +217,7 @@ public partial class MainWindow : Window
             await Task.Run(() => LicencaService.PokusajProvjeru());
             RefreshLicensePanel();
             MessageBox.Show(LicencaService.Poruka(), "talriNix • Provjera licence", MessageBoxButton.OK,
-                LicencaService.Status() == StatusLicence.Blokirana ? MessageBoxImage.Error : MessageBoxImage.Information);
+                LicencaService.JeRucnoBlokirano ? MessageBoxImage.Error : MessageBoxImage.Information);
         }
         finally
         {
