@@ -70,17 +70,6 @@ public sealed partial class ProductionService
         while(await r.ReadAsync())list.Add(new talriNix.Models.ProductionUnit{JedinicaId=r.GetInt32(0),Sifra=r.GetString(1),Naziv=r.GetString(2),TipRadneJedinice=r.GetString(3),SifRadneJedinice=r.GetInt32(4),TipMagMaterijal=r.GetString(5),MagIdMaterijal=r.GetInt32(6),TipObjGp=r.GetString(7),SifObjGp=r.GetInt32(8),TipDokMatIzlaz=r.GetByte(9),TipDokGpUlaz=r.GetByte(10),Aktivan=r.GetBoolean(11)});
         return list;
     }
-    public async Task<int> SaveUnitAsync(talriNix.Models.ProductionUnit u)
-    {
-        await ModuleAccess.DemandAsync("Materijalno", RightAction.Edit);
-        await EnsureSchemaAsync();await using var cn=CreateConnection();await cn.OpenAsync();
-        if(u.JedinicaId<=0) {
-            u.Sifra=string.IsNullOrWhiteSpace(u.Sifra)?"PJ001":u.Sifra.Trim()[..Math.Min(5,u.Sifra.Trim().Length)];
-            using var c=new SqlCommand("INSERT ProizvodnjaJedinica(Sifra,Naziv,TipRadneJedinice,SifRadneJedinice,TipMagMaterijal,MagIDMaterijal,TipObjGP,SifObjGP,TipDokMatIzlaz,TipDokGPUlaz,Aktivan) OUTPUT INSERTED.JedinicaID VALUES(@s,@n,@tr,@sr,@tm,@mm,@tg,@mg,@tdm,@tdg,@a)",cn);
-            AddUnit(c,u);c.Parameters.AddWithValue("@a",u.Aktivan);return Convert.ToInt32(await c.ExecuteScalarAsync());
-        }
-        {using var c=new SqlCommand("UPDATE ProizvodnjaJedinica SET Naziv=@n,TipRadneJedinice=@tr,SifRadneJedinice=@sr,TipMagMaterijal=@tm,MagIDMaterijal=@mm,TipObjGP=@tg,SifObjGP=@mg,TipDokMatIzlaz=@tdm,TipDokGPUlaz=@tdg,Aktivan=@a WHERE JedinicaID=@id",cn);AddUnit(c,u);c.Parameters.AddWithValue("@a",u.Aktivan);c.Parameters.AddWithValue("@id",u.JedinicaId);await c.ExecuteNonQueryAsync();return u.JedinicaId;}
-    }
     private static void AddUnit(SqlCommand c,talriNix.Models.ProductionUnit u){
         c.Parameters.AddWithValue("@s",u.Sifra??"");c.Parameters.AddWithValue("@n",u.Naziv);c.Parameters.AddWithValue("@tr",(u.TipRadneJedinice+"P")[..1]);c.Parameters.AddWithValue("@sr",u.SifRadneJedinice);c.Parameters.AddWithValue("@tm",(u.TipMagMaterijal+"S")[..1]);c.Parameters.AddWithValue("@mm",u.MagIdMaterijal);c.Parameters.AddWithValue("@tg",(u.TipObjGp+"G")[..1]);c.Parameters.AddWithValue("@mg",u.SifObjGp);c.Parameters.AddWithValue("@tdm",u.TipDokMatIzlaz);c.Parameters.AddWithValue("@tdg",u.TipDokGpUlaz);}
     public async Task<List<talriNix.Models.ProductionOrder>> GetOrdersAsync(){

@@ -11,24 +11,6 @@ namespace talriNix.Services
 {
     public sealed partial class AccessMigrationService
     {
-        private sealed class PartnerDbValues
-        {
-            public PartnerDbValues(string naz1, string naz2, string pdv, string address, string city, string phone, string contact, string email, string jib, string buyerAccount, string supplierAccount)
-            {
-                Naz1 = naz1; Naz2 = naz2; Pdv = pdv; Address = address; City = city; Phone = phone; Contact = contact; Email = email; Jib = jib; BuyerAccount = buyerAccount; SupplierAccount = supplierAccount;
-            }
-            public string Naz1 { get; }
-            public string Naz2 { get; }
-            public string Pdv { get; }
-            public string Address { get; }
-            public string City { get; }
-            public string Phone { get; }
-            public string Contact { get; }
-            public string Email { get; }
-            public string Jib { get; }
-            public string BuyerAccount { get; }
-            public string SupplierAccount { get; }
-        }
 
         private static PartnerDbValues PreparePartnerValues(
             AccessPartnerCandidate p,

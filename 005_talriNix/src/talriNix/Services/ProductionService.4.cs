@@ -86,41 +86,4 @@ public sealed partial class ProductionService
         while (await rd.ReadAsync()) dt.Rows.Add(rd[0], rd[1], rd[2], rd[3], rd[4], rd[5], rd[6], rd[7]);
         return dt;
     }
-
-    // ===========================================
-    // Kartica materijala (operativna)
-    // ===========================================
-    public async Task<DataTable> GetKarticaMaterijalaAsync(string tip, int magId, int matId, DateTime from, DateTime to)
-    {
-        var dt = new DataTable();
-        foreach (var col in new[] { "Datum", "Tip dok.", "Broj", "Opis", "Ulaz", "Izlaz", "Stanje", "Cijena", "Vrijednost" })
-            dt.Columns.Add(col);
-
-        await using var cn = CreateConnection();
-        await cn.OpenAsync();
-        var sql = "SELECT D.DATUM,K.TIPDOK,K.BRDOK,ISNULL(D.OPIS,'') OPIS,K.KOLICINA,K.MULT,K.NC,K.CIJENA,K.VRIJEDNOST " +
-                  "FROM KarticaMaterijala K LEFT JOIN DokumentMaterijal D ON D.TIPMAG=K.TIPMAG AND D.MAGID=K.MAGID AND D.TIPDOK=K.TIPDOK AND D.BRDOK=K.BRDOK " +
-                  "WHERE K.TIPMAG=@t AND K.MAGID=@m AND K.MATID=@p AND D.DATUM>=@od AND D.DATUM<DATEADD(day,1,@do) " +
-                  "ORDER BY D.DATUM,K.TIPDOK,K.BRDOK";
-        await using var cmd = new SqlCommand(sql, cn);
-        cmd.Parameters.AddWithValue("@t", tip);
-        cmd.Parameters.AddWithValue("@m", magId);
-        cmd.Parameters.AddWithValue("@p", matId);
-        cmd.Parameters.AddWithValue("@od", from.Date);
-        cmd.Parameters.AddWithValue("@do", to.Date);
-
-        decimal stanje = 0;
-        await using var rd = await cmd.ExecuteReaderAsync();
-        while (await rd.ReadAsync())
-        {
-            decimal qty = Convert.ToDecimal(rd["KOLICINA"]);
-            decimal mult = Convert.ToDecimal(rd["MULT"]);
-            decimal delta = qty * mult;
-            stanje += delta;
-            dt.Rows.Add(rd["DATUM"], rd["TIPDOK"], rd["BRDOK"], rd["OPIS"],
-                delta > 0 ? delta : 0, delta < 0 ? -delta : 0, stanje,
-                rd["CIJENA"], rd["VRIJEDNOST"]);
-        }
-        return dt;
-    }
 }

@@ -80,8 +80,8 @@ IF NOT EXISTS(SELECT 1 FROM sys.indexes WHERE name='IX_talriNix_Usluge_Naziv' AN
 public static partial class SqlScriptRunner
 {
  [GeneratedRegex(@"^\s*GO\s*(?:--.*)?$",RegexOptions.IgnoreCase|RegexOptions.Multiline)] private static partial Regex GoRegex();
- // dbo.Dokumenta (postavke dokumenata) pripada Settings bazi i vodi ga TransferDocumentSettings: skripte baze firme ga preskaču.
- [GeneratedRegex(@"\bDokumenta\b",RegexOptions.IgnoreCase)] private static partial Regex DocumentSettingsRegex();
+ // Postavke dokumenata (redovi dbo.Dokumenta po TIPPROMETA/TIPDOKU) drže Settings baza i TransferDocumentSettings: skripte baze firme ih ne upisuju.
+ [GeneratedRegex(@"\b(INSERT(\s+INTO)?|UPDATE|DELETE(\s+FROM)?|MERGE(\s+INTO)?)\s+(\[?dbo\]?\.)?\[?Dokumenta\b",RegexOptions.IgnoreCase)] private static partial Regex DocumentSettingsRegex();
  public static async Task<string?> ExecuteFileAsync(SqlConnection cn,string path,bool hasLegacyHeader=true,bool stopOnError=true,bool skipDocumentSettings=false)
  {
   var text=await File.ReadAllTextAsync(path);string? version=null;
