@@ -51,10 +51,10 @@ CREATE TABLE dbo.NacinUplate(UID int NOT NULL PRIMARY KEY, Naziv nvarchar(60) NU
 GO
 CREATE TABLE dbo.talriNix_FiscalPaymentMap(PaymentId int NOT NULL PRIMARY KEY, FiscalKind nvarchar(30) NOT NULL);
 GO
-CREATE TABLE dbo.KufKifTipFakture(TIP char(1) NOT NULL, TIPFAK char(2) NOT NULL, OPIS nvarchar(100) NULL, SKR nvarchar(20) NULL,
+CREATE TABLE dbo.KufKifTipFakture(TIP char(1) NOT NULL, TIPFAK char(1) NOT NULL, OPIS nvarchar(100) NULL, SKR nvarchar(20) NULL,
  CONSTRAINT PK_KufKifTipFakture PRIMARY KEY(TIP,TIPFAK));
 GO
-CREATE TABLE dbo.KufKifTipUlaznogDokumenta(TIP char(1) NOT NULL, TIPOBJ char(1) NOT NULL, TIPULAZ int NOT NULL, TIPKUFKIF char(2) NOT NULL,
+CREATE TABLE dbo.KufKifTipUlaznogDokumenta(TIP char(1) NOT NULL, TIPOBJ char(1) NOT NULL, TIPULAZ int NOT NULL, TIPKUFKIF char(1) NOT NULL,
  OPIS nvarchar(100) NULL, CONSTRAINT PK_KufKifTipUlaznogDokumenta PRIMARY KEY(TIP,TIPOBJ,TIPULAZ,TIPKUFKIF));
 GO
 CREATE TABLE dbo.Podesenja(
@@ -226,7 +226,7 @@ CREATE TABLE dbo.KufKifDokument(TIP char(1) NOT NULL, TIPOBJ char(1) NOT NULL, S
  CONSTRAINT PK_KufKifDokument PRIMARY KEY(TIP,TIPOBJ,SIFOBJ,DIO));
 GO
 CREATE TABLE dbo.KufKifKartica(
- TIP char(1) NOT NULL, TIPOBJ char(1) NOT NULL, SIFOBJ int NOT NULL, DIO int NOT NULL, RBR int NOT NULL, TIPFAK char(2) NULL,
+ TIP char(1) NOT NULL, TIPOBJ char(1) NOT NULL, SIFOBJ int NOT NULL, DIO int NOT NULL, RBR int NOT NULL, TIPFAK char(1) NULL,
  DATFAK datetime NULL, BRFAK nvarchar(60) NULL, TIPKOM char(1) NULL, SIFKOM int NULL DEFAULT(0), OSNOVICA decimal(19,2) NULL DEFAULT(0),
  PDV decimal(19,2) NULL DEFAULT(0), IZNOSSAPDV decimal(19,2) NULL DEFAULT(0), PDVZAODBITI decimal(19,2) NULL DEFAULT(0),
  PDVNEODBITI decimal(19,2) NULL DEFAULT(0), DATUM datetime NULL,
@@ -341,4 +341,413 @@ SELECT D.TIPOBJ, D.SIFOBJ, D.TIPDOK, D.BRDOK, D.DATUM,
 FROM dbo.RobaDokument D
 JOIN dbo.RobaKartica K ON K.TIPOBJ=D.TIPOBJ AND K.SIFOBJ=D.SIFOBJ AND K.TIPDOK=D.TIPDOK AND K.BRDOK=D.BRDOK
 GROUP BY D.TIPOBJ, D.SIFOBJ, D.TIPDOK, D.BRDOK, D.DATUM;
+GO
+
+-- ===================== Procedure =====================
+-- Saldo komitenta iz glavne knjige (analitika = tip i šifra komitenta).
+CREATE PROCEDURE dbo.DajBilansKomitenta @tipKom char(1), @komit int, @dug float OUTPUT, @pot float OUTPUT
+AS
+BEGIN
+ SET NOCOUNT ON;
+ SELECT @dug=ISNULL(SUM(duguje),0), @pot=ISNULL(SUM(potrazuje),0)
+ FROM dbo.GlavnaKnjiga WHERE TipAnalitike=@tipKom AND analitika=@komit;
+END
+GO
+-- Promet blagajničkih komitenata jedne blagajne (@tipPregleda 1 = svi komitenti tipa, 2 = samo sa prometom
+-- u blagajni, 3 = sa prometom u bilo kojoj blagajni). Naplata = MULT 1, isplata = MULT -1.
+CREATE PROCEDURE dbo.DajBilansBlagajnickihKomitenta @tipBlag char(1), @blagID int, @tipKom char(1), @tipPregleda int
+AS
+BEGIN
+ SET NOCOUNT ON;
+ SELECT KOM.SIFRA, KOM.NAZ1 AS NAZIV,
+  ISNULL(SUM(CASE WHEN K.MULT=1 THEN K.IZNOS ELSE 0 END),0) AS NAPLATA,
+  ISNULL(SUM(CASE WHEN K.MULT=-1 THEN K.IZNOS ELSE 0 END),0) AS ISPLATA,
+  ISNULL(SUM(K.IZNOS*K.MULT),0) AS SALDO
+ FROM dbo.Komitenti KOM
+ LEFT JOIN dbo.BlagajnaKartica K ON K.TIPKOM=KOM.TIP AND K.SIFKOM=KOM.SIFRA
+  AND (@tipPregleda=3 OR (K.TIPBLAG=@tipBlag AND K.BLAGID=@blagID))
+ WHERE KOM.TIP=@tipKom
+ GROUP BY KOM.SIFRA, KOM.NAZ1
+ HAVING @tipPregleda=1 OR COUNT(K.RBR)>0
+ ORDER BY KOM.SIFRA;
+END
+GO
+CREATE PROCEDURE dbo.DajBilansBlagajnickihRata @tipBlag char(1), @blagID int, @tipKom char(1), @tipPregleda int
+AS
+BEGIN
+ SET NOCOUNT ON;
+ SELECT KOM.SIFRA, KOM.NAZ1 AS NAZIV, ISNULL(K.RATA,0) AS RATA,
+  ISNULL(SUM(CASE WHEN K.MULT=1 THEN K.IZNOS ELSE 0 END),0) AS NAPLATA,
+  ISNULL(SUM(CASE WHEN K.MULT=-1 THEN K.IZNOS ELSE 0 END),0) AS ISPLATA,
+  ISNULL(SUM(K.IZNOS*K.MULT),0) AS SALDO
+ FROM dbo.Komitenti KOM
+ LEFT JOIN dbo.BlagajnaKartica K ON K.TIPKOM=KOM.TIP AND K.SIFKOM=KOM.SIFRA
+  AND (@tipPregleda=3 OR (K.TIPBLAG=@tipBlag AND K.BLAGID=@blagID))
+ WHERE KOM.TIP=@tipKom
+ GROUP BY KOM.SIFRA, KOM.NAZ1, ISNULL(K.RATA,0)
+ HAVING @tipPregleda=1 OR COUNT(K.RBR)>0
+ ORDER BY KOM.SIFRA, RATA;
+END
+GO
+-- Dnevnik blagajne: dokumenti u periodu i stanje do početka perioda (naplata, isplata, odbitak).
+CREATE PROCEDURE dbo.DajDnevnikBlagajne @tip char(1), @BlagID int, @tipKomit char(1), @komitID int, @sviKomit int,
+ @odDatuma datetime, @doDatuma datetime, @naplataDoDatuma float OUTPUT, @isplataDoDatuma float OUTPUT, @odbitDoDatuma float OUTPUT
+AS
+BEGIN
+ SET NOCOUNT ON;
+ SELECT @naplataDoDatuma=ISNULL(SUM(CASE WHEN K.MULT=1 THEN K.IZNOS ELSE 0 END),0),
+        @isplataDoDatuma=ISNULL(SUM(CASE WHEN K.MULT=-1 THEN K.IZNOS ELSE 0 END),0),
+        @odbitDoDatuma=ISNULL(SUM(K.ODBIT),0)
+ FROM dbo.BlagajnaDokument D
+ JOIN dbo.BlagajnaKartica K ON K.TIPBLAG=D.TIPBLAG AND K.BLAGID=D.BLAGID AND K.TIPDOK=D.TIPDOK AND K.BRDOK=D.BRDOK
+ WHERE D.TIPBLAG=@tip AND D.BLAGID=@BlagID AND D.DATUM<@odDatuma
+  AND (@sviKomit<>0 OR (D.TIPKOM=@tipKomit AND D.KOMITID=@komitID));
+ SELECT D.KOMITID, D.TIPDOK, D.BRDOK, D.TIPKOM, ISNULL(KOM.NAZ1,'') NAZ1, ISNULL(KOM.NAZ2,'') NAZ2, ISNULL(KOM.NAZ3,'') NAZ3,
+  D.DATUM, D.OPIS, ISNULL(SUM(ROUND(K.IZNOS*K.MULT,2)),0) IZNOS, ISNULL(SUM(K.ODBIT),0) ODBIT
+ FROM dbo.BlagajnaDokument D
+ LEFT JOIN dbo.BlagajnaKartica K ON K.TIPBLAG=D.TIPBLAG AND K.BLAGID=D.BLAGID AND K.TIPDOK=D.TIPDOK AND K.BRDOK=D.BRDOK
+ LEFT JOIN dbo.Komitenti KOM ON KOM.TIP=D.TIPKOM AND KOM.SIFRA=D.KOMITID
+ WHERE D.TIPBLAG=@tip AND D.BLAGID=@BlagID AND D.DATUM>=@odDatuma AND D.DATUM<=@doDatuma
+  AND (@sviKomit<>0 OR (D.TIPKOM=@tipKomit AND D.KOMITID=@komitID))
+ GROUP BY D.KOMITID, D.TIPDOK, D.BRDOK, D.TIPKOM, KOM.NAZ1, KOM.NAZ2, KOM.NAZ3, D.DATUM, D.OPIS
+ ORDER BY D.DATUM, D.BRDOK;
+END
+GO
+-- KUF/KIF: zaglavlje knjige (dio = mjesec/knjiga). @kreirajNovi=1 otvara novi dio; @noviBroj vraća dio.
+CREATE PROCEDURE dbo.UpdateKifKufDokument @tipFak char(1), @tipObj char(1), @sifObj int, @dio int, @opis nvarchar(200)=NULL,
+ @kreirajNovi int=0, @noviBroj int=NULL OUTPUT
+AS
+BEGIN
+ SET NOCOUNT ON;
+ IF @kreirajNovi=1
+  SELECT @dio=ISNULL(MAX(DIO),0)+1 FROM dbo.KufKifDokument WITH(UPDLOCK,HOLDLOCK) WHERE TIP=@tipFak AND TIPOBJ=@tipObj AND SIFOBJ=@sifObj;
+ IF EXISTS(SELECT 1 FROM dbo.KufKifDokument WHERE TIP=@tipFak AND TIPOBJ=@tipObj AND SIFOBJ=@sifObj AND DIO=@dio)
+  UPDATE dbo.KufKifDokument SET OPIS=ISNULL(@opis,OPIS) WHERE TIP=@tipFak AND TIPOBJ=@tipObj AND SIFOBJ=@sifObj AND DIO=@dio;
+ ELSE
+  INSERT dbo.KufKifDokument(TIP,TIPOBJ,SIFOBJ,DIO,OPIS) VALUES(@tipFak,@tipObj,@sifObj,@dio,@opis);
+ SET @noviBroj=@dio;
+END
+GO
+CREATE PROCEDURE dbo.InsertKufRow @tipObj char(1), @sifObj int, @dio int, @rbr int, @tipFak char(1), @brFak nvarchar(60),
+ @tipKom char(1), @sifKom int, @datFak datetime, @osnovica decimal(19,2), @pdv decimal(19,2), @iznosSaPDV decimal(19,2),
+ @zaOdbiti decimal(19,2)=NULL, @zaNeodbiti decimal(19,2)=NULL, @datum datetime=NULL
+AS
+BEGIN
+ SET NOCOUNT ON;
+ INSERT dbo.KufKifKartica(TIP,TIPOBJ,SIFOBJ,DIO,RBR,TIPFAK,DATFAK,BRFAK,TIPKOM,SIFKOM,OSNOVICA,PDV,IZNOSSAPDV,PDVZAODBITI,PDVNEODBITI,DATUM)
+ VALUES('U',@tipObj,@sifObj,@dio,@rbr,@tipFak,@datFak,@brFak,@tipKom,@sifKom,@osnovica,@pdv,@iznosSaPDV,
+  ISNULL(@zaOdbiti,@pdv),ISNULL(@zaNeodbiti,0),ISNULL(@datum,@datFak));
+END
+GO
+CREATE PROCEDURE dbo.InsertKifRow @tipObj char(1), @sifObj int, @dio int, @rbr int, @tipFak char(1), @brFak nvarchar(60),
+ @tipKom char(1), @sifKom int, @datFak datetime, @osnovica decimal(19,2), @pdv decimal(19,2), @iznosSaPDV decimal(19,2),
+ @rabat decimal(19,2)=0
+AS
+BEGIN
+ SET NOCOUNT ON;
+ INSERT dbo.KufKifKartica(TIP,TIPOBJ,SIFOBJ,DIO,RBR,TIPFAK,DATFAK,BRFAK,TIPKOM,SIFKOM,OSNOVICA,PDV,IZNOSSAPDV,PDVZAODBITI,PDVNEODBITI,DATUM)
+ VALUES('I',@tipObj,@sifObj,@dio,@rbr,@tipFak,@datFak,@brFak,@tipKom,@sifKom,@osnovica,@pdv,@iznosSaPDV,0,0,@datFak);
+END
+GO
+-- Kartica KIF-a za period: jedan objekat ili (@sveukupna=1) svi objekti.
+CREATE PROCEDURE dbo.DajKifKarticu @sveukupna int, @tipObj char(1), @sifObj int, @odDatuma datetime, @doDatuma datetime
+AS
+BEGIN
+ SET NOCOUNT ON;
+ SELECT K.TIPOBJ, K.SIFOBJ, K.DIO, K.RBR, K.TIPKOM AS TIP, K.SIFKOM, K.TIPFAK, K.BRFAK, K.DATFAK,
+  K.OSNOVICA, K.PDV, K.IZNOSSAPDV, ISNULL(KOM.NAZ1,'') NAZ1, ISNULL(KOM.NAZ3,'') POREZID, ISNULL(KOM.PDVBROJ,'') PDVBROJ,
+  ISNULL(KOM.PDV,0) REGISTROVAN, LTRIM(RTRIM(ISNULL(KOM.NAZ4,'')+' '+ISNULL(KOM.NAZ5,''))) Sjediste
+ FROM dbo.KufKifKartica K
+ LEFT JOIN dbo.Komitenti KOM ON KOM.TIP=K.TIPKOM AND KOM.SIFRA=K.SIFKOM
+ WHERE K.TIP='I' AND (@sveukupna=1 OR (K.TIPOBJ=@tipObj AND K.SIFOBJ=@sifObj))
+  AND K.DATFAK>=@odDatuma AND K.DATFAK<=@doDatuma
+ ORDER BY K.DATFAK, K.DIO, K.RBR;
+END
+GO
+CREATE PROCEDURE dbo.DajKufKifTipoveFaktura @tip char(1)
+AS
+BEGIN
+ SET NOCOUNT ON;
+ SELECT TIPFAK, OPIS, ISNULL(SKR,'') SKR FROM dbo.KufKifTipFakture WHERE TIP=@tip ORDER BY TIPFAK;
+END
+GO
+-- Novi komitent (@novi=1) ili izmjena postojećeg.
+CREATE PROCEDURE dbo.UpdateKomitent @tipK char(1), @sifK int, @n1 nvarchar(100), @n2 nvarchar(100), @n3 nvarchar(100),
+ @n4 nvarchar(100), @n5 nvarchar(100), @n6 nvarchar(100), @n7 nvarchar(100), @posta nvarchar(50), @pdvBroj nvarchar(30),
+ @konto varchar(20)=NULL, @kontoPot varchar(20)=NULL, @opst int=0, @novi int=0, @pdv int=0
+AS
+BEGIN
+ SET NOCOUNT ON;
+ IF @novi=1 AND NOT EXISTS(SELECT 1 FROM dbo.Komitenti WHERE TIP=@tipK AND SIFRA=@sifK)
+  INSERT dbo.Komitenti(TIP,SIFRA,NAZ1,NAZ2,NAZ3,NAZ4,NAZ5,NAZ6,NAZ7,POSTA,PDVBROJ,KONTO,PROTUKONTO,SIFOPST,PDV,DATKREIRANJA,SYNC)
+  VALUES(@tipK,@sifK,@n1,@n2,@n3,@n4,@n5,@n6,@n7,@posta,@pdvBroj,@konto,@kontoPot,@opst,@pdv,GETDATE(),0);
+ ELSE
+  UPDATE dbo.Komitenti SET NAZ1=@n1,NAZ2=@n2,NAZ3=@n3,NAZ4=@n4,NAZ5=@n5,NAZ6=@n6,NAZ7=@n7,POSTA=@posta,PDVBROJ=@pdvBroj,
+   KONTO=@konto,PROTUKONTO=@kontoPot,SIFOPST=@opst,PDV=@pdv,DATMODIFIKOVANJA=GETDATE()
+  WHERE TIP=@tipK AND SIFRA=@sifK;
+END
+GO
+-- Trgovačka knjiga objekta: ulaz/izlaz po dokumentu; maloprodajni računi (101, 103) sabrani po danu kao pazar (BRDOK 0).
+CREATE PROCEDURE dbo.dajTK @tipObj char(1), @sifObj int
+AS
+BEGIN
+ SET NOCOUNT ON;
+ SELECT ROW_NUMBER() OVER(ORDER BY T.DATUM, T.TIPDOK, T.BRDOK) AS BrojTK, T.DATUM, T.TIPDOK, T.BRDOK, T.OpisD, T.NAZ1,
+  T.ULAZ, T.IZLAZ, T.rabatkm
+ FROM (
+  SELECT CONVERT(datetime,CONVERT(date,D.DATUM)) AS DATUM, D.TIPDOK, 0 AS BRDOK, N'PAZAR' AS OpisD, N'Fizička lica' AS NAZ1,
+   CONVERT(decimal(19,2),0) AS ULAZ, CONVERT(decimal(19,2),SUM(ROUND(K.KOLICINA*K.CIJENA,2))) AS IZLAZ,
+   CONVERT(decimal(19,2),SUM(ROUND(K.KOLICINA*K.CIJENA*ISNULL(K.RABAT,0)/100,2))) AS rabatkm
+  FROM dbo.RobaDokument D
+  JOIN dbo.RobaKartica K ON K.TIPOBJ=D.TIPOBJ AND K.SIFOBJ=D.SIFOBJ AND K.TIPDOK=D.TIPDOK AND K.BRDOK=D.BRDOK
+  WHERE D.TIPOBJ=@tipObj AND D.SIFOBJ=@sifObj AND D.TIPDOK IN (101,103)
+  GROUP BY CONVERT(date,D.DATUM), D.TIPDOK
+  UNION ALL
+  SELECT D.DATUM, D.TIPDOK, D.BRDOK, ISNULL(D.OPIS,''), ISNULL(KOM.NAZ1,''),
+   CONVERT(decimal(19,2),SUM(CASE WHEN ISNULL(K.MULT,1)>0 THEN ROUND(K.KOLICINA*K.CIJENA,2) ELSE 0 END)),
+   CONVERT(decimal(19,2),SUM(CASE WHEN ISNULL(K.MULT,1)<0 THEN ROUND(K.KOLICINA*K.CIJENA,2) ELSE 0 END)),
+   CONVERT(decimal(19,2),SUM(ROUND(K.KOLICINA*K.CIJENA*ISNULL(K.RABAT,0)/100,2)))
+  FROM dbo.RobaDokument D
+  JOIN dbo.RobaKartica K ON K.TIPOBJ=D.TIPOBJ AND K.SIFOBJ=D.SIFOBJ AND K.TIPDOK=D.TIPDOK AND K.BRDOK=D.BRDOK
+  LEFT JOIN dbo.Komitenti KOM ON KOM.TIP=D.TIPKOM AND KOM.SIFRA=D.KOMITID
+  WHERE D.TIPOBJ=@tipObj AND D.SIFOBJ=@sifObj AND D.TIPDOK NOT IN (101,103)
+  GROUP BY D.DATUM, D.TIPDOK, D.BRDOK, D.OPIS, KOM.NAZ1
+  UNION ALL
+  SELECT N.DATUM, N.TIPDOK, N.BRDOK, ISNULL(N.OPIS,''), N'',
+   CONVERT(decimal(19,2),SUM(ROUND(S.KOLICINA*(S.NCIJENA-S.SCIJENA),2))), CONVERT(decimal(19,2),0), CONVERT(decimal(19,2),0)
+  FROM dbo.RobaNivelacijaDokument N
+  JOIN dbo.RobaNivelacijaKartica S ON S.TIPOBJ=N.TIPOBJ AND S.SIFOBJ=N.SIFOBJ AND S.TIPDOK=N.TIPDOK AND S.BRDOK=N.BRDOK
+  WHERE N.TIPOBJ=@tipObj AND N.SIFOBJ=@sifObj
+  GROUP BY N.DATUM, N.TIPDOK, N.BRDOK, N.OPIS
+ ) T
+ ORDER BY T.DATUM, T.TIPDOK, T.BRDOK;
+END
+GO
+-- Šifre robe sa stanjem u objektu (@proizvod -1 / @asortiman 0 = sve).
+CREATE PROCEDURE dbo.DajSifreRoba @tipObj char(1), @objekatID int, @proizvod int=-1, @asortiman int=0
+AS
+BEGIN
+ SET NOCOUNT ON;
+ SELECT R.SIFROB, ISNULL(R.BARKOD,'') BARKOD, ISNULL(R.NAZIV,'') NAZIV, ISNULL(R.JMJ,'') JMJ, ISNULL(T.TAR,'') TAR, ISNULL(T.PPP,0) PPP,
+  ISNULL(K.KOLICINA,0) KOLICINA, ISNULL(K.FC,0) FC, ISNULL(K.NC,R.NC) NC, ISNULL(K.CIJENA,0) CIJENA
+ FROM dbo.Robe R
+ LEFT JOIN dbo.Tarife T ON T.SIFTAR=R.TARID
+ LEFT JOIN dbo.RobaKolicina K ON K.TIPOBJ=@tipObj AND K.SIFOBJ=@objekatID AND K.SIFROB=R.SIFROB
+ WHERE (@proizvod IS NULL OR @proizvod<0 OR ISNULL(R.PROIZVOD,0)=@proizvod)
+  AND (@asortiman IS NULL OR @asortiman<=0 OR R.ASORTIMAN=@asortiman)
+ ORDER BY R.SIFROB;
+END
+GO
+-- Objekti/komitenti tipa @tip: administratoru (@admin=1) svi, ostalima oni iz KorisnikObjekti.
+CREATE PROCEDURE dbo.DajKomitenteZaKorisnika @tip char(1), @admin int, @userID int
+AS
+BEGIN
+ SET NOCOUNT ON;
+ SELECT K.SIFRA, ISNULL(K.NAZ1,'') NAZ1, ISNULL(K.NAZ7,'') NAZ7
+ FROM dbo.Komitenti K
+ WHERE K.TIP=@tip AND (@admin=1 OR EXISTS(SELECT 1 FROM dbo.KorisnikObjekti O WHERE O.KorisnikID=@userID AND O.TipObj=K.TIP AND O.ObjID=K.SIFRA))
+ ORDER BY K.SIFRA;
+END
+GO
+-- Normativna cijena proizvoda: normativ (KPSadrzaj) x cijena materijala u skladištu (ili cijena iz šifarnika).
+CREATE PROCEDURE dbo.DajCijenuNormativa @tip char(1), @magid int, @sifra int, @cijena float OUTPUT
+AS
+BEGIN
+ SET NOCOUNT ON;
+ SELECT @cijena=SUM(S.KOLICINA*ISNULL((SELECT TOP 1 Q.CIJENA FROM dbo.MaterijalKolicina Q WHERE Q.TIPMAG=@tip AND Q.MAGID=@magid AND Q.TIPMAT=S.TIPMAT AND Q.MATID=S.MATID),ISNULL(M.CIJENA,0)))
+ FROM dbo.KPSadrzaj S
+ LEFT JOIN dbo.Materijal M ON M.TIP=S.TIPMAT AND M.SIFRA=S.MATID
+ WHERE S.SIFROB=@sifra;
+END
+GO
+-- Robni dokumenti proizvodnog objekta (tip 5) upućeni komitentu/objektu, za prenos.
+CREATE PROCEDURE dbo.DajRobneDokumenteZaPrenosPRO @tipIzvor char(1), @objIzvor int, @tipKomit char(1), @komit int
+AS
+BEGIN
+ SET NOCOUNT ON;
+ SELECT D.BRDOK, ISNULL(D.OPIS,'') NAZIV, D.TIPOBJ AS TIPMAG, D.SIFOBJ AS MAGID, ISNULL(D.KOMITID,0) KOMITID, D.DATUM, ISNULL(D.KNJIZENO,0) KNJIZENO
+ FROM dbo.RobaDokument D
+ WHERE D.TIPOBJ=@tipIzvor AND D.SIFOBJ=@objIzvor AND D.TIPDOK=5 AND D.TIPKOM=@tipKomit AND D.KOMITID=@komit
+ ORDER BY D.DATUM, D.BRDOK;
+END
+GO
+CREATE PROCEDURE dbo.DajKarticuRobnogDokumentaPRO @tipObj char(1), @sifObj int, @tipDok int, @brdok int
+AS
+BEGIN
+ SET NOCOUNT ON;
+ SELECT K.RBR, K.SIFROB, ISNULL(R.BARKOD,'') BARKOD, ISNULL(R.NAZIV,'') NAZIVROBE, ISNULL(R.JMJ,'') JMJ, K.KOLICINA, K.FC, K.NC,
+  K.CIJENA AS CIJENA1, K.DUZCIJENA, ISNULL(T.PPP,0) PPP,
+  CASE WHEN ISNULL(T.PPP,0)=-100 THEN 0 ELSE ROUND(K.KOLICINA*(K.CIJENA*100/(100+ISNULL(T.PPP,0))-K.NC),2) END AS RUC
+ FROM dbo.RobaKartica K
+ LEFT JOIN dbo.Robe R ON R.SIFROB=K.SIFROB
+ LEFT JOIN dbo.Tarife T ON T.SIFTAR=R.TARID
+ WHERE K.TIPOBJ=@tipObj AND K.SIFOBJ=@sifObj AND K.TIPDOK=@tipDok AND K.BRDOK=@brdok
+ ORDER BY K.RBR;
+END
+GO
+-- Početni popis objekta: stanje robe (@samoKoristene=1 samo robe sa karticom u objektu).
+CREATE PROCEDURE dbo.DajInicijalniPopis @tipObj char(1), @sifObj int, @samoKoristene int
+AS
+BEGIN
+ SET NOCOUNT ON;
+ SELECT R.SIFROB, ISNULL(R.BARKOD,'') BARKOD, ISNULL(R.NAZIV,'') NAZIVROBE, ISNULL(R.JMJ,'') JMJ,
+  ISNULL(K.KOLICINA,0) KOLICINA, ISNULL(K.KOLICINA,0) SKOLICINA, ISNULL(K.NC,ISNULL(R.NC,0)) NC, ISNULL(K.CIJENA,0) CIJENA
+ FROM dbo.Robe R
+ LEFT JOIN dbo.RobaKolicina K ON K.TIPOBJ=@tipObj AND K.SIFOBJ=@sifObj AND K.SIFROB=R.SIFROB
+ WHERE @samoKoristene=0 OR K.SIFROB IS NOT NULL
+ ORDER BY R.SIFROB;
+END
+GO
+-- Stavke naloga glavne knjige za robne dokumente objekta (M maloprodaja: cijene sa PDV-om, V veleprodaja: bez PDV-a),
+-- brojevi @od..@do. @vrsta: U ulaz (kalkulacija), I izlaz (prodaja), N nivelacija, P prenos (izlaz u drugi objekat).
+-- Konta su iz PodesenjaAutomatskogKnjizenja (šifre kao u AutoPostingSettingsService).
+CREATE PROCEDURE dbo.DajGKStavkeRobnogDokumenta @vrsta char(1), @tipObj char(1), @sifObj int, @tipDok int, @od int, @do int
+AS
+BEGIN
+ SET NOCOUNT ON;
+ DECLARE @s TABLE(RB int IDENTITY(1,1), BRDOK int, DATUM datetime, BROJDOK nvarchar(60), konto varchar(20), TIPANAL char(1), analitika int, duguje decimal(19,2), potrazuje decimal(19,2));
+ DECLARE @d TABLE(BRDOK int, DATUM datetime, BROJDOK nvarchar(60), TIPKOM char(1), KOMITID int, FV decimal(19,2), NV decimal(19,2), PV decimal(19,2), PDV decimal(19,2));
+ IF @vrsta='N'
+  INSERT @d SELECT N.BRDOK, N.DATUM, ISNULL(N.POZIV,CONVERT(nvarchar(20),N.BRDOK)), '', 0, 0, 0,
+   ISNULL(SUM(ROUND(S.KOLICINA*(S.NCIJENA-S.SCIJENA),2)),0),
+   ISNULL(SUM(ROUND(S.KOLICINA*(S.NCIJENA-S.SCIJENA)*ISNULL(T.PPP,0)/(100+ISNULL(T.PPP,0)),2)),0)
+  FROM dbo.RobaNivelacijaDokument N
+  LEFT JOIN dbo.RobaNivelacijaKartica S ON S.TIPOBJ=N.TIPOBJ AND S.SIFOBJ=N.SIFOBJ AND S.TIPDOK=N.TIPDOK AND S.BRDOK=N.BRDOK
+  LEFT JOIN dbo.Robe R ON R.SIFROB=S.SIFROB LEFT JOIN dbo.Tarife T ON T.SIFTAR=R.TARID
+  WHERE N.TIPOBJ=@tipObj AND N.SIFOBJ=@sifObj AND N.TIPDOK=@tipDok AND N.BRDOK BETWEEN @od AND @do
+  GROUP BY N.BRDOK, N.DATUM, N.POZIV;
+ ELSE
+  INSERT @d SELECT D.BRDOK, D.DATUM, ISNULL(NULLIF(D.BRFAK,''),CONVERT(nvarchar(20),D.BRDOK)), D.TIPKOM, ISNULL(D.KOMITID,0),
+   ISNULL(SUM(ROUND(K.KOLICINA*K.FC,2)),0), ISNULL(SUM(ROUND(K.KOLICINA*K.NC,2)),0), ISNULL(SUM(ROUND(K.KOLICINA*K.CIJENA,2)),0),
+   ISNULL(SUM(ROUND(K.KOLICINA*K.CIJENA*ISNULL(T.PPP,0)/(CASE WHEN @tipObj='M' THEN 100+ISNULL(T.PPP,0) ELSE 100 END),2)),0)
+  FROM dbo.RobaDokument D
+  LEFT JOIN dbo.RobaKartica K ON K.TIPOBJ=D.TIPOBJ AND K.SIFOBJ=D.SIFOBJ AND K.TIPDOK=D.TIPDOK AND K.BRDOK=D.BRDOK
+  LEFT JOIN dbo.Robe R ON R.SIFROB=K.SIFROB LEFT JOIN dbo.Tarife T ON T.SIFTAR=R.TARID
+  WHERE D.TIPOBJ=@tipObj AND D.SIFOBJ=@sifObj AND D.TIPDOK=@tipDok AND D.BRDOK BETWEEN @od AND @do
+  GROUP BY D.BRDOK, D.DATUM, D.BRFAK, D.TIPKOM, D.KOMITID;
+
+ DECLARE @k TABLE(sifra int, konto varchar(20));
+ INSERT @k SELECT sifra, RTRIM(konto) FROM dbo.PodesenjaAutomatskogKnjizenja;
+ -- (šifra konta, analitika: O objekat / K komitent dokumenta, strana D/P, iznos)
+ INSERT @s(BRDOK,DATUM,BROJDOK,konto,TIPANAL,analitika,duguje,potrazuje)
+ SELECT d.BRDOK, d.DATUM, d.BROJDOK, k.konto,
+  CASE x.an WHEN 'K' THEN d.TIPKOM ELSE @tipObj END, CASE x.an WHEN 'K' THEN d.KOMITID ELSE @sifObj END,
+  CASE WHEN x.strana='D' THEN x.iznos ELSE 0 END, CASE WHEN x.strana='P' THEN x.iznos ELSE 0 END
+ FROM @d d
+ CROSS APPLY (
+  SELECT 1 sifra,'O' an,'D' strana,d.PV iznos WHERE @vrsta='U' AND @tipObj='M'
+  UNION ALL SELECT 16,'O','D',d.NV WHERE @vrsta='U' AND @tipObj<>'M'
+  UNION ALL SELECT 4,'K','P',d.FV WHERE @vrsta='U'
+  UNION ALL SELECT 7,'O','P',d.NV-d.FV WHERE @vrsta='U'
+  UNION ALL SELECT 5,'O','P',d.PV-d.PDV-d.NV WHERE @vrsta='U' AND @tipObj='M'
+  UNION ALL SELECT 6,'O','P',d.PDV WHERE @vrsta='U' AND @tipObj='M'
+  UNION ALL SELECT 15,'K','D',CASE WHEN @tipObj='M' THEN d.PV ELSE d.PV+d.PDV END WHERE @vrsta='I'
+  UNION ALL SELECT CASE WHEN @tipObj='M' THEN 9 ELSE 10 END,'O','P',CASE WHEN @tipObj='M' THEN d.PV-d.PDV ELSE d.PV END WHERE @vrsta='I'
+  UNION ALL SELECT CASE WHEN @tipObj='M' THEN 11 ELSE 12 END,'O','P',d.PDV WHERE @vrsta='I'
+  UNION ALL SELECT 13,'O','D',d.NV WHERE @vrsta='I'
+  UNION ALL SELECT 14,'O','D',d.NV WHERE @vrsta='P'
+  UNION ALL SELECT 5,'O','D',d.PV-d.PDV-d.NV WHERE @vrsta IN ('I','P') AND @tipObj='M'
+  UNION ALL SELECT 6,'O','D',d.PDV WHERE @vrsta IN ('I','P') AND @tipObj='M'
+  UNION ALL SELECT CASE WHEN @tipObj='M' THEN 1 ELSE 16 END,'O','P',CASE WHEN @tipObj='M' THEN d.PV ELSE d.NV END WHERE @vrsta IN ('I','P')
+  UNION ALL SELECT 1,'O','D',d.PV WHERE @vrsta='N'
+  UNION ALL SELECT 5,'O','P',d.PV-d.PDV WHERE @vrsta='N'
+  UNION ALL SELECT 6,'O','P',d.PDV WHERE @vrsta='N'
+ ) x
+ JOIN @k k ON k.sifra=x.sifra
+ WHERE x.iznos<>0;
+
+ SELECT s.konto, ISNULL(KT.opis,'') opis, s.TIPANAL, s.analitika, ISNULL(KOM.NAZ1,'') naziv, s.duguje, s.potrazuje,
+  s.BROJDOK brojdok, CONVERT(nvarchar(60),@tipDok)+'-'+CONVERT(nvarchar(20),s.BRDOK) OPISSTAVKE, s.DATUM datum
+ FROM @s s
+ LEFT JOIN dbo.Konta KT ON KT.konto=s.konto
+ LEFT JOIN dbo.Komitenti KOM ON KOM.TIP=s.TIPANAL AND KOM.SIFRA=s.analitika
+ ORDER BY s.BRDOK, s.RB;
+END
+GO
+CREATE PROCEDURE dbo.DajGKStavkeUlaz_MO @tipObj char(1), @sifObj int, @tipDok int, @brDok int
+AS EXEC dbo.DajGKStavkeRobnogDokumenta 'U', @tipObj, @sifObj, @tipDok, @brDok, @brDok;
+GO
+CREATE PROCEDURE dbo.DajGKStavkeIzlaz_MO @tipObj char(1), @sifObj int, @tipDok int, @brDok int
+AS EXEC dbo.DajGKStavkeRobnogDokumenta 'I', @tipObj, @sifObj, @tipDok, @brDok, @brDok;
+GO
+CREATE PROCEDURE dbo.DajGKStavkeNivelacija_MO @tipObj char(1), @sifObj int, @tipDok int, @brDok int
+AS EXEC dbo.DajGKStavkeRobnogDokumenta 'N', @tipObj, @sifObj, @tipDok, @brDok, @brDok;
+GO
+CREATE PROCEDURE dbo.DajGKStavkePrenos_MO @tipObj char(1), @sifObj int, @tipDok int, @brDok int
+AS EXEC dbo.DajGKStavkeRobnogDokumenta 'P', @tipObj, @sifObj, @tipDok, @brDok, @brDok;
+GO
+-- Stavke za knjiženje robnih dokumenata @od..@do (tip 1 ulaz, 30/31/51 nivelacija, ostali izlaz).
+CREATE PROCEDURE dbo.DajProizvodeSumarnoSaDetaljima @tipObj char(1), @sifObj int, @tipDok int, @od int, @do int, @kasaID int=0, @tipPregleda int=0
+AS
+BEGIN
+ DECLARE @vrsta char(1)=CASE WHEN @tipDok=1 THEN 'U' WHEN @tipDok IN (30,31,51) THEN 'N' ELSE 'I' END;
+ EXEC dbo.DajGKStavkeRobnogDokumenta @vrsta, @tipObj, @sifObj, @tipDok, @od, @do;
+END
+GO
+-- Stavke za knjiženje materijalnih dokumenata skladišta @od..@do: ulaz (MULT 1) materijal / dobavljač,
+-- izlaz (MULT -1) materijal u proizvodnji / materijal.
+CREATE PROCEDURE dbo.DajMaterijalneDokumenteZaKnjizenje @tipObj char(1), @sifObj int, @tipDok int, @od int, @do int
+AS
+BEGIN
+ SET NOCOUNT ON;
+ DECLARE @mat varchar(20)=(SELECT RTRIM(konto) FROM dbo.PodesenjaAutomatskogKnjizenja WHERE sifra=20),
+  @dob varchar(20)=(SELECT RTRIM(konto) FROM dbo.PodesenjaAutomatskogKnjizenja WHERE sifra=4),
+  @pro varchar(20)=(SELECT RTRIM(konto) FROM dbo.PodesenjaAutomatskogKnjizenja WHERE sifra=22);
+ SELECT x.KONTO, ISNULL(KT.opis,'') OPIS, x.TIPANAL, x.ANALITIKA, ISNULL(KOM.NAZ1,'') NAZIV, x.DUGUJE, x.POTRAZUJE,
+  x.BROJDOK, x.OPISSTAVKE, x.DATUM
+ FROM (
+  SELECT CASE WHEN v.MULT>0 THEN ISNULL(NULLIF(v.KONTO,''),@mat) ELSE @pro END KONTO, v.TIPMAG TIPANAL, v.MAGID ANALITIKA,
+   CASE WHEN v.MULT>0 THEN v.IZNOS ELSE 0 END DUGUJE, CASE WHEN v.MULT>0 THEN 0 ELSE -v.IZNOS END POTRAZUJE, v.BROJDOK, v.OPISSTAVKE, v.DATUM, v.BRDOK, 1 RB
+  FROM (
+   SELECT D.BRDOK, D.DATUM, D.TIPMAG, D.MAGID, D.TIPKOM, D.KOMITID, ISNULL(NULLIF(D.POZNABR,''),CONVERT(nvarchar(20),D.BRDOK)) BROJDOK,
+    CONVERT(nvarchar(20),D.TIPDOK)+'-'+CONVERT(nvarchar(20),D.BRDOK) OPISSTAVKE, SIGN(ISNULL(K.MULT,1)) MULT, MAX(K.KONTO) KONTO,
+    SUM(ROUND(ISNULL(K.VRIJEDNOST,K.KOLICINA*K.CIJENA),2)) IZNOS
+   FROM dbo.DokumentMaterijal D JOIN dbo.KarticaMaterijala K ON K.TIPMAG=D.TIPMAG AND K.MAGID=D.MAGID AND K.TIPDOK=D.TIPDOK AND K.BRDOK=D.BRDOK
+   WHERE D.TIPMAG=@tipObj AND D.MAGID=@sifObj AND D.TIPDOK=@tipDok AND D.BRDOK BETWEEN @od AND @do
+   GROUP BY D.BRDOK, D.DATUM, D.TIPMAG, D.MAGID, D.TIPKOM, D.KOMITID, D.POZNABR, D.TIPDOK, SIGN(ISNULL(K.MULT,1))
+  ) v
+  UNION ALL
+  SELECT CASE WHEN v.MULT>0 THEN @dob ELSE ISNULL(NULLIF(v.KONTO,''),@mat) END, CASE WHEN v.MULT>0 THEN v.TIPKOM ELSE v.TIPMAG END,
+   CASE WHEN v.MULT>0 THEN v.KOMITID ELSE v.MAGID END,
+   CASE WHEN v.MULT>0 THEN 0 ELSE -v.IZNOS END, CASE WHEN v.MULT>0 THEN v.IZNOS ELSE 0 END, v.BROJDOK, v.OPISSTAVKE, v.DATUM, v.BRDOK, 2
+  FROM (
+   SELECT D.BRDOK, D.DATUM, D.TIPMAG, D.MAGID, D.TIPKOM, D.KOMITID, ISNULL(NULLIF(D.POZNABR,''),CONVERT(nvarchar(20),D.BRDOK)) BROJDOK,
+    CONVERT(nvarchar(20),D.TIPDOK)+'-'+CONVERT(nvarchar(20),D.BRDOK) OPISSTAVKE, SIGN(ISNULL(K.MULT,1)) MULT, MAX(K.KONTO) KONTO,
+    SUM(ROUND(ISNULL(K.VRIJEDNOST,K.KOLICINA*K.CIJENA),2)) IZNOS
+   FROM dbo.DokumentMaterijal D JOIN dbo.KarticaMaterijala K ON K.TIPMAG=D.TIPMAG AND K.MAGID=D.MAGID AND K.TIPDOK=D.TIPDOK AND K.BRDOK=D.BRDOK
+   WHERE D.TIPMAG=@tipObj AND D.MAGID=@sifObj AND D.TIPDOK=@tipDok AND D.BRDOK BETWEEN @od AND @do
+   GROUP BY D.BRDOK, D.DATUM, D.TIPMAG, D.MAGID, D.TIPKOM, D.KOMITID, D.POZNABR, D.TIPDOK, SIGN(ISNULL(K.MULT,1))
+  ) v
+ ) x
+ LEFT JOIN dbo.Konta KT ON KT.konto=x.KONTO
+ LEFT JOIN dbo.Komitenti KOM ON KOM.TIP=x.TIPANAL AND KOM.SIFRA=x.ANALITIKA
+ WHERE x.DUGUJE<>0 OR x.POTRAZUJE<>0
+ ORDER BY x.BRDOK, x.RB;
+END
+GO
+-- Stavke za knjiženje blagajničkih dokumenata @od..@do: naplata (MULT 1) blagajna duguje / konto stavke potražuje,
+-- isplata (MULT -1) obrnuto. Konto blagajne je postavka 8.
+CREATE PROCEDURE dbo.DajKnjizenjaBlagajne @tipObj char(1), @sifObj int, @tipDok int, @od int, @do int, @kasaID int=0, @tipPregleda int=0
+AS
+BEGIN
+ SET NOCOUNT ON;
+ DECLARE @bl varchar(20)=(SELECT RTRIM(konto) FROM dbo.PodesenjaAutomatskogKnjizenja WHERE sifra=8);
+ SELECT x.KONTO, ISNULL(KT.opis,'') OPIS, x.TIPANAL, x.ANALITIKA, ISNULL(KOM.NAZ1,'') NAZIV, x.DUGUJE, x.POTRAZUJE,
+  x.BROJDOK, x.OPISSTAVKE, x.DATUM
+ FROM (
+  SELECT @bl KONTO, D.TIPBLAG TIPANAL, D.BLAGID ANALITIKA, CASE WHEN K.MULT>0 THEN K.IZNOS ELSE 0 END DUGUJE,
+   CASE WHEN K.MULT>0 THEN 0 ELSE K.IZNOS END POTRAZUJE, CONVERT(nvarchar(20),D.BRDOK) BROJDOK, ISNULL(K.OPIS,'') OPISSTAVKE, D.DATUM, D.BRDOK, K.RBR, 1 RB
+  FROM dbo.BlagajnaDokument D JOIN dbo.BlagajnaKartica K ON K.TIPBLAG=D.TIPBLAG AND K.BLAGID=D.BLAGID AND K.TIPDOK=D.TIPDOK AND K.BRDOK=D.BRDOK
+  WHERE D.TIPBLAG=@tipObj AND D.BLAGID=@sifObj AND D.TIPDOK=@tipDok AND D.BRDOK BETWEEN @od AND @do
+  UNION ALL
+  SELECT RTRIM(K.KONTO), ISNULL(K.TIPKOM,D.TIPKOM), ISNULL(NULLIF(K.SIFKOM,0),D.KOMITID), CASE WHEN K.MULT>0 THEN 0 ELSE K.IZNOS END,
+   CASE WHEN K.MULT>0 THEN K.IZNOS ELSE 0 END, CONVERT(nvarchar(20),D.BRDOK), ISNULL(K.OPIS,''), D.DATUM, D.BRDOK, K.RBR, 2
+  FROM dbo.BlagajnaDokument D JOIN dbo.BlagajnaKartica K ON K.TIPBLAG=D.TIPBLAG AND K.BLAGID=D.BLAGID AND K.TIPDOK=D.TIPDOK AND K.BRDOK=D.BRDOK
+  WHERE D.TIPBLAG=@tipObj AND D.BLAGID=@sifObj AND D.TIPDOK=@tipDok AND D.BRDOK BETWEEN @od AND @do
+ ) x
+ LEFT JOIN dbo.Konta KT ON KT.konto=x.KONTO
+ LEFT JOIN dbo.Komitenti KOM ON KOM.TIP=x.TIPANAL AND KOM.SIFRA=x.ANALITIKA
+ WHERE x.DUGUJE<>0 OR x.POTRAZUJE<>0
+ ORDER BY x.BRDOK, x.RBR, x.RB;
+END
 GO
