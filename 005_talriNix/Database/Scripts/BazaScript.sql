@@ -626,35 +626,31 @@ BEGIN
   WHERE D.TIPOBJ=@tipObj AND D.SIFOBJ=@sifObj AND D.TIPDOK=@tipDok AND D.BRDOK BETWEEN @od AND @do
   GROUP BY D.BRDOK, D.DATUM, D.BRFAK, D.TIPKOM, D.KOMITID;
 
- DECLARE @k TABLE(sifra int, konto varchar(20));
- INSERT @k SELECT sifra, RTRIM(konto) FROM dbo.PodesenjaAutomatskogKnjizenja;
- -- (šifra konta, analitika: O objekat / K komitent dokumenta, strana D/P, iznos)
+ -- Pravila: vrsta dokumenta, objekat (M samo maloprodaja, V samo veleprodaja, * oba), šifra postavke konta,
+ -- analitika (O objekat, K komitent dokumenta), strana (D/P) i iznos: PV prodajna vrijednost, NV nabavna, FV fakturna,
+ -- ZT zavisni troškovi, RUC razlika u cijeni, PDV, BEZ prodajna bez PDV-a, SA prodajna sa PDV-om.
+ DECLARE @r TABLE(vrsta char(1), obj char(1), sifra int, an char(1), strana char(1), iznos varchar(3));
+ INSERT @r VALUES
+ ('U','M',1,'O','D','PV'),('U','V',16,'O','D','NV'),('U','*',4,'K','P','FV'),('U','*',7,'O','P','ZT'),
+ ('U','M',5,'O','P','RUC'),('U','M',6,'O','P','PDV'),
+ ('I','M',15,'K','D','PV'),('I','V',15,'K','D','SA'),('I','M',9,'O','P','BEZ'),('I','V',10,'O','P','PV'),
+ ('I','M',11,'O','P','PDV'),('I','V',12,'O','P','PDV'),('I','*',13,'O','D','NV'),
+ ('I','M',5,'O','D','RUC'),('I','M',6,'O','D','PDV'),('I','M',1,'O','P','PV'),('I','V',16,'O','P','NV'),
+ ('P','*',14,'O','D','NV'),('P','M',5,'O','D','RUC'),('P','M',6,'O','D','PDV'),('P','M',1,'O','P','PV'),('P','V',16,'O','P','NV'),
+ ('N','*',1,'O','D','PV'),('N','*',5,'O','P','BEZ'),('N','*',6,'O','P','PDV');
  INSERT @s(BRDOK,DATUM,BROJDOK,konto,TIPANAL,analitika,duguje,potrazuje)
- SELECT d.BRDOK, d.DATUM, d.BROJDOK, k.konto,
-  CASE x.an WHEN 'K' THEN d.TIPKOM ELSE @tipObj END, CASE x.an WHEN 'K' THEN d.KOMITID ELSE @sifObj END,
-  CASE WHEN x.strana='D' THEN x.iznos ELSE 0 END, CASE WHEN x.strana='P' THEN x.iznos ELSE 0 END
- FROM @d d
- CROSS APPLY (
-  SELECT 1 sifra,'O' an,'D' strana,d.PV iznos WHERE @vrsta='U' AND @tipObj='M'
-  UNION ALL SELECT 16,'O','D',d.NV WHERE @vrsta='U' AND @tipObj<>'M'
-  UNION ALL SELECT 4,'K','P',d.FV WHERE @vrsta='U'
-  UNION ALL SELECT 7,'O','P',d.NV-d.FV WHERE @vrsta='U'
-  UNION ALL SELECT 5,'O','P',d.PV-d.PDV-d.NV WHERE @vrsta='U' AND @tipObj='M'
-  UNION ALL SELECT 6,'O','P',d.PDV WHERE @vrsta='U' AND @tipObj='M'
-  UNION ALL SELECT 15,'K','D',CASE WHEN @tipObj='M' THEN d.PV ELSE d.PV+d.PDV END WHERE @vrsta='I'
-  UNION ALL SELECT CASE WHEN @tipObj='M' THEN 9 ELSE 10 END,'O','P',CASE WHEN @tipObj='M' THEN d.PV-d.PDV ELSE d.PV END WHERE @vrsta='I'
-  UNION ALL SELECT CASE WHEN @tipObj='M' THEN 11 ELSE 12 END,'O','P',d.PDV WHERE @vrsta='I'
-  UNION ALL SELECT 13,'O','D',d.NV WHERE @vrsta='I'
-  UNION ALL SELECT 14,'O','D',d.NV WHERE @vrsta='P'
-  UNION ALL SELECT 5,'O','D',d.PV-d.PDV-d.NV WHERE @vrsta IN ('I','P') AND @tipObj='M'
-  UNION ALL SELECT 6,'O','D',d.PDV WHERE @vrsta IN ('I','P') AND @tipObj='M'
-  UNION ALL SELECT CASE WHEN @tipObj='M' THEN 1 ELSE 16 END,'O','P',CASE WHEN @tipObj='M' THEN d.PV ELSE d.NV END WHERE @vrsta IN ('I','P')
-  UNION ALL SELECT 1,'O','D',d.PV WHERE @vrsta='N'
-  UNION ALL SELECT 5,'O','P',d.PV-d.PDV WHERE @vrsta='N'
-  UNION ALL SELECT 6,'O','P',d.PDV WHERE @vrsta='N'
+ SELECT BRDOK, DATUM, BROJDOK, konto, TIPANAL, analitika, CASE WHEN strana='D' THEN iznos ELSE 0 END, CASE WHEN strana='P' THEN iznos ELSE 0 END
+ FROM (
+  SELECT d.BRDOK, d.DATUM, d.BROJDOK, RTRIM(p.konto) konto, r.strana,
+   CASE WHEN r.an='K' THEN d.TIPKOM ELSE @tipObj END TIPANAL, CASE WHEN r.an='K' THEN d.KOMITID ELSE @sifObj END analitika,
+   CASE r.iznos WHEN 'PV' THEN d.PV WHEN 'NV' THEN d.NV WHEN 'FV' THEN d.FV WHEN 'ZT' THEN d.NV-d.FV WHEN 'RUC' THEN d.PV-d.PDV-d.NV
+    WHEN 'PDV' THEN d.PDV WHEN 'BEZ' THEN d.PV-d.PDV ELSE d.PV+d.PDV END iznos
+  FROM @d d
+  CROSS JOIN @r r
+  JOIN dbo.PodesenjaAutomatskogKnjizenja p ON p.sifra=r.sifra
+  WHERE r.vrsta=@vrsta AND (r.obj='*' OR r.obj=CASE WHEN @tipObj='M' THEN 'M' ELSE 'V' END)
  ) x
- JOIN @k k ON k.sifra=x.sifra
- WHERE x.iznos<>0;
+ WHERE iznos<>0;
 
  SELECT s.konto, ISNULL(KT.opis,'') opis, s.TIPANAL, s.analitika, ISNULL(KOM.NAZ1,'') naziv, s.duguje, s.potrazuje,
   s.BROJDOK brojdok, CONVERT(nvarchar(60),@tipDok)+'-'+CONVERT(nvarchar(20),s.BRDOK) OPISSTAVKE, s.DATUM datum
