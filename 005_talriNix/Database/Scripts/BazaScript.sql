@@ -233,10 +233,7 @@ CREATE TABLE dbo.KufKifKartica(
  CONSTRAINT PK_KufKifKartica PRIMARY KEY(TIP,TIPOBJ,SIFOBJ,DIO,RBR));
 GO
 
--- ===================== Dokumenta, migracija i proizvodnja (starije tabele) =====================
-CREATE TABLE dbo.Dokumenta(TIPPROMETA nvarchar(20) NULL, TIPDOKU int NULL, KRATAKOPIS nvarchar(20) NULL, OPIS nvarchar(100) NULL,
- SIFVRS int NULL, BRDOK int NULL, GOD int NULL);
-GO
+-- ===================== Migracija i proizvodnja (starije tabele) =====================
 CREATE TABLE dbo.Dokument(TIPOBJEKTA char(1) NOT NULL, IDOBJEKTA int NOT NULL, VRDOK int NOT NULL, BRDOK int NOT NULL, OPIS nvarchar(200) NULL,
  POZNABR nvarchar(60) NULL, KNJIZENO tinyint NULL DEFAULT(0), CONSTRAINT PK_Dokument PRIMARY KEY(TIPOBJEKTA,IDOBJEKTA,VRDOK,BRDOK));
 GO
@@ -626,8 +623,8 @@ BEGIN
   WHERE D.TIPOBJ=@tipObj AND D.SIFOBJ=@sifObj AND D.TIPDOK=@tipDok AND D.BRDOK BETWEEN @od AND @do
   GROUP BY D.BRDOK, D.DATUM, D.BRFAK, D.TIPKOM, D.KOMITID;
 
- -- Pravila: vrsta dokumenta, objekat (M samo maloprodaja, V samo veleprodaja, * oba), šifra postavke konta,
- -- analitika (O objekat, K komitent dokumenta), strana (D/P) i iznos: PV prodajna vrijednost, NV nabavna, FV fakturna,
+ -- Pravila: vrsta knjiženja, objekat (M samo maloprodaja, V samo veleprodaja, * oba), šifra postavke konta,
+ -- analitika (O objekat, K komitent sa zaglavlja), strana (D/P) i iznos: PV prodajna vrijednost, NV nabavna, FV fakturna,
  -- ZT zavisni troškovi, RUC razlika u cijeni, PDV, BEZ prodajna bez PDV-a, SA prodajna sa PDV-om.
  DECLARE @r TABLE(vrsta char(1), obj char(1), sifra int, an char(1), strana char(1), iznos varchar(3));
  INSERT @r VALUES
