@@ -29,7 +29,7 @@ namespace OsnovnaSredstva.Forms
                 Font = new Font("Segoe UI", 13F, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft }
                 .Also(l => pnlTop.Controls.Add(l));
 
-            var c = new Panel { Dock = DockStyle.Top, Height = 50, BackColor = Color.FromArgb(245, 247, 250), Padding = new Padding(8) };
+            var c = new Panel { Dock = DockStyle.Top, Height = 80, BackColor = Color.FromArgb(245, 247, 250), Padding = new Padding(8) };
             c.Controls.Add(new Label { Text = "Izvještaj:", Location = new Point(10, 16), AutoSize = true });
             _cmbIzvjestaj = new ComboBox
             {
