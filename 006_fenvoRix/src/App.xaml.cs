@@ -41,7 +41,7 @@ public partial class App : Application
             var validation = await new ErpModuleSessionService().ValidateAsync(sessionToken);
             if (!validation.ok || validation.session == null)
             {
-                MessageBox.Show(validation.reason, "eSRobno • Sesija", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(validation.error, "eSRobno • Sesija", MessageBoxButton.OK, MessageBoxImage.Warning);
                 Shutdown();
                 return;
             }

@@ -154,7 +154,7 @@ namespace FinansWpf
                 s.Cijena = cijena;
                 PreracunajGridStavku(s, nameof(RobnaStavka.Cijena));
                 _snimljen = false;
-                Recalc(setBuduci: true);
+                Recalc(true);
             }
             catch (Exception ex)
             {

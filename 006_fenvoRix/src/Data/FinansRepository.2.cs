@@ -8,8 +8,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
-using talriNix.Shared.Logging;
-using talriNix.Shared.PrintSystem;
 using talriNix.Shared.Security;
 using Microsoft.Data.SqlClient;
 using FinansWpf.Services;
@@ -23,7 +21,7 @@ namespace FinansWpf.Data
 {
     public sealed partial class FinansRepository
     {
-        public async Task<string> RasknjiziRobnoAsync(RobniDokument d,Func<SqlConnection,SqlTransaction,Task>? povratFinansija=null)
+        public async Task<string> RasknjiziDokumentAsync(RobniDokument d,Func<SqlConnection,SqlTransaction,Task>? povratFinansija=null)
         {
             await UserAccess.DemandAsync(_cs,d.TipObj,d.SifObj,RightAction.Full);
             await EnsureInventorySnapshotsAsync();

@@ -101,5 +101,5 @@ public sealed partial class AutomatskoKnjizenjeService
     private static async Task ProvjeriFinansijskiParAsync(SqlConnection cn,SqlTransaction tr,RobniDokument izlaz,RobniDokument prijem)
     {var a=await DajKonfigAsync(cn,tr,izlaz);bool izlazGk=GkPrenosa(a);
         var b=await DajKonfigAsync(cn,tr,prijem);if(izlazGk!=GkPrenosa(b))throw new InvalidOperationException("Za GK knjiženje prenosa uključi ODMAH i GK za izlaz i za povezani prijem.");
-        static bool GkPrenosa(Konfig k)=>k.Live&&k.Odmah&&k.GkKnjizi;}
+        static bool GkPrenosa(Konfig k)=>GkOdmah(k);}
 }

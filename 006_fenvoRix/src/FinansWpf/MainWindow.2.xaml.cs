@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Documents;
 using System.Windows.Threading;
 using System.Windows.Controls.Primitives;
-using eBrojeviStampanje.FinansPrint;
 
 using FinansWpf.Data;
 using FinansWpf.Models;

@@ -1,5 +1,3 @@
-using TALRINIX.Finansije;
-using quadaTec.Services;
 using System.Windows;
 
 namespace FinansWpf;

@@ -1,4 +1,3 @@
-using TALRINIX.Finansije;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;

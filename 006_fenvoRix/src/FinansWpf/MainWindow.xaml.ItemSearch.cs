@@ -1,6 +1,4 @@
 using System;
-using TALRINIX.Finansije;
-using quadaTec.Services;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -229,7 +229,7 @@ public partial class MainWindow : Window
             if (predlog.Predlozena <= 0) return;
             s.Ruc = predlog.Predlozena;
             PreracunajGridStavku(s, nameof(s.Ruc));
-            Recalc(setTotals: true);
+            Recalc(true);
         }
         catch (Exception ex)
         {
@@ -298,7 +298,7 @@ public partial class MainWindow : Window
         {
             _dok.Pdv = chkPdv.IsChecked == true;
             _snimljen = false;
-            Recalc(setTotals: true);
+            Recalc(true);
             return;
         }
         if (!JeUlaznaKalkulacija())
@@ -312,7 +312,7 @@ public partial class MainWindow : Window
         txtNc.Text = IzracunajNcIzFcIZt(D(txtFc), D(txtZt), D(txtPdvProc)).ToString("N8");
         _snimljen = false;
         grid.Items.Refresh();
-        Recalc(setTotals: true);
+        Recalc(true);
         txtStatus.Text = "FC je bez PDV-a; NC = FC + zavisni trošak. Oznaka PDV-a odnosi se na obračun dobavljača. Klikni Snimi.";
     }
 
@@ -352,7 +352,7 @@ public partial class MainWindow : Window
         if (!_syncVpPrices && JeDvojnaProdajnaCijena() && sender is TextBox tb && tb.IsKeyboardFocusWithin)
         {
             if (tb == txtVpCijenaBezPdv) ApplyVpNetPrice();
-            Recalc(setTotals: true);
+            Recalc(true);
         }
     }
 }

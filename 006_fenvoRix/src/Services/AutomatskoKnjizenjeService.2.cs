@@ -1,4 +1,3 @@
-using talriNix.Shared.Documents;
 using FinansWpf.Models;
 using Microsoft.Data.SqlClient;
 
@@ -6,7 +5,7 @@ namespace FinansWpf.Services;
 
 public sealed partial class AutomatskoKnjizenjeService
 {
-    public async Task<(RobniDokument Izlaz, RobniDokument Prijem)?> DajNeknjizeniParAsync(SqlConnection cn, SqlTransaction tr, RobniDokument d)
+    public async Task<(RobniDokument Izlaz, RobniDokument Prijem)?> NadjiParPrenosaAsync(SqlConnection cn, SqlTransaction tr, RobniDokument d)
     {
         bool izlaz = RobniDocumentRules.RequiresSeparateReceiptJournal(d.TipDok);
         if (d.TipObj is not ("M" or "V") || (!izlaz && d.TipDok is not (2 or 6))) return null;

@@ -9,13 +9,13 @@ public sealed partial class AutomatskoKnjizenjeService
     /// <summary>
     /// Knjiži otkup ili prodaju polovnog vozila: GK nalog i, za PDV obveznika, KUF ili KIF zapis.
     /// </summary>
-    private static async Task<(int? Dio, string Knjiga, int? NalogId)> KnjiziPolovnoVoziloAsync(
+    private static async Task<(int? Dio, string Knjiga, int? NalogId)> KnjiziVoziloAsync(
         SqlConnection cn, SqlTransaction tr, RobniDokument d, Konfig cfg, string? taxOwner)
     {
         FinansWpf.Data.PolovnaVozilaRepository.Validate(d);
         var vozilo = d.PolovnoVozilo!;
         var izr = PolovnaVozilaObracun.Izracunaj(vozilo);
-        decimal kol = d.Stavke[0].Kolicina;
+        decimal kol = (decimal)d.Stavke[0].Kolicina;
 
         string konto = await AnalitickiKonto(cn, tr, d.TipObj, d.SifObj, "KONTO");
         if (IsZero(konto))

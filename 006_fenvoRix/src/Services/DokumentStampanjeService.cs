@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
 using talriNix.Shared.Fiscal;
+using talriNix.Shared.Invoices;
 using FinansWpf.Data;
 using FinansWpf.Models;
 using Microsoft.Data.SqlClient;

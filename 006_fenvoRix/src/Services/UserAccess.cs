@@ -13,7 +13,7 @@ namespace FinansWpf.Services
             var s=ErpModuleSession.Current ?? throw new System.UnauthorizedAccessException("Pokrenite modul iz prijavljenog talriNix-a.");
             return (s.UserID,s.Admin);
         }
-        public static async Task DemandAsync(string cs,string tip,int obj,RightAction action)
+        public static async Task DemandAsync(string cs,string tip,int obj,RightAction action=RightAction.View)
         {
             var a=Actor();await using var cn=new SqlConnection(cs);
             await talriNix.Shared.Security.LegacyRights.DemandAsync(cn,a.id,a.admin,talriNix.Shared.Security.LegacyRights.ObjectModule(tip),action,tip,obj);

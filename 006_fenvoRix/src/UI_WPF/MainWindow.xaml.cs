@@ -18,26 +18,6 @@ namespace FinansWpf;
 
 public partial class MainWindow : Window
 {
-    private readonly FinansRepository _repo;
-    private SharedCompanyPrintSettings? _firmaPrintSettings;
-    private bool _syncRokDatumi;
-
-    private readonly RobniDokument _dok;
-    private List<Roba> _robe = new();
-    private RobnaStavka? _edit;
-    private bool _snimljen;
-    private bool _brzaPretragaPopunjava;
-    private Roba? _odabranaRoba;
-    private bool _periodZakljucan;
-    private List<KalkulacijaTrosak> _troskoviKalkulacije = new();
-
-    private bool _gridUnosAktivan;
-    private readonly Popup _gridRobaPopup = new();
-    private TextBox? _gridRobaEditor;
-    private string? _gridRobaPolje;
-    private double _ulaznaBaznaFcKlasicni;
-    private bool _recordExists;
-
     private void PopuniGridRedRobom(RobnaStavka s, Roba r)
     {
         var postojecaKolicina = s.Kolicina > 0 ? s.Kolicina : 1;

@@ -9,10 +9,8 @@ using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 
 using Microsoft.Data.SqlClient;
-using FinansWpf.Configuration;
 using FinansWpf.Models;
 using FinansWpf.Services;
-using FinansWpf.CloudSync;
 using talriNix.Shared;
 
 public sealed partial class FinansRepository
@@ -114,7 +112,7 @@ VALUES(@s,@t,@o,@p,@u,@k,@b,@z,@w,@f,'-',0,0)"
         while (await rd.ReadAsync())
             lista.Add(new ZavisniTrosakVrsta
             {
-                SifTr = Convert.ToInt32(rd.GetValue(0)),
+                Sifra = Convert.ToInt32(rd.GetValue(0)),
                 Opis = Convert.ToString(rd.GetValue(1))?.Trim() ?? "",
                 Konto = Convert.ToString(rd.GetValue(2))?.Trim() ?? ""
             });
@@ -154,7 +152,7 @@ VALUES(@s,@t,@o,@p,@u,@k,@b,@z,@w,@f,'-',0,0)"
         return cilj;
     }
 
-    private static string Mx(string kolona, string? vrijednost, Dictionary<string, int> maxDuzine)
+    private static string Izreži(string kolona, string? vrijednost, Dictionary<string, int> maxDuzine)
     {
         string v = (vrijednost ?? "").Trim();
         return maxDuzine.TryGetValue(kolona, out int max) && max > 0 && v.Length > max ? v[..max] : v;

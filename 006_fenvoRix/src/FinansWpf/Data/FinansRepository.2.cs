@@ -123,7 +123,7 @@ public sealed partial class FinansRepository
     private async Task ProvjeriZalihuZaIzlazAsync(SqlConnection cn,SqlTransaction tr,RobniDokument d,Func<string,bool>? potvrdiMinus)
     {
         var mode=(StockControlMode)await talriNix.Shared.Inventory.CompanyInventorySettings.ReadStockModeAsync(cn,tr,d.TipObj,d.SifObj);
-        if(mode==StockControlMode.None) return;
+        if(mode==StockControlMode.Allow) return;
         var shortages=new List<string>();
         await using var schema=new SqlCommand("SELECT CASE WHEN COL_LENGTH('dbo.Asortimani','BEZKOL') IS NULL THEN 0 ELSE 1 END",cn,tr);
         var hasBezKol=Convert.ToInt32(await schema.ExecuteScalarAsync())!=0;

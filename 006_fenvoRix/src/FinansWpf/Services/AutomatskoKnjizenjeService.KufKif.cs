@@ -23,13 +23,13 @@ public sealed partial class AutomatskoKnjizenjeService
             if (IsZero(dst)) throw new InvalidOperationException("Odredišno GP skladište nema konto.");
             var sum = await DajPrenosSumAsync(cn, tr, d);
             decimal vat = d.TipObj == "M" ? R2(sum.Porez) : 0;
-            decimal pv = d.TipObj == "M" ? R2(sum.Iznos) : R2(sum.Iznos - sum.Porez);
+            decimal pvPovrat = d.TipObj == "M" ? R2(sum.Iznos) : R2(sum.Iznos - sum.Porez);
             decimal cost = R2(sum.Ni);
-            decimal ruc = RobniDocumentRules.GpReturnMargin(R2(sum.Ni), pv, vat);
+            decimal rucPovrat = RobniDocumentRules.GpReturnMargin(R2(sum.Ni), pvPovrat, vat);
             var rr = new List<GkRed>();
             Add(rr, dst, "G", d.KomitId, cost, 0, "Povrat GP iz robnog objekta");
-            Add(rr, src, d.TipObj, d.SifObj, 0, pv, "Izlaz GP - povrat");
-            if (Abs(ruc)) Add(rr, await AutoKonto(cn, tr, 5), d.TipObj, d.SifObj, ruc, 0, "Povrat ukalkulisanog RUC");
+            Add(rr, src, d.TipObj, d.SifObj, 0, pvPovrat, "Izlaz GP - povrat");
+            if (Abs(rucPovrat)) Add(rr, await AutoKonto(cn, tr, 5), d.TipObj, d.SifObj, rucPovrat, 0, "Povrat ukalkulisanog RUC");
             if (Abs(vat)) Add(rr, await AutoKonto(cn, tr, 6), d.TipObj, d.SifObj, vat, 0, "Povrat ukalkulisanog PDV");
             int br = await UpisiNalogAsync(cn, tr, d, rr, "Povrat GP u skladište");
             const string exact = "UPDATE RobaDokument SET BRNALDOK=@g WHERE TIPOBJ='G' AND SIFOBJ=@o AND TIPDOK=2 AND BRDOP=@v; UPDATE KPDokument SET BRNALDOK=@g WHERE TIPMAG='G' AND MAGID=@o AND POZNABR=@v";
@@ -139,7 +139,7 @@ public sealed partial class AutomatskoKnjizenjeService
     private static async Task ProvjeriKonto(SqlConnection cn, SqlTransaction tr, string k)
     {await using var c=new SqlCommand("SELECT COUNT(*) FROM dbo.Konta WHERE RTRIM(konto)=@k",cn,tr);c.Parameters.AddWithValue("@k",k);if(Convert.ToInt32(await c.ExecuteScalarAsync())==0)throw new InvalidOperationException("Konto "+k+" ne postoji u kontnom planu.");}
 
-    private static async Task SnimiStatusAsync(SqlConnection cn, SqlTransaction tr, RobniDokument d, int? dio, string? kk, int? brNal, string? err)
+    private static async Task SnimiStatusAsync(SqlConnection cn, SqlTransaction tr, RobniDokument d, int? dio, string? kk, int? brNal, string? err = null)
     {
         await using var c=new SqlCommand(@"UPDATE dbo.DokumentFinansijskiStatus SET KUFKIF_KNJIZENO=@q,KUFKIF_TIP=@qt,KUFKIF_ID=@qi,GK_KNJIZENO=@g,BRNAL=@n,LASTERROR=@e,UPDATED=SYSDATETIME()
 WHERE TIPOBJ=@o AND SIFOBJ=@s AND TIPDOK=@t AND BRDOK=@b",cn,tr);

@@ -246,8 +246,8 @@ SELECT COUNT(*) FROM dbo.FinansFiskalnaPostavka WHERE TIPOBJ=@o AND SIFOBJ=@s;",
             NoviDokument(101);
             v.FirmaPdvObveznik = _sistemskiPdv;
             v.Rezim = _sistemskiPdv
-                ? PoreskiRezimVozila.RedovnoOporezivo
-                : PoreskiRezimVozila.Izuzeto;
+                ? PoreskiRezimVozila.Marza
+                : PoreskiRezimVozila.FirmaVanPdv;
             _voziloDok.PolovnoVozilo = v;
             PrikaziVozilo(v);
             StanjeForme();
@@ -370,7 +370,7 @@ SELECT COUNT(*) FROM dbo.FinansFiskalnaPostavka WHERE TIPOBJ=@o AND SIFOBJ=@s;",
                 ? await Repo.DajRobuDetaljnoAsync(
                     _tipObj, _sifObj, polovno.SifRob)
                 : null;
-            Stampanje.Pregled(this, PolovnaVozilaObrazac.Napravi(
+            Stampanje.Pregled(this, PolovnaVozilaStampa.Napravi(
                 dok, await Repo.DajFirmaLinijeAsync(), kup,
                 podesavanja, nacin, artikal?.Naziv),
                 "Rabljeno vozilo");
@@ -411,8 +411,8 @@ SELECT COUNT(*) FROM dbo.FinansFiskalnaPostavka WHERE TIPOBJ=@o AND SIFOBJ=@s;",
         v.Vin = v.Vin.Trim().ToUpperInvariant();
         v.FirmaPdvObveznik = _sistemskiPdv;
         v.Rezim = _sistemskiPdv
-            ? PoreskiRezimVozila.RedovnoOporezivo
-            : PoreskiRezimVozila.Izuzeto;
+            ? PoreskiRezimVozila.Marza
+            : PoreskiRezimVozila.FirmaVanPdv;
         v.StopaPdv = (decimal)(double)artikal.PdvProc;
         v.Fiskalizovati = false;
         if (_sistemskiPdv && v.StopaPdv != 17)

@@ -277,7 +277,7 @@ namespace FinansWpf
                     true,
                     TextAlignment.Center,
                     7.4,
-                    borderBuduci: new Thickness(1, 3, 1, 1)
+                    padding: new Thickness(1, 3, 1, 1)
                 ));
             }
 
@@ -288,7 +288,7 @@ namespace FinansWpf
                     true,
                     TextAlignment.Center,
                     6.8,
-                    borderBuduci: new Thickness(1, 1, 1, 3)
+                    padding: new Thickness(1, 1, 1, 3)
                 ));
             }
 
@@ -402,7 +402,7 @@ namespace FinansWpf
                         i == 1,
                         i==1 ? TextAlignment.Left : TextAlignment.Right,
                         7.6,
-                        borderBuduci: new Thickness(2, 2, 2, 0)
+                        padding: new Thickness(2, 2, 2, 0)
                     ));
                 }
 
@@ -413,7 +413,7 @@ namespace FinansWpf
                         false,
                         i == 1 ? TextAlignment.Left : TextAlignment.Right,
                         7,
-                        borderBuduci: new Thickness(2, 0, 2, 2)
+                        padding: new Thickness(2, 0, 2, 2)
                     ));
                 }
             }

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using talriNix.Shared;
-using talriNix.Shared.Helpers;
 
 namespace FinansWpf
 {
@@ -442,6 +441,37 @@ namespace FinansWpf
             if (e.Key == Key.Escape) { _komitentSearchCts?.Cancel(); cmbKomitent.IsDropDownOpen = false; return; }
             if (_refreshKomitentSearch || _dok.TipKom == "-" || e.Key is Key.Up or Key.Down or Key.Tab or Key.Escape or Key.Enter) return;
             await PretraziKomitenteAsync(cmbKomitent.Text, delay: true);
+        }
+
+        private async Task PretraziKomitenteAsync(string text, bool delay, Komitent? selected = null)
+        {
+            _komitentSearchCts?.Cancel();
+            var cts = _komitentSearchCts = new System.Threading.CancellationTokenSource();
+            try
+            {
+                if (delay) await Task.Delay(180, cts.Token);
+                var rezultati = await _repo.DajTrazeneKomitenteAsync(_dok.TipKom, text.Trim(), 80);
+                if (cts.IsCancellationRequested) return;
+                if (selected != null && !rezultati.Any(x => x.Tip == selected.Tip && x.Sifra == selected.Sifra)) rezultati.Insert(0, selected);
+                _refreshKomitentSearch = true;
+                try
+                {
+                    _komitenti = rezultati;
+                    cmbKomitent.ItemsSource = _komitenti;
+                    if (selected != null) cmbKomitent.SelectedItem = rezultati.First(x => x.Tip == selected.Tip && x.Sifra == selected.Sifra);
+                    else cmbKomitent.Text = text;
+                }
+                finally { _refreshKomitentSearch = false; }
+                cmbKomitent.IsDropDownOpen = rezultati.Count > 0;
+            }
+            catch (OperationCanceledException) { }
+        }
+
+        private static T? FindVisualParent<T>(DependencyObject? d) where T : DependencyObject
+        {
+            while (d != null && d is not T)
+                d = d is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D ? System.Windows.Media.VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d);
+            return d as T;
         }
 
         private void TraziKomitenta_Click(object sender, RoutedEventArgs e)

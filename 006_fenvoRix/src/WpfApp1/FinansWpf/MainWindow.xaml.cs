@@ -9,8 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Threading;
-using FinansWpf.Controls;
-using FinansWpf.Database;
 using FinansWpf.Models;
 using FinansWpf.Services;
 using Microsoft.Data.SqlClient;

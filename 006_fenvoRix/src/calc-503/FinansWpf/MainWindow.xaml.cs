@@ -388,61 +388,61 @@ public partial class MainWindow : Window
     {
         grid.Columns.Clear();
 
-        DodajFallback("#", "Rbr", 42, null);
-        DodajFallback("Šifra", "SifRob", 65, null);
-        DodajFallback("Barkod", "BarKod", 105, null);
-        DodajFallback("Naziv robe", "NazivRobe", 260, null);
-        DodajFallback("JMJ", "Jmj", 55, null);
-        DodajFallback("Količina", "Kolicina", 75, "N3");
-        DodajFallback("FC", "Fc", 82, "N4");
-        DodajFallback("Rabat dob. %", "UlazniRabat", 88, "N2");
-        DodajFallback("Fakturno ukupno", "FakturnaVrijednost", 105, "N2");
-        DodajFallback("ZT", "ZavisniTrosak", 75, "N4");
-        DodajFallback("NC", "Nc", 82, "N4");
-        DodajFallback("RUC %", "Ruc", 68, "N2");
-        DodajFallback("Cijena", "Cijena", 82, "N4");
-        DodajFallback("Rabat %", "Rabat", 68, "N2");
-        DodajFallback("Vrijednost", "Vrijednost", 90, "N2");
+        DodajGridKolonu("#", "Rbr", 42, null);
+        DodajGridKolonu("Šifra", "SifRob", 65, null);
+        DodajGridKolonu("Barkod", "BarKod", 105, null);
+        DodajGridKolonu("Naziv robe", "NazivRobe", 260, null);
+        DodajGridKolonu("JMJ", "Jmj", 55, null);
+        DodajGridKolonu("Količina", "Kolicina", 75, "N3");
+        DodajGridKolonu("FC", "Fc", 82, "N4");
+        DodajGridKolonu("Rabat dob. %", "UlazniRabat", 88, "N2");
+        DodajGridKolonu("Fakturno ukupno", "FakturnaVrijednost", 105, "N2");
+        DodajGridKolonu("ZT", "ZavisniTrosak", 75, "N4");
+        DodajGridKolonu("NC", "Nc", 82, "N4");
+        DodajGridKolonu("RUC %", "Ruc", 68, "N2");
+        DodajGridKolonu("Cijena", "Cijena", 82, "N4");
+        DodajGridKolonu("Rabat %", "Rabat", 68, "N2");
+        DodajGridKolonu("Vrijednost", "Vrijednost", 90, "N2");
     }
 
     private void KreirajGridPrenos()
     {
         grid.Columns.Clear();
-        DodajPrenos("#", "Rbr", 42, null);
-        DodajPrenos("Šifra", "SifRob", 72, null);
-        DodajPrenos("EAN kod", "BarKod", 105, null);
-        DodajPrenos("Naziv robe", "NazivRobe", 260, null);
-        DodajPrenos("Količina", "Kolicina", 82, "N3");
-        DodajPrenos("JMJ", "Jmj", 58, null);
+        DodajGridKolonu("#", "Rbr", 42, null);
+        DodajGridKolonu("Šifra", "SifRob", 72, null);
+        DodajGridKolonu("EAN kod", "BarKod", 105, null);
+        DodajGridKolonu("Naziv robe", "NazivRobe", 260, null);
+        DodajGridKolonu("Količina", "Kolicina", 82, "N3");
+        DodajGridKolonu("JMJ", "Jmj", 58, null);
 
         if (_dok.TipDok == 51 && _dok.TipObj == "V")
         {
-            DodajPrenos("NC", "Nc", 85, "N4");
-            DodajPrenos("VP cijena bez PDV", "VpCijenaBezPdv", 90, "N4");
-            DodajPrenos("VP vrijednost bez PDV", "VpVrijednost", 135, "N2");
-            DodajPrenos("Zavisni trošak KM", "ZavisniTrosakVrijednost", 115, "N2");
-            DodajPrenos("MP dodatni RUC %", "MpDodatniRucProc", 115, "N2");
-            DodajPrenos("MP dodatni RUC vrijednost", "MpDodatniRucVrijednost", 150, "N2");
-            DodajPrenos("MP vrijednost bez PDV", "MpVrijednostBezPdv", 135, "N2");
-            DodajPrenos("Iznos PDV", "PdvIznos", 100, "N2");
-            DodajPrenos("VP RUC KM/JM", "VpRuc", 95, "N4");
-            DodajPrenos("MP dodatni RUC KM/JM", "MpDodatniRuc", 135, "N4");
-            DodajPrenos("MPC bez PDV", "CijenaBezPdv", 100, "N4");
-            DodajPrenos("PDV %", "PdvProc", 65, "N2");
-            DodajPrenos("MPC sa PDV", "Cijena", 100, "N4");
-            DodajPrenos("Ukupni RUC KM/JM", "UkupniRuc", 120, "N4");
-            DodajPrenos("RUC % prema NC", "Ruc", 105, "N2");
-            DodajPrenos("Vrijednost", "Vrijednost", 105, "N2");
+            DodajGridKolonu("NC", "Nc", 85, "N4");
+            DodajGridKolonu("VP cijena bez PDV", "VpCijenaBezPdv", 90, "N4");
+            DodajGridKolonu("VP vrijednost bez PDV", "VpVrijednost", 135, "N2");
+            DodajGridKolonu("Zavisni trošak KM", "ZavisniTrosakVrijednost", 115, "N2");
+            DodajGridKolonu("MP dodatni RUC %", "MpDodatniRucProc", 115, "N2");
+            DodajGridKolonu("MP dodatni RUC vrijednost", "MpDodatniRucVrijednost", 150, "N2");
+            DodajGridKolonu("MP vrijednost bez PDV", "MpVrijednostBezPdv", 135, "N2");
+            DodajGridKolonu("Iznos PDV", "PdvIznos", 100, "N2");
+            DodajGridKolonu("VP RUC KM/JM", "VpRuc", 95, "N4");
+            DodajGridKolonu("MP dodatni RUC KM/JM", "MpDodatniRuc", 135, "N4");
+            DodajGridKolonu("MPC bez PDV", "CijenaBezPdv", 100, "N4");
+            DodajGridKolonu("PDV %", "PdvProc", 65, "N2");
+            DodajGridKolonu("MPC sa PDV", "Cijena", 100, "N4");
+            DodajGridKolonu("Ukupni RUC KM/JM", "UkupniRuc", 120, "N4");
+            DodajGridKolonu("RUC % prema NC", "Ruc", 105, "N2");
+            DodajGridKolonu("Vrijednost", "Vrijednost", 105, "N2");
             PrimijeniGridEditabilnost();
             return;
         }
 
-        DodajPrenos("NC izvora", "Nc", 88, "N4");
-        DodajPrenos("Cijena izvora", "DuzCijena", 100, "N4");
-        DodajPrenos("Cijena odredišta", "Cijena", 112, "N4");
-        DodajPrenos("RUC odredišta %", "Ruc", 100, "N2");
-        DodajPrenos("PDV %", "PdvProc", 65, "N2");
-        DodajPrenos("Vrijednost odredišta", "Vrijednost", 120, "N2");
+        DodajGridKolonu("NC izvora", "Nc", 88, "N4");
+        DodajGridKolonu("Cijena izvora", "DuzCijena", 100, "N4");
+        DodajGridKolonu("Cijena odredišta", "Cijena", 112, "N4");
+        DodajGridKolonu("RUC odredišta %", "Ruc", 100, "N2");
+        DodajGridKolonu("PDV %", "PdvProc", 65, "N2");
+        DodajGridKolonu("Vrijednost odredišta", "Vrijednost", 120, "N2");
         PrimijeniGridEditabilnost();
     }
 
@@ -454,21 +454,21 @@ public partial class MainWindow : Window
         string qty = "N" + Math.Clamp(mp ? ps.MpKolicinaDecimale : ps.VpKolicinaDecimale, 2, 3);
         string pr = "N" + Math.Clamp(mp ? ps.MpCijenaDecimale : ps.VpCijenaDecimale, 2, 6);
 
-        DodajG("#", "Rbr", 42, null);
-        DodajG("Šifra", "SifRob", 72, null);
-        DodajG("EAN kod", "BarKod", 105, null);
-        DodajG("Naziv robe", "NazivRobe", 275, null);
-        DodajG("Količina", "Kolicina", 82, qty);
-        DodajG("JMJ", "Jmj", 58, null);
-        DodajG(_dok.TipObj == "V" ? "Cijena sa PDV" : "Cijena", "Cijena", 100, pr);
-        if (_dok.TipObj == "V") DodajG("Cijena bez PDV", "CijenaBezPdv", 105, pr);
-        DodajG("Rabat %", "Rabat", 72, "N2");
-        DodajG("Rabat KM", "RabatIznos", 88, "N2");
-        DodajG("Cijena poslije rabata", "CijenaNakonRabata", 125, pr);
-        DodajG("PDV %", "PdvProc", 65, "N2");
-        DodajG("Osnovica", "OsnovicaNakonRabata", 92, "N2");
-        DodajG("PDV", "PdvIznosNakonRabata", 82, "N2");
-        DodajG("Ukupno", "VrijednostNakonRabata", 100, "N2");
+        DodajGridKolonu("#", "Rbr", 42, null);
+        DodajGridKolonu("Šifra", "SifRob", 72, null);
+        DodajGridKolonu("EAN kod", "BarKod", 105, null);
+        DodajGridKolonu("Naziv robe", "NazivRobe", 275, null);
+        DodajGridKolonu("Količina", "Kolicina", 82, qty);
+        DodajGridKolonu("JMJ", "Jmj", 58, null);
+        DodajGridKolonu(_dok.TipObj == "V" ? "Cijena sa PDV" : "Cijena", "Cijena", 100, pr);
+        if (_dok.TipObj == "V") DodajGridKolonu("Cijena bez PDV", "CijenaBezPdv", 105, pr);
+        DodajGridKolonu("Rabat %", "Rabat", 72, "N2");
+        DodajGridKolonu("Rabat KM", "RabatIznos", 88, "N2");
+        DodajGridKolonu("Cijena poslije rabata", "CijenaNakonRabata", 125, pr);
+        DodajGridKolonu("PDV %", "PdvProc", 65, "N2");
+        DodajGridKolonu("Osnovica", "OsnovicaNakonRabata", 92, "N2");
+        DodajGridKolonu("PDV", "PdvIznosNakonRabata", 82, "N2");
+        DodajGridKolonu("Ukupno", "VrijednostNakonRabata", 100, "N2");
     }
 
     private void PrimijeniVidljivostGridKolona()

@@ -133,7 +133,7 @@ WHERE IZVOR_TIPOBJ=@to AND IZVOR_SIFOBJ=@so AND IZVOR_TIPDOK=@td AND IZVOR_BRDOK
             var s=new RobniDokument{TipObj=izvor.TipObj,SifObj=izvor.SifObj,TipDok=izvor.TipDok,BrDok=await DajNoviDokumentAsync(izvor.TipObj,izvor.SifObj,izvor.TipDok),Datum=datumStorna,TipKom=izvor.TipKom,KomitId=izvor.KomitId,VoziloId=izvor.VoziloId,BrDop=oznaka,BrFak=izvor.BrFak,FakDat=datumStorna,DopDat=datumStorna,Opis="STORNO DOKUMENTA "+oznaka,Napomena="Automatski storno dokumenta "+oznaka,Placeno=izvor.Placeno,UplataId=izvor.UplataId,Pdv=izvor.Pdv,Knjizeno=false};
             foreach(var x in izvor.Stavke)s.Stavke.Add(new RobnaStavka{Rbr=x.Rbr,SifRob=x.SifRob,BarKod=x.BarKod,NazivRobe=x.NazivRobe,Jmj=x.Jmj,Kolicina=-x.Kolicina,Fc=x.Fc,ZavisniTrosak=x.ZavisniTrosak,Nc=x.Nc,Ruc=x.Ruc,Cijena=x.Cijena,DuzCijena=x.DuzCijena,Rabat=x.Rabat,PdvProc=x.PdvProc});
             s.PolovnoVozilo=izvor.PolovnoVozilo??await new PolovnaVozilaRepository(_cs).LoadAsync(izvor);
-            await SnimiDokumentAsync(s,s.TipDok>50?-1:1,persistCustomerData:false);
+            await SnimiDokumentAsync(s,s.TipDok>50?-1:1);
             await KnjiziDokumentAsync(s,null,izvor);
             return s;
         }

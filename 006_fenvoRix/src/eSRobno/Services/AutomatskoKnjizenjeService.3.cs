@@ -7,7 +7,7 @@ namespace FinansWpf.Services
 {
     public sealed partial class AutomatskoKnjizenjeService
     {
-        private static async Task<string> OdrediTipFaktureAsync(string tip, RobniDokument d, SqlConnection cn, SqlTransaction tr, int lokacija, bool? preferPdv)
+        private static async Task<string> DajTipFaktureAsync(SqlConnection cn, SqlTransaction tr, string tip, RobniDokument d, bool? preferPdv = null, int lokacija = 0)
         {
             if (tip == "U" && (d.TipDok == 1 || d.TipDok == 21))
                 return await TipUlazaKomitentaAsync(cn, tr, d.TipKom, d.KomitId, false, false);

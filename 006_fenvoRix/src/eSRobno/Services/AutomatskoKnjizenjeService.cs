@@ -7,7 +7,6 @@ using FinansWpf.Data;
 using FinansWpf.Models;
 using Microsoft.Data.SqlClient;
 using talriNix.Shared.Security;
-using talriNix.Shared.Audit;
 
 namespace FinansWpf.Services;
 

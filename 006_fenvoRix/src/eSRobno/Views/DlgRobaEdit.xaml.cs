@@ -36,7 +36,7 @@ public partial class DlgRobaEdit : Window
             if (!int.TryParse(sifraText, out var sifra) || sifra <= 0) return false;
 
             var r = await _repo.DajRobuDetaljnoAsync(_tipObj, _sifObj, sifra);
-            var detalji = r is null ? (TarId: 0, MinKol: 0d, Pak: 0d, Proizvod: 0, KatId: "", Asortiman: 0, Zaustavi: false) : await _repo.DajDetaljeRobeAsync(sifra);
+            var detalji = r is null ? (TarifaId: 0, MinKol: 0d, Pak: 0d, Proizvod: 0, KatId: "", Asortiman: 0, Zaustavi: false) : await _repo.DajDetaljeRobeAsync(sifra);
             if (txtSifra.Text.Trim() != sifraText) return false;
 
             Novi = r is null;
@@ -47,7 +47,7 @@ public partial class DlgRobaEdit : Window
             txtBarKod.Text = r.BarKod; txtNaziv.Text = r.Naziv; txtJmj.Text = r.Jmj;
             txtNc.Text = r.Nc.ToString("N4"); txtMinKol.Text = (Novi ? 0 : detalji.MinKol).ToString("N3");
             txtPak.Text = (Novi ? 1 : detalji.Pak).ToString("N3"); txtKatId.Text = Novi ? "" : detalji.KatId;
-            cmbTarifa.SelectedItem = cmbTarifa.Items.Cast<Tarifa>().FirstOrDefault(x => x.SifTar == detalji.TarId) ?? cmbTarifa.Items.Cast<Tarifa>().FirstOrDefault();
+            cmbTarifa.SelectedItem = cmbTarifa.Items.Cast<Tarifa>().FirstOrDefault(x => x.SifTar == detalji.TarifaId) ?? cmbTarifa.Items.Cast<Tarifa>().FirstOrDefault();
             cmbAsortiman.SelectedItem = cmbAsortiman.Items.Cast<Asortiman>().FirstOrDefault(x => x.SifAsort == (Novi ? 0 : detalji.Asortiman));
             cmbProizvod.SelectedIndex = Novi ? 0 : Math.Clamp(detalji.Proizvod, 0, 2);
             chkZaustavi.IsChecked = !Novi && detalji.Zaustavi;

@@ -6,10 +6,27 @@ namespace FinansWpf.Data;
 
 public sealed partial class FinansRepository
 {
+    /// <summary>Automatski prijem koji je knjiženje prenosa napravilo u odredišnom objektu (veza preko BRDOP), ili null.</summary>
+    public async Task<RobniDokument?> DajPovezaniPrijemPrenosaAsync(RobniDokument d)
+    {
+        if (d.TipDok is not (51 or 54 or 55 or 56)) return null;
+        await using var cn = new SqlConnection(_cs);
+        await cn.OpenAsync();
+        await using var cmd = new SqlCommand("SELECT TOP 1 BRDOK FROM RobaDokument WHERE TIPOBJ=@to AND SIFOBJ=@so AND TIPDOK=@td AND BRDOP=@veza", cn);
+        cmd.Parameters.AddWithValue("@to", d.TipKom);
+        cmd.Parameters.AddWithValue("@so", d.KomitId);
+        cmd.Parameters.AddWithValue("@td", UlazniTipZaPrenos(d.TipDok));
+        cmd.Parameters.AddWithValue("@veza", $"{d.TipObj}{d.SifObj}/{d.TipDok}-{d.BrDok}");
+        var broj = await cmd.ExecuteScalarAsync();
+        if (broj == null || broj is DBNull) return null;
+        var prijem = new RobniDokument { TipObj = d.TipKom, SifObj = d.KomitId, TipDok = UlazniTipZaPrenos(d.TipDok), BrDok = Convert.ToInt32(broj) };
+        return await UcitajDokumentAsync(prijem) ? prijem : null;
+    }
+
     static async Task<int> KreirajIProknjiziPrijemPrenosaAsync(SqlConnection cn, SqlTransaction tr, RobniDokument izvor)
     {
         if (izvor.TipDok == 55 && izvor.TipKom == "S")
-            return await KreirajIProknjiziMaterijalniPrijemAsync(cn, tr, izvor);
+            return await RelocirajSkladiste(izvor, cn, tr);
 
         var komitTip = izvor.TipKom;
         var komitId = izvor.KomitId;

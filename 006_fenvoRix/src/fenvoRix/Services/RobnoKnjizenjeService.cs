@@ -310,7 +310,7 @@ public sealed class RobnoKnjizenjeService
             var repoTkm = new RobniSpecijalniIzvjestajiRepository(_connectionString);
             await repoTkm.OsigurajTkmEvidencijuAsync();
 
-            var tkmi = await repoTkm.DajTkmAsync(d.SifObj, d.Datum.Date, d.Datum.Date, uključiDokumenteBezTkm: true);
+            var tkmi = await repoTkm.DajTkmAsync(d.SifObj, d.Datum.Date, d.Datum.Date);
             var tkm = tkmi.FirstOrDefault(x => !x.JePazar && x.TipDok == d.TipDok && x.BrDok == d.BrDok);
             if (tkm == null)
                 return (null, "TKM pravilo je uključeno, ali dokument nije pronađen u izvoru dajTK.");

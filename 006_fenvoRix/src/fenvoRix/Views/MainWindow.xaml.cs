@@ -19,7 +19,7 @@ public partial class MainWindow : Window
 
         try
         {
-            await UcitajBrojAsync(dlg.Broj, sacuvajTekuci: true);
+            await UcitajBrojAsync(dlg.Broj, true);
         }
         catch (Exception ex)
         {
@@ -48,7 +48,7 @@ public partial class MainWindow : Window
             var od = dlg.OdabraniDokument;
             if (od.TipObj == _dok.TipObj && od.SifObj == _dok.SifObj && od.TipDok == _dok.TipDok)
             {
-                await UcitajBrojAsync(od.BrDok, sacuvajTekuci: false);
+                await UcitajBrojAsync(od.BrDok, false);
             }
             else
             {
@@ -90,7 +90,7 @@ public partial class MainWindow : Window
             var det = await _repo.DajDetaljeRobeAsync(zoom.SifRob);
             var roba = new Roba { SifRob = zoom.SifRob, BarKod = zoom.BarKod, Naziv = zoom.Naziv, Jmj = zoom.Jmj, Nc = zoom.Nc, Tarifa = zoom.Tarifa, PdvProc = zoom.PdvProc };
             var asort = await _repo.DajAsortimaneAsync();
-            var dlg = new DlgRobaEdit(roba, tarife, asort, _repo, det.TarId, det.MinKol, det.Pak, det.Proizvod, det.KatId, det.Dobavljac, det.SaDobav, false, _dok.TipObj, _dok.SifObj) { Owner = this };
+            var dlg = new DlgRobaEdit(roba, tarife, asort, _repo, det.TarifaId, det.MinKol, det.Pak, det.Proizvod, det.KatId, det.Asortiman, det.Zaustavi, false, _dok.TipObj, _dok.SifObj) { Owner = this };
             if (dlg.ShowDialog() != true) return;
             await _repo.SnimiRobuAsync(roba, dlg.TarId, dlg.MinKol, dlg.Pak, dlg.Proizvod, dlg.KatId, false);
             _robe.RemoveAll(x => x.SifRob == roba.SifRob); _robe.Add(roba); cmbRoba.Items.Refresh(); PopuniRoba(roba);

@@ -309,5 +309,15 @@ WHERE TIPOBJ=@to AND SIFOBJ=@so AND TIPDOK=@td AND BRDOK=@bd", cn))
         }
 
         return novi;
+
+        async Task InsertVezaInterno(SqlConnection cn, SqlTransaction tr, RobniDokument od, string vrsta)
+        {
+            await using var c = new SqlCommand("INSERT dbo.VezeDokumenata(IZVOR_TIPOBJ,IZVOR_SIFOBJ,IZVOR_TIPDOK,IZVOR_BRDOK,CILJ_TIPOBJ,CILJ_SIFOBJ,CILJ_TIPDOK,CILJ_BRDOK,VRSTAVEZE)\r\nVALUES(@to,@so,@td,@bd,@co,@cs,@ct,@cb,@v)", cn, tr);
+            AddKey(c, od);
+            c.Parameters.AddWithValue("@co", novi.TipObj); c.Parameters.AddWithValue("@cs", novi.SifObj);
+            c.Parameters.AddWithValue("@ct", novi.TipDok); c.Parameters.AddWithValue("@cb", novi.BrDok);
+            c.Parameters.AddWithValue("@v", vrsta);
+            await c.ExecuteNonQueryAsync();
+        }
     }
 }

@@ -19,7 +19,7 @@ public sealed partial class AutomatskoKnjizenjeService
     private sealed class NivelacijaSum { public decimal Iznos, Porez; }
     private sealed record GkRed(string Konto,string TipAn,int Analitika,decimal Duguje,decimal Potrazuje,string OpisAnalitike);
     private sealed record UvozniTrosak(string DokVrsta,string Broj,DateTime Datum,string TipKom,int SifKom,decimal Iznos,decimal JciOsnovica,decimal Pdv,bool UJci,bool UNc,bool PosebanKuf,decimal PdvOdbitakProc,string KontoTroska);static bool GkOdmah(Konfig cfg)=>cfg is{Aktivan:true,Gk:true,Nacin:"ODMAH"};
-    private static async Task<int> UzmiDioKufKifAsync(SqlConnection cn,SqlTransaction tr,string tip,RobniDokument d,string opis)
+    private static async Task<int> DajIliKreirajDioAsync(SqlConnection cn,SqlTransaction tr,string tip,RobniDokument d,string opis)
     {
         await using(var sel=new SqlCommand("SELECT MAX(DIO) FROM dbo.KufKifDokument WITH (UPDLOCK,HOLDLOCK) WHERE TIP=@t AND TIPOBJ=@o AND SIFOBJ=@s",cn,tr))
         {

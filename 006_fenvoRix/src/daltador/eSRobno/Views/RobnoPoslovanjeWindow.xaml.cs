@@ -674,7 +674,7 @@ public partial class RobnoPoslovanjeWindow : Window
             var tarife = await _repo.DajTarifeAsync();
             var detalji = await _repo.DajDetaljeRobeAsync(r.SifRob);
             var asortimani = await _repo.DajAsortimaneAsync();
-            var dlg = new DlgRobaEdit(r, tarife, asortimani, _repo, detalji.TarId, detalji.MinKol, detalji.Pak, detalji.Proizvod, detalji.Proracun, detalji.KatId, detalji.Odstampaj, false,
+            var dlg = new DlgRobaEdit(r, tarife, asortimani, _repo, detalji.TarifaId, detalji.MinKol, detalji.Pak, detalji.Proizvod, detalji.KatId, detalji.Asortiman, detalji.Zaustavi, false,
                 TipObj, Objekat?.Sifra ?? 1) { Owner = this };
             if (dlg.ShowDialog() != true) return;
             await _repo.SnimiRobuAsync(r, dlg.TarId, dlg.MinKol, dlg.Pak, dlg.Proizvod, dlg.KatId, false);
@@ -720,7 +720,7 @@ public partial class RobnoPoslovanjeWindow : Window
         {
             if (gridKomitenti.SelectedItem is not Komitent k) { MessageBox.Show("Odaberi komitenta."); return; }
             var detalj = await _repo.DajKomitentaDetaljnoAsync(k.Tip, k.Sifra) ?? k;
-            var dlg = new DlgKomitentEdit(_repo, detalj) { Owner = this };
+            var dlg = new DlgKomitentEdit(_repo, detalj, false) { Owner = this };
             if (dlg.ShowDialog() != true) return;
             await _repo.SnimiKomitentaAsync(detalj, false);
             await _repo.OsigurajDefaultVoziloAsync(detalj.Tip, detalj.Sifra);

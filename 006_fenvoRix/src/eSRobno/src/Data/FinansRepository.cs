@@ -1,5 +1,4 @@
 using talriNix.Shared.Fiscal;
-using talriNix.Shared.Paging;
 using FinansWpf.Models;
 using FinansWpf.Services;
 using Microsoft.Data.SqlClient;
@@ -8,7 +7,7 @@ namespace FinansWpf.Data;
 
 public sealed partial class FinansRepository
 {
-    public async Task SnimiDokumentAsync(DokumentRobni d, bool newOnly = false, int mult = 1,
+    public async Task SnimiDokumentAsync(RobniDokument d, int mult = 1, bool newOnly = false,
         FiscalCorrection? correction = null, string? role = null)
     {
         // 3.4.5: provjera prava karakteristična za režim.

@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using talriNix.Shared.Security;
-using FinansWpf.AI;
 using FinansWpf.Models;
 using FinansWpf.Services;
 using Microsoft.Data.SqlClient;
@@ -12,7 +11,7 @@ namespace FinansWpf.Data;
 public sealed partial class FinansRepository
 {
     public async Task<Komitent?> DajKomitentaDetaljnoAsync(string tip,int sifra){if(sifra<=0||string.IsNullOrWhiteSpace(tip)||tip=="-")return null;await using var cn=new SqlConnection(_cs);await cn.OpenAsync();await using var cmd=new SqlCommand(@"SELECT TOP 1 TIP,SIFRA,ISNULL(NAZ1,''),ISNULL(NAZ2,''),ISNULL(NAZ3,''),ISNULL(NAZ4,''),ISNULL(POSTA,''),ISNULL(NAZ5,''),ISNULL(PDVBROJ,''),ISNULL(NAZ6,''),ISNULL(NAZ7,''),ISNULL(KONTO,''),ISNULL(PROTUKONTO,''),ISNULL(SIFOPST,0),ISNULL(PDV,1) FROM Komitenti WHERE TIP=@tip AND SIFRA=@sifra",cn);cmd.Parameters.AddWithValue("@tip",tip);cmd.Parameters.AddWithValue("@sifra",sifra);await using var r=await cmd.ExecuteReaderAsync();if(!await r.ReadAsync())return null;return new Komitent{Tip=r.GetString(0).Trim(),Sifra=r.GetInt32(1),Naziv=r.GetString(2).Trim(),Naziv2=r.GetString(3).Trim(),PdvBroj=r.GetString(4).Trim(),Adresa=r.GetString(5).Trim(),Posta=r.GetString(6).Trim(),Mjesto=r.GetString(7).Trim(),IdBroj=r.GetString(8).Trim(),Naziv6=r.GetString(9).Trim(),Naziv7=r.GetString(10).Trim(),Konto=r.GetString(11).Trim(),ProtuKonto=r.GetString(12).Trim(),SifOpst=Convert.ToInt32(r.GetValue(13)),Pdv=Convert.ToInt32(r.GetValue(14))!=0};}
-    public async Task<int?> DajBrojTkAsync(string tipObj, int sifObj, int tipDok, int brDok, DateTime datum)=>brDok<=0?await FinansDatabaseService.DajSljedeciBrojTKAsync(_cs, tipObj, sifObj, tipDok, datum):null;
+    public async Task<int?> DajBrojTkAsync(string tipObj, int sifObj, int tipDok, int brDok, DateTime datum)=>brDok>0?await FinansDatabaseService.DajSljedeciBrojTKAsync(_cs, tipObj, sifObj, tipDok, datum):null;
     public async Task<Roba?> DajRobuDetaljnoAsync(string tipObj, int sifObj, int sifRob)
     {
         await UserAccess.DemandAsync(_cs, tipObj, sifObj, RightAction.Read);
@@ -192,7 +191,7 @@ END", cn))
         while (await rd.ReadAsync())
         {
             var c = Broj("CIJENA1"); if (c <= 0) c = Broj("DUZCIJENA");
-            list.Add(new RobnaStavka { Rbr = list.Count + 1, SifRob = CijeliBroj("SIFROB"), BarKod = Tekst("BARKOD"), NazivRobe = Tekst("NAZIVROBE"), Jmj = Tekst("JMJ"), Kolicina = Broj("KOLICINA"), Fc = Broj("FC"), Nc = Broj("NC"), Cijena = c, DuzCijena = c, PdvProc = Broj("PPP"), Ruc = Broj("RUC") });
+            list.Add(new RobnaStavka { Rbr = list.Count + 1, SifRob = CijeliBroj("SIFROB") ?? 0, BarKod = Tekst("BARKOD"), NazivRobe = Tekst("NAZIVROBE"), Jmj = Tekst("JMJ"), Kolicina = Broj("KOLICINA"), Fc = Broj("FC"), Nc = Broj("NC"), Cijena = c, DuzCijena = c, PdvProc = Broj("PPP"), Ruc = Broj("RUC") });
         }
         return list;
     }

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using FinansWpf.Models;
-using FinansWpf.Models.Lokacije;
 using FinansWpf.Services;
 using FinansWpf.Data;
 using System.Threading.Tasks;
@@ -282,8 +281,8 @@ public partial class MainWindow : Window
                 if (JeUlaznaKalkulacija())
                 {
                     var ucitaniUlazniRabat = UlazniRabatObracun.ZaUcitavanje(st.Fc, st.UlaznaBaznaFc, st.UlazniRabat);
-                    _ulaznaBaznaFcKlasicni = ucitaniUlazniRabat.BaznaFcKlasicna;
-                    txtUlazniRabat.Text = ucitaniUlazniRabat.UlazniRabatProc.ToString("N2");
+                    _ulaznaBaznaFcKlasicni = ucitaniUlazniRabat.Fc;
+                    txtUlazniRabat.Text = ucitaniUlazniRabat.Rabat.ToString("N2");
                     txtFakturnoRed.Text = st.FakturnaVrijednost.ToString("N2");
                 }
 

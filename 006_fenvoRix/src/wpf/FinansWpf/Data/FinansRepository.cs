@@ -5,7 +5,7 @@ namespace FinansWpf.Data;
 
 public sealed partial class FinansRepository
 {
-    public async Task SetKatIdForStavkeAsync(RobniDokument d)
+    public async Task DopuniKatIdZaStampuAsync(RobniDokument d)
     {
         var groups = d.Stavke.ToLookup(s => s.SifRob);
         if (groups.Count == 0) return;
