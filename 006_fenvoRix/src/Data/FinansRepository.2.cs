@@ -23,7 +23,7 @@ namespace FinansWpf.Data
     {
         public async Task<string> RasknjiziDokumentAsync(RobniDokument d,Func<SqlConnection,SqlTransaction,Task>? povratFinansija=null)
         {
-            await UserAccess.DemandAsync(_cs,d.TipObj,d.SifObj,RightAction.Full);
+            await UserAccess.DemandAsync(_cs,d.TipObj,d.SifObj,RightAction.Unpost);
             await EnsureInventorySnapshotsAsync();
             if(d==null)throw new ArgumentNullException(nameof(d));
             await ValidirajRasknjizavanjeAsync(d);

@@ -130,7 +130,7 @@ namespace FinansWpf.Data
 
         public async Task<List<DokumentListaRed>> DajListuDokumenataAsync(string tipObj, int sifObj, DateTime od, DateTime doDatuma, int? tipDok = null, string tipKom = null, int? komitId = null, int status = 0, string broj = null)
         {
-            await UserAccess.DemandAsync(_cs, tipObj, sifObj, talriNix.Shared.Security.RightAction.Read);
+            await UserAccess.DemandAsync(_cs, tipObj, sifObj, talriNix.Shared.Security.RightAction.View);
             var list = new List<DokumentListaRed>();
             await using var cn = new SqlConnection(_cs);
             await cn.OpenAsync();

@@ -370,7 +370,7 @@ namespace FinansWpf
             AzurirajStatusKnjizenja();
         }
 
-        Task OsigurajPravoKorekcije(string akcija) => Services.UserAccess.DemandAsync(_registry.MainConnectionString, _dok.TipObj, _dok.SifObj, akcija == "Storno" ? talriNix.Shared.Security.RightAction.Cancel : talriNix.Shared.Security.RightAction.Change);
+        Task OsigurajPravoKorekcije(string akcija) => Services.UserAccess.DemandAsync(_registry.MainConnectionString, _dok.TipObj, _dok.SifObj, akcija == "Storno" ? talriNix.Shared.Security.RightAction.Storno : talriNix.Shared.Security.RightAction.Edit);
 
         async Task AuditGreskuAsync(string dogadjaj, Exception ex)
         {

@@ -179,7 +179,7 @@ UPDATE dbo.RobaDokument SET FISKAL=1,FISKRACUN=@legacy WHERE TIPOBJ=@to AND SIFO
 
     public async Task<FiskalniRefundRezultat> RefundirajAsync(RobniDokument d, bool correctionAuthorized = false)
     {
-        await UserAccess.DemandAsync(_cs, d.TipObj, d.SifObj, RightAction.Fiskal);
+        await UserAccess.DemandAsync(_cs, d.TipObj, d.SifObj, RightAction.Storno);
         if (d == null) throw new ArgumentNullException(nameof(d));
         if (!correctionAuthorized)
         {

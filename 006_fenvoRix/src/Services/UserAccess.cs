@@ -32,7 +32,7 @@ namespace FinansWpf.Services
             foreach(var code in new[]{"Maloprodaja","Veleprodaja"})
             {
                 await using var cn=new SqlConnection(cs);
-                try{await talriNix.Shared.Security.LegacyRights.DemandAsync(cn,actor.id,actor.admin,code,create?RightAction.Create:RightAction.Modify);return;}
+                try{await talriNix.Shared.Security.LegacyRights.DemandAsync(cn,actor.id,actor.admin,code,create?RightAction.Create:RightAction.Edit);return;}
                 catch(UnauthorizedAccessException){}
             }
             throw new UnauthorizedAccessException("Nemate pravo mijenjanja šifrarnika.");
@@ -43,7 +43,7 @@ namespace FinansWpf.Services
             await using var cn=new SqlConnection(cs);await cn.OpenAsync();
             await using var c=new SqlCommand("SELECT COUNT(*) FROM RobaDokument WHERE TIPOBJ=@t AND SIFOBJ=@o AND TIPDOK=@d AND BRDOK=@n",cn);
             c.Parameters.AddWithValue("@t",tip);c.Parameters.AddWithValue("@o",obj);c.Parameters.AddWithValue("@d",type);c.Parameters.AddWithValue("@n",number);
-            if(System.Convert.ToInt32(await c.ExecuteScalarAsync())>0)await DemandAsync(cs,tip,obj,RightAction.Modify);
+            if(System.Convert.ToInt32(await c.ExecuteScalarAsync())>0)await DemandAsync(cs,tip,obj,RightAction.Edit);
         }
     }
 }

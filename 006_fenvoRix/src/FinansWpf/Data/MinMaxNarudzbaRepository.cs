@@ -155,7 +155,7 @@ VALUES(@to,@so,@sr,ISNULL((SELECT MINKOL FROM Robe WHERE SIFROB=@sr),0),0,@dob);
 
     public async Task<List<NarudzbaDobavljacuInfo>> SnimiNarudzbeAsync(string tipObj,int sifObj,int danaPrometa,IEnumerable<MinMaxNarudzbaRed> redovi,string napomena)
     {
-        await UserAccess.DemandAsync(_cs, tipObj, sifObj, RightAction.Add);
+        await UserAccess.DemandAsync(_cs, tipObj, sifObj, RightAction.Create);
         await OsigurajShemuAsync();
         var grupe=redovi.Where(x=>x.NarucenaKolicina>0&&x.DobavljacId.HasValue).GroupBy(x=>new{Id=x.DobavljacId!.Value,x.DobavljacNaziv}).ToList();
         if(grupe.Count==0)throw new InvalidOperationException("Nema stavki sa količinom za naručiti i određenim dobavljačem.");

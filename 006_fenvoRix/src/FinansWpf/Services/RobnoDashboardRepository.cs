@@ -12,7 +12,7 @@ public sealed class RobnoDashboardRepository
     public RobnoDashboardRepository(string connectionString){_cs=connectionString;}
     public async Task<RobnoDashboardSaZetak> DajSazetakAsync(string tipObj,int sifObj)
     {
-        await UserAccess.DemandAsync(_cs,tipObj,sifObj,RightAction.Open);
+        await UserAccess.DemandAsync(_cs,tipObj,sifObj,RightAction.View);
         await new MinMaxNarudzbaRepository(_cs).OsigurajShemuAsync(); await new FiskalizacijaRepository(_cs).OsigurajShemuAsync();
         await using var cn=new SqlConnection(_cs); await cn.OpenAsync();
         await using var cmd=new SqlCommand(@"
@@ -34,7 +34,7 @@ SELECT
     }
     public async Task<List<RobnoDashboardArtikal>> DajArtikleZaPaznjuAsync(string tipObj,int sifObj)
     {
-        await UserAccess.DemandAsync(_cs,tipObj,sifObj,RightAction.Open);
+        await UserAccess.DemandAsync(_cs,tipObj,sifObj,RightAction.View);
         await new MinMaxNarudzbaRepository(_cs).OsigurajShemuAsync();
         var l=new List<RobnoDashboardArtikal>(); await using var cn=new SqlConnection(_cs); await cn.OpenAsync();
         await using var c=new SqlCommand(@"SELECT TOP 100 R.SIFROB,ISNULL(R.BARKOD,''),ISNULL(R.NAZIV,''),ISNULL(R.JMJ,''),ISNULL(K.KOLICINA,0),COALESCE(M.MINKOL,R.MINKOL,0),ISNULL(K.NC,0),ISNULL(K.CIJENA,0),
@@ -49,7 +49,7 @@ ORDER BY CASE WHEN ISNULL(K.KOLICINA,0)<0 THEN 0 ELSE 1 END, ISNULL(K.KOLICINA,0
     }
     public async Task<List<RobnoDashboardDokument>> DajDokumenteZaPaznjuAsync(string tipObj,int sifObj)
     {
-        await UserAccess.DemandAsync(_cs,tipObj,sifObj,RightAction.Open);
+        await UserAccess.DemandAsync(_cs,tipObj,sifObj,RightAction.View);
         await new FiskalizacijaRepository(_cs).OsigurajShemuAsync();
         var l=new List<RobnoDashboardDokument>(); await using var cn=new SqlConnection(_cs); await cn.OpenAsync();
         await using var c=new SqlCommand(@"SELECT TOP 100 D.TIPOBJ,D.SIFOBJ,D.TIPDOK,D.BRDOK,D.DATUM,CONVERT(varchar(20),D.BRDOK),ISNULL(K.NAZ1,''),

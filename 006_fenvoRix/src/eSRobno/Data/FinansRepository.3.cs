@@ -16,7 +16,7 @@ public sealed partial class FinansRepository
     {
         // Knjiženje u bilo koji skladišni dokument je svjesna operacija.
         await Services.UserAccess.DemandAsync(_cs, d.TipObj, d.SifObj,
-            talriNix.Shared.Security.RightAction.Knjizenje);
+            talriNix.Shared.Security.RightAction.Post);
         Services.RobniDocumentRules.ValidateTransferDestination(
             d.TipObj, d.SifObj, d.TipDok, d.TipKom, d.KomitId);
         await ProvjeriMinimalneMarzeAsync(d);

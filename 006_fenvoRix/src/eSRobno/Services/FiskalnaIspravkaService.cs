@@ -9,7 +9,7 @@ public sealed class FiskalnaIspravkaService(string cs,FinansRepository repo,Func
 {
     public async Task<RobniDokument> IspraviAsync(RobniDokument selected)
     {
-        await UserAccess.DemandAsync(cs,selected.TipObj,selected.SifObj,RightAction.Control);
+        await UserAccess.DemandAsync(cs,selected.TipObj,selected.SifObj,RightAction.Storno);
         var source=new RobniDokument{TipObj=selected.TipObj,SifObj=selected.SifObj,TipDok=selected.TipDok,BrDok=selected.BrDok};
         if(!await repo.UcitajDokumentAsync(source))throw new InvalidOperationException("Original nije pronađen.");
         var fiscal=new FiskalizacijaService(cs);

@@ -95,7 +95,7 @@ public sealed class RobnoKnjizenjeService
 
     public async Task<RobnoKnjizenjeRezultat> KnjiziAsync(RobniDokument d, Func<string, bool>? potvrdiMinus = null)
     {
-        await UserAccess.DemandAsync(_connectionString, d.TipObj, d.SifObj, talriNix.Shared.Security.RightAction.Knjizenje);
+        await UserAccess.DemandAsync(_connectionString, d.TipObj, d.SifObj, talriNix.Shared.Security.RightAction.Post);
         d.PolovnoVozilo = await new PolovnaVozilaRepository(_connectionString).LoadAsync(d);
         ValidirajZaKnjizenje(d);
         await new PeriodLockRepository(_connectionString).ProvjeriDozvoluAsync(d.Datum, "knjiženje dokumenta");
@@ -187,7 +187,7 @@ public sealed class RobnoKnjizenjeService
 
     public async Task<string> RasknjiziAsync(RobniDokument d)
     {
-        await UserAccess.DemandAsync(_connectionString, d.TipObj, d.SifObj, talriNix.Shared.Security.RightAction.Revert);
+        await UserAccess.DemandAsync(_connectionString, d.TipObj, d.SifObj, talriNix.Shared.Security.RightAction.Unpost);
         if (d == null) throw new ArgumentNullException(nameof(d));
         if (!d.Knjizeno) throw new InvalidOperationException("Dokument nije knjižen.");
         if (d.BrDok <= 0) throw new InvalidOperationException("Dokument nema važeći broj.");

@@ -138,7 +138,7 @@ WHERE TIPOBJ=@to AND SIFOBJ=@so AND TIPDOK=@td AND BRDOK=@bd", cn))
 
     public async Task<RobniDokument> KopirajKaoNoviAsync(RobniDokument izvor)
     {
-        await FinansWpf.Services.UserAccess.DemandAsync(_cs, izvor.TipObj, izvor.SifObj, talriNix.Shared.Security.RightAction.Add);
+        await FinansWpf.Services.UserAccess.DemandAsync(_cs, izvor.TipObj, izvor.SifObj, talriNix.Shared.Security.RightAction.Create);
         var novi = new RobniDokument
         {
             TipObj = izvor.TipObj,

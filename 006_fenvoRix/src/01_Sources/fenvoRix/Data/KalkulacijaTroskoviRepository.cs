@@ -73,7 +73,7 @@ WHERE TIPOBJ=@to AND SIFOBJ=@so AND TIPDOK=@td AND BRDOK=@bd ORDER BY ID",cn);
         }
         public async Task SnimiAsync(Models.RobniDokument d,IEnumerable<KalkulacijaTrosak>troskovi)
         {
-            await FinansWpf.Services.UserAccess.DemandAsync(_cs,d.TipObj,d.SifObj,talriNix.Shared.Security.RightAction.Write);
+            await FinansWpf.Services.UserAccess.DemandAsync(_cs,d.TipObj,d.SifObj,talriNix.Shared.Security.RightAction.Create);
             await using var cn=new SqlConnection(_cs);
             await cn.OpenAsync();
             await using var tr=(SqlTransaction)await cn.BeginTransactionAsync();

@@ -176,7 +176,7 @@ END", cn, tr);
         string nazivPocinje, string sadrzi, string katalog,
         bool brza = false, int max = 500)
     {
-        await UserAccess.DemandAsync(_cs, tipObj, sifObj, talriNix.Shared.Security.RightAction.Read);
+        await UserAccess.DemandAsync(_cs, tipObj, sifObj, talriNix.Shared.Security.RightAction.View);
         var result = new List<Roba>();
         var q = (nazivPocinje ?? "").Trim();
         var any = (sadrzi ?? "").Trim();

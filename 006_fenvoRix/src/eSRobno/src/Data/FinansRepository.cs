@@ -82,7 +82,7 @@ public sealed partial class FinansRepository
                 var monetaryState = await stateCmd.ExecuteScalarAsync();
                 if (monetaryState is not null && monetaryState is not DBNull)
                     await UserAccess.DemandAsync(_cs, d.TipObj, d.SifObj,
-                        talriNix.Shared.Security.RightAction.VoditiRadnje);
+                        talriNix.Shared.Security.RightAction.Edit);
                 if (monetaryState is not null && monetaryState is not DBNull &&
                     Convert.ToInt32(monetaryState) != 0)
                 {

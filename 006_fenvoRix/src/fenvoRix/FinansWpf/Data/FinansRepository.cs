@@ -14,7 +14,7 @@ public sealed partial class FinansRepository
     public async Task<int?> DajBrojTkAsync(string tipObj, int sifObj, int tipDok, int brDok, DateTime datum)=>brDok>0?await FinansDatabaseService.DajSljedeciBrojTKAsync(_cs, tipObj, sifObj, tipDok, datum):null;
     public async Task<Roba?> DajRobuDetaljnoAsync(string tipObj, int sifObj, int sifRob)
     {
-        await UserAccess.DemandAsync(_cs, tipObj, sifObj, RightAction.Read);
+        await UserAccess.DemandAsync(_cs, tipObj, sifObj, RightAction.View);
         await using var cn = new SqlConnection(_cs);
         await cn.OpenAsync();
         await using var cmd = new SqlCommand(@"SELECT TOP 1 R.SIFROB,ISNULL(R.BARKOD,''),ISNULL(R.NAZIV,''),ISNULL(R.JMJ,''),ISNULL(R.ASORTIMAN,0),ISNULL(R.PROIZVOD,0),ISNULL(T.PPP,0),ISNULL(K.KOLICINA,0),ISNULL(K.FC,0),COALESCE(K.NC,R.NC,0),ISNULL(K.CIJENA,0)
@@ -46,7 +46,7 @@ FROM Robe R LEFT JOIN Tarife T ON R.TARID=T.SIFTAR LEFT JOIN RobaKolicina K ON K
 
     public async Task<List<Roba>> DajRobuAsync(string tipObj, int sifObj, int proizvod = 2, int asortiman = -1)
     {
-        await UserAccess.DemandAsync(_cs, tipObj, sifObj, RightAction.Read);
+        await UserAccess.DemandAsync(_cs, tipObj, sifObj, RightAction.View);
         var result = new List<Roba>();
         await using var cn = new SqlConnection(_cs);
         await cn.OpenAsync();
