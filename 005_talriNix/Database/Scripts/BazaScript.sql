@@ -234,6 +234,10 @@ CREATE TABLE dbo.KufKifKartica(
 GO
 
 -- ===================== Migracija i proizvodnja (starije tabele) =====================
+-- Registar robnih dokumenata (SIFVRS/BRDOK/GOD); tipove dokumenata po TIPPROMETA drži baza Settings.
+CREATE TABLE dbo.Dokumenta(TIPPROMETA nvarchar(20) NULL, TIPDOKU int NULL, KRATAKOPIS nvarchar(20) NULL, OPIS nvarchar(100) NULL,
+ SIFVRS int NULL, BRDOK int NULL, GOD int NULL);
+GO
 CREATE TABLE dbo.Dokument(TIPOBJEKTA char(1) NOT NULL, IDOBJEKTA int NOT NULL, VRDOK int NOT NULL, BRDOK int NOT NULL, OPIS nvarchar(200) NULL,
  POZNABR nvarchar(60) NULL, KNJIZENO tinyint NULL DEFAULT(0), CONSTRAINT PK_Dokument PRIMARY KEY(TIPOBJEKTA,IDOBJEKTA,VRDOK,BRDOK));
 GO
