@@ -11,9 +11,9 @@ namespace FinansWpf.Data
     /// </summary>
     public sealed partial class FinansRepository
     {
-        public async Task<bool>LoadAsync(RobniDokument d)
+        public async Task<bool>UcitajDokumentAsync(RobniDokument d)
         {
-            await FinansWpf.Services.UserAccess.DemandAsync(_cs,d.TipObj,d.SifObj,talriNix.Shared.Security.RightAction.Read);await using var cn=new Microsoft.Data.SqlClient.SqlConnection(_cs);await cn.OpenAsync();
+            await FinansWpf.Services.UserAccess.DemandAsync(_cs,d.TipObj,d.SifObj,talriNix.Shared.Security.RightAction.View);await using var cn=new Microsoft.Data.SqlClient.SqlConnection(_cs);await cn.OpenAsync();
             await using var cmd=new Microsoft.Data.SqlClient.SqlCommand("SELECT TOP 1 DATUM,TIPKOM,KOMITID,ISNULL(VOZILOID,0),ISNULL(BRDOP,''),ISNULL(BRFAK,''),FAKDAT,DOPDAT,\r\nISNULL(OPIS,''),ISNULL(PLACENO,0),ISNULL(ROKPL,0),ISNULL(NAPOMENA,''),ISNULL(PDV,0),ISNULL(FISKRACUN,0),ISNULL(SIFRABAT,0),ISNULL(KNJIZENO,0),ISNULL(UPLATA,1)\r\nFROM RobaDokument WHERE TIPOBJ=@to AND SIFOBJ=@so AND TIPDOK=@td AND BRDOK=@bd",cn);AddKey(cmd,d);await using var rd=await cmd.ExecuteReaderAsync();if(!await rd.ReadAsync())return false;d.Datum=rd.IsDBNull(0)?DateTime.Today:rd.GetDateTime(0);d.TipKom=rd.IsDBNull(1)?"-":rd.GetString(1).Trim();d.KomitId=rd.IsDBNull(2)?0:System.Convert.ToInt32(rd.GetValue(2));d.VoziloId=System.Convert.ToInt32(rd.GetValue(3));d.BrDop=System.Convert.ToString(rd.GetValue(4))?.Trim()??"" ;d.BrFak=System.Convert.ToString(rd.GetValue(5))?.Trim()??"" ;d.FakDat=rd.IsDBNull(6)?d.Datum:rd.GetDateTime(6);d.DopDat=rd.IsDBNull(7)?d.Datum:rd.GetDateTime(7);d.Opis=System.Convert.ToString(rd.GetValue(8))?.Trim()??"" ;d.Placeno=System.Convert.ToInt32(rd.GetValue(9))!=0;d.RokPl=System.Convert.ToInt32(rd.GetValue(10));d.Napomena=System.Convert.ToString(rd.GetValue(11))?.Trim()??"" ;d.Pdv=System.Convert.ToInt32(rd.GetValue(12))!=0;d.FiskRacun=System.Convert.ToInt32(rd.GetValue(13));d.SifRabat=System.Convert.ToInt64(rd.GetValue(14));d.Knjizeno=System.Convert.ToInt32(rd.GetValue(15))!=0;d.UplataId=rd.IsDBNull(16)?1:System.Convert.ToInt32(rd.GetValue(16));
 
             if(d.TipDok==0&&(d.TipObj=="M"||d.TipObj=="V")){d.TipKom=d.TipObj;d.KomitId=d.SifObj;d.VoziloId=0;await OsigurajDefaultVoziloAsync(d.TipKom,d.KomitId);}
