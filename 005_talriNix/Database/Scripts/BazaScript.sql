@@ -173,9 +173,9 @@ CREATE TABLE dbo.KarticaMaterijala(
  CONSTRAINT PK_KarticaMaterijala PRIMARY KEY(TIPMAG,MAGID,TIPDOK,BRDOK,RBR));
 GO
 CREATE TABLE dbo.MaterijalKolicina(
- TIPMAG char(1) NOT NULL, MAGID int NOT NULL, TIPMAT char(1) NOT NULL, MATID int NOT NULL, Konto varchar(20) NOT NULL DEFAULT(''),
- Analitika int NOT NULL DEFAULT(0), KOLICINA decimal(19,4) NOT NULL DEFAULT(0), CIJENA decimal(19,4) NULL DEFAULT(0), NabCijena decimal(19,4) NULL DEFAULT(0),
- CONSTRAINT PK_MaterijalKolicina PRIMARY KEY(TIPMAG,MAGID,TIPMAT,MATID,Konto,Analitika));
+ TIPMAG char(1) NOT NULL, MAGID int NOT NULL, TIPMAT char(1) NOT NULL, MATID int NOT NULL, Konto varchar(20) NULL,
+ Analitika int NULL DEFAULT(0), KOLICINA decimal(19,4) NOT NULL DEFAULT(0), CIJENA decimal(19,4) NULL DEFAULT(0), NabCijena decimal(19,4) NULL DEFAULT(0),
+ CONSTRAINT PK_MaterijalKolicina PRIMARY KEY(TIPMAG,MAGID,TIPMAT,MATID));
 GO
 CREATE TABLE dbo.MatPopisDok(
  TIPMAG char(1) NOT NULL, MAGID int NOT NULL, TIPDOK int NOT NULL, BRDOK int NOT NULL, DATUM datetime NULL, OPIS nvarchar(200) NULL,
@@ -234,6 +234,10 @@ CREATE TABLE dbo.KufKifKartica(
 GO
 
 -- ===================== Migracija i proizvodnja (starije tabele) =====================
+-- Registar robnih dokumenata (SIFVRS/BRDOK/GOD); tipove dokumenata po TIPPROMETA drži baza Settings.
+CREATE TABLE dbo.Dokumenta(TIPPROMETA nvarchar(20) NULL, TIPDOKU int NULL, KRATAKOPIS nvarchar(20) NULL, OPIS nvarchar(100) NULL,
+ SIFVRS int NULL, BRDOK int NULL, GOD int NULL);
+GO
 CREATE TABLE dbo.Dokument(TIPOBJEKTA char(1) NOT NULL, IDOBJEKTA int NOT NULL, VRDOK int NOT NULL, BRDOK int NOT NULL, OPIS nvarchar(200) NULL,
  POZNABR nvarchar(60) NULL, KNJIZENO tinyint NULL DEFAULT(0), CONSTRAINT PK_Dokument PRIMARY KEY(TIPOBJEKTA,IDOBJEKTA,VRDOK,BRDOK));
 GO
