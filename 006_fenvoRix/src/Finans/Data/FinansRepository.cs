@@ -106,7 +106,7 @@ VALUES(@s,@t,@o,@p,@u,@k,@b,@z,@w,@f,'-',0,0)"
     {
         await using var cn = new SqlConnection(_cs);
         await cn.OpenAsync();
-        await using var cmd = new SqlCommand("SELECT SIFTR,OPIS,KONTO FROM dbo.Troskovi ORDER BY SIFTR", cn);
+        await using var cmd = new SqlCommand("SELECT TROSAK,ISNULL(OPIS,''),ISNULL(KONTO_TROSKA,'') FROM dbo.ZavisniTroskovi WHERE TIP=1 ORDER BY TROSAK", cn);
         await using var rd = await cmd.ExecuteReaderAsync();
         var lista = new List<ZavisniTrosakVrsta>();
         while (await rd.ReadAsync())
@@ -122,17 +122,17 @@ VALUES(@s,@t,@o,@p,@u,@k,@b,@z,@w,@f,'-',0,0)"
     public async Task<int> SnimiVrstuZavisnogTroskaAsync(int? sifra, string opis, string konto)
     {
         opis = opis.Trim(); konto = konto.Trim();
-        if (opis.Length == 0 || opis.Length > 45 || konto.Length > 9)
-            throw new InvalidOperationException("Unesi opis (do 45 znakova) i konto (do 9).");
+        if (opis.Length == 0 || opis.Length > 30 || konto.Length > 9)
+            throw new InvalidOperationException("Unesi opis (do 30 znakova) i konto (do 9).");
         await using var cn = new SqlConnection(_cs);
         await cn.OpenAsync();
         int cilj;
         if (sifra is null)
         {
-            await using var max = new SqlCommand("SELECT ISNULL(MAX(CONVERT(int,SIFTR)),0)+1 FROM dbo.Troskovi", cn);
+            await using var max = new SqlCommand("SELECT ISNULL(MAX(CONVERT(int,TROSAK)),0)+1 FROM dbo.ZavisniTroskovi WHERE TIP=1", cn);
             cilj = Convert.ToInt32(await max.ExecuteScalarAsync());
             await using var c = new SqlCommand(
-                "INSERT INTO dbo.Troskovi(SIFTR,OPIS,KONTO) VALUES(@s,@o,@k)", cn);
+                "INSERT INTO dbo.ZavisniTroskovi(TIP,TROSAK,OPIS,ZIRO,KONTO_TROSKA) VALUES(1,@s,@o,'',@k)", cn);
             c.Parameters.AddWithValue("@s", cilj);
             c.Parameters.AddWithValue("@o", opis);
             c.Parameters.AddWithValue("@k", konto);
@@ -142,7 +142,7 @@ VALUES(@s,@t,@o,@p,@u,@k,@b,@z,@w,@f,'-',0,0)"
         {
             cilj = sifra.Value;
             await using var c = new SqlCommand(
-                "UPDATE dbo.Troskovi SET OPIS=@o,KONTO=@k WHERE SIFTR=@s", cn);
+                "UPDATE dbo.ZavisniTroskovi SET OPIS=@o,KONTO_TROSKA=@k WHERE TIP=1 AND TROSAK=@s", cn);
             c.Parameters.AddWithValue("@s", cilj);
             c.Parameters.AddWithValue("@o", opis);
             c.Parameters.AddWithValue("@k", konto);
