@@ -1753,8 +1753,8 @@ WHERE TABLE_SCHEMA='dbo' AND TABLE_NAME=@t AND COLUMN_NAME=@c", conn, tran))
                         int.TryParse(r.Cells["Analitika"].Value?.ToString(), out analitika);
                         DateTime dokDat = dtpDatum.Value.Date;
                         DateTime.TryParse(r.Cells["DatumDok"].Value?.ToString(), out dokDat);
-                        DateTime valuta = dtpDatum.Value.Date;
-                        DateTime.TryParse(r.Cells["Valuta"].Value?.ToString(), out valuta);
+                        DateTime valuta;
+                        if (!DateTime.TryParse(r.Cells["Valuta"].Value?.ToString(), out valuta)) valuta = dtpDatum.Value.Date;
                         using (var cmd = new SqlCommand(@"INSERT INTO dbo.GlavnaKnjiga
 (brnal,rbr,datnal,konto,TipAnalitike,analitika,duguje,potrazuje,brojdok,opis,valuta,Placeno,Placeno_Dio,Placeno_NE,Uplaceno)
 VALUES(@b,@r,@dn,@k,@ta,@a,@d,@p,@bd,@o,@v,0,0,1,0)", conn, tran))

@@ -508,7 +508,7 @@ namespace NorneRia.Forms
 
             string poruka = pdvZaUplatu > 0
                 ? $"Proknjižiti PDV za uplatu: {pdvZaUplatu:#,##0.00} KM?\n\n" +
-                  $"Duguje: 4710 (Obaveza za PDV)\nPotražuje: 4720 (Pretporez za odbitak)"
+                  $"Duguje: 2700 (Pretporez)\nPotražuje: 4710 (Obaveza za PDV)"
                 : $"Proknjižiti PDV za povrat: {pdvZaPovrat:#,##0.00} KM?";
 
             if (MessageBox.Show(poruka, "Potvrda",
@@ -521,19 +521,27 @@ namespace NorneRia.Forms
                 {
                     try
                     {
-                        // Sljedeći broj naloga
+                        // Sljedeći broj naloga i zaglavlje, kao kod svih naloga
                         int brNal;
                         using (var c = new SqlCommand(
-                            "SELECT ISNULL(MAX(brnal),0)+1 FROM dbo.GlavnaKnjiga WHERE YEAR(datnal)=@god",
+                            "SELECT ISNULL(MAX(BRNAL),0)+1 FROM dbo.OpisNaloga WITH (TABLOCKX,HOLDLOCK)",
                             conn, tran))
                         {
-                            c.Parameters.AddWithValue("@god", dtpDo.Value.Year);
                             brNal = Convert.ToInt32(c.ExecuteScalar());
                         }
 
                         _rbrPdv = 1;
 
                         string opis = $"Obračun PDV-a {dtpOd.Value:MM/yyyy}";
+                        using (var c = new SqlCommand(
+                            "INSERT INTO dbo.OpisNaloga(BRNAL,DATUM,OPIS,TIPNAL,SYNC) VALUES(@b,@d,@o,'PDV',0)",
+                            conn, tran))
+                        {
+                            c.Parameters.AddWithValue("@b", brNal);
+                            c.Parameters.AddWithValue("@d", dtpDo.Value.Date);
+                            c.Parameters.AddWithValue("@o", opis);
+                            c.ExecuteNonQuery();
+                        }
                         string sql  = @"INSERT INTO dbo.GlavnaKnjiga(brnal,rbr,konto,duguje,potrazuje,datnal,opis)
                                     VALUES(@br,@rbr,@k,@d,@p,@dat,@op)";
 

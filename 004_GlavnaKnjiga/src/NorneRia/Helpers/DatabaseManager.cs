@@ -8,7 +8,7 @@ namespace NorneRia.Helpers
 {
     public sealed class DatabaseManager
     {
-        private const string REG_PATH = @"Software\Elsoftdoo\Finans\Server";
+        private const string REG_PATH = @"Software\Ixlevik\Finans\Server";
         private const string REG_SERVER = "Lokacija";
         private const string REG_DB = "Baza";
         private const string REG_USER = "sa";
@@ -64,7 +64,7 @@ namespace NorneRia.Helpers
             {
                 if (key == null)
                 {
-                    throw new Exception("Registry ključ nije pronađen!\nHKEY_CURRENT_USER\\Software\\Elsoftdoo\\Finans\\Server\n\nIdite na: Alati → Postavi Registry");
+                    throw new Exception("Registry ključ nije pronađen!\nHKEY_CURRENT_USER\\Software\\Ixlevik\\Finans\\Server\n\nIdite na: Alati → Postavi Registry");
                 }
 
                 string server = key.GetValue(REG_SERVER)?.ToString();

@@ -143,6 +143,7 @@ namespace NorneRia.Forms
             mFinansije.DropDownItems.Add("Šifarnik komitenata", null, delegate { OtvoriFormu<FrmKomitenti>(); });
             mFinansije.DropDownItems.Add("Kontni plan", null, delegate { OtvoriFormu<FrmKonta>(); });
             mFinansije.DropDownItems.Add("Tipovi analitike", null, delegate { OtvoriFormu<FrmTipKomitenta>(); });
+            mFinansije.DropDownItems.Add("Automatsko knjiženje robnih dokumenata", null, delegate { OtvoriFormu<FrmAutomatskoKnjizenje>(); });
             mPlatni.DropDownItems.Add("Platni promet (MT940/CSV)", null, delegate { OtvoriFormu<FrmPlatniPromet>(); });
             mPlatni.DropDownItems.Add("Kompenzacije i cesije", null, delegate { OtvoriFormu<FrmKompenzacije>(); });
             mPlatni.DropDownItems.Add("Pregled komp/ces (štampa)", null, delegate { OtvoriFormu<FrmKompenzacijePregled>(); });
@@ -160,6 +161,8 @@ namespace NorneRia.Forms
             mIzvjestaji.DropDownItems.Add("Kontrola GK i analitika", null, delegate { OtvoriFormu<FrmKontrolaAnalitika>(); });
             mIzvjestaji.DropDownItems.Add("Bilans stanja/uspjeha", null, delegate { OtvoriFormu<FrmBilansStanjaUspjeha>(); });
             mIzvjestaji.DropDownItems.Add("Analiza poslovanja", null, delegate { OtvoriFormu<FrmAnalizaPoslovanja>(); });
+            mIzvjestaji.DropDownItems.Add("KUF / KIF — e-PDV", null, delegate { OtvoriKufKif(); });
+            mIzvjestaji.DropDownItems.Add("PDV-100 prijava", null, delegate { OtvoriFormu<FrmPdv100>(); });
 
             mFina.DropDownItems.Add("GFI-POD / FINA", null, delegate { OtvoriFormu<FrmFinaIzvjestaj>(); });
             mFina.DropDownItems.Add("Zatvaranje poslovne godine", null, delegate { OtvoriFormu<FrmZatvaranjePoslovanja>(); });
@@ -173,6 +176,7 @@ namespace NorneRia.Forms
             });
             mAlati.DropDownItems.Add(new ToolStripSeparator());
             mAlati.DropDownItems.Add("Test konekcije", null, delegate { PrikaziTestKonekcije(); });
+            mAlati.DropDownItems.Add("Postavi Registry", null, delegate { OtvoriSetup(); });
 
             mProzor.DropDownItems.Add("Početna", null, delegate { PrikaziPocetnu(); });
 

@@ -1,7 +1,6 @@
 using System.Data.SqlClient;
 using System.Drawing.Printing;
 using System.Windows.Forms;
-using NorneRia.Resources;
 
 namespace NorneRia.Forms
 {
@@ -17,7 +16,7 @@ namespace NorneRia.Forms
         public string TipSalda { get; }
         public bool   IsGrupa  { get; }  // naslov sekcije
 
-        public AopPozicija(int aop, string naziv, string od, string do_, string tip, bool isGrupa)
+        public AopPozicija(int aop, string naziv, string od, string do_, string tip, bool isGrupa = false)
         {
             Aop = aop; Naziv = naziv; KontoOd = od; KontoDo = do_;
             TipSalda = tip; IsGrupa = isGrupa;

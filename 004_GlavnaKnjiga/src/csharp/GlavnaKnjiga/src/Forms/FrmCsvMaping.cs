@@ -21,7 +21,7 @@ namespace NorneRia.Forms {
   {
    _path = path;
    var first = File.ReadLines(path).FirstOrDefault() ?? "";
-   _separator = first.Contains(';') ? ';' : ',';
+   _separator = first.Contains('\t') ? '\t' : first.Contains(';') ? ';' : ',';
    _zaglavlje = first.Split(_separator);
    Text = "CSV maping kolona";
    Size = new Size(420, 350);
@@ -122,6 +122,11 @@ namespace NorneRia.Forms {
        && decimal.TryParse(kolone[cmbIznos.SelectedIndex - 1].Replace(".", "").Replace(",", "."),
               System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var iGen))
        bt.Iznos = Math.Abs(iGen);
+      if (cmbSmjer.SelectedIndex > 0 && cmbSmjer.SelectedIndex <= kolone.Length)
+      {
+       var sm = kolone[cmbSmjer.SelectedIndex - 1].Trim().ToUpper();   // D/debit/isplata/"-" = izlaz
+       bt.Smjer = sm.StartsWith("D") || sm.StartsWith("I") || sm == "-" ? "I" : "U";
+      }
      }
      if (bt.Iznos > 0) lista.Add(bt);
     }

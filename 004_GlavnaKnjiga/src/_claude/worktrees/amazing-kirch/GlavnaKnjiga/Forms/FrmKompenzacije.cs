@@ -318,7 +318,7 @@ namespace NorneRia.Forms
                     // Za iskanje potr/obav: prioritet KontoKup za K, KontoDob za ostale
                     string key = tip.ToUpper()=="K" ? kK : (kD.Length>0 ? kD : kK);
                     txtSifra.Tag = key; // sakupi konto za prikaz
-                    onOdabrano(s, "K");
+                    onOdabrano(s, tip);
                 }
                 else lblNaziv.Text="? nije pronađen";
             }
@@ -447,8 +447,8 @@ ORDER BY gk.valuta", P("@tip",_cedentTip), P("@sifra",_cedentSifra));
                 {
                     int brNal=SledeciBrNal(conn,tx);
                     InsertOpis(conn,tx,brNal,dat,"KOMP",txtOpisKomp.Text,txtBrDokKomp.Text);
-                    InsertGK(conn,tx,brNal,1,dat,kontoO,"K",_obavSifra,iznos,0m,txtBrDokKomp.Text,txtOpisKomp.Text,val); // D: obaveza
-                    InsertGK(conn,tx,brNal,2,dat,kontoP,"K",_potrSifra,0m,iznos,txtBrDokKomp.Text,txtOpisKomp.Text,val); // P: potraž.
+                    InsertGK(conn,tx,brNal,1,dat,kontoO,_obavTip,_obavSifra,iznos,0m,txtBrDokKomp.Text,txtOpisKomp.Text,val); // D: obaveza
+                    InsertGK(conn,tx,brNal,2,dat,kontoP,_potrTip,_potrSifra,0m,iznos,txtBrDokKomp.Text,txtOpisKomp.Text,val); // P: potraž.
                     Placeno(conn,tx,gridObav,iznos); Placeno(conn,tx,gridPotr,iznos);
                     tx.Commit();
                     MessageBox.Show(string.Format("Kompenzacija proknjižena! Nalog br. {0}",brNal),"Uspjeh",MessageBoxButtons.OK,MessageBoxIcon.Information);
@@ -476,8 +476,8 @@ ORDER BY gk.valuta", P("@tip",_cedentTip), P("@sifra",_cedentSifra));
                 {
                     int brNal=SledeciBrNal(conn,tx);
                     InsertOpis(conn,tx,brNal,dat,"CES",txtOpisCes.Text,txtBrDokCes.Text);
-                    InsertGK(conn,tx,brNal,1,dat,konto,"K",_cedentSifra,0m,iznos,txtBrDokCes.Text,txtOpisCes.Text,val);
-                    InsertGK(conn,tx,brNal,2,dat,konto,"K",_cesionarSifra,iznos,0m,txtBrDokCes.Text,txtOpisCes.Text,val);
+                    InsertGK(conn,tx,brNal,1,dat,konto,_cedentTip,_cedentSifra,0m,iznos,txtBrDokCes.Text,txtOpisCes.Text,val);
+                    InsertGK(conn,tx,brNal,2,dat,konto,_cesionarTip,_cesionarSifra,iznos,0m,txtBrDokCes.Text,txtOpisCes.Text,val);
                     Placeno(conn,tx,gridCesPotr,iznos);
                     tx.Commit();
                     MessageBox.Show(string.Format("Cesija proknjižena! Nalog br. {0}",brNal),"Uspjeh",MessageBoxButtons.OK,MessageBoxIcon.Information);
@@ -573,11 +573,11 @@ VALUES(@b,@r,@dn,@k,@ta,@a,@d,@p,@bd,@o,@v)",c,t);
                     decimal ost2=Convert.ToDecimal(row.Cells[col].Value);
                     if (ost2<=0) continue;
                     if (ost>=ost2) {
-                        using var cmd=new SqlCommand("UPDATE dbo.GlavnaKnjiga SET Placeno=1 WHERE brnal=@b AND rbr=@r",c,t);
+                        using var cmd=new SqlCommand("UPDATE dbo.GlavnaKnjiga SET Placeno=1,Placeno_Dio=0,Uplaceno=ISNULL(duguje,0)-ISNULL(potrazuje,0) WHERE brnal=@b AND rbr=@r",c,t);
                         cmd.Parameters.AddWithValue("@b",id);cmd.Parameters.AddWithValue("@r",rb);cmd.ExecuteNonQuery();
                         ost-=ost2;
                     } else {
-                        using var cmd=new SqlCommand("UPDATE dbo.GlavnaKnjiga SET Uplaceno=ISNULL(Uplaceno,0)+@i,Placeno_Dio=1 WHERE brnal=@b AND rbr=@r",c,t);
+                        using var cmd=new SqlCommand("UPDATE dbo.GlavnaKnjiga SET Uplaceno=ISNULL(Uplaceno,0)+CASE WHEN ISNULL(duguje,0)-ISNULL(potrazuje,0)>=0 THEN @i ELSE -@i END,Placeno_Dio=1 WHERE brnal=@b AND rbr=@r",c,t);
                         cmd.Parameters.AddWithValue("@i",ost);cmd.Parameters.AddWithValue("@b",id);cmd.Parameters.AddWithValue("@r",rb);cmd.ExecuteNonQuery();
                         ost=0;
                     }
