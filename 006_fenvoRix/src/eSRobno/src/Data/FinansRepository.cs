@@ -1,5 +1,4 @@
 using talriNix.Shared.Fiscal;
-using talriNix.Shared.Paging;
 using FinansWpf.Models;
 using FinansWpf.Services;
 using Microsoft.Data.SqlClient;
@@ -8,7 +7,7 @@ namespace FinansWpf.Data;
 
 public sealed partial class FinansRepository
 {
-    public async Task SnimiDokumentAsync(DokumentRobni d, bool newOnly = false, int mult = 1,
+    public async Task SnimiDokumentAsync(RobniDokument d, int mult = 1, bool newOnly = false,
         FiscalCorrection? correction = null, string? role = null)
     {
         // 3.4.5: provjera prava karakteristična za režim.
@@ -83,7 +82,7 @@ public sealed partial class FinansRepository
                 var monetaryState = await stateCmd.ExecuteScalarAsync();
                 if (monetaryState is not null && monetaryState is not DBNull)
                     await UserAccess.DemandAsync(_cs, d.TipObj, d.SifObj,
-                        talriNix.Shared.Security.RightAction.VoditiRadnje);
+                        talriNix.Shared.Security.RightAction.Edit);
                 if (monetaryState is not null && monetaryState is not DBNull &&
                     Convert.ToInt32(monetaryState) != 0)
                 {
