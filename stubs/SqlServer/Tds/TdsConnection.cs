@@ -35,7 +35,6 @@ public sealed class TdsConnection
     Stream transport = null!;
     int packetSize = 4096;
     ISqlSession? session;
-    string loginDatabase = "master";
 
     public TdsConnection(Socket socket, Options options) { this.socket = socket; this.options = options; }
 
@@ -240,7 +239,6 @@ public sealed class TdsConnection
             SendLoginReply(tw);
             return false;
         }
-        loginDatabase = session.Database;
         int newPacketSize = Math.Clamp(requestedPacketSize == 0 ? 4096 : requestedPacketSize, 512, 32767);
 
         tw.DatabaseChanged("master", session.Database);
