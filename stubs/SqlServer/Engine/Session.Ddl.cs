@@ -197,7 +197,7 @@ sealed partial class Session
         foreach (var cd in def.ColumnDefinitions)
             if (cd.Constraints.OfType<UniqueConstraintDefinition>().Any(u => u.IsPrimaryKey)) pkCols.Add(cd.ColumnIdentifier.Value);
         foreach (var cd in def.ColumnDefinitions)
-            parts.Add(ColumnDdl(cd, name, alias, tr, identity, pkCols, temp, forAdd: false));
+            parts.Add(ColumnDdl(cd, name, alias, tr, identity, pkCols, temp, forAdd: false, def));
         foreach (var tc in def.TableConstraints)
         {
             switch (tc)
@@ -253,7 +253,7 @@ sealed partial class Session
         return $"{cname}{(column != null ? "" : $"FOREIGN KEY ({string.Join(", ", cols.Select(Q.Q))}) ")}REFERENCES {Q.Q(refName.BaseIdentifier.Value)}{(refCols.Count > 0 ? $" ({string.Join(", ", refCols.Select(Q.Q))})" : "")} ON DELETE {Action(fk.DeleteAction)} ON UPDATE {Action(fk.UpdateAction)}";
     }
 
-    string ColumnDdl(ColumnDefinition cd, string table, string alias, Translator tr, string? identity, HashSet<string> pkCols, bool temp, bool forAdd)
+    string ColumnDdl(ColumnDefinition cd, string table, string alias, Translator tr, string? identity, HashSet<string> pkCols, bool temp, bool forAdd, TableDefinition? def = null)
     {
         string col = cd.ColumnIdentifier.Value;
         if (cd.ComputedColumnExpression != null) throw Translator.Unsupported(cd, "computed columns");
@@ -286,7 +286,7 @@ sealed partial class Session
                     break;
                 case ForeignKeyConstraintDefinition fk: sb.Append(' ').Append(ForeignKey(fk, alias, col)); break;
                 case CheckConstraintDefinition ck:
-                    sb.Append(" CHECK (").Append(CheckSql(ck.CheckCondition, table, null, tr).Replace("\"__chk\".", "")).Append(')');
+                    sb.Append(" CHECK (").Append(CheckSql(ck.CheckCondition, table, def, tr).Replace("\"__chk\".", "")).Append(')');
                     break;
                 case DefaultConstraintDefinition d: sb.Append(" DEFAULT ").Append(DefaultExpr(d.Expression, type, tr, forAdd)); break;
                 default: throw Translator.Unsupported(c, "this column constraint");

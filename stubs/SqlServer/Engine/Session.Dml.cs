@@ -293,12 +293,8 @@ sealed partial class Session
         string qa = Catalog.Q(alias);
         string where = qs.WhereClause?.SearchCondition != null ? tr.Bool(qs.WhereClause.SearchCondition, sc) : "1";
         sc.SelectColumns = new();
-        string tail = "";
-        if (qs.OrderByClause != null || qs.TopRowFilter != null)
-        {
-            var inner = tr.Select(new QuerySpecification { FromClause = qs.FromClause, WhereClause = qs.WhereClause, TopRowFilter = qs.TopRowFilter, OrderByClause = qs.OrderByClause, SelectElements = { new SelectScalarExpression { Expression = Col1(alias) } } }, new Scope(null), null);
-            tail = inner.Sql;
-        }
+        string tail = qs.OrderByClause != null || qs.TopRowFilter != null
+            ? $"SELECT {qa}.rowid FROM {tsql} AS {qa} WHERE {where}{tr.OrderByLimit(qs.OrderByClause, qs.OffsetClause, qs.TopRowFilter, sc)}" : "";
         // CTE column names map to the base table's columns (plain column references only)
         var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var el in qs.SelectElements)
@@ -320,20 +316,12 @@ sealed partial class Session
             sets.Add($"{Catalog.Q(col.Name)} = {tr.ConvertTo(x, col.Type)}");
         }
         var outCols = OutputColumns(spec.OutputClause, t, tr, out var returning);
-        string cond = tail.Length > 0 ? $"{qa}.rowid IN ({tail.Replace("AS \"c0\"", "", StringComparison.Ordinal)})" : where;
+        string cond = tail.Length > 0 ? $"{qa}.rowid IN ({tail})" : where;
         if (spec.WhereClause?.SearchCondition != null) cond = $"({cond}) AND {tr.Bool(spec.WhereClause.SearchCondition, upd)}";
         string sql = $"UPDATE {tsql} AS {qa} SET {string.Join(", ", sets)} WHERE {cond}{returning}";
         if (Triggers(dbAlias, t, TriggerActionType.Update).Count > 0) throw Translator.Unsupported(cte, "an UPDATE through a CTE on a table with triggers");
         var rows = Query(sql, tr, out int count);
         Finish(returning.Length > 0 ? rows.Count : count, outCols, returning.Length > 0 ? rows : null);
-    }
-
-    static ColumnReferenceExpression Col1(string alias)
-    {
-        var mp = new MultiPartIdentifier();
-        mp.Identifiers.Add(new Identifier { Value = alias });
-        mp.Identifiers.Add(new Identifier { Value = "rowid" });
-        return new ColumnReferenceExpression { MultiPartIdentifier = mp };
     }
 
     void MakeRowids(string select, Translator tr)

@@ -79,6 +79,7 @@ sealed partial class Session
     int RunNested(IList<TSqlStatement> statements, string? procedure, Action<Frame> setup, string text)
     {
         var saved = frame;
+        var (savedNocount, savedXactAbort) = (nocount, xactAbort);
         frame = new Frame { Procedure = procedure, TryDepth = saved.TryDepth > 0 ? 1 : 0 };
         setup(frame);
         try
@@ -90,8 +91,8 @@ sealed partial class Session
         finally
         {
             DropTemp(frame);
-            var identity = frame.ScopeIdentity;
             frame = saved;
+            (nocount, xactAbort) = (savedNocount, savedXactAbort);
         }
     }
 

@@ -273,6 +273,10 @@ sealed partial class Session : ISqlSession
         catch (TranslateException e) { throw new SqlError(e.Number, e.Message) { Line = st.StartLine, AbortsBatch = e.Number is 208 or 207 or 40000 or 102 or 137 or 4104 }; }
         catch (SqlEngineException e) { throw new SqlError(e.Number, e.Message) { Line = st.StartLine, AbortsBatch = e.Number is 245 or 8114 or 241 }; }
         catch (SqliteException e) { var err = MapSqlite(e); err.Line = st.StartLine; throw err; }
+        catch (Exception e) when (e is ArgumentException or InvalidCastException or NullReferenceException or InvalidOperationException or FormatException or OverflowException or IndexOutOfRangeException)
+        {
+            throw new SqlError(40000, $"The SQL Server stand-in failed on this statement ({e.GetType().Name}: {e.Message}) near line {st.StartLine}: {Translator.Text(st)}") { Line = st.StartLine, AbortsBatch = true };
+        }
     }
 
     void ExecInner(TSqlStatement st)

@@ -20,6 +20,7 @@ sealed partial class Translator
         {
             ColumnReferenceExpression c when c.MultiPartIdentifier?.Count == 1 => c.MultiPartIdentifier.Identifiers[0].Value,
             StringLiteral sl => sl.Value,
+            Literal l => l.Value,
             _ => null,
         };
         if (name == null || !DateParts.Contains(name)) throw Unsupported(e, "this date part");
@@ -126,7 +127,8 @@ sealed partial class Translator
                 {
                     var xs = ps.Select(p => Scalar(p, sc)).ToList();
                     bool uni = xs.Any(x => x.Type.IsUnicode());
-                    return new Expr($"({string.Join(" || ", xs.Select(x => $"ifnull({ToText(x)}, '')"))})", new SqlType(uni ? SqlTypeKind.NVarChar : SqlTypeKind.VarChar, -1));
+                    int len = xs.Sum(x => x.Type == null ? 0 : x.Type.IsString() || x.Type.IsBinary() ? (x.Type.Length < 0 ? 100000 : x.Type.Length) : 30);
+                    return new Expr($"({string.Join(" || ", xs.Select(x => $"ifnull({ToText(x)}, '')"))})", new SqlType(uni ? SqlTypeKind.NVarChar : SqlTypeKind.VarChar, len > (uni ? 4000 : 8000) ? -1 : Math.Max(1, len)));
                 }
             case "CONCAT_WS":
                 {

@@ -189,7 +189,7 @@ sealed partial class Translator
         return new Query { Sql = $"SELECT {json} AS \"JSON\"", Columns = new List<Col> { new("JSON_F52E2B61-18A1-11d1-B105-00805F49916B", new SqlType(SqlTypeKind.NVarChar, -1)) } };
     }
 
-    string OrderByLimit(OrderByClause? ob, OffsetClause? off, TopRowFilter? top, Scope sc, bool unionOrder = false)
+    public string OrderByLimit(OrderByClause? ob, OffsetClause? off, TopRowFilter? top, Scope sc, bool unionOrder = false)
     {
         var sb = new StringBuilder();
         if (ob != null) sb.Append(' ').Append(OrderBy(ob, sc, unionOrder));

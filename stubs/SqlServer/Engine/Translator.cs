@@ -357,7 +357,7 @@ sealed partial class Translator
     {
         var xs = ps.Select(p => Scalar(p, sc)).ToList();
         var t = xs[0].Type;
-        var rt = t.IsString() ? new SqlType(t!.IsUnicode() ? SqlTypeKind.NVarChar : SqlTypeKind.VarChar, keepLength ? t.Length : -1) : new SqlType(SqlTypeKind.VarChar, 8000);
+        var rt = t.IsString() ? new SqlType(t!.IsUnicode() ? SqlTypeKind.NVarChar : SqlTypeKind.VarChar, keepLength || t.Length < 0 ? t.Length : t.IsUnicode() ? 4000 : 8000) : new SqlType(SqlTypeKind.VarChar, 8000);
         return new Expr($"{fn}({string.Join(", ", xs.Select(x => x.Sql))})", rt);
     }
 
