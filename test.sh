@@ -13,6 +13,8 @@ if [ -f "$standin" ]; then
   export TALRINIX_SQL_SERVER="127.0.0.1,$port" TALRINIX_SQL_USER=sa TALRINIX_SQL_PASSWORD="Test-$port" TALRINIX_INTEGRATED_SECURITY=0
   # the talriNix.Tests fixture installs these with talriNix's installer; Moduli.Tests use them afterwards
   export TALRINIX_SETTINGS_DB=Settings TALRINIX_BUSINESS_DB=TEST2026
+  # the stand-in writes its CA before it listens; clients that check the certificate (006: Encrypt=Mandatory) trust it
+  export SSL_CERT_FILE="$data/ca.pem"
   dotnet "$standin" --data "$data" --port "$port" --user sa --password "$TALRINIX_SQL_PASSWORD" > "$data/standin.log" 2>&1 &
   pid=$!
   trap 'kill $pid 2>/dev/null || true; rm -rf "$data"' EXIT
