@@ -20,6 +20,9 @@ public sealed class MaterialDocumentRow
     public bool Knjizeno { get; set; }
     public bool Pdv { get; set; }
     public int? BrNalDok { get; set; }
+    public string TipNaziv => IsTransfer ? "Prenos materijala" : talriNix.Services.MaterialDocumentTypes.Name(TipDok);
+    public bool IsInvoice => TipDok == 101;
+    public bool IsTransfer => TipDok == 51 && Opis.StartsWith("Prenos materijala", StringComparison.OrdinalIgnoreCase);
 }
 
 /// <summary>Stavka materijalnog dokumenta (dbo.KarticaMaterijala).</summary>

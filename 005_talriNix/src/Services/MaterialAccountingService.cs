@@ -323,7 +323,7 @@ WHERE TIP='U' AND TIPKOM='K' AND SIFKOM=@k AND BRFAK=@bf", cn);
             if(string.IsNullOrWhiteSpace(k)||k=="0")throw new InvalidOperationException($"Skladište {tip}/{id} nema konto, a nije podešeno ni automatsko knjiženje (šifra {sifra}).");return k;
         }
 
-        static async Task<MaterialImportInfo?> LoadImportAsync(SqlConnection cn, SqlTransaction? tx, MaterialDocumentRow d)
+        internal static async Task<MaterialImportInfo?> LoadImportAsync(SqlConnection cn, SqlTransaction? tx, MaterialDocumentRow d)
         {
             await using var h = new SqlCommand("SELECT FakturnaVrijednost,Raspodjela FROM dbo.talriNix_MaterijalUvoz WHERE TIPMAG=@tm AND MAGID=@mi AND TIPDOK=@td AND BRDOK=@bd", cn, tx);
             h.Parameters.AddWithValue("@tm",d.TipMag);h.Parameters.AddWithValue("@mi",d.MagId);h.Parameters.AddWithValue("@td",d.TipDok);h.Parameters.AddWithValue("@bd",d.BrDok);

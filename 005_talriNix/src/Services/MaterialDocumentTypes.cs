@@ -11,4 +11,10 @@ public static class MaterialDocumentTypes
     };
 
     public static string Name(int tipDok) => All.FirstOrDefault(x => x.Id == tipDok).Name ?? $"Dokument {tipDok}";
+
+    /// <summary>Smjer stavki na kartici (MULT): ulazi +1, izlazi -1; ispravka vrijednosti (4) ne mijenja količinu.</summary>
+    public static int Mult(int tipDok) => tipDok == 4 ? 0 : tipDok >= 50 ? -1 : 1;
+
+    /// <summary>Izlaz po radnom nalogu i faktura nastaju u svojim tokovima i ne unose se ručno.</summary>
+    public static bool IsReadonly(int tipDok) => tipDok is 81 or 101;
 }

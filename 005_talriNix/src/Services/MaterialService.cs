@@ -9,7 +9,7 @@ namespace talriNix.Services
 {
  public sealed partial class MaterialService
  {
-  public async Task<int> CreateAsync(MaterialDocument d, Func<string,bool> confirmShortage=null)
+  public async Task<int> CreateDocumentAsync(MaterialDocumentDraft d, Func<string,bool> confirmShortage=null)
   {
    await ModuleAccess.DemandAsync("Materijalno", RightAction.Create, d.TipMag, d.MagId);
    InventoryIssuePolicy issuePolicy=new(confirmShortage);

@@ -6,7 +6,7 @@ using talriNix.Shared.Security;
 
 namespace talriNix.Services;
 public sealed partial class MaterialService{
- public async Task<DataTable>GetInventoryDiscrepanciesAsync(string tipMag,int magId,DateTime from,DateTime to){
+ public async Task<DataTable>GetInventoryDifferencesReportAsync(string tipMag,int magId,DateTime from,DateTime to){
   await ModuleAccess.DemandAsync("Materijalno",RightAction.Read,tipMag,magId);
   var t=new DataTable();t.Columns.Add("Datum",typeof(DateTime));t.Columns.Add("Dokument",typeof(int));t.Columns.Add("Šifra",typeof(int));t.Columns.Add("Materijal");t.Columns.Add("JMJ");t.Columns.Add("Knjigovodstveno",typeof(decimal));t.Columns.Add("Popisano",typeof(decimal));t.Columns.Add("Razlika",typeof(decimal));t.Columns.Add("Vrijednost razlike",typeof(decimal));
   await using var c=CreateConnection();await c.OpenAsync();

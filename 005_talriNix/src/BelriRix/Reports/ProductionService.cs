@@ -1,6 +1,5 @@
 using System.Data;
 using talriNix.Models;
-using talriNix.Shared.DocumentSeries;
 using talriNix.Shared.Inventory;
 using Microsoft.Data.SqlClient;
 

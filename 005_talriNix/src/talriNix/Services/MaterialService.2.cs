@@ -1,6 +1,5 @@
 using Microsoft.Data.SqlClient;
 using talriNix.Models;
-using talriNix.Utils;
 using talriNix.Views;
 using System;
 using System.Collections.Generic;
@@ -10,7 +9,7 @@ namespace talriNix.Services;
 
 public sealed partial class MaterialService
 {
-    public async Task<List<MaterialItemEditWindow.MaterialAsortimanChoice>> LoadMaterialAsortimaniAsync()
+    public async Task<List<MaterialItemEditWindow.MaterialAsortimanChoice>> GetMaterialAsortimaniAsync()
     {
         var items = new List<MaterialItemEditWindow.MaterialAsortimanChoice>();
         await using var con = CreateConnection();
@@ -53,9 +52,9 @@ public sealed partial class MaterialService
             var k = cmd.Parameters.Add("@k", System.Data.SqlDbType.Int);
             foreach(var line in lines)
             {
-                p.Value = line.Sifra; k.Value = line.Kolicina;
+                p.Value = line.MatId; k.Value = line.Popisano;
                 var invId=Convert.ToInt64(await cmd.ExecuteScalarAsync()??0);
-                await CreateEntryAsync("INV/INVENTUR",DateTime.Now,line.Sifra,"KOMAD",line.Kolicina,line.Napomena ?? "Inventurni manjak",$"invId={invId},sarzaKod={line.SarzaKod},ulaza={line.UlazID},pakovanjeId={line.PakovanjeID},unos={date:O}");
+                await CreateEntryAsync("INV/INVENTUR",DateTime.Now,line.MatId,"KOMAD",line.Popisano,line.Napomena ?? "Inventurni manjak",$"invId={invId},sarzaKod={line.SarzaKod},ulaza={line.UlazID},pakovanjeId={line.PakovanjeID},unos={date:O}");
             }
         }
         await trn.CommitAsync();

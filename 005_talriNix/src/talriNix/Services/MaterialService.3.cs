@@ -7,7 +7,7 @@ namespace talriNix.Services;
 
 public sealed partial class MaterialService
 {
-    public async Task<int> UpdateDocumentAsync(MaterialDocumentHeader key, MaterialDocumentDraft d, Func<string, decimal, decimal, bool>? confirmShortage = null)
+    public async Task<int> UpdateDocumentAsync(MaterialDocumentRow key, MaterialDocumentDraft d, Func<string, bool>? confirmShortage = null)
     {
         await ModuleAccess.DemandAsync("Materijalno", RightAction.Edit, key.TipMag, key.MagId);
         InventoryIssuePolicy issuePolicy = new(confirmShortage);

@@ -11,7 +11,7 @@ public sealed partial class MaterialService
     {
         await ModuleAccess.DemandAsync("Materijalno", RightAction.Edit, tipMag, magId);
         var all=lines.ToList();
-        await SaveInventorySnapshotAsync(tipMag,magId,all,date);
+        await CreateStockInventoryDocumentAsync(tipMag,magId,date,all);
         var inc=all.Where(x=>x.Razlika>0.0005m).Select(x=>new MaterialDocumentLine{TipMat="M",MatId=x.MatId,Naziv=x.Naziv,Jmj=x.Jmj,Kolicina=x.Razlika,Cijena=x.Cijena}).ToList();
         var dec=all.Where(x=>x.Razlika<-0.0005m).Select(x=>new MaterialDocumentLine{TipMat="M",MatId=x.MatId,Naziv=x.Naziv,Jmj=x.Jmj,Kolicina=Math.Abs(x.Razlika),Cijena=x.Cijena}).ToList();
         if(inc.Count>0)await CreateDocumentAsync(new MaterialDocumentDraft{TipMag=tipMag,MagId=magId,TipDok=3,Datum=date,TipKom="-",KomitId=0,Opis="Višak po popisu",PozivDatum=date,Lines=inc},null);

@@ -10,7 +10,7 @@ namespace talriNix.Services;
 
 public sealed partial class MaterialService
 {
-    public async Task<DataTable> GetKarticaAsync(string tipMag, int magId, int matId, DateTime from, DateTime to)
+    public async Task<DataTable> GetCardReportAsync(string tipMag, int magId, int matId, DateTime from, DateTime to)
     {
         await ModuleAccess.DemandAsync("Materijalno", RightAction.View, tipMag, magId);
         var tb = new DataTable();

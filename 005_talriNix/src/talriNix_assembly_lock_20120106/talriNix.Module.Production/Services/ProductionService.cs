@@ -1,4 +1,3 @@
-using talriNix.Forms;
 
 using talriNix.Models;
 
