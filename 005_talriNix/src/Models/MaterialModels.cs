@@ -60,3 +60,12 @@ public sealed class MaterialInventoryLine
     public decimal Razlika => Popisano - Knjigovodstveno;
     public decimal VrijednostRazlike => Math.Round(Razlika * Cijena, 2);
 }
+
+/// <summary>Stavka AI čitanja fakture dobavljača povezana sa materijalom iz šifrarnika.</summary>
+public sealed class AiMaterialLink : System.ComponentModel.INotifyPropertyChanged
+{
+    private MaterialItem? _material;
+    public talriNix.Shared.AI.AiStavka Ai { get; set; } = new();
+    public MaterialItem? Material { get => _material; set { _material = value; PropertyChanged?.Invoke(this, new(nameof(Material))); } }
+    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+}
