@@ -26,6 +26,10 @@ namespace talriNix.Models
 
     public sealed class GpTransferLine
     {
+        public GpTransferLine() { }
+        /// <summary>Stavka prenosa GP; veza je Robe artikal povezan sa GP (kad postoji).</summary>
+        public GpTransferLine(int rbr, int sifRob, string naziv, int? veza, decimal kolicina)
+        { Rbr = rbr; SifRob = veza ?? sifRob; Naziv = naziv; Kolicina = kolicina; }
         public int Rbr { get; set; }
         public int SifRob { get; set; }
         public string Naziv { get; set; } = "";

@@ -18,6 +18,12 @@ namespace talriNix.Models
         public decimal Osnovica => Math.Round(Kolicina * Cijena, 2);
         public decimal Pdv => Math.Round(Osnovica * PdvStopa / 100m, 2);
         public decimal Ukupno => Osnovica + Pdv;
+        private decimal? _mpc;
+        public decimal Rabat { get; set; }
+        public decimal Stopa { get => PdvStopa; set { PdvStopa = value; if (_mpc is decimal m) Mpc = m; } }
+        public decimal NabavnaCijena { get => Nc; set => Nc = value; }
+        /// <summary>Cijena sa PDV-om; neto Cijena se računa po stopi stavke.</summary>
+        public decimal Mpc { get => _mpc ?? Math.Round(Cijena * (100m + PdvStopa) / 100m, 2); set { _mpc = value; Cijena = Math.Round(value * 100m / (100m + PdvStopa), 4); } }
     }
 
     public sealed class GpInvoice

@@ -5,7 +5,7 @@ namespace talriNix.Services;
 
 public sealed partial class ProductionService {
     // ── Gotovi proizvodi — prodana količina, prihod, nabavna vrijednost i bruto razlika ──
-    public async Task<DataTable> LoadFinishedGoodsReceiptDiffAsync(DateTime from, DateTime to) {
+    public async Task<DataTable> ProductionProfitabilityAsync(DateTime from, DateTime to) {
         var dt = new DataTable();
         foreach (var c in new[] { "Šifra GP", "Gotov proizvod", "Prodana količina", "Prihod sa PDV", "Nabavna vrijednost", "Bruto razlika" }) dt.Columns.Add(c);
         await using var cn = CreateConnection();
@@ -16,7 +16,7 @@ public sealed partial class ProductionService {
         return dt;
     }
     // ── Gotovi proizvodi izdani iz skladišta ─────────────────────────────────
-    public async Task<DataTable> LoadFinishedGoodsTableAsync(DateTime from, DateTime to) {
+    public async Task<DataTable> ProductionSalesReportAsync(DateTime from, DateTime to) {
         var dt = new DataTable();
         foreach (var c in new[] { "Broj", "Datum", "Objekat", "Kupac", "Opis", "Iznos", "GK", "Fiskalni broj" }) dt.Columns.Add(c);
         await using var cn = CreateConnection();

@@ -7,7 +7,7 @@ using talriNix.Shared.Security;
 namespace talriNix.Services;
 public sealed partial class MaterialService{
  public async Task<DataTable>GetInventoryDifferencesReportAsync(string tipMag,int magId,DateTime from,DateTime to){
-  await ModuleAccess.DemandAsync("Materijalno",RightAction.Read,tipMag,magId);
+  await ModuleAccess.DemandAsync("Materijalno",RightAction.View,tipMag,magId);
   var t=new DataTable();t.Columns.Add("Datum",typeof(DateTime));t.Columns.Add("Dokument",typeof(int));t.Columns.Add("Šifra",typeof(int));t.Columns.Add("Materijal");t.Columns.Add("JMJ");t.Columns.Add("Knjigovodstveno",typeof(decimal));t.Columns.Add("Popisano",typeof(decimal));t.Columns.Add("Razlika",typeof(decimal));t.Columns.Add("Vrijednost razlike",typeof(decimal));
   await using var c=CreateConnection();await c.OpenAsync();
   await using(var cols=new SqlCommand("SELECT COUNT(*) FROM sys.tables WHERE name IN('MatPopisDok','MatPopisDokKartica')",c))if(Convert.ToInt32(await cols.ExecuteScalarAsync())<2)return t;

@@ -17,7 +17,7 @@ namespace talriNix.Services
             var policy = new InventoryIssuePolicy(confirmShortage);
             if (n.Status == "ZATVOREN" || n.Knjizeno) throw new InvalidOperationException("Nalog je već zatvoren/knjižen.");
             ProductionCostMath.Validate(n);
-            await EnsureSchemaAsync(); var jed = (await GetUnitsAsync(false)).FirstOrDefault(x => x.JedId == n.JedId); if (jed == null) throw new InvalidOperationException("Proizvodna jedinica nije pronađena.");
+            await EnsureSchemaAsync(); var jed = (await GetUnitsAsync(false)).FirstOrDefault(x => x.JedinicaId == n.JedinicaId); if (jed == null) throw new InvalidOperationException("Proizvodna jedinica nije pronađena.");
             await using var cn = CreateConnection(); await cn.OpenAsync(); await EnsureGpPriceSchemaAsync(cn);
             if (!await TableExistsAsync(cn, "DokumentMaterijal") || !await TableExistsAsync(cn, "KarticaMaterijala") || !await TableExistsAsync(cn, "MaterijalKolicina")) throw new InvalidOperationException("Stare MFC materijalne tabele nisu pronađene.");
             if (!await TableExistsAsync(cn, "RobaDokument") || !await TableExistsAsync(cn, "RobaKartica") || !await TableExistsAsync(cn, "RobaKolicina")) throw new InvalidOperationException("Stare MFC robne tabele nisu pronađene.");

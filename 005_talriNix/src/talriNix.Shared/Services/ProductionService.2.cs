@@ -7,7 +7,7 @@ namespace talriNix.Services
 {
     public sealed partial class ProductionService
     {
-        public async Task<GpInvoice> GetInvoiceAsync(string brDok, string tip, string sifObj)
+        public async Task<GpInvoice> GetGpInvoiceAsync(string tip, int sifObj, int brDok)
         {
             await using var cn = CreateConnection(); await cn.OpenAsync();
             var firma = await LoadCompanyAsync(cn, null);

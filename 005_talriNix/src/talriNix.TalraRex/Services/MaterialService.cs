@@ -12,7 +12,7 @@ public sealed partial class MaterialService
 {
     public async Task<talriNix.Views.MaterialItemEditWindow.MaterialAsortimanChoice> CreateMaterialAsortimanAsync(string naziv)
     {
-        await ModuleAccess.DemandAsync("Materijalno", RightAction.Write);
+        await ModuleAccess.DemandAsync("Materijalno", RightAction.Create);
         naziv = (naziv ?? "").Trim(); if (naziv.Length == 0) throw new InvalidOperationException("Naziv asortimana je obavezan."); if (naziv.Length > 50) naziv = naziv[..50];
         await using var cn = CreateConnection(); await cn.OpenAsync();
         await using var tx = (SqlTransaction)await cn.BeginTransactionAsync(System.Data.IsolationLevel.Serializable);
@@ -38,7 +38,7 @@ public sealed partial class MaterialService
 
     public async Task<MaterialItem> SaveMaterialMasterAsync(MaterialItem item, int sifTar, int asortiman, bool isNew)
     {
-        await ModuleAccess.DemandAsync("Materijalno", isNew ? RightAction.Write : RightAction.Modify);
+        await ModuleAccess.DemandAsync("Materijalno", isNew ? RightAction.Create : RightAction.Edit);
         string naziv=(item.Naziv??"").Trim(); if(naziv.Length==0) throw new InvalidOperationException("Naziv materijala je obavezan."); string jmj=string.IsNullOrWhiteSpace(item.Jmj)?"KOM":item.Jmj.Trim(); if(naziv.Length>50)naziv=naziv[..50]; if(jmj.Length>5)jmj=jmj[..5];
         await using var cn=CreateConnection(); await cn.OpenAsync();
         await InventoryItemLinks.EnsureSchemaAsync(cn);
@@ -59,7 +59,7 @@ public sealed partial class MaterialService
     /// <summary>Creates a Robe row for the material and links it to the material.</summary>
     public async Task<ProductionGpItem> CreateRobaForMaterialAsync(MaterialItem item,int asortiman=0)
     {
-        await ModuleAccess.DemandAsync("Materijalno", RightAction.Write);
+        await ModuleAccess.DemandAsync("Materijalno", RightAction.Create);
         await using var cn=CreateConnection(); await cn.OpenAsync(); await InventoryItemLinks.EnsureSchemaAsync(cn);
         await using var tx=(SqlTransaction)await cn.BeginTransactionAsync(System.Data.IsolationLevel.Serializable);
         try{
@@ -79,7 +79,7 @@ public sealed partial class MaterialService
             await tx.CommitAsync();item.SifRob=sif;return new ProductionGpItem{SifRob=sif,Naziv=naziv,Jmj=jmj,Asortiman=asortiman,Cijena=item.Cijena};
         }catch{await tx.RollbackAsync();throw;}
     }
-    static async Task<bool> TableExistsAsync(SqlConnection cn,string table,SqlTransaction? tx=null){using var c=new SqlCommand("SELECT CASE WHEN OBJECT_ID(@t,'U') IS NULL THEN 0 ELSE 1 END",cn,tx);c.Parameters.AddWithValue("@t","dbo."+table);return Convert.ToInt32(await c.ExecuteScalarAsync())>0;}
-    static async Task<bool> ColumnExistsAsync(SqlConnection cn,string table,string col,SqlTransaction? tx=null){using var c=new SqlCommand("SELECT COUNT(*) FROM sys.columns WHERE object_id=OBJECT_ID(@t) AND name=@c",cn,tx);c.Parameters.AddWithValue("@t","dbo."+table);c.Parameters.AddWithValue("@c",col);return Convert.ToInt32(await c.ExecuteScalarAsync())>0;}
+    internal static async Task<bool> TableExistsAsync(SqlConnection cn,string table,SqlTransaction? tx=null){using var c=new SqlCommand("SELECT CASE WHEN OBJECT_ID(@t,'U') IS NULL THEN 0 ELSE 1 END",cn,tx);c.Parameters.AddWithValue("@t","dbo."+table);return Convert.ToInt32(await c.ExecuteScalarAsync())>0;}
+    internal static async Task<bool> ColumnExistsAsync(SqlConnection cn,string table,string col,SqlTransaction? tx=null){using var c=new SqlCommand("SELECT COUNT(*) FROM sys.columns WHERE object_id=OBJECT_ID(@t) AND name=@c",cn,tx);c.Parameters.AddWithValue("@t","dbo."+table);c.Parameters.AddWithValue("@c",col);return Convert.ToInt32(await c.ExecuteScalarAsync())>0;}
     static async Task<int> NextDocAsync(SqlConnection cn,SqlTransaction tx,string tip,int mag,int td){using var c=new SqlCommand("SELECT ISNULL(MAX(BRDOK),0)+1 FROM DokumentMaterijal WITH(UPDLOCK,HOLDLOCK) WHERE TIPMAG=@t AND MAGID=@m AND TIPDOK=@d",cn,tx);c.Parameters.AddWithValue("@t",tip);c.Parameters.AddWithValue("@m",mag);c.Parameters.AddWithValue("@d",td);return Convert.ToInt32(await c.ExecuteScalarAsync());}
 }

@@ -20,7 +20,7 @@ public sealed partial class MaterialService
 
     public async Task<DataTable> GetStockReportAsync(string tipMag, int magId)
     {
-        await ModuleAccess.DemandAsync("Materijalno", RightAction.Report, tipMag, magId);
+        await ModuleAccess.DemandAsync("Materijalno", RightAction.View, tipMag, magId);
         var dt=new DataTable();dt.Columns.Add("Šifra",typeof(int));dt.Columns.Add("Naziv");dt.Columns.Add("JMJ");dt.Columns.Add("Stanje",typeof(decimal));dt.Columns.Add("Prosj. NC",typeof(decimal));dt.Columns.Add("Vrijednost",typeof(decimal));dt.Columns.Add("Minimum",typeof(decimal));dt.Columns.Add("Status");
         var items=await GetItemsAsync(tipMag,magId,"");
         foreach(var x in items){string status=x.Stanje<0?"NEGATIVNO":x.MinKolicina>0&&x.Stanje<x.MinKolicina?"ISPOD MIN.":"OK";dt.Rows.Add(x.Sifra,x.Naziv,x.Jmj,x.Stanje,x.Cijena,Math.Round(x.Stanje*x.Cijena,2),x.MinKolicina,status);}
@@ -29,7 +29,7 @@ public sealed partial class MaterialService
 
     public async Task<DataTable> GetStockOnDateReportAsync(string tipMag,int magId,DateTime date)
     {
-        await ModuleAccess.DemandAsync("Materijalno", RightAction.Report, tipMag, magId);
+        await ModuleAccess.DemandAsync("Materijalno", RightAction.View, tipMag, magId);
         var dt=new DataTable();dt.Columns.Add("Šifra",typeof(int));dt.Columns.Add("Materijal");dt.Columns.Add("JMJ");dt.Columns.Add("Količina",typeof(decimal));dt.Columns.Add("Cijena",typeof(decimal));dt.Columns.Add("Vrijednost",typeof(decimal));
         await using var cn=CreateConnection();await cn.OpenAsync();
         const string sql="SELECT M.SIFRA,ISNULL(M.NAZIV,''),ISNULL(M.JMJ,''),CAST(ISNULL(SUM(CASE WHEN D.DATUM<DATEADD(day,1,@dt) THEN K.KOLICINA*K.MULT ELSE 0 END),0) AS decimal(19,3)) Q,\r\nCAST(ISNULL((SELECT TOP 1 K2.CIJENA FROM KarticaMaterijala K2 JOIN DokumentMaterijal D2 ON D2.TIPMAG=K2.TIPMAG AND D2.MAGID=K2.MAGID AND D2.TIPDOK=K2.TIPDOK AND D2.BRDOK=K2.BRDOK WHERE K2.TIPMAG=@tm AND K2.MAGID=@mi AND K2.TIPMAT='M' AND K2.MATID=M.SIFRA AND D2.DATUM<DATEADD(day,1,@dt) ORDER BY D2.DATUM DESC,K2.BRDOK DESC,K2.RBR DESC),ISNULL(M.CIJENA,0)) AS decimal(19,4)) P\r\nFROM Materijal M LEFT JOIN KarticaMaterijala K ON K.TIPMAT='M' AND K.MATID=M.SIFRA AND K.TIPMAG=@tm AND K.MAGID=@mi LEFT JOIN DokumentMaterijal D ON D.TIPMAG=K.TIPMAG AND D.MAGID=K.MAGID AND D.TIPDOK=K.TIPDOK AND D.BRDOK=K.BRDOK WHERE M.TIP='M' GROUP BY M.SIFRA,M.NAZIV,M.JMJ,M.CIJENA ORDER BY M.NAZIV,M.SIFRA";
@@ -39,7 +39,7 @@ public sealed partial class MaterialService
 
     public async Task<DataTable> GetTurnoverReportAsync(string tipMag,int magId,DateTime from,DateTime to)
     {
-        await ModuleAccess.DemandAsync("Materijalno", RightAction.Report, tipMag, magId);
+        await ModuleAccess.DemandAsync("Materijalno", RightAction.View, tipMag, magId);
         var dt=new DataTable();dt.Columns.Add("Šifra",typeof(int));dt.Columns.Add("Materijal");dt.Columns.Add("JMJ");dt.Columns.Add("Početno",typeof(decimal));dt.Columns.Add("Ulaz",typeof(decimal));dt.Columns.Add("Izlaz",typeof(decimal));dt.Columns.Add("Završno",typeof(decimal));dt.Columns.Add("Prosj. NC",typeof(decimal));dt.Columns.Add("Vrijednost",typeof(decimal));
         await using var cn=CreateConnection();await cn.OpenAsync();
         const string sql="SELECT M.SIFRA,ISNULL(M.NAZIV,''),ISNULL(M.JMJ,''),\r\nSUM(CASE WHEN D.DATUM<@od THEN K.KOLICINA*K.MULT ELSE 0 END) POC,\r\nSUM(CASE WHEN D.DATUM>=@od AND D.DATUM<DATEADD(day,1,@do) AND K.KOLICINA*K.MULT>0 THEN K.KOLICINA*K.MULT ELSE 0 END) ULAZ,\r\nSUM(CASE WHEN D.DATUM>=@od AND D.DATUM<DATEADD(day,1,@do) AND K.KOLICINA*K.MULT<0 THEN -(K.KOLICINA*K.MULT) ELSE 0 END) IZLAZ,\r\nISNULL(MK.CIJENA,0) CIJENA\r\nFROM Materijal M LEFT JOIN KarticaMaterijala K ON K.TIPMAT='M' AND K.MATID=M.SIFRA AND K.TIPMAG=@tm AND K.MAGID=@mi LEFT JOIN DokumentMaterijal D ON D.TIPMAG=K.TIPMAG AND D.MAGID=K.MAGID AND D.TIPDOK=K.TIPDOK AND D.BRDOK=K.BRDOK LEFT JOIN MaterijalKolicina MK ON MK.TIPMAG=@tm AND MK.MAGID=@mi AND MK.TIPMAT='M' AND MK.MATID=M.SIFRA WHERE M.TIP='M' GROUP BY M.SIFRA,M.NAZIV,M.JMJ,MK.CIJENA ORDER BY M.NAZIV,M.SIFRA";
@@ -50,7 +50,7 @@ public sealed partial class MaterialService
 
     public async Task<DataTable> GetMovementReportAsync(string tipMag,int magId,DateTime from,DateTime to,string mode)
     {
-        await ModuleAccess.DemandAsync("Materijalno", RightAction.Report, tipMag, magId);
+        await ModuleAccess.DemandAsync("Materijalno", RightAction.View, tipMag, magId);
         var dt=new DataTable();dt.Columns.Add("Datum",typeof(DateTime));dt.Columns.Add("Dokument");dt.Columns.Add("Broj",typeof(int));dt.Columns.Add("Partner / odredište");dt.Columns.Add("Šifra",typeof(int));dt.Columns.Add("Materijal");dt.Columns.Add("JMJ");dt.Columns.Add("Količina",typeof(decimal));dt.Columns.Add("NC",typeof(decimal));dt.Columns.Add("Vrijednost",typeof(decimal));
         string where=mode switch{"IN"=>"K.KOLICINA*K.MULT>0","OUT"=>"K.KOLICINA*K.MULT<0","OPENING"=>"K.TIPDOK=0","SURPLUS"=>"K.TIPDOK=3","WRITE_OFF"=>"K.TIPDOK=53","CORRECTION"=>"K.TIPDOK=4","RN"=>"K.TIPDOK=81","TRANSFER"=>"K.TIPDOK=51 AND D.OPIS LIKE 'Prenos materijala%'",_=>"1=1"};
         await using var cn=CreateConnection();await cn.OpenAsync();
@@ -60,7 +60,7 @@ public sealed partial class MaterialService
     }
     public async Task<DataTable> GetInvoiceReportAsync(string tipMag,int magId,DateTime from,DateTime to)
     {
-        await ModuleAccess.DemandAsync("Materijalno", RightAction.Report, tipMag, magId);
+        await ModuleAccess.DemandAsync("Materijalno", RightAction.View, tipMag, magId);
         var dt=new DataTable();dt.Columns.Add("Datum",typeof(DateTime));dt.Columns.Add("Faktura",typeof(int));dt.Columns.Add("Kupac");dt.Columns.Add("Osnovica",typeof(decimal));dt.Columns.Add("PDV",typeof(decimal));dt.Columns.Add("Ukupno",typeof(decimal));dt.Columns.Add("Knjiženo");dt.Columns.Add("KIF");dt.Columns.Add("Fiskalni broj");
         await new MaterialAccountingService().EnsureSchemaAsync();
         await using var cn=CreateConnection();await cn.OpenAsync();

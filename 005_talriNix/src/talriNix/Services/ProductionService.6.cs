@@ -16,7 +16,7 @@ namespace talriNix.Services
         }
         public async Task<int> SaveUnitAsync(ProductionUnit u)
         {
-            await ModuleAccess.DemandAsync("Materijalno", RightAction.Insert);
+            await ModuleAccess.DemandAsync("Materijalno", RightAction.Create);
             if (string.IsNullOrWhiteSpace(u.Naziv)) throw new InvalidOperationException("Unesite naziv proizvodnje.");
             await EnsureSchemaAsync();
             await using var cn = CreateConnection();

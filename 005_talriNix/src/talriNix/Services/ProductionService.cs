@@ -261,7 +261,7 @@ WHERE k.F8=0 AND k.KpSifKom=@s ORDER BY k.Datum DESC,k.ID DESC
         var lines = req.Lines.Where(x => x.Odabrano && x.Kolicina > 0).ToList();
         if (lines.Count == 0) throw new InvalidOperationException("Odaberite barem jednu stavku i količinu.");
         if (req.Action == "FAKTURA")
-            return await CreateProductionInvoiceAsync(req, lines, confirmShortage);
+            return await SaveInvoiceAsync(req, lines, confirmShortage);
         return await TransferProductionStockAsync(req, lines, confirmShortage);
     }
 

@@ -26,7 +26,7 @@ public partial class ProductionRecipeEditWindow : Window
                                       List<ProductionMaterialItem> materials,
                                       List<ProductionGpItem> gp,
                                       List<ProductionCostType> costs,
-                                      ProductionRecipe? recipe)
+                                      ProductionRecipe? recipe = null)
     {
         InitializeComponent();
         _svc = svc;

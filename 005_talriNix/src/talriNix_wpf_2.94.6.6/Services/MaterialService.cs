@@ -50,7 +50,7 @@ WHERE TIPMAG=@tm AND MAGID=@mi AND TIPMAT=@t AND MATID=@m", cn, tx);
 
     public async Task<MaterialDocumentRow> CreateStornoDocumentAsync(MaterialDocumentRow original)
     {
-        await ModuleAccess.DemandAsync("Materijalno", RightAction.Insert, original.TipMag, original.MagId);
+        await ModuleAccess.DemandAsync("Materijalno", RightAction.Create, original.TipMag, original.MagId);
         await new MaterialAccountingService().EnsureSchemaAsync();
         if (!original.Knjizeno) throw new InvalidOperationException("Storno se radi samo za knjižen dokument.");
         if (MaterialDocumentTypes.IsReadonly(original.TipDok)||original.IsInvoice||original.IsTransfer) throw new InvalidOperationException("Ovaj tip dokumenta ima poseban storno tok.");

@@ -58,7 +58,7 @@ public sealed class GpSalesPriceDialog : Window
     {
         var unit=(await svc.GetUnitsAsync(false)).First(x=>x.JedinicaId==order.JedinicaId);
         foreach(var item in await svc.MissingOrderSalesPricesAsync(order))
-            if(!await EditAsync(owner,svc,item.ItemId,item.Name,item.Nc,unit.TipObjGp,unit.SifObjGp))return false;
+            if(!await EditAsync(owner,svc,item.Roba,item.Naziv,item.VecaAlternativa,unit.TipObjGp,unit.SifObjGp))return false;
         return true;
     }
 }

@@ -9,7 +9,7 @@ public sealed partial class ProductionService
     public async Task<ProductionFlowResult> SaveInvoiceAsync(
         ProductionFlowRequest req,
         List<ProductionFlowLine> lines,
-        Func<string, string, Task<bool>>? confirmShortage = null)
+        Func<string, bool>? confirmShortage = null)
     {
         var issuePolicy = new InventoryIssuePolicy(confirmShortage);
         if (req.PartnerId <= 0) throw new InvalidOperationException("Odaberite kupca.");
@@ -114,13 +114,13 @@ public sealed partial class ProductionService
             var partner = await LoadProdPartnerAsync(conn, tx, req.PartnerId);
             var gk = await NextGkAsync(conn, tx);
             var prefix = req.SourceKind == "MAT" ? "MATFA" : "GPFAK";
-            var opisNaloga = req.SourceKind == "MAT" ? $"Faktura materijala {invoiceNumber} - {partner.naziv}" : $"Faktura GP {invoiceNumber} - {partner.naziv}";
+            var opisNaloga = req.SourceKind == "MAT" ? $"Faktura materijala {invoiceNumber} - {partner.Naz}" : $"Faktura GP {invoiceNumber} - {partner.Naz}";
             step = "Kreiranje GK naloga";
             await using (var cmd = new SqlCommand("INSERT OpisNaloga(BRNAL,DATUM,OPIS,TIPNAL,ODDOK,DODOK,NAPOMENA,SYNC) VALUES(@b,@d,@o,@tn,@r,@r,@n,0)", conn, tx))
             { cmd.Parameters.AddWithValue("@b", gk); cmd.Parameters.AddWithValue("@d", date); cmd.Parameters.AddWithValue("@o", DbText(opisNaloga, 80)); cmd.Parameters.AddWithValue("@tn", DbText(prefix, 5)); cmd.Parameters.AddWithValue("@r", DbText($"{req.SourceType}{req.SourceId}/101-{invoiceNumber}", 20)); cmd.Parameters.AddWithValue("@n", DbText(req.Napomena, 500)); await cmd.ExecuteNonQueryAsync(); }
             step = "Knjiženje stavki u glavnu knjigu";
             int k = 0;
-            await InsertGkAnalyticAsync(conn, tx, gk, ++k, date, string.IsNullOrWhiteSpace(partner.konto) ? RequireAcc(acc, partner.inoKijent == 3 ? 43 : 15, partner.inoKijent == 3 ? "INO kupci" : "Kupci") : partner.konto, "K", req.PartnerId, ukupno, 0, $"101-{invoiceNumber}", partner.naziv);
+            await InsertGkAnalyticAsync(conn, tx, gk, ++k, date, string.IsNullOrWhiteSpace(partner.Konto) ? RequireAcc(acc, partner.Lok == 3 ? 43 : 15, partner.Lok == 3 ? "INO kupci" : "Kupci") : partner.Konto, "K", req.PartnerId, ukupno, 0, $"101-{invoiceNumber}", partner.Naz);
             var kontoPrihoda = req.SourceKind == "MAT" ? 23 : 10;
             var kontoIzlazPdv = req.SourceKind == "MAT" ? 24 : 12;
             await InsertGkAsync(conn, tx, gk, ++k, date, RequireAcc(acc, kontoPrihoda, req.SourceKind == "MAT" ? "Prihodi od prodaje materijala/proizvoda" : "Prihodi od prodaje"), 0, osnovica, $"101-{invoiceNumber}", "Prihod prodaja");
@@ -172,18 +172,18 @@ public sealed partial class ProductionService
                 SifObjGp = req.SourceId,
                 NazivSkladista = $"{req.SourceType}/{req.SourceId}",
                 KupacSifra = req.PartnerId,
-                KupacNaziv = partner.naziv,
-                KupacAdresa = partner.adresa,
-                KupacJib = partner.jib,
+                KupacNaziv = partner.Naz,
+                KupacAdresa = partner.Naz5,
+                KupacJib = partner.Pdv,
                 VrstaIzvora = req.SourceKind,
                 NacinPlacanja = req.NacinPlacanja,
                 RokPlacanja = req.RokPlacanja,
                 Napomena = req.Napomena,
                 BrNalGk = gk,
-                FirmaNaziv = firma.naziv,
-                FirmaAdresa = firma.adresa,
-                FirmaMjesto = firma.mjesto,
-                FirmaIdBroj = firma.jib,
+                FirmaNaziv = firma.Naz,
+                FirmaAdresa = firma.Adr,
+                FirmaMjesto = firma.Mjesto,
+                FirmaIdBroj = firma.Kupac,
                 Stavke = lines.Select(x => new GpInvoiceLine
                 {
                     SifRob = x.Id,

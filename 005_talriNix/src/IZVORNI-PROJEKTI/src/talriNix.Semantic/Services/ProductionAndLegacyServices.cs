@@ -17,6 +17,8 @@ public static class GpPriceMath
  public static decimal Suggested(decimal nc,decimal markup)=>Math.Round(nc*(1m+markup/100m),4);
  public static decimal Ruc(decimal nc,decimal net)=>net-nc;
  public static decimal? PreferredPrice(decimal? destination,decimal? basic)=>destination is > 0 ? destination : basic is > 0 ? basic : null;
+ /// <summary>Nabavna cijena zalihe nakon prijema dodane količine po neto vrijednosti nove cijene (prosjek).</summary>
+ public static decimal RecalculatedCost(decimal qty,decimal nc,decimal newPrice,decimal added,decimal vat)=>qty+added<=0?nc:Math.Round((qty*nc+added*Net(newPrice,vat))/(qty+added),4);
 }
 public static class ProductionTransferRules
 {

@@ -43,7 +43,7 @@ public async Task<DataTable> GetManufacturingPostingLogAsync(
     return dt;
 }
 
-public async Task<DataTable> GetProductionIntegrityCheckAsync()
+public async Task<DataTable> ProductionControlAsync()
 {
     var dt=new DataTable();
     foreach(var c in new[]{"Status","Kontrola","Detalj"}) dt.Columns.Add(c);

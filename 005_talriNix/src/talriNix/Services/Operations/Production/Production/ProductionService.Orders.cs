@@ -89,16 +89,16 @@ public sealed partial class ProductionService
             {
                 decimal qty = System.Math.Round(m.KolicinaStvarna, 2); if (qty == 0) continue;
                 var unit = m.Cijena;
-                var extra = unit * (qty - m.KolicinaProizvod);
-                var total = System.Math.Round(m.KolicinaProizvod * unit, 2);
+                var extra = unit * (qty - m.KolicinaPlanska);
+                var total = System.Math.Round(m.KolicinaPlanska * unit, 2);
                 using (var cnt = new SqlCommand("SELECT COUNT(*) FROM KarticaMaterijala WHERE TipMag=@tm AND MagID=@mag AND MatID=@m AND KONTO=@k AND Analitika=@a", cn, tx))
                 {
                     cnt.Parameters.AddWithValue("@tm", tipM); cnt.Parameters.AddWithValue("@mag", magM ?? 0); cnt.Parameters.AddWithValue("@m", m.MatId); cnt.Parameters.AddWithValue("@k", km); cnt.Parameters.AddWithValue("@a", analitika);
                     if (Convert.ToInt32(await cnt.ExecuteScalarAsync()) == 0)
                         throw new System.InvalidOperationException("Nije moguće zatvoriti naloga jer isti materijal nije moguće poravnati sa istim magacinom, kontom i analitikom utroška.");
                 }
-                await SkladistaService.InventoryOutAsync(cn, tx, tipM, magM ?? 0, m.MatId, -m.KolicinaProizvod, $"PR{n.NalogId}", dat);
-                if (extra != 0) await SkladistaService.InventoryOutAsync(cn, tx, tipM, magM ?? 0, m.MatId, -(qty - m.KolicinaProizvod), $"PRX{n.NalogId}", dat);
+                await SkladistaService.InventoryOutAsync(cn, tx, tipM, magM ?? 0, m.MatId, -m.KolicinaPlanska, $"PR{n.NalogId}", dat);
+                if (extra != 0) await SkladistaService.InventoryOutAsync(cn, tx, tipM, magM ?? 0, m.MatId, -(qty - m.KolicinaPlanska), $"PRX{n.NalogId}", dat);
                 td += total; rbr++;
             }
             posted = true; tx.Commit();
