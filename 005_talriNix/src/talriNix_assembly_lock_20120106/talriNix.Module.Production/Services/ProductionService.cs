@@ -227,7 +227,7 @@ CAST({stanje} AS decimal(19,4)) STANJE,CAST({cijena} AS decimal(19,4)) CIJENA FR
 
  public async Task<ProductionGpItem> CreateGpItemAsync(string naziv,string jmj,string barkod,int asortiman,decimal cijena)
         {
-            await ModuleAccess.DemandAsync("Materijalno", RightAction.Change);
+            await ModuleAccess.DemandAsync("Materijalno", RightAction.Edit);
             if (cijena < 0) throw new InvalidOperationException("Prodajna cijena ne može biti negativna.");
             naziv=(naziv??"").Trim(); if(naziv.Length==0) throw new InvalidOperationException("Naziv GP je obavezan.");
             jmj=string.IsNullOrWhiteSpace(jmj)?"KOM":jmj.Trim(); barkod=(barkod??"").Trim();
