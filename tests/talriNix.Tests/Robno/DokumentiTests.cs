@@ -1,0 +1,115 @@
+using FinansWpf.Data;
+using FinansWpf.Models;
+using FinansWpf.Services;
+using talriNix.Tests.Common;
+using Xunit;
+
+namespace talriNix.Tests.Robno;
+
+/// <summary>The document window's jobs (MainWindow Snimi → FinansRepository.SnimiDokumentAsync, Knjiži/Rasknjiži →
+/// RobnoKnjizenjeService), on the company database made by talriNix's installer.</summary>
+[Collection(DatabaseCollection.Name)]
+public class DokumentiTests
+{
+    readonly DatabaseFixture _db;
+    public DokumentiTests(DatabaseFixture db) => _db = db;
+
+    [Fact]
+    public async Task Incoming_calculation_is_saved_posted_to_stock_and_finance_and_unposted()
+    {
+        var data = new RobnoData(await RobnoSession.OpenAsync(_db));
+        var vp = await data.KomitentAsync("V");
+        var dobavljac = await data.KomitentAsync("D");
+        var roba = await data.RobaAsync();
+        data.KufTipoviRN();
+        var d = new RobniDokument { TipObj = "V", SifObj = vp.Sifra, TipDok = 1, TipKom = "D", KomitId = dobavljac.Sifra, BrFak = "F-1", Pdv = true };
+        d.Stavke.Add(RobnaStavka(roba, 10, 5, 8));
+
+        await data.Repo.SnimiDokumentAsync(d, 1, true);
+        Assert.True(d.BrDok > 0);
+        var svc = new RobnoKnjizenjeService(data.Cs, data.Repo);
+        var rez = await svc.KnjiziAsync(d);
+
+        Assert.True(rez.RobnoKnjizeno && rez.Finansije.Uspjesno, rez.Poruka);
+        var oznaka = $"V{vp.Sifra}/1-{d.BrDok}";
+        Assert.Equal(10, data.Stanje("V", vp.Sifra, roba.SifRob));
+        Assert.Equal(1, Convert.ToInt32(data.Scalar("SELECT COUNT(*) FROM RobaKartica WHERE TIPOBJ='V' AND SIFOBJ=@o AND TIPDOK=1 AND BRDOK=@b", ("@o", vp.Sifra), ("@b", d.BrDok))));
+        Assert.Equal(0m, Convert.ToDecimal(data.Scalar("SELECT SUM(duguje-potrazuje) FROM GlavnaKnjiga WHERE brojdok=@d", ("@d", oznaka))));
+        Assert.Equal(50m, Convert.ToDecimal(data.Scalar("SELECT SUM(OSNOVICA) FROM KufKifKartica WHERE TIP='U' AND talriNix_RobniDokument=@d", ("@d", oznaka))));
+
+        await svc.RasknjiziAsync(d);
+        Assert.Equal(0, data.Stanje("V", vp.Sifra, roba.SifRob));
+        Assert.Equal(0, Convert.ToInt32(data.Scalar("SELECT COUNT(*) FROM GlavnaKnjiga WHERE brojdok=@d", ("@d", oznaka))));
+        Assert.Equal(0, Convert.ToInt32(data.Scalar("SELECT COUNT(*) FROM KufKifKartica WHERE talriNix_RobniDokument=@d", ("@d", oznaka))));
+        var ponovo = new RobniDokument { TipObj = "V", SifObj = vp.Sifra, TipDok = 1, BrDok = d.BrDok };
+        Assert.True(await data.Repo.UcitajDokumentAsync(ponovo));
+        Assert.False(ponovo.Knjizeno);
+    }
+
+    [Fact]
+    public async Task Proforma_becomes_an_invoice_that_posts_stock_out_and_the_KIF()
+    {
+        var data = new RobnoData(await RobnoSession.OpenAsync(_db));
+        var vp = await data.KomitentAsync("V");
+        var kupac = await data.KomitentAsync("K");
+        var roba = await data.RobaAsync();
+        await data.PrimiAsync(vp, roba, 10, 5, 11.7);
+        var predracun = new RobniDokument { TipObj = "V", SifObj = vp.Sifra, TipDok = 102, TipKom = "K", KomitId = kupac.Sifra, UplataId = 3 };
+        predracun.Stavke.Add(RobnaStavka(roba, 2, 5, 11.7));
+        await data.Repo.SnimiDokumentAsync(predracun, -1, true);
+
+        var racun = await data.Repo.PretvoriPredracunURacunAsync(predracun);   // MainWindow "Pretvori u račun"
+        Assert.True(await data.Repo.UcitajDokumentAsync(racun));
+        Assert.Equal(2, racun.Stavke.Single().Kolicina);
+        var rez = await new RobnoKnjizenjeService(data.Cs, data.Repo).KnjiziAsync(racun);
+
+        Assert.True(rez.RobnoKnjizeno && rez.Finansije.Uspjesno, rez.Poruka);
+        Assert.Equal(8, data.Stanje("V", vp.Sifra, roba.SifRob));
+        Assert.Equal(23.4m, Convert.ToDecimal(data.Scalar("SELECT SUM(IZNOSSAPDV) FROM KufKifKartica WHERE TIP='I' AND talriNix_RobniDokument=@d", ("@d", $"V{vp.Sifra}/101-{racun.BrDok}"))));
+        Assert.Equal(racun.BrDok, (await data.Repo.PretvoriPredracunURacunAsync(predracun)).BrDok);
+    }
+
+    [Fact]
+    public async Task Retail_bill_takes_goods_out_of_the_shop()
+    {
+        var data = new RobnoData(await RobnoSession.OpenAsync(_db));
+        var mp = await data.KomitentAsync("M");
+        var roba = await data.RobaAsync();
+        await data.PrimiAsync(mp, roba, 5, 4, 9.36);
+        var racun = new RobniDokument { TipObj = "M", SifObj = mp.Sifra, TipDok = 101, TipKom = "K", KomitId = 0, UplataId = 1 };
+        racun.Stavke.Add(RobnaStavka(roba, 1, 4, 9.36));
+
+        var rez = await data.SnimiIKnjiziAsync(racun);
+
+        Assert.True(rez.RobnoKnjizeno, rez.Poruka);
+        Assert.Equal(4, data.Stanje("M", mp.Sifra, roba.SifRob));
+        Assert.True(rez.FiskalizacijaPokusana);
+    }
+
+    [Fact]
+    public async Task Transfer_between_shops_posts_its_automatic_receipt_and_unposts_with_it()
+    {
+        var data = new RobnoData(await RobnoSession.OpenAsync(_db));
+        var izvor = await data.KomitentAsync("V");
+        var odrediste = await data.KomitentAsync("V");
+        var roba = await data.RobaAsync();
+        await data.PrimiAsync(izvor, roba, 10, 5, 8);
+        var prenos = new RobniDokument { TipObj = "V", SifObj = izvor.Sifra, TipDok = 54, TipKom = "V", KomitId = odrediste.Sifra };
+        prenos.Stavke.Add(RobnaStavka(roba, 4, 5, 8));
+
+        var rez = await data.SnimiIKnjiziAsync(prenos);
+
+        Assert.True(rez.RobnoKnjizeno && rez.AutomatskiPrijemBrDok > 0, rez.Poruka);
+        Assert.Equal(6, data.Stanje("V", izvor.Sifra, roba.SifRob));
+        Assert.Equal(4, data.Stanje("V", odrediste.Sifra, roba.SifRob));
+        var prijem = await data.Repo.DajPovezaniPrijemPrenosaAsync(prenos);
+        Assert.Equal((6, rez.AutomatskiPrijemBrDok), (prijem!.TipDok, prijem.BrDok));
+
+        await new RobnoKnjizenjeService(data.Cs, data.Repo).RasknjiziAsync(prenos);
+        Assert.Equal(10, data.Stanje("V", izvor.Sifra, roba.SifRob));
+        Assert.Equal(0, data.Stanje("V", odrediste.Sifra, roba.SifRob));
+        Assert.Null(await data.Repo.DajPovezaniPrijemPrenosaAsync(prenos));
+    }
+
+    static RobnaStavka RobnaStavka(Roba r, double kolicina, double fc, double cijena) => RobnoData.Stavka(r, kolicina, fc, cijena);
+}
