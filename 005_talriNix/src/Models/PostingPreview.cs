@@ -8,6 +8,8 @@ public sealed class PostingPreview
     public string JournalDescription { get; set; } = "";
     public string VatBook { get; set; } = "";
     public List<PostingEntry> Entries { get; set; } = new();
+    public decimal TotalDebit => Entries.Sum(x => x.Duguje);
+    public decimal TotalCredit => Entries.Sum(x => x.Potrazuje);
 }
 
 /// <summary>Stavka GK naloga (dbo.GlavnaKnjiga).</summary>

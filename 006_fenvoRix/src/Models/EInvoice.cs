@@ -26,6 +26,7 @@ namespace FinansWpf.Models
         public decimal NetAmount { get; set; }
         public decimal VatRate { get; set; }
         public decimal VatAmount => Math.Round(NetAmount*VatRate/100m,2);
+        public decimal GrossAmount => NetAmount+VatAmount;
     }
 
     public sealed class EInvoiceDocument

@@ -7,6 +7,7 @@ using System.Xml.Linq;
 using Microsoft.Data.SqlClient;
 using talriNix.Data;
 using talriNix.Models;
+using FinansWpf.Models;
 
 namespace talriNix.Services;
 

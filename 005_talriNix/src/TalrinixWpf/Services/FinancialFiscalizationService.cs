@@ -13,6 +13,10 @@ public sealed class FinancialFiscalizationService
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(25) };
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     private readonly FinancialDocumentService _documents = new(null, null);
+    private readonly FiscalRegistrySettings? _settings;
+
+    /// <summary>Bez postavki čita Fiskalne postavke iz Registryja (HKCU\Software\Ixlevik\Finans\Stampa).</summary>
+    public FinancialFiscalizationService(FiscalRegistrySettings? settings = null) => _settings = settings;
 
     public static bool IsFiscalDocument(int typeId) => typeId is 3 or 71 or 72 or 104;
     public static bool IsStorno(int typeId) => typeId is 3 or 72;
@@ -32,7 +36,7 @@ public sealed class FinancialFiscalizationService
         paymentName = updateFinancialDocument
             ? await _documents.ResolveFiscalPaymentAsync(h.PaymentId)
             : FiscalPaymentMapping.ResolveName(paymentName).ToString();
-        var cfg = FiscalRegistrySettings.Load();
+        var cfg = _settings ?? FiscalRegistrySettings.Load();
         if (cfg.System == "NEMA" || string.IsNullOrWhiteSpace(cfg.System)) throw new InvalidOperationException("Fiskalni sistem nije podešen. Otvorite Fiskalne postavke. Registry: HKCU\\Software\\Ixlevik\\Finans\\Stampa");
         if (updateFinancialDocument) await _documents.BeginFiscalAttemptAsync(h);
         var commandSent = false;

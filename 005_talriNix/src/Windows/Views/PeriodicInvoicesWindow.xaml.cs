@@ -93,7 +93,7 @@ namespace talriNix.Views
                 var result = await _service.GenerateAsync(selected, year, month);
                 Mouse.OverrideCursor = null;
                 await ReloadAsync();
-                MessageBox.Show($"Uspješno generisano: {result.CreatedCount}\n\n" + string.Join("\n", result.Messages), "Rezultat generisanja", MessageBoxButton.OK, result.Messages.Any(x => x.Contains("GREŠKA")) ? MessageBoxImage.Warning : MessageBoxImage.Information);
+                MessageBox.Show($"Uspješno generisano: {result.Count}\n\n" + string.Join("\n", result.Messages), "Rezultat generisanja", MessageBoxButton.OK, result.Messages.Any(x => x.Contains("GREŠKA")) ? MessageBoxImage.Warning : MessageBoxImage.Information);
             }
             catch (Exception ex) { Mouse.OverrideCursor = null; MessageBox.Show(ex.Message, "Generisanje", MessageBoxButton.OK, MessageBoxImage.Error); }
         }

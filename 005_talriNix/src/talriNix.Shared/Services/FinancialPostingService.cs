@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
 using talriNix.Data;
-using talriNix.Docs;
 using talriNix.Models;
 using talriNix.Shared.Security;
 using talriNix.Shared.Fiscal;
@@ -470,7 +469,7 @@ WHERE TIP=@tip AND TIPOBJ=@o AND SIFOBJ=@s AND DIO=@dio
                 if (h.TypeId == 102)
                 {
                     var rows = q.Select(x => CreditNoteRules.Amounts(x, h.Pdv)).ToList();
-                    gross = rows.Sum(x => x.Gross); pdv = rows.Sum(x => x.Vat); bez = rows.Sum(x => x.Base);
+                    gross = rows.Sum(x => x.Gross); pdv = rows.Sum(x => x.Vat); bez = rows.Sum(x => x.Revenue);
                 }
                 decimal pct=Math.Clamp((decimal)q.Key,0,100), zaO=tip=="U"?Math.Round(pdv*pct/100m,2):0, zaN=tip=="U"?Math.Round(pdv-zaO,2):0;
                 string an=VatDocumentNumber(h), proc=tip=="U"?"InsertKufRow":"InsertKifRow";

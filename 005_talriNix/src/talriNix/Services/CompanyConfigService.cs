@@ -1,7 +1,5 @@
 using System.Windows;
 using Imaging = System.Windows.Media.Imaging;
-using talriNix.Architecture;
-using talriNix.Components;
 using talriNix.Models;
 
 using Microsoft.Data.SqlClient;

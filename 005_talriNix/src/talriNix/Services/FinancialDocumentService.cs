@@ -411,10 +411,10 @@ WHERE TIPBLAG=@o AND BLAGID=@id AND TIPDOK=@t AND BRDOK=@n
     public async Task SaveAsync(FinancialDocumentHeader h, IReadOnlyList<FinancialDocumentLine> lines, int multiplier, bool newOnly = false,
         talriNix.Shared.Fiscal.FiscalCorrection? correction = null, string? role = null)
     {
-        await ModuleAccess.FinancialAsync(h.ObjectType, h.ObjectId, RightAction.Add);
+        await ModuleAccess.FinancialAsync(h.ObjectType, h.ObjectId, RightAction.Create);
         FinancialPartnerService.ValidateSelection(h);
-        CreditNoteRules.Validate(h, lines, requireOriginal: false);
-        CompensationRules.Validate(h, lines, requireOriginal: false);
+        CreditNoteRules.Validate(h, lines, posting: false);
+        CompensationRules.Validate(h, lines, posting: false);
         if (h.TypeId == 102) multiplier = -1;
         if (lines.Count == 0) throw new InvalidOperationException("Dokument mora imati barem jednu stavku.");
         await using var cn = OpenCompanyConnection();

@@ -20,7 +20,7 @@ public static class FinancialPartnerService
         string V(string column) => row[column] is DBNull ? "" : Convert.ToString(row[column])?.Trim() ?? "";
         var number = V("POSTA"); var city = V("NAZ5"); var postal = Regex.Match(city, @"^([0-9]{5})\s+(.+)$");
         if (postal.Success && (number.Length == 0 || number == postal.Groups[1].Value)) { number = postal.Groups[1].Value; city = postal.Groups[2].Value.Trim(); }
-        return new Models.FinancialPartnerDetails { Type = V("TIP"), Id = Convert.ToInt32(row["SIFRA"]), Name = V("NAZ1"), Name2 = V("NAZ2"), Address = V("NAZ4"), PostalCode = number, City = city, Jib = V(""), VatNumber = V("NAZ3") };
+        return new Models.FinancialPartnerDetails { Type = V("TIP"), Id = Convert.ToInt32(row["SIFRA"]), Name = V("NAZ1"), Name2 = V("NAZ2"), Address = V("NAZ4"), PostalCode = number, City = city, Jib = V("PDVBROJ"), VatNumber = V("NAZ3") };
     }
 
     static Microsoft.Data.SqlClient.SqlConnection Connection()

@@ -14,7 +14,7 @@ public static class PrintService
         var doc = ErpDocumentA4Service.Build(title, h, lines, partner, objectName, payment);
         Print(owner, doc, $"{title} {h.Number}");
     }
-    public static void PrintTable(Window owner, string title, DataTable data, IEnumerable<string>? extraLines = null)
+    public static void PrintTable(Window owner, string title, DataTable data, params string[] extraLines)
     {
         var doc=BaseDocument(title); doc.Blocks.Add(P($"Firma: {AppSession.Firma?.Opis}    Godina: {AppSession.Firma?.BazaGodina}    Baza: {AppSession.Firma?.Baza}",10));
         if(extraLines!=null)foreach(var l in extraLines.Where(x=>!string.IsNullOrWhiteSpace(x)))doc.Blocks.Add(P(l,10));

@@ -12,6 +12,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using talriNix.Data;
 using talriNix.Models;
+using FinansWpf.Models;
 using talriNix.Services;
 using talriNix.Shared.Numbers;
 
@@ -54,7 +55,7 @@ public partial class FinancialDocumentWindow : Window, INotifyPropertyChanged
             var connection = InvoiceDeliveryService.CurrentConnection();
             var queued = await InvoiceDeliveryService.QueueAsync(
                 connection, _type.ObjectType, CurrentObjectId, _type.TypeId,
-                documentNumber, force: false);
+                documentNumber, automatic: false, resend: false);
             if (queued.State is "SENT" or "UNKNOWN" or "SENDING" &&
                 MessageBox.Show(this,
                     $"Slanje ovog računa već je evidentirano ({queued.State}). Ako je ishod neizvjestan, prvo provjerite SMTP server. Ponovo poslati PDF?",
@@ -64,7 +65,7 @@ public partial class FinancialDocumentWindow : Window, INotifyPropertyChanged
             if (queued.State is "SENT" or "UNKNOWN" or "SENDING")
                 queued = await InvoiceDeliveryService.QueueAsync(
                     connection, _type.ObjectType, CurrentObjectId, _type.TypeId,
-                    documentNumber, force: true);
+                    documentNumber, automatic: false, resend: true);
             var processed = await Shared.Invoices.InvoiceMail.SendRequestedAsync(
                 InvoiceDeliveryService.Factory(connection), queued);
             MessageBox.Show(this, processed.Message, "E-mail račun", MessageBoxButton.OK,
@@ -1632,7 +1633,7 @@ public partial class FinancialDocumentWindow : Window, INotifyPropertyChanged
             btnFiscalize.IsEnabled = false;
             txtFiscalStatus.Text = "SLANJE...";
             string bf = await _fiscalizationService.FiscalizeAsync(
-                header, linesSnapshot, paymentName, createIfMissing: true);
+                header, linesSnapshot, paymentName, updateFinancialDocument: true);
             await LoadDocumentAsync(number);
             await LoadDocumentsAsync();
             if (FinancialFiscalizationService.IsStorno(_type.TypeId))

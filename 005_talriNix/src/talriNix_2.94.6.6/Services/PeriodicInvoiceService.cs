@@ -68,7 +68,7 @@ ORDER BY m.AKTIVNA DESC,k.NAZ1,m.OPIS,m.ID", cn);
 
     public async Task<int> SaveTemplateAsync(PeriodicInvoiceTemplate t)
     {
-        await ModuleAccess.DemandAsync("Ostalo1", RightAction.Write);
+        await ModuleAccess.DemandAsync("Ostalo1", RightAction.Create);
         await CheckSchemaAsync();
         if (t.PartnerId <= 0) throw new InvalidOperationException("Odaberite komitenta.");
         if (string.IsNullOrWhiteSpace(t.Description)) throw new InvalidOperationException("Unesite opis/uslugu.");
@@ -89,7 +89,7 @@ ORDER BY m.AKTIVNA DESC,k.NAZ1,m.OPIS,m.ID", cn);
 
     public async Task DeleteTemplateAsync(int id)
     {
-        await ModuleAccess.DemandAsync("Ostalo1", RightAction.Write);
+        await ModuleAccess.DemandAsync("Ostalo1", RightAction.Create);
         await CheckSchemaAsync();
         await using var cn = OpenCompanyConnection();
         await cn.OpenAsync();

@@ -2,7 +2,6 @@ using System.Data.Common;
 using Microsoft.Data.SqlClient;
 using talriNix.Data;
 using talriNix.Models;
-using talriNix.Helpers;
 using talriNix.Shared.Invoices;
 using System.Windows.Documents;
 namespace talriNix.Services;

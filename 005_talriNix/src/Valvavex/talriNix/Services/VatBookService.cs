@@ -45,7 +45,7 @@ ORDER BY d.TIPOBJ,d.SIFOBJ",cn);
   using var cmd=new SqlCommand("SELECT SIFRA,NAZ1 FROM Komitenti WHERE TIP=@t ORDER BY NAZ1,SIFRA",cn);cmd.Parameters.AddWithValue("@t",tipKom);
   using var rd=await cmd.ExecuteReaderAsync();while(await rd.ReadAsync())r.Add(new LookupItem{Id=I(rd,"SIFRA"),Name=S(rd,"NAZ1")});return r;
  }
- public async Task<List<VatBookRow>> LoadAsync(string tip,string tipObj,int sifObj,int? dio,DateTime? od,DateTime? doDatuma)
+ public async Task<List<VatBookRow>> LoadAsync(string tip,string tipObj,int sifObj,int? dio,DateTime? od=null,DateTime? doDatuma=null)
  {
   if(dio.HasValue){var y=AppSession.Firma?.BazaGodina??DateTime.Today.Year;od=new DateTime(y,dio.Value,1);doDatuma=od.Value.AddMonths(1).AddDays(-1);}
   if(tip=="I") return await LoadLegacyKifAsync(tipObj,sifObj,null,od,doDatuma);
@@ -133,7 +133,7 @@ WHERE V.TIPDOK=101 AND F.KUFKIF_KNJIZENO=1 AND F.KUFKIF_TIP='KIF'",cn);
 
 	public async Task SaveManualAsync(VatBookRow row,bool isNew)
 	{
-	await ModuleAccess.DemandAsync("KifKuf",isNew?Shared.Security.RightAction.Insert:Shared.Security.RightAction.Update);
+	await ModuleAccess.DemandAsync("KifKuf",isNew?Shared.Security.RightAction.Create:Shared.Security.RightAction.Edit);
 	if(row.SifKom<=0)throw new InvalidOperationException("Odaberite komitenta.");
 	 if(string.IsNullOrWhiteSpace(row.BrFak))throw new InvalidOperationException("Broj fakture je obavezan.");
 	using var cn=Open();await cn.OpenAsync();
@@ -164,7 +164,7 @@ WHERE V.TIPDOK=101 AND F.KUFKIF_KNJIZENO=1 AND F.KUFKIF_TIP='KIF'",cn);
 
  public async Task DeleteManualAsync(VatBookRow row)
  {
-  await ModuleAccess.DemandAsync("KifKuf",Shared.Security.RightAction.Update);
+  await ModuleAccess.DemandAsync("KifKuf",Shared.Security.RightAction.Edit);
   using var cn=Open();await cn.OpenAsync();
   using var c=new SqlCommand("DELETE KufKifKartica WHERE TIP=@t AND TIPOBJ=@o AND SIFOBJ=@s AND DIO=@d AND RBR=@r",cn);
   AddKey(c,row);await c.ExecuteNonQueryAsync();
