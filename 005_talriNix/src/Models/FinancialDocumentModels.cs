@@ -34,8 +34,8 @@ public sealed class FinancialDocumentType
 
     public static List<FinancialDocumentType> CashDeskDocuments { get; } =
     [
-        new() { TypeId = 1, ObjectType = "B", Name = "Naplata blagajne", ShowPayment = true },
-        new() { TypeId = 51, ObjectType = "B", Name = "Isplata blagajne", Multiplier = -1, ShowPayment = true }
+        new() { TypeId = 1, ObjectType = "B", Name = "Naplata blagajne", ShowPayment = true, ShowAccountingFields = true },
+        new() { TypeId = 51, ObjectType = "B", Name = "Isplata blagajne", Multiplier = -1, ShowPayment = true, ShowAccountingFields = true }
     ];
 
     public override string ToString() => Name;
@@ -51,8 +51,10 @@ public sealed class FinancialDocumentHeader
     public string PartnerType { get; set; } = "K";
     public int PartnerId { get; set; }
     public DateTime Date { get; set; } = DateTime.Today;
-    public DateTime DocumentDate { get; set; }
-    public DateTime ReceiptDate { get; set; }
+    private DateTime? _documentDate, _receiptDate;
+    /// <summary>DATDOK i DATPRIJEMA: bez unosa su datum dokumenta (kao ISNULL(DATDOK,DATUM) u bazi).</summary>
+    public DateTime DocumentDate { get => _documentDate ?? Date; set => _documentDate = value; }
+    public DateTime ReceiptDate { get => _receiptDate ?? Date; set => _receiptDate = value; }
     public string Description { get; set; } = "";
     public string Reference { get; set; } = "";
     /// <summary>DATUMPOZ: valuta, odnosno datum originalnog računa ili izjave.</summary>

@@ -20,6 +20,7 @@ public partial class AnalyticsWindow : Window
     {
         InitializeComponent();
         if (AppSession.Firma is null) throw new InvalidOperationException("Prvo odaberite firmu.");
+        FinansModuleSession.Use();
         _repo = new FinansRepository(DbConnectionFactory.Build(AppSession.Config, AppSession.Firma.Baza));
         txtFirma.Text = $"{AppSession.Firma.Opis} • {AppSession.Firma.BazaGodina}";
         Loaded += async (_, _) => { await ProvjeriLegacyTAsync(); await UcitajAsync(); };

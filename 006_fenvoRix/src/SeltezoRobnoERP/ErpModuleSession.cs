@@ -2,7 +2,7 @@ namespace FinansWpf.Services
 {
 public sealed class ErpModuleSession
 {
-    public static ErpModuleSession? Current { get; internal set; }
+    public static ErpModuleSession? Current { get; set; }
     public int UserID { get; init; }
     public string UserName { get; init; } = "";
     public bool Admin { get; init; }

@@ -958,6 +958,7 @@ public partial class FinancialDocumentWindow : Window, INotifyPropertyChanged
     {
         if (AppSession.Firma is null)
             throw new InvalidOperationException("Odaberite poslovnu bazu.");
+        FinansModuleSession.Use();
         var cn = DbConnectionFactory.Build(AppSession.Config, AppSession.Firma.Baza);
         return new FinansWpf.Data.FinansRepository(cn);
     }
