@@ -45,8 +45,16 @@ static class Functions
             try { return SqlTypes.Convert_(a[0], T(a[3]), T(a[1])!, a[2] == null ? 0 : (int)L(a[2])); }
             catch (Exception e) when (e is SqlEngineException or FormatException or OverflowException) { return null; }
         });
-        F(c, "ss_json", a => a[0] == null ? null : T(a[1]) is { } t && t.IsDateTime() ? SqlTypes.ToDateTime(a[0]!).ToString(t.Kind == SqlTypeKind.Date ? "yyyy-MM-dd" : "yyyy-MM-ddTHH:mm:ss.FFFFFFF", Inv)
-            : T(a[1]) is { } d && d.IsDecimalLike() ? (object)SqlTypes.RoundDec(SqlTypes.ToDecimal(a[0]!), SqlTypes.Scale(d)).ToString(Inv) : a[0]);
+        F(c, "ss_json", a =>
+        {
+            if (a[0] == null) return null;
+            var t = T(a[1]);
+            if (t == null) return a[0];
+            if (t.IsDateTime()) return SqlTypes.ToDateTime(a[0]!).ToString(t.Kind == SqlTypeKind.Date ? "yyyy-MM-dd" : "yyyy-MM-ddTHH:mm:ss.FFFFFFF", Inv).TrimEnd('.');
+            if (t.IsDecimalLike()) return (double)SqlTypes.RoundDec(SqlTypes.ToDecimal(a[0]!), SqlTypes.Scale(t));
+            if (t.IsBinary()) return a[0] is byte[] b ? Convert.ToBase64String(b) : a[0];
+            return a[0];
+        });
 
         // ---- arithmetic
         F(c, "ss_idiv", a =>

@@ -21,6 +21,7 @@ public sealed class SqliteEngine : ISqlEngine
         this.dataFolder = Path.GetFullPath(dataFolder);
         Directory.CreateDirectory(this.dataFolder);
         using var c = OpenFile(FilePath("master"));
+        Exec(c, "PRAGMA journal_mode=WAL");
         Exec(c, "CREATE TABLE IF NOT EXISTS __ss_databases(database_id INTEGER PRIMARY KEY, name TEXT NOT NULL UNIQUE COLLATE NOCASE, create_date TEXT)");
         Exec(c, "INSERT OR IGNORE INTO __ss_databases VALUES (1,'master',NULL),(2,'tempdb',NULL),(3,'model',NULL),(4,'msdb',NULL)");
         using var cmd = c.CreateCommand();
@@ -100,10 +101,10 @@ public sealed class SqliteEngine : ISqlEngine
     /// <summary>Opens a SQLite file with the collation the stand-in relies on (functions are added by the session).</summary>
     internal static SqliteConnection OpenFile(string path)
     {
-        var c = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false, DefaultTimeout = 60 }.ToString());
+        var c = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false, DefaultTimeout = 25 }.ToString());
         c.Open();
         c.CreateCollation("CI", (a, b) => CompareCi(a, b));
-        Exec(c, "PRAGMA busy_timeout=60000; PRAGMA foreign_keys=ON;");
+        Exec(c, "PRAGMA busy_timeout=25000; PRAGMA foreign_keys=ON;");
         return c;
     }
 

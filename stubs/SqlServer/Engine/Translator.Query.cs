@@ -176,17 +176,25 @@ sealed partial class Translator
     Query ForJson(ForClause fc, string sql, List<Col> cols)
     {
         if (fc is not JsonForClause jf) throw Unsupported(fc, "FOR XML/BROWSE");
-        bool withoutArray = false, path = false;
+        bool withoutArray = false, includeNulls = false;
         foreach (var o in jf.Options)
         {
-            if (o.OptionKind == JsonForClauseOptions.Path) path = true;
-            else if (o.OptionKind == JsonForClauseOptions.WithoutArrayWrapper) withoutArray = true;
-            else if (o.OptionKind != JsonForClauseOptions.IncludeNullValues && o.OptionKind != JsonForClauseOptions.Auto) throw Unsupported(fc, "this FOR JSON option");
+            if (o.OptionKind == JsonForClauseOptions.WithoutArrayWrapper) withoutArray = true;
+            else if (o.OptionKind == JsonForClauseOptions.IncludeNullValues) includeNulls = true;
+            else if (o.OptionKind is not (JsonForClauseOptions.Path or JsonForClauseOptions.Auto)) throw Unsupported(fc, "this FOR JSON option");
         }
-        if (!path && jf.Options.All(o => o.OptionKind != JsonForClauseOptions.Auto)) throw Unsupported(fc, "FOR JSON without PATH");
-        var obj = "json_object(" + string.Join(", ", cols.Select((c, i) => $"{Lit(c.Name)}, ss_json(\"j\".{Catalog.Q(c.Name.Length > 0 ? c.Name : "c" + i)}, {TypeLit(c.Type)})")) + ")";
+        if (cols.Any(c => c.Name.Contains('.'))) throw Unsupported(fc, "FOR JSON with nested (dotted) names");
+        string Value(Col c, int i)
+        {
+            string v = "\"j\"." + Catalog.Q(c.Name.Length > 0 ? c.Name : "c" + i);
+            return c.Type?.Kind == SqlTypeKind.Bit ? $"CASE WHEN {v} IS NULL THEN NULL WHEN {v} THEN json('true') ELSE json('false') END"
+                : c.Type.IsDateTime() || c.Type.IsDecimalLike() || c.Type?.Kind == SqlTypeKind.UniqueIdentifier ? $"ss_json({v}, {TypeLit(c.Type)})"
+                : c.Type.IsBinary() ? $"ss_json({v}, 'varbinary')" : v;
+        }
+        var obj = "json_object(" + string.Join(", ", cols.Select((c, i) => $"{Lit(c.Name)}, {Value(c, i)}")) + ")";
+        if (!includeNulls) obj = $"json_patch('{{}}', {obj})";
         string json = withoutArray ? $"(SELECT {obj} FROM ({sql}) AS \"j\" LIMIT 1)" : $"(SELECT json_group_array(json({obj})) FROM ({sql}) AS \"j\")";
-        return new Query { Sql = $"SELECT {json} AS \"JSON\"", Columns = new List<Col> { new("JSON_F52E2B61-18A1-11d1-B105-00805F49916B", new SqlType(SqlTypeKind.NVarChar, -1)) } };
+        return new Query { Sql = $"SELECT {json} AS \"JSON\" WHERE EXISTS (SELECT 1 FROM ({sql}))", Columns = new List<Col> { new("JSON_F52E2B61-18A1-11d1-B105-00805F49916B", new SqlType(SqlTypeKind.NVarChar, -1)) } };
     }
 
     public string OrderByLimit(OrderByClause? ob, OffsetClause? off, TopRowFilter? top, Scope sc, bool unionOrder = false)

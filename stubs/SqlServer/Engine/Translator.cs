@@ -82,6 +82,8 @@ sealed partial class Translator
     // ------------------------------------------------------------------ scalar expressions
     public Expr Scalar(ScalarExpression e, Scope sc)
     {
+        if (e is PrimaryExpression { Collation: { } coll } && !coll.Value.Contains("_CI_", StringComparison.OrdinalIgnoreCase))
+            throw Unsupported(e, "the collation " + coll.Value);
         switch (e)
         {
             case ColumnReferenceExpression cr: return Column(cr, sc);
