@@ -114,6 +114,11 @@ static class Functions
             null => 0L, long or double => 1L,
             var v => double.TryParse(S(v)!.Trim().TrimStart('$'), NumberStyles.Float | NumberStyles.AllowThousands, Inv, out _) ? 1L : 0L,
         });
+        F(c, "ss_error", a => (L(a[0])) switch
+        {
+            512 => throw new FunctionError(512, "Subquery returned more than 1 value. This is not permitted when the subquery follows =, !=, <, <= , >, >= or when the subquery is used as an expression."),
+            var n => throw new FunctionError((int)n, S(a.ElementAtOrDefault(1)) ?? "Error."),
+        }, deterministic: false);
         F(c, "ss_newid", _ => Guid.NewGuid().ToString("D").ToUpperInvariant(), deterministic: false);
         F(c, "ss_checksum", a => (long)string.Join("\u0001", a.Select(x => S(x) ?? "")).ToUpperInvariant().Aggregate(17, (h, ch) => unchecked(h * 31 + ch)));
 

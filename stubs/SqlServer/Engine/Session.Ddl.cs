@@ -302,8 +302,16 @@ sealed partial class Session
         var x = tr.Scalar(e, new Scope(null));
         if (tr.Vars.Count > 0) throw Translator.Unsupported(e, "variables in a DEFAULT");
         string sql = tr.ConvertTo(x, type);
-        bool literal = e is Literal || e is UnaryExpression { Expression: Literal };
-        if (literal && sql == x.Sql) return e is UnaryExpression ? x.Sql.Trim('(', ')') : x.Sql;
+        if (!sql.Contains("ss_now", StringComparison.Ordinal) && !sql.Contains("ss_newid", StringComparison.Ordinal) && !sql.Contains("random", StringComparison.Ordinal))
+        {
+            // a constant: SQLite keeps it as a literal (ADD COLUMN takes only literals)
+            var v = Catalog.Scalar(conn, "SELECT " + sql);
+            return v switch
+            {
+                null => "NULL", string str => Translator.Lit(str), double d => d.ToString("R", CultureInfo.InvariantCulture),
+                byte[] b => "X'" + Convert.ToHexString(b) + "'", _ => Convert.ToString(v, CultureInfo.InvariantCulture)!,
+            };
+        }
         if (forAdd) throw new EngineDefaultNeeded(sql);
         return "(" + sql + ")";
     }

@@ -84,6 +84,7 @@ sealed partial class Session : ISqlSession
     {
         var c = SqliteEngine.OpenFile(engine.FilePath(database));
         Functions.Register(c, this);
+        SqliteEngine.Exec(c, "CREATE TABLE IF NOT EXISTS main.__ss_lock(x INTEGER)");
         attached.Clear();
         return c;
     }
@@ -553,7 +554,12 @@ sealed partial class Session : ISqlSession
     {
         if (tranCount == 0)
         {
-            SqliteEngine.Exec(conn, "BEGIN IMMEDIATE");
+            // SQLite cannot ATTACH inside a transaction: the other databases are attached now, so that three-part
+            // names work inside it; the write lock is taken on this database only (the others lock when written)
+            AttachAll();
+            SqliteEngine.Exec(conn, "BEGIN");
+            try { SqliteEngine.Exec(conn, "DELETE FROM main.__ss_lock WHERE 0"); }
+            catch { SqliteEngine.Exec(conn, "ROLLBACK"); throw; }
             TransactionId = engine.NewTransactionId();
             implicitTran = false;
             sink.TransactionBegan(TransactionId);
@@ -637,11 +643,27 @@ sealed partial class Session : ISqlSession
 
     internal DbCatalog CatalogOf(string db) => engine.Catalogs.GetOrAdd(db, n => new DbCatalog(n));
 
+    void AttachAll()
+    {
+        foreach (var (id, name) in engine.ListDatabases())
+        {
+            if (attached.Count >= 9) break;
+            if (id is > 1 and < 5 || name.Equals(Database, StringComparison.OrdinalIgnoreCase) || attached.Contains(name) || !File.Exists(engine.FilePath(name))) continue;
+            try { Attach(name); } catch (Microsoft.Data.Sqlite.SqliteException) { }
+        }
+    }
+
     internal string Attach(string db)
     {
         if (db.Equals(Database, StringComparison.OrdinalIgnoreCase)) return "main";
         if (attached.Contains(db)) return db;
-        if (tranCount > 0) throw new TranslateException(40000, $"The SQL Server stand-in cannot open database '{db}' by a three-part name inside a transaction; refer to it before the transaction begins.");
+        if (tranCount > 0) throw new TranslateException(40000, $"The SQL Server stand-in cannot open database '{db}' by a three-part name inside a transaction (SQLite attaches at most 10 databases, and only outside transactions).");
+        if (attached.Count >= 9)
+        {
+            var old = attached.First();
+            SqliteEngine.Exec(conn, $"DETACH DATABASE {Catalog.Q(old)}");
+            attached.Remove(old);
+        }
         using var cmd = conn.CreateCommand();
         cmd.CommandText = $"ATTACH DATABASE $f AS {Catalog.Q(db)}";
         cmd.Parameters.AddWithValue("$f", engine.FilePath(db));
@@ -653,7 +675,6 @@ sealed partial class Session : ISqlSession
     public TableInfo? TriggerTable(string name) =>
         frame.TriggerTables != null && frame.TriggerTables.TryGetValue(name, out var t) ? t : null;
 
-    readonly Dictionary<string, Query> viewCache = new();
 
     public Query ViewQuery(ObjectDef view, string dbAlias, Translator tr)
     {

@@ -169,7 +169,10 @@ sealed partial class Translator
                 {
                     var q = Select(sq.QueryExpression, sc, null);
                     if (q.Columns.Count != 1) throw new TranslateException(116, "Only one expression can be specified in the select list when the subquery is not introduced with EXISTS.");
-                    return new Expr("(" + q.Sql + ")", q.Columns[0].Type);
+                    if (SingleRow(sq.QueryExpression)) return new Expr("(" + q.Sql + ")", q.Columns[0].Type);
+                    // SQL Server refuses a subquery used as a value that returns more than one row (error 512)
+                    string c0 = Catalog.Q(q.Columns[0].Name.Length > 0 ? q.Columns[0].Name : "c0");
+                    return new Expr($"(SELECT CASE WHEN count(*) > 1 THEN ss_error(512) ELSE min({c0}) END FROM ({q.Sql}))", q.Columns[0].Type);
                 }
             case ParameterlessCall pc:
                 return pc.ParameterlessCallType == ParameterlessCallType.CurrentTimestamp
@@ -177,6 +180,29 @@ sealed partial class Translator
             case DefaultLiteral: throw new TranslateException(40000, "DEFAULT is not allowed here.");
         }
         throw Unsupported(e, "the expression " + e.GetType().Name);
+    }
+
+    static bool SingleRow(QueryExpression qe)
+    {
+        if (qe is QueryParenthesisExpression p) return SingleRow(p.QueryExpression);
+        if (qe is not QuerySpecification qs) return false;
+        if (qs.TopRowFilter?.Expression is IntegerLiteral { Value: "1" } || qs.FromClause == null) return true;
+        if (qs.GroupByClause != null || qs.SelectElements.Count != 1 || qs.SelectElements[0] is not SelectScalarExpression se) return false;
+        var e = se.Expression;
+        while (true)
+        {
+            switch (e)
+            {
+                case ParenthesisExpression pe: e = pe.Expression; continue;
+                case FunctionCall f when f.OverClause == null && f.FunctionName.Value.ToUpperInvariant() is "COUNT" or "COUNT_BIG" or "SUM" or "MAX" or "MIN" or "AVG": return true;
+                case FunctionCall f when f.FunctionName.Value.ToUpperInvariant() is "ISNULL" && f.Parameters.Count > 0: e = f.Parameters[0]; continue;
+                case CoalesceExpression c when c.Expressions.Count > 0: e = c.Expressions[0]; continue;
+                case BinaryExpression b: e = b.FirstExpression; continue;
+                case CastCall cc: e = cc.Parameter; continue;
+                case ConvertCall cv: e = cv.Parameter; continue;
+                default: return false;
+            }
+        }
     }
 
     Expr Global(GlobalVariableExpression g)
