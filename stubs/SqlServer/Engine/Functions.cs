@@ -45,8 +45,16 @@ static class Functions
             try { return SqlTypes.Convert_(a[0], T(a[3]), T(a[1])!, a[2] == null ? 0 : (int)L(a[2])); }
             catch (Exception e) when (e is SqlEngineException or FormatException or OverflowException) { return null; }
         });
-        F(c, "ss_json", a => a[0] == null ? null : T(a[1]) is { } t && t.IsDateTime() ? SqlTypes.ToDateTime(a[0]!).ToString(t.Kind == SqlTypeKind.Date ? "yyyy-MM-dd" : "yyyy-MM-ddTHH:mm:ss.FFFFFFF", Inv)
-            : T(a[1]) is { } d && d.IsDecimalLike() ? (object)SqlTypes.RoundDec(SqlTypes.ToDecimal(a[0]!), SqlTypes.Scale(d)).ToString(Inv) : a[0]);
+        F(c, "ss_json", a =>
+        {
+            if (a[0] == null) return null;
+            var t = T(a[1]);
+            if (t == null) return a[0];
+            if (t.IsDateTime()) return SqlTypes.ToDateTime(a[0]!).ToString(t.Kind == SqlTypeKind.Date ? "yyyy-MM-dd" : "yyyy-MM-ddTHH:mm:ss.FFFFFFF", Inv).TrimEnd('.');
+            if (t.IsDecimalLike()) return (double)SqlTypes.RoundDec(SqlTypes.ToDecimal(a[0]!), SqlTypes.Scale(t));
+            if (t.IsBinary()) return a[0] is byte[] b ? Convert.ToBase64String(b) : a[0];
+            return a[0];
+        });
 
         // ---- arithmetic
         F(c, "ss_idiv", a =>
@@ -106,6 +114,11 @@ static class Functions
             null => 0L, long or double => 1L,
             var v => double.TryParse(S(v)!.Trim().TrimStart('$'), NumberStyles.Float | NumberStyles.AllowThousands, Inv, out _) ? 1L : 0L,
         });
+        F(c, "ss_error", a => (L(a[0])) switch
+        {
+            512 => throw new FunctionError(512, "Subquery returned more than 1 value. This is not permitted when the subquery follows =, !=, <, <= , >, >= or when the subquery is used as an expression."),
+            var n => throw new FunctionError((int)n, S(a.ElementAtOrDefault(1)) ?? "Error."),
+        }, deterministic: false);
         F(c, "ss_newid", _ => Guid.NewGuid().ToString("D").ToUpperInvariant(), deterministic: false);
         F(c, "ss_checksum", a => (long)string.Join("\u0001", a.Select(x => S(x) ?? "")).ToUpperInvariant().Aggregate(17, (h, ch) => unchecked(h * 31 + ch)));
 
