@@ -39,6 +39,7 @@ ORDER BY CASE WHEN @j<>'' AND REPLACE(REPLACE(ISNULL(PDVBROJ,''),'-',''),' ','')
     public async Task<int> CreateSupplierAsync(AiDobavljac d)
     {
         await using var cn = Open(); await cn.OpenAsync();
+        await talriNix.Shared.Invoices.CustomerContact.EnsureAsync(cn);
         await using var tx = (SqlTransaction)await cn.BeginTransactionAsync();
         try
         {

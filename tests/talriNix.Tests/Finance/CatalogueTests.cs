@@ -76,4 +76,28 @@ public class CatalogueTests : FinanceDatabase
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.SaveAsync(item));
         Assert.Equal("6120", await service.ResolveRevenueAccountAsync(""));
     }
+
+    [Fact]
+    public async Task An_expense_read_by_AI_finds_or_adds_its_supplier_and_takes_the_account_of_its_expense_type()
+    {
+        var sifra = Unique("AI");
+        await new ExpenseLookupService().SaveExpenseAsync(new ExpenseTypeItem { Sifra = sifra, Naziv = "Kategorija " + sifra, Konto = "5230", Aktivan = true });
+        var jib = "42" + NextId().ToString("00000000000");
+        var ai = new talriNix.Shared.AI.AiTroskovRezultat
+        {
+            Uspjeh = true,
+            Dobavljac = new() { Naziv = "Dobavljač " + sifra, Idb = jib, Pdv = "2" + jib[2..], Adresa = "Bulevar 3" },
+            Faktura = new() { Broj = "R-" + sifra, UkupnoSaPdv = 127m },
+            Stavke = [new() { Kategorija = sifra, Opis = "Dostava", IznosSaPdv = 117m, PdvStopa = 17 }, new() { Kategorija = "NEPOZNATO", Opis = "Xq", IznosSaPdv = 10m, PdvStopa = 0 }]
+        };
+        var service = new AiExpenseService();
+        Assert.Equal(0, await service.FindSupplierAsync(ai.Dobavljac));
+        var supplier = await service.CreateSupplierAsync(ai.Dobavljac);
+        Assert.Equal(supplier, await service.FindSupplierAsync(new() { Naziv = "drugi naziv", Idb = jib }));
+
+        var lines = await service.PrepareLinesAsync(ai);
+        Assert.Equal(("5230", true), (lines[0].Konto, lines[0].KontoAutomatski));
+        Assert.Equal(("", false), (lines[1].Konto, lines[1].KontoAutomatski));
+        Assert.Equal([117m, 10m], lines.Select(x => x.Iznos));
+    }
 }
