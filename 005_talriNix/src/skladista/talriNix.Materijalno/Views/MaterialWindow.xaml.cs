@@ -241,6 +241,8 @@ public partial class MaterialWindow : Window
         if (Warehouse is not null) await ReloadForWarehouseAsync();
     }
 
+    private void MaterialAccounts_Click(object sender, RoutedEventArgs e) => new MaterialAccountingWindow { Owner = this }.ShowDialog();
+
     private string FilterMode()
     {
         return (cmbFilterType.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "ALL";
