@@ -1130,7 +1130,7 @@ public partial class ProductionWindow : Window
             if (!await GpSalesPriceDialog.PrepareOrderAsync(this, _svc, order))
                 return;
 
-            await _svc.CloseOrderAsync(order, message =>
+            await _svc.LockOrderAsync(order, message =>
                 MessageBox.Show(this, message, "Kontrola zaliha",
                     MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes);
             MessageBox.Show("Proizvodnja je zatvorena i knjižena.", "talriNix",
