@@ -139,6 +139,10 @@ BEGIN
 END;
 IF OBJECT_ID('dbo.KufKifTipUlaznogDokumenta','U') IS NOT NULL
 BEGIN
+  IF NOT EXISTS(SELECT 1 FROM dbo.KufKifTipUlaznogDokumenta WHERE TIP='U' AND TIPOBJ='S' AND TIPULAZ=1)
+    INSERT dbo.KufKifTipUlaznogDokumenta(TIP,TIPOBJ,TIPKUFKIF,TIPULAZ,OPIS) VALUES('U','S','O',1,'Ulaz materijala od dobavljača');
+  IF NOT EXISTS(SELECT 1 FROM dbo.KufKifTipUlaznogDokumenta WHERE TIP='U' AND TIPOBJ='S' AND TIPULAZ=52)
+    INSERT dbo.KufKifTipUlaznogDokumenta(TIP,TIPOBJ,TIPKUFKIF,TIPULAZ,OPIS) VALUES('U','S','O',52,'Povrat materijala dobavljaču');
   IF NOT EXISTS(SELECT 1 FROM dbo.KufKifTipUlaznogDokumenta WHERE TIP='I' AND TIPOBJ='S' AND TIPULAZ=101)
     INSERT dbo.KufKifTipUlaznogDokumenta(TIP,TIPOBJ,TIPKUFKIF,TIPULAZ,OPIS) VALUES('I','S','G',101,'Gotovinska prodaja materijala');
   IF NOT EXISTS(SELECT 1 FROM dbo.KufKifTipUlaznogDokumenta WHERE TIP='I' AND TIPOBJ='S' AND TIPULAZ=10101)

@@ -8,7 +8,7 @@ namespace talriNix.Services;
 
 public sealed partial class ProductionService
 {
-    public async Task<GpSalesPrice> GetGpSalesPriceAsync(int roba)
+    public async Task<GpSalesPrice> GetGpProductSuggestedPriceAsync(int roba)
     {
         await using var conn = CreateConnection();
         await conn.OpenAsync();

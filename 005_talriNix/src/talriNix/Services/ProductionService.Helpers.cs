@@ -33,9 +33,6 @@ public sealed partial class ProductionService
         await cmd.ExecuteNonQueryAsync();
     }
 
-    /// <summary>Prodajna cijena koju sastavnica predlaže za izabrani Robe artikal (zapamćena cijena GP ili artikla).</summary>
-    public Task<GpSalesPrice> GetGpProductSuggestedPriceAsync(int sifRob) => GetGpSalesPriceAsync(sifRob);
-
     private static decimal CalculatePostedTotal(ProductionFlowRequest req, List<ProductionFlowLine> lines)
         => req.Pdv ? lines.Sum(x => x.Ukupno) : lines.Sum(x => x.Osnovica);
 
