@@ -72,4 +72,50 @@ public class EvidencijeTests
         Assert.Equal(20, red.Osnovica, 2);
         Assert.Equal(8, red.Nabavna, 2);
     }
+
+    [Fact]
+    public async Task Wholesale_trade_book_gives_a_posted_document_a_lasting_number_that_labels_follow()
+    {
+        // DlgTkv: Prikaži → Knjiži u TK; MainWindow "Cijene dokumenta" reads the TK number for the labels
+        var data = new RobnoData(await RobnoSession.OpenAsync(_db));
+        var vp = await data.KomitentAsync("V");
+        var roba = await data.RobaAsync();
+        await data.PrimiAsync(vp, roba, 10, 5, 8);
+        var tk = new RobniSpecijalniIzvjestajiRepository(data.Cs);
+        await tk.OsigurajTkvEvidencijuAsync();
+        var red = (await tk.DajTkvAsync(vp.Sifra, DateTime.Today, DateTime.Today, null)).Single();
+        Assert.Null(red.TkvBroj);
+        Assert.Equal(80, red.Ulaz, 2);
+        Assert.Equal(1, await data.Repo.DajBrojTkAsync("V", vp.Sifra, 1, red.BrDok, DateTime.Today));
+
+        var broj = await tk.KnjiziTkvAsync(vp.Sifra, red.TipDok, red.BrDok, DateTime.Today.Year, "test");
+
+        Assert.Equal(1, broj);
+        Assert.Equal(1, (await tk.DajTkvAsync(vp.Sifra, DateTime.Today, DateTime.Today, null)).Single().TkvBroj);
+        Assert.Equal(1, await tk.KnjiziTkvAsync(vp.Sifra, red.TipDok, red.BrDok, DateTime.Today.Year, "test"));
+        Assert.Equal(2, await data.Repo.DajBrojTkAsync("V", vp.Sifra, 1, red.BrDok + 1, DateTime.Today));
+    }
+
+    [Fact]
+    public async Task Retail_trade_book_numbers_a_posted_calculation_at_once_and_the_days_takings_on_request()
+    {
+        // posting an MP calculation books it in TKM (rule KNJIZI_TKM, ODMAH); DlgTkm numbers the day's takings
+        var data = new RobnoData(await RobnoSession.OpenAsync(_db));
+        var mp = await data.KomitentAsync("M");
+        var roba = await data.RobaAsync();
+        data.KufTipoviRN();
+        var kalk = new RobniDokument { TipObj = "M", SifObj = mp.Sifra, TipDok = 1, TipKom = "D", KomitId = (await data.KomitentAsync("D")).Sifra };
+        kalk.Stavke.Add(RobnoData.Stavka(roba, 5, 4, 11.7));
+        var rez = await data.SnimiIKnjiziAsync(kalk);
+        Assert.True(rez.TkmBroj == 1, rez.Poruka + " " + rez.TkmGreska);
+        var racun = new RobniDokument { TipObj = "M", SifObj = mp.Sifra, TipDok = 101, TipKom = "K", KomitId = 0, UplataId = 1 };
+        racun.Stavke.Add(RobnoData.Stavka(roba, 2, 4, 11.7));
+        await data.SnimiIKnjiziAsync(racun);
+
+        var tkm = new RobniSpecijalniIzvjestajiRepository(data.Cs);
+        var pazar = (await tkm.DajTkmAsync(mp.Sifra, DateTime.Today, DateTime.Today)).Single(x => x.JePazar);
+        Assert.Equal(23.4, pazar.Izlaz, 2);
+        Assert.Equal(2, await tkm.KnjiziTkmAsync(pazar, "test"));
+        Assert.Equal(new int?[] { 1, 2 }, (await tkm.DajTkmAsync(mp.Sifra, DateTime.Today, DateTime.Today)).Select(x => x.TkmBroj).ToArray());
+    }
 }
