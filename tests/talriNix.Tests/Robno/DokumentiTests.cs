@@ -19,10 +19,10 @@ public class DokumentiTests
     {
         var data = new RobnoData(await RobnoSession.OpenAsync(_db));
         var vp = await data.KomitentAsync("V");
-        var dobavljac = await data.KomitentAsync("D");
+        var dobavljac = await data.KomitentAsync("K");
         var roba = await data.RobaAsync();
         data.KufTipoviRN();
-        var d = new RobniDokument { TipObj = "V", SifObj = vp.Sifra, TipDok = 1, TipKom = "D", KomitId = dobavljac.Sifra, BrFak = "F-1", Pdv = true };
+        var d = new RobniDokument { TipObj = "V", SifObj = vp.Sifra, TipDok = 1, TipKom = "K", KomitId = dobavljac.Sifra, BrFak = "F-1", Pdv = true };
         d.Stavke.Add(RobnaStavka(roba, 10, 5, 8));
 
         await data.Repo.SnimiDokumentAsync(d, 1, true);

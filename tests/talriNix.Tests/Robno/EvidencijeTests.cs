@@ -104,7 +104,7 @@ public class EvidencijeTests
         var mp = await data.KomitentAsync("M");
         var roba = await data.RobaAsync();
         data.KufTipoviRN();
-        var kalk = new RobniDokument { TipObj = "M", SifObj = mp.Sifra, TipDok = 1, TipKom = "D", KomitId = (await data.KomitentAsync("D")).Sifra };
+        var kalk = new RobniDokument { TipObj = "M", SifObj = mp.Sifra, TipDok = 1, TipKom = "K", KomitId = (await data.KomitentAsync("K")).Sifra };
         kalk.Stavke.Add(RobnoData.Stavka(roba, 5, 4, 11.7));
         var rez = await data.SnimiIKnjiziAsync(kalk);
         Assert.True(rez.TkmBroj == 1, rez.Poruka + " " + rez.TkmGreska);
@@ -117,5 +117,50 @@ public class EvidencijeTests
         Assert.Equal(23.4, pazar.Izlaz, 2);
         Assert.Equal(2, await tkm.KnjiziTkmAsync(pazar, "test"));
         Assert.Equal(new int?[] { 1, 2 }, (await tkm.DajTkmAsync(mp.Sifra, DateTime.Today, DateTime.Today)).Select(x => x.TkmBroj).ToArray());
+    }
+
+    [Fact]
+    public async Task Article_card_partner_card_and_supplier_turnover_show_the_posted_documents()
+    {
+        // DlgKarticaArtikla, DlgKarticaKomitenta, DlgPrometDobavljacaPoKupcima
+        var data = new RobnoData(await RobnoSession.OpenAsync(_db));
+        var vp = await data.KomitentAsync("V");
+        var roba = await data.RobaAsync();
+        data.KufTipoviRN();
+        var dobavljac = await data.KomitentAsync("K");
+        var kupac = await data.KomitentAsync("K");
+        var kalk = new RobniDokument { TipObj = "V", SifObj = vp.Sifra, TipDok = 1, TipKom = "K", KomitId = dobavljac.Sifra };
+        kalk.Stavke.Add(RobnoData.Stavka(roba, 10, 5, 8));
+        await data.SnimiIKnjiziAsync(kalk);
+        var racun = new RobniDokument { TipObj = "V", SifObj = vp.Sifra, TipDok = 101, TipKom = "K", KomitId = kupac.Sifra, UplataId = 3 };
+        racun.Stavke.Add(RobnoData.Stavka(roba, 3, 5, 8));
+        await data.SnimiIKnjiziAsync(racun);
+
+        var stanje = await new RobniPreglediRepository(data.Cs).DajStanjeArtiklaPoObjektimaAsync(roba.SifRob);
+        Assert.Equal(7, stanje.Single(s => s.TipObj == "V" && s.SifObj == vp.Sifra).Kolicina);
+        var kartica = await new IzvjestajRepository(data.Cs).DajIzvjestajAsync("kartica", DateTime.Today, DateTime.Today, false, "V", vp.Sifra, false, roba.SifRob, roba.SifRob);
+        Assert.Equal(new[] { 0d, 10d, 7d }, kartica.Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToDouble(r["Stanje"])).ToArray());
+
+        var kupcu = await data.Repo.DajKarticuKomitentaAsync("K", kupac.Sifra, DateTime.Today, DateTime.Today, true);
+        Assert.Equal(racun.BrDok, kupcu.Single().BrDok);
+        var promet = await new RobniSpecijalniIzvjestajiRepository(data.Cs).DajPrometDobavljacaPoKupcimaAsync(dobavljac.Sifra, "K", DateTime.Today, DateTime.Today);
+        Assert.Equal(3, promet.Single(p => p.KupacId == kupac.Sifra).UkupnaKolicina);
+    }
+
+    [Fact]
+    public async Task Dashboard_counts_the_objects_stock_and_unposted_documents()
+    {
+        var data = new RobnoData(await RobnoSession.OpenAsync(_db));
+        var vp = await data.KomitentAsync("V");
+        var roba = await data.RobaAsync();
+        await data.PrimiAsync(vp, roba, 4, 5, 8);
+        var radni = new RobniDokument { TipObj = "V", SifObj = vp.Sifra, TipDok = 101, TipKom = "K", KomitId = (await data.KomitentAsync("K")).Sifra };
+        radni.Stavke.Add(RobnoData.Stavka(roba, 1, 5, 8));
+        await data.Repo.SnimiDokumentAsync(radni, -1, true);
+
+        var dash = new RobnoDashboardRepository(data.Cs);
+        var sazetak = await dash.DajSazetakAsync("V", vp.Sifra);
+        Assert.Equal((20d, 1), (sazetak.VrijednostZaliha, sazetak.NeknjizeniDokumenti));
+        Assert.Contains(await dash.DajDokumenteZaPaznjuAsync("V", vp.Sifra), x => x.BrDok == radni.BrDok);
     }
 }

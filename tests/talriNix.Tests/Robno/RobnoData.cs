@@ -18,7 +18,7 @@ sealed class RobnoData(string cs)
     public void KufTipoviRN() => Scalar("IF NOT EXISTS(SELECT 1 FROM dbo.KufKifTipFakture WHERE TIP='U' AND TIPFAK='R') INSERT dbo.KufKifTipFakture(TIP,TIPFAK,OPIS,SKR) VALUES('U','R',N'Nabavka od PDV obveznika','R'),('U','N',N'Nabavka od neobveznika','N'); SELECT 1");
     public string Cs => cs;
 
-    /// <summary>An object (VP 'V' or MP 'M') or a partner ('D' supplier, 'K' customer), as the Komitenti tab saves it.</summary>
+    /// <summary>An object (VP 'V' or MP 'M') or a partner ('K', customers and suppliers alike), as the Komitenti tab saves it.</summary>
     public async Task<Komitent> KomitentAsync(string tip, bool pdv = true)
     {
         var opstina = new Opstina { Sifra = await Repo.DajNovuSifruOpstineAsync(), Naziv = "Sarajevo", Lokacija = 0 };
@@ -54,8 +54,8 @@ sealed class RobnoData(string cs)
     public async Task PrimiAsync(Komitent objekat, Roba roba, double kolicina, double fc, double cijena)
     {
         KufTipoviRN();
-        var dobavljac = await KomitentAsync("D");
-        var d = new RobniDokument { TipObj = objekat.Tip, SifObj = objekat.Sifra, TipDok = 1, TipKom = "D", KomitId = dobavljac.Sifra, BrFak = "F-" + Key() };
+        var dobavljac = await KomitentAsync("K");
+        var d = new RobniDokument { TipObj = objekat.Tip, SifObj = objekat.Sifra, TipDok = 1, TipKom = "K", KomitId = dobavljac.Sifra, BrFak = "F-" + Key() };
         d.Stavke.Add(Stavka(roba, kolicina, fc, cijena));
         var rez = await SnimiIKnjiziAsync(d);
         if (!rez.RobnoKnjizeno) throw new InvalidOperationException(rez.Poruka);
