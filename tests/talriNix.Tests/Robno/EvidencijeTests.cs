@@ -33,7 +33,7 @@ public class EvidencijeTests
         Assert.True(rez.BrojManjka > 0 && rez.BrojViska == 0);
         Assert.Equal(7, data.Stanje("V", vp.Sifra, roba.SifRob));
         Assert.Equal(3, Convert.ToDouble(data.Scalar("SELECT SUM(KOLICINA) FROM RobaKartica WHERE TIPOBJ='V' AND SIFOBJ=@o AND TIPDOK=52 AND BRDOK=@b", ("@o", vp.Sifra), ("@b", rez.BrojManjka))));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => repo.ObradiPopisAsync(data.Cs, popis));
+        Assert.Contains("već obrađen", (await Assert.ThrowsAsync<InvalidOperationException>(() => repo.ObradiPopisAsync(data.Cs, popis))).Message);
     }
 
     [Fact]

@@ -53,7 +53,8 @@ public class SifarniciTests
         await data.Repo.SnimiTarifuAsync(t, false);
 
         Assert.Equal(8, (await data.Repo.DajTarifeAsync()).Single(x => x.SifTar == t.SifTar).Ppp);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => data.Repo.SnimiTarifuAsync(new Tarifa { SifTar = t.SifTar + 1, Tar = "X", Konto = "999999" }, true));
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => data.Repo.SnimiTarifuAsync(new Tarifa { SifTar = t.SifTar + 1, Tar = "X", Konto = "999999" }, true));
+        Assert.Contains("kontnom planu", ex.Message);
     }
 
     [Fact]
