@@ -180,6 +180,21 @@ public class StartTests
     }
 
     [Fact]
+    public async Task A_module_session_token_opens_only_the_named_module_and_only_once()
+    {
+        // MainWindow › Robno → ExternalModuleLauncher.LaunchRobnoAsync → ExternalModuleSessionService.CreateAsync("Robno"); eSRobno validates it
+        var sessions = new ExternalModuleSessionService();
+        var robno = new FinansWpf.Services.ErpModuleSessionService();
+        var token = await sessions.CreateAsync("Robno");
+
+        var first = await robno.ValidateAsync(token);
+        Assert.True(first.ok, first.error);
+        Assert.Equal(_db.BusinessDatabase, first.session!.Baza);
+        Assert.False((await robno.ValidateAsync(token)).ok);
+        Assert.False((await robno.ValidateAsync(await sessions.CreateAsync("GlavnaKnjiga"))).ok);
+    }
+
+    [Fact]
     public async Task Company_scripts_leave_the_document_settings_to_the_settings_database()
     {
         // CreateCompanyAsync runs BazaScript.sql with skipDocumentSettings: rows of dbo.Dokumenta are not written there
