@@ -41,6 +41,7 @@ BEGIN
         REGOZNAKA nvarchar(30) NULL,
         MARKA nvarchar(80) NULL,
         OPIS nvarchar(200) NULL,
+        SYNC tinyint NULL CONSTRAINT DF_KomitentiVozila_SYNC DEFAULT(0),
         CONSTRAINT PK_KomitentiVozila PRIMARY KEY (TIPKOM,SIFKOM,SIFRA)
     );
 END
