@@ -47,6 +47,9 @@ CREATE TABLE dbo.Troskovi(SIFTR int NOT NULL PRIMARY KEY, OPIS nvarchar(100) NUL
 GO
 CREATE TABLE dbo.TipVozila(TIP char(1) NOT NULL PRIMARY KEY, OPIS nvarchar(60) NULL);
 GO
+CREATE TABLE dbo.KomitentiVozila(TIPKOM char(1) NOT NULL, SIFKOM int NOT NULL, SIFRA int NOT NULL, TIP char(1) NULL, REGOZNAKA nvarchar(30) NULL,
+ MARKA nvarchar(80) NULL, OPIS nvarchar(200) NULL, SYNC tinyint NULL DEFAULT(0), CONSTRAINT PK_KomitentiVozila PRIMARY KEY(TIPKOM,SIFKOM,SIFRA));
+GO
 CREATE TABLE dbo.NacinUplate(UID int NOT NULL PRIMARY KEY, Naziv nvarchar(60) NULL, GOTOVINSKO tinyint NULL DEFAULT(0));
 GO
 CREATE TABLE dbo.talriNix_FiscalPaymentMap(PaymentId int NOT NULL PRIMARY KEY, FiscalKind nvarchar(30) NOT NULL);
