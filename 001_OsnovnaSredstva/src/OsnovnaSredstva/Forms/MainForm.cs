@@ -153,6 +153,7 @@ namespace OsnovnaSredstva
             Controls.Add(_menuStrip);
             Controls.Add(_statusStrip);
             MainMenuStrip = _menuStrip;
+            PrilagodiDashboard(); // početni ekran odmah dobija veličinu prozora (prazan panel s AutoScroll ruši raspored pod Mono)
         }
 
         private void IzgradiDashboard()
