@@ -305,7 +305,9 @@ static class Functions
         {
             var sql = S(a[0]);
             int w = sql?.LastIndexOf(" WHERE ", StringComparison.OrdinalIgnoreCase) ?? -1;
-            return w < 0 ? null : "(" + Regex.Replace(sql![(w + 7)..].Trim(), "\"([^\"]*)\"", "[$1]") + ")";
+            if (w < 0) return null;
+            var f = Regex.Replace(sql![(w + 7)..].Trim(), "\"([^\"]*)\"", "[$1]");
+            return f.StartsWith('(') && f.EndsWith(')') ? f : "(" + f + ")";
         });
         F(c, "ss_dbname", a => a[0] == null ? null : s.Engine.DatabaseName((int)L(a[0])));
         F(c, "ss_dbid", a => a[0] == null ? null : s.Engine.DatabaseId(S(a[0])!) is int id ? (long)id : null);

@@ -80,7 +80,12 @@ sealed partial class Session
                     Atomic(() =>
                     {
                         NonQuery($"DELETE FROM {Q.Q(alias)}.{Q.Q(t.Name)}");
-                        if (t.Identity != null) NonQuery($"DELETE FROM {Q.Q(alias)}.sqlite_sequence WHERE name = {Translator.Lit(t.Name)}");
+                        if (t.Identity != null)
+                        {
+                            NonQuery($"DELETE FROM {Q.Q(alias)}.sqlite_sequence WHERE name = {Translator.Lit(t.Name)}");
+                            var seed = HasTable(alias, "__ss_coltypes") ? CatalogScalar($"SELECT seed FROM {Q.Q(alias)}.__ss_coltypes WHERE tbl = {Translator.Lit(t.Name)} AND seed IS NOT NULL") : null;
+                            if (seed is long sd && sd != 1) NonQuery($"INSERT INTO {Q.Q(alias)}.sqlite_sequence(name, seq) VALUES ({Translator.Lit(t.Name)}, {sd - 1})");
+                        }
                     });
                     return true;
                 }
@@ -263,9 +268,9 @@ sealed partial class Session
             if (!type.IsInteger() && type.Kind != SqlTypeKind.Decimal) throw new SqlError(2749, $"Identity column '{col}' must be of data type int, bigint, smallint, tinyint, or decimal or numeric with a scale of 0, and constrained to be nonnullable.");
             if (!temp)
             {
-                ddlPre.Add($"CREATE TABLE IF NOT EXISTS {Q.Q(alias)}.__ss_coltypes(tbl TEXT NOT NULL COLLATE NOCASE, col TEXT NOT NULL COLLATE NOCASE, type TEXT, engine_default TEXT, PRIMARY KEY(tbl, col))");
-                ddlPre.Add($"INSERT OR REPLACE INTO {Q.Q(alias)}.__ss_coltypes(tbl, col, type) VALUES ({Translator.Lit(table)}, {Translator.Lit(col)}, {Translator.Lit(SqlTypes.ToText(type))})");
+                ddlPre.Add($"CREATE TABLE IF NOT EXISTS {Q.Q(alias)}.__ss_coltypes(tbl TEXT NOT NULL COLLATE NOCASE, col TEXT NOT NULL COLLATE NOCASE, type TEXT, engine_default TEXT, seed INTEGER, PRIMARY KEY(tbl, col))");
                 long seed = cd.IdentityOptions!.IdentitySeed is IntegerLiteral il ? long.Parse(il.Value, CultureInfo.InvariantCulture) : 1;
+                ddlPre.Add($"INSERT OR REPLACE INTO {Q.Q(alias)}.__ss_coltypes(tbl, col, type, seed) VALUES ({Translator.Lit(table)}, {Translator.Lit(col)}, {Translator.Lit(SqlTypes.ToText(type))}, {seed})");
                 if (seed != 1) DdlIndexes.Add($"INSERT INTO {Q.Q(alias)}.sqlite_sequence(name, seq) VALUES ({Translator.Lit(table)}, {seed - 1})");
             }
             return $"{Q.Q(col)} INTEGER PRIMARY KEY AUTOINCREMENT";
@@ -364,7 +369,7 @@ sealed partial class Session
                     string colSql = $"{Q.Q(cd.ColumnIdentifier.Value)} {SqlTypes.ToText(type, true)}{(type.IsString() ? " COLLATE CI" : "")}{(notNull ? " NOT NULL" : "")} DEFAULT {lit}";
                     NonQuery($"ALTER TABLE {tsql} ADD COLUMN {colSql}");
                     if (!notNull && !(cd.DefaultConstraint?.WithValues ?? false)) NonQuery($"UPDATE {tsql} SET {Q.Q(cd.ColumnIdentifier.Value)} = NULL");
-                    NonQuery($"CREATE TABLE IF NOT EXISTS {Q.Q(alias)}.__ss_coltypes(tbl TEXT NOT NULL COLLATE NOCASE, col TEXT NOT NULL COLLATE NOCASE, type TEXT, engine_default TEXT, PRIMARY KEY(tbl, col))");
+                    NonQuery($"CREATE TABLE IF NOT EXISTS {Q.Q(alias)}.__ss_coltypes(tbl TEXT NOT NULL COLLATE NOCASE, col TEXT NOT NULL COLLATE NOCASE, type TEXT, engine_default TEXT, seed INTEGER, PRIMARY KEY(tbl, col))");
                     NonQuery($"INSERT OR REPLACE INTO {Q.Q(alias)}.__ss_coltypes(tbl, col, type, engine_default) VALUES ({Translator.Lit(t.Name)}, {Translator.Lit(cd.ColumnIdentifier.Value)}, NULL, {Translator.Lit(need.Sql)})");
                     InvalidateCatalog(alias);
                 }

@@ -211,7 +211,7 @@ sealed partial class Session
         if (spec.FromClause != null)
         {
             fromSql = tr.From(spec.FromClause, sc);
-            var name = spec.Target is NamedTableReference tn && tn.SchemaObject.SchemaIdentifier == null && tn.SchemaObject.DatabaseIdentifier == null ? tn.SchemaObject.BaseIdentifier.Value : null;
+            var name = spec.Target is NamedTableReference tn && tn.SchemaObject.DatabaseIdentifier == null ? tn.SchemaObject.BaseIdentifier.Value : null;
             target = name == null ? null : sc.Sources.FirstOrDefault(x => x.Table != null && x.Alias.Equals(name, StringComparison.OrdinalIgnoreCase))
                 ?? sc.Sources.FirstOrDefault(x => x.Table != null && x.Matches(name));
             if (target == null)
@@ -379,7 +379,7 @@ sealed partial class Session
         if (spec.FromClause != null)
         {
             fromSql = tr.From(spec.FromClause, sc);
-            var name = spec.Target is NamedTableReference tn && tn.SchemaObject.SchemaIdentifier == null && tn.SchemaObject.DatabaseIdentifier == null ? tn.SchemaObject.BaseIdentifier.Value : null;
+            var name = spec.Target is NamedTableReference tn && tn.SchemaObject.DatabaseIdentifier == null ? tn.SchemaObject.BaseIdentifier.Value : null;
             var target = name == null ? null : sc.Sources.FirstOrDefault(x => x.Table != null && x.Alias.Equals(name, StringComparison.OrdinalIgnoreCase))
                 ?? sc.Sources.FirstOrDefault(x => x.Table != null && x.Matches(name));
             if (target == null)

@@ -67,6 +67,7 @@ sealed partial class Session : ISqlSession
     public int LastError { get; private set; }
     public int Spid { get; } = Interlocked.Increment(ref spidCounter);
     public string Login { get; set; } = "sa";
+    static readonly bool TraceSql = Environment.GetEnvironmentVariable("SQLSERVER_STANDIN_TRACE") == "1";
     public string HostName { get; set; } = Environment.MachineName;
     public string AppName { get; set; } = "";
     public SqlError? CurrentError => frame.CurrentError;
@@ -105,12 +106,14 @@ sealed partial class Session : ISqlSession
         try
         {
             RunText(sql, topLevel: true);
-        }
-        finally
-        {
             foreach (var p in parameters.Where(p => p.IsOutput))
                 if (frame.Vars.TryGetValue(p.Name.StartsWith('@') ? p.Name : "@" + p.Name, out var v)) p.Value = SqlTypes.FromStorage(v.Value, p.Type);
-            DropTemp(frame);
+        }
+        catch (Exception e) when (e is not OperationCanceledException) { Internal(e); }
+        catch (OperationCanceledException) { }
+        finally
+        {
+            try { DropTemp(frame); } catch (Exception) { }
             End();
         }
     }
@@ -125,7 +128,10 @@ sealed partial class Session : ISqlSession
                 SqlTypes.ToStorage(p.Value), p.Type, p.IsOutput)).ToList();
             int status = 0;
             try { status = CallProcedure(name, args, null); }
-            catch (SqlError e) { Report(e); }
+            catch (SqlError e) when (!cancel.IsCancellationRequested) { Report(e); }
+            catch (SqlError) { }
+            catch (Exception e) when (e is not (OperationCanceledException or ReturnSignal or LoopSignal)) { Internal(e); }
+            catch (OperationCanceledException) { }
             for (int i = 0; i < parameters.Count; i++)
                 if (parameters[i].IsOutput) parameters[i].Value = SqlTypes.FromStorage(args[i].Value, parameters[i].Type);
             sink.ReturnStatus(status);
@@ -136,19 +142,19 @@ sealed partial class Session : ISqlSession
     public void BeginTransaction(System.Data.IsolationLevel level, IResultSink sink)
     {
         Begin(sink, default);
-        try { BeginTran(); } catch (SqlError e) { Report(e); } finally { End(); }
+        try { BeginTran(); } catch (SqlError e) { Report(e); } catch (Microsoft.Data.Sqlite.SqliteException e) { Report(MapSqlite(e)); } finally { End(); }
     }
 
     public void CommitTransaction(IResultSink sink)
     {
         Begin(sink, default);
-        try { CommitTran(all: true); } catch (SqlError e) { Report(e); } finally { End(); }
+        try { CommitTran(all: true); } catch (SqlError e) { Report(e); } catch (Microsoft.Data.Sqlite.SqliteException e) { Report(MapSqlite(e)); } finally { End(); }
     }
 
     public void RollbackTransaction(IResultSink sink)
     {
         Begin(sink, default);
-        try { RollbackTran(); } catch (SqlError e) { Report(e); } finally { End(); }
+        try { RollbackTran(); } catch (SqlError e) { Report(e); } catch (Microsoft.Data.Sqlite.SqliteException e) { Report(MapSqlite(e)); } finally { End(); }
     }
 
     public void Reset()
@@ -213,9 +219,17 @@ sealed partial class Session : ISqlSession
         var statements = ((TSqlScript)script).Batches.SelectMany(b => b.Statements).ToList();
         if (!topLevel) { RunList(statements, sql); return; }
         try { RunList(statements, sql); }
-        catch (SqlError e) { Report(e); }
+        catch (SqlError e) when (!cancel.IsCancellationRequested) { Report(e); }
+        catch (SqlError) { }
         catch (ReturnSignal) { }
         catch (LoopSignal) { }
+    }
+
+    /// <summary>An exception the engine did not expect: reported as an error instead of ending the connection.</summary>
+    void Internal(Exception e)
+    {
+        if (cancel.IsCancellationRequested) return;
+        sink.Error(40000, $"The SQL Server stand-in failed: {e.GetType().Name}: {e.Message}");
     }
 
     static string Near(string sql, ParseError e)
@@ -405,6 +419,7 @@ sealed partial class Session : ISqlSession
     {
         using var cmd = conn.CreateCommand();
         cmd.CommandText = sql;
+        if (TraceSql) Console.Error.WriteLine("[sqlite] " + sql);
         foreach (var (name, p) in tr.Vars)
         {
             var v = GetVariable(name);
