@@ -54,7 +54,7 @@ sealed partial class Session
             case AlterTableConstraintModificationStatement:
                 // NOCHECK/CHECK CONSTRAINT: SQLite checks foreign keys per connection, not per constraint
                 return true;
-            case AlterTableRebuildStatement or AlterTableSetStatement or AlterTableTriggerModificationStatement: return true;
+            case AlterTableRebuildStatement or AlterTableSetStatement: return true;
             case DropTableStatement dt:
                 foreach (var so in dt.Objects)
                 {

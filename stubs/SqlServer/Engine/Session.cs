@@ -174,8 +174,9 @@ sealed partial class Session : ISqlSession
             var (alias, t, _) = ResolveTable(errs.Count == 0 ? name.DatabaseIdentifier?.Value : null, errs.Count == 0 ? name.BaseIdentifier.Value : table.Trim('[', ']'));
             if (t == null) throw new SqlError(208, $"Invalid object name '{table}'.");
             var cols = columns.Select(c => t.Find(c.Name) ?? throw new SqlError(207, $"Invalid column name '{c.Name}'.")).ToList();
+            var extra = t.Columns.Where(c => c.EngineDefault != null && !cols.Contains(c)).ToList();
             using var cmd = conn.CreateCommand();
-            cmd.CommandText = $"INSERT INTO {Catalog.Q(alias)}.{Catalog.Q(t.Name)} ({string.Join(", ", cols.Select(c => Catalog.Q(c.Name)))}) VALUES ({string.Join(", ", cols.Select((_, i) => "$p" + i))})";
+            cmd.CommandText = $"INSERT INTO {Catalog.Q(alias)}.{Catalog.Q(t.Name)} ({string.Join(", ", cols.Concat(extra).Select(c => Catalog.Q(c.Name)))}) VALUES ({string.Join(", ", cols.Select((_, i) => "$p" + i).Concat(extra.Select(c => c.EngineDefault!)))})";
             var ps = cols.Select((_, i) => cmd.Parameters.Add("$p" + i, SqliteType.Text)).ToList();
             Atomic(() =>
             {
@@ -359,7 +360,11 @@ sealed partial class Session : ISqlSession
                 return;
             case SetOnOffStatement so: SetOption(so); return;
             case SetTransactionIsolationLevelStatement: return;
-            case SetCommandStatement: return;
+            case SetCommandStatement sc:
+                // SET DEADLOCK_PRIORITY / LOCK_TIMEOUT / CONTEXT_INFO change nothing here; DATEFORMAT, LANGUAGE and the rest would
+                if (sc.Commands.All(c => c is GeneralSetCommand g && g.CommandType is GeneralSetCommandType.DeadlockPriority or GeneralSetCommandType.LockTimeout or GeneralSetCommandType.ContextInfo or GeneralSetCommandType.QueryGovernorCostLimit))
+                    return;
+                throw Translator.Unsupported(st, "this SET option");
             case SetRowCountStatement: throw Translator.Unsupported(st, "SET ROWCOUNT");
             case UseStatement us:
                 {

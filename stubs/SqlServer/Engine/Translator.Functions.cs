@@ -32,6 +32,7 @@ sealed partial class Translator
     Expr Function(FunctionCall f, Scope sc)
     {
         if (f.CallTarget != null) throw Unsupported(f, "a call of a user-defined or schema-qualified function");
+        if (f.WithinGroupClause != null) throw Unsupported(f, "WITHIN GROUP");
         string name = f.FunctionName.Value.ToUpperInvariant();
         var ps = f.Parameters;
         Expr P(int i) => Scalar(ps[i], sc);

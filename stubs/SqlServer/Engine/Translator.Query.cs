@@ -83,6 +83,7 @@ sealed partial class Translator
 
     Query Spec(QuerySpecification qs, Scope outer, IReadOnlyList<SqlType?>? targetTypes, bool exists)
     {
+        if (qs.WindowClause != null) throw Unsupported(qs.WindowClause, "a WINDOW clause");
         var sc = new Scope(outer);
         string from = qs.FromClause != null ? " FROM " + From(qs.FromClause, sc) : "";
         string where = "";
@@ -244,6 +245,7 @@ sealed partial class Translator
         {
             case NamedTableReference n:
                 {
+                    if (n.TableSampleClause != null || n.TemporalClause != null) throw Unsupported(n, "TABLESAMPLE / FOR SYSTEM_TIME");
                     var (sql, src) = Named(n, sc);
                     sc.Sources.Add(src);
                     return sql;
