@@ -196,7 +196,7 @@ namespace NorneRia.Forms
             grid.CellValidating += Grid_ValidateAmount;
             grid.CellEndEdit += Grid_CellEndEdit;
             grid.CellBeginEdit += Grid_CellBeginEdit;
-            grid.CellValueChanged += (s, e) => { if (e.RowIndex >= 0) { if (!_ucitavanje) _dirty = true; AzurirajSaldo(); } };
+            grid.CellValueChanged += (s, e) => { if (e.RowIndex >= 0 && grid.Columns[e.ColumnIndex].Name != "Rbr") { if (!_ucitavanje) _dirty = true; AzurirajSaldo(); } };
             grid.RowsAdded += (s, e) => AzurirajRbr();
             grid.RowsRemoved += (s, e) => { AzurirajRbr(); AzurirajSaldo(); if (!_ucitavanje) _dirty = true; };
             grid.KeyDown += Grid_KeyDown;

@@ -248,6 +248,7 @@ namespace NorneRia.Forms
             };
             gridPregled.DefaultCellStyle = new DataGridViewCellStyle
             {
+                Font               = gridPregled.Font,
                 BackColor          = Color.White,
                 ForeColor          = Color.FromArgb(30, 30, 30),
                 SelectionBackColor = Color.FromArgb(214, 229, 248),

@@ -77,7 +77,7 @@ namespace NorneRia.Forms
                 ColumnHeadersHeight = 34, RowTemplate = { Height = 28 }
             };
             grid.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { BackColor = Color.FromArgb(38, 62, 88), ForeColor = Color.White, Font = new Font("Segoe UI Semibold", 9F) };
-            grid.DefaultCellStyle = new DataGridViewCellStyle { SelectionBackColor = Color.FromArgb(218, 233, 250), SelectionForeColor = Color.FromArgb(20, 45, 75) };
+            grid.DefaultCellStyle = new DataGridViewCellStyle { Font = grid.Font, SelectionBackColor = Color.FromArgb(218, 233, 250), SelectionForeColor = Color.FromArgb(20, 45, 75) };
             DodajKolone();
             grid.CellEndEdit += (s, e) => { if (e.RowIndex >= 0 && e.ColumnIndex >= 0) { string k = grid.Columns[e.ColumnIndex].Name; if (k == "Konto" || k == "Tip" || k == "Analitika") _rucnoPromijenjeniRedovi.Add(e.RowIndex); } OsvjeziSazetak(); };
             grid.KeyDown += Grid_KeyDown;

@@ -797,6 +797,7 @@ namespace NorneRia.Forms
             };
             g.DefaultCellStyle = new DataGridViewCellStyle
             {
+                Font = g.Font,
                 BackColor = Color.White, ForeColor = Color.FromArgb(30,30,30),
                 SelectionBackColor = Color.FromArgb(214,229,248), Padding = new Padding(4,0,4,0)
             };

@@ -221,6 +221,7 @@ namespace NorneRia.Forms
             };
             grid.DefaultCellStyle = new DataGridViewCellStyle
             {
+                Font = grid.Font,
                 BackColor = Color.White,
                 ForeColor = Color.FromArgb(30, 30, 30),
                 SelectionBackColor = Color.FromArgb(214, 229, 248),
