@@ -32,6 +32,7 @@ namespace Moduli.Tests.GlavnaKnjiga
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
             {
                 int n = 100 + Process.GetCurrentProcess().Id % 800;
+                while (File.Exists("/tmp/.X" + n + "-lock")) n++;
                 _xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":" + n + " -screen 0 1600x1000x24 -nolisten tcp") { UseShellExecute = false });
                 for (int i = 0; i < 100 && !File.Exists("/tmp/.X11-unix/X" + n); i++) Thread.Sleep(50);
                 Environment.SetEnvironmentVariable("DISPLAY", ":" + n);
@@ -73,12 +74,12 @@ namespace Moduli.Tests.GlavnaKnjiga
                     var tekst = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                     if (tekst != null)   // MessageBox: Yes (or the chosen answer) where it asks, OK where it informs
                     {
-                        Poruke.Add((string)tekst.GetValue(f)); Console.WriteLine("DBGMSG " + tekst.GetValue(f));
+                        Poruke.Add((string)tekst.GetValue(f));
                         var dugmad = (MessageBoxButtons)f.GetType().GetField("msgbox_buttons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
                         f.DialogResult = dugmad == MessageBoxButtons.OK || dugmad == MessageBoxButtons.OKCancel ? DialogResult.OK : Odgovor;
                         continue;
                     }
-                    Poruke.Add("[" + f.Text + "]"); Console.WriteLine("DBGDLG " + f.Text);   // any other dialog: its OK button, as a user confirms it
+                    Poruke.Add("[" + f.Text + "]");   // any other dialog: its OK button, as a user confirms it
                     var ok = Gk.Kontrole(f).OfType<Button>().FirstOrDefault(b => b.DialogResult == DialogResult.OK);
                     if (ok != null) ok.PerformClick(); else f.DialogResult = DialogResult.OK;
                 }
