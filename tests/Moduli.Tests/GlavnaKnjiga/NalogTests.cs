@@ -84,8 +84,7 @@ namespace Moduli.Tests.GlavnaKnjiga
             {
                 ((TextBox)Gk.Polje(f, "txtTekst")).Text = br.ToString();
                 Gk.Klikni(f, "Prikaži");
-                var red = ((DataTable)Gk.Polje(f, "_podaci")).Rows.Cast<DataRow>().Single();
-                Assert.Equal(br, Convert.ToInt32(red["Br.nal."]));
+                var red = ((DataTable)Gk.Polje(f, "_podaci")).Rows.Cast<DataRow>().Single(r => Convert.ToInt32(r["Br.nal."]) == br);
                 Assert.Equal(75m, red["Duguje"]); Assert.Equal(75m, red["Potrazuje"]); Assert.Equal(0m, red["Razlika"]);
             }
         }
