@@ -114,7 +114,7 @@ namespace talriNix.Views
 
         private void NewWorker_Click(object s, RoutedEventArgs e)
         {
-            var w = new PayrollWorkerEditWindow();
+            var w = new PayrollWorkerEditWindow(null);
             w.Owner = this;
             if (w.ShowDialog() == true) _ = LoadAllAsync();
         }

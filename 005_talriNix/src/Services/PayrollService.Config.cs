@@ -8,7 +8,7 @@ public sealed partial class PayrollService
 {
     public async Task SaveCalculationItemAsync(PayrollCalculationItem x)
     {
-        await ModuleAccess.DemandAsync("Ostalo2",Shared.Security.RightAction.Modify);await EnsureReadyAsync();
+        await ModuleAccess.DemandAsync("Ostalo2",Shared.Security.RightAction.Edit);await EnsureReadyAsync();
         var calculations=await GetCalculationsAsync();var cal=calculations.FirstOrDefault(o=>o.ID==x.ObracunID)??throw new InvalidOperationException("Obračun nije pronađen.");
         if(cal.Status=="Zaključan")throw new InvalidOperationException("Obračun je zaključan i ne može se mijenjati.");
         var workers=await GetWorkersAsync(true);var w=workers.First(q=>q.ID==x.RadnikID);var contract=await GetCurrentContractAsync(w.ID,new DateTime(cal.Godina,cal.Mjesec,1))??throw new InvalidOperationException("Nema aktivnog ugovora za radnika.");
@@ -20,10 +20,10 @@ public sealed partial class PayrollService
         x.SatnicaBruto=hourly;
         var baseGross=Z(regular+x.PrekovremeniSati*hourly*1.5m+x.NocniSati*hourly*1.3m+x.PraznikSati*hourly*2m+x.GodisnjiSati*hourly+x.BolovanjePoslSati*hourly*.8m);
         var dodaci=x.Prihodi.Where(p=>p.UlaziUBruto).Sum(p=>p.Iznos);var min=Z(baseGross*x.MinuliRadProc/100);var gross=baseGross+min+dodaci;
-        var pioR=Z(gross*At(rates.employee,0)/100);var zdrR=Z(gross*At(rates.employee,1)/100);var nezR=Z(gross*At(rates.employee,2)/100);var dr=Z(rates.employee.Sum(q=>gross*q/100));
+        var pioR=Z(gross*At(rates.worker,0)/100);var zdrR=Z(gross*At(rates.worker,1)/100);var nezR=Z(gross*At(rates.worker,2)/100);var dr=Z(rates.worker.Sum(q=>gross*q/100));
         var po=Math.Max(0,gross-dr-x.LicniOdbitak);var porez=Z(po*tax/100);var neto=gross-dr-porez;
         var pioP=Z(gross*At(rates.employer,0)/100);var zdrP=Z(gross*At(rates.employer,1)/100);var nezP=Z(gross*At(rates.employer,2)/100);var dp=Z(rates.employer.Sum(q=>gross*q/100));
-        using var cn=DbConnectionFactory.Create(AppSession.Config,PayrollDatabase);await cn.OpenAsync();using var tr=await cn.BeginTransactionAsync();
+        using var cn=DbConnectionFactory.Create(AppSession.Config,PayrollDatabase);await cn.OpenAsync();using var tr=(SqlTransaction)await cn.BeginTransactionAsync();
         try
         {
             using(var c=new SqlCommand("UPDATE dbo.PlateObracunStavke SET TipObracuna=@to,SatnicaBruto=@sb,RedovniSati=@rs,PrekovremeniSati=@ps,NocniSati=@ns,PraznikSati=@prs,GodisnjiSati=@gs,BolovanjePoslSati=@bs,DodaciUkupno=@du,SatiRad=@sr,BrutoPlataBaza=@bb,MinuliRadIznos=@mi,Bruto=@b,PIOradnik=@pr,ZdravstvoRadnik=@zr,NezaposlenostRadnik=@nr,DoprinosiRadnik=@dr,PoreznaOsnovica=@po,Porez=@p,Neto=@n,PIOPoslodavac=@pp,ZdravstvoPoslodavac=@zp,NezaposlenostPoslodavac=@np,DoprinosiPoslodavac=@dp,UkupniTrosak=@ut WHERE ID=@id AND ObracunID=@o",cn,tr))
@@ -84,7 +84,7 @@ ORDER BY ISNULL(v.Prioritet,100),o.Naziv
     }
     public async Task SaveCalculationDeductionsAsync(PayrollCalculationItem item)
     {
-        await ModuleAccess.DemandAsync("Ostalo2",Shared.Security.RightAction.Modify);await EnsureReadyAsync();
+        await ModuleAccess.DemandAsync("Ostalo2",Shared.Security.RightAction.Edit);await EnsureReadyAsync();
         var cals=await GetCalculationsAsync();
         var cal=cals.First(x=>x.ID==item.ObracunID);
         if(cal.Status=="Zaključan")throw new InvalidOperationException("Obračun je zaključan.");
@@ -148,7 +148,7 @@ ORDER BY ISNULL(v.Prioritet,100),o.Naziv
         }
         using var cn=DbConnectionFactory.Create(AppSession.Config, PayrollDatabase);
         await cn.OpenAsync();
-        using var tr=await cn.BeginTransactionAsync();
+        using var tr=(SqlTransaction)await cn.BeginTransactionAsync();
         try
         {
             using(var d=new SqlCommand("DELETE FROM dbo.PlateObracunObustave WHERE ObracunStavkaID=@s", cn, tr))

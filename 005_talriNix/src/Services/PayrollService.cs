@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using talriNix.Shared.Data;
 
 namespace talriNix.Services
 {
@@ -127,6 +126,7 @@ IF OBJECT_ID('dbo.PlateVirmani') IS NULL CREATE TABLE dbo.PlateVirmani(
 IF COL_LENGTH('dbo.PlateVirmani','Platilac') IS NULL ALTER TABLE dbo.PlateVirmani ADD Platilac nvarchar(120) NULL;
 IF COL_LENGTH('dbo.PlateVirmani','BrojRacunaPlatilac') IS NULL ALTER TABLE dbo.PlateVirmani ADD BrojRacunaPlatilac nvarchar(40) NULL;
 IF COL_LENGTH('dbo.PlateVirmani','Napomena') IS NULL ALTER TABLE dbo.PlateVirmani ADD Napomena nvarchar(300) NULL;
+IF COL_LENGTH('dbo.PlateVirmani','AutorID') IS NULL ALTER TABLE dbo.PlateVirmani ADD AutorID int NOT NULL CONSTRAINT DF_PlateVir_Autor DEFAULT 0, Razina int NOT NULL CONSTRAINT DF_PlateVir_Razina DEFAULT 0;
 IF OBJECT_ID('dbo.PlateVirmanPrimatelji') IS NULL CREATE TABLE dbo.PlateVirmanPrimatelji(
  ID int IDENTITY(1,1) PRIMARY KEY, FirmaID int NOT NULL, OpcijaNaziv nvarchar(100) NULL, TipDoprinosa nvarchar(30) NOT NULL,
  Naziv nvarchar(150) NULL, BrojRacuna nvarchar(40) NULL, SifraPrihoda nvarchar(30) NULL, BudzetskaOrg nvarchar(40) NULL,

@@ -132,10 +132,9 @@ public partial class PayrollWorkerEditWindow : Window
 
         try
         {
-            var saved = await _svc.SaveWorkerAsync(w);
-            await _svc.SaveContractAsync(new PayrollContract
+            await _svc.SaveWorkerAsync(w, new PayrollContract
             {
-                RadnikID = saved.ID, Od = ugOd.SelectedDate ?? DateTime.Today, Do = null,
+                RadnikID = w.ID, DatumOd = ugOd.SelectedDate ?? DateTime.Today, DatumDo = null,
                 TipObracuna = tipStr, PlataBruto = brutoVal,
                 SatnicaBruto = satVal > 0 ? satVal : null,
                 DnevnicaBruto = danVal > 0 ? danVal : null

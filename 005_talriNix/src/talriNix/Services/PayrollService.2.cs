@@ -49,7 +49,7 @@ WHERE r.FirmaID=@f ORDER BY r.Prezime,r.Ime,u.DatumOd DESC
 
     public async Task SaveContractAsync(PayrollContract c)
     {
-        await ModuleAccess.DemandAsync("Ostalo2", talriNix.Shared.Security.RightAction.Write);
+        await ModuleAccess.DemandAsync("Ostalo2", talriNix.Shared.Security.RightAction.Create);
         await EnsureReadyAsync();
         await using var cn = DbConnectionFactory.Create(AppSession.Config, PayrollDatabase);
         await cn.OpenAsync();
@@ -87,7 +87,7 @@ VALUES(@r,@tu,@to,@pb,@nu,@cn,@sb,@db,@bs,@bd,@mr,@od,@do,@rm,@n)"
 
     public async Task DeleteContractAsync(int id)
     {
-        await ModuleAccess.DemandAsync("Ostalo2", talriNix.Shared.Security.RightAction.Write);
+        await ModuleAccess.DemandAsync("Ostalo2", talriNix.Shared.Security.RightAction.Create);
         await EnsureReadyAsync();
         await using var cn = DbConnectionFactory.Create(AppSession.Config, PayrollDatabase);
         await cn.OpenAsync();
@@ -136,7 +136,7 @@ VALUES(@r,@tu,@to,@pb,@nu,@cn,@sb,@db,@bs,@bd,@mr,@od,@do,@rm,@n)"
 
     public async Task SaveTaxCardAsync(PayrollTaxCard x)
     {
-        await ModuleAccess.DemandAsync("Ostalo2", talriNix.Shared.Security.RightAction.Write);
+        await ModuleAccess.DemandAsync("Ostalo2", talriNix.Shared.Security.RightAction.Create);
         await EnsureReadyAsync();
         await using var cn = DbConnectionFactory.Create(AppSession.Config, PayrollDatabase);
         await cn.OpenAsync();
@@ -218,7 +218,7 @@ VALUES(@r,@tu,@to,@pb,@nu,@cn,@sb,@db,@bs,@bd,@mr,@od,@do,@rm,@n)"
             var minuliIznos = Z(b * mr / 100);
             var gross = b + minuliIznos;
             var radnik = rates.worker.Sum(x => Z(gross * x / 100));
-            var osnovica = Math.Max(0, gross - radnik - w.Licni);
+            var osnovica = Math.Max(0, gross - radnik - w.LicniOdbitak);
             var porez = Z(osnovica * tax / 100);
             return gross - radnik - porez;
         }

@@ -187,7 +187,7 @@ namespace talriNix.Services
             await cn.OpenAsync();
 
             await using (var c = new SqlCommand(
-                "SELECT s.*,r.Prezime+' '+r.Ime Radnik FROM dbo.PlateObracunStavke s JOIN dbo.PlateRadnici r ON r.ID=s.RadnikID WHERE ObracunID=@o ORDER BY r.Prezime,r.Ime",
+                "SELECT s.*,r.Prezime+' '+r.Ime Radnik,r.Opcina FROM dbo.PlateObracunStavke s JOIN dbo.PlateRadnici r ON r.ID=s.RadnikID WHERE ObracunID=@o ORDER BY r.Prezime,r.Ime",
                 cn))
             {
                 c.Parameters.AddWithValue("@o", oid);
@@ -201,6 +201,7 @@ namespace talriNix.Services
                         ObracunID = oid,
                         RadnikID = Convert.ToInt32(r["RadnikID"]),
                         Radnik = r["Radnik"].ToString() ?? "",
+                        Opcina = r["Opcina"] == DBNull.Value ? "" : r["Opcina"].ToString() ?? "",
                         TipObracuna = r["TipObracuna"] != DBNull.Value ? r["TipObracuna"].ToString() ?? "Mjesecni" : "Mjesecni",
                         SatnicaBruto = r["SatnicaBruto"] != DBNull.Value ? Convert.ToDecimal(r["SatnicaBruto"]) : null,
                         RedovniSati = Convert.ToDecimal(r["RedovniSati"]),

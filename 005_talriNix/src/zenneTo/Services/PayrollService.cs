@@ -115,7 +115,7 @@ ORDER BY DatumOd DESC", cn);
 
     public async Task<int> CreateCalculationAsync(int year, int month, int fundHours, DateTime? datumIsplate = null)
     {
-        await ModuleAccess.DemandAsync("Ostalo2", Shared.Security.RightAction.ChangeStatus);
+        await ModuleAccess.DemandAsync("Ostalo2", Shared.Security.RightAction.Edit);
         int fid = await EnsureReadyAsync();
         await using SqlConnection cn = DbConnectionFactory.Create(AppSession.Config, PayrollDatabase);
         await cn.OpenAsync();
@@ -142,7 +142,7 @@ ORDER BY DatumOd DESC", cn);
                 if (w.DatumZaposlenja > date || (w.DatumPrestanka is not null && w.DatumPrestanka.Value < new DateTime(year, month, 1))) continue;
                 var contract = await LoadContract(cn, (SqlTransaction)tr, w.ID, date);
                 if (contract == null) { missingContracts.Add(w.ImePrezime); continue; }
-                decimal licniOdbitak = await LoadTaxCardDeduction(cn, (SqlTransaction)tr, w.ID, date);
+                decimal licniOdbitak = await RadnikasaniOsnovaAsync(cn, (SqlTransaction)tr, w.ID, date);
                 decimal minuliProcenat = payrollSettings.AutomatskiMinuliRad
                     ? await AutoMinuliAsync(cn, (SqlTransaction)tr, w, date, payrollSettings.MinuliRadStopaGodisnje)
                     : (contract.MinuliRadProcenat ?? w.MinuliRad);

@@ -14,7 +14,7 @@ public sealed partial class PayrollService
 {
     public async Task<int> PostToGeneralLedgerAsync(int oid)
     {
-        await ModuleAccess.DemandAsync("Ostalo2", RightAction.Modify);
+        await ModuleAccess.DemandAsync("Ostalo2", RightAction.Edit);
         int fid = await EnsureReadyAsync();
         Firma f = AppSession.Firma;
         var calculations = await GetCalculationsAsync();
