@@ -20,9 +20,9 @@ public sealed partial class PayrollService
         x.SatnicaBruto=hourly;
         var baseGross=Z(regular+x.PrekovremeniSati*hourly*1.5m+x.NocniSati*hourly*1.3m+x.PraznikSati*hourly*2m+x.GodisnjiSati*hourly+x.BolovanjePoslSati*hourly*.8m);
         var dodaci=x.Prihodi.Where(p=>p.UlaziUBruto).Sum(p=>p.Iznos);var min=Z(baseGross*x.MinuliRadProc/100);var gross=baseGross+min+dodaci;
-        var pioR=Z(gross*At(rates.worker,0)/100);var zdrR=Z(gross*At(rates.worker,1)/100);var nezR=Z(gross*At(rates.worker,2)/100);var dr=Z(rates.worker.Sum(q=>gross*q/100));
+        var pioR=Z(gross*At(rates.worker,0)/100);var zdrR=Z(gross*At(rates.worker,1)/100);var nezR=Z(gross*At(rates.worker,2)/100);var dr=rates.worker.Sum(q=>Z(gross*q/100));
         var po=Math.Max(0,gross-dr-x.LicniOdbitak);var porez=Z(po*tax/100);var neto=gross-dr-porez;
-        var pioP=Z(gross*At(rates.employer,0)/100);var zdrP=Z(gross*At(rates.employer,1)/100);var nezP=Z(gross*At(rates.employer,2)/100);var dp=Z(rates.employer.Sum(q=>gross*q/100));
+        var pioP=Z(gross*At(rates.employer,0)/100);var zdrP=Z(gross*At(rates.employer,1)/100);var nezP=Z(gross*At(rates.employer,2)/100);var dp=rates.employer.Sum(q=>Z(gross*q/100));
         using var cn=DbConnectionFactory.Create(AppSession.Config,PayrollDatabase);await cn.OpenAsync();using var tr=(SqlTransaction)await cn.BeginTransactionAsync();
         try
         {
