@@ -111,5 +111,30 @@ public class DokumentiTests
         Assert.Null(await data.Repo.DajPovezaniPrijemPrenosaAsync(prenos));
     }
 
+    [Fact]
+    public async Task Invoice_exported_as_UBL_reads_back_with_its_lines_and_finds_its_partner()
+    {
+        // MainWindow eRačun izvoz (FromRobnoAsync → ToUbl → RecordAsync) and eRačun uvoz (ParseUbl → FindPartnerAsync)
+        var data = new RobnoData(await RobnoSession.OpenAsync(_db));
+        var vp = await data.KomitentAsync("V");
+        var kupac = await data.KomitentAsync("K");
+        var roba = await data.RobaAsync();
+        var racun = new RobniDokument { TipObj = "V", SifObj = vp.Sifra, TipDok = 101, TipKom = "K", KomitId = kupac.Sifra, RokPl = 15, BrFak = "N-7" };
+        racun.Stavke.Add(RobnaStavka(roba, 3, 5, 10));
+        await data.Repo.SnimiDokumentAsync(racun, -1, true);
+        var svc = new EInvoiceService(data.Cs);
+
+        var izvoz = await svc.FromRobnoAsync(racun, kupac);
+        var xml = svc.ToUbl(izvoz);
+        await svc.RecordAsync('I', racun, izvoz, xml, "KREIRAN");
+        var uvoz = svc.ParseUbl(xml);
+
+        Assert.Equal((30m, 5.1m, 35.1m), (uvoz.NetTotal, uvoz.VatTotal, uvoz.GrossTotal));
+        Assert.Equal((roba.SifRob.ToString(), 3m), (uvoz.Lines.Single().SellerItemId, uvoz.Lines.Single().Quantity));
+        Assert.Equal(DateTime.Today.AddDays(15), uvoz.DueDate);
+        Assert.Equal(kupac.Sifra, (await svc.FindPartnerAsync(uvoz.Customer))!.Sifra);
+        Assert.Equal(1, Convert.ToInt32(data.Scalar("SELECT COUNT(*) FROM dbo.talriNix_ERacunDokument WHERE TIPOBJ='V' AND SIFOBJ=@o AND BRDOK=@b AND Smjer='I'", ("@o", vp.Sifra), ("@b", racun.BrDok))));
+    }
+
     static RobnaStavka RobnaStavka(Roba r, double kolicina, double fc, double cijena) => RobnoData.Stavka(r, kolicina, fc, cijena);
 }

@@ -23,7 +23,8 @@ sealed class RobnoData(string cs)
     {
         var opstina = new Opstina { Sifra = await Repo.DajNovuSifruOpstineAsync(), Naziv = "Sarajevo", Lokacija = 0 };
         await Repo.SnimiOpstinuAsync(opstina, true);
-        var k = new Komitent { Tip = tip, Sifra = Key(), Naziv = $"Test {tip}", Adresa = "Ulica 1", Mjesto = "Sarajevo", IdBroj = "4200000000001", PdvBroj = "200000000001", Pdv = pdv, SifOpst = opstina.Sifra };
+        var sifra = Key();
+        var k = new Komitent { Tip = tip, Sifra = sifra, Naziv = $"Test {tip}{sifra}", Adresa = "Ulica 1", Mjesto = "Sarajevo", IdBroj = $"4{Key():D12}", PdvBroj = $"2{Key():D11}", Pdv = pdv, SifOpst = opstina.Sifra };
         await Repo.SnimiKomitentaAsync(k, true);
         return k;
     }
