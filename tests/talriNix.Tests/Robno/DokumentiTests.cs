@@ -136,5 +136,31 @@ public class DokumentiTests
         Assert.Equal(1, Convert.ToInt32(data.Scalar("SELECT COUNT(*) FROM dbo.talriNix_ERacunDokument WHERE TIPOBJ='V' AND SIFOBJ=@o AND BRDOK=@b AND Smjer='I'", ("@o", vp.Sifra), ("@b", racun.BrDok))));
     }
 
+    [Fact]
+    public async Task Storno_of_a_posted_invoice_posts_its_reverse_and_opens_a_linked_working_correction()
+    {
+        // RobnoPoslovanjeWindow Storno → RobnoKnjizenjeService.StornirajAsync → KreirajRadnuIspravkuNakonStornaAsync
+        var data = new RobnoData(await RobnoSession.OpenAsync(_db));
+        var vp = await data.KomitentAsync("V");
+        var kupac = await data.KomitentAsync("K");
+        var roba = await data.RobaAsync();
+        await data.PrimiAsync(vp, roba, 10, 5, 8);
+        var racun = new RobniDokument { TipObj = "V", SifObj = vp.Sifra, TipDok = 101, TipKom = "K", KomitId = kupac.Sifra, UplataId = 3 };
+        racun.Stavke.Add(RobnaStavka(roba, 4, 5, 8));
+        await data.SnimiIKnjiziAsync(racun);
+        Assert.True(await data.Repo.UcitajDokumentAsync(racun));
+
+        var (storno, fin, _) = await new RobnoKnjizenjeService(data.Cs, data.Repo).StornirajAsync(racun);
+        var ispravka = await data.Repo.KreirajRadnuIspravkuNakonStornaAsync(racun, storno, storno.Datum);
+
+        Assert.True(storno.Knjizeno && fin.Uspjesno, fin.Poruka);
+        Assert.Equal(10, data.Stanje("V", vp.Sifra, roba.SifRob));
+        Assert.Equal((false, 4d), (ispravka.Knjizeno, ispravka.Stavke.Single().Kolicina));
+        var veze = "SELECT COUNT(*) FROM dbo.VezeDokumenata WHERE IZVOR_TIPOBJ='V' AND IZVOR_SIFOBJ=@o AND IZVOR_TIPDOK=101 AND IZVOR_BRDOK=@b AND CILJ_BRDOK=@c AND VRSTAVEZE=@v";
+        Assert.Equal(1, Convert.ToInt32(data.Scalar(veze, ("@o", vp.Sifra), ("@b", racun.BrDok), ("@c", ispravka.BrDok), ("@v", "ISPRAVKA"))));
+        Assert.Equal(1, Convert.ToInt32(data.Scalar(veze, ("@o", vp.Sifra), ("@b", storno.BrDok), ("@c", ispravka.BrDok), ("@v", "NAKON_STORNA"))));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => data.Repo.KreirajRadnuIspravkuNakonStornaAsync(racun, storno, storno.Datum));
+    }
+
     static RobnaStavka RobnaStavka(Roba r, double kolicina, double fc, double cijena) => RobnoData.Stavka(r, kolicina, fc, cijena);
 }
