@@ -288,7 +288,7 @@ sealed partial class Session : ISqlSession
         catch (SqlError e) { if (e.Line <= 1) e.Line = st.StartLine; throw; }
         catch (TranslateException e) { throw new SqlError(e.Number, e.Message) { Line = st.StartLine, AbortsBatch = e.Number is 208 or 207 or 40000 or 102 or 137 or 4104 }; }
         catch (SqlEngineException e) { throw new SqlError(e.Number, e.Message) { Line = st.StartLine, AbortsBatch = e.Number is 245 or 8114 or 241 }; }
-        catch (SqliteException e) { var err = MapSqlite(e); err.Line = st.StartLine; throw err; }
+        catch (SqliteException e) { SyncTransaction(); var err = MapSqlite(e); err.Line = st.StartLine; throw err; }
         catch (Exception e) when (e is ArgumentException or InvalidCastException or NullReferenceException or InvalidOperationException or FormatException or OverflowException or IndexOutOfRangeException)
         {
             throw new SqlError(40000, $"The SQL Server stand-in failed on this statement ({e.GetType().Name}: {e.Message}) near line {st.StartLine}: {Translator.Text(st)}") { Line = st.StartLine, AbortsBatch = true };
@@ -603,6 +603,17 @@ sealed partial class Session : ISqlSession
         if (tranCount == 0) throw new SqlError(3903, "The ROLLBACK TRANSACTION request has no corresponding BEGIN TRANSACTION.");
         tranCount = 0;
         try { SqliteEngine.Exec(conn, "ROLLBACK"); } catch (SqliteException) { }
+        savepoints.Clear();
+        foreach (var c in engine.Catalogs.Values) c.Invalidate();
+        var id = TransactionId; TransactionId = 0;
+        if (!implicitTran) sink.TransactionEnded(id, false);
+    }
+
+    /// <summary>SQLite rolls a transaction back by itself after some failures (an interrupt, a full disk): follow it.</summary>
+    void SyncTransaction()
+    {
+        if (tranCount == 0 || SQLitePCL.raw.sqlite3_get_autocommit(conn.Handle) == 0) return;
+        tranCount = 0;
         savepoints.Clear();
         foreach (var c in engine.Catalogs.Values) c.Invalidate();
         var id = TransactionId; TransactionId = 0;
