@@ -759,7 +759,7 @@ public partial class ProductionWindow : Window
                 int.TryParse(Convert.ToString(row["Šifra"]), out var matSif))
             {
                 grpReportDetail.Header = $"Kartica materijala: {row["Šifra"]} - {row["Naziv"]}";
-                gridReportDetail.ItemsSource = (await _svc.MaterialCardAsync(mw.Tip, mw.Sifra, matSif, od, ddo)).DefaultView;
+                gridReportDetail.ItemsSource = (await _svc.GetKarticaMaterijalaAsync(mw.Tip, mw.Sifra, matSif, od, ddo)).DefaultView;
                 grpReportDetail.Visibility = Visibility.Visible;
                 return;
             }
@@ -767,7 +767,7 @@ public partial class ProductionWindow : Window
                 int.TryParse(Convert.ToString(row["Šifra"]), out var gpSif))
             {
                 grpReportDetail.Header = $"Kartica GP: {row["Šifra"]} - {row["Naziv"]}";
-                gridReportDetail.ItemsSource = (await _svc.GpCardAsync(gw.Tip, gw.Sifra, gpSif, od, ddo)).DefaultView;
+                gridReportDetail.ItemsSource = (await _svc.GetKarticaAsync(gw.Tip, gw.Sifra, gpSif, od, ddo)).DefaultView;
                 grpReportDetail.Visibility = Visibility.Visible;
                 return;
             }
@@ -812,7 +812,7 @@ public partial class ProductionWindow : Window
 
         var (od, ddo) = ReportDates();
 
-        var dt = await _svc.MaterialCardAsync(wh.Tip, wh.Sifra, material.Sifra, od, ddo);
+        var dt = await _svc.GetKarticaMaterijalaAsync(wh.Tip, wh.Sifra, material.Sifra, od, ddo);
 
         var title = $"Kartica materijala {material.Sifra} - {material.Naziv} • {wh.Naziv}";
 
@@ -824,7 +824,7 @@ public partial class ProductionWindow : Window
         if (cmbReportMatWarehouse.SelectedItem is not ProductionWarehouseItem wh) return;
         var (od, ddo) = ReportDates();
         var title = "Dokumenti materijala zbirno • " + wh.Naziv;
-        var dt = await _svc.MaterialDocumentsSummaryAsync(wh.Tip, wh.Sifra, od, ddo);
+        var dt = await _svc.GetDokumentiMaterijalaAsync(wh.Tip, wh.Sifra, od, ddo);
         ShowReport(title, dt);
     }
 
@@ -882,7 +882,7 @@ public partial class ProductionWindow : Window
 
         var (od, ddo) = ReportDates();
 
-        var dt = await _svc.GpCardAsync(wh.Tip, wh.Sifra, gp.SifRob, od, ddo);
+        var dt = await _svc.GetKarticaAsync(wh.Tip, wh.Sifra, gp.SifRob, od, ddo);
 
         var title = $"Kartica GP {gp.SifRob} - {gp.Naziv} • {wh.Naziv}";
 
@@ -893,14 +893,14 @@ public partial class ProductionWindow : Window
     {
     var unit = cmbReportUnit.SelectedItem as ProductionUnit;
     var (od, ddo) = ReportDates();
-    ShowReport("Proizvodnja plan / stvarno / odstupanje", await _svc.ProductionVarianceAsync(unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId, od, ddo), "VARIANCE");
+    ShowReport("Proizvodnja plan / stvarno / odstupanje", await _svc.LoadOrderStandardCostTableAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId), "VARIANCE");
     }
 
     private async void ReportByProduct_Click(object s, RoutedEventArgs e)
     {
     var unit = cmbReportUnit.SelectedItem as ProductionUnit;
     var (od, ddo) = ReportDates();
-    ShowReport("Proizvodnja po gotovom proizvodu", await _svc.ProductionByProductAsync(unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId, od, ddo), "BY_PRODUCT");
+    ShowReport("Proizvodnja po gotovom proizvodu", await _svc.GetPlannedCostsAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId), "BY_PRODUCT");
     }
 
     private async void ReportRealization_Click(object s, RoutedEventArgs e)
@@ -923,28 +923,28 @@ public partial class ProductionWindow : Window
     {
     var unit = cmbReportUnit.SelectedItem as ProductionUnit;
     var (od, ddo) = ReportDates();
-    ShowReport("Utrošak materijala po proizvodnim nalozima", await _svc.ProductionMaterialUsageAsync(unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId, od, ddo), "USAGE");
+    ShowReport("Utrošak materijala po proizvodnim nalozima", await _svc.GetProductionOrderMaterialComparisonAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId), "USAGE");
     }
 
     private async void ReportOrders_Click(object s, RoutedEventArgs e)
     {
     var unit = cmbReportUnit.SelectedItem as ProductionUnit;
     var (od, ddo) = ReportDates();
-    ShowReport("Pregled radnih naloga", await _svc.ProductionOrdersReportAsync(unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId, od, ddo), "ORDERS");
+    ShowReport("Pregled radnih naloga", await _svc.GetProductionOrderOverviewAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId, null), "ORDERS");
     }
 
     private async void ReportOpenOrders_Click(object s, RoutedEventArgs e)
     {
         var unit = cmbReportUnit.SelectedItem as ProductionUnit;
         var (od, ddo) = ReportDates();
-        ShowReport("Otvoreni proizvodni nalozi", await _svc.ProductionOrdersReportAsync(unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId, od, ddo, "OTVOREN"), "ORDERS");
+        ShowReport("Otvoreni proizvodni nalozi", await _svc.GetProductionOrderOverviewAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId, "OTVOREN"), "ORDERS");
     }
 
     private async void ReportClosedOrders_Click(object s, RoutedEventArgs e)
     {
         var unit = cmbReportUnit.SelectedItem as ProductionUnit;
         var (od, ddo) = ReportDates();
-        ShowReport("Zatvoreni proizvodni nalozi", await _svc.ProductionOrdersReportAsync(unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId, od, ddo, "ZATVOREN"), "ORDERS");
+        ShowReport("Zatvoreni proizvodni nalozi", await _svc.GetProductionOrderOverviewAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId, "ZATVOREN"), "ORDERS");
     }
 
     private async void ReportProfitability_Click(object s, RoutedEventArgs e)

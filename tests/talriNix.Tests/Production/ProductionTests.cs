@@ -115,6 +115,10 @@ IF COL_LENGTH('dbo.KomitentiVozila','SYNC') IS NULL ALTER TABLE dbo.KomitentiVoz
         Assert.Equal(89m, (await StockAsync(mat, flour)).Stanje);
         Assert.Equal(13.4m, closed.StvarniTrosak);
         Assert.Equal(21m, Number("SELECT KOLICINA FROM dbo.RobaKolicina WHERE TIPOBJ='G' AND SIFOBJ=@s AND SIFROB=@r", ("@s", unit.SifObjGp), ("@r", recipe.SifProizv!)));
+        var overview = (await Production.GetProductionOrderOverviewAsync(Day(9, 5), Day(9, 5), unit.JedinicaId, "ZATVOREN")).Rows.Cast<System.Data.DataRow>().Single();
+        Assert.Equal("P-" + closed.BrNalog, overview["Nalog"]);
+        var gpCard = (await Production.GetKarticaAsync("G", unit.SifObjGp, recipe.SifRobGp, Day(9, 1), Day(9, 30))).Rows.Cast<System.Data.DataRow>().Single();
+        Assert.Equal(21m, Convert.ToDecimal(gpCard["Ulaz"]));
         var gk = closed.BrNalGk!.Value;
         Assert.Equal(Number("SELECT SUM(potrazuje) FROM dbo.GlavnaKnjiga WHERE brnal=@g", ("@g", gk)), Number("SELECT SUM(duguje) FROM dbo.GlavnaKnjiga WHERE brnal=@g", ("@g", gk)));
 

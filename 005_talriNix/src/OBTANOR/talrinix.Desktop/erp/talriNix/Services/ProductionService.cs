@@ -12,7 +12,7 @@ public async Task<DataTable> GetPlannedCostsAsync(DateTime from, DateTime to, in
     foreach(var c in new[]{"Šifra GP","Gotov proizvod","Broj naloga","Plan kol.","Stvarno kol.","Planska vrijednost","Proizvodnja"}) dt.Columns.Add(c);
     await using var cn=CreateConnection();
     await cn.OpenAsync();
-    string sql="SELECT G.SifRobGP,G.NazivGP,COUNT(DISTINCT N.NalogID) BROJ,SUM(G.KolicinaPlanska) PLAN,SUM(G.KolicinaStvarna) STV,SUM(G.PlanskaVrijednost) VRIJ,J.Naziv FROM ProizvodnjaNalogGP G JOIN ProizvodnjaNalog N ON N.NalogID=G.NalogID JOIN ProizvodnjaJedinica J ON J.JedinicaID=N.JedinicaID WHERE N.Datum>=@od AND N.Datum<DATEADD(day,1,@do) AND (@j IS NULL OR N.JedinicaID=@j) GROUP BY G.SifRobGP,G.NazivGP,J.Naziv ORDER BY G.NazivGP,J.Naziv";
+    string sql="SELECT G.SifRobGP,G.NazivGP,COUNT(DISTINCT N.NalogID) BROJ,SUM(G.KolicinaPlanska) PLANIRANO,SUM(G.KolicinaStvarna) STV,SUM(G.PlanskaVrijednost) VRIJ,J.Naziv FROM ProizvodnjaNalogGP G JOIN ProizvodnjaNalog N ON N.NalogID=G.NalogID JOIN ProizvodnjaJedinica J ON J.JedinicaID=N.JedinicaID WHERE N.Datum>=@od AND N.Datum<DATEADD(day,1,@do) AND (@j IS NULL OR N.JedinicaID=@j) GROUP BY G.SifRobGP,G.NazivGP,J.Naziv ORDER BY G.NazivGP,J.Naziv";
     await using var cmd=new SqlCommand(sql,cn);
     cmd.Parameters.AddWithValue("@od",from.Date);
     cmd.Parameters.AddWithValue("@do",to.Date);
