@@ -8,8 +8,9 @@ namespace talriNix.Tests.Robno;
 /// <summary>Each test's own rows, made through the repository the windows call, with keys no other test uses.</summary>
 sealed class RobnoData(string cs)
 {
-    static int _next = (int)(DateTime.UtcNow.Ticks % 5_000_000) + 1_000_000;
-    public static int Key() => Interlocked.Increment(ref _next);
+    // steps of 1000, so that the windows' own "next code" (MAX+1) between two keys never meets the next key
+    static int _next = (int)(DateTime.UtcNow.Ticks % 1_000_000) * 1000 % 900_000_000 + 100_000_000;
+    public static int Key() => Interlocked.Add(ref _next, 1000);
 
     public FinansRepository Repo { get; } = new(cs);
 
