@@ -10,8 +10,8 @@ using Xunit;
 namespace Moduli.Tests.OsnovnaSredstva
 {
     /// <summary>Depreciation, revaluation, write-off and sale, their GK nalogs, year transfer and reports (year 2026, a month per test).</summary>
-    [Collection("OsnovnaSredstva")]
-    public class KnjizenjeTests
+    [Collection("GlavnaKnjiga")]
+    public class KnjizenjeTests : IClassFixture<OsTestBaza>
     {
         private readonly OsnovnaSredstvaDAL _dal = new OsnovnaSredstvaDAL();
         private readonly GlavnaKnjigaDAL _gk = new GlavnaKnjigaDAL();

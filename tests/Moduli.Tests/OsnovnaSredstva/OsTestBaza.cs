@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -15,21 +13,14 @@ namespace Moduli.Tests.OsnovnaSredstva
 {
     /// <summary>
     /// The company database that ./test.sh exports (TALRINIX_BUSINESS_DB, made by talriNix's installer in the
-    /// talriNix.Tests fixture), handed to the module the way its Program does; and an X display for the forms.
+    /// talriNix.Tests fixture), handed to the module the way its Program does.
+    /// 001's and 004's WinForms tests share Mono's one X display and message loop, so 001's classes run in 004's
+    /// collection "GlavnaKnjiga", one after another, on the display its fixture provides.
     /// </summary>
-    public sealed class OsTestBaza : IDisposable
+    public sealed class OsTestBaza
     {
-        private readonly Process _xvfb;
-
         public OsTestBaza()
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
-            {
-                int n = 90 + Process.GetCurrentProcess().Id % 400;
-                _xvfb = Process.Start(new ProcessStartInfo("Xvfb", $":{n} -nolisten tcp -screen 0 1600x1000x24") { UseShellExecute = false });
-                for (int i = 0; i < 100 && !File.Exists($"/tmp/.X11-unix/X{n}"); i++) Thread.Sleep(50);
-                Environment.SetEnvironmentVariable("DISPLAY", $":{n}");
-            }
             DatabaseManager.SetSessionConnectionString(Konekcija(Env("TALRINIX_BUSINESS_DB")));
             // the kontos the module's write-off, sale and revaluation screens propose (570, 670, 470, 330)
             foreach (var (k, o) in new[] { ("570", "Rashodi po osnovu otpisa OS"), ("670", "Prihodi od prodaje OS"), ("470", "Obaveze za PDV"), ("330", "Revalorizacione rezerve") })
@@ -45,15 +36,7 @@ namespace Moduli.Tests.OsnovnaSredstva
             DataSource = Env("TALRINIX_SQL_SERVER"), InitialCatalog = baza, UserID = Env("TALRINIX_SQL_USER"),
             Password = Env("TALRINIX_SQL_PASSWORD"), MultipleActiveResultSets = true
         }.ConnectionString;
-
-        public void Dispose()
-        {
-            if (_xvfb != null && !_xvfb.HasExited) _xvfb.Kill();
-        }
     }
-
-    [CollectionDefinition("OsnovnaSredstva")]
-    public class OsKolekcija : ICollectionFixture<OsTestBaza> { }
 
     /// <summary>Drives the module's forms as a user would: fields, handlers, and the dialogs they open.</summary>
     public static class Os
@@ -103,7 +86,7 @@ namespace Moduli.Tests.OsnovnaSredstva
             using var t = new System.Windows.Forms.Timer { Interval = 30 };
             t.Tick += (s, e) =>
             {
-                foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !f.InvokeRequired).ToList())
                 {
                     var tip = f.GetType();
                     if (tip.Name == "MessageBoxForm")

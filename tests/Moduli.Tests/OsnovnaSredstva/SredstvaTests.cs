@@ -10,8 +10,8 @@ using Xunit;
 namespace Moduli.Tests.OsnovnaSredstva
 {
     /// <summary>The register and its code lists, through the forms that MainForm opens.</summary>
-    [Collection("OsnovnaSredstva")]
-    public class SredstvaTests
+    [Collection("GlavnaKnjiga")]
+    public class SredstvaTests : IClassFixture<OsTestBaza>
     {
         private readonly OsnovnaSredstvaDAL _dal = new OsnovnaSredstvaDAL();
 

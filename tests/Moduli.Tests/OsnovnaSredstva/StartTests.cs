@@ -13,8 +13,8 @@ using OsProgram = OsnovnaSredstva.Program;
 
 namespace Moduli.Tests.OsnovnaSredstva
 {
-    [Collection("OsnovnaSredstva")]
-    public class StartTests
+    [Collection("GlavnaKnjiga")]
+    public class StartTests : IClassFixture<OsTestBaza>
     {
         /// <summary>A session row as talriNix's ExternalModuleSessionService writes it when it launches the module.</summary>
         private static void UpisiSesiju(string token, string modul)
