@@ -1,7 +1,8 @@
 SCRIPT
 1
 -- Kontni plan nove firme: samo konta na koja se pozivaju podrazumijevane postavke i knjiženja programa
--- (PodesenjaAutomatskogKnjizenja, grupe osnovnih sredstava, zaključak godine 790/340/350, konta plata).
+-- (PodesenjaAutomatskogKnjizenja, grupe osnovnih sredstava i konta rashoda/prodaje/revalorizacije koja nudi 001,
+-- zaključak godine 790/340/350, konta plata).
 -- TipAnalitike: tip komitenta čija se analitika vodi na kontu.
 INSERT dbo.Konta(konto,opis,TipAnalitike,ZaKontiranje) VALUES
 ('013',N'Nematerijalna imovina','',1),
@@ -31,6 +32,7 @@ INSERT dbo.Konta(konto,opis,TipAnalitike,ZaKontiranje) VALUES
 ('2110',N'Kupci u zemlji','K',1),
 ('2700',N'PDV u ulaznim fakturama','',1),
 ('2710',N'Uvozni pretporez (PDV po JCI)','',1),
+('330',N'Revalorizacione rezerve','',1),
 ('340',N'Neraspoređeni dobitak','',1),
 ('341000',N'Dobit tekuće godine','',1),
 ('350',N'Gubitak','',1),
@@ -44,6 +46,7 @@ INSERT dbo.Konta(konto,opis,TipAnalitike,ZaKontiranje) VALUES
 ('4540',N'Obaveze za osiguranje od nezaposlenosti iz plate','',1),
 ('4541',N'Obaveze za osiguranje od nezaposlenosti na platu','',1),
 ('4550',N'Obaveze za naknade zaposlenima','',1),
+('470',N'Obaveze za PDV po izlaznim fakturama','',1),
 ('4700',N'Obaveze za PDV','',1),
 ('4822',N'Obaveze za carinu i carinske dažbine','',1),
 ('4840',N'Obaveze za PDV pri uvozu','',1),
@@ -63,6 +66,7 @@ INSERT dbo.Konta(konto,opis,TipAnalitike,ZaKontiranje) VALUES
 ('542',N'Amortizacija transportnih sredstava','',1),
 ('543',N'Amortizacija namještaja i inventara','',1),
 ('544',N'Amortizacija nematerijalne imovine','',1),
+('570',N'Gubici od rashodovanja i prodaje stalnih sredstava','',1),
 ('5950',N'Povećanje vrijednosti zaliha proizvodnje','',1),
 ('5960',N'Smanjenje vrijednosti zaliha proizvodnje','',1),
 ('5961',N'Troškovi proizvodnje','',1),
@@ -70,5 +74,6 @@ INSERT dbo.Konta(konto,opis,TipAnalitike,ZaKontiranje) VALUES
 ('6012',N'Prihodi od prodaje robe na veliko','',1),
 ('6110',N'Prihodi od prodaje proizvoda i usluga','',1),
 ('6120',N'Prihodi od usluga','',1),
+('670',N'Dobici od prodaje stalnih sredstava','',1),
 ('790',N'Dobitak ili gubitak','',1);
 GO
