@@ -139,6 +139,10 @@ BEGIN
 END;
 IF OBJECT_ID('dbo.KufKifTipUlaznogDokumenta','U') IS NOT NULL
 BEGIN
+  IF NOT EXISTS(SELECT 1 FROM dbo.KufKifTipUlaznogDokumenta WHERE TIP='U' AND TIPOBJ='S' AND TIPULAZ=1)
+    INSERT dbo.KufKifTipUlaznogDokumenta(TIP,TIPOBJ,TIPKUFKIF,TIPULAZ,OPIS) VALUES('U','S','O',1,'Ulaz materijala od dobavljača');
+  IF NOT EXISTS(SELECT 1 FROM dbo.KufKifTipUlaznogDokumenta WHERE TIP='U' AND TIPOBJ='S' AND TIPULAZ=52)
+    INSERT dbo.KufKifTipUlaznogDokumenta(TIP,TIPOBJ,TIPKUFKIF,TIPULAZ,OPIS) VALUES('U','S','O',52,'Povrat materijala dobavljaču');
   IF NOT EXISTS(SELECT 1 FROM dbo.KufKifTipUlaznogDokumenta WHERE TIP='I' AND TIPOBJ='S' AND TIPULAZ=101)
     INSERT dbo.KufKifTipUlaznogDokumenta(TIP,TIPOBJ,TIPKUFKIF,TIPULAZ,OPIS) VALUES('I','S','G',101,'Gotovinska prodaja materijala');
   IF NOT EXISTS(SELECT 1 FROM dbo.KufKifTipUlaznogDokumenta WHERE TIP='I' AND TIPOBJ='S' AND TIPULAZ=10101)
@@ -323,7 +327,7 @@ WHERE TIP='U' AND TIPKOM='K' AND SIFKOM=@k AND BRFAK=@bf", cn);
             if(string.IsNullOrWhiteSpace(k)||k=="0")throw new InvalidOperationException($"Skladište {tip}/{id} nema konto, a nije podešeno ni automatsko knjiženje (šifra {sifra}).");return k;
         }
 
-        static async Task<MaterialImportInfo?> LoadImportAsync(SqlConnection cn, SqlTransaction? tx, MaterialDocumentRow d)
+        internal static async Task<MaterialImportInfo?> LoadImportAsync(SqlConnection cn, SqlTransaction? tx, MaterialDocumentRow d)
         {
             await using var h = new SqlCommand("SELECT FakturnaVrijednost,Raspodjela FROM dbo.talriNix_MaterijalUvoz WHERE TIPMAG=@tm AND MAGID=@mi AND TIPDOK=@td AND BRDOK=@bd", cn, tx);
             h.Parameters.AddWithValue("@tm",d.TipMag);h.Parameters.AddWithValue("@mi",d.MagId);h.Parameters.AddWithValue("@td",d.TipDok);h.Parameters.AddWithValue("@bd",d.BrDok);
