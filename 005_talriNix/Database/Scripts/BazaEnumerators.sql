@@ -14,6 +14,7 @@ GO
 INSERT dbo.KufKifTipFakture(TIP,TIPFAK,OPIS,SKR) VALUES
 ('U','O',N'Ulazna faktura','URA'),('U','A',N'Avansna ulazna faktura','AVU'),('U','U',N'Uvoz (JCI)','JCI'),
 ('U','P',N'Paušalna naknada poljoprivredniku','PN'),
+('U','R',N'Nabavka od registrovanog PDV obveznika','R'),('U','N',N'Nabavka od neregistrovanog lica','N'),('U','E',N'Uvoz usluga','E'),
 ('I','R',N'Isporuka registrovanom PDV obvezniku','IRA'),('I','N',N'Isporuka neregistrovanom licu','NR'),
 ('I','G',N'Gotovinska prodaja (maloprodaja)','MP'),('I','A',N'Primljeni avans','AVI'),
 ('I','V',N'Interna faktura - vanposlovna svrha','IFV'),('I','P',N'Interna faktura - poslovna svrha','IFP'),

@@ -21,7 +21,6 @@ public class DokumentiTests
         var vp = await data.KomitentAsync("V");
         var dobavljac = await data.KomitentAsync("K");
         var roba = await data.RobaAsync();
-        data.KufTipoviRN();
         var d = new RobniDokument { TipObj = "V", SifObj = vp.Sifra, TipDok = 1, TipKom = "K", KomitId = dobavljac.Sifra, BrFak = "F-1", Pdv = true };
         d.Stavke.Add(RobnaStavka(roba, 10, 5, 8));
 

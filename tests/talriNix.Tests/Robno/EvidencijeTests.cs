@@ -103,7 +103,6 @@ public class EvidencijeTests
         var data = new RobnoData(await RobnoSession.OpenAsync(_db));
         var mp = await data.KomitentAsync("M");
         var roba = await data.RobaAsync();
-        data.KufTipoviRN();
         var kalk = new RobniDokument { TipObj = "M", SifObj = mp.Sifra, TipDok = 1, TipKom = "K", KomitId = (await data.KomitentAsync("K")).Sifra };
         kalk.Stavke.Add(RobnoData.Stavka(roba, 5, 4, 11.7));
         var rez = await data.SnimiIKnjiziAsync(kalk);
@@ -126,7 +125,6 @@ public class EvidencijeTests
         var data = new RobnoData(await RobnoSession.OpenAsync(_db));
         var vp = await data.KomitentAsync("V");
         var roba = await data.RobaAsync();
-        data.KufTipoviRN();
         var dobavljac = await data.KomitentAsync("K");
         var kupac = await data.KomitentAsync("K");
         var kalk = new RobniDokument { TipObj = "V", SifObj = vp.Sifra, TipDok = 1, TipKom = "K", KomitId = dobavljac.Sifra };

@@ -27,7 +27,6 @@ public class PolovnaVozilaTests
         var data = new RobnoData(await RobnoSession.OpenAsync(_db));
         var vozila = new PolovnaVozilaRepository(data.Cs);
         await vozila.EnsureAsync();
-        data.KufTipoviRN();
         var vp = await data.KomitentAsync("V");
         var prodavac = await data.KomitentAsync("K", pdv: false);
         var kupac = await data.KomitentAsync("K", pdv: false);

@@ -16,7 +16,6 @@ sealed class RobnoData(string cs)
 
     /// <summary>The company scripts seed KUF types O/A/U/P; AutomatskoKnjizenjeService files a domestic supplier's invoice under
     /// R (VAT payer) or N (KomitentPoreznaVrsta.Odaberi). Until the scripts carry them, the tests that post to KUF add them.</summary>
-    public void KufTipoviRN() => Scalar("IF NOT EXISTS(SELECT 1 FROM dbo.KufKifTipFakture WHERE TIP='U' AND TIPFAK='R') INSERT dbo.KufKifTipFakture(TIP,TIPFAK,OPIS,SKR) VALUES('U','R',N'Nabavka od PDV obveznika','R'),('U','N',N'Nabavka od neobveznika','N'); SELECT 1");
     public string Cs => cs;
 
     /// <summary>An object (VP 'V' or MP 'M') or a partner ('K', customers and suppliers alike), as the Komitenti tab saves it.</summary>
@@ -55,7 +54,6 @@ sealed class RobnoData(string cs)
     /// <summary>Goods received into an object by a posted incoming calculation (TIP 1) from a new supplier.</summary>
     public async Task PrimiAsync(Komitent objekat, Roba roba, double kolicina, double fc, double cijena)
     {
-        KufTipoviRN();
         var dobavljac = await KomitentAsync("K");
         var d = new RobniDokument { TipObj = objekat.Tip, SifObj = objekat.Sifra, TipDok = 1, TipKom = "K", KomitId = dobavljac.Sifra, BrFak = "F-" + Key() };
         d.Stavke.Add(Stavka(roba, kolicina, fc, cijena));
