@@ -207,4 +207,20 @@ public class StartTests
         Assert.Equal("7", await SqlScriptRunner.ExecuteFileAsync(cn, script, true, skipDocumentSettings: true));
         Assert.Equal(0, Convert.ToInt32(Scalar(database, "SELECT COUNT(*) FROM dbo.Dokumenta")));
     }
+
+    [Fact]
+    public async Task Database_update_brings_an_older_company_up_to_date_and_reports_it()
+    {
+        // Podešavanja › Update baze, and Nova godina after the new year is opened → DatabaseUpdateService.EnsureCurrentCompanyAsync
+        var firma = await new DatabaseInstallerService().CreateCompanyAsync(_db.Config, Unique("DU"), 2025, "Update", 0);
+        Execute(firma.Baza, "DROP TABLE dbo.FinansLagerPrijeDokumenta; DELETE dbo.TipKomitenta WHERE TIP='U'; DELETE dbo.Komitenti WHERE TIP='-' AND SIFRA=0");
+        AppSession.Firma = firma;
+
+        var result = await DatabaseUpdateService.EnsureCurrentCompanyAsync();
+
+        Assert.True(result.Success, result.ToDisplayText());
+        Assert.Contains("✓ Tip komitenta U - Uposlenik", result.Messages);
+        Assert.Equal(1, Convert.ToInt32(Scalar(firma.Baza, "SELECT COUNT(*) FROM dbo.Komitenti WHERE TIP='-' AND SIFRA=0")));
+        Assert.Equal(0, Convert.ToInt32(Scalar(firma.Baza, "SELECT COUNT(*) FROM dbo.FinansLagerPrijeDokumenta")));
+    }
 }

@@ -85,7 +85,7 @@ AND NOT EXISTS(SELECT 1 FROM dbo.ZavisniTroskovi z WHERE z.TIP=1 AND z.OPIS=d.Op
         await CheckTipKomitentaAsync(cn2, result, "M", "Maloprodajni objekat");
         await CheckTipKomitentaAsync(cn2, result, "V", "Veleprodajni objekat");
         await CheckTipKomitentaAsync(cn2, result, "U", "Uposlenik");
-        result.Success = result.Messages.All(x => x.StartsWith("✓") || x.StartsWith("⚠"));
+        result.Success = !result.Messages.Any(x => x.StartsWith("✗"));
         return result;
     }
 

@@ -1,4 +1,3 @@
-using talriNix.Shared.Database;
 using FinansWpf.Models;
 using System.Windows;
 using System.Windows.Controls;
@@ -6,12 +5,8 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using System.Text.Json;
 using System.Runtime.CompilerServices;
-using talriNix.Shared.Configuration;
 using talriNix.Shared.Fiscal;
-using talriNix.Shared.Finance;
 using talriNix.Shared.Numbers;
-using talriNix.Shared.Sweg;
-using talriNix.Shared.Ui;
 using System.Runtime.InteropServices;
 
 namespace FinansWpf
