@@ -22,4 +22,4 @@ if [ -f "$standin" ]; then
 fi
 
 dotnet test tests/talriNix.Tests --no-build -nologo
-(cd tests/Moduli.Tests/bin/Debug/net48 && mono runner/xunit.console.exe Moduli.Tests.dll -noshadow -nologo)
+(cd tests/Moduli.Tests/bin/Debug/net48 && mono runner/xunit.console.exe Moduli.Tests.dll -noshadow -nologo -parallel none)
