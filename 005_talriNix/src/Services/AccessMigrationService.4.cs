@@ -1,5 +1,4 @@
 using talriNix.Models;
-using talriNix.Views.Dialogs;
 using Microsoft.Data.SqlClient;
 using Microsoft.Win32;
 using System.Data.Common;
@@ -8,7 +7,7 @@ namespace talriNix.Services;
 
 public sealed partial class AccessMigrationService
 {
-    private static async Task CreatePreparationAsync(SqlConnection cn, SqlTransaction tx, char tipObj, int objId)
+    private static async Task RebuildRobaOpeningAsync(SqlConnection cn, SqlTransaction tx, char tipObj, int objId)
     {
         var lengths = await LoadTextColumnLengthsAsync(cn, tx, "dbo.RobaDokument");
         string cpop = Cut($"POČETNO STANJE - ACCESS {tipObj}/{objId}", ColumnMax(lengths, "OPIS", 80));

@@ -316,4 +316,8 @@ public static class PayrollWorkerImportService
         };
         return (w, c);
     }
+
+    /// <summary>The rows of an .xlsx or .csv file, read as for the worker import; TabularImportReader (data import) reads through it.</summary>
+    public static List<string[]> ReadTable(string path) =>
+        Path.GetExtension(path).Equals(".xlsx", StringComparison.OrdinalIgnoreCase) ? ReadXlsx(path) : ReadCsv(path);
 }

@@ -129,10 +129,11 @@ public sealed class DataImportService
     {
         var validation = Validate(table, target, mapping);
         if (validation.Any(x => x.Status == "GREŠKA")) throw new InvalidOperationException($"Uvoz nije pokrenut. Prvo ispravite {validation.Count(x => x.Status == "GREŠKA")} redova sa greškom.");
-        if (mode == DataImportMode.DryRun) return new DataImportResult { Total=table.Rows.Count, Skipped=table.Rows.Count, Messages={"Provjera završena bez upisa u bazu."}};
+        if (mode == DataImportMode.ValidateOnly) return new DataImportResult { Total=table.Rows.Count, Skipped=table.Rows.Count, Messages={"Provjera završena bez upisa u bazu."}};
         if (target.Key == "LAGER") throw new InvalidOperationException("Lager/početno stanje je namjerno zaštićen. Količine se ne smiju direktno upisivati. Za ovaj profil će se koristiti dokument početnog stanja i posebna migraciona pravila.");
 
         await using var cn = CreateConnection(); await cn.OpenAsync(); await EnsureLogSchemaAsync(cn);
+        await talriNix.Shared.Invoices.CustomerContact.EnsureAsync(cn);
         await using var tx = (SqlTransaction)await cn.BeginTransactionAsync(IsolationLevel.Serializable);
         var result = new DataImportResult { Total = table.Rows.Count };
         try
@@ -169,7 +170,7 @@ public sealed class DataImportService
     private static bool TryDecimal(object value, out decimal d)
     {
         var text=Convert.ToString(value)?.Trim()??"";
-        return decimal.TryParse(text,NumberStyles.Any,CultureInfo.InvariantCulture,out d) || decimal.TryParse(text,NumberStyles.Any,CultureInfo.GetCultureInfo("bs-BA"),out d) || decimal.TryParse(text.Replace(',','.'),NumberStyles.Any,CultureInfo.InvariantCulture,out d);
+        return decimal.TryParse(text,NumberStyles.Float,CultureInfo.InvariantCulture,out d) || decimal.TryParse(text,NumberStyles.Any,CultureInfo.GetCultureInfo("bs-BA"),out d) || decimal.TryParse(text.Replace(',','.'),NumberStyles.Any,CultureInfo.InvariantCulture,out d);
     }
     private static string Cut(string s,int n){ s=(s??"").Trim(); return s.Length>n?s[..n]:s; }
     private static string Normalize(string s){ s=(s??"").Trim().ToUpperInvariant(); var sb=new StringBuilder(); foreach(var c in s.Normalize(NormalizationForm.FormD)) if(CharUnicodeInfo.GetUnicodeCategory(c)!=UnicodeCategory.NonSpacingMark && char.IsLetterOrDigit(c)) sb.Append(c); return sb.ToString();}

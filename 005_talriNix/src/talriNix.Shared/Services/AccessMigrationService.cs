@@ -150,6 +150,7 @@ public sealed partial class AccessMigrationService
         var res = new AccessFinancialImportResult();
         await using var cn = talriNix.Data.DbConnectionFactory.Create(AppSession.Config, AppSession.Firma.Baza);
         await cn.OpenAsync();
+        await talriNix.Shared.Invoices.CustomerContact.EnsureAsync(cn);
         await using var tx = await cn.BeginTransactionAsync();
         try
         {
@@ -259,7 +260,7 @@ public sealed partial class AccessMigrationService
             if (mode == AccessGkImportMode.OpeningBalance)
                 await ImportOpeningBalanceAsync(cn, (SqlTransaction)tx, dt, partnerMap, validAccounts, res);
             else
-                await ImportFullHistoryAsync(cn, (SqlTransaction)tx, dt, partnerMap, validAccounts, res);
+                await ImportFullJournalAsync(dt, cn, (SqlTransaction)tx, res, validAccounts, partnerMap);
             await tx.CommitAsync();
             return res;
         }

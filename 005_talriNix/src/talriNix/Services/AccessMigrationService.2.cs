@@ -186,7 +186,7 @@ VALUES(@s,@b,@n,@as,@nc,@j,@min,@s,1,1,@tar,0,@tt,@ti,0,0,0,NULLIF(@kat,''),'D',
                         if (result.Warnings.Count < 500) result.Warnings.Add($"{f.FileName}: {ex.Message}");
                     }
                 }
-                if (touchedMaterial) await RebuildMaterialOpeningAsync(cn, tx, 'S', objId);
+                if (touchedMaterial) await WriteMaterialOpeningBalanceAsync('S', objId, cn, tx);
                 if (touchedGp) await RebuildRobaOpeningAsync(cn, tx, 'G', objId);
                 fr.Status = fr.Errors == 0
                     ? "Uvezeno + početno stanje"

@@ -138,7 +138,7 @@ public sealed partial class AccessMigrationService
         var result=new List<AccessGkJournalPreview>();
         var accountCol=FindColumn(dt,"KONTO"); var dCol=FindColumn(dt,"DUGUJE"); var pCol=FindColumn(dt,"POTRAZUJE"); var keyCol=FindColumn(dt,"NALOG_ID","BRNALOGA","BRNALOG","NALOGID"); var noCol=FindColumn(dt,"BRNALOGA","BRNALOG","NALOG_ID");
         if(accountCol is null || dCol is null || pCol is null){warnings.Add("GK detalj nema obavezne kolone KONTO/DUGUJE/POTRAZUJE.");return result;}
-        var partnerAccounts=new HashSet<string>(partnerMap.Select(x=>x.Account).Where(x=>!string.IsNullOrWhiteSpace(x)),StringComparer.OrdinalIgnoreCase);
+        var partnerAccounts=new HashSet<string>(partnerMap.Select(x=>x.LegacyAccount).Where(x=>!string.IsNullOrWhiteSpace(x)),StringComparer.OrdinalIgnoreCase);
         var db=await LoadAccountsAsync(); if(legacyAccounts is not null) db.UnionWith(legacyAccounts);
         string legacyKey(DataRow r, int no)
         {
