@@ -333,6 +333,8 @@ namespace NorneRia.Forms
             grid.DefaultCellStyle =
                 new DataGridViewCellStyle
                 {
+                    Font = grid.Font,
+
                     SelectionBackColor =
                         Color.FromArgb(214, 229, 248),
 
