@@ -207,29 +207,7 @@ sealed partial class Session
             UpdateThroughCte(spec, cte, tr);
             return;
         }
-        string tsql, alias, dbAlias; TableInfo t; string? fromSql = null; Source? target = null;
-        if (spec.FromClause != null)
-        {
-            fromSql = tr.From(spec.FromClause, sc);
-            var name = spec.Target is NamedTableReference tn && tn.SchemaObject.DatabaseIdentifier == null ? tn.SchemaObject.BaseIdentifier.Value : null;
-            target = name == null ? null : sc.Sources.FirstOrDefault(x => x.Table != null && x.Alias.Equals(name, StringComparison.OrdinalIgnoreCase))
-                ?? sc.Sources.FirstOrDefault(x => x.Table != null && x.Matches(name));
-            if (target == null)
-            {
-                var (sql0, t0, a0, d0) = Target(spec.Target, tr, sc);
-                var src = new Source { Alias = a0, TableName = t0.Name, Table = t0, Cols = t0.Columns.Select(c => new Col(c.Name, c.Type, c.Nullable)).ToList() };
-                sc.Sources.Add(src); target = src;
-                fromSql += $", {sql0} AS {Catalog.Q(a0)}";
-            }
-            t = target.Table!;
-            (tsql, _, _, dbAlias) = ResolveTarget(t);
-            alias = target.Alias;
-        }
-        else
-        {
-            (tsql, t, alias, dbAlias) = Target(spec.Target, tr, sc);
-            sc.Sources.Add(new Source { Alias = alias, TableName = t.Name, Table = t, Cols = t.Columns.Select(c => new Col(c.Name, c.Type, c.Nullable)).ToList() });
-        }
+        var (tsql, t, alias, dbAlias, fromSql) = DmlTarget(spec.Target, spec.FromClause, tr, sc);
         var sets = new List<(ColumnInfo Col, string Value)>();
         foreach (var clause in spec.SetClauses)
         {
@@ -273,6 +251,30 @@ sealed partial class Session
         }
         if (triggers.Count > 0) Atomic(Run); else Run();
         Finish(count, outCols, outRows);
+    }
+
+    /// <summary>The table an UPDATE or DELETE writes: with a FROM clause, the source it names (or the target added to it); else the target alone.</summary>
+    (string Sql, TableInfo Table, string Alias, string DbAlias, string? FromSql) DmlTarget(TableReference targetRef, FromClause? from, Translator tr, Scope sc)
+    {
+        if (from == null)
+        {
+            var only = Target(targetRef, tr, sc);
+            sc.Sources.Add(new Source { Alias = only.Alias, TableName = only.Table.Name, Table = only.Table, Cols = only.Table.Columns.Select(c => new Col(c.Name, c.Type, c.Nullable)).ToList() });
+            return (only.Sql, only.Table, only.Alias, only.DbAlias, null);
+        }
+        var fromSql = tr.From(from, sc);
+        var name = targetRef is NamedTableReference tn && tn.SchemaObject.DatabaseIdentifier == null ? tn.SchemaObject.BaseIdentifier.Value : null;
+        var target = name == null ? null : sc.Sources.FirstOrDefault(x => x.Table != null && x.Alias.Equals(name, StringComparison.OrdinalIgnoreCase))
+            ?? sc.Sources.FirstOrDefault(x => x.Table != null && x.Matches(name));
+        if (target == null)
+        {
+            var (sql0, t0, a0, _) = Target(targetRef, tr, sc);
+            target = new Source { Alias = a0, TableName = t0.Name, Table = t0, Cols = t0.Columns.Select(c => new Col(c.Name, c.Type, c.Nullable)).ToList() };
+            sc.Sources.Add(target);
+            fromSql += $", {sql0} AS {Catalog.Q(a0)}";
+        }
+        var (tsql, _, _, dbAlias) = ResolveTarget(target.Table!);
+        return (tsql, target.Table!, target.Alias, dbAlias, fromSql);
     }
 
     (string Sql, TableInfo T, string Alias, string DbAlias) ResolveTarget(TableInfo t)
@@ -375,29 +377,7 @@ sealed partial class Session
         var tr = new Translator(this);
         var sc = new Scope(null);
         string with = tr.Ctes(st.WithCtesAndXmlNamespaces, sc);
-        string tsql, alias, dbAlias; TableInfo t; string? fromSql = null;
-        if (spec.FromClause != null)
-        {
-            fromSql = tr.From(spec.FromClause, sc);
-            var name = spec.Target is NamedTableReference tn && tn.SchemaObject.DatabaseIdentifier == null ? tn.SchemaObject.BaseIdentifier.Value : null;
-            var target = name == null ? null : sc.Sources.FirstOrDefault(x => x.Table != null && x.Alias.Equals(name, StringComparison.OrdinalIgnoreCase))
-                ?? sc.Sources.FirstOrDefault(x => x.Table != null && x.Matches(name));
-            if (target == null)
-            {
-                var (sql0, t0, a0, _) = Target(spec.Target, tr, sc);
-                var src = new Source { Alias = a0, TableName = t0.Name, Table = t0, Cols = t0.Columns.Select(c => new Col(c.Name, c.Type, c.Nullable)).ToList() };
-                sc.Sources.Add(src); target = src;
-                fromSql += $", {sql0} AS {Catalog.Q(a0)}";
-            }
-            t = target.Table!;
-            (tsql, _, _, dbAlias) = ResolveTarget(t);
-            alias = target.Alias;
-        }
-        else
-        {
-            (tsql, t, alias, dbAlias) = Target(spec.Target, tr, sc);
-            sc.Sources.Add(new Source { Alias = alias, TableName = t.Name, Table = t, Cols = t.Columns.Select(c => new Col(c.Name, c.Type, c.Nullable)).ToList() });
-        }
+        var (tsql, t, alias, dbAlias, fromSql) = DmlTarget(spec.Target, spec.FromClause, tr, sc);
         string qa = Catalog.Q(alias);
         string where = spec.WhereClause?.SearchCondition != null ? tr.Bool(spec.WhereClause.SearchCondition, sc) : "1";
         string top = spec.TopRowFilter != null ? " LIMIT " + tr.Scalar(spec.TopRowFilter.Expression, sc).Sql : "";
