@@ -37,11 +37,12 @@ public class EvidencijeTests
     }
 
     [Fact]
-    public async Task Price_level_document_is_saved_and_read_back()
+    public async Task Price_level_document_is_saved_read_back_and_sets_the_selling_price()
     {
         var data = new RobnoData(await RobnoSession.OpenAsync(_db));
         var mp = await data.KomitentAsync("M");
         var roba = await data.RobaAsync();
+        await data.PrimiAsync(mp, roba, 3, 4, 9);
         var repo = new NivelacijaPopisRepository(data.Cs);
         var niv = await repo.NoviAsync("M", mp.Sifra, 30, false);
         niv.Opis = "Nova cijena";
@@ -52,6 +53,7 @@ public class EvidencijeTests
 
         Assert.Equal(3, procitan!.Stavke.Single().VrijednostNivelacije);
         Assert.Equal("Nova cijena", procitan.Opis);
+        Assert.Equal(10, (await data.Repo.DajRobuDetaljnoAsync("M", mp.Sifra, roba.SifRob))!.Cijena);   // the price the document window sells at
     }
 
     [Fact]
@@ -86,14 +88,14 @@ public class EvidencijeTests
         var red = (await tk.DajTkvAsync(vp.Sifra, DateTime.Today, DateTime.Today, null)).Single();
         Assert.Null(red.TkvBroj);
         Assert.Equal(80, red.Ulaz, 2);
-        Assert.Equal(1, await data.Repo.DajBrojTkAsync("V", vp.Sifra, 1, red.BrDok, DateTime.Today));
+        Assert.Null(await data.Repo.DajBrojTkAsync("V", vp.Sifra, 1, red.BrDok, DateTime.Today));
 
         var broj = await tk.KnjiziTkvAsync(vp.Sifra, red.TipDok, red.BrDok, DateTime.Today.Year, "test");
 
         Assert.Equal(1, broj);
         Assert.Equal(1, (await tk.DajTkvAsync(vp.Sifra, DateTime.Today, DateTime.Today, null)).Single().TkvBroj);
         Assert.Equal(1, await tk.KnjiziTkvAsync(vp.Sifra, red.TipDok, red.BrDok, DateTime.Today.Year, "test"));
-        Assert.Equal(2, await data.Repo.DajBrojTkAsync("V", vp.Sifra, 1, red.BrDok + 1, DateTime.Today));
+        Assert.Equal(1, await data.Repo.DajBrojTkAsync("V", vp.Sifra, 1, red.BrDok, DateTime.Today));
     }
 
     [Fact]
@@ -116,6 +118,7 @@ public class EvidencijeTests
         Assert.Equal(23.4, pazar.Izlaz, 2);
         Assert.Equal(2, await tkm.KnjiziTkmAsync(pazar, "test"));
         Assert.Equal(new int?[] { 1, 2 }, (await tkm.DajTkmAsync(mp.Sifra, DateTime.Today, DateTime.Today)).Select(x => x.TkmBroj).ToArray());
+        Assert.Equal(1, await data.Repo.DajBrojTkAsync("M", mp.Sifra, 1, kalk.BrDok, DateTime.Today));   // labels of the calculation
     }
 
     [Fact]

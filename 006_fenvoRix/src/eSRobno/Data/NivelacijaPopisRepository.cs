@@ -149,6 +149,7 @@ ELSE INSERT INTO RobaNivelacijaDokument(TIPOBJ,SIFOBJ,TIPDOK,BRDOK,DATUM,OPIS,PO
                 if (d.JePopis) { c.Parameters.AddWithValue("@sk", s.StvarnaKolicina); c.Parameters.AddWithValue("@cij", s.StaraCijena); }
                 else { c.Parameters.AddWithValue("@sc", s.StaraCijena); c.Parameters.AddWithValue("@ncij", s.NovaCijena); }
                 await c.ExecuteNonQueryAsync();
+                if (!d.JePopis) { c.CommandText = "UPDATE RobaKolicina SET CIJENA=@ncij WHERE TIPOBJ=@to AND SIFOBJ=@so AND SIFROB=@sr"; await c.ExecuteNonQueryAsync(); }
             }
             await tr.CommitAsync();
         }
