@@ -25,7 +25,7 @@ namespace FinansWpf.Models
         public decimal UnitNetPrice { get; set; }
         public decimal NetAmount { get; set; }
         public decimal VatRate { get; set; }
-        public decimal VatAmount => Math.Round(NetAmount*VatRate/100m,2);
+        public decimal VatAmount => Math.Round(NetAmount*VatRate/100m,2,MidpointRounding.AwayFromZero);
         public decimal GrossAmount => NetAmount+VatAmount;
     }
 

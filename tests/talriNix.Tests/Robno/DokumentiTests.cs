@@ -82,7 +82,7 @@ public class DokumentiTests
 
         Assert.True(rez.RobnoKnjizeno, rez.Poruka);
         Assert.Equal(4, data.Stanje("M", mp.Sifra, roba.SifRob));
-        Assert.True(rez.FiskalizacijaPokusana);
+        Assert.False(rez.FiskalizacijaPokusana && !rez.FiskalizacijaUspjesna, rez.Poruka);   // the shop has no fiscal device
     }
 
     [Fact]
@@ -111,6 +111,27 @@ public class DokumentiTests
     }
 
     [Fact]
+    public async Task Transfer_to_a_materials_warehouse_posts_its_materials_receipt()
+    {
+        // TIP 55 → RelocirajSkladiste: InventoryItemLinks makes the article's material and copies its assortment into MatAsortimani
+        var data = new RobnoData(await RobnoSession.OpenAsync(_db));
+        var vp = await data.KomitentAsync("V");
+        var skladiste = await data.KomitentAsync("S");
+        var asortiman = new Asortiman { SifAsort = await data.Repo.DajNovuSifruAsortimanaAsync(), Naziv = "Asortiman " + RobnoData.Key() };
+        await data.Repo.SnimiAsortimanAsync(asortiman, true);   // DlgAsortimani
+        var roba = await data.RobaAsync(asortiman: asortiman.SifAsort);
+        await data.PrimiAsync(vp, roba, 10, 5, 8);
+        var prenos = new RobniDokument { TipObj = "V", SifObj = vp.Sifra, TipDok = 55, TipKom = "S", KomitId = skladiste.Sifra };
+        prenos.Stavke.Add(RobnaStavka(roba, 4, 5, 8));
+
+        var rez = await data.SnimiIKnjiziAsync(prenos);
+
+        Assert.True(rez.RobnoKnjizeno && rez.AutomatskiPrijemBrDok > 0, rez.Poruka);
+        Assert.Equal(6, data.Stanje("V", vp.Sifra, roba.SifRob));
+        Assert.Equal(4, Convert.ToDouble(data.Scalar("SELECT SUM(KOLICINA) FROM MaterijalKolicina WHERE TIPMAG='S' AND MAGID=@m", ("@m", skladiste.Sifra))));
+    }
+
+    [Fact]
     public async Task Invoice_exported_as_UBL_reads_back_with_its_lines_and_finds_its_partner()
     {
         // MainWindow eRačun izvoz (FromRobnoAsync → ToUbl → RecordAsync) and eRačun uvoz (ParseUbl → FindPartnerAsync)
@@ -119,7 +140,7 @@ public class DokumentiTests
         var kupac = await data.KomitentAsync("K");
         var roba = await data.RobaAsync();
         var racun = new RobniDokument { TipObj = "V", SifObj = vp.Sifra, TipDok = 101, TipKom = "K", KomitId = kupac.Sifra, RokPl = 15, BrFak = "N-7" };
-        racun.Stavke.Add(RobnaStavka(roba, 3, 5, 10));
+        racun.Stavke.Add(RobnaStavka(roba, 1, 5, 61.43));
         await data.Repo.SnimiDokumentAsync(racun, -1, true);
         var svc = new EInvoiceService(data.Cs);
 
@@ -128,8 +149,8 @@ public class DokumentiTests
         await svc.RecordAsync('I', racun, izvoz, xml, "KREIRAN");
         var uvoz = svc.ParseUbl(xml);
 
-        Assert.Equal((30m, 5.1m, 35.1m), (uvoz.NetTotal, uvoz.VatTotal, uvoz.GrossTotal));
-        Assert.Equal((roba.SifRob.ToString(), 3m), (uvoz.Lines.Single().SellerItemId, uvoz.Lines.Single().Quantity));
+        Assert.Equal((52.50m, 8.93m, 61.43m), (uvoz.NetTotal, uvoz.VatTotal, uvoz.GrossTotal));   // the price includes VAT, as the KIF posts it
+        Assert.Equal((roba.SifRob.ToString(), 1m), (uvoz.Lines.Single().SellerItemId, uvoz.Lines.Single().Quantity));
         Assert.Equal(DateTime.Today.AddDays(15), uvoz.DueDate);
         Assert.Equal(kupac.Sifra, (await svc.FindPartnerAsync(uvoz.Customer))!.Sifra);
         Assert.Equal(1, Convert.ToInt32(data.Scalar("SELECT COUNT(*) FROM dbo.talriNix_ERacunDokument WHERE TIPOBJ='V' AND SIFOBJ=@o AND BRDOK=@b AND Smjer='I'", ("@o", vp.Sifra), ("@b", racun.BrDok))));

@@ -30,10 +30,10 @@ sealed class RobnoData(string cs)
     }
 
     /// <summary>An article with the first 17% tariff, as DlgRobaEdit saves it.</summary>
-    public async Task<Roba> RobaAsync(double nc = 0)
+    public async Task<Roba> RobaAsync(double nc = 0, int asortiman = 0)
     {
         var tarifa = (await Repo.DajTarifeAsync()).First(t => Math.Abs(t.Ppp - 17) < 0.001);
-        var r = new Roba { SifRob = Key(), Naziv = "Artikal " + Key(), Jmj = "kom", Nc = nc, PdvProc = 17 };
+        var r = new Roba { SifRob = Key(), Naziv = "Artikal " + Key(), Jmj = "kom", Nc = nc, PdvProc = 17, Asortiman = asortiman };
         await Repo.SnimiRobuAsync(r, tarifa.SifTar, 0, 1, 2, "", true);
         return r;
     }

@@ -163,6 +163,7 @@ public sealed class RobnoKnjizenjeService
             try
             {
                 var fisk = await new FiskalizacijaService(_connectionString).FiskalizujAsync(d);
+                rez.FiskalizacijaPokusana = fisk.Status is not ("NIJE_POTREBNO" or "NIJE_FISKALIZIRAN");
                 rez.FiskalizacijaUspjesna = string.Equals(fisk.Status, "FISKALIZIRAN", StringComparison.OrdinalIgnoreCase);
                 rez.FiskalniBroj = fisk.FiskalniBroj ?? "";
                 if (!rez.FiskalizacijaUspjesna && string.IsNullOrWhiteSpace(rez.FiskalnaGreska))
