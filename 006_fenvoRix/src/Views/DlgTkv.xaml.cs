@@ -9,7 +9,7 @@ using System.Windows.Media;
 using FinansWpf.Data;
 using FinansWpf.Models;
 namespace FinansWpf.Views { public partial class DlgTkv:Window { private readonly RobniSpecijalniIzvjestajiRepository _repo; private List<TkvRed> _redovi=new(); public DlgTkv(string connectionString,int? pocetniObjekat=null){InitializeComponent(); _repo=new RobniSpecijalniIzvjestajiRepository(connectionString); dpOd.SelectedDate=new DateTime(DateTime.Today.Year,1,1);dpDo.SelectedDate=DateTime.Today;cmbTipDok.SelectedIndex=0;Loaded+=async(_,_)=>{try{await _repo.OsigurajTkvEvidencijuAsync(); var ob=await _repo.DajVpObjekteAsync();cmbObjekat.ItemsSource=ob; cmbObjekat.SelectedItem=pocetniObjekat is null?ob.FirstOrDefault():ob.FirstOrDefault(x=>x.Sifra==pocetniObjekat.Value);}catch(Exception ex){MessageBox.Show(ex.Message,"TKV",MessageBoxButton.OK,MessageBoxImage.Error);}};}
-private int? OdabraniTipDok(){if(cmbTipDok.SelectedItem is not ComboBoxItem it) return null; return int.TryParse(Convert.ToString(it.Tag),out var id)?id:null;}
+private int? OdabraniTipDok(){if(cmbTipDok.SelectedItem is not ComboBoxItem it) return null; return int.TryParse(Convert.ToString(it.Tag),out var id)&&id!=0?id:null;}
 private async Task OsvjeziAsync(){
  if(cmbObjekat.SelectedItem is not Objekat ob){MessageBox.Show("Odaberi VP objekat.");return;}
  var od=dpOd.SelectedDate??DateTime.Today;var doDat=dpDo.SelectedDate??DateTime.Today;

@@ -50,5 +50,7 @@ public class PolovnaVozilaTests
         Assert.Equal(2000m, Convert.ToDecimal(data.Scalar("SELECT SUM(OSNOVICA) FROM KufKifKartica WHERE TIP='I' AND talriNix_RobniDokument=@d", ("@d", kif))));
         Assert.Equal(340m, Convert.ToDecimal(data.Scalar("SELECT SUM(PDV) FROM KufKifKartica WHERE TIP='I' AND talriNix_RobniDokument=@d", ("@d", kif))));
         Assert.Equal(0m, Convert.ToDecimal(data.Scalar("SELECT SUM(duguje-potrazuje) FROM GlavnaKnjiga WHERE brojdok=@d", ("@d", kif))));
+        var red = (await vozila.ListAsync("V", vp.Sifra)).Single(x => x.TipDok == 101);   // PolovnaVozilaWindow's list: Partner, Naplata
+        Assert.Equal((kupac.Sifra, 12340d), (red.KomitId, red.Stavke[0].Vrijednost));
     }
 }

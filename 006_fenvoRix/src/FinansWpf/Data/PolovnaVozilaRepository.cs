@@ -67,6 +67,7 @@ IF OBJECT_ID('dbo.FinansVoziloDokument','U') IS NULL
 FROM dbo.FinansVoziloDokument V JOIN dbo.RobaDokument D ON D.TIPOBJ=V.TIPOBJ AND D.SIFOBJ=V.SIFOBJ AND D.TIPDOK=V.TIPDOK AND D.BRDOK=V.BRDOK
 WHERE V.TIPOBJ=@o AND V.SIFOBJ=@s ORDER BY D.DATUM DESC,V.TIPDOK,V.BRDOK DESC",cn);c.Parameters.AddWithValue("@o",tipObj);c.Parameters.AddWithValue("@s",sifObj);
   await using var r=await c.ExecuteReaderAsync();while(await r.ReadAsync())list.Add(new RobniDokument{TipObj=tipObj,SifObj=sifObj,TipDok=Convert.ToInt32(r[0]),BrDok=Convert.ToInt32(r[1]),Datum=Convert.ToDateTime(r[2]),Knjizeno=Convert.ToBoolean(r[3]),PolovnoVozilo=JsonSerializer.Deserialize<PolovnoVozilo>(r.GetString(4))});
+  foreach(var d in list) await new FinansRepository(_cs).UcitajDokumentAsync(d);
   return list;}
  internal static async Task ValidateRestoreAsync(SqlConnection cn,SqlTransaction tr,RobniDokument d)
  { var v=await LoadAsync(cn,tr,d); if(v==null)return; await using(var l=new SqlCommand("SELECT SIFROB FROM dbo.FinansPolovnaVozila WITH(UPDLOCK,HOLDLOCK) WHERE SIFROB=@r",cn,tr)){l.Parameters.AddWithValue("@r",v.SifRob);await l.ExecuteScalarAsync();}
