@@ -144,6 +144,9 @@ public sealed class AutoPostingSettingsService
             foreach (var r in rows)
             {
                 var konto = (r.Konto ?? "").Trim();
+                // Šifre bez default konta (43, 44) su opcione, kao u DatabaseUpdateService; prazne se ne snimaju.
+                if (string.IsNullOrWhiteSpace(konto) && Defaults.Any(d => d.Sifra == r.Sifra && d.Konto == ""))
+                    continue;
                 if (string.IsNullOrWhiteSpace(konto))
                     throw new InvalidOperationException($"Šifra {r.Sifra}: konto nije uneseno.");
 

@@ -166,8 +166,8 @@ public class FinancialDocumentTests : FinanceDatabase
         var reference = Unique("IRA-");
         var h = await SaveAsync(Header(104, kupac, Day(11, 2), reference), Line(117, "Održavanje"), Line(23.40, "Dijelovi"));
         var (saved, lines) = await new FinancialDocumentService().LoadAsync("F", 0, 104, h.Number);
-        foreach (var l in lines) l.PdvIncluded = saved!.Pdv;
 
+        // FinancialDocumentWindow.EInvoiceExport_Click passes LoadAsync's lines on as they are
         var service = new EInvoiceService();
         var doc = await service.FromFinancialAsync(saved!, lines);
         var xml = service.ToUbl(doc);

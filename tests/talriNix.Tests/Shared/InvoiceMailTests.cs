@@ -80,7 +80,7 @@ public class InvoiceMailTests(DatabaseFixture db)
                 await InvoiceDb.SaveOptionsAsync(cn, new InvoiceOptions
                 {
                     EmailEnabled = true, Host = "127.0.0.1", Port = port, Security = "STARTTLS", RequireAuthentication = false,
-                    SenderName = "Test firma", SenderEmail = "racuni@firma.test", Subject = "Račun {broj}", Body = "U prilogu je račun {broj} firme {firma}."
+                    SenderName = "Test firma", SenderEmail = "racuni@firma.test", Subject = "Račun {RacunBroj} {Kupac}", Body = "U prilogu je račun {broj} firme {firma}."
                 });
             }
             var pdf = new MemoryStream();
@@ -94,7 +94,7 @@ public class InvoiceMailTests(DatabaseFixture db)
             Assert.Equal("SENT", sent.State);
             var message = Assert.Single(inbox.Messages);
             Assert.Equal("kupac@firma.test", message.To.Mailboxes.Single().Address);
-            Assert.Equal("Račun 101-" + customer, message.Subject);
+            Assert.Equal("Račun 101-" + customer + " Kupac e-mail testa", message.Subject);
             var attachment = Assert.IsType<MimePart>(Assert.Single(message.Attachments));
             Assert.Equal("Racun_101-" + customer + ".pdf", attachment.FileName);
             var received = new MemoryStream();

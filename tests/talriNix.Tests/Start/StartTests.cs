@@ -1,6 +1,7 @@
 using Microsoft.Data.SqlClient;
 using talriNix.Models;
 using talriNix.Services;
+using talriNix.Shared.Licensing;
 using talriNix.Shared.Security;
 using talriNix.Tests.Common;
 using Xunit;
@@ -87,11 +88,14 @@ public class StartTests
         await users.SaveRightsAsync(_db.Config, _db.BusinessDatabase, user.ID, 1, 0, 0, 0, 0, LegacyRights.Encode(2, 4), LegacyRights.Encode(1, 2), 0, 0, 1, 0);
         var companies = new CompanyService();
         Assert.Contains(await companies.GetAllAsync(_db.Config), f => f.Baza == _db.BusinessDatabase);
+        Execute(_db.BusinessDatabase, "UPDATE dbo.Podesenja SET FIRMA3=N'Sarajevo'");
 
         // OpenAsync ends by remembering the company in HKCU (ConfigurationService.SaveLastCompany): off Windows only that step fails.
         var registry = await Record.ExceptionAsync(async () => Assert.True((await companies.OpenAsync(_db.Config, _db.Firma, user)).Success));
         if (registry != null) Assert.Contains(nameof(ConfigurationService.SaveLastCompany), registry.StackTrace);
         Assert.Equal((1, 2, 2, 4, 0, 1), (user.GlavnaKnjiga, user.EpGK, user.Blagajna, user.EpBlagajna, user.Materijalno, user.FiskalnaKasa));
+        // the company's name and place go with every support ticket (PodrskaService reads them from LicencaSettings)
+        Assert.Equal(("Test firma d.o.o.", "Sarajevo"), (LicencaSettings.Get("firma_naziv"), LicencaSettings.Get("firma_mjesto")));
 
         await users.SaveRightsAsync(_db.Config, _db.BusinessDatabase, user.ID, 0, 0, 0, 0, 0, 0, 1, 0, 0, 0, 0);
         var refused = await companies.OpenAsync(_db.Config, _db.Firma, user);
@@ -139,6 +143,20 @@ public class StartTests
         Assert.Equal(-17m, Convert.ToDecimal(Scalar(next.Baza, "SELECT SUM(duguje-potrazuje) FROM dbo.GlavnaKnjiga WHERE brnal=0 AND TipAnalitike='-'")));
         Assert.Equal(5d, Convert.ToDouble(Scalar(next.Baza, "SELECT KOLICINA FROM dbo.RobaKartica WHERE TIPDOK=0 AND BRDOK=1 AND TIPOBJ='M' AND SIFOBJ=1 AND SIFROB=7")));
         await Assert.ThrowsAsync<InvalidOperationException>(() => installer.CreateNextYearAsync(_db.Config, source, new NewBusinessYearOptions()));
+    }
+
+    [Fact]
+    public async Task Auto_posting_settings_of_a_new_company_can_be_changed_and_saved()
+    {
+        // Podešavanja › Automatsko knjiženje → AutoPostingSettingsWindow: EnsureDefaultsAsync, LoadAsync, a konto chosen, SAČUVAJ → SaveAsync(all rows)
+        AppSession.Firma = await new DatabaseInstallerService().CreateCompanyAsync(_db.Config, Unique("AK"), 2025, "Knjiženje", 0);
+        var service = new AutoPostingSettingsService();
+        await service.EnsureDefaultsAsync();
+        var rows = await service.LoadAsync();
+        rows.Single(r => r.Sifra == 33).Konto = "6110";
+
+        await service.SaveAsync(rows);
+        Assert.Equal("6110", (await service.LoadAsync()).Single(r => r.Sifra == 33).Konto);
     }
 
     [Fact]

@@ -12,9 +12,9 @@ public static class InvoiceMail
             (!o.RequireAuthentication || (!string.IsNullOrWhiteSpace(o.UserName) && !string.IsNullOrEmpty(password)));
     }
     private static bool ValidAddress(string? s) { try { return CustomerContact.Validate(s) != ""; } catch (InvalidOperationException) { return false; } }
-    public static string Expand(string text, InvoiceIdentity invoice)
+    public static string Expand(string text, InvoiceIdentity invoice, string customer)
     {
-        return text.Replace("{broj}", invoice.Number).Replace("{firma}", invoice.Company);
+        return text.Replace("{broj}", invoice.Number).Replace("{firma}", invoice.Company).Replace("{RacunBroj}", invoice.Number).Replace("{Kupac}", customer);
     }
     /// <summary>Returns null when sending is configured; otherwise background callers get an explicit readable "off" state.</summary>
     public static async Task<DeliveryResult> CheckConfiguredAsync(Func<DbConnection> connection, bool automatic)
@@ -52,7 +52,10 @@ public static class InvoiceMail
         if (pdf.Length == 0) throw new InvalidOperationException("PDF prilog je prazan.");
         Guid id = Guid.NewGuid();
         string key = forceResend ? invoice.SourceKey + ":R:" + id.ToString("N") : invoice.SourceKey;
-        string subject = Expand(o.Subject, invoice), body = Expand(o.Body, invoice);
+        string customer;
+        await using (DbCommand c = InvoiceDb.Cmd(cn, null, "SELECT NAZ1 FROM dbo.Komitenti WHERE TIP=@t AND SIFRA=@id", ("@t", invoice.CustomerType), ("@id", invoice.CustomerId)))
+            customer = Convert.ToString(await c.ExecuteScalarAsync())?.Trim() ?? "";
+        string subject = Expand(o.Subject, invoice, customer), body = Expand(o.Body, invoice, customer);
         if (subject.Contains('\r') || subject.Contains('\n') || subject.Length > 255 || body.Length > 4000) throw new InvalidOperationException("Predmet smije imati do 255 znakova bez novog reda, a tekst poruke do 4000 znakova.");
         string name = "Racun_" + string.Concat(invoice.Number.Select(c => char.IsLetterOrDigit(c) || c == '-' || c == '_' ? c : '_'));
         if (name.Length > 150) name = name.Substring(0, 150);

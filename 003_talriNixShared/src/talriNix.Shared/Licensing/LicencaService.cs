@@ -244,9 +244,11 @@ namespace talriNix.Shared.Licensing
         public static StatusLicence Status()
         {
             if (JeRucnoBlokirano) return StatusLicence.IsteklaTvrdo;
+            int preostalo = (AktivnaDo().Date - Danas()).Days;
+            // Tvrdi istek po datumima vrijedi i kad brojač pokretanja bez kontakta već upozorava.
+            if (-preostalo > DanaMekoOgranicenje) return StatusLicence.IsteklaTvrdo;
             if (PredugoBezKontakta()) return StatusLicence.IsteklaMeko;
             if (UskoroBezKontakta()) return StatusLicence.UskoroIstice;
-            int preostalo = (AktivnaDo().Date - Danas()).Days;
             if (preostalo >= DanaUpozorenje) return StatusLicence.Ok;
             if (preostalo >= 0) return StatusLicence.UskoroIstice;
             if (-preostalo <= DanaMekoOgranicenje) return StatusLicence.IsteklaMeko;
@@ -264,8 +266,8 @@ namespace talriNix.Shared.Licensing
         private static string PorukaStatusa()
         {
             if (JeRucnoBlokirano) return "⛔ Pristup je privremeno onemogućen. Kontaktirajte OBROTIA.";
-            if (PredugoBezKontakta()) return "⚠ Program se predugo nije javio na internet radi provjere pretplate.";
-            if (UskoroBezKontakta())
+            if (PredugoBezKontakta() && Status() != StatusLicence.IsteklaTvrdo) return "⚠ Program se predugo nije javio na internet radi provjere pretplate.";
+            if (UskoroBezKontakta() && Status() != StatusLicence.IsteklaTvrdo)
                 return $"ℹ Poveži internet radi provjere pretplate. Preostalo pokretanja: {PreostaloPokretanjaBezKontakta()}.";
             var aktivnaDo = AktivnaDo();
             int preostalo = (aktivnaDo.Date - Danas()).Days;

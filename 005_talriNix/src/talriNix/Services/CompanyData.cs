@@ -29,6 +29,8 @@ private static async Task ActivateAsync(Firma firma)
     {
         AppSession.Firma = firma;
         await TalriNixExtensionSchemaService.EnsureForCurrentCompanyAsync();
+        var company = await new CompanyMemorandumService().LoadSettingsAsync();
+        talriNix.Shared.Support.Podrska.PostaviFirmu(company.Naziv, company.Mjesto);
         new ConfigurationService().SaveLastCompany(firma);
     }
     catch

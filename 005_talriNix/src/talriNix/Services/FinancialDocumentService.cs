@@ -403,7 +403,8 @@ WHERE TIPBLAG=@o AND BLAGID=@id AND TIPDOK=@t AND BRDOK=@n
                     KontoNeo = rd["KontoNeo"]?.ToString()?.Trim() ?? "",
                     Neop = Convert.ToDouble(rd["neop"]),
                     TipKom = rd["TIPKOM"]?.ToString()?.Trim() ?? "",
-                    SifKom = Convert.ToInt32(rd["SIFKOM"])
+                    SifKom = Convert.ToInt32(rd["SIFKOM"]),
+                    PdvIncluded = header.Pdv
                 });
         }
         return (header, lines);
