@@ -148,15 +148,19 @@ public class StartTests
     [Fact]
     public async Task Auto_posting_settings_of_a_new_company_can_be_changed_and_saved()
     {
-        // Podešavanja › Automatsko knjiženje → AutoPostingSettingsWindow: EnsureDefaultsAsync, LoadAsync, a konto chosen, SAČUVAJ → SaveAsync(all rows)
-        AppSession.Firma = await new DatabaseInstallerService().CreateCompanyAsync(_db.Config, Unique("AK"), 2025, "Knjiženje", 0);
+        // Podešavanja › Automatsko knjiženje → AutoPostingSettingsWindow: EnsureDefaultsAsync, LoadAsync, a konto chosen, SAČUVAJ → SaveAsync(all rows);
+        // the test company is new: keys 43 and 44 have no default konto and are shown empty
         var service = new AutoPostingSettingsService();
         await service.EnsureDefaultsAsync();
         var rows = await service.LoadAsync();
+        var konto = rows.Single(r => r.Sifra == 33).Konto;
         rows.Single(r => r.Sifra == 33).Konto = "6110";
 
         await service.SaveAsync(rows);
-        Assert.Equal("6110", (await service.LoadAsync()).Single(r => r.Sifra == 33).Konto);
+        rows = await service.LoadAsync();
+        Assert.Equal("6110", rows.Single(r => r.Sifra == 33).Konto);
+        rows.Single(r => r.Sifra == 33).Konto = konto;
+        await service.SaveAsync(rows);
     }
 
     [Fact]
