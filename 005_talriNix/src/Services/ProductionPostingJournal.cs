@@ -98,7 +98,8 @@ public static partial class ProductionPostingJournal
                         old[k].ValueKind == JsonValueKind.Number ? (object)old[k].GetDecimal() : old[k].GetString())).ToArray();
                     var current = await ReadTableAsync(cn, tx, t.Name,
                         string.Join(" AND ", key.Select((k, i) => $"{Q(k)}=@p{i}")), p);
-                    if (Canonical(new() { old }) != Canonical(current.Rows))
+                    if (current.Rows.Count == 0 && t.Name != "talriNix_MaterijalFakturaStavke") await InsertAsync(cn, tx, t.Name, old);
+                    else if (Canonical(new() { old }) != Canonical(current.Rows))
                         throw new InvalidOperationException("Stavke rasknjiženog dokumenta su promijenjene. Kreiraj novi dokument za novi obračun.");
                 }
 

@@ -75,6 +75,10 @@ public abstract class MaterialData
     protected async Task<MaterialItem> StockAsync(ProductionWarehouseItem wh, MaterialItem m)
         => (await Materials.GetItemsAsync(wh.Tip, wh.Sifra)).Single(x => x.Sifra == m.Sifra);
 
+    /// <summary>The quantity of the material on the stock-on-date report (MaterialWindow › Izvještaji › Stanje na dan).</summary>
+    protected async Task<decimal> OnDateAsync(ProductionWarehouseItem wh, MaterialItem m, DateTime day)
+        => (await Materials.GetStockOnDateReportAsync(wh.Tip, wh.Sifra, day)).Rows.Cast<System.Data.DataRow>().Where(r => (int)r["Šifra"] == m.Sifra).Select(r => (decimal)r["Količina"]).SingleOrDefault();
+
     protected async Task<MaterialDocumentRow> DocumentAsync(ProductionWarehouseItem wh, int tipDok, int brDok)
         => (await Materials.GetDocumentsAsync(wh.Tip, wh.Sifra, Day(1, 1), Day(12, 31), tipDok)).Single(x => x.BrDok == brDok);
 }

@@ -104,6 +104,13 @@ public class MaterialTests : MaterialData
         Assert.Equal(result.JournalNumber, (await DocumentAsync(to, 1, result.DestinationDocumentNumber!.Value)).BrNalDok);
         Assert.Equal(24m, Number("SELECT SUM(duguje) FROM dbo.GlavnaKnjiga WHERE brnal=@g", ("@g", result.JournalNumber!)));
         Assert.Equal(24m, Number("SELECT SUM(potrazuje) FROM dbo.GlavnaKnjiga WHERE brnal=@g", ("@g", result.JournalNumber!)));
+
+        // Prenosi materijala › Poništi → ProductionReversalDialog → ReverseProductionAsync; › Ponovo knjiži → RepostProductionAsync
+        var journal = await Production.ResolveProductionPostingAsync(null, "MAT", from.Tip, from.Sifra, 51, result.DocumentNumber, result.JournalNumber);
+        await Production.ReverseProductionAsync(journal, false, Day(5, 2), "Pogrešno skladište", "");
+        Assert.Equal((10m, 10m, 0m, 0m), ((await StockAsync(from, m)).Stanje, await OnDateAsync(from, m, Day(5, 31)), (await StockAsync(to, m)).Stanje, await OnDateAsync(to, m, Day(5, 31))));
+        await Production.RepostProductionAsync(journal);
+        Assert.Equal((6m, 6m, 4m, 4m), ((await StockAsync(from, m)).Stanje, await OnDateAsync(from, m, Day(5, 31)), (await StockAsync(to, m)).Stanje, await OnDateAsync(to, m, Day(5, 31))));
     }
 
     [Fact]

@@ -122,6 +122,17 @@ IF COL_LENGTH('dbo.KomitentiVozila','SYNC') IS NULL ALTER TABLE dbo.KomitentiVoz
         var gk = closed.BrNalGk!.Value;
         Assert.Equal(Number("SELECT SUM(potrazuje) FROM dbo.GlavnaKnjiga WHERE brnal=@g", ("@g", gk)), Number("SELECT SUM(duguje) FROM dbo.GlavnaKnjiga WHERE brnal=@g", ("@g", gk)));
 
+        // Izvještaji › Realizacija, Autogenerirani izlazi, Po komitentu and Kontrola knjiženja read the order's issue (document 81, BrDokMat, BrNalGK)
+        var (from, to) = (Day(9, 1), Day(9, 30));
+        Assert.Equal((10m, 11m), (await Production.MaterialRealizationAsync(mat.Tip, mat.Sifra, from, to)).Rows.Cast<System.Data.DataRow>().Where(r => (int)r["MatID"] == flour.Sifra).Select(r => ((decimal)r["KolicinaZahtjev"], (decimal)r["Utrosak"])).Single());
+        Assert.Equal(13.4m, (await Production.AutoMaterialOutAsync(mat.Tip, mat.Sifra, from, to)).Rows.Cast<System.Data.DataRow>().Where(r => (string)r["POZNABR"] == "P-" + closed.BrNalog).Sum(r => (decimal)r["VRIJEDNOST"]));
+        Assert.Contains((await Production.MaterialByPartnerAsync(mat.Tip, mat.Sifra, from, to)).Rows.Cast<System.Data.DataRow>(), r => (string)r["Materijal"] == flour.Naziv && (decimal)r["Kolicina"] == 11m && (decimal)r["Vrijednost"] == 11m);
+        Assert.Empty((await Production.MaterialPostingControlAsync(mat.Tip, mat.Sifra, from, to)).Rows);
+        Scalar("UPDATE dbo.GlavnaKnjiga SET TipAnalitike='-' WHERE brnal=@g AND TipAnalitike='S'", ("@g", gk));
+        var control = (await Production.MaterialPostingControlAsync(mat.Tip, mat.Sifra, from, to)).Rows.Cast<System.Data.DataRow>().Single();
+        Assert.Equal((closed.BrDokMat, 13.4m, 13.4m, 0m), ((int?)control["BRDOK"], (decimal)control["Base"], (decimal)control["GlavnaPot"], (decimal)control["AnalitikaPot"]));
+        Scalar("UPDATE dbo.GlavnaKnjiga SET TipAnalitike='S' WHERE brnal=@g AND TipAnalitike='-' AND analitika=@m", ("@g", gk), ("@m", mat.Sifra));
+
         var journal = await Production.ResolveProductionPostingAsync(id, "GP", "", 0, 0, closed.BrNalog, closed.BrNalGk);
         Assert.Equal(gk, journal);
         await Production.ReverseProductionAsync(journal, false, Day(9, 5), "Pogrešne količine", "");
@@ -129,6 +140,10 @@ IF COL_LENGTH('dbo.KomitentiVozila','SYNC') IS NULL ALTER TABLE dbo.KomitentiVoz
         Assert.Equal(0m, Number("SELECT COUNT(*) FROM dbo.GlavnaKnjiga WHERE brnal=@g", ("@g", gk)));
         var reopened = (await Production.GetOrdersAsync()).Single(x => x.NalogId == id);
         Assert.Equal(("OTVOREN", false), (reopened.Status, reopened.Knjizeno));
+        Assert.Equal(100m, await OnDateAsync(mat, flour, to));
+        Assert.Empty((await Production.GetKarticaAsync("G", unit.SifObjGp, recipe.SifRobGp, from, to)).Rows);
+        await Production.LockOrderAsync(reopened, _ => false);
+        Assert.Equal((89m, 89m), ((await StockAsync(mat, flour)).Stanje, await OnDateAsync(mat, flour, to)));
     }
 
     [Fact]
