@@ -20,6 +20,7 @@ public sealed partial class AccessMigrationService
             .OrderBy(x => x.FileName)
             .ToList();
         if (normativFiles.Count == 0) throw new InvalidOperationException("Nisu pronađeni SASTAVNIC*.xls fajlovi.");
+        await new ProductionService().EnsureSchemaAsync();
 
         var result = new AccessArticleImportResult();
         await using var cn = DbConnectionFactory.Create(AppSession.Config, AppSession.Firma.Baza);

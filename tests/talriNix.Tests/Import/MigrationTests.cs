@@ -112,6 +112,30 @@ public sealed class MigrationTests : FinanceDatabase, IDisposable
         Assert.Equal(new object[][] { [1, 1.17] }, Rows("SELECT R.PROIZVOD,K.CIJENA FROM dbo.Robe R JOIN dbo.RobaKolicina K ON K.SIFROB=R.SIFROB AND K.TIPOBJ='G' WHERE R.BARKOD=@b", ("@b", gp)).Select(r => new[] { Convert.ToInt32(r[0]), r[1] }));
     }
 
+    [Fact]
+    public async Task Norms_come_as_recipes_on_a_company_whose_production_never_ran()
+    {
+        // Migracija › MATR_PRO → ImportProductionItemsAsync; › Normativi (SASTAVNIC*.xls) → ImportNormativesAsync, on a new company
+        var firma = await new DatabaseInstallerService().CreateCompanyAsync(Db.Config, Unique("NR"), 2026, "Normativi", 0);
+        AppSession.Firma = firma;
+        try
+        {
+            await using (var c = Db.Open(firma.Baza)) { await CompanyInventorySettings.EnsureAsync(c); await CompanyInventorySettings.SaveVatPayerAsync(c, null, true); }
+            var gp = Unique("G");
+            Xls("MATR_PRO.xls", ["SIFRA", "BARKOD", "NAZIV", "NAB_CIJ", "CIJENA", "KOLICINA", "MAT"], [21, "", "Lim " + gp, 3.4, 4, 0, 1], [22, gp, "Panel " + gp, 0, 30, 0, 0]);
+            Xls("SASTAVNICA.xls", ["SIFSA1", "SIFRASASA", "KOLICINA"], [22, 21, 6.3]);
+            await _svc.ImportProductionItemsAsync(Folder);
+            var norms = await _svc.ImportNormativesAsync(Folder);
+            Assert.Equal((1, 0), (norms.Files.Single().Inserted, norms.Warnings.Count));
+            using var cn = Db.Open(firma.Baza);
+            using var cmd = new Microsoft.Data.SqlClient.SqlCommand("SELECT R.BARKOD,M.NAZIV,S.KOLICINA FROM dbo.KPSadrzaj S JOIN dbo.KPOpis O ON O.SIFROB=S.SIFROB JOIN dbo.Robe R ON R.SIFROB=O.SIFPROIZV JOIN dbo.Materijal M ON M.TIP=S.TIPMAT AND M.SIFRA=S.MATID", cn);
+            using var r = cmd.ExecuteReader();
+            Assert.True(r.Read());
+            Assert.Equal((gp, "Lim " + gp, 6.3), (r.GetString(0), r.GetString(1), r.GetDouble(2)));
+        }
+        finally { Db.UseAdmin(); }
+    }
+
     /// <summary>The quantities of the opening document (TIPDOK 0) the migration rebuilt for a goods object.</summary>
     List<object> OpeningGoods(char tip, int obj) =>
         Rows("SELECT K.KOLICINA FROM dbo.RobaKartica K JOIN dbo.RobaDokument D ON D.TIPOBJ=K.TIPOBJ AND D.SIFOBJ=K.SIFOBJ AND D.TIPDOK=K.TIPDOK AND D.BRDOK=K.BRDOK WHERE K.TIPOBJ=@t AND K.SIFOBJ=@o AND K.TIPDOK=0 AND D.OPIS LIKE N'POČETNO STANJE - ACCESS%' ORDER BY K.RBR",
