@@ -361,7 +361,7 @@ WHERE TIP='U' AND TIPKOM='K' AND SIFKOM=@k AND BRFAK=@bf", cn);
                     if(s.D.TipKom!="K"||s.D.KomitId<=0)throw new InvalidOperationException("Ulaz materijala za KUF mora imati dobavljača tip K.");
                     var import=await LoadImportAsync(cn,tx,s.D);
                     if(import==null){
-                        G(stock,"S",stockAn,b,0,"Zalihe materijala");if(s.Vat>0)G(Auto(auto,21,"Pretporez"),"-",0,s.Vat,0,"Pretporez");
+                        G(stock,"S",stockAn,b,0,"Zalihe materijala");if(s.Vat!=0)G(Auto(auto,21,"Pretporez"),"-",0,s.Vat,0,"Pretporez");
                         var ap=await PartnerAccountAsync(cn,tx,s.D.TipKom,s.D.KomitId);
                         var acc=string.IsNullOrWhiteSpace(ap.Konto)?Auto(auto,ap.Country==3?44:4,ap.Country==3?"Obaveze prema INO dobavljaču":"Obaveze prema dobavljaču"):ap.Konto;
                         G(acc,"K",s.D.KomitId,0,s.Gross,"Dobavljač");
@@ -403,7 +403,7 @@ WHERE TIP='U' AND TIPKOM='K' AND SIFKOM=@k AND BRFAK=@bf", cn);
                 case 51:G(s.D.TipKom is "R" or "P" ? set.KontoPovratProizvodnje : set.KontoIzlaz,"-",0,b,0,s.D.TipKom is "R" or "P" ? "Materijal u proizvodnju" : "Izlaz materijala");G(stock,"S",stockAn,0,b,"Zalihe materijala");break;
                 case 52:if(s.D.TipKom!="K"||s.D.KomitId<=0)throw new InvalidOperationException("Povrat dobavljaču mora imati dobavljača tip K.");
                     var rp=await PartnerAccountAsync(cn,tx,s.D.TipKom,s.D.KomitId);var racc=string.IsNullOrWhiteSpace(rp.Konto)?Auto(auto,rp.Country==3?44:4,rp.Country==3?"Obaveze prema INO dobavljaču":"Obaveze prema dobavljaču"):rp.Konto;
-                    G(racc,"K",s.D.KomitId,s.Gross,0,"Povrat dobavljaču");G(stock,"S",stockAn,0,b,"Zalihe materijala");if(s.Vat>0)G(Auto(auto,21,"Pretporez"),"-",0,0,s.Vat,"Storno pretporeza");break;
+                    G(racc,"K",s.D.KomitId,s.Gross,0,"Povrat dobavljaču");G(stock,"S",stockAn,0,b,"Zalihe materijala");if(s.Vat!=0)G(Auto(auto,21,"Pretporez"),"-",0,0,s.Vat,"Storno pretporeza");break;
                 case 53:G(set.KontoOtpis,"-",0,b,0,"Otpis / manjak materijala");G(stock,"S",stockAn,0,b,"Zalihe materijala");break;
                 case 81:throw new InvalidOperationException("Autogenerirani izlaz RN se knjiži pri zatvaranju proizvodnje.");
                 case 101:throw new InvalidOperationException("Faktura materijala se knjiži zajedno sa GK + KIF u trenutku kreiranja fakture.");

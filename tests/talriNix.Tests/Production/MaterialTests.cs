@@ -54,6 +54,9 @@ public class MaterialTests : MaterialData
         var card = await Materials.GetCardReportAsync(wh.Tip, wh.Sifra, m.Sifra, Day(1, 1), Day(12, 31));
         Assert.Equal(2, card.Rows.Count);
         Assert.Equal("10,000", card.Rows[1]["Ulaz"]);
+        // › STORNO → CreateStornoDocumentAsync, then PostAsync of the storno (its VAT is negative)
+        var storno = await Accounting.PostAsync(await Materials.CreateStornoDocumentAsync(posted));
+        Assert.Equal((35.10m, 35.10m, -5.10m), (Number("SELECT SUM(duguje) FROM dbo.GlavnaKnjiga WHERE brnal=@g", ("@g", storno)), Number("SELECT SUM(potrazuje) FROM dbo.GlavnaKnjiga WHERE brnal=@g", ("@g", storno)), Number("SELECT SUM(duguje-potrazuje) FROM dbo.GlavnaKnjiga WHERE brnal=@g AND TipAnalitike='-'", ("@g", storno))));
     }
 
     [Fact]
