@@ -48,6 +48,11 @@ public sealed class PayrollWorker
     public int RanijiStazGodina { get; set; }
     public int RanijiStazMjeseci { get; set; }
     public int RanijiStazDana { get; set; }
+    public string Status => Aktivan ? "Aktivan" : "Neaktivan";
+    /// <summary>Iz važeće porezne kartice (dbo.PlatePorezneKartice), za listu radnika.</summary>
+    public bool ImaPoreznuKarticu { get; set; }
+    public bool ImaDijete { get; set; }
+    public bool ImaPobLice { get; set; }
 }
 
 /// <summary>Ugovor radnika (dbo.PlateUgovori). TipObracuna: Mjesecni, Satni ili Dnevni.</summary>
@@ -104,6 +109,8 @@ public sealed class PayrollCalculation
     public int Godina { get; set; }
     public int Mjesec { get; set; }
     public string Period => $"{Mjesec:00}/{Godina}";
+    public DateTime DatumOd => new(Godina, Mjesec, 1);
+    public DateTime DatumDo => DatumOd.AddMonths(1).AddDays(-1);
     public string Status { get; set; } = "Radna";
     public int FondSatiMjeseca { get; set; } = 174;
     public DateTime DatumObracuna { get; set; }

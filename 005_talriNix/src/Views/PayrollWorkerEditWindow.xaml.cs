@@ -127,8 +127,9 @@ public partial class PayrollWorkerEditWindow : Window
         w.BeneficiraniStaz = benef.IsChecked == true;
         w.Aktivan = aktivan.IsChecked == true;
 
-        var tipStr = (tipObr.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Satnica";
+        var tipStr = (tipObr.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Mjesecni";
         decimal brutoVal = D(bruto.Text), satVal = D(satnica.Text.Replace(',','.')), danVal = D(dnevnica.Text.Replace(',','.'));
+        w.OsnovnaPlata = brutoVal;
 
         try
         {

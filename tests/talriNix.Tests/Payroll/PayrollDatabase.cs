@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using Microsoft.Data.SqlClient;
 using talriNix.Models;
 using talriNix.Services;
@@ -49,16 +50,26 @@ public abstract class PayrollDatabase
         return w;
     }
 
+    /// <summary>The pay types PayrollWorkerEditWindow offers under "Tip obračuna" and saves into the contract: monthly, hourly, daily.</summary>
+    protected static string[] EditorPayTypes()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(dir.FullName, "005_talriNix"))) dir = dir.Parent!;
+        XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
+        var xaml = XDocument.Load(Path.Combine(dir.FullName, "005_talriNix/src/Views/PayrollWorkerEditWindow.xaml"));
+        return xaml.Descendants().Single(e => (string?)e.Attribute(x + "Name") == "tipObr").Elements().Select(e => (string)e.Attribute("Content")!).ToArray();
+    }
+
     /// <summary>
     /// The calculation of the given month (fund 174 h, paid on the 10th of the next month; the rates are in force from 2024) for
     /// A "Alić": monthly gross 2000,00, 5 years of earlier service (minuli rad 5 × 0,4 = 2 %), tax card factor 1,5 (allowance 450,00), Centar 077;
-    /// B "Begić": hourly 8,50 × 160 h, no earlier service, factor 1 (allowance 300,00), Novi Grad 078.
+    /// B "Begić": hourly (the worker editor's hourly pay type) 8,50 × 160 h, no earlier service, factor 1 (allowance 300,00), Novi Grad 078.
     /// </summary>
     protected async Task<(int Id, PayrollWorker A, PayrollWorker B)> TwoWorkerCalculationAsync(int year, int month)
     {
         await ReadyAsync();
         var a = await WorkerAsync(year, month, "Alić", "1503985170008", new PayrollContract { PlataBruto = 2000m }, 1.5m, 5, "Centar", "077");
-        var b = await WorkerAsync(year, month, "Begić", "0202990172007", new PayrollContract { TipObracuna = "Satni", SatnicaBruto = 8.50m, BrojSati = 160 }, 1m, 0, "Novi Grad", "078");
+        var b = await WorkerAsync(year, month, "Begić", "0202990172007", new PayrollContract { TipObracuna = EditorPayTypes()[1], SatnicaBruto = 8.50m, BrojSati = 160 }, 1m, 0, "Novi Grad", "078");
         var id = await Svc.CreateCalculationAsync(year, month, 174, new DateTime(year, month, 10).AddMonths(1));
         return (id, a, b);
     }

@@ -58,6 +58,8 @@ public class PayrollTests : PayrollDatabase
         var cards = (await Svc.GetTaxCardsAsync()).Where(x => x.RadnikID == w.ID).OrderBy(x => x.DatumOd).ToList();
         Assert.Equal(new DateTime?[] { new(2026, 6, 30), null }, cards.Select(x => x.DatumDo));
         Assert.Equal((3600m, 1m, 0.5m), (cards[1].OsnovniOdbitak, cards[1].Faktor, cards[1].FaktorDjeca));
+        var listed = (await Svc.GetWorkersAsync(true)).Single(x => x.ID == w.ID); // Radnici: Porez. kart., Dijete, Pob. lice
+        Assert.Equal((true, true, false), (listed.ImaPoreznuKarticu, listed.ImaDijete, listed.ImaPobLice));
     }
 
     [Fact]
