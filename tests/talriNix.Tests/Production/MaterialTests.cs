@@ -54,6 +54,9 @@ public class MaterialTests : MaterialData
         var card = await Materials.GetCardReportAsync(wh.Tip, wh.Sifra, m.Sifra, Day(1, 1), Day(12, 31));
         Assert.Equal(2, card.Rows.Count);
         Assert.Equal("10,000", card.Rows[1]["Ulaz"]);
+        // › STORNO → CreateStornoDocumentAsync, then PostAsync of the storno (its VAT is negative)
+        var storno = await Accounting.PostAsync(await Materials.CreateStornoDocumentAsync(posted));
+        Assert.Equal((35.10m, 35.10m, -5.10m), (Number("SELECT SUM(duguje) FROM dbo.GlavnaKnjiga WHERE brnal=@g", ("@g", storno)), Number("SELECT SUM(potrazuje) FROM dbo.GlavnaKnjiga WHERE brnal=@g", ("@g", storno)), Number("SELECT SUM(duguje-potrazuje) FROM dbo.GlavnaKnjiga WHERE brnal=@g AND TipAnalitike='-'", ("@g", storno))));
     }
 
     [Fact]
@@ -104,6 +107,13 @@ public class MaterialTests : MaterialData
         Assert.Equal(result.JournalNumber, (await DocumentAsync(to, 1, result.DestinationDocumentNumber!.Value)).BrNalDok);
         Assert.Equal(24m, Number("SELECT SUM(duguje) FROM dbo.GlavnaKnjiga WHERE brnal=@g", ("@g", result.JournalNumber!)));
         Assert.Equal(24m, Number("SELECT SUM(potrazuje) FROM dbo.GlavnaKnjiga WHERE brnal=@g", ("@g", result.JournalNumber!)));
+
+        // Prenosi materijala › Poništi → ProductionReversalDialog → ReverseProductionAsync; › Ponovo knjiži → RepostProductionAsync
+        var journal = await Production.ResolveProductionPostingAsync(null, "MAT", from.Tip, from.Sifra, 51, result.DocumentNumber, result.JournalNumber);
+        await Production.ReverseProductionAsync(journal, false, Day(5, 2), "Pogrešno skladište", "");
+        Assert.Equal((10m, 10m, 0m, 0m), ((await StockAsync(from, m)).Stanje, await OnDateAsync(from, m, Day(5, 31)), (await StockAsync(to, m)).Stanje, await OnDateAsync(to, m, Day(5, 31))));
+        await Production.RepostProductionAsync(journal);
+        Assert.Equal((6m, 6m, 4m, 4m), ((await StockAsync(from, m)).Stanje, await OnDateAsync(from, m, Day(5, 31)), (await StockAsync(to, m)).Stanje, await OnDateAsync(to, m, Day(5, 31))));
     }
 
     [Fact]
