@@ -554,7 +554,7 @@ namespace OsnovnaSredstva.Forms
             cmbTip.SelectedIndex=0; filter.Controls.Add(cmbTip);
 
             var grid = new DataGridView { Dock=DockStyle.Fill, AllowUserToAddRows=false, AllowUserToDeleteRows=false,
-                ReadOnly=true, BackgroundColor=Color.White, BorderStyle=BorderStyle.None, RowHeadersVisible=false,
+                ReadOnly=true, SelectionMode=DataGridViewSelectionMode.FullRowSelect, BackgroundColor=Color.White, BorderStyle=BorderStyle.None, RowHeadersVisible=false,
                 ColumnHeadersHeight=33, RowTemplate={Height=26} };
             grid.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { BackColor=Color.FromArgb(30,64,115),ForeColor=Color.White,Font=new Font("Segoe UI",9f,FontStyle.Bold) };
             grid.AlternatingRowsDefaultCellStyle = new DataGridViewCellStyle { BackColor=Color.FromArgb(248,250,255) };

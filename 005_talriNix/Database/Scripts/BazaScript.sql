@@ -97,7 +97,7 @@ CREATE TABLE dbo.GlavnaKnjiga(
  analitika int NULL DEFAULT(0), duguje decimal(19,2) NOT NULL DEFAULT(0), potrazuje decimal(19,2) NOT NULL DEFAULT(0),
  brojdok nvarchar(60) NULL, opis nvarchar(200) NULL, valuta datetime NULL, kurs varchar(20) NULL,
  Placeno tinyint NULL DEFAULT(0), Placeno_Dio tinyint NULL DEFAULT(0), Placeno_NE tinyint NULL DEFAULT(0),
- Uplaceno decimal(19,2) NULL DEFAULT(0),
+ Uplaceno decimal(19,2) NULL DEFAULT(0), DATDOK smalldatetime NULL,
  CONSTRAINT PK_GlavnaKnjiga PRIMARY KEY(brnal,rbr));
 GO
 

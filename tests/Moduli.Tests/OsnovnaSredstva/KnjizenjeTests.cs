@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Moduli.Tests.OsnovnaSredstva
 {
-    /// <summary>Depreciation, revaluation, write-off and sale, their GK nalogs, year transfer and reports (year 2026, a month per test).</summary>
+    /// <summary>Depreciation, revaluation, write-off, sale and purchase, their GK nalogs and storno, year transfer and reports (year 2026, a month per test).</summary>
     [Collection("GlavnaKnjiga")]
     public class KnjizenjeTests : IClassFixture<OsTestBaza>
     {
@@ -65,7 +65,31 @@ namespace Moduli.Tests.OsnovnaSredstva
             var grid = Os.Sve(Os.Polje<TabControl>(f, "_tab").TabPages[0]).OfType<DataGridView>().First();
             var red = grid.Rows.Cast<DataGridViewRow>().First(x => x.Cells["InvBroj"].Value.ToString() == _dal.DobaviSredstvoPoID(lin)["InvBroj"].ToString());
             Assert.Equal("✅ Da", red.Cells["KnjizenoUGK"].FormattedValue);
+
+            Os.Polje<TabControl>(f, "_tab").SelectedIndex = 2;   // Pregled GK naloga: a click on the nalog's row, then Storno
+            var pregled = Os.Polje<TabControl>(f, "_tab").TabPages[2];
+            var nalozi = Os.Sve(pregled).OfType<DataGridView>().First();
+            Os.Klikni(pregled, "Prikaži");
+            nalozi.CurrentCell = nalozi.Rows.Cast<DataGridViewRow>().First(x => x.Cells["BRNAL"].Value.ToString() == brnal.ToString()).Cells["OPIS"];
+            Os.Odgovori(() => Os.Klikni(pregled, "Storno"));
             f.Close();
+            Assert.Equal(DBNull.Value, _dal.DobaviStavkeAmortizacije(lin, 2026, 3).Rows[0]["GK_BrNal"]);
+            Assert.Equal(0, Convert.ToInt32(_dal.DobaviStavkeAmortizacije(lin, 2026, 3).Rows[0]["KnjizenoUGKInt"]));
+        }
+
+        [Fact]
+        public void A_purchase_goes_to_the_GK_as_a_balanced_NAB_nalog_with_its_VAT_line()
+        {
+            int id = Os.NovoSredstvo(5000m, 20m);
+            var f = new OsnovnoSredstvoForm(id);
+            Os.Polje<TextBox>(f, "_txtKontoDobTab5").Text = "4320";
+            Os.Polje<TextBox>(f, "_txtKontoPDVUlazniTab5").Text = "2700";
+            Os.Odgovori(() => Os.Pozovi(f, "BtnKnjiziGK_Click", null, EventArgs.Empty));
+            int brnal = Convert.ToInt32(_gk.PregledNalogaOS(tipNal: "NAB").Select($"OPIS='Nabavka OS {_dal.DobaviSredstvoPoID(id)["InvBroj"]}'")[0]["BRNAL"]);
+            var bilans = _gk.ProvjeriBilans(brnal);
+            Assert.True(bilans.Balancirano);
+            Assert.Equal(5850m, bilans.Duguje);
+            Assert.Equal(850m, Convert.ToDecimal(_gk.StavkeNaloga(brnal).Select("Konto='2700'")[0]["duguje"]));
         }
 
         [Fact]

@@ -391,6 +391,13 @@ namespace OsnovnaSredstva.Database
                         r["brojdok"].ToString(),
                         datumStorna);
                 }
+
+                // Oslobodi stavke storniranog naloga za ponovno knjiženje
+                foreach (string tabela in new[] { "StavkeAmortizacije", "StavkeRevalorizacije", "RashodSredstava" })
+                    try { Exec(conn, tr,
+                        $"UPDATE {tabela} SET KnjizenoUGK=0, GK_BrNal=NULL WHERE GK_BrNal=@brnal",
+                        Param("@brnal", originalBrnal)); }
+                    catch { /* kolona možda ne postoji */ }
             });
 
             return stornoBrnal;
