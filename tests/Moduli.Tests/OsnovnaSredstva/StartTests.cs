@@ -7,6 +7,7 @@ using System.Data.SqlClient;
 using System.Security.Cryptography;
 using System.Text;
 using OsnovnaSredstva.Database;
+using OsnovnaSredstva.Forms;
 using Xunit;
 using OsMainForm = OsnovnaSredstva.MainForm;
 using OsProgram = OsnovnaSredstva.Program;
@@ -63,7 +64,8 @@ VALUES (@h,@m,1,N'admin',@b,2026,@mach,SYSUTCDATETIME(),@exp);", cn);
                 {
                     string dijalog = null;
                     Os.Odgovori(stavka.PerformClick, drugaForma: d => { dijalog = d.GetType().Name; d.Close(); });
-                    otvoreno.Add(main.ActiveMdiChild?.GetType().Name ?? dijalog);
+                    otvoreno.Add(main.ActiveMdiChild is IzvjestajiForm iz ? "IzvjestajiForm " + Os.Polje<ComboBox>(iz, "_cmbIzvjestaj").SelectedIndex
+                        : main.ActiveMdiChild?.GetType().Name ?? dijalog);
                     foreach (var f in main.MdiChildren) f.Close();
                 }
             main.Close();
@@ -72,7 +74,7 @@ VALUES (@h,@m,1,N'admin',@b,2026,@mach,SYSUTCDATETIME(),@exp);", cn);
                 "OsnovnaSredstvaListaForm", "OsnovnoSredstvoForm", "LokacijeForm", "OdgovornaLicaForm", "GrupeForm",
                 "AmortizacijaForm", "KnjizenjePregledForm", "KarticaSredstvaForm", "RevalorizacijaForm", "RevalorizacijaPregledForm",
                 "RashodForm", "RashodPregledForm", "KnjizenjUGKForm", "KnjizenjUGKForm", "PrijenosGodineForm",
-                "IzvjestajiForm", "IzvjestajiForm", "IzvjestajiForm", "IzvjestajiForm", "IzvjestajiForm", "IzvjestajiForm",
+                "IzvjestajiForm 0", "IzvjestajiForm 1", "IzvjestajiForm 2", "IzvjestajiForm 11", "IzvjestajiForm 1", "IzvjestajiForm 1",
                 "ImportOSForm", "PodaciKompanijeForm", "RegistryDebugForm"
             }, otvoreno);
         }

@@ -73,10 +73,10 @@ namespace OsnovnaSredstva
 
             // Izvještaji
             var mIzv = new ToolStripMenuItem("📄  Izvještaji");
-            mIzv.DropDownItems.Add(MI("📗  Knjiga OS", () => OtvoriFormu<IzvjestajiForm>()));
-            mIzv.DropDownItems.Add(MI("📊  Rekapitulacija po grupama", () => OtvoriFormu<IzvjestajiForm>()));
-            mIzv.DropDownItems.Add(MI("📍  OS po lokaciji", () => OtvoriFormu<IzvjestajiForm>()));
-            mIzv.DropDownItems.Add(MI("⚖️  Usklađenje s GK", () => OtvoriFormu<IzvjestajiForm>()));
+            mIzv.DropDownItems.Add(MI("📗  Knjiga OS", () => OtvoriIzvjestaj("knjiga")));
+            mIzv.DropDownItems.Add(MI("📊  Rekapitulacija po grupama", () => OtvoriIzvjestaj("grupe")));
+            mIzv.DropDownItems.Add(MI("📍  OS po lokaciji", () => OtvoriIzvjestaj("lokacija")));
+            mIzv.DropDownItems.Add(MI("⚖️  Usklađenje s GK", () => OtvoriIzvjestaj("gk")));
             mIzv.DropDownItems.Add(new ToolStripSeparator());
             mIzv.DropDownItems.Add(MI("📄  Svi izvještaji...", () => OtvoriFormu<IzvjestajiForm>()));
             mIzv.DropDownItems.Add(new ToolStripSeparator());

@@ -15,7 +15,7 @@ namespace OsnovnaSredstva.Forms
         private DateTimePicker _dtOd = null!;
         private DateTimePicker _dtDo = null!;
 
-        public IzvjestajiForm(string tip) { InicijalizirajFormu(); HelpService.Attach(this, "izvjestaji.html"); UcitajIzvjestaj(); }
+        public IzvjestajiForm(string tip) { InicijalizirajFormu(); _cmbIzvjestaj.SelectedIndex = tip switch { "grupe" => 1, "lokacija" => 2, "gk" => 11, _ => 0 }; HelpService.Attach(this, "izvjestaji.html"); UcitajIzvjestaj(); }
 
         private void InicijalizirajFormu()
         {
