@@ -14,7 +14,7 @@ namespace OsnovnaSredstva.Database
         // ════════════════════════════════════════════════════════════════
         // OSNOVNA SREDSTVA - LISTA
         // ════════════════════════════════════════════════════════════════
-        public DataTable DobaviSvaSredstva(string filter = "", StatusSredstva? status = null)
+        public DataTable DobaviSvaSredstva(string filter = "", StatusSredstva? status = null, int? grupaID = null)
         {
             string sql = @"
                 SELECT
@@ -52,6 +52,11 @@ namespace OsnovnaSredstva.Database
             {
                 sql += " AND os.Status = @s";
                 prms.Add(new SqlParameter("@s", (int)status.Value));
+            }
+            if (grupaID.HasValue)
+            {
+                sql += " AND os.GrupaID = @g";
+                prms.Add(new SqlParameter("@g", grupaID.Value));
             }
             sql += " ORDER BY os.InvBroj";
             return _db.IzvrsiUpit(sql, prms.ToArray());

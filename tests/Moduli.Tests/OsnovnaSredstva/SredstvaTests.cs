@@ -47,6 +47,12 @@ namespace Moduli.Tests.OsnovnaSredstva
             var lista = new OsnovnaSredstvaListaForm();
             lista.Show();
             Os.Polje<TextBox>(lista, "_txtSearch").Text = inv;
+            string naziv = _dal.DobaviGrupe().Select("Sifra='022'")[0]["Naziv"].ToString();
+            var grupe = Os.Polje<ComboBox>(lista, "_cmbGrupa");   // another group lists none of 022's assets
+            grupe.SelectedItem = grupe.Items.Cast<object>().Last(g => g.ToString() != naziv);
+            Os.Pozovi(lista, "UcitajPodatke");
+            Assert.Equal(0, Os.Polje<DataGridView>(lista, "_grid").Rows.Count);
+            grupe.SelectedItem = grupe.Items.Cast<object>().First(g => g.ToString() == naziv);
             Os.Pozovi(lista, "UcitajPodatke");
             Os.Odaberi(Os.Polje<DataGridView>(lista, "_grid"), "ID", id);
             Os.Odgovori(() => Os.Pozovi(lista, "ObrisiSredstvo"));

@@ -46,7 +46,7 @@ namespace OsnovnaSredstva.Forms
             _cmbGrupa = new ComboBox { Location = new Point(515, 15), Width = 180, DropDownStyle = ComboBoxStyle.DropDownList };
             _cmbGrupa.Items.Add("Sve grupe");
             foreach (DataRow r in _dal.DobaviGrupe().Rows)
-                _cmbGrupa.Items.Add(r["Naziv"].ToString()!);
+                _cmbGrupa.Items.Add(new ComboBoxItem(Convert.ToInt32(r["ID"]), r["Naziv"].ToString()!));
             _cmbGrupa.SelectedIndex = 0;
 
             _btnPretrazi = new Button { Text = "🔍  Pretraži", Location = new Point(710, 13), Size = new Size(100, 28), BackColor = Color.FromArgb(30, 64, 115), ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
@@ -120,7 +120,7 @@ namespace OsnovnaSredstva.Forms
             {
                 var search = _txtSearch.Text.Trim();
                 StatusSredstva? status = _cmbStatus.SelectedIndex <= 0 ? null : (StatusSredstva)_cmbStatus.SelectedIndex;
-                var dt = _dal.DobaviSvaSredstva(search, status);
+                var dt = _dal.DobaviSvaSredstva(search, status, (_cmbGrupa.SelectedItem as ComboBoxItem)?.ID);
 
                 _grid.DataSource = null;
                 _grid.Columns.Clear();
