@@ -371,6 +371,7 @@ namespace NorneRia.Forms
                 try { ag = NorneRia.Helpers.DatabaseManager.Instance.DohvatiRadnuGodinu(); } catch { }
                 dtpDatum.Value = DateTime.Today.Year == ag ? DateTime.Today : new DateTime(ag, 1, 1); grid.Rows.Clear();
                 PostaviStatus("N"); grid.ReadOnly = false; grid.AllowUserToAddRows = true; grid.AllowUserToDeleteRows = true;
+                txtOpis.ReadOnly = txtNapomena.ReadOnly = false; dtpDatum.Enabled = cmbTip.Enabled = true;
                 AzurirajSaldo(); _dirty = false;
             }
             finally { _ucitavanje = false; _dirty = false; }
@@ -1848,8 +1849,13 @@ SET Uplaceno=@novo,
     Placeno=CASE WHEN ABS(ISNULL(@saldo,0)-@novo)<=0.02 THEN 1 ELSE 0 END,
     Placeno_Dio=CASE WHEN ABS(ISNULL(@saldo,0)-@novo)<=0.02 THEN 0 ELSE 1 END,
     Placeno_NE=CASE WHEN ABS(ISNULL(@saldo,0)-@novo)<=0.02 THEN 0 ELSE 1 END
-WHERE brnal=@ib AND rbr=@ir;", conn, tran))
+WHERE brnal=@ib AND rbr=@ir;
+UPDATE dbo.GlavnaKnjiga SET Uplaceno=ISNULL(duguje,0)-ISNULL(potrazuje,0), Placeno=1, Placeno_Dio=0, Placeno_NE=0
+WHERE brnal=@b AND rbr=(SELECT MIN(n.rbr) FROM dbo.GlavnaKnjiga n JOIN dbo.GlavnaKnjiga i ON i.brnal=@ib AND i.rbr=@ir
+    AND n.konto=i.konto AND n.TipAnalitike=i.TipAnalitike AND n.analitika=i.analitika
+    WHERE n.brnal=@b AND ISNULL(n.Placeno,0)=0 AND ABS(ISNULL(n.duguje,0)+ISNULL(n.potrazuje,0)-@izn)<0.005);", conn, tran))
                                 {
+                                    upd.Parameters.Add(P("@b", _brNal));
                                     upd.Parameters.Add(P("@izn", v.Item4));
                                     upd.Parameters.Add(P("@ib", v.Item2));
                                     upd.Parameters.Add(P("@ir", v.Item3));

@@ -60,7 +60,7 @@ namespace NorneRia.Forms
             try
             {
                 foreach (DataRow r in DatabaseManager.Instance.IzvrsiUpit(@"SELECT LTRIM(RTRIM(konto)) AS konto, LTRIM(RTRIM(ISNULL(opis,''))) AS opis
-                    FROM dbo.Konta WHERE LEFT(LTRIM(RTRIM(konto)),2) IN ('10','11','12') ORDER BY konto").Rows)
+                    FROM dbo.Konta WHERE LEFT(LTRIM(RTRIM(konto)),2)='20' ORDER BY konto").Rows)
                     cmbKontoBanke.Items.Add(r["konto"] + " - " + r["opis"]);
             }
             catch { }

@@ -47,7 +47,12 @@ namespace Moduli.Tests.GlavnaKnjiga
             using (new Dijalozi())
             {
                 int knjizen, nacrt;
-                using (var f = Nalog(100m, 100m)) { Gk.Klikni(f, "Snimi nacrt"); Gk.Klikni(f, "Knjiži"); knjizen = (int)Gk.Polje(f, "_brNal"); }
+                using (var f = Nalog(100m, 100m))
+                {
+                    Gk.Klikni(f, "Snimi nacrt"); Gk.Klikni(f, "Knjiži"); knjizen = (int)Gk.Polje(f, "_brNal");
+                    Gk.Klikni(f, "Novi");   // the next nalog's header is open again
+                    Assert.False(((TextBox)Gk.Polje(f, "txtOpis")).ReadOnly); Assert.True(((ComboBox)Gk.Polje(f, "cmbTip")).Enabled);
+                }
                 Assert.Equal("K", Gk.Vrijednost("SELECT STATUS FROM dbo.OpisNaloga WHERE BRNAL=@p0", knjizen).ToString().Trim());
                 var st = Gk.Upit("SELECT duguje,potrazuje,valuta FROM dbo.GlavnaKnjiga WHERE brnal=@p0 ORDER BY rbr", knjizen);
                 Assert.Equal(new[] { 100m, 0m, 0m, 100m }, st.Rows.Cast<DataRow>().SelectMany(r => new[] { Convert.ToDecimal(r[0]), Convert.ToDecimal(r[1]) }));

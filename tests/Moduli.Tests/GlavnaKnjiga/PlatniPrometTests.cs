@@ -19,7 +19,7 @@ namespace Moduli.Tests.GlavnaKnjiga
         public PlatniPrometTests(GkOkolina o)
         {
             _datum = new DateTime(o.Godina, 7, 1);
-            _banka = Gk.NoviKonto("1000", "Žiro račun");
+            _banka = Gk.NoviKonto("2000", "Žiro račun");
         }
 
         private DataTable Ucitaj(FrmPlatniPromet f, string ekstenzija, params string[] redovi)
@@ -47,7 +47,9 @@ namespace Moduli.Tests.GlavnaKnjiga
                 Assert.Equal(racun, (int)red["BrGk"]);
                 Assert.Equal(100m, red["Ostatak"]);
 
-                ((ComboBox)Gk.Polje(f, "cmbKontoBanke")).Text = _banka;
+                var banke = (ComboBox)Gk.Polje(f, "cmbKontoBanke");
+                Assert.Contains(banke.Items.Cast<object>(), i => i.ToString().StartsWith(_banka + " - "));   // the chart's bank accounts are 20xx
+                banke.Text = _banka;
                 Gk.Klikni(f, "Prenesi u GRID");
                 var grid = Application.OpenForms.OfType<FrmKnjizenjeNalogaGrid>().Last();
                 Gk.Klikni(grid, "Snimi nacrt");
@@ -60,6 +62,7 @@ namespace Moduli.Tests.GlavnaKnjiga
                 var faktura = Gk.Upit("SELECT Uplaceno,Placeno FROM dbo.GlavnaKnjiga WHERE brnal=@p0 AND rbr=1", racun).Rows[0];
                 Assert.Equal(100m, Convert.ToDecimal(faktura["Uplaceno"]));
                 Assert.Equal(1, Convert.ToInt32(faktura["Placeno"]));
+                Assert.Equal(1, Convert.ToInt32(Gk.Vrijednost("SELECT Placeno FROM dbo.GlavnaKnjiga WHERE brnal=@p0 AND rbr=1", br)));   // the payment's own row is closed too
             }
         }
 
