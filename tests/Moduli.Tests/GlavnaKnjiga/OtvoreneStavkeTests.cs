@@ -47,16 +47,17 @@ namespace Moduli.Tests.GlavnaKnjiga
         [Fact]
         public void Compensation_posts_each_side_on_its_partners_own_type_and_leaves_the_rest_open()
         {
-            string kupci = Gk.NoviKonto("2110", "Kupci", "K"), dobavljaci = Gk.NoviKonto("4320", "Dobavljači", "D");
+            string kupci = Gk.NoviKonto("2110", "Kupci", "K"), dobavljaci = Gk.NoviKonto("4320", "Dobavljači", "K");
             int kupac = Gk.NoviKomitent("K", "Kupac KOMP", kupci);
-            int dobavljac = Gk.NoviKomitent("D", "Dobavljač KOMP", dobavljaci, dobavljaci);
+            int dobavljac = Gk.NoviKomitent("K", "Dobavljač KOMP", kupci, dobavljaci);   // type K: customer account, supplier account as protukonto
+            Gk.Nalog(_datum.AddDays(-1), "IZV", (Gk.NoviKonto("2000", "Banka"), "-", 0, 30m, 0m, "AV-30"), (kupci, "K", kupac, 0m, 30m, "AV-30"));   // an advance: no claim
             Gk.Nalog(_datum, "IZF", (kupci, "K", kupac, 100m, 0m, "K-100"), (Gk.NoviKonto("6110", "Prihod"), "-", 0, 0m, 100m, "K-100"));
-            Gk.Nalog(_datum, "ULF", (Gk.NoviKonto("5120", "Trošak"), "-", 0, 60m, 0m, "D-60"), (dobavljaci, "D", dobavljac, 0m, 60m, "D-60"));
+            Gk.Nalog(_datum, "ULF", (Gk.NoviKonto("5120", "Trošak"), "-", 0, 60m, 0m, "D-60"), (dobavljaci, "K", dobavljac, 0m, 60m, "D-60"));
 
             using (new Dijalozi())
             using (var f = Gk.Otvori(new FrmKompenzacije()))
             {
-                foreach (var (tip, sifra, cmb, txt, ucitaj) in new[] { ("K", kupac, "cmbKompPotrTip", "txtKompPotrSifra", "Učitaj potr."), ("D", dobavljac, "cmbKompObavTip", "txtKompObavSifra", "Učitaj obav.") })
+                foreach (var (tip, sifra, cmb, txt, ucitaj) in new[] { ("K", kupac, "cmbKompPotrTip", "txtKompPotrSifra", "Učitaj potr."), ("K", dobavljac, "cmbKompObavTip", "txtKompObavSifra", "Učitaj obav.") })
                 {
                     ((ComboBox)Gk.Polje(f, cmb)).SelectedValue = tip;
                     var t = (TextBox)Gk.Polje(f, txt);
@@ -69,11 +70,12 @@ namespace Moduli.Tests.GlavnaKnjiga
                 // the form reloads both sides: the supplier's invoice is closed, the customer's has 40 left
                 Assert.DoesNotContain(Redovi(f, "gridObav"), r => Convert.ToString(r["Br.dok."]) == "D-60");
                 Assert.Equal(40m, Convert.ToDecimal(Redovi(f, "gridPotr").Single(r => Convert.ToString(r["Br.dok."]) == "K-100")["Ostatak"]));
+                Assert.Equal(10m, Otvorene("K", kupac).Rows.Cast<DataRow>().Sum(r => Convert.ToDecimal(r["Otvoreno"])));   // 40 and the advance; the nalog's own rows are closed
             }
-            int komp = Convert.ToInt32(Gk.Vrijednost("SELECT MAX(g.brnal) FROM dbo.GlavnaKnjiga g JOIN dbo.OpisNaloga n ON n.BRNAL=g.brnal WHERE n.TIPNAL='KOMP' AND g.analitika=@p0 AND g.TipAnalitike='D'", dobavljac));
-            var st = Gk.Upit("SELECT LTRIM(RTRIM(TipAnalitike)) t,analitika,duguje,potrazuje FROM dbo.GlavnaKnjiga WHERE brnal=@p0 ORDER BY rbr", komp);
-            Assert.Equal("D", st.Rows[0]["t"]); Assert.Equal(60m, Convert.ToDecimal(st.Rows[0]["duguje"]));
-            Assert.Equal("K", st.Rows[1]["t"]); Assert.Equal(kupac, Convert.ToInt32(st.Rows[1]["analitika"])); Assert.Equal(60m, Convert.ToDecimal(st.Rows[1]["potrazuje"]));
+            int komp = Convert.ToInt32(Gk.Vrijednost("SELECT MAX(g.brnal) FROM dbo.GlavnaKnjiga g JOIN dbo.OpisNaloga n ON n.BRNAL=g.brnal WHERE n.TIPNAL='KOMP' AND g.analitika=@p0 AND g.TipAnalitike='K'", dobavljac));
+            var st = Gk.Upit("SELECT LTRIM(RTRIM(konto)) k,analitika,duguje,potrazuje FROM dbo.GlavnaKnjiga WHERE brnal=@p0 ORDER BY rbr", komp);
+            Assert.Equal(dobavljaci, st.Rows[0]["k"]); Assert.Equal(dobavljac, Convert.ToInt32(st.Rows[0]["analitika"])); Assert.Equal(60m, Convert.ToDecimal(st.Rows[0]["duguje"]));
+            Assert.Equal(kupci, st.Rows[1]["k"]); Assert.Equal(kupac, Convert.ToInt32(st.Rows[1]["analitika"])); Assert.Equal(60m, Convert.ToDecimal(st.Rows[1]["potrazuje"]));
         }
 
         private static System.Collections.Generic.IEnumerable<DataRow> Redovi(Form f, string grid)

@@ -285,7 +285,7 @@ namespace NorneRia.Forms
                         lblNaziv.Text=dt2.Rows[0]["N"].ToString();
                         string kK=dt2.Rows[0]["KontoKup"].ToString().Trim();
                         string kD=dt2.Rows[0]["KontoDob"].ToString().Trim();
-                        string key=oTip.ToUpper()=="K"?kK:(kD.Length>0?kD:kK);
+                        string key=oTip.ToUpper()=="K"&&txtSifra!=txtKompObavSifra?kK:(kD.Length>0?kD:kK);
                         txtSifra.Tag=key;
                     }
                 } catch {}
@@ -316,7 +316,7 @@ namespace NorneRia.Forms
                     string kK = dt.Rows[0]["KontoKup"].ToString().Trim();
                     string kD = dt.Rows[0]["KontoDob"].ToString().Trim();
                     // Za iskanje potr/obav: prioritet KontoKup za K, KontoDob za ostale
-                    string key = tip.ToUpper()=="K" ? kK : (kD.Length>0 ? kD : kK);
+                    string key = tip.ToUpper()=="K" && txtSifra!=txtKompObavSifra ? kK : (kD.Length>0 ? kD : kK);
                     txtSifra.Tag = key; // sakupi konto za prikaz
                     onOdabrano(s, tip);
                 }
@@ -340,8 +340,8 @@ SELECT gk.brnal AS [ID_GK], gk.rbr AS [Rbr],
     gk.valuta AS [Rok]
 FROM dbo.GlavnaKnjiga gk
 WHERE gk.TipAnalitike=@tip AND gk.analitika=@sifra AND gk.brnal<>0
-  AND ABS(gk.duguje-gk.potrazuje-ISNULL(gk.Uplaceno,0))>0.005
-ORDER BY gk.valuta, gk.datnal", P("@tip",tip), P("@sifra",sifra));
+  AND (gk.duguje-gk.potrazuje-ISNULL(gk.Uplaceno,0))*@s>0.005
+ORDER BY gk.valuta, gk.datnal", P("@tip",tip), P("@sifra",sifra), P("@s",grid==gridObav?-1:1));
                 grid.DataSource=dt;
                 HideColumns(grid,"ID_GK","Rbr","Tip","Analitika");
                 FmtDec(grid,"Ostatak");FmtDate(grid,"Datum","Rok");
@@ -365,7 +365,7 @@ SELECT gk.brnal AS [ID_GK], gk.rbr AS [Rbr],
     gk.valuta AS [Rok]
 FROM dbo.GlavnaKnjiga gk
 WHERE gk.TipAnalitike=@tip AND gk.analitika=@sifra AND gk.brnal<>0
-  AND ABS(gk.duguje-gk.potrazuje-ISNULL(gk.Uplaceno,0))>0.005
+  AND gk.duguje-gk.potrazuje-ISNULL(gk.Uplaceno,0)>0.005
 ORDER BY gk.valuta", P("@tip",_cedentTip), P("@sifra",_cedentSifra));
                 gridCesPotr.DataSource=dt;
                 HideColumns(gridCesPotr,"ID_GK","Rbr","Tip","Analitika");
@@ -429,8 +429,8 @@ ORDER BY gk.valuta", P("@tip",_cedentTip), P("@sifra",_cedentSifra));
             if (!Dec(txtIznosKomp.Text,out decimal iznos)||iznos<=0m){MessageBox.Show("Iznos mora biti > 0. Kliknite Izračunaj.","Upozorenje",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
             if (MessageBox.Show("Proknjižiti kompenzaciju?\n\nKupac:      "+lblKompPotrNaziv.Text+"\nDobavljač:  "+lblKompObavNaziv.Text+"\n"+string.Format("Iznos:      {0:#,##0.00} KM\n",iznos)+string.Format("Datum:      {0:dd.MM.yyyy}",dtpDatumKomp.Value),"Potvrda",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes) return;
             // Koristi konto iz komitenta (učitano na loju sifre) ili fallback iz grid-a
-            string kontoP = !string.IsNullOrEmpty(_potrKonto) ? _potrKonto : KontoDajGrid(gridPotr,"2000");
-            string kontoO = !string.IsNullOrEmpty(_obavKonto) ? _obavKonto : KontoDajGrid(gridObav,"4800");
+            string kontoP = KontoDajGrid(gridPotr, !string.IsNullOrEmpty(_potrKonto) ? _potrKonto : "2000");
+            string kontoO = KontoDajGrid(gridObav, !string.IsNullOrEmpty(_obavKonto) ? _obavKonto : "4800");
             // Ako je konto prazan string (nije pronadjen u bazi komitenta), prekini
             if (string.IsNullOrEmpty(kontoP) || string.IsNullOrEmpty(kontoO))
             {
@@ -449,7 +449,7 @@ ORDER BY gk.valuta", P("@tip",_cedentTip), P("@sifra",_cedentSifra));
                     InsertOpis(conn,tx,brNal,dat,"KOMP",txtOpisKomp.Text,txtBrDokKomp.Text);
                     InsertGK(conn,tx,brNal,1,dat,kontoO,_obavTip,_obavSifra,iznos,0m,txtBrDokKomp.Text,txtOpisKomp.Text,val); // D: obaveza
                     InsertGK(conn,tx,brNal,2,dat,kontoP,_potrTip,_potrSifra,0m,iznos,txtBrDokKomp.Text,txtOpisKomp.Text,val); // P: potraž.
-                    Placeno(conn,tx,gridObav,iznos); Placeno(conn,tx,gridPotr,iznos);
+                    Placeno(conn,tx,gridObav,iznos); Placeno(conn,tx,gridPotr,iznos); Zatvori(conn,tx,brNal,2);
                     tx.Commit();
                     MessageBox.Show(string.Format("Kompenzacija proknjižena! Nalog br. {0}",brNal),"Uspjeh",MessageBoxButtons.OK,MessageBoxIcon.Information);
                     lblStatus.Text=string.Format("Kompenzacija {0} proknjižena — nalog {1}.",txtBrDokKomp.Text,brNal);
@@ -466,7 +466,7 @@ ORDER BY gk.valuta", P("@tip",_cedentTip), P("@sifra",_cedentSifra));
             if (_cedentSifra<=0||_cesionarSifra<=0){MessageBox.Show("Odaberite cedenta i cesionara.","Upozorenje",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
             if (!Dec(txtIznosCes.Text,out decimal iznos)||iznos<=0m){MessageBox.Show("Unesite iznos cesije.","Upozorenje",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
             if (MessageBox.Show(string.Format("Proknjižiti cesiju?\n\nCedent: {0}\nCesionar: {1}\nIznos: {2:#,##0.00} KM",lblCedentNaziv.Text,lblCesionarNaziv.Text,iznos),"Potvrda",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes) return;
-            string konto=!string.IsNullOrEmpty(_cedentKonto) ? _cedentKonto : KontoDajGrid(gridCesPotr,"2000");
+            string konto=KontoDajGrid(gridCesPotr, !string.IsNullOrEmpty(_cedentKonto) ? _cedentKonto : "2000");
             var dat=dtpDatumCes.Value.Date; var val=dtpValutaCes.Value.Date;
             try
             {
@@ -478,7 +478,7 @@ ORDER BY gk.valuta", P("@tip",_cedentTip), P("@sifra",_cedentSifra));
                     InsertOpis(conn,tx,brNal,dat,"CES",txtOpisCes.Text,txtBrDokCes.Text);
                     InsertGK(conn,tx,brNal,1,dat,konto,_cedentTip,_cedentSifra,0m,iznos,txtBrDokCes.Text,txtOpisCes.Text,val);
                     InsertGK(conn,tx,brNal,2,dat,konto,_cesionarTip,_cesionarSifra,iznos,0m,txtBrDokCes.Text,txtOpisCes.Text,val);
-                    Placeno(conn,tx,gridCesPotr,iznos);
+                    Placeno(conn,tx,gridCesPotr,iznos); Zatvori(conn,tx,brNal,1);
                     tx.Commit();
                     MessageBox.Show(string.Format("Cesija proknjižena! Nalog br. {0}",brNal),"Uspjeh",MessageBoxButtons.OK,MessageBoxIcon.Information);
                     lblStatus.Text="Cesija "+txtBrDokCes.Text+" proknjižena.";
@@ -493,6 +493,10 @@ ORDER BY gk.valuta", P("@tip",_cedentTip), P("@sifra",_cedentSifra));
 
         private static int SledeciBrNal(SqlConnection c,SqlTransaction t)
         {using var cmd=new SqlCommand("SELECT ISNULL(MAX(BRNAL),0)+1 FROM dbo.OpisNaloga",c,t);return Convert.ToInt32(cmd.ExecuteScalar());}
+
+        // Stavke naloga koje prebijaju zatvorene stavke (rbr 1..doRbr) su i same zatvorene
+        private static void Zatvori(SqlConnection c,SqlTransaction t,int brNal,int doRbr)
+        {using var cmd=new SqlCommand("UPDATE dbo.GlavnaKnjiga SET Placeno=1,Placeno_Dio=0,Placeno_NE=0,Uplaceno=ISNULL(duguje,0)-ISNULL(potrazuje,0) WHERE brnal=@b AND rbr<=@r",c,t);cmd.Parameters.AddWithValue("@b",brNal);cmd.Parameters.AddWithValue("@r",doRbr);cmd.ExecuteNonQuery();}
 
         private static void InsertOpis(SqlConnection c,SqlTransaction t,int brNal,DateTime dat,string tip,string opis,string napomena)
         {
