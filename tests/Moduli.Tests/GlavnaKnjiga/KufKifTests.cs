@@ -19,10 +19,13 @@ namespace Moduli.Tests.GlavnaKnjiga
         public void The_KIF_export_has_a_header_a_line_per_document_and_partner_and_the_totals()
         {
             DateTime d = new DateTime(_o.Godina, 11, 27);   // a day no other test posts on
-            string dok = "KIF-" + Guid.NewGuid().ToString("N").Substring(0, 6);
-            string kupci = Gk.NoviKonto("2110", "Kupci", "K"), prihod = Gk.NoviKonto("6110", "Prihod od prodaje"), pdv = Gk.NoviKonto("4710", "Obaveze za PDV");
-            int kupac = Gk.NoviKomitent("K", "Kupac KIF", kupci);
+            string dok = "KIF-" + Guid.NewGuid().ToString("N").Substring(0, 6), bezPdv = dok + "-0", kuf = dok.Replace("KIF", "KUF");
+            string kupci = Gk.NoviKonto("2110", "Kupci", "K"), prihod = Gk.NoviKonto("6110", "Prihod od prodaje"), pdv = Gk.NoviKonto("4700", "Obaveze za PDV");
+            int kupac = Gk.NoviKomitent("K", "Kupac KIF", kupci), dobavljac = Gk.NoviKomitent("K", "Dobavljač KUF", kupci);
+            Gk.Izvrsi("UPDATE dbo.Komitenti SET PDVBROJ='4200000000018',PDV=1 WHERE TIP='K' AND SIFRA=@p0", kupac);   // a domestic VAT payer
             Gk.Nalog(d, "IZF", (kupci, "K", kupac, 117m, 0m, dok), (prihod, "-", 0, 0m, 100m, dok), (pdv, "-", 0, 0m, 17m, dok));
+            Gk.Nalog(d, "IZF", (kupci, "K", kupac, 40m, 0m, bezPdv), (prihod, "-", 0, 0m, 40m, bezPdv));
+            Gk.Nalog(d, "ULF", (Gk.NoviKonto("5120", "Trošak"), "-", 0, 100m, 0m, kuf), (Gk.NoviKonto("2700", "PDV u ulaznim fakturama"), "-", 0, 17m, 0m, kuf), (kupci, "K", dobavljac, 0m, 117m, kuf));
 
             string put = Path.GetTempFileName();
             try
@@ -35,12 +38,15 @@ namespace Moduli.Tests.GlavnaKnjiga
                     ((DateTimePicker)Gk.Polje(f, "dtDo")).Value = d;
                     Gk.Klikni(f, "Prikaži");
                     new EPdvExportService().Export(put, (List<KufKifRow>)Gk.Polje(f, "_redovi"), "401234567890");   // what "e-PDV izvoz" writes
+                    ((ComboBox)Gk.Polje(f, "cmbKnjiga")).SelectedIndex = 0;
+                    var ulazna = ((List<KufKifRow>)Gk.Polje(f, "_redovi")).Single(r => r.BrojDokumenta == kuf);
+                    Assert.Equal(new object[] { "Dobavljač KUF", 100m, 17m }, new object[] { ulazna.Partner, ulazna.Osnovica, ulazna.PDV });
                 }
                 var linije = File.ReadAllLines(put);
                 Assert.Equal("1;401234567890;" + d.ToString("yyMM"), linije[0]);
-                var moji = linije.Where(l => l.Contains(";" + dok + ";")).ToList();
-                Assert.Contains(moji, l => l.EndsWith(";" + 100m.ToString("0.00") + ";" + 17m.ToString("0.00")) && l.Contains(";OP;"));
-                Assert.Contains(moji, l => l.Contains(";Kupac KIF;") && l.EndsWith(";" + 0m.ToString("0.00") + ";" + 0m.ToString("0.00")));
+                var moj = linije.Single(l => l.Contains(";" + dok + ";"));   // the partner and the amounts on the document's one line
+                Assert.Contains(";OP;", moj); Assert.Contains(";Kupac KIF;", moj); Assert.EndsWith(";" + 100m.ToString("0.00") + ";" + 17m.ToString("0.00"), moj);
+                Assert.Contains(";NEO;", linije.Single(l => l.Contains(";" + bezPdv + ";")));   // no VAT to a domestic VAT payer is no export
                 decimal osnovica = linije.Skip(1).Take(linije.Length - 2).Sum(l => decimal.Parse(l.Split(';')[8]));
                 Assert.Equal("3;" + osnovica.ToString("0.00") + ";" + (linije.Skip(1).Take(linije.Length - 2).Sum(l => decimal.Parse(l.Split(';')[9]))).ToString("0.00"), linije.Last());
             }

@@ -79,7 +79,7 @@ public class EPdvExportService
         if (row.PDV > 0)
             return "OP";
 
-        if (string.IsNullOrEmpty(row.PDVBroj))
+        if (string.IsNullOrEmpty(row.PDVBroj) || row.JeUPdv)
             return "NEO";
 
         return "IZVOZ";
@@ -101,30 +101,31 @@ public class KufKifService
             o.DATUM,
             g.brojdok,
 
-            k.NAZ1,
-            k.PDVBROJ,
-            k.PDV,
+            MAX(k.NAZ1) AS NAZ1,
+            MAX(k.PDVBROJ) AS PDVBROJ,
+            MAX(k.PDV) AS PDV,
 
             SUM(CASE 
                 WHEN ko.opis LIKE '%trosk%' OR g.konto LIKE '5%' 
                 THEN g.duguje ELSE 0 END) AS Osnovica,
 
             SUM(CASE 
-                WHEN ko.opis LIKE '%pretporez%' 
+                WHEN ko.opis LIKE '%pretporez%' OR g.konto LIKE '27%'
                 THEN g.duguje ELSE 0 END) AS PDV
 
         FROM GlavnaKnjiga g
         JOIN OpisNaloga o ON o.BRNAL = g.brnal
         LEFT JOIN Komitenti k 
             ON k.SIFRA = g.analitika AND k.TIP = g.TipAnalitike
+            AND k.TIP IN (SELECT TIP FROM TipKomitenta WHERE KOMITENTZAKUF = 'Y')
         JOIN Konta ko ON ko.konto = g.konto
 
         WHERE g.datnal BETWEEN @od AND @do
         AND g.brnal <> 0
 
         GROUP BY 
-            o.BRNAL, o.DATUM, g.brojdok,
-            k.NAZ1, k.PDVBROJ, k.PDV
+            o.BRNAL, o.DATUM, g.brojdok
+        HAVING SUM(CASE WHEN ko.opis LIKE '%trosk%' OR g.konto LIKE '5%' OR ko.opis LIKE '%pretporez%' OR g.konto LIKE '27%' THEN g.duguje ELSE 0 END) <> 0
         ";
 
         using (var conn = DatabaseManager.Instance.GetConnection())
@@ -171,9 +172,9 @@ public class KufKifService
             o.DATUM,
             g.brojdok,
 
-            k.NAZ1,
-            k.PDVBROJ,
-            k.PDV,
+            MAX(k.NAZ1) AS NAZ1,
+            MAX(k.PDVBROJ) AS PDVBROJ,
+            MAX(k.PDV) AS PDV,
 
             SUM(CASE 
                 WHEN g.konto LIKE '6%' 
@@ -187,14 +188,15 @@ public class KufKifService
         JOIN OpisNaloga o ON o.BRNAL = g.brnal
         LEFT JOIN Komitenti k 
             ON k.SIFRA = g.analitika AND k.TIP = g.TipAnalitike
+            AND k.TIP IN (SELECT TIP FROM TipKomitenta WHERE KOMITENTZAKUF = 'Y')
         JOIN Konta ko ON ko.konto = g.konto
 
         WHERE g.datnal BETWEEN @od AND @do
         AND g.brnal <> 0
 
         GROUP BY 
-            o.BRNAL, o.DATUM, g.brojdok,
-            k.NAZ1, k.PDVBROJ, k.PDV
+            o.BRNAL, o.DATUM, g.brojdok
+        HAVING SUM(CASE WHEN g.konto LIKE '6%' OR (ko.opis LIKE '%PDV%' AND g.konto LIKE '47%') THEN g.potrazuje ELSE 0 END) <> 0
         ";
 
         using (var conn = DatabaseManager.Instance.GetConnection())
