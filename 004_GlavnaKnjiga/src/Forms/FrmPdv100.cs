@@ -328,7 +328,8 @@ namespace NorneRia.Forms
                                  THEN gk.potrazuje - gk.duguje ELSE 0 END)           AS PrometNulta
                     FROM dbo.GlavnaKnjiga gk
                     LEFT JOIN dbo.Konta ko ON ko.konto = gk.konto
-                    WHERE gk.datnal BETWEEN @od AND @do";
+                    WHERE gk.datnal BETWEEN @od AND @do
+                      AND gk.brnal NOT IN (SELECT BRNAL FROM dbo.OpisNaloga WHERE TIPNAL='ZAK')";
 
                 var dtOut = DatabaseManager.Instance.IzvrsiUpit(sqlIzlaz,
                     new[] { new SqlParameter("@od", od), new SqlParameter("@do", @do) });
@@ -354,14 +355,15 @@ namespace NorneRia.Forms
                                    OR (ko.opis LIKE '%pretporez%' OR ko.opis LIKE '%Pretporez%'))
                                   AND gk.brnal<>0 AND gk.datnal BETWEEN @od AND @do
                                  THEN gk.duguje - gk.potrazuje ELSE 0 END)           AS Pretporez,
-                        -- Nabavke: roba i materijal klase 3, rashodi klase 5 (bez PDV konta)
-                        SUM(CASE WHEN LEFT(LTRIM(RTRIM(gk.konto)),1) IN ('3','5')
+                        -- Nabavke: roba i materijal klase 1, rashodi klase 5 (bez PDV konta)
+                        SUM(CASE WHEN LEFT(LTRIM(RTRIM(gk.konto)),1) IN ('1','5')
                                   AND LEFT(LTRIM(RTRIM(gk.konto)),2) NOT IN ('47','48','27')
                                   AND gk.brnal<>0 AND gk.datnal BETWEEN @od AND @do
                                  THEN gk.duguje - gk.potrazuje ELSE 0 END)           AS NabavkeUlaz
                     FROM dbo.GlavnaKnjiga gk
                     LEFT JOIN dbo.Konta ko ON ko.konto = gk.konto
-                    WHERE gk.datnal BETWEEN @od AND @do";
+                    WHERE gk.datnal BETWEEN @od AND @do
+                      AND gk.brnal NOT IN (SELECT BRNAL FROM dbo.OpisNaloga WHERE TIPNAL='ZAK')";
 
                 var dtInc = DatabaseManager.Instance.IzvrsiUpit(sqlUlaz,
                     new[] { new SqlParameter("@od", od), new SqlParameter("@do", @do) });
@@ -508,7 +510,7 @@ namespace NorneRia.Forms
 
             string poruka = pdvZaUplatu > 0
                 ? $"Proknjižiti PDV za uplatu: {pdvZaUplatu:#,##0.00} KM?\n\n" +
-                  $"Duguje: 2700 (Pretporez)\nPotražuje: 4710 (Obaveza za PDV)"
+                  $"Duguje: 2700 (Pretporez)\nPotražuje: 4700 (Obaveze za PDV)"
                 : $"Proknjižiti PDV za povrat: {pdvZaPovrat:#,##0.00} KM?";
 
             if (MessageBox.Show(poruka, "Potvrda",
@@ -547,10 +549,10 @@ namespace NorneRia.Forms
 
                         if (pdvZaUplatu > 0)
                         {
-                            // Pretporez (2700) — duguje; Obaveza (4710) — potražuje
+                            // Pretporez (2700) — duguje; Obaveza (4700) — potražuje
                             UbaciStavku(conn, tran, sql, "2700", pdvZaUplatu, 0,
                                 dtpDo.Value, brNal, opis);
-                            UbaciStavku(conn, tran, sql, "4710", 0, pdvZaUplatu,
+                            UbaciStavku(conn, tran, sql, "4700", 0, pdvZaUplatu,
                                 dtpDo.Value, brNal, opis);
                         }
                         else

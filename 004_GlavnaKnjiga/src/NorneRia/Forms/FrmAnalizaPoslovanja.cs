@@ -223,10 +223,10 @@ ORDER BY YEAR(datnal) DESC");
                     var r = DatabaseManager.Instance.IzvrsiUpitNaBazi(bazaGod, @"
 SELECT
     -- Prihodi: POTRAZNA strana konta 7xx
-    SUM(CASE WHEN LEFT(RTRIM(konto),1)='6' AND brnal<>0 THEN potrazuje ELSE 0 END) AS Prihodi,
+    SUM(CASE WHEN LEFT(RTRIM(konto),1)='6' AND brnal<>0 AND brnal NOT IN (SELECT BRNAL FROM dbo.OpisNaloga WHERE TIPNAL='ZAK') THEN potrazuje-duguje ELSE 0 END) AS Prihodi,
     -- Rashodi: DUGOVNA strana konta 6xx
-    SUM(CASE WHEN LEFT(RTRIM(konto),1)='5' AND brnal<>0 THEN duguje ELSE 0 END) AS Rashodi,
-    SUM(CASE WHEN RTRIM(konto) LIKE '24%' THEN duguje-potrazuje ELSE 0 END) AS Gotovina,
+    SUM(CASE WHEN LEFT(RTRIM(konto),1)='5' AND brnal<>0 AND brnal NOT IN (SELECT BRNAL FROM dbo.OpisNaloga WHERE TIPNAL='ZAK') THEN duguje-potrazuje ELSE 0 END) AS Rashodi,
+    SUM(CASE WHEN RTRIM(konto) LIKE '20%' THEN duguje-potrazuje ELSE 0 END) AS Gotovina,
     -- Kupci 21x, Dobavljaci 43x
     SUM(CASE WHEN RTRIM(konto) LIKE '21%' THEN duguje-potrazuje ELSE 0 END) AS PotrazKupci,
     SUM(CASE WHEN RTRIM(konto) LIKE '43%' THEN potrazuje-duguje ELSE 0 END) AS ObavDob,
@@ -250,9 +250,9 @@ FROM dbo.GlavnaKnjiga");
                     var rm = DatabaseManager.Instance.IzvrsiUpitNaBazi(bazaGod, @"
 SELECT MONTH(datnal) AS Mj,
     -- Prihodi: potrazna strana 7xx
-    SUM(CASE WHEN LEFT(RTRIM(konto),1)='6' AND brnal<>0 THEN potrazuje ELSE 0 END) AS P,
+    SUM(CASE WHEN LEFT(RTRIM(konto),1)='6' AND brnal<>0 AND brnal NOT IN (SELECT BRNAL FROM dbo.OpisNaloga WHERE TIPNAL='ZAK') THEN potrazuje-duguje ELSE 0 END) AS P,
     -- Rashodi: dugovna strana 6xx
-    SUM(CASE WHEN LEFT(RTRIM(konto),1)='5' AND brnal<>0 THEN duguje ELSE 0 END) AS R
+    SUM(CASE WHEN LEFT(RTRIM(konto),1)='5' AND brnal<>0 AND brnal NOT IN (SELECT BRNAL FROM dbo.OpisNaloga WHERE TIPNAL='ZAK') THEN duguje-potrazuje ELSE 0 END) AS R
 FROM dbo.GlavnaKnjiga
 WHERE brnal<>0
 GROUP BY MONTH(datnal)

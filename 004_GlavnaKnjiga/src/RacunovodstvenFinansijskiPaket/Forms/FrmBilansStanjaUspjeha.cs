@@ -108,13 +108,13 @@ KS AS (
     SELECT p.konto, k.opis,
         LEFT(p.konto,1)       AS Klasa,
         LEFT(p.konto,3)       AS Grupa,
-        CASE WHEN LEFT(p.konto,1) IN ('0','1','2','3','4','5') THEN p.PS_Saldo+(p.D-p.P) ELSE p.D-p.P END AS Saldo
+        CASE WHEN LEFT(p.konto,1) IN ('0','1','2','3','4') THEN p.PS_Saldo+(p.D-p.P) ELSE p.D-p.P END AS Saldo
     FROM Promet p
     INNER JOIN dbo.Konta k ON k.konto=p.konto
     WHERE k.ZaKontiranje=1
 )
 SELECT
-    CASE WHEN Klasa IN ('0','1','2','3','4','5')
+    CASE WHEN Klasa IN ('0','1','2','3','4')
          THEN 'STANJE' ELSE 'USPJEH' END                AS [Bilans],
     Klasa                                               AS [Klasa],
     Grupa                                               AS [Grupa],
