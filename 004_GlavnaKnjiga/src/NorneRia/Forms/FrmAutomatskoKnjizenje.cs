@@ -776,7 +776,7 @@ ORDER BY rd.BRDOK";
             ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle
             { BackColor = Color.FromArgb(24, 95, 165), ForeColor = Color.White, Font = new Font("Segoe UI", 8.5f, FontStyle.Bold), SelectionBackColor = Color.FromArgb(24, 95, 165) },
             DefaultCellStyle = new DataGridViewCellStyle
-            { BackColor = Color.White, ForeColor = Color.FromArgb(30, 30, 30), SelectionBackColor = Color.FromArgb(214, 229, 248), Padding = new Padding(4, 0, 4, 0) },
+            { Font = new Font("Segoe UI", 8.5f), BackColor = Color.White, ForeColor = Color.FromArgb(30, 30, 30), SelectionBackColor = Color.FromArgb(214, 229, 248), SelectionForeColor = Color.FromArgb(30, 30, 30), Padding = new Padding(4, 0, 4, 0) },
             AlternatingRowsDefaultCellStyle = new DataGridViewCellStyle
             { BackColor = Color.FromArgb(246, 249, 253), SelectionBackColor = Color.FromArgb(214, 229, 248) }
         };
