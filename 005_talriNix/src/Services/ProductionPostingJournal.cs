@@ -17,6 +17,8 @@ public static partial class ProductionPostingJournal
         "RobaNivelacijaKartica","OpisNaloga","GlavnaKnjiga","KufKifKartica",
         "talriNix_MaterijalFakturaStavke","talriNix_MaterijalDokMeta"
     };
+    /// <summary>Kartice koje Rasknjiži briše, a Ponovo knjiži vraća.</summary>
+    static readonly string[] Kartice = { "RobaKartica", "KarticaMaterijala", "KPDokumentKartica", "RobaNivelacijaKartica" };
 
     public sealed class Stock
     {
@@ -90,7 +92,7 @@ public static partial class ProductionPostingJournal
                     throw new InvalidOperationException("Zaliha ili promet su promijenjeni nakon rasknjižavanja. Kreiraj novi dokument po aktuelnom stanju.");
             }
 
-            foreach (var t in op.Tables.Where(x => x.Name is "RobaKartica" or "KarticaMaterijala" or "KPDokumentKartica" or "RobaNivelacijaKartica" or "talriNix_MaterijalFakturaStavke"))
+            foreach (var t in op.Tables.Where(x => Kartice.Contains(x.Name) || x.Name == "talriNix_MaterijalFakturaStavke"))
                 foreach (var old in t.Rows)
                 {
                     var key = KeyColumns(t.Name);
@@ -98,7 +100,7 @@ public static partial class ProductionPostingJournal
                         old[k].ValueKind == JsonValueKind.Number ? (object)old[k].GetDecimal() : old[k].GetString())).ToArray();
                     var current = await ReadTableAsync(cn, tx, t.Name,
                         string.Join(" AND ", key.Select((k, i) => $"{Q(k)}=@p{i}")), p);
-                    if (current.Rows.Count == 0 && t.Name != "talriNix_MaterijalFakturaStavke") await InsertAsync(cn, tx, t.Name, old);
+                    if (current.Rows.Count == 0 && Kartice.Contains(t.Name)) await InsertAsync(cn, tx, t.Name, old);
                     else if (Canonical(new() { old }) != Canonical(current.Rows))
                         throw new InvalidOperationException("Stavke rasknjiženog dokumenta su promijenjene. Kreiraj novi dokument za novi obračun.");
                 }

@@ -54,7 +54,7 @@ namespace talriNix.Services{public static partial class ProductionPostingJournal
    if(storno) msg=await StornoAsync(cn,tx,op,date,reason,fiscalRefund);
    else{foreach(var leg in op.Legs)await RestoreAsync(cn,tx,leg.Before);
     foreach(var doc in op.Tables.Where(x=>x.Name=="RobaDokument"||x.Name=="DokumentMaterijal"||x.Name=="KPDokument"||x.Name=="RobaNivelacijaDokument"))await MarkAsync(cn,tx,doc,false);
-    foreach(var card in op.Tables.Where(x=>x.Name is "RobaKartica" or "KarticaMaterijala" or "KPDokumentKartica" or "RobaNivelacijaKartica"))await DeleteRowsAsync(cn,tx,card);
+    foreach(var card in op.Tables.Where(x=>Kartice.Contains(x.Name)))await DeleteRowsAsync(cn,tx,card);
     if(op.OrderId!=null)await OrderStateAsync(cn,tx,op.OrderId.Value,"OTVOREN",false);
     foreach(var table in FinancialDeleteOrder(op))await DeleteRowsAsync(cn,tx,table);msg="Rasknjiženo: vraćene su zapamćene količine, NC, FC i cijene. Poništeni su povezani prijemi, izdatnica, nivelacija, GK i KIF.";}
    await using(var a=new SqlCommand("UPDATE dbo.talriNix_ProizvodnjaKnjizenje SET Status=@s WHERE ID=@i",cn,tx)){a.Parameters.AddWithValue("@s",storno?"STORNIRAN":"RASKNJIZEN");a.Parameters.AddWithValue("@i",id);await a.ExecuteNonQueryAsync();}
