@@ -266,12 +266,12 @@ namespace talriNix.Shared.Licensing
         private static string PorukaStatusa()
         {
             if (JeRucnoBlokirano) return "⛔ Pristup je privremeno onemogućen. Kontaktirajte OBROTIA.";
-            if (PredugoBezKontakta() && Status() != StatusLicence.IsteklaTvrdo) return "⚠ Program se predugo nije javio na internet radi provjere pretplate.";
-            if (UskoroBezKontakta() && Status() != StatusLicence.IsteklaTvrdo)
+            var status = Status();
+            if (PredugoBezKontakta() && status != StatusLicence.IsteklaTvrdo) return "⚠ Program se predugo nije javio na internet radi provjere pretplate.";
+            if (UskoroBezKontakta() && status != StatusLicence.IsteklaTvrdo)
                 return $"ℹ Poveži internet radi provjere pretplate. Preostalo pokretanja: {PreostaloPokretanjaBezKontakta()}.";
             var aktivnaDo = AktivnaDo();
             int preostalo = (aktivnaDo.Date - Danas()).Days;
-            var status = Status();
             bool jePlacena = JeAktivirano;
             return status switch
             {
