@@ -250,11 +250,11 @@ FROM dbo.GlavnaKnjiga");
                     var rm = DatabaseManager.Instance.IzvrsiUpitNaBazi(bazaGod, @"
 SELECT MONTH(datnal) AS Mj,
     -- Prihodi: potrazna strana 7xx
-    SUM(CASE WHEN LEFT(RTRIM(konto),1)='6' AND brnal<>0 AND brnal NOT IN (SELECT BRNAL FROM dbo.OpisNaloga WHERE TIPNAL='ZAK') THEN potrazuje-duguje ELSE 0 END) AS P,
+    SUM(CASE WHEN LEFT(RTRIM(konto),1)='6' AND brnal<>0 THEN potrazuje-duguje ELSE 0 END) AS P,
     -- Rashodi: dugovna strana 6xx
-    SUM(CASE WHEN LEFT(RTRIM(konto),1)='5' AND brnal<>0 AND brnal NOT IN (SELECT BRNAL FROM dbo.OpisNaloga WHERE TIPNAL='ZAK') THEN duguje-potrazuje ELSE 0 END) AS R
+    SUM(CASE WHEN LEFT(RTRIM(konto),1)='5' AND brnal<>0 THEN duguje-potrazuje ELSE 0 END) AS R
 FROM dbo.GlavnaKnjiga
-WHERE brnal<>0
+WHERE brnal<>0 AND brnal NOT IN (SELECT BRNAL FROM dbo.OpisNaloga WHERE TIPNAL='ZAK')
 GROUP BY MONTH(datnal)
 ORDER BY MONTH(datnal)");
                     foreach (DataRow row in rm.Rows)
