@@ -53,10 +53,8 @@ public abstract class PayrollDatabase
     /// <summary>The pay types PayrollWorkerEditWindow offers under "Tip obračuna" and saves into the contract: monthly, hourly, daily.</summary>
     protected static string[] EditorPayTypes()
     {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir.FullName, "005_talriNix"))) dir = dir.Parent!;
         XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
-        var xaml = XDocument.Load(Path.Combine(dir.FullName, "005_talriNix/src/Views/PayrollWorkerEditWindow.xaml"));
+        var xaml = Xaml.Load("005_talriNix/src/Views/PayrollWorkerEditWindow.xaml");
         return xaml.Descendants().Single(e => (string?)e.Attribute(x + "Name") == "tipObr").Elements().Select(e => (string)e.Attribute("Content")!).ToArray();
     }
 
