@@ -154,6 +154,10 @@ public class DokumentiTests
         Assert.Equal(DateTime.Today.AddDays(15), uvoz.DueDate);
         Assert.Equal(kupac.Sifra, (await svc.FindPartnerAsync(uvoz.Customer))!.Sifra);
         Assert.Equal(1, Convert.ToInt32(data.Scalar("SELECT COUNT(*) FROM dbo.talriNix_ERacunDokument WHERE TIPOBJ='V' AND SIFOBJ=@o AND BRDOK=@b AND Smjer='I'", ("@o", vp.Sifra), ("@b", racun.BrDok))));
+
+        racun.Pdv = false;   // PDV unticked: no VAT, as the invoice and the KIF
+        var bezPdv = svc.ParseUbl(svc.ToUbl(await svc.FromRobnoAsync(racun, kupac)));
+        Assert.Equal((61.43m, 0m, 61.43m), (bezPdv.NetTotal, bezPdv.VatTotal, bezPdv.GrossTotal));
     }
 
     [Fact]

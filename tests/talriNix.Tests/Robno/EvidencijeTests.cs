@@ -86,6 +86,7 @@ public class EvidencijeTests
         var tk = new RobniSpecijalniIzvjestajiRepository(data.Cs);
         await tk.OsigurajTkvEvidencijuAsync();
         var red = (await tk.DajTkvAsync(vp.Sifra, DateTime.Today, DateTime.Today, null)).Single();
+        Assert.Equal(red.BrDok, (await tk.DajTkvAsync(vp.Sifra, DateTime.Today, DateTime.Today, -1)).Single().BrDok);   // "Ostali" (tag -1): types other than 11, 12, 13
         Assert.Null(red.TkvBroj);
         Assert.Equal(80, red.Ulaz, 2);
         Assert.Null(await data.Repo.DajBrojTkAsync("V", vp.Sifra, 1, red.BrDok, DateTime.Today));
@@ -94,6 +95,7 @@ public class EvidencijeTests
 
         Assert.Equal(1, broj);
         Assert.Equal(1, (await tk.DajTkvAsync(vp.Sifra, DateTime.Today, DateTime.Today, null)).Single().TkvBroj);
+        Assert.Equal(1, (await tk.DajTkvAsync(vp.Sifra, DateTime.Today, DateTime.Today, -1)).Single().TkvBroj);
         Assert.Equal(1, await tk.KnjiziTkvAsync(vp.Sifra, red.TipDok, red.BrDok, DateTime.Today.Year, "test"));
         Assert.Equal(1, await data.Repo.DajBrojTkAsync("V", vp.Sifra, 1, red.BrDok, DateTime.Today));
     }

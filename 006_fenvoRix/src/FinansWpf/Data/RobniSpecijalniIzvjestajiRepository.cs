@@ -163,7 +163,7 @@ END');";
     FROM dbo.FinansTKVEvidencija e
     WHERE e.TIPOBJ='V' AND e.SIFOBJ=@so
       AND e.DATUM>=@od AND e.DATUM<DATEADD(day,1,@do)
-      AND (@td IS NULL OR e.TIPDOK=@td)
+      AND (@td IS NULL OR e.TIPDOK=@td OR (@td=-1 AND e.TIPDOK NOT IN (11,12,13)))
       AND @samo=0
 
     UNION ALL
@@ -175,7 +175,7 @@ END');";
     FROM dbo.TKV t
     WHERE t.TIPOBJ='V' AND t.SIFOBJ=@so
       AND t.DATUM>=@od AND t.DATUM<DATEADD(day,1,@do)
-      AND (@td IS NULL OR t.TIPDOK=@td)
+      AND (@td IS NULL OR t.TIPDOK=@td OR (@td=-1 AND t.TIPDOK NOT IN (11,12,13)))
       AND NOT EXISTS
       (
           SELECT 1 FROM dbo.FinansTKVEvidencija e
