@@ -40,17 +40,18 @@ public class PayrollTests : PayrollDatabase
     {
         await ReadyAsync();
         var w = new PayrollWorker { Ime = "Selma", Prezime = "Mujić", JMBG = "0606885176009", DatumZaposlenja = new(2026, 1, 1), Opcina = "Ilidža", SifraOpcine = "079" };
-        await Svc.SaveWorkerAsync(w, new PayrollContract { PlataBruto = 1800m, DatumOd = new(2026, 1, 1) });
+        await Svc.SaveWorkerAsync(w, new PayrollContract { PlataBruto = 1800m, BrojSati = 168, RadnoMjesto = "Referent", DatumOd = new(2026, 1, 1) });
         Assert.True(w.ID > 0);
 
-        w.Adresa = "Butmirska 12";
+        w.Adresa = "Butmirska 12"; // PayrollWorkerEditWindow: the new contract takes the editor's gross, the open contract's hours and job title
         await Svc.SaveWorkerAsync(w, new PayrollContract { PlataBruto = 2100m, DatumOd = new(2026, 4, 1) });
         var saved = (await Svc.GetWorkersAsync(true)).Single(x => x.ID == w.ID);
         Assert.Equal(("Selma Mujić", "Butmirska 12", "FBiH", 8), (saved.ImePrezime, saved.Adresa, saved.Entitet, saved.DnevnoRadnoSati));
         var contracts = (await Svc.GetContractsAsync()).Where(x => x.RadnikID == w.ID).OrderBy(x => x.DatumOd).ToList();
         Assert.Equal(new DateTime?[] { new(2026, 3, 31), null }, contracts.Select(x => x.DatumDo));
         Assert.Equal(new[] { "Neaktivan", "Aktivan" }, contracts.Select(x => x.Status));
-        Assert.Equal(2100m, (await Svc.GetCurrentContractAsync(w.ID, new(2026, 5, 1)))!.PlataBruto);
+        var current = (await Svc.GetCurrentContractAsync(w.ID, new(2026, 5, 1)))!;
+        Assert.Equal((2100m, 168, "Referent"), (current.PlataBruto, current.BrojSati, current.RadnoMjesto));
         Assert.Equal(1800m, (await Svc.GetCurrentContractAsync(w.ID, new(2026, 2, 1)))!.PlataBruto);
 
         await Svc.SaveTaxCardAsync(new PayrollTaxCard { RadnikID = w.ID, DatumOd = new(2026, 1, 1) });

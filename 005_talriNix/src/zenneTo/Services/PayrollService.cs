@@ -83,7 +83,9 @@ ORDER BY DatumOd DESC", cn);
             BrojDana = Convert.ToDecimal(r["BrojDana"]),
             MinuliRadProcenat = r["MinuliRadProcenat"] == DBNull.Value ? null : Convert.ToDecimal(r["MinuliRadProcenat"]),
             DatumOd = Convert.ToDateTime(r["DatumOd"]),
-            DatumDo = r["DatumDo"] == DBNull.Value ? null : Convert.ToDateTime(r["DatumDo"])
+            DatumDo = r["DatumDo"] == DBNull.Value ? null : Convert.ToDateTime(r["DatumDo"]),
+            RadnoMjesto = r["RadnoMjesto"] == DBNull.Value ? "" : r["RadnoMjesto"].ToString() ?? "",
+            Napomena = r["Napomena"] == DBNull.Value ? "" : r["Napomena"].ToString() ?? ""
         };
         return c;
     }
