@@ -7,29 +7,34 @@ using Xunit;
 
 namespace Moduli.Tests.GlavnaKnjiga
 {
-    /// <summary>Izvještaji › Otvorene stavke, IOS › Automatski zatvori FIFO, Platni promet › Kompenzacije.</summary>
+    /// <summary>Izvještaji › Otvorene stavke and Dospijeća, IOS › Automatski zatvori FIFO, Platni promet › Kompenzacije.</summary>
     [Collection("GlavnaKnjiga")]
     public class OtvoreneStavkeTests
     {
         private readonly DateTime _datum;
         public OtvoreneStavkeTests(GkOkolina o) { _datum = new DateTime(o.Godina, 5, 5); }
 
-        private static DataTable Otvorene(string tip, int sifra)
+        private static DataTable Otvorene(string tip, int? sifra)
         {
             using (var f = Gk.Otvori(new FrmOtvoreneStavkeErp(tip, sifra, null)))
                 return ((DataTable)Gk.Polje(f, "_podaci")).Copy();
         }
 
         [Fact]
-        public void An_invoice_is_open_until_FIFO_closes_it_with_the_payment_of_the_same_partner()
+        public void An_invoice_is_open_until_FIFO_closes_it_with_the_payment_of_the_same_partner_and_lines_without_a_partner_are_never_open()
         {
             // a type of its own, so that FIFO over the type meets only this test's rows
             string kupci = Gk.NoviKonto("2120", "Kupci FIFO", "F"), banka = Gk.NoviKonto("1000", "Žiro račun");
             int kupac = Gk.NoviKomitent("F", "Kupac FIFO", kupci);
-            int racun = Gk.Nalog(_datum, "IZF", (kupci, "F", kupac, 100m, 0m, "F-100"), (Gk.NoviKonto("6120", "Prihod"), "-", 0, 0m, 100m, "F-100"));
+            string prihod = Gk.NoviKonto("6120", "Prihod");
+            int racun = Gk.Nalog(_datum, "IZF", (kupci, "F", kupac, 100m, 0m, "F-100"), (prihod, "-", 0, 0m, 100m, "F-100"));
             using (new Dijalozi())
             {
                 Assert.Equal(100m, Otvorene("F", kupac).Rows.Cast<DataRow>().Single()["Otvoreno"]);
+                // all types: the revenue line the GRID writes with '-' is no open item, in neither list
+                Assert.DoesNotContain(Otvorene("", null).Rows.Cast<DataRow>(), r => Convert.ToString(r["Konto"]).Trim() == prihod);
+                using (var f = Gk.Otvori(new FrmDospijecaErp()))
+                    Assert.DoesNotContain(((DataTable)Gk.Polje(f, "_podaci")).Rows.Cast<DataRow>(), r => Convert.ToString(r["Tip"]).Trim() == "-");
 
                 Gk.Nalog(_datum.AddDays(3), "IZV", (banka, "-", 0, 100m, 0m, "IZV-1"), (kupci, "F", kupac, 0m, 100m, "IZV-1"));
                 using (var ios = Gk.Otvori(new FrmIOS()))

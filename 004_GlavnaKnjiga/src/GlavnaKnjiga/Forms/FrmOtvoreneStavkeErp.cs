@@ -81,7 +81,7 @@ SELECT gk.brnal AS [Nalog], gk.rbr AS [Rbr], gk.TipAnalitike AS [Tip], gk.analit
 FROM dbo.GlavnaKnjiga gk
 LEFT JOIN dbo.Komitenti k ON k.TIP=gk.TipAnalitike AND k.SIFRA=gk.analitika
 WHERE (gk.brnal=0 OR gk.datnal<DATEADD(day,1,@do))
-  AND LTRIM(RTRIM(ISNULL(gk.TipAnalitike,'')))<>''
+  AND LTRIM(RTRIM(ISNULL(gk.TipAnalitike,''))) NOT IN ('','-')
   AND (@tip='' OR gk.TipAnalitike=@tip)
   AND (@partner='' OR (TRY_CONVERT(int,@partner) IS NOT NULL AND gk.analitika=TRY_CONVERT(int,@partner)) OR (TRY_CONVERT(int,@partner) IS NULL AND (ISNULL(k.NAZ1,'') LIKE @partnerLike OR ISNULL(k.NAZ2,'') LIKE @partnerLike)))
   AND (@dok='' OR ISNULL(gk.brojdok,'') LIKE @dokLike)

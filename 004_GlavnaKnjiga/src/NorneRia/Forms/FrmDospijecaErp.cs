@@ -60,7 +60,7 @@ SELECT gk.TipAnalitike AS [Tip], gk.analitika AS [Šifra],
 FROM dbo.GlavnaKnjiga gk
 LEFT JOIN dbo.Komitenti k ON k.TIP=gk.TipAnalitike AND k.SIFRA=gk.analitika
 WHERE (gk.brnal=0 OR gk.datnal<DATEADD(day,1,@d))
- AND LTRIM(RTRIM(ISNULL(gk.TipAnalitike,'')))<>''
+ AND LTRIM(RTRIM(ISNULL(gk.TipAnalitike,''))) NOT IN ('','-')
  AND (@tip='' OR gk.TipAnalitike=@tip)
  AND (@partner='' OR ISNULL(k.NAZ1,'') LIKE @pl OR ISNULL(k.NAZ2,'') LIKE @pl OR CONVERT(varchar(20),gk.analitika) LIKE @pl)
  AND (ISNULL(gk.Placeno,0)=0 OR ISNULL(gk.Placeno_Dio,0)=1)
