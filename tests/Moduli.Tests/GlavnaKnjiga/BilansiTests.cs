@@ -27,7 +27,7 @@ namespace Moduli.Tests.GlavnaKnjiga
         }
 
         [Fact]
-        public void The_GFI_maps_revenue_expenses_customers_and_cash_as_the_chart_has_them()
+        public void The_GFI_maps_revenue_expenses_customers_and_cash_as_the_chart_has_them_and_the_closing_nalog_only_in_the_balance_sheet()
         {
             using (new Dijalozi())
             using (var f = Gk.Otvori(new FrmFinaIzvjestaj()))
@@ -35,14 +35,17 @@ namespace Moduli.Tests.GlavnaKnjiga
                 ((NumericUpDown)Gk.Polje(f, "numGodina")).Value = _o.Godina;
                 Func<int, decimal> aop = n => new[] { "gridStanje", "gridUspjeh" }.SelectMany(g => ((DataTable)((DataGridView)Gk.Polje(f, g)).DataSource).Rows.Cast<DataRow>())
                     .Where(r => (int)r["AOP"] == n).Sum(r => (decimal)r["Iznos"]);
-                int[] pozicije = { 302, 314, 46, 57 };   // prihodi od proizvoda i usluga, amortizacija (the chart's 540), kupci, gotovina
+                int[] pozicije = { 302, 314, 400, 46, 57, 105 };   // prihodi od proizvoda i usluga, amortizacija (the chart's 540), neto dobitak, kupci, gotovina, nerasporedjeni dobitak
                 Gk.Klikni(f, "Generiraj");
                 var prije = pozicije.Select(aop).ToArray();
                 DateTime d = new DateTime(_o.Godina, 6, 10);
-                Gk.Nalog(d, "IZF", (Gk.NoviKonto("2110", "Kupci"), "-", 0, 70m, 0m, "GFI-1"), (Gk.NoviKonto("6110", "Prihod"), "-", 0, 0m, 70m, "GFI-1"));
+                string prihod = Gk.NoviKonto("6110", "Prihod"), rezultat = Gk.NoviKonto("790", "Rezultat");
+                Gk.Nalog(d, "IZF", (Gk.NoviKonto("2110", "Kupci"), "-", 0, 70m, 0m, "GFI-1"), (prihod, "-", 0, 0m, 70m, "GFI-1"));
                 Gk.Nalog(d, "MEM", ("540", "-", 0, 30m, 0m, "GFI-2"), (Gk.NoviKonto("2000", "Banka"), "-", 0, 0m, 30m, "GFI-2"));
+                Gk.Nalog(d, "ZAK", (rezultat, "-", 0, 30m, 0m, "ZAK"), ("540", "-", 0, 0m, 30m, "ZAK"), (prihod, "-", 0, 70m, 0m, "ZAK"), (rezultat, "-", 0, 0m, 70m, "ZAK"),
+                    (rezultat, "-", 0, 40m, 0m, "ZAK"), (Gk.NoviKonto("340", "Dobitak"), "-", 0, 0m, 40m, "ZAK"));   // the year close, as Zatvaranje godine posts it
                 Gk.Klikni(f, "Generiraj");
-                Assert.Equal(new[] { 70m, 30m, 70m, -30m }, pozicije.Select((n, i) => aop(n) - prije[i]));
+                Assert.Equal(new[] { 70m, 30m, 40m, 70m, -30m, 40m }, pozicije.Select((n, i) => aop(n) - prije[i]));
             }
         }
 

@@ -230,11 +230,14 @@ namespace NorneRia.Forms
         SUM(CASE WHEN gk.brnal <> 0 AND gk.datnal>=@od AND gk.datnal<DATEADD(day,1,@do)
                  THEN gk.duguje    ELSE 0 END) AS D,
         SUM(CASE WHEN gk.brnal <> 0 AND gk.datnal>=@od AND gk.datnal<DATEADD(day,1,@do)
-                 THEN gk.potrazuje ELSE 0 END) AS P
+                 THEN gk.potrazuje ELSE 0 END) AS P,
+        -- nalog zaključka (ZAK) ulazi u bilans stanja, ne u bilans uspjeha
+        SUM(CASE WHEN gk.datnal<DATEADD(day,1,@do) AND gk.brnal IN (SELECT BRNAL FROM dbo.OpisNaloga WHERE TIPNAL='ZAK')
+                 THEN gk.duguje - gk.potrazuje ELSE 0 END) AS Z
     FROM dbo.GlavnaKnjiga gk
     GROUP BY gk.konto
 )
-SELECT p.konto, p.PS + (p.D - p.P) AS Saldo, p.D AS Duguje, p.P AS Potrazuje
+SELECT p.konto, p.PS + (p.D - p.P) AS Saldo, p.PS + (p.D - p.P) - p.Z AS SaldoBU, p.D AS Duguje, p.P AS Potrazuje
 FROM Promet p";
 
                 var prometiDt = DatabaseManager.Instance.IzvrsiUpit(sql,
@@ -242,12 +245,14 @@ FROM Promet p";
 
                 // Konvertuj u dictionary
                 var saldiDict = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
+                var saldiBU   = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
                 var duguje    = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
                 var potrazuje = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
                 foreach (DataRow row in prometiDt.Rows)
                 {
                     string k = row["konto"].ToString();
                     saldiDict[k] = Convert.ToDecimal(row["Saldo"]);
+                    saldiBU[k]   = Convert.ToDecimal(row["SaldoBU"]);
                     duguje[k]    = Convert.ToDecimal(row["Duguje"]);
                     potrazuje[k] = Convert.ToDecimal(row["Potrazuje"]);
                 }
@@ -255,7 +260,7 @@ FROM Promet p";
                 // Generiraj Bilans stanja
                 var dtBS = GenerirajTabelu(_mapaBilansStanja, saldiDict, "BS");
                 // Generiraj Bilans uspjeha
-                var dtBU = GenerirajTabelu(_mapaBilansUspjeha, saldiDict, "BU");
+                var dtBU = GenerirajTabelu(_mapaBilansUspjeha, saldiBU, "BU");
 
                 gridStanje.DataSource  = null; gridStanje.DataSource  = dtBS;
                 FormatGrid(gridStanje);
