@@ -78,14 +78,20 @@ namespace Moduli.Tests.OsnovnaSredstva
         }
 
         [Fact]
-        public void A_purchase_goes_to_the_GK_as_a_balanced_NAB_nalog_with_its_VAT_line()
+        public void A_purchase_goes_to_the_GK_as_a_balanced_NAB_nalog_with_its_VAT_line_and_shows_in_the_open_nalog_list()
         {
+            var gkf = new KnjizenjUGKForm();   // opened before the purchase: its "Do" carries the time of day it opened
+            gkf.Show();
             int id = Os.NovoSredstvo(5000m, 20m);
             var f = new OsnovnoSredstvoForm(id);
             Os.Polje<TextBox>(f, "_txtKontoDobTab5").Text = "4320";
             Os.Polje<TextBox>(f, "_txtKontoPDVUlazniTab5").Text = "2700";
             Os.Odgovori(() => Os.Pozovi(f, "BtnKnjiziGK_Click", null, EventArgs.Empty));
-            int brnal = Convert.ToInt32(_gk.PregledNalogaOS(tipNal: "NAB").Select($"OPIS='Nabavka OS {_dal.DobaviSredstvoPoID(id)["InvBroj"]}'")[0]["BRNAL"]);
+            var pregled = Os.Polje<TabControl>(gkf, "_tab").TabPages[2];
+            Os.Klikni(pregled, "Prikaži");
+            var nalozi = (DataTable)Os.Sve(pregled).OfType<DataGridView>().First().DataSource;
+            gkf.Close();
+            int brnal = Convert.ToInt32(nalozi.Select($"OPIS='Nabavka OS {_dal.DobaviSredstvoPoID(id)["InvBroj"]}'")[0]["BRNAL"]);
             var bilans = _gk.ProvjeriBilans(brnal);
             Assert.True(bilans.Balancirano);
             Assert.Equal(5850m, bilans.Duguje);
@@ -123,11 +129,14 @@ namespace Moduli.Tests.OsnovnaSredstva
         }
 
         [Fact]
-        public void Write_off_and_sale_post_a_RAS_nalog_set_the_status_and_enter_the_register()
+        public void Write_off_and_sale_post_a_RAS_nalog_set_the_status_and_enter_the_register_and_their_storno_takes_them_back()
         {
             int otpis = Os.NovoSredstvo(1000m, 20m, ispravka: 400m);
             int prodaja = Os.NovoSredstvo(2000m, 20m, ispravka: 500m);
             string invOtpis = _dal.DobaviSredstvoPoID(otpis)["InvBroj"].ToString(), invProdaja = _dal.DobaviSredstvoPoID(prodaja)["InvBroj"].ToString();
+            var izvjestaji = new IzvjestajiForm();
+            string Razlike() { var t = Izvjestaj(izvjestaji, 11); return string.Join(" / ", new[] { "022", "0292" }.Select(k => RedZa(t, "Konto", k)["Razlika (KM)"])); }
+            string razlikePrije = Razlike();   // Usklađenje s GK before the write-off and sale
             var f = new RashodForm();
             f.Show();
             var tabovi = Os.Sve(f).OfType<TabControl>().First();
@@ -154,9 +163,7 @@ namespace Moduli.Tests.OsnovnaSredstva
 
             Assert.Equal(3, Convert.ToInt32(_dal.DobaviSredstvoPoID(otpis)["Status"]));
             Assert.Equal(2, Convert.ToInt32(_dal.DobaviSredstvoPoID(prodaja)["Status"]));
-            var izvjestaji = new IzvjestajiForm();
             var registar = Izvjestaj(izvjestaji, 14);
-            izvjestaji.Close();
             var r1 = RedZa(registar, "Inv. broj", invOtpis);
             Assert.Equal("OTP-7", r1["Temeljnica"]);
             Assert.Equal(600m, Convert.ToDecimal(r1["Ostatak vrijednosti KM"]));
@@ -164,13 +171,31 @@ namespace Moduli.Tests.OsnovnaSredstva
             var r2 = RedZa(registar, "Inv. broj", invProdaja);
             Assert.Equal(300m, Convert.ToDecimal(r2["Dobit/Gubitak KM"]));
 
+            var gkf = new KnjizenjUGKForm();
+            gkf.Show();
+            Os.Polje<TabControl>(gkf, "_tab").SelectedIndex = 2;   // Pregled GK naloga: storno of each RAS nalog
+            var pregled = Os.Polje<TabControl>(gkf, "_tab").TabPages[2];
+            var nalozi = Os.Sve(pregled).OfType<DataGridView>().First();
             foreach (var inv in new[] { invOtpis, invProdaja })
             {
                 int brnal = Convert.ToInt32(DatabaseManager.Instance.IzvrsiUpit(
                     "SELECT r.GK_BrNal FROM RashodSredstava r JOIN OsnovnaSredstva os ON os.ID=r.OsnovnoSredstvoID WHERE os.InvBroj=@i",
                     new System.Data.SqlClient.SqlParameter("@i", inv)).Rows[0][0]);
                 Assert.True(_gk.ProvjeriBilans(brnal).Balancirano);
+                Os.Klikni(pregled, "Prikaži");
+                nalozi.CurrentCell = nalozi.Rows.Cast<DataGridViewRow>().First(x => x.Cells["BRNAL"].Value.ToString() == brnal.ToString()).Cells["OPIS"];
+                Os.Odgovori(() => Os.Klikni(pregled, "Storno"));
             }
+            gkf.Close();
+
+            foreach (var id in new[] { otpis, prodaja })   // active again (Status 1, which the write-off picker offers), without a write-off date
+            {
+                Assert.Equal(1, Convert.ToInt32(_dal.DobaviSredstvoPoID(id)["Status"]));
+                Assert.Equal(DBNull.Value, _dal.DobaviSredstvoPoID(id)["DatumRashoda"]);
+            }
+            Assert.Equal(razlikePrije, Razlike());
+            Assert.DoesNotContain(Izvjestaj(izvjestaji, 14).Rows.Cast<DataRow>(), r => r["Inv. broj"].ToString() == invOtpis || r["Inv. broj"].ToString() == invProdaja);
+            izvjestaji.Close();
         }
 
         [Fact]

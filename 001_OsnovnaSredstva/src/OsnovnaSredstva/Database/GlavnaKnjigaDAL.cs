@@ -63,7 +63,7 @@ namespace OsnovnaSredstva.Database
 
             var p = new List<SqlParameter>();
             if (od.HasValue)   { sql += " AND o.DATUM >= @od";  p.Add(new SqlParameter("@od",  od.Value)); }
-            if (do_.HasValue)  { sql += " AND o.DATUM <= @do";  p.Add(new SqlParameter("@do",  do_.Value)); }
+            if (do_.HasValue)  { sql += " AND o.DATUM < @do";   p.Add(new SqlParameter("@do",  do_.Value.Date.AddDays(1))); }
             if (!string.IsNullOrEmpty(tipNal))
                              { sql += " AND o.TIPNAL=@tip";     p.Add(new SqlParameter("@tip", tipNal)); }
             sql += " GROUP BY o.BRNAL, o.DATUM, o.OPIS, o.TIPNAL, o.ODDOK ORDER BY o.BRNAL DESC";
@@ -392,8 +392,16 @@ namespace OsnovnaSredstva.Database
                         datumStorna);
                 }
 
+                // Storniran rashod/prodaja: sredstvo ponovo aktivno, rashod se briše iz registra
+                try { Exec(conn, tr, @"
+                    UPDATE OsnovnaSredstva SET Status=1, DatumRashoda=NULL
+                    WHERE ID IN (SELECT OsnovnoSredstvoID FROM RashodSredstava WHERE GK_BrNal=@brnal)
+                    DELETE FROM RashodSredstava WHERE GK_BrNal=@brnal",
+                    Param("@brnal", originalBrnal)); }
+                catch { /* kolona možda ne postoji */ }
+
                 // Oslobodi stavke storniranog naloga za ponovno knjiženje
-                foreach (string tabela in new[] { "StavkeAmortizacije", "StavkeRevalorizacije", "RashodSredstava" })
+                foreach (string tabela in new[] { "StavkeAmortizacije", "StavkeRevalorizacije" })
                     try { Exec(conn, tr,
                         $"UPDATE {tabela} SET KnjizenoUGK=0, GK_BrNal=NULL WHERE GK_BrNal=@brnal",
                         Param("@brnal", originalBrnal)); }
