@@ -20,7 +20,7 @@ namespace Moduli.Tests.GlavnaKnjiga
     /// <summary>
     /// What Program.Main does before the main menu: the connection from the TALRINIX_* variables into the
     /// registry key DatabaseManager reads, an admin session, AiIzvodSchema. WinForms needs an X display:
-    /// without DISPLAY an Xvfb is started for the run.
+    /// without DISPLAY an Xvfb is started for the run. Mono's file dialogs open in the Desktop folder and refuse to save while it is missing.
     /// </summary>
     public sealed class GkOkolina : IDisposable
     {
@@ -37,6 +37,7 @@ namespace Moduli.Tests.GlavnaKnjiga
                 for (int i = 0; i < 100 && !File.Exists("/tmp/.X11-unix/X" + n); i++) Thread.Sleep(50);
                 Environment.SetEnvironmentVariable("DISPLAY", ":" + n);
             }
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
             string lozinka = Environment.GetEnvironmentVariable("TALRINIX_SQL_PASSWORD");
             ErpModuleSessionService.ApplyBootstrapConnectionFromEnvironment();
             Environment.SetEnvironmentVariable("TALRINIX_SQL_PASSWORD", lozinka);
