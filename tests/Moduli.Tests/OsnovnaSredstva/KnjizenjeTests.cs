@@ -157,6 +157,7 @@ namespace Moduli.Tests.OsnovnaSredstva
             Os.Uz<DateTimePicker>(tProdaja, "Datum fakture:").Value = new DateTime(2026, 6, 16);
             Os.Uz<NumericUpDown>(tProdaja, "Prodajna cijena").Value = 1800m;
             Os.Uz<TextBox>(tProdaja, "Konto kupca:").Text = "2110";
+            Os.Uz<TextBox>(tProdaja, "Kupac:").Text = "7";   // as the customer picker fills it
             Os.Uz<TextBox>(tProdaja, "Broj fakture:").Text = "IF-7";
             Os.Odgovori(() => Os.Klikni(tProdaja, "Proknjizi prodaju u GK"));
             f.Close();
@@ -194,6 +195,9 @@ namespace Moduli.Tests.OsnovnaSredstva
                 Assert.Equal(DBNull.Value, _dal.DobaviSredstvoPoID(id)["DatumRashoda"]);
             }
             Assert.Equal(razlikePrije, Razlike());
+            var kupac = DatabaseManager.Instance.IzvrsiUpit("SELECT COUNT(*), SUM(duguje-potrazuje) FROM GlavnaKnjiga WHERE TipAnalitike='K' AND analitika=7 AND brojdok LIKE @d",
+                new System.Data.SqlClient.SqlParameter("@d", "RAS-" + invProdaja + "%")).Rows[0];   // the customer's claim and its storno net to 0
+            Assert.Equal((2, 0m), (Convert.ToInt32(kupac[0]), Convert.ToDecimal(kupac[1])));
             Assert.DoesNotContain(Izvjestaj(izvjestaji, 14).Rows.Cast<DataRow>(), r => r["Inv. broj"].ToString() == invOtpis || r["Inv. broj"].ToString() == invProdaja);
             izvjestaji.Close();
         }

@@ -389,7 +389,9 @@ namespace OsnovnaSredstva.Database
                         Convert.ToDecimal(r["duguje"]),       // Obrnuto!
                         Trunc($"STORNO {r["opis"]}", 40),
                         r["brojdok"].ToString(),
-                        datumStorna);
+                        datumStorna,
+                        tipAnalitike: r["TipAnalitike"].ToString(),
+                        analitika: r["analitika"].ToString());
                 }
 
                 // Storniran rashod/prodaja: sredstvo ponovo aktivno, rashod se briše iz registra
