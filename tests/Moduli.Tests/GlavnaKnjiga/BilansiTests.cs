@@ -17,13 +17,21 @@ namespace Moduli.Tests.GlavnaKnjiga
         public BilansiTests(GkOkolina o) { _o = o; }
 
         [Fact]
-        public void The_balance_sheet_counts_class_5_as_expenses()
+        public void The_balance_sheet_counts_class_5_as_expenses_and_leaves_the_closing_nalog_out_of_them()
         {
             string trosak = Gk.NoviKonto("5400", "Trošak");
-            Gk.Nalog(new DateTime(_o.Godina, 6, 9), "MEM", (trosak, "-", 0, 30m, 0m, "BU-1"), (Gk.NoviKonto("2000", "Banka"), "-", 0, 0m, 30m, "BU-1"));
+            DateTime d = new DateTime(_o.Godina, 6, 9);
             using (new Dijalozi())
             using (var f = Gk.Otvori(new FrmBilansStanjaUspjeha()))
-                Assert.Equal("USPJEH", ((DataTable)Gk.Polje(f, "_podaci")).Rows.Cast<DataRow>().Single(r => Convert.ToString(r["Konto"]).Trim() == trosak)["Bilans"]);
+            {
+                Func<decimal> rashod = () => ((DataTable)Gk.Polje(f, "_podaci")).Rows.Cast<DataRow>()
+                    .Where(r => Convert.ToString(r["Konto"]).Trim() == trosak && (string)r["Bilans"] == "USPJEH").Sum(r => (decimal)r["Saldo"]);
+                decimal prije = rashod();
+                Gk.Nalog(d, "MEM", (trosak, "-", 0, 30m, 0m, "BU-1"), (Gk.NoviKonto("2000", "Banka"), "-", 0, 0m, 30m, "BU-1"));
+                Gk.Nalog(d, "ZAK", (Gk.NoviKonto("790", "Rezultat"), "-", 0, 30m, 0m, "ZAK"), (trosak, "-", 0, 0m, 30m, "ZAK"));
+                Gk.Klikni(f, "Osvje");
+                Assert.Equal(30m, rashod() - prije);
+            }
         }
 
         [Fact]

@@ -100,7 +100,11 @@ namespace NorneRia.Forms
                  THEN gk.duguje   ELSE 0 END)            AS D,
         SUM(CASE WHEN gk.brnal<>0
                   AND gk.datnal >= @od AND gk.datnal < DATEADD(day,1,@do)
-                 THEN gk.potrazuje ELSE 0 END)           AS P
+                 THEN gk.potrazuje ELSE 0 END)           AS P,
+        -- nalog zaključka (ZAK) ulazi u bilans stanja, ne u bilans uspjeha
+        SUM(CASE WHEN gk.brnal IN (SELECT BRNAL FROM dbo.OpisNaloga WHERE TIPNAL='ZAK')
+                  AND gk.datnal >= @od AND gk.datnal < DATEADD(day,1,@do)
+                 THEN gk.duguje-gk.potrazuje ELSE 0 END) AS Z
     FROM dbo.GlavnaKnjiga gk
     GROUP BY gk.konto
 ),
@@ -108,7 +112,7 @@ KS AS (
     SELECT p.konto, k.opis,
         LEFT(p.konto,1)       AS Klasa,
         LEFT(p.konto,3)       AS Grupa,
-        CASE WHEN LEFT(p.konto,1) IN ('0','1','2','3','4') THEN p.PS_Saldo+(p.D-p.P) ELSE p.D-p.P END AS Saldo
+        CASE WHEN LEFT(p.konto,1) IN ('0','1','2','3','4') THEN p.PS_Saldo+(p.D-p.P) ELSE p.D-p.P-p.Z END AS Saldo
     FROM Promet p
     INNER JOIN dbo.Konta k ON k.konto=p.konto
     WHERE k.ZaKontiranje=1
