@@ -44,12 +44,13 @@ public class PayrollTests : PayrollDatabase
         Assert.True(w.ID > 0);
 
         w.Adresa = "Butmirska 12"; // PayrollWorkerEditWindow: the new contract takes the editor's gross, the open contract's hours and job title
-        await Svc.SaveWorkerAsync(w, new PayrollContract { PlataBruto = 2100m, DatumOd = new(2026, 4, 1) });
+        await Svc.SaveWorkerAsync(w, new PayrollContract { PlataBruto = 2000m, DatumOd = new(2026, 4, 1) });
+        await Svc.SaveWorkerAsync(w, new PayrollContract { PlataBruto = 2100m, DatumOd = new(2026, 4, 1) }); // saved again the same day: the last save is the contract
         var saved = (await Svc.GetWorkersAsync(true)).Single(x => x.ID == w.ID);
         Assert.Equal(("Selma Mujić", "Butmirska 12", "FBiH", 8), (saved.ImePrezime, saved.Adresa, saved.Entitet, saved.DnevnoRadnoSati));
-        var contracts = (await Svc.GetContractsAsync()).Where(x => x.RadnikID == w.ID).OrderBy(x => x.DatumOd).ToList();
-        Assert.Equal(new DateTime?[] { new(2026, 3, 31), null }, contracts.Select(x => x.DatumDo));
-        Assert.Equal(new[] { "Neaktivan", "Aktivan" }, contracts.Select(x => x.Status));
+        var contracts = (await Svc.GetContractsAsync()).Where(x => x.RadnikID == w.ID).OrderBy(x => x.ID).ToList();
+        Assert.Equal(new DateTime?[] { new(2026, 3, 31), new(2026, 3, 31), null }, contracts.Select(x => x.DatumDo));
+        Assert.Equal(new[] { "Neaktivan", "Neaktivan", "Aktivan" }, contracts.Select(x => x.Status));
         var current = (await Svc.GetCurrentContractAsync(w.ID, new(2026, 5, 1)))!;
         Assert.Equal((2100m, 168, "Referent"), (current.PlataBruto, current.BrojSati, current.RadnoMjesto));
         Assert.Equal(1800m, (await Svc.GetCurrentContractAsync(w.ID, new(2026, 2, 1)))!.PlataBruto);
