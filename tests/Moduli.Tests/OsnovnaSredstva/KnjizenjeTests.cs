@@ -183,6 +183,8 @@ namespace Moduli.Tests.OsnovnaSredstva
                     "SELECT r.GK_BrNal FROM RashodSredstava r JOIN OsnovnaSredstva os ON os.ID=r.OsnovnoSredstvoID WHERE os.InvBroj=@i",
                     new System.Data.SqlClient.SqlParameter("@i", inv)).Rows[0][0]);
                 Assert.True(_gk.ProvjeriBilans(brnal).Balancirano);
+                Assert.Equal(0, Convert.ToInt32(DatabaseManager.Instance.IzvrsiUpit("SELECT COUNT(*) FROM GlavnaKnjiga WHERE brnal=@b AND TipAnalitike NOT IN ('-','K')",
+                    new System.Data.SqlClient.SqlParameter("@b", brnal)).Rows[0][0]));   // a line without a partner carries the no-partner type '-'
                 Os.Klikni(pregled, "Prikaži");
                 nalozi.CurrentCell = nalozi.Rows.Cast<DataGridViewRow>().First(x => x.Cells["BRNAL"].Value.ToString() == brnal.ToString()).Cells["OPIS"];
                 Os.Odgovori(() => Os.Klikni(pregled, "Storno"));

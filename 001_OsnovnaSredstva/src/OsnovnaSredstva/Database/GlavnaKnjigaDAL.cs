@@ -241,7 +241,7 @@ namespace OsnovnaSredstva.Database
 
             // Stavka dobavljača: ako je dobavljačka šifra poznata → analitički konto
             bool imaAnalitiku = !string.IsNullOrWhiteSpace(dobavljacSifra);
-            string tipAnal  = imaAnalitiku ? "K" : "N";
+            string tipAnal  = imaAnalitiku ? "K" : "-";
             string analitika = imaAnalitiku ? dobavljacSifra.Trim() : "0";
 
             _db.IzvrsiUTransakciji((conn, tr) =>
@@ -288,7 +288,7 @@ namespace OsnovnaSredstva.Database
 
             // Kupac: ako je šifra kupca poznata → analitički konto u GK
             bool imaKupca  = !string.IsNullOrWhiteSpace(kupackaSifra);
-            string tipAnalKupca = imaKupca ? "K" : "N";
+            string tipAnalKupca = imaKupca ? "K" : "-";
             string anaKupca     = imaKupca ? kupackaSifra.Trim() : "0";
 
             _db.IzvrsiUTransakciji((conn, tr) =>
@@ -441,9 +441,9 @@ namespace OsnovnaSredstva.Database
             int brnal, int rbr, DateTime datnal,
             string konto, decimal duguje, decimal potrazuje,
             string opis, string brojdok, DateTime valuta,
-            string tipAnalitike = "N", string analitika = "0")
+            string tipAnalitike = "-", string analitika = "0")
         {
-            // TipAnalitike: N=nema, K=kupac/dobavljač
+            // TipAnalitike: -=nema, K=kupac/dobavljač
             // Analitika: šifra komitenta
             var cmd = new SqlCommand(@"
                 INSERT INTO GlavnaKnjiga
@@ -458,7 +458,7 @@ namespace OsnovnaSredstva.Database
             cmd.Parameters.AddWithValue("@rbr",      rbr);
             cmd.Parameters.AddWithValue("@datnal",   datnal);
             cmd.Parameters.AddWithValue("@konto",    konto.Trim().PadRight(9));
-            cmd.Parameters.AddWithValue("@tipAnal",  tipAnalitike ?? "N");
+            cmd.Parameters.AddWithValue("@tipAnal",  tipAnalitike ?? "-");
             cmd.Parameters.AddWithValue("@analitika",analitika ?? "0");
             cmd.Parameters.AddWithValue("@duguje",   duguje);
             cmd.Parameters.AddWithValue("@potrazuje",potrazuje);

@@ -488,7 +488,7 @@ public class RashodForm : Form
                 if (pdvIznos>0 && !string.IsNullOrWhiteSpace(txtKPDV.Text.Trim()) && _gk.KontoPostoji(txtKPDV.Text.Trim()))
                 {
                     _db.IzvrsiUTransakciji((conn,tr) => { using var c=new SqlCommand(
-                        "INSERT INTO GlavnaKnjiga (brnal,rbr,datnal,konto,TipAnalitike,analitika,duguje,potrazuje,brojdok,opis,valuta,kurs,PLaceno,Placeno_Dio,Placeno_NE,Uplaceno) VALUES (@b,97,@d,@k,'N',0,0,@p,@bd,'PDV izlazni',@d,'KM',0,0,0,0)",conn,tr);
+                        "INSERT INTO GlavnaKnjiga (brnal,rbr,datnal,konto,TipAnalitike,analitika,duguje,potrazuje,brojdok,opis,valuta,kurs,PLaceno,Placeno_Dio,Placeno_NE,Uplaceno) VALUES (@b,97,@d,@k,'-',0,0,@p,@bd,'PDV izlazni',@d,'KM',0,0,0,0)",conn,tr);
                         c.Parameters.AddWithValue("@b",brnal);c.Parameters.AddWithValue("@d",dtpFaktura.Value);
                         c.Parameters.AddWithValue("@k",txtKPDV.Text.Trim().PadRight(9));c.Parameters.AddWithValue("@p",pdvIznos);
                         c.Parameters.AddWithValue("@bd",txtBrFakture.Text.Trim());
