@@ -508,8 +508,9 @@ ORDER BY LTRIM(RTRIM(gk.konto))";
                         }
                     }
 
+                    bool stornoVeza = new SqlCommand("SELECT COL_LENGTH('dbo.OpisNaloga','STORNOVEZA')", cPre).ExecuteScalar() != DBNull.Value;
                     using (var cmdDup = new SqlCommand(@"SELECT TOP 1 BRNAL FROM dbo.OpisNaloga
-WHERE TIPNAL='ZAK' AND YEAR(DATUM)=@g ORDER BY BRNAL DESC", cPre))
+WHERE TIPNAL='ZAK' AND YEAR(DATUM)=@g" + (stornoVeza ? " AND STORNOVEZA IS NULL" : "") + " ORDER BY BRNAL DESC", cPre))
                     {
                         cmdDup.Parameters.AddWithValue("@g", godina);
                         object postojeci = cmdDup.ExecuteScalar();

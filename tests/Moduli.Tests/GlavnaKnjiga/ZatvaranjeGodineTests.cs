@@ -17,7 +17,7 @@ namespace Moduli.Tests.GlavnaKnjiga
         }
 
         [Fact]
-        public void The_simulation_posts_nothing_the_close_posts_one_ZAK_nalog_and_a_second_close_is_refused()
+        public void The_simulation_posts_nothing_the_close_posts_one_ZAK_nalog_and_a_second_close_is_refused_until_the_first_is_reversed()
         {
             DateTime d = new DateTime(_godina, 9, 30);
             string prihod = Gk.NoviKonto("6110", "Prihod"), rashod = Gk.NoviKonto("5120", "Rashod"), banka = Gk.NoviKonto("1000", "Banka");
@@ -52,6 +52,10 @@ namespace Moduli.Tests.GlavnaKnjiga
                 Gk.Klikni(f, "Zatvori godinu");
                 Assert.Contains(dlg.Poruke, p => p.StartsWith("Godina " + _godina + " je već zatvarana nalogom " + br));
                 Assert.Equal(1, zak());
+
+                using (var g = Gk.Otvori(new FrmKnjizenjeNalogaGrid(br))) Gk.Klikni(g, "Storno");   // a reversed close no longer counts
+                Gk.Klikni(f, "Zatvori godinu");
+                Assert.Equal(2, zak());
             }
         }
     }
