@@ -22,10 +22,12 @@ namespace Moduli.Tests.GlavnaKnjiga
                 ((ComboBox)Gk.Polje(f, "cmbTipForma")).SelectedValue = "K";
                 ((TextBox)Gk.Polje(f, "txtNaz1")).Text = naziv;
                 ((TextBox)Gk.Polje(f, "txtKonto")).Text = "2110";
+                ((TextBox)Gk.Polje(f, "txtNaz5")).Text = "Sarajevo";
                 Gk.Pozovi(f, "AkcijaSnimi");
                 int sifra = Convert.ToInt32(Gk.Vrijednost("SELECT SIFRA FROM dbo.Komitenti WHERE TIP='K' AND NAZ1=@p0", naziv));
 
                 ((TextBox)Gk.Polje(f, "txtTrazi")).Text = naziv;
+                Assert.Equal("Sarajevo", ((DataGridView)Gk.Polje(f, "grid")).Rows[0].Cells["Grad"].Value);   // the list shows the town under Grad
                 Gk.Pozovi(f, "IzmijeniOdabrani");
                 ((TextBox)Gk.Polje(f, "txtNaz2")).Text = "Mostar";
                 Gk.Pozovi(f, "AkcijaSnimi");

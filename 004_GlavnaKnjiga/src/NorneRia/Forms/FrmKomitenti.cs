@@ -114,7 +114,7 @@ namespace NorneRia.Forms
                 var dt = DatabaseManager.Instance.IzvrsiUpit(@"
 SELECT k.TIP, ISNULL(tk.OPIS,'') AS [Tip naziv], k.SIFRA,
     LTRIM(RTRIM(ISNULL(k.NAZ1,''))) AS [Naziv],
-    ISNULL(k.NAZ2,'') AS [Grad],
+    ISNULL(k.NAZ5,'') AS [Grad],
     ISNULL(k.PDVBROJ,'') AS [PDV broj],
     ISNULL(k.konto,'') AS [Konto]
 FROM dbo.Komitenti k
