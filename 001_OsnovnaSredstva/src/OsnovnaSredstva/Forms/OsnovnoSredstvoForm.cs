@@ -1074,9 +1074,8 @@ namespace OsnovnaSredstva.Forms
                 // Ažuriraj ukupan POTRAZUJE iznos (bezPDV + pdv) na redovima konta dobavljača
                 decimal iznosSaPDV = iznosBezPDV + iznosPDV;
                 DatabaseManager.Instance.IzvrsiNaredbu(
-                    "UPDATE GlavnaKnjiga SET TipAnalitike='K', analitika=@ana, potrazuje=@pot " +
+                    "UPDATE GlavnaKnjiga SET potrazuje=@pot " +
                     "WHERE brnal=@b AND RTRIM(konto)=@k AND potrazuje > 0",
-                    new System.Data.SqlClient.SqlParameter("@ana", (string.IsNullOrWhiteSpace(sifraDobavljaca) ? "0" : sifraDobavljaca.Trim())),
                     new System.Data.SqlClient.SqlParameter("@pot", iznosSaPDV),
                     new System.Data.SqlClient.SqlParameter("@b", brnal),
                     new System.Data.SqlClient.SqlParameter("@k", kontoDob.Trim()));
