@@ -98,7 +98,7 @@ namespace Moduli.Tests.OsnovnaSredstva
             Assert.Equal(850m, Convert.ToDecimal(_gk.StavkeNaloga(brnal).Select("Konto='2700'")[0]["duguje"]));
             var dob = DatabaseManager.Instance.IzvrsiUpit("SELECT TipAnalitike, analitika, potrazuje FROM GlavnaKnjiga WHERE brnal=@b AND RTRIM(konto)='4320'",
                 new System.Data.SqlClient.SqlParameter("@b", brnal)).Rows[0];   // no supplier šifra: the line stays without a partner
-            Assert.Equal("-/0/5850", $"{dob[0].ToString().Trim()}/{dob[1].ToString().Trim()}/{Convert.ToDecimal(dob[2]):0.##}");
+            Assert.Equal(("-", "0", 5850m), (dob[0].ToString().Trim(), dob[1].ToString().Trim(), Convert.ToDecimal(dob[2])));
         }
 
         [Fact]
