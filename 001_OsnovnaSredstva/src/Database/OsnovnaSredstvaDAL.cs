@@ -449,7 +449,7 @@ namespace OsnovnaSredstva.Database
                     ISNULL(SUM(CASE WHEN sa.Godina < @g THEN sa.IznosAmortizacije ELSE 0 END),0) AS IspravkaPocetak,
                     ISNULL(SUM(CASE WHEN sa.Godina = @g THEN sa.IznosAmortizacije ELSE 0 END),0) AS AmortizacijaGodine,
                     os.NabavnaVrijednost
-                        - ISNULL(SUM(sa.IznosAmortizacije),0)                                    AS SadašnjaVrijednost
+                        - ISNULL(SUM(CASE WHEN sa.Godina <= @g THEN sa.IznosAmortizacije ELSE 0 END),0) AS SadašnjaVrijednost
                 FROM OsnovnaSredstva os
                 LEFT JOIN StavkeAmortizacije sa
                        ON sa.OsnovnoSredstvoID = os.ID AND sa.Proknjizeno = 1
@@ -610,11 +610,15 @@ GO";
             decimal sv = Convert.ToDecimal(chk.Rows[0]["StariIznos"]);
             decimal sa2 = Convert.ToDecimal(chk.Rows[0]["StaraIspravka"]);
             _db.IzvrsiNaredbu(@"
-                UPDATE OsnovnaSredstva SET NabavnaVrijednost=@nv, IspravkaVrijednosti=@iv
+                UPDATE OsnovnaSredstva SET NabavnaVrijednost=@nv, IspravkaVrijednosti=@iv,
+                    RevalorizacijskaRezerva = RevalorizacijskaRezerva -
+                        (SELECT (r.NoviIznos - r.StariIznos) - (r.NovaIspravka - r.StaraIspravka)
+                         FROM StavkeRevalorizacije r WHERE r.ID=@rid)
                 WHERE ID=@id",
                 new SqlParameter("@nv", sv),
                 new SqlParameter("@iv", sa2),
-                new SqlParameter("@id", osID));
+                new SqlParameter("@id", osID),
+                new SqlParameter("@rid", revID));
 
             _db.IzvrsiNaredbu(
                 "DELETE FROM StavkeRevalorizacije WHERE ID=@id",
