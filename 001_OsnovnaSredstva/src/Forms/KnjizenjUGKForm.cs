@@ -142,7 +142,7 @@ namespace OsnovnaSredstva.Forms
             var grid = new DataGridView
             {
                 Location = new Point(8, 155), Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right,
-                AllowUserToAddRows = false, AllowUserToDeleteRows = false, ReadOnly = true,
+                AllowUserToAddRows = false, AllowUserToDeleteRows = false, ReadOnly = false,
                 SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = true,
                 BackgroundColor = Color.White, BorderStyle = BorderStyle.FixedSingle,
                 RowHeadersVisible = false, ColumnHeadersHeight = 33, RowTemplate = { Height = 26 },
@@ -211,6 +211,7 @@ namespace OsnovnaSredstva.Forms
 
                     PostaviKoloneAmo(grid);
                     grid.DataSource = dt;
+                    foreach (DataGridViewColumn c in grid.Columns) c.ReadOnly = c.Name != "KontoAmortizacije" && c.Name != "KontoIspravke";
                     foreach (DataGridViewRow row in grid.Rows)
                         if (row.Cells["KnjizenoUGK"].Value?.ToString() == "Da")
                             row.DefaultCellStyle.BackColor = Color.FromArgb(230,255,230);
@@ -265,6 +266,7 @@ namespace OsnovnaSredstva.Forms
             btnObrisiAmo.Click += (s, e) =>
             {
                 ObrisiOdabraneAmo(grid);
+                ucitaj();
             };
 
             tab.Controls.Add(pnl);
@@ -371,6 +373,7 @@ namespace OsnovnaSredstva.Forms
             var grupe = new Dictionary<string, List<DataRow>>();
             foreach (var r in stavke)
             {
+                r.EndEdit(); // konto upravo izmijenjen u gridu
                 string k = $"{r["Godina"]}-{r["Mjesec"]:00}";
                 if (!grupe.ContainsKey(k)) grupe[k] = new List<DataRow>();
                 grupe[k].Add(r);
