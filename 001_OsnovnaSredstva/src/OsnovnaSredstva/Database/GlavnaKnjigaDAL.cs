@@ -136,6 +136,7 @@ namespace OsnovnaSredstva.Database
             _db.IzvrsiUTransakciji((conn, tr) =>
             {
                 // OpisNaloga
+                brnal = SledeciBreojNaloga(conn, tr);
                 UmetniOpisNaloga(conn, tr, brnal, datum,
                     $"Amortizacija OS {per}", "AMO", brojDok,
                     $"Amortizacija osnovnih sredstava za period {per}");
@@ -193,6 +194,7 @@ namespace OsnovnaSredstva.Database
 
             _db.IzvrsiUTransakciji((conn, tr) =>
             {
+                brnalRev = SledeciBreojNaloga(conn, tr);
                 UmetniOpisNaloga(conn, tr, brnalRev, datum,
                     opisNal, "REV", brojDok,
                     $"Revalorizacija: {nazivSredstva}");
@@ -246,6 +248,7 @@ namespace OsnovnaSredstva.Database
 
             _db.IzvrsiUTransakciji((conn, tr) =>
             {
+                brnal = SledeciBreojNaloga(conn, tr);
                 UmetniOpisNaloga(conn, tr, brnal, datum,
                     Trunc($"Nabavka OS {invBroj}", 80), "NAB", brojDok,
                     $"Nabavka OS: {naziv}");
@@ -293,6 +296,7 @@ namespace OsnovnaSredstva.Database
 
             _db.IzvrsiUTransakciji((conn, tr) =>
             {
+                brnal = SledeciBreojNaloga(conn, tr);
                 UmetniOpisNaloga(conn, tr, brnal, datum,
                     Trunc($"Rashod OS {invBroj}", 80), "RAS", brojDok,
                     $"Rashod/prodaja OS: {naziv}");
@@ -373,6 +377,7 @@ namespace OsnovnaSredstva.Database
 
             _db.IzvrsiUTransakciji((conn, tr) =>
             {
+                stornoBrnal = SledeciBreojNaloga(conn, tr);
                 UmetniOpisNaloga(conn, tr, stornoBrnal, datumStorna,
                     Trunc($"STORNO: {origOpis}", 80), "STO",
                     $"STO-{originalBrnal}",
@@ -466,6 +471,13 @@ namespace OsnovnaSredstva.Database
             cmd.Parameters.AddWithValue("@opis",     Trunc(opis ?? "", 40));
             cmd.Parameters.AddWithValue("@valuta",   valuta);
             cmd.ExecuteNonQuery();
+        }
+
+        private int SledeciBreojNaloga(SqlConnection c, SqlTransaction t)
+        {
+            var cmd = new SqlCommand(
+                "SELECT ISNULL(MAX(BRNAL), 0) + 1 FROM OpisNaloga WITH (UPDLOCK, HOLDLOCK)", c, t);
+            return Convert.ToInt32(cmd.ExecuteScalar());
         }
 
         private void ValidirajKonto(string konto, string naziv)
