@@ -353,7 +353,7 @@ namespace OsnovnaSredstva.Forms
             {
                 bool op = Convert.ToBoolean(_grid.Rows[i].Cells["Odaberi"].Value);
                 if (!svi && !op) continue;
-                var r = dt.Rows[i];
+                var r = ((DataRowView)_grid.Rows[i].DataBoundItem).Row;
                 if (r["VecIzracunato"]?.ToString() == "1") continue;
                 odabrano.Add(r);
             }
@@ -480,7 +480,7 @@ namespace OsnovnaSredstva.Forms
             for (int i = 0; i < _grid.Rows.Count; i++)
             {
                 if (!Convert.ToBoolean(_grid.Rows[i].Cells["Odaberi"].Value)) continue;
-                var r = dt.Rows[i];
+                var r = ((DataRowView)_grid.Rows[i].DataBoundItem).Row;
                 if (r["VecIzracunato"]?.ToString() != "1") continue; // samo proknjižene
 
                 int id = Convert.ToInt32(r["ID"]);
