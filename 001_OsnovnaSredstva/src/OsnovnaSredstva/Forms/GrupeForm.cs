@@ -436,10 +436,12 @@ namespace OsnovnaSredstva.Forms
             txtSifra.Text=row["Sifra"].ToString();
             txtNaziv.Text=row["Naziv"].ToString();
             txtOpis.Text =row["Opis"]?.ToString()??"";
+            _vezaStopaVijek=true;
             if(decimal.TryParse(row["DefaultStopa"].ToString(),out decimal s))
                 numStopa.Value=s;
             if(int.TryParse(row["DefaultVijek"].ToString(),out int v))
                 numVijek.Value=v;
+            _vezaStopaVijek=false;
             txtKontoNab.Text=row["KontoNabavke"]?.ToString()?.Trim()??"";
             txtKontoAmo.Text=row["KontoAmortizacije"]?.ToString()?.Trim()??"";
             txtKontoIsp.Text=row["KontoIspravke"]?.ToString()?.Trim()??"";
