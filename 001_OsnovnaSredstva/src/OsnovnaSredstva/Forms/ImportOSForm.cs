@@ -457,7 +457,7 @@ public class ImportOSForm : Form {
                 }
                 string naziv = red.Naziv.Replace("'", "''");
                 string lok = (red.Lokacija ?? "-").Replace("'", "''");
-                sb.AppendLine($"SELECT @GrupaID=ID FROM GrupeOS WHERE RTRIM(Sifra)='{red.GrupaID}';");
+                sb.AppendLine(red.GrupaID > 0 ? $"SET @GrupaID=(SELECT TOP 1 ID FROM GrupeOS WHERE RTRIM(Sifra)='{red.GrupaID}');" : "SET @GrupaID=NULL;");
                 sb.AppendLine($"INSERT INTO OsnovnaSredstva(InvBroj,Naziv,GrupaID,StopaAmortizacije,");
                 sb.AppendLine($"DatumNabavke,DatumAktivacije,NabavnaVrijednost,IspravkaVrijednosti,");
                 sb.AppendLine($"Status,Lokacija,KorisnikUnosa,DatumUnosa)");
