@@ -101,8 +101,9 @@ namespace OsnovnaSredstva.Forms
                 else
                     _db.IzvrsiNaredbu("INSERT INTO OS_Lokacije (Naziv, Adresa) VALUES (@n, @a)",
                         new SqlParameter("@n", _txtNaziv.Text.Trim()), new SqlParameter("@a", _txtAdresa.Text.Trim()));
-                _editID = 0; _txtNaziv.Clear(); _txtAdresa.Clear();
                 UcitajPodatke();
+                _grid.ClearSelection();
+                _editID = 0; _txtNaziv.Clear(); _txtAdresa.Clear();
             }
             catch (Exception ex) { MessageBox.Show($"Greška: {ex.Message}", "Greška", MessageBoxButtons.OK, MessageBoxIcon.Error); }
         }
