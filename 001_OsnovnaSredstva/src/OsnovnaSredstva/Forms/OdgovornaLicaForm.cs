@@ -98,7 +98,7 @@ namespace OsnovnaSredstva.Forms
                     _db.IzvrsiNaredbu("INSERT INTO OS_OdgovornaLica (ImePrezime, Odjel, Email) VALUES (@i, @o, @e)",
                         new SqlParameter("@i",_txtIme.Text.Trim()),new SqlParameter("@o",_txtOdjel.Text.Trim()),
                         new SqlParameter("@e",_txtEmail.Text.Trim()));
-                _editID=0;_txtIme.Clear();_txtOdjel.Clear();_txtEmail.Clear();UcitajPodatke();
+                UcitajPodatke();_grid.ClearSelection();_editID=0;_txtIme.Clear();_txtOdjel.Clear();_txtEmail.Clear();
             }catch(Exception ex){MessageBox.Show($"Greška: {ex.Message}","Greška",MessageBoxButtons.OK,MessageBoxIcon.Error);}
         }
 
