@@ -111,6 +111,7 @@ namespace OsnovnaSredstva.Forms
         private readonly KomitentiDAL _komDal = new KomitentiDAL();
         private int _id;
         private string _dobavljacKonto = ""; // PROTUKONTO za GK knjiženje
+        private bool _sinkronizacijaStope;
 
         // Tab 1 — Osnovno
         private TextBox txtInvBroj, txtNaziv, txtOpis;
@@ -616,7 +617,7 @@ namespace OsnovnaSredstva.Forms
             numStopa.ValueChanged += (s, e) =>
             {
                 // Stopa se UVIJEK odnosi na GODIŠNJI obračun — nema auto-konverzije po mjesecima
-                if (numStopa.Value > 0)
+                if (numStopa.Value > 0 && !_sinkronizacijaStope)
                 {
                     numVijek.ValueChanged -= ViijekChanged;
                     numVijek.Value = Math.Round(100 / numStopa.Value);
@@ -690,11 +691,11 @@ namespace OsnovnaSredstva.Forms
         // ViijekChanged = stopaChanged za režim GODIŠNJA: Stopa = 100 / Vijek
         private void ViijekChanged(object sender, EventArgs e)
         {
-            if (numVijek.Value > 0)
+            if (numVijek.Value > 0 && !_sinkronizacijaStope)
             {
-                numStopa.ValueChanged -= StopaChanged_Internal;
+                _sinkronizacijaStope = true;
                 numStopa.Value = Math.Round(100 / numVijek.Value, 2);
-                numStopa.ValueChanged += StopaChanged_Internal;
+                _sinkronizacijaStope = false;
             }
             AzurirajSadašnju();
         }
@@ -803,6 +804,7 @@ namespace OsnovnaSredstva.Forms
         {
             var row = _dal.DobaviSredstvoPoID(id);
             if (row == null) return;
+            _sinkronizacijaStope = true;
 
             txtInvBroj.Text = row["InvBroj"].ToString(); txtInvBroj.ReadOnly = true; txtInvBroj.BackColor = Color.FromArgb(240, 243, 248);
             txtNaziv.Text = row["Naziv"].ToString();
@@ -866,6 +868,7 @@ namespace OsnovnaSredstva.Forms
             txtKontoIspravke.Text = row["KontoIspravke"].ToString();
             if (decimal.TryParse(row["StopaAmortizacije"].ToString(), out st)) numStopa.Value = st;
             if (int.TryParse(row["VijekTrajanja"].ToString(), out vij)) numVijek.Value = vij;
+            _sinkronizacijaStope = false;
 
             AzurirajSadašnju();
         }
@@ -1061,6 +1064,12 @@ namespace OsnovnaSredstva.Forms
             try
             {
                 var dal = new GlavnaKnjigaDAL();
+                if (iznosPDV > 0 && !dal.KontoPostoji(kontoPDV))
+                {
+                    MessageBox.Show($"Konto PDV ulaznog '{kontoPDV}' ne postoji u kontnom planu!", "Upozorenje",
+                        MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    return;
+                }
                 int brnal = dal.KnjiziNabavkuUGK(
                     _id,
                     _dtpRacunTab5.Value,
