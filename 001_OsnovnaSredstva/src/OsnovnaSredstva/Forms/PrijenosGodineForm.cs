@@ -62,7 +62,7 @@ namespace OsnovnaSredstva.Forms
             });
             numStaraGodina = new NumericUpDown {
                 Location = new Point(195,14), Width = 85,
-                Minimum = 2020, Maximum = 2100, Value = DobaviStaruGodinu(),
+                Minimum = Math.Min(2020, DobaviStaruGodinu()), Maximum = 2100, Value = DobaviStaruGodinu(),
                 Font = new Font("Segoe UI",10F,FontStyle.Bold)
             };
             pnlControl.Controls.Add(numStaraGodina);
