@@ -115,7 +115,7 @@ public class RashodForm : Form
         if (frm.ShowDialog() != DialogResult.OK || grid.SelectedRows.Count == 0)
             return default;
 
-        var row = db.Rows[grid.SelectedRows[0].Index];
+        var row = ((DataRowView)grid.SelectedRows[0].DataBoundItem).Row;
         return (
             Convert.ToInt32(row["ID"]),
             row["InvBroj"].ToString()!,
@@ -402,7 +402,7 @@ public class RashodForm : Form
                 // Prvo pokusaj iz selektovanog komitenta
                 if (!string.IsNullOrEmpty(txtKupacSifra.Text)) {
                     var k=_kom.DobaviDobavljacaPoSifri(txtKupacSifra.Text.Trim());
-                    if (k!=null) { string? p=k["KontoDobavljaca"]?.ToString()?.Trim(); if (string.IsNullOrEmpty(p)) p=k["KontoKupca"]?.ToString()?.Trim(); if(!string.IsNullOrEmpty(p)) { txtKKupca.Text=p; return; } }
+                    if (k!=null) { string? p=k["KontoKupca"]?.ToString()?.Trim(); if (string.IsNullOrEmpty(p)) p=k["KontoDobavljaca"]?.ToString()?.Trim(); if(!string.IsNullOrEmpty(p)) { txtKKupca.Text=p; return; } }
                 }
                 // Fallback: globalni KontoKupaca iz Obrotia-a
                 var pod=_db.DobaviObrotiaPodatke();
