@@ -204,8 +204,7 @@ namespace OsnovnaSredstva.Forms
                         object? val = dt.Rows[r][c];
                         if (val != null && val != DBNull.Value)
                         {
-                            if (decimal.TryParse(val.ToString()!.Replace(" KM", "").Replace(",", "."),
-                                System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal num))
+                            if (ParsirajBroj(val, out decimal num))
                             { cell.Value = num; cell.Style.NumberFormat.Format = "#,##0.00"; cell.Style.Alignment.Horizontal = ClosedXML.Excel.XLAlignmentHorizontalValues.Right; }
                             else cell.Value = val.ToString();
                         }
@@ -217,8 +216,7 @@ namespace OsnovnaSredstva.Forms
                 {
                     bool isNum = false;
                     foreach (DataRow r in dt.Rows)
-                        if (decimal.TryParse(r[c]?.ToString()?.Replace(" KM", "").Replace(",", "."),
-                            System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out _)) { isNum = true; break; }
+                        if (ParsirajBroj(r[c], out _)) { isNum = true; break; }
                     if (!isNum) continue;
                     char cl = (char)(65 + c);
                     var tc = ws.Cell(totalRow, c + 1);
@@ -309,7 +307,7 @@ tbody tr:last-child td { font-weight:bold; background:#e8eeff; }
                 sb.AppendLine("<div class='potpisi'><div class='potpis'>Sačinio</div><div class='potpis'>Ovjerio</div></div>");
                 sb.AppendLine("</body></html>");
 
-                string tmp = Path.Combine(Path.GetTempPath(), $"izvjestaj_{naziv.Replace(" ", "_").Replace("/", "_")}_{DateTime.Now:yyyyMMdd_HHmmss}.html");
+                string tmp = Path.Combine(Path.GetTempPath(), $"izvjestaj_{string.Join("_", naziv.Replace(" ", "_").Replace("/", "_").Split(Path.GetInvalidFileNameChars()))}_{DateTime.Now:yyyyMMdd_HHmmss}.html");
                 File.WriteAllText(tmp, sb.ToString(), System.Text.Encoding.UTF8);
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(tmp) { UseShellExecute = true });
             }
@@ -317,6 +315,16 @@ tbody tr:last-child td { font-weight:bold; background:#e8eeff; }
         }
 
         private string Esc(string? s) => System.Security.SecurityElement.Escape(s ?? "");
+
+        private static bool ParsirajBroj(object val, out decimal num)
+        {
+            string s = (val?.ToString() ?? "").Replace(" KM", "");
+            if (val is string && s.Length > 1 && s[0] == '0' && char.IsDigit(s[1])) { num = 0m; return false; }
+            if (decimal.TryParse(s.Replace(",", "."), System.Globalization.NumberStyles.Any,
+                System.Globalization.CultureInfo.InvariantCulture, out num)) return true;
+            return decimal.TryParse(s, System.Globalization.NumberStyles.Number,
+                System.Globalization.CultureInfo.CurrentCulture, out num) && num.ToString("N2") == s;
+        }
 
         // Dodatni specifični upiti
         private DataTable IzvrsiKnjigaOS() => DatabaseManager.Instance.IzvrsiUpit(@"
