@@ -491,7 +491,7 @@ namespace OsnovnaSredstva.Forms
                 }
                 sb.Append("</tbody></table></body></html>");
                 string htmlPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(),
-                    $"Kartica_OS_{invBroj}_{DateTime.Now:yyyyMMdd_HHmmss}.html");
+                    $"Kartica_OS_{string.Join("_", invBroj.Split(System.IO.Path.GetInvalidFileNameChars()))}_{DateTime.Now:yyyyMMdd_HHmmss}.html");
                 System.IO.File.WriteAllText(htmlPath, sb.ToString(), System.Text.Encoding.UTF8);
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(htmlPath) { UseShellExecute = true });
             }
