@@ -365,7 +365,7 @@ namespace NorneRia.Forms
             _ucitavanje = true;
             try
             {
-                _brNal = -1; _status = "N"; _dirty = false;
+                _brNal = -1; _status = "N"; _dirty = false; _platniPrometVeze.Clear();
                 txtBrNal.Text = "AUTO"; txtOpis.Clear(); txtNapomena.Clear(); cmbTip.Text = "MEM";
                 int ag = DateTime.Today.Year;
                 try { ag = NorneRia.Helpers.DatabaseManager.Instance.DohvatiRadnuGodinu(); } catch { }
@@ -1035,7 +1035,7 @@ ORDER BY CASE WHEN CAST(SIFRA AS varchar(20)) LIKE @q+'%' THEN 0 ELSE 1 END, SIF
                 {
                     var src = grid.Rows[red];
                     var dst = grid.Rows[nextRow];
-                    if (!src.IsNewRow)
+                    if (!src.IsNewRow && PrazanRed(dst))
                     {
                         dst.Cells["DatumDok"].Value = src.Cells["DatumDok"].Value;
                         dst.Cells["BrojDok"].Value = src.Cells["BrojDok"].Value;
@@ -1395,6 +1395,7 @@ ORDER BY CASE WHEN CAST(SIFRA AS varchar(20)) LIKE @q+'%' THEN 0 ELSE 1 END, SIF
                     if (!string.IsNullOrWhiteSpace(it.Napomene)) napomene.Add("AI: " + it.Napomene);
                     txtNapomena.Text = string.Join("  ", napomene);
                     grid.Rows.Clear();
+                    _platniPrometVeze.Clear();
                     foreach (var s in it.Redovi)
                     {
                         int idx = grid.Rows.Add();
@@ -1684,6 +1685,7 @@ WHERE TABLE_SCHEMA='dbo' AND TABLE_NAME=@t AND COLUMN_NAME=@c", conn, tran))
                 MessageBox.Show(greska, "Kontrola naloga", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
+            bool noviNalog = _brNal <= 0;
             using (var conn = DatabaseManager.Instance.GetConnection())
             using (var tran = conn.BeginTransaction())
             {
@@ -1774,7 +1776,7 @@ VALUES(@b,@r,@dn,@k,@ta,@a,@d,@p,@bd,@o,@v,0,0,1,0)", conn, tran))
                             cmd.ExecuteNonQuery();
                         }
                     }
-                    if (_platniPrometVeze.Count > 0) SacuvajPlatniPrometVeze(conn, tran);
+                    if (_platniPrometVeze.Count > 0 || !noviNalog) SacuvajPlatniPrometVeze(conn, tran);
                     tran.Commit();
 
                     txtBrNal.Text = _brNal.ToString();
@@ -1789,6 +1791,7 @@ VALUES(@b,@r,@dn,@k,@ta,@a,@d,@p,@bd,@o,@v,0,0,1,0)", conn, tran))
                 catch (Exception ex)
                 {
                     try { tran.Rollback(); } catch { }
+                    if (noviNalog) _brNal = -1;
                     MessageBox.Show("Greška snimanja:\n" + ex.Message);
                 }
             }
@@ -1918,13 +1921,14 @@ SELECT @nb,rbr,@d,konto,TipAnalitike,analitika,potrazuje,duguje,brojdok,'STORNO:
                         cmd.Parameters.Add(P("@b", _brNal));
                         cmd.ExecuteNonQuery();
                     }
-                    using (var cmd = new SqlCommand("UPDATE dbo.OpisNaloga SET STORNOVEZA=@nb WHERE BRNAL=@b", conn, tran))
+                    using (var cmd = new SqlCommand("UPDATE dbo.OpisNaloga SET STORNOVEZA=@nb,STATUS='S' WHERE BRNAL=@b", conn, tran))
                     {
                         cmd.Parameters.Add(P("@nb", novi));
                         cmd.Parameters.Add(P("@b", _brNal));
                         cmd.ExecuteNonQuery();
                     }
                     tran.Commit();
+                    PostaviStatus("S");
                     MessageBox.Show("Storno je kreiran kao nalog " + novi + ".");
                 }
                 catch (Exception ex) { try { tran.Rollback(); } catch { } MessageBox.Show("Greška storna:\n" + ex.Message); }
@@ -1942,6 +1946,11 @@ SELECT @nb,rbr,@d,konto,TipAnalitike,analitika,potrazuje,duguje,brojdok,'STORNO:
                 try
                 {
                     using (var cmd = new SqlCommand("DELETE FROM dbo.GlavnaKnjiga WHERE brnal=@b", conn, tran))
+                    {
+                        cmd.Parameters.Add(P("@b", _brNal));
+                        cmd.ExecuteNonQuery();
+                    }
+                    using (var cmd = new SqlCommand("IF OBJECT_ID('dbo.PlatniPrometNalogVeze','U') IS NOT NULL DELETE FROM dbo.PlatniPrometNalogVeze WHERE BRNAL_NOVI=@b AND OBRADJENO=0", conn, tran))
                     {
                         cmd.Parameters.Add(P("@b", _brNal));
                         cmd.ExecuteNonQuery();
@@ -2021,7 +2030,7 @@ SELECT @nb,rbr,@d,konto,TipAnalitike,analitika,potrazuje,duguje,brojdok,'STORNO:
                 {
                     var r = grid.Rows[printRow++];
                     if (r.IsNewRow || PrazanRed(r)) continue;
-                    if (y + 22 > m.Bottom - 45) { e.HasMorePages = true; return; }
+                    if (y + 22 > m.Bottom - 45) { printRow--; e.HasMorePages = true; return; }
                     string ana = (r.Cells["Tip"].Value?.ToString() ?? "").Trim() + r.Cells["Analitika"].Value;
                     string[] vals = { r.Cells["Rbr"].Value?.ToString() ?? "", r.Cells["Konto"].Value?.ToString() ?? "", r.Cells["NazivKonta"].Value?.ToString() ?? "", ana,
                                       r.Cells["NazivAnal"].Value?.ToString() ?? "", r.Cells["DatumDok"].Value?.ToString() ?? "", r.Cells["BrojDok"].Value?.ToString() ?? "", r.Cells["Opis"].Value?.ToString() ?? "", r.Cells["Valuta"].Value?.ToString() ?? "",
