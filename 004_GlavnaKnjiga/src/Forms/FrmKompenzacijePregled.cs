@@ -399,8 +399,14 @@ ORDER BY gk.rbr",
 
                 using var fD = new Font("Segoe UI", 8);
                 decimal uk_d = 0, uk_p = 0;
-                foreach (DataRow row in _dtStavke.Rows)
+                for (int k = 0; k < printRow; k++)
                 {
+                    uk_d += Convert.ToDecimal(_dtStavke.Rows[k]["Duguje"]);
+                    uk_p += Convert.ToDecimal(_dtStavke.Rows[k]["Potražuje"]);
+                }
+                for (; printRow < _dtStavke.Rows.Count; printRow++)
+                {
+                    DataRow row = _dtStavke.Rows[printRow];
                     decimal d = Convert.ToDecimal(row["Duguje"]);
                     decimal p = Convert.ToDecimal(row["Potražuje"]);
                     uk_d += d; uk_p += p;
@@ -424,7 +430,12 @@ ORDER BY gk.rbr",
                         cx += kolW[i];
                     }
                     y += 17;
-                    if (y > rect.Bottom - 80) break;
+                    if (y > rect.Bottom - 80 && printRow + 1 < _dtStavke.Rows.Count)
+                    {
+                        printRow++;
+                        e.HasMorePages = true;
+                        return;
+                    }
                 }
 
                 y += 4;
@@ -490,6 +501,7 @@ ORDER BY gk.rbr",
             var szF = g.MeasureString(footerTxt, ff);
             g.DrawString(footerTxt, ff, Brushes.Gray, x + W / 2f - szF.Width / 2f, rect.Bottom - 16);
 
+            printRow = 0;
             e.HasMorePages = false;
         }
 
