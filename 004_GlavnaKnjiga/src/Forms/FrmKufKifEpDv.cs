@@ -37,6 +37,8 @@ namespace NorneRia.Forms
             cmbKnjiga.DropDownStyle = ComboBoxStyle.DropDownList; cmbKnjiga.Width = 150;
             cmbKnjiga.Items.AddRange(new object[] { "KUF — ulazne fakture", "KIF — izlazne fakture" }); cmbKnjiga.SelectedIndex = 0;
             cmbKnjiga.SelectedIndexChanged += (s, e) => UcitajPodatke();
+            dtOd.ValueChanged += (s, e) => _redovi = new List<KufKifRow>();
+            dtDo.ValueChanged += (s, e) => _redovi = new List<KufKifRow>();
             txtPdvBroj.Width = 130; txtPdvBroj.Font = new Font("Consolas", 9.5f);
             try { txtPdvBroj.Text = Convert.ToString(DatabaseManager.Instance.IzvrsiUpit("SELECT TOP 1 ISNULL(PIB,'') FROM dbo.Podesenja").Rows[0][0]).Trim(); } catch { }
             r1.Controls.Add(L("Knjiga:")); r1.Controls.Add(cmbKnjiga);
@@ -65,7 +67,7 @@ namespace NorneRia.Forms
                 PrikaziUGrid(dt, JeKuf ? "Knjiga ulaznih faktura (KUF)" : "Knjiga izlaznih faktura (KIF)");
                 lblUkupno.Text = string.Format("Osnovica: {0:N2}   PDV: {1:N2}", _redovi.Sum(x => x.Osnovica), _redovi.Sum(x => x.PDV));
             }
-            catch (Exception ex) { PrikaziGresku(ex); }
+            catch (Exception ex) { _redovi = new List<KufKifRow>(); PrikaziGresku(ex); }
         }
 
         private void Izvezi()
