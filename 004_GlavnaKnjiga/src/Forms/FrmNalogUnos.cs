@@ -1177,6 +1177,8 @@ WHERE gk.brnal=@b ORDER BY gk.rbr", P("@b", _aktBrNal));
                 pd.DefaultPageSettings.PaperSize = new System.Drawing.Printing.PaperSize("A4", 827, 1169);
 
                 int pr = 0;
+                decimal ukD = 0m, ukP = 0m;
+                pd.BeginPrint += (s, e) => { pr = 0; ukD = 0m; ukP = 0m; };
                 pd.PrintPage += (s, e) =>
                 {
                     var g = e.Graphics;
@@ -1223,12 +1225,12 @@ WHERE gk.brnal=@b ORDER BY gk.rbr", P("@b", _aktBrNal));
                         g.DrawString(ch[ci], new Font("Segoe UI", 7.5F, FontStyle.Bold), Brushes.White, cx[ci], y + 2);
                     y += 16;
 
-                    decimal ukD = 0m, ukP = 0m;
                     var fn = new Font("Segoe UI", 8F);
                     var fm = new Font("Consolas", 7.5F);
 
-                    foreach (DataRow row in dtS.Rows)
+                    while (pr < dtS.Rows.Count)
                     {
+                        DataRow row = dtS.Rows[pr];
                         if (y > 700) { e.HasMorePages = true; break; }
                         if (pr % 2 == 1)
                             g.FillRectangle(new SolidBrush(Color.FromArgb(245, 248, 253)), ml, y, pw - ml, 14);
@@ -1290,6 +1292,8 @@ WHERE gk.brnal=@b ORDER BY gk.rbr", P("@b", _aktBrNal));
             pd.DefaultPageSettings.PaperSize = new System.Drawing.Printing.PaperSize("A4", 827, 1169);
 
             int pr = 0;
+            decimal tD = 0m, tK = 0m;
+            pd.BeginPrint += (s, e) => { pr = 0; tD = 0m; tK = 0m; };
             pd.PrintPage += (s, e) =>
             {
                 var g = e.Graphics;
@@ -1316,11 +1320,11 @@ WHERE gk.brnal=@b ORDER BY gk.rbr", P("@b", _aktBrNal));
                     g.DrawString(ch[ci], new Font("Segoe UI", 7.5F, FontStyle.Bold), Brushes.White, cx[ci], y + 2);
                 y += 16;
 
-                decimal tD = 0m, tK = 0m;
                 var fn = new Font("Segoe UI", 8F);
                 var fm = new Font("Consolas", 7.5F);
-                foreach (DataRow row in _dtKumul.Rows)
+                while (pr < _dtKumul.Rows.Count)
                 {
+                    DataRow row = _dtKumul.Rows[pr];
                     if (y > 680) { e.HasMorePages = true; break; }
                     if (pr % 2 == 1)
                         g.FillRectangle(new SolidBrush(Color.FromArgb(245, 248, 253)), ml, y, pw - ml, 14);
