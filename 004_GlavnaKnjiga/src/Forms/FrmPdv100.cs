@@ -24,6 +24,7 @@ namespace NorneRia.Forms
         private PdvPolje p11, p12, p13, p14;              // II — Ulazni PDV
         private PdvPolje p20;                              // Ukupni pretporez
         private PdvPolje p30, p31;                         // III — Razlika
+        private decimal _pdvIzlazKnjiga;                   // PDV izlaz iz knjiga (47/48)
 
         public FrmPdv100()
         {
@@ -219,7 +220,10 @@ namespace NorneRia.Forms
 
             // Polja za unos ostaju editabilna (01, 03, 04, 05, 11-14)
             foreach (var p in new[] { p01, p03, p04, p05, p11, p12, p13, p14 })
+            {
                 p.TxtIznos.ReadOnly = false;
+                p.TxtIznos.TextChanged += (s, e) => Rekalkuli();
+            }
 
             // ── Lokalne pomoćne funkcije ──────────────────────────────────
             void Sekcija(string naziv, ref int posY)
@@ -329,7 +333,7 @@ namespace NorneRia.Forms
                     FROM dbo.GlavnaKnjiga gk
                     LEFT JOIN dbo.Konta ko ON ko.konto = gk.konto
                     WHERE gk.datnal BETWEEN @od AND @do
-                      AND gk.brnal NOT IN (SELECT BRNAL FROM dbo.OpisNaloga WHERE TIPNAL='ZAK')";
+                      AND gk.brnal NOT IN (SELECT BRNAL FROM dbo.OpisNaloga WHERE TIPNAL IN ('ZAK','PDV'))";
 
                 var dtOut = DatabaseManager.Instance.IzvrsiUpit(sqlIzlaz,
                     new[] { new SqlParameter("@od", od), new SqlParameter("@do", @do) });
@@ -343,7 +347,7 @@ namespace NorneRia.Forms
                 }
 
                 // Ne računaj PDV na samo nulti promet
-                if (prometNulta > 0 && prometOsn > prometNulta)
+                if (prometNulta > 0)
                     prometOsn -= prometNulta;
 
                 // — Ulazni PDV: konta 27x (pretporez / PDV na ulaznim) —
@@ -363,7 +367,7 @@ namespace NorneRia.Forms
                     FROM dbo.GlavnaKnjiga gk
                     LEFT JOIN dbo.Konta ko ON ko.konto = gk.konto
                     WHERE gk.datnal BETWEEN @od AND @do
-                      AND gk.brnal NOT IN (SELECT BRNAL FROM dbo.OpisNaloga WHERE TIPNAL='ZAK')";
+                      AND gk.brnal NOT IN (SELECT BRNAL FROM dbo.OpisNaloga WHERE TIPNAL IN ('ZAK','PDV'))";
 
                 var dtInc = DatabaseManager.Instance.IzvrsiUpit(sqlUlaz,
                     new[] { new SqlParameter("@od", od), new SqlParameter("@do", @do) });
@@ -376,6 +380,7 @@ namespace NorneRia.Forms
                 }
 
                 // — Popuni PDV-100 polja —
+                _pdvIzlazKnjiga = pdvIzlaz;
                 p01.PostaviIznos(prometOsn);
                 p02.PostaviIznos(Math.Round(prometOsn * 0.17m, 2));
                 if (pdvIzlaz > 0) p02.PostaviIznos(pdvIzlaz);
@@ -473,8 +478,8 @@ namespace NorneRia.Forms
             decimal r12 = p12.DajIznos();
             decimal r14 = p14.DajIznos();
 
-            // Ažuriraj 02 i 06 kao 17% od 01 i 05
-            p02.PostaviIznos(Math.Round(r01 * 0.17m, 2));
+            // Ažuriraj 02 (iz knjiga, inače 17% od 01) i 06 kao 17% od 05
+            p02.PostaviIznos(_pdvIzlazKnjiga > 0 ? _pdvIzlazKnjiga : Math.Round(r01 * 0.17m, 2));
             p06.PostaviIznos(Math.Round(r05 * 0.17m, 2));
             r02 = p02.DajIznos();
             r06 = p06.DajIznos();
