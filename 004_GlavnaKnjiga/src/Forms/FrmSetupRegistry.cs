@@ -101,6 +101,8 @@ namespace NorneRia.Forms
                 DatabaseManager.UpisiRegistry(txtServer.Text.Trim(), txtBaza.Text.Trim());
                 DatabaseManager.ResetInstance();
                 bool ok = DatabaseManager.Instance.TestKonekcije(out string msg);
+                DatabaseManager.UpisiRegistry(postojeciServer, postojeciBaza);
+                DatabaseManager.ResetInstance();
                 MessageBox.Show(msg, ok ? "Uspješno" : "Greška",
                     MessageBoxButtons.OK,
                     ok ? MessageBoxIcon.Information : MessageBoxIcon.Error);
