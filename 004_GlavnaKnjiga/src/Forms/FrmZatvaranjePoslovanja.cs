@@ -439,23 +439,26 @@ ORDER BY LTRIM(RTRIM(gk.konto))";
 
                 if (iznos < 0.005m) continue;
 
+                decimal dIzn = saldo < 0 ? iznos : 0m;
+                decimal pIzn = saldo > 0 ? iznos : 0m;
+
                 if (vrsta == "PRIHOD")
                 {
                     // Spis prihoda: posebna D na konto, P na 790
-                    stavke.Add((konto, iznos, 0,
+                    stavke.Add((konto, dIzn, pIzn,
                         $"Zatv.prihoda {konto} / {opis}"));
-                    stavke.Add((_kontoRezultat, 0, iznos,
+                    stavke.Add((_kontoRezultat, pIzn, dIzn,
                         $"Zatv.prihoda {konto} / {opis}"));
-                    ukDug += iznos;
+                    ukDug -= saldo;
                 }
                 else if (vrsta == "RASHOD")
                 {
                     // Spis rashoda: D na 790, posebna P na konto
-                    stavke.Add((_kontoRezultat, iznos, 0,
+                    stavke.Add((_kontoRezultat, pIzn, dIzn,
                         $"Zatv.rashoda {konto} / {opis}"));
-                    stavke.Add((konto, 0, iznos,
+                    stavke.Add((konto, dIzn, pIzn,
                         $"Zatv.rashoda {konto} / {opis}"));
-                    ukPot += iznos;
+                    ukPot += saldo;
                 }
             }
 
