@@ -104,6 +104,7 @@ namespace NorneRia.Forms
             var potrazuje = new DataGridViewTextBoxColumn { Name = "Potrazuje", HeaderText = "Potražuje", Width = 110, ReadOnly = true, DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleRight }   };
             duguje.DefaultCellStyle.Format = potrazuje.DefaultCellStyle.Format = "N2";
             grid.Columns.Add(duguje); grid.Columns.Add(potrazuje);
+            foreach (DataGridViewColumn c in grid.Columns) c.SortMode = DataGridViewColumnSortMode.NotSortable;
         }
         private Button Dugme(string t, int x, int y, int w, Color bg) { return new Button { Text = t, Location = new Point(x, y), Width = w, Height = 30, BackColor = bg, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, FlatAppearance = { BorderSize = 0 } }; }
 
@@ -254,6 +255,7 @@ namespace NorneRia.Forms
                 await ObradiAiRezultatAsync(rezultat);
                 Activate();
             }
+            catch (Exception ex) { MessageBox.Show("Greška AI obrade:\n" + ex.Message, "AI izvod", MessageBoxButtons.OK, MessageBoxIcon.Error); }
             finally { progress.Visible = false; }
         }
 
