@@ -167,11 +167,11 @@ SELECT km.SIFRA AS [Šifra],
        CAST(ISNULL(gk.potrazuje,0) AS decimal(18,2)) AS [Potražuje],
        CAST(ISNULL(gk.duguje,0)-ISNULL(gk.potrazuje,0)-ISNULL(gk.Uplaceno,0) AS decimal(18,2)) AS [Saldo],
        gk.valuta AS [Rok valute],
-       DATEDIFF(DAY,gk.valuta,@do) AS [Dana čekanja],
-       CASE WHEN DATEDIFF(DAY,gk.valuta,@do)<=0 THEN 'Na vrijeme'
-            WHEN DATEDIFF(DAY,gk.valuta,@do)<=30 THEN 'Do 30 dana'
-            WHEN DATEDIFF(DAY,gk.valuta,@do)<=60 THEN '31-60 dana'
-            WHEN DATEDIFF(DAY,gk.valuta,@do)<=90 THEN '61-90 dana'
+       DATEDIFF(DAY,ISNULL(gk.valuta,gk.datnal),@do) AS [Dana čekanja],
+       CASE WHEN DATEDIFF(DAY,ISNULL(gk.valuta,gk.datnal),@do)<=0 THEN 'Na vrijeme'
+            WHEN DATEDIFF(DAY,ISNULL(gk.valuta,gk.datnal),@do)<=30 THEN 'Do 30 dana'
+            WHEN DATEDIFF(DAY,ISNULL(gk.valuta,gk.datnal),@do)<=60 THEN '31-60 dana'
+            WHEN DATEDIFF(DAY,ISNULL(gk.valuta,gk.datnal),@do)<=90 THEN '61-90 dana'
             ELSE 'Preko 90 dana' END AS [Starost]
 FROM dbo.GlavnaKnjiga gk
 JOIN dbo.Komitenti km ON km.TIP=gk.TipAnalitike AND km.SIFRA=gk.analitika
