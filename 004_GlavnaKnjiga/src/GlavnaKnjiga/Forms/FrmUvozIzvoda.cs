@@ -162,7 +162,7 @@ namespace NorneRia.Forms
                     return "XML (UniCredit / Raiffeisen / NLB)";
                 // MT940 SWIFT
                 if (sadrzaj.StartsWith(":20:") || sadrzaj.StartsWith("{1:") ||
-                    sadrzaj.Contains(":20:") || sadrzaj.Contains(":25:") || sadrzaj.Contains(":60F:") || sadrzaj.Contains(":61:"))
+                    Regex.IsMatch(sadrzaj, @"^:(20|25|60F|61):", RegexOptions.Multiline))
                     return "MT940 / SWIFT (TXT)";
 
                 // CSV detekcija — broj kolona po separatoru ; ili ,
@@ -232,7 +232,7 @@ namespace NorneRia.Forms
 
             // Regex za :61: linije (StatementLine)
             // Format: :61:YYMMDD[MMDD]C/D[Funds Code]Amount[SWIFT code]Reference
-            var lines = Regex.Matches(sadrzaj, @":61:([\d]{6,8})([CD])([A-Z]?)([0-9,\.]+)([A-Z]{3})?(.*?)(?=\r?\n:)", RegexOptions.Singleline);
+            var lines = Regex.Matches(sadrzaj, @":61:([\d]{6,10})([CD])([A-Z]?)([0-9,\.]+)([A-Z]{3})?(.*?)(?=\r?\n:)", RegexOptions.Singleline);
 
             // Pronađi :86: stavke (opis/svrha plaćanja)
             var opisi = Regex.Matches(sadrzaj, @":86:(.*?)(?=\r?\n:|\Z)", RegexOptions.Singleline);
@@ -355,7 +355,7 @@ namespace NorneRia.Forms
 
                     bool cred = smjer.Contains("CRDT") || smjer.Contains("C") || smjer.Contains("U") || smjer.Contains("uplata");
                     // Ako je smjer nepoznat, pokušaj prema znaku iznosa
-                    if (smjer == "" && iznos < 0) { cred = false; iznos = Math.Abs(iznos); }
+                    if (smjer == "") { cred = iznos >= 0; iznos = Math.Abs(iznos); }
 
                     _stavke.Add(new IzvodStavka
                     {
@@ -391,7 +391,7 @@ namespace NorneRia.Forms
 
                     DateTime datum = ParseDatum(datStr);
                     decimal  iznos = Math.Abs(ParseDecimalni(iznosS));
-                    bool     cred  = smjer.Contains("U") || smjer.Contains("uplata") || smjer.Contains("CRDT") || ParseDecimalni(iznosS) > 0;
+                    bool     cred  = smjer.Contains("U") || smjer.Contains("uplata") || smjer.Contains("CRDT") || (ParseDecimalni(iznosS) > 0 && Array.IndexOf(new[] { "D", "DBIT", "DEBIT", "I", "ISPLATA", "-" }, smjer.Trim().ToUpper()) < 0);
 
                     _stavke.Add(new IzvodStavka { Datum = datum, Opis = opis.Trim(), Uplata = cred ? iznos : 0, Isplata = !cred ? iznos : 0, RefBroj = "" });
                 }
@@ -461,7 +461,7 @@ namespace NorneRia.Forms
                         if (imaVrsta)
                         {
                             var vr = parts[kVrsta].Trim().ToUpper();
-                            cred = vr == "C" || vr == "CRDT" || vr == "U" || vr == "UPLATA" || iznos > 0;
+                            cred = vr == "C" || vr == "CRDT" || vr == "U" || vr == "UPLATA" || (iznos > 0 && Array.IndexOf(new[] { "D", "DBIT", "DEBIT", "I", "ISPLATA", "-" }, vr) < 0);
                         }
                         else cred = iznos >= 0;
                         iznos   = Math.Abs(iznos);
@@ -637,6 +637,7 @@ namespace NorneRia.Forms
                 int rbr = 0;
                 foreach (var s in zaKnjizenje)
                 {
+                    int rbrBanka = 0;
                     try
                     {
                         rbr++;
@@ -646,8 +647,9 @@ namespace NorneRia.Forms
                         DatabaseManager.Instance.IzvrsiNaredbu(@"INSERT INTO dbo.GlavnaKnjiga(brnal,rbr,datnal,konto,TipAnalitike,analitika,duguje,potrazuje,brojdok,opis)
                             VALUES(@b,@r,@d,@k,' ',0,@du,@p,@bd,@o)",
                             P("@b", brNal), P("@r", rbr), P("@d", s.Datum),
-                            P("@k", kontoBanka.PadRight(9)),
+                            P("@k", (string.IsNullOrWhiteSpace(s.KontoBanka) ? kontoBanka : s.KontoBanka.Trim()).PadRight(9)),
                             P("@du", du), P("@p", po), P("@bd", string.IsNullOrEmpty(s.RefBroj) ? txtBrIzvoda.Text : s.RefBroj), P("@o", s.Opis));
+                        rbrBanka = rbr;
 
                         rbr++;
                         DatabaseManager.Instance.IzvrsiNaredbu(@"INSERT INTO dbo.GlavnaKnjiga(brnal,rbr,datnal,konto,TipAnalitike,analitika,duguje,potrazuje,brojdok,opis)
@@ -659,7 +661,12 @@ namespace NorneRia.Forms
                         s.Knjizeno = true;
                         uspjesno++;
                     }
-                    catch { greske++; }
+                    catch
+                    {
+                        if (rbrBanka > 0)
+                            try { DatabaseManager.Instance.IzvrsiNaredbu("DELETE FROM dbo.GlavnaKnjiga WHERE brnal=@b AND rbr=@r", P("@b", brNal), P("@r", rbrBanka)); } catch { }
+                        greske++;
+                    }
                 }
 
                 Helpers.AppHelper.UpisRegLog($"Uvoz izvoda {txtBrIzvoda.Text}: nalog {brNal}, {uspjesno} stavki");
