@@ -31,7 +31,7 @@ namespace NorneRia.Helpers
             DropDownStyle = ComboBoxStyle.DropDown; AutoCompleteMode = AutoCompleteMode.None; DropDownWidth = 480; IntegralHeight = false; DropDownHeight = 240;
             _timer.Tick += async (s, e) => { _timer.Stop(); await SearchAsync(); };
             TextUpdate += (s, e) => { if (_refreshing) return; _version++; _timer.Stop(); _timer.Start(); };
-            SelectionChangeCommitted += (s, e) => { if (_refreshing || !(SelectedItem is Choice c)) return; _ = c.Code; _version++; _timer.Stop(); ChoiceCommitted?.Invoke(this, EventArgs.Empty); };
+            SelectionChangeCommitted += (s, e) => { if (_refreshing || !(SelectedItem is Choice c)) return; _ = c.Code; _version++; _timer.Stop(); _refreshing = true; base.Text = c.ToString(); _refreshing = false; ChoiceCommitted?.Invoke(this, EventArgs.Empty); };
             DropDown += async (s, e) => { if (!_refreshing && Items.Count == 0) await SearchAsync(); };
         }
         public void ResetSearch()
