@@ -153,11 +153,11 @@ ORDER BY " + gkDetKon,
 
                 decimal ukupno=0;
                 foreach(DataRow row in dt.Rows) ukupno+=Convert.ToDecimal(row["Ukupni saldo"]);
-                string ishod=ukupno>0?"DOBIT":(ukupno<0?"GUBITAK":"IZJEDNAČENO");
+                string ishod=ukupno<0?"DOBIT":(ukupno>0?"GUBITAK":"IZJEDNAČENO");
 
                 lblInfo.Text=$"  Klase 5 i 6 · {god} · Konta: {dt.Rows.Count}";
                 lblSaldo.Text=$"  Ukupni saldo: {ukupno:#,##0.00}  →  {ishod}  ";
-                lblSaldo.ForeColor=ukupno>=0?Color.FromArgb(150,230,150):Color.FromArgb(255,130,80);
+                lblSaldo.ForeColor=ukupno<=0?Color.FromArgb(150,230,150):Color.FromArgb(255,130,80);
             }
             catch (Exception ex){lblInfo.Text="  Greška: "+ex.Message;}
         }
@@ -230,7 +230,7 @@ ORDER BY LTRIM(RTRIM(gk.konto))",
                             P("@bd", $"ZAK{god}"),
                             P("@o",$"Zatvaranje {god} - {konto}"));
                     }
-                    catch {}
+                    catch { throw; }
                     zbrojS+=saldo;
                 }
 
@@ -238,8 +238,8 @@ ORDER BY LTRIM(RTRIM(gk.konto))",
                 if (Math.Abs(zbrojS)>0.005m)
                 {
                     rbr++;
-                    decimal du=zbrojS<0?Math.Abs(zbrojS):0;
-                    decimal pt=zbrojS>0?zbrojS:0;
+                    decimal du=zbrojS>0?zbrojS:0;
+                    decimal pt=zbrojS<0?Math.Abs(zbrojS):0;
                     try
                     {
                         Helpers.DatabaseManager.Instance.IzvrsiNaredbu(
@@ -273,7 +273,7 @@ ORDER BY LTRIM(RTRIM(gk.konto))",
                 "Prenose se saldo-i konta klasa 0,1,2,3,4.",
                 "Potvrda",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes) return;
 
-            DateTime do_=new DateTime(god,12,31), psStart=new DateTime(novaGodina,1,1);
+            DateTime od=new DateTime(god,1,1), do_=new DateTime(god,12,31), psStart=new DateTime(novaGodina,1,1);
             try
             {
                 // Provjera da ne već postoji PS za novu godinu
@@ -295,10 +295,10 @@ SELECT LTRIM(RTRIM(gk.konto)) AS Konto, gk.TipAnalitike, gk.analitika,
     CAST(SUM(gk.duguje)-SUM(gk.potrazuje) AS decimal(18,2)) AS Saldo
 FROM dbo.GlavnaKnjiga gk
 WHERE LEFT(LTRIM(RTRIM(gk.konto)),1) IN ('0','1','2','3','4')
-  AND gk.datnal <= @do
+  AND gk.datnal BETWEEN @od AND @do
 GROUP BY LTRIM(RTRIM(gk.konto)),gk.TipAnalitike,gk.analitika
 HAVING ABS(SUM(gk.duguje)-SUM(gk.potrazuje))>0.005
-ORDER BY LTRIM(RTRIM(gk.konto))", P("@do",do_));
+ORDER BY LTRIM(RTRIM(gk.konto))", P("@od",od), P("@do",do_));
 
                 int cnt=0;
                 foreach (DataRow row in dt.Rows)
@@ -322,7 +322,7 @@ ORDER BY LTRIM(RTRIM(gk.konto))", P("@do",do_));
                             P("@bd", "PS"+novaGodina.ToString()),
                             P("@o","Pocetno stanje "+novaGodina.ToString()));
                     }
-                    catch {}
+                    catch { throw; }
                 }
                 Helpers.AppHelper.UpisRegLog($"Pocetno stanje {novaGodina}: {cnt} stavki");
                 MessageBox.Show($"Početno stanje {novaGodina} kreirano!\nStavki: {cnt}",
