@@ -153,6 +153,7 @@ namespace NorneRia.Helpers
             doc.PrintPage += delegate(object s, PrintPageEventArgs e)
             {
                 strana++;
+                bool ukupnoCeka = false;
                 Graphics g = e.Graphics;
                 Rectangle margins = e.MarginBounds;
                 float left = margins.Left;
@@ -271,6 +272,7 @@ namespace NorneRia.Helpers
                     bool omit;
                     object hasGrand = dt.ExtendedProperties["HasGrandTotal"];
                     if (hasGrand is bool && (bool)hasGrand) omit = true; else omit = false;
+                    ukupnoCeka = redIndex >= dt.Rows.Count && !omit && dt.Columns.Cast<DataColumn>().Any(JeBroj) && top + 18 >= bottomLimit;
                     if (redIndex >= dt.Rows.Count && !omit && dt.Columns.Cast<DataColumn>().Any(JeBroj) && top + 18 < bottomLimit)
                     {
                         g.FillRectangle(subBrush, left, top, width, 18);
@@ -295,7 +297,7 @@ namespace NorneRia.Helpers
                     g.DrawString(foot, fontSub, Brushes.Gray, left, bottomLimit + 3);
                 }
 
-                e.HasMorePages = redIndex < dt.Rows.Count;
+                e.HasMorePages = redIndex < dt.Rows.Count || ukupnoCeka;
             };
 
             return doc;
