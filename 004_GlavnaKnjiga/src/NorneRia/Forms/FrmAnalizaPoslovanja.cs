@@ -220,6 +220,7 @@ ORDER BY YEAR(datnal) DESC");
                     }
 
                     // ── Glavni zbirni kveriji ─────────────────────────
+                    string filterGod = _godBaze.Values.Count(b => b == bazaGod) > 1 ? $"\nWHERE YEAR(datnal) = {god}" : "";
                     var r = DatabaseManager.Instance.IzvrsiUpitNaBazi(bazaGod, @"
 SELECT
     -- Prihodi: POTRAZNA strana konta 7xx
@@ -233,7 +234,7 @@ SELECT
     SUM(CASE WHEN LEFT(RTRIM(konto),1) IN ('0','1','2','3','4') THEN duguje-potrazuje ELSE 0 END) AS Aktiva,
     SUM(CASE WHEN LEFT(RTRIM(konto),1) IN ('1','2') THEN duguje-potrazuje ELSE 0 END) AS KratkImovina,
     SUM(CASE WHEN RTRIM(konto) LIKE '43%' THEN potrazuje-duguje ELSE 0 END) AS KratkObav
-FROM dbo.GlavnaKnjiga");
+FROM dbo.GlavnaKnjiga" + filterGod);
                     if (r.Rows.Count > 0)
                     {
                         podatak.Prihodi      = ToD(r.Rows[0]["Prihodi"]);
