@@ -712,6 +712,7 @@ ORDER BY rd.BRDOK";
                 {
                     _stavke.Clear();
                     IzracunajStavkeJednogDoka(r);
+                    if (_stavke.Count == 0) { greska++; continue; }
                     int brdok = Convert.ToInt32(r["BRDOK"]);
                     DateTime datum = r["DATUM"] == DBNull.Value ? DateTime.Today : Convert.ToDateTime(r["DATUM"]);
 
@@ -734,7 +735,12 @@ ORDER BY rd.BRDOK";
                                 P("@ta", s.TipAnalitike), P("@a", s.Analitika), P("@du", s.Duguje), P("@p", s.Potrazuje),
                                 P("@bd", s.BrDok), P("@o", s.Poziv));
                         }
-                        catch { }
+                        catch
+                        {
+                            DatabaseManager.Instance.IzvrsiNaredbu("DELETE FROM dbo.GlavnaKnjiga WHERE brnal=@b", P("@b", brnal));
+                            DatabaseManager.Instance.IzvrsiNaredbu("DELETE FROM dbo.OpisNaloga WHERE BRNAL=@b", P("@b", brnal));
+                            throw;
+                        }
                     }
                     try { DatabaseManager.Instance.IzvrsiNaredbu("UPDATE dbo.RobaDokument SET KNJIZENO=1 WHERE TIPOBJ=@to AND SIFOBJ=@so AND TIPDOK=@td AND BRDOK=@b",
                         P("@to", _tipObj), P("@so", _sifObj), P("@td", _tipDoku), P("@b", brdok)); } catch { }
