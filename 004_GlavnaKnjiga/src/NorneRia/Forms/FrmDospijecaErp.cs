@@ -14,11 +14,13 @@ namespace NorneRia.Forms
         private CheckBox chkSamoDospjelo;
         private TextBox txtPartner;
         private Label lblKpi;
+        private Font fontBold;
         public FrmDospijecaErp()
         {
             Text = "Dospijeća potraživanja i obaveza";
             DodajFiltere();
             grid.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) OtvoriDetalj(); };
+            Disposed += (s, e) => { if (fontBold != null) fontBold.Dispose(); };
         }
         private void DodajFiltere()
         {
@@ -73,7 +75,7 @@ ORDER BY ABS(SUM(CASE WHEN ISNULL(gk.valuta,gk.datnal)<=@d THEN (ISNULL(gk.duguj
                 if (grid.Columns.Contains("Partner")) grid.Columns["Partner"].Width = 260;
                 decimal nedosp = 0, dosp = 0, preko = 0; foreach (DataRow rw in dt.Rows) { nedosp += D(rw, "Nedospjelo"); dosp += D(rw, "Ukupno dospjelo"); preko += D(rw, "90+"); }
                 lblKpi.Text = string.Format("Zatvaranja: trenutno stanje.  Nedospjelo: {0:N2} KM     Dospjelo: {1:N2} KM     Preko 90 dana: {2:N2} KM     Partnera: {3}", nedosp, dosp, preko, dt.Rows.Count);
-                grid.CellFormatting += (s, e) => { if (e.RowIndex < 0) return; if (grid.Columns[e.ColumnIndex].Name == "90+" && e.Value is decimal v && v != 0) { e.CellStyle.ForeColor = Color.FromArgb(170, 40, 40); e.CellStyle.Font = new Font(grid.Font, FontStyle.Bold); } };
+                grid.CellFormatting -= Grid_CellFormatting; grid.CellFormatting += Grid_CellFormatting;
             }
             catch (Exception ex) { PrikaziGresku(ex); }
         }
@@ -83,6 +85,16 @@ ORDER BY ABS(SUM(CASE WHEN ISNULL(gk.valuta,gk.datnal)<=@d THEN (ISNULL(gk.duguj
             new FrmOtvoreneStavkeErp(tip, sif, dtpNaDan.Value.Date) { MdiParent = this.MdiParent }.Show();
         }
         private decimal D(DataRow r, string c) { return r[c] != DBNull.Value ? Convert.ToDecimal(r[c]) : 0; }
+        private void Grid_CellFormatting(object s, DataGridViewCellFormattingEventArgs e)
+        {
+            if (e.RowIndex < 0) return;
+            if (grid.Columns[e.ColumnIndex].Name == "90+" && e.Value is decimal v && v != 0)
+            {
+                e.CellStyle.ForeColor = Color.FromArgb(170, 40, 40);
+                if (fontBold == null) fontBold = new Font(grid.Font, FontStyle.Bold);
+                e.CellStyle.Font = fontBold;
+            }
+        }
         private string DajTip() { if (cmbTip.SelectedIndex <= 0) return ""; string t = cmbTip.Text ?? ""; int i = t.IndexOf(" - ", System.StringComparison.Ordinal); return (i >= 0 ? t.Substring(0, i) : t).Trim(); }
         protected override string[] DajFilterInfo() { return new[] { "Zatvaranja trenutno stanje; knjiženja do: " + dtpNaDan.Value.ToString("dd.MM.yyyy"), "Tip: " + cmbTip.Text, "Partner: " + txtPartner.Text, chkSamoDospjelo.Checked ? "Samo dospjelo" : "Sve otvoreno" }; }
         private Label Lbl(string t) { return new Label { Text = t, AutoSize = true, TextAlign = ContentAlignment.MiddleLeft, Margin = new Padding(3, 5, 3, 0) }; }
