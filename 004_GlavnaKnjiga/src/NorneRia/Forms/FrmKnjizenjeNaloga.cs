@@ -28,6 +28,7 @@ namespace NorneRia.Forms
         private ComboBox cmbAnTip;
         private Button btnDodajStavku, btnBrisiStavku, btnOcistiStavku;
         private bool _imaErpKolone;
+        private bool _stavkaSnimljena;
         private CheckBox chkAutoProtukonto;
         private Label lblTipkaPomoc;
         private TextBox txtProtuKonto, txtProtuAnSifra;
@@ -459,7 +460,7 @@ namespace NorneRia.Forms
             // Snimi trenutnu (aktivnu) stranu bez brisanja polja
             DodajStavku();
 
-            if (_aktBrNal <= 0 || update) return;
+            if (_aktBrNal <= 0 || update || !_stavkaSnimljena) return;
 
             if (automatskoProtukontiranje && !string.IsNullOrWhiteSpace(protuKonto))
             {
@@ -484,12 +485,12 @@ namespace NorneRia.Forms
                     if (duguje > 0) 
                     {
                         txtDuguje.Text = "0.00";
-                        txtPotrazuje.Text = duguje.ToString("N2");
+                        txtPotrazuje.Text = duguje.ToString("F2");
                     }
                     else
                     {
                         txtPotrazuje.Text = "0.00";
-                        txtDuguje.Text = pot.ToString("N2");
+                        txtDuguje.Text = pot.ToString("F2");
                     }
 
                     _aktRbr = -1; // Nova stavka
@@ -512,12 +513,12 @@ namespace NorneRia.Forms
                     if (duguje > 0) 
                     {
                         txtDuguje.Text = "0.00";
-                        txtPotrazuje.Text = duguje.ToString("N2");
+                        txtPotrazuje.Text = duguje.ToString("F2");
                     }
                     else
                     {
                         txtPotrazuje.Text = "0.00";
-                        txtDuguje.Text = pot.ToString("N2");
+                        txtDuguje.Text = pot.ToString("F2");
                     }
                 }
             }
@@ -642,8 +643,8 @@ WHERE gk.brnal=@b ORDER BY gk.rbr", P("@b", brnal));
                 int aSifra = row.Cells["Analitika"].Value == DBNull.Value ? 0 : Convert.ToInt32(row.Cells["Analitika"].Value);
                 txtAnSifra.Text  = aSifra > 0 ? aSifra.ToString() : "";
                 UcitajNazivAnalitike();
-                txtDuguje.Text   = Convert.ToDecimal(row.Cells["Duguje"].Value ?? 0).ToString("N2");
-                txtPotrazuje.Text= Convert.ToDecimal(row.Cells["Potražuje"].Value ?? 0).ToString("N2");
+                txtDuguje.Text   = Convert.ToDecimal(row.Cells["Duguje"].Value ?? 0).ToString("F2");
+                txtPotrazuje.Text= Convert.ToDecimal(row.Cells["Potražuje"].Value ?? 0).ToString("F2");
                 txtBrojDok.Text  = row.Cells["Br.dok."].Value?.ToString() ?? "";
                 txtOpisStavke.Text = row.Cells["Opis"].Value?.ToString() ?? "";
                 if (row.Cells["Valuta"].Value != DBNull.Value)
@@ -859,7 +860,7 @@ VALUES(@b,@rbr,@dn,@k,@ta,@a,@d,@p,@bd,@o,@v,0,0,1,0)", conn, tran))
                     // Označi original kao storniran
                     if (_imaErpKolone)
                     {
-                        using (var cmd = new SqlCommand("UPDATE dbo.OpisNaloga SET STORNOVEZA=@nb WHERE BRNAL=@b", conn, tran))
+                        using (var cmd = new SqlCommand("UPDATE dbo.OpisNaloga SET STATUS='S', STORNOVEZA=@nb WHERE BRNAL=@b", conn, tran))
                         { cmd.Parameters.Add(P("@nb", novi)); cmd.Parameters.Add(P("@b", _aktBrNal)); cmd.ExecuteNonQuery(); }
                     }
 
@@ -901,6 +902,7 @@ VALUES(@b,@rbr,@dn,@k,@ta,@a,@d,@p,@bd,@o,@v,0,0,1,0)", conn, tran))
         // ==========================================================
         private void DodajStavku()
         {
+            _stavkaSnimljena = false;
             if (!UserAccess.Check(_aktBrNal <= 0 ? "Create" : "Edit")) return;
             if (_status != "N" && _aktBrNal > 0)
             { MessageBox.Show("Nalog je knjižen — stavke se ne mogu mijenjati."); return; }
@@ -957,6 +959,7 @@ VALUES(@b,@rbr,@dn,@k,@ta,@a,@d,@p,@bd,@o,@v,0,0,1,0)",
                         P("@bd", txtBrojDok.Text), P("@o", txtOpisStavke.Text),
                         P("@v",  dtpValuta.Value.Date));
                 }
+                _stavkaSnimljena = true;
                 AppHelper.UpisRegLog($"Stavka nalog {_aktBrNal} rbr {(_aktRbr > 0 ? _aktRbr : 0)}");
                 UcitajStavke(_aktBrNal);
                 PocistiStavkuFormu();
