@@ -69,6 +69,7 @@ namespace NorneRia.Forms {
             tbl.Controls.Add(lblNapomena, 0, 7);
             tbl.SetColumnSpan(lblNapomena, 3);
             Controls.Add(tbl);
+            tbl.BringToFront();
 
             // ── Dugmad ─────────────────────────────────────────────
             var pnl = new FlowLayoutPanel {
