@@ -45,7 +45,7 @@ namespace NorneRia.Forms {
             PuniTipove();
         }
         private void PuniTipove() {
-            try { var t = DatabaseManager.Instance.IzvrsiUpit("SELECT DISTINCT ISNULL(TIPNAL,'') TIP FROM dbo.OpisNaloga ORDER BY TIPNAL"); var d = new DataTable(); d.Columns.Add("TIP"); d.Rows.Add(""); foreach (DataRow r in t.Rows) if (!string.IsNullOrWhiteSpace(Convert.ToString(r[0]))) d.Rows.Add(Convert.ToString(r[0])); cmbTip.DataSource = d; cmbTip.DisplayMember = "TIP"; cmbTip.ValueMember = "TIP"; } catch { }
+            try { var t = DatabaseManager.Instance.IzvrsiUpit("SELECT DISTINCT ISNULL(TIPNAL,'') TIP FROM dbo.OpisNaloga ORDER BY TIP"); var d = new DataTable(); d.Columns.Add("TIP"); d.Rows.Add(""); foreach (DataRow r in t.Rows) if (!string.IsNullOrWhiteSpace(Convert.ToString(r[0]))) d.Rows.Add(Convert.ToString(r[0])); cmbTip.DataSource = d; cmbTip.DisplayMember = "TIP"; cmbTip.ValueMember = "TIP"; } catch { }
         }
         private void KontoLookup() { using (var f = FrmLookup.ZaKonto(txtKonto.Text.Trim())) if (f.ShowDialog(this) == DialogResult.OK && f.OdabraniRed != null) { txtKonto.Text = Convert.ToString(f.OdabraniRed["Konto"]).Trim(); UcitajPodatke(); } }
         protected override void UcitajPodatke() {
