@@ -100,9 +100,9 @@ INNER JOIN dbo.Konta k ON k.konto = gk.konto
 WHERE gk.konto BETWEEN @kontoOd AND @kontoDo
 GROUP BY gk.konto, k.opis
 " + (chkSamoAktivna.Checked ? @"
-HAVING ABS(SUM(gk.duguje-gk.potrazuje)) > 0
-    OR  SUM(gk.duguje)    > 0
-    OR  SUM(gk.potrazuje) > 0" : "") + @"
+HAVING ABS(SUM(CASE WHEN gk.brnal<>0 AND gk.datnal BETWEEN @od AND @do THEN gk.duguje-gk.potrazuje ELSE 0 END)) > 0
+    OR  SUM(CASE WHEN gk.brnal<>0 AND gk.datnal BETWEEN @od AND @do THEN gk.duguje    ELSE 0 END) > 0
+    OR  SUM(CASE WHEN gk.brnal<>0 AND gk.datnal BETWEEN @od AND @do THEN gk.potrazuje ELSE 0 END) > 0" : "") + @"
 ORDER BY gk.konto";
 
                 var dt = DatabaseManager.Instance.IzvrsiUpit(sql,
