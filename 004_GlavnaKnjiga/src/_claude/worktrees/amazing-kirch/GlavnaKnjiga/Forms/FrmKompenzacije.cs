@@ -140,7 +140,7 @@ namespace NorneRia.Forms
             y=62;
             L(pnlGlava,"Kupac (potr.):",8,y);
             cmbKompPotrTip = Cmb(pnlGlava,102,y,130);
-            cmbKompPotrTip.SelectedIndexChanged+=(s,e)=>{_potrTip=cmbKompPotrTip.SelectedValue?.ToString().Trim()??"-";txtKompPotrSifra.Text="";lblKompPotrNaziv.Text="";};
+            cmbKompPotrTip.SelectedIndexChanged+=(s,e)=>{_potrTip=cmbKompPotrTip.SelectedValue?.ToString().Trim()??"-";_potrSifra=0;_potrKonto="";txtKompPotrSifra.Text="";lblKompPotrNaziv.Text="";};
             L(pnlGlava,"Šifra:",242,y); txtKompPotrSifra=TB(pnlGlava,283,y,60,""); txtKompPotrSifra.Font=new Font("Consolas",9f);
             txtKompPotrSifra.Leave+=(s,e)=>UcitajKomitenta(txtKompPotrSifra,lblKompPotrNaziv,cmbKompPotrTip,(sif,t)=>{_potrSifra=sif;_potrTip=t;_potrKonto=txtKompPotrSifra.Tag?.ToString()??"";AzurirajKontoInfo();});
             txtKompPotrSifra.KeyDown+=(s,e)=>{if(e.KeyCode==Keys.Return||e.KeyCode==Keys.Tab){e.SuppressKeyPress=e.KeyCode==Keys.Return;UcitajKomitenta(txtKompPotrSifra,lblKompPotrNaziv,cmbKompPotrTip,(sif,t)=>{_potrSifra=sif;_potrTip=t;_potrKonto=txtKompPotrSifra.Tag?.ToString()??"";AzurirajKontoInfo();});}};
@@ -427,6 +427,7 @@ ORDER BY gk.valuta", P("@tip",_cedentTip), P("@sifra",_cedentSifra));
         {
             if (_potrSifra<=0||_obavSifra<=0){MessageBox.Show("Odaberite kupca i dobavljača.","Upozorenje",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
             if (!Dec(txtIznosKomp.Text,out decimal iznos)||iznos<=0m){MessageBox.Show("Iznos mora biti > 0. Kliknite Izračunaj.","Upozorenje",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
+            if (!GridZa(gridPotr,_potrTip,_potrSifra)||!GridZa(gridObav,_obavTip,_obavSifra)){MessageBox.Show("Otvorene stavke ne pripadaju odabranom komitentu. Ponovo učitajte stavke.","Upozorenje",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
             if (MessageBox.Show("Proknjižiti kompenzaciju?\n\nKupac:      "+lblKompPotrNaziv.Text+"\nDobavljač:  "+lblKompObavNaziv.Text+"\n"+string.Format("Iznos:      {0:#,##0.00} KM\n",iznos)+string.Format("Datum:      {0:dd.MM.yyyy}",dtpDatumKomp.Value),"Potvrda",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes) return;
             // Koristi konto iz komitenta (učitano na loju sifre) ili fallback iz grid-a
             string kontoP = KontoDajGrid(gridPotr, !string.IsNullOrEmpty(_potrKonto) ? _potrKonto : "2000");
@@ -586,8 +587,16 @@ VALUES(@b,@r,@dn,@k,@ta,@a,@d,@p,@bd,@o,@v)",c,t);
                         ost=0;
                     }
                 }
-                catch {}
+                catch { throw; }
             }
+        }
+
+        // Provjerava da stavke u grid-u pripadaju zadanom komitentu
+        private static bool GridZa(DataGridView grid, string tip, int sifra)
+        {
+            foreach (DataGridViewRow r in grid.Rows)
+                if (ToD(r.Cells["Analitika"].Value) != sifra || (r.Cells["Tip"].Value?.ToString().Trim() ?? "") != (tip ?? "").Trim()) return false;
+            return true;
         }
 
         // Dobavlja konto iz selektiranog reda grid-a
