@@ -105,7 +105,7 @@ namespace NorneRia.Forms {
       if (string.IsNullOrEmpty(bt.Opis) && kolone.Length > 8) bt.Opis = kolone[8].Trim(); // Detalji fallback
       // Iznos je u koloni 11, inače u zadnjoj koloni
       var iznosStr = kolone.Length > 11 ? kolone[11].Trim() : kolone[kolone.Length-1].Trim();
-      if (decimal.TryParse(iznosStr.Replace(",",".") ,
+      if (decimal.TryParse(NormalizirajIznos(iznosStr),
         System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var i2))
        bt.Iznos = Math.Abs(i2);
      }
@@ -119,7 +119,7 @@ namespace NorneRia.Forms {
       if (cmbReferenca.SelectedIndex > 0 && cmbReferenca.SelectedIndex <= kolone.Length)
        bt.Referenca = kolone[cmbReferenca.SelectedIndex - 1];
       if (cmbIznos.SelectedIndex > 0 && cmbIznos.SelectedIndex <= kolone.Length
-       && decimal.TryParse(kolone[cmbIznos.SelectedIndex - 1].Replace(".", "").Replace(",", "."),
+       && decimal.TryParse(NormalizirajIznos(kolone[cmbIznos.SelectedIndex - 1]),
               System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var iGen))
        bt.Iznos = Math.Abs(iGen);
       if (cmbSmjer.SelectedIndex > 0 && cmbSmjer.SelectedIndex <= kolone.Length)
@@ -133,6 +133,12 @@ namespace NorneRia.Forms {
     catch { /* preskoči problematični red */ }
    }
    return lista;
+  }
+  // Zadnji od ',' i '.' je decimalni separator, drugi je separator tisućica
+  private static string NormalizirajIznos(string s)
+  {
+   s = s.Trim();
+   return s.LastIndexOf(',') > s.LastIndexOf('.') ? s.Replace(".", "").Replace(",", ".") : s.Replace(",", "");
   }
   /// <summary>Vraća parsirane transakcije nakon što je uzet dijalog.</summary>
   public List<BankTransakcija> DajTransakcije() => _rezultat ?? new List<BankTransakcija>();
