@@ -355,7 +355,8 @@ namespace FinansWpf
             }
             else if (e.Key == Key.Delete)
             {
-                if (grid.SelectedItem is not RobnaStavka s ||
+                if (e.OriginalSource is TextBox ||
+                    grid.SelectedItem is not RobnaStavka s ||
                     _dok.Knjizeno ||
                     _periodZakljucan)
                     return;
