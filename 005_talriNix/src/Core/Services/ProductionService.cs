@@ -223,7 +223,7 @@ else
                 await using(var h=new SqlCommand("INSERT OpisNaloga(BRNAL,DATUM,OPIS,TIPNAL,ODDOK,DODOK,NAPOMENA,SYNC) VALUES(@b,@d,@o,'PROD',@r,@r,@n,0)",cn,tr)){h.Parameters.AddWithValue("@b",gkBr);h.Parameters.AddWithValue("@d",n.Datum);h.Parameters.AddWithValue("@o",$"Proizvodnja P-{n.BrNalog} - {jed.Naziv}");h.Parameters.AddWithValue("@r",$"P-{n.BrNalog}");h.Parameters.AddWithValue("@n",n.Napomena??"");await h.ExecuteNonQueryAsync();}
                 int gv=0;
                 await InsertGkAsync(cn,tr,gkBr,++gv,n.Datum,prod,materialCost,0,$"P-{n.BrNalog}","Utrošak materijala");
-                await InsertGkAnalyticAsync(cn,tr,gkBr,++gv,n.Datum,magAcc,"S",jed.MagIdMaterijal,0,materialCost,$"P-{n.BrNalog}","Izlaz materijala");
+                await InsertGkAnalyticAsync(cn,tr,gkBr,++gv,n.Datum,magAcc,jed.TipMagMaterijal,jed.MagIdMaterijal,0,materialCost,$"P-{n.BrNalog}","Izlaz materijala");
                 foreach(var kv in acc)
                 {
                     if(string.IsNullOrWhiteSpace(kv.Key)) throw new InvalidOperationException("Vrsta troška proizvodnje nema definisano konto.");
