@@ -173,8 +173,10 @@ public partial class VatBookWindow : Window
 
     private async Task<bool> BlockIfLockedAsync(string action)
     {
-        if (Month() is null) return false;
-        var state = (await CurrentStateAsync()).State;
+        var state = Month() is null
+            ? VatPeriodStateService.Load(AppSession.Firma?.BazaGodina ?? DateTime.Today.Year,
+                _editing?.Dio ?? (dpInvoiceDate.SelectedDate ?? DateTime.Today).Month, "*", -1)
+            : (await CurrentStateAsync()).State;
         if (!state.Locked) return false;
         MessageBox.Show(
             "PDV period je zaključan. " + action + " nije dozvoljeno kroz KUF/KIF modul dok se period ne otključa.\n\n" +
