@@ -228,7 +228,7 @@ public sealed class FiskalizacijaService
             :await ConfigComAsync(p.ConfigComPort,tekst);
         if(string.IsNullOrWhiteSpace(odgovor))throw new InvalidOperationException("CONFIG/FPrint nije vratio odgovor.");
         var posljednji=odgovor.Split(new[]{',',';','\r','\n'},StringSplitOptions.RemoveEmptyEntries).LastOrDefault(x=>x.Trim().All(char.IsDigit)&&x.Trim().Length>=3)?.Trim();
-        return string.IsNullOrWhiteSpace(posljednji)?$"CFG-{d.BrDok}":posljednji;
+        return string.IsNullOrWhiteSpace(posljednji)?throw new InvalidOperationException("CONFIG/FPrint nije vratio fiskalni broj: "+odgovor):posljednji;
     }
 
     private static async Task<string> ConfigFolderAsync(string folder,string tekst)
