@@ -86,7 +86,7 @@ public sealed partial class FinansRepository
                 "AND OPIS LIKE @op AND ISNULL(KNJIZENO,0)=1", cn0);
             ck.Parameters.AddWithValue("@to", izvor.TipObj);
             ck.Parameters.AddWithValue("@so", izvor.SifObj);
-            ck.Parameters.AddWithValue("@op", "%STORNO DOKUMENTA " + oznaka + "%");
+            ck.Parameters.AddWithValue("@op", "%STORNO DOKUMENTA " + oznaka);
             if (Convert.ToInt32(await ck.ExecuteScalarAsync()) > 0)
                 throw new InvalidOperationException("Dokument je već storniran.");
         }
@@ -115,7 +115,7 @@ public sealed partial class FinansRepository
             {
                 Rbr = s.Rbr, SifRob = s.SifRob, BarKod = s.BarKod,
                 NazivRobe = s.NazivRobe, Jmj = s.Jmj,
-                Kolicina = -Math.Abs(s.Kolicina),
+                Kolicina = -s.Kolicina,
                 Fc = s.Fc, ZavisniTrosak = s.ZavisniTrosak, Nc = s.Nc, Ruc = s.Ruc,
                 Cijena = s.Cijena, DuzCijena = s.DuzCijena, Rabat = s.Rabat,
                 PdvProc = s.PdvProc
