@@ -244,6 +244,7 @@ WHERE TIPOBJ=@to AND SIFOBJ=@so AND SIFROB=@sr",cn,tr);
                 throw new InvalidOperationException($"Artikal {s.SifRob} nema stanje u izvornom objektu {d.TipObj}{d.SifObj}. Prenos nije moguće knjižiti.");
 
             double fc=Convert.ToDouble(r.GetValue(0)),nc=Convert.ToDouble(r.GetValue(1)),izvornaCijena=Convert.ToDouble(r.GetValue(2)),raspoloziva=Convert.ToDouble(r.GetValue(3));
+            await r.CloseAsync();
             if(raspoloziva+0.0005<s.Kolicina)
                 throw new InvalidOperationException($"Artikal {s.SifRob}: raspoloživo {raspoloziva:N3}, a za prenos je uneseno {s.Kolicina:N3}.");
             s.Fc=fc;s.Nc=nc;s.ZavisniTrosak=0;s.DuzCijena=izvornaCijena;
