@@ -174,7 +174,7 @@ CASE
  WHEN P.IZNOS IS NOT NULL THEN P.IZNOS
  ELSE ISNULL(R.IZNOS,0) -- legacy: ranije snimljen neknjižen dokument može još biti u RobaKartica
 END AS IZNOS,
-CASE WHEN EXISTS (SELECT 1 FROM RobaDokument S WHERE S.TIPOBJ=D.TIPOBJ AND S.SIFOBJ=D.SIFOBJ AND ISNULL(S.KNJIZENO,0)=1 AND ISNULL(S.OPIS,'') LIKE '%STORNO DOKUMENTA '+D.TIPOBJ+CONVERT(varchar(12),D.SIFOBJ)+'/'+CONVERT(varchar(12),D.TIPDOK)+'-'+CONVERT(varchar(20),D.BRDOK)+'%') THEN 1 ELSE 0 END AS STORNIRAN
+CASE WHEN EXISTS (SELECT 1 FROM RobaDokument S WHERE S.TIPOBJ=D.TIPOBJ AND S.SIFOBJ=D.SIFOBJ AND ISNULL(S.KNJIZENO,0)=1 AND ISNULL(S.OPIS,'')+'|' LIKE '%STORNO DOKUMENTA '+D.TIPOBJ+CONVERT(varchar(12),D.SIFOBJ)+'/'+CONVERT(varchar(12),D.TIPDOK)+'-'+CONVERT(varchar(20),D.BRDOK)+'[^0-9]%') THEN 1 ELSE 0 END AS STORNIRAN
 FROM RobaDokument D
 LEFT JOIN Komitenti KO ON KO.TIP=D.TIPKOM AND KO.SIFRA=D.KOMITID
 LEFT JOIN (SELECT TIPOBJ,SIFOBJ,TIPDOK,BRDOK,SUM(KOLICINA*CIJENA) IZNOS FROM RobaKartica GROUP BY TIPOBJ,SIFOBJ,TIPDOK,BRDOK) R
@@ -238,9 +238,9 @@ ORDER BY D.DATUM DESC,D.TIPDOK,D.BRDOK DESC", cn);
             await using var r = await c.ExecuteReaderAsync();
             while (await r.ReadAsync()) list.Add(new DokumentIstorijaRed { Datum=r.GetDateTime(0), Dogadjaj=Convert.ToInt32(r.GetValue(1))==31?"Rabat / promjena cijene":"Nivelacija", Dokument=$"{tipObj}{sifObj}/{Convert.ToInt32(r.GetValue(1))}-{Convert.ToInt32(r.GetValue(2))}", Opis=Convert.ToString(r.GetValue(3))??"", Status=Convert.ToInt32(r.GetValue(4))!=0?"KNJIŽEN":"RADNI"});
         }
-        await using (var c = new SqlCommand("SELECT DATUM,TIPDOK,BRDOK,ISNULL(OPIS,''),ISNULL(KNJIZENO,0) FROM RobaDokument WHERE TIPOBJ=@to AND SIFOBJ=@so AND OPIS LIKE @st ORDER BY DATUM,BRDOK", cn))
+        await using (var c = new SqlCommand("SELECT DATUM,TIPDOK,BRDOK,ISNULL(OPIS,''),ISNULL(KNJIZENO,0) FROM RobaDokument WHERE TIPOBJ=@to AND SIFOBJ=@so AND OPIS+'|' LIKE @st ORDER BY DATUM,BRDOK", cn))
         {
-            c.Parameters.AddWithValue("@to", tipObj); c.Parameters.AddWithValue("@so", sifObj); c.Parameters.AddWithValue("@st", "%STORNO DOKUMENTA " + oznaka + "%");
+            c.Parameters.AddWithValue("@to", tipObj); c.Parameters.AddWithValue("@so", sifObj); c.Parameters.AddWithValue("@st", "%STORNO DOKUMENTA " + oznaka + "[^0-9]%");
             await using var r = await c.ExecuteReaderAsync();
             while (await r.ReadAsync()) list.Add(new DokumentIstorijaRed { Datum=r.GetDateTime(0), Dogadjaj="STORNO", Dokument=$"{tipObj}{sifObj}/{Convert.ToInt32(r.GetValue(1))}-{Convert.ToInt32(r.GetValue(2))}", Opis=Convert.ToString(r.GetValue(3))??"", Status=Convert.ToInt32(r.GetValue(4))!=0?"KNJIŽEN":"RADNI"});
         }
