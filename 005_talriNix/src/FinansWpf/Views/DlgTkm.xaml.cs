@@ -274,7 +274,15 @@ namespace FinansWpf.Views
             var sb = new StringBuilder("TKMBroj;Datum;Dokument;Opis;Komitent;UlazKM;IzlazKM;RabatKM;Status;DatumKnjizenja;Korisnik;StornoRazlog\r\n");
             foreach (var r in redovi)
                 sb.AppendLine($"{r.TkmBrojPrikaz};{r.Datum:dd.MM.yyyy};{r.DokumentPrikaz};{r.Opis};{r.Komitent};{r.Ulaz:0.00};{r.Izlaz:0.00};{r.RabatKm:0.00};{r.Status};{r.DatumKnjizenja:dd.MM.yyyy HH:mm};{r.Korisnik};{r.StornoRazlog}");
-            File.WriteAllText(dlg.FileName, sb.ToString(), new UTF8Encoding(true));
+            try
+            {
+                File.WriteAllText(dlg.FileName, sb.ToString(), new UTF8Encoding(true));
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                MessageBox.Show(ex.Message, "Export", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             MessageBox.Show("CSV trajne TKM evidencije je sačuvan.", "Export", MessageBoxButton.OK, MessageBoxImage.Information);
         }
     }
