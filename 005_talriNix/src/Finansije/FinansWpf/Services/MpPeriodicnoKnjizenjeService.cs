@@ -312,7 +312,7 @@ GROUP BY D.DATUM,D.FAKDAT,D.BRFAK,D.TIPKOM,D.KOMITID,KO.NAZ1,KO.KONTO,KO.PDV,O.L
         decimal rabat = R2(s.Duzi - s.Gross);
         brFak = await SkratiZaKolonuAsync(cn, tr, "dbo.KufKifKartica", "BRFAK", brFak);
         await using var c = new SqlCommand(@"INSERT dbo.KufKifKartica(TIP,TIPOBJ,SIFOBJ,DIO,RBR,TIPFAK,DATFAK,BRFAK,TIPKOM,SIFKOM,OSNOVICA,PDV,IZNOSSAPDV,PDVZAODBITI,PDVNEODBITI,DATUM)
-VALUES('I','M',@s,@dio,@r,@tf,@df,@bf,@tk,@sk,@os,@pdv,@sa,@rab,0,@dat)", cn, tr);
+VALUES('I','M',@s,@dio,@r,@tf,@df,@bf,@tk,@sk,@os,@pdv,@sa,0,0,@dat)", cn, tr);
         c.Parameters.AddWithValue("@s", sifObj); c.Parameters.AddWithValue("@dio", dio); c.Parameters.AddWithValue("@r", rbr);
         c.Parameters.AddWithValue("@tf", tipFak); c.Parameters.AddWithValue("@df", s.FakDat); c.Parameters.AddWithValue("@bf", brFak);
         c.Parameters.AddWithValue("@tk", s.TipKom); c.Parameters.AddWithValue("@sk", s.KomitId);
@@ -371,12 +371,12 @@ VALUES('I','M',@s,@dio,@r,@tf,@df,@bf,@tk,@sk,@os,@pdv,@sa,@rab,0,@dat)", cn, tr
 FROM dbo.RobaDokument D
 LEFT JOIN dbo.DokumentFinansijskiStatus F ON F.TIPOBJ=D.TIPOBJ AND F.SIFOBJ=D.SIFOBJ AND F.TIPDOK=D.TIPDOK AND F.BRDOK=D.BRDOK
 WHERE NOT EXISTS(SELECT 1 FROM dbo.FinansVoziloDokument VV WHERE VV.TIPOBJ=D.TIPOBJ AND VV.SIFOBJ=D.SIFOBJ AND VV.TIPDOK=D.TIPDOK AND VV.BRDOK=D.BRDOK) AND D.TIPOBJ='M' AND D.SIFOBJ=@s AND D.TIPDOK=101 AND D.TIPKOM='K' AND D.KOMITID=0
-  AND D.DATUM>=@d AND D.DATUM<DATEADD(day,1,@d) AND ISNULL(F.GK_KNJIZENO,0)=0;
+  AND D.DATUM>=@d AND D.DATUM<DATEADD(day,1,@d) AND ISNULL(F.GK_KNJIZENO,0)=0 AND ISNULL(D.KNJIZENO,0)=1;
 MERGE dbo.DokumentFinansijskiStatus AS T USING(
  SELECT D.TIPOBJ,D.SIFOBJ,D.TIPDOK,D.BRDOK FROM dbo.RobaDokument D
  LEFT JOIN dbo.DokumentFinansijskiStatus F ON F.TIPOBJ=D.TIPOBJ AND F.SIFOBJ=D.SIFOBJ AND F.TIPDOK=D.TIPDOK AND F.BRDOK=D.BRDOK
  WHERE NOT EXISTS(SELECT 1 FROM dbo.FinansVoziloDokument VV WHERE VV.TIPOBJ=D.TIPOBJ AND VV.SIFOBJ=D.SIFOBJ AND VV.TIPDOK=D.TIPDOK AND VV.BRDOK=D.BRDOK) AND D.TIPOBJ='M' AND D.SIFOBJ=@s AND D.TIPDOK=101 AND D.TIPKOM='K' AND D.KOMITID=0
-   AND D.DATUM>=@d AND D.DATUM<DATEADD(day,1,@d) AND ISNULL(F.GK_KNJIZENO,0)=0
+   AND D.DATUM>=@d AND D.DATUM<DATEADD(day,1,@d) AND ISNULL(F.GK_KNJIZENO,0)=0 AND ISNULL(D.KNJIZENO,0)=1
 ) S ON T.TIPOBJ=S.TIPOBJ AND T.SIFOBJ=S.SIFOBJ AND T.TIPDOK=S.TIPDOK AND T.BRDOK=S.BRDOK
 WHEN MATCHED THEN UPDATE SET GK_KNJIZENO=1,BRNAL=@n,LASTERROR=NULL,UPDATED=SYSDATETIME()
 WHEN NOT MATCHED THEN INSERT(TIPOBJ,SIFOBJ,TIPDOK,BRDOK,GK_KNJIZENO,BRNAL) VALUES(S.TIPOBJ,S.SIFOBJ,S.TIPDOK,S.BRDOK,1,@n);", cn, tr);
