@@ -368,7 +368,7 @@ namespace FinansWpf
                     if (nc > 0)
                     {
                         double bezPdv = nc * (1 + ruc / 100);
-                        double cijena = TipObjZaCijenu() == "M" && pdv > 0 ? bezPdv * (1 + pdv / 100) : bezPdv;
+                        double cijena = (_dok.TipDok == 1 || _dok.TipDok == 21 || TipObjZaCijenu() == "M") && pdv > 0 ? bezPdv * (1 + pdv / 100) : bezPdv;
                         txtCijena.Text = cijena.ToString("N4");
                         if (_dok.TipDok != 51 && _dok.TipDok != 54) txtDuzCijena.Text = cijena.ToString("N4");
                     }
