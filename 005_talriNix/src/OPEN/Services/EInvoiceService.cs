@@ -355,6 +355,7 @@ VALUES(@s,@m,@to,@so,@td,@bd,@br,@dt,'K',NULL,'UBL2.1',@st,@xml)
         await using var r = await c.ExecuteReaderAsync();
         if (!await r.ReadAsync()) return new EInvoiceParty { Name = $"{tip}{id}" };
         string vat = Digits(r.GetString(5));
+        if (vat.Length == 13) vat = "";
         string naz3 = Digits(r.GetString(2));
         if (string.IsNullOrWhiteSpace(vat) && naz3.Length == 12) vat = naz3;
         string jib = Digits(r.GetString(1));
