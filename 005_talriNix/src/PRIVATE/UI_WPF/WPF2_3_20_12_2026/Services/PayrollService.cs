@@ -59,6 +59,7 @@ public sealed partial class PayrollService
         }
         var grouped = lines.GroupBy(x => x.Konto).Select(g => (g.Key, Math.Round(g.Sum(x => x.Duguje), 2, MidpointRounding.AwayFromZero), Math.Round(g.Sum(x => x.Potrazuje), 2, MidpointRounding.AwayFromZero), g.First().Opis)).Where(x => x.Item2 != 0 || x.Item3 != 0).ToList();
         if (grouped.Sum(x => x.Item2) != grouped.Sum(x => x.Item3)) throw new InvalidOperationException($"Nalog nije u ravnoteži. Duguje {grouped.Sum(x=>x.Item2):N2}, Potražuje {grouped.Sum(x=>x.Item3):N2}.");
+        if (grouped.Any(x => x.Item1 == "?")) throw new InvalidOperationException("Konto za knjiženje plata nije definisan za sve stavke naloga.");
         await using var cn = DbConnectionFactory.Create(AppSession.Config, f.Baza);
         await cn.OpenAsync();
         await using var tr = await cn.BeginTransactionAsync();
