@@ -69,10 +69,13 @@ public sealed partial class PayrollService
             await alter.ExecuteNonQueryAsync();
 
         await using SqlCommand cmd = new(@"
+SET XACT_ABORT ON;
+BEGIN TRAN;
 DECLARE @id int;
-SELECT TOP 1 @id=FirmaIDf FROM dbo.Firme WHERE BazaPrefix=@p AND FirmaIDf IS NOT NULL ORDER BY BazaGodina;
+SELECT TOP 1 @id=FirmaIDf FROM dbo.Firme WITH (TABLOCKX, HOLDLOCK) WHERE BazaPrefix=@p AND FirmaIDf IS NOT NULL ORDER BY BazaGodina;
 IF @id IS NULL BEGIN SELECT @id=ISNULL(MAX(FirmaIDf),0)+1 FROM dbo.Firme; END;
 UPDATE dbo.Firme SET FirmaIDf=@id WHERE BazaPrefix=@p AND FirmaIDf IS NULL;
+COMMIT;
 SELECT @id;", cn);
         cmd.Parameters.AddWithValue("@p", f.BazaPrefix);
         f.FirmaIDf = Convert.ToInt32(await cmd.ExecuteScalarAsync());
