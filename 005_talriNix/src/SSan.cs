@@ -350,8 +350,12 @@ namespace talriNix.Views
             }
             if (MessageBox.Show("Obrisati ugovor za " + row.Radnik + "?", "Ugovori",
                 MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-            await _svc.DeleteContractAsync(row.ID);
-            await LoadContractsAsync();
+            try
+            {
+                await _svc.DeleteContractAsync(row.ID);
+                await LoadContractsAsync();
+            }
+            catch (Exception ex) { MessageBox.Show(ex.Message, "Ugovori", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
 
         private void DocumentsContract_Click(object s, RoutedEventArgs e)
