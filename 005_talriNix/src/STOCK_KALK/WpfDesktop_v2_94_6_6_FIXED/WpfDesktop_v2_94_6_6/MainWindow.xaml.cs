@@ -163,6 +163,13 @@ namespace FinansWpf
                 if (settings.Count == 0)
                 {
                     KreirajFallbackGrid();
+                    if (_dok.TipDok > 100)
+                        KreirajGridRacun();
+                    else if (_dok.TipDok == 51 || _dok.TipDok == 54)
+                        KreirajGridPrenos();
+                    else
+                        PrimijeniVidljivostGridKolona();
+                    PrimijeniGridEditabilnost();
                     txtStatus.Text = "Grid " + gridId + ": nema postavki u Settings bazi - korišten rezervni raspored.";
                     return;
                 }
@@ -557,6 +564,8 @@ namespace FinansWpf
                 _snimljen = false;
                 grid.Items.Refresh();
                 Recalc(true);
+                if (_dok.TipDok == 51 || _dok.TipDok == 54)
+                    _ = PrimijeniCijenuOdredistaGridAsync(s, r);
             }
             catch (Exception ex)
             {
