@@ -143,7 +143,7 @@ public sealed class FinancialFiscalizationService
     private static async Task<string> OfsRsAsync(FiscalRegistrySettings cfg, FinancialDocumentHeader h, List<FinancialDocumentLine> lines, string paymentName, Action beforeSend)
     {
         if (string.IsNullOrWhiteSpace(cfg.OfsApiKey)) throw new InvalidOperationException("OFS API ključ nije podešen u Registryju.");
-        var label = cfg.IsVatPayer ? (cfg.DefaultVatRate > 0 ? cfg.OfsFullLabel : cfg.OfsExemptLabel) : (string.IsNullOrWhiteSpace(cfg.OfsNonVatLabel) ? cfg.OfsExemptLabel : cfg.OfsNonVatLabel);
+        var label = cfg.IsVatPayer ? (cfg.DefaultVatRate > 0 && h.Pdv && h.VatInvoiceType is not ("I" or "O") ? cfg.OfsFullLabel : cfg.OfsExemptLabel) : (string.IsNullOrWhiteSpace(cfg.OfsNonVatLabel) ? cfg.OfsExemptLabel : cfg.OfsNonVatLabel);
         if (string.IsNullOrWhiteSpace(label)) throw new InvalidOperationException("OFS poreska labela nije podešena u Fiskalnim postavkama.");
         var baseUrl = "http://" + (string.IsNullOrWhiteSpace(cfg.OfsHost) ? "127.0.0.1" : cfg.OfsHost) + ":" + (string.IsNullOrWhiteSpace(cfg.OfsPort) ? "4566" : cfg.OfsPort);
         string? originalDateTime = null;
