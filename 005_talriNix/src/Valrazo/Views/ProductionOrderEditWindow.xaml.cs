@@ -273,6 +273,7 @@ public partial class ProductionOrderEditWindow
             return;
         }
 
+        btnSaveOrder.IsEnabled = false;
         try
         {
             var products = _selected.Select(x => new ProductionOrderRecipeChoice
@@ -297,6 +298,10 @@ public partial class ProductionOrderEditWindow
         catch (Exception ex)
         {
             MessageBox.Show(ex.Message, "talriNix • Proizvodnja", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+        finally
+        {
+            btnSaveOrder.IsEnabled = true;
         }
     }
 
