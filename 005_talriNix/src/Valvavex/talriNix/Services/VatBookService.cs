@@ -87,7 +87,7 @@ ORDER BY k.DIO,k.RBR",cn);
   cmd.Parameters.AddWithValue("@sveukupna",tipObj=="*"?1:0);
   cmd.Parameters.AddWithValue("@tipObj",tipObj=="*"?"C":tipObj);
   cmd.Parameters.AddWithValue("@sifObj",tipObj=="*"?0:sifObj);
-  cmd.Parameters.AddWithValue("@odDatuma",odV);cmd.Parameters.AddWithValue("@doDatuma",doV.AddDays(1).AddMilliseconds(-1));
+  cmd.Parameters.AddWithValue("@odDatuma",odV);cmd.Parameters.AddWithValue("@doDatuma",doV.AddDays(1).AddMilliseconds(-3));
   using(var rd=await cmd.ExecuteReaderAsync())
   while(await rd.ReadAsync())
   {
