@@ -44,7 +44,11 @@ public partial class MaterialItemEditWindow : Window
                 SifTar = item.SifTar
             };
 
-        Loaded += async (_, __) => await LoadAsync();
+        Loaded += async (_, __) =>
+        {
+            try { await LoadAsync(); }
+            catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix • Šifarnik materijala", MessageBoxButton.OK, MessageBoxImage.Error); }
+        };
     }
 
     private async System.Threading.Tasks.Task LoadAsync()
