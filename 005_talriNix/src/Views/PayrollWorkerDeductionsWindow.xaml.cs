@@ -82,8 +82,8 @@ public partial class PayrollWorkerDeductionsWindow : Window
     {
         var d = Selected; if (d == null) return;
         if (MessageBox.Show("Obrisati mjesečnu obustavu?", "Obustave", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-        await _svc.DeleteWorkerFixedDeductionAsync(_worker.ID, d.ID);
-        Clear(); await LoadAsync();
+        try { await _svc.DeleteWorkerFixedDeductionAsync(_worker.ID, d.ID); Clear(); await LoadAsync(); }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "Obustave", MessageBoxButton.OK, MessageBoxImage.Error); }
     }
 
     private void Close_Click(object s, RoutedEventArgs e) => Close();
