@@ -352,6 +352,8 @@ public partial class ProductionWindow : Window
         try
         {
             var dt = await _svc.ProductionControlAsync();
+            _reportData = dt;
+            _reportKind = "CONTROL";
             gridReport.ItemsSource = dt.DefaultView;
             txtReportTitle.Text = "Kontrola proizvodnje • greške knjiženja";
             txtReportTotals.Text = $"Problematične kontrole: {dt.AsEnumerable().Count(r => !string.Equals(r[0]?.ToString(), "OK", StringComparison.OrdinalIgnoreCase))}";
@@ -436,8 +438,15 @@ public partial class ProductionWindow : Window
 
         if (result != MessageBoxResult.Yes) return;
 
-        await _svc.DeleteRecipeAsync(selected.ReceptId);
-        await LoadAllAsync();
+        try
+        {
+            await _svc.DeleteRecipeAsync(selected.ReceptId);
+            await LoadAllAsync();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, "talriNix", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private void PrintRecipe_Click(object s, RoutedEventArgs e)
@@ -531,8 +540,15 @@ public partial class ProductionWindow : Window
         cost.Naziv = naziv;
         cost.Konto = txtCostAccount.Text.Trim();
         cost.Aktivan = true;
-        await _svc.SaveCostTypeAsync(cost);
-        await LoadAllAsync();
+        try
+        {
+            await _svc.SaveCostTypeAsync(cost);
+            await LoadAllAsync();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, "talriNix", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private async void NewMatWarehouse_Click(object s, RoutedEventArgs e)
@@ -779,7 +795,9 @@ public partial class ProductionWindow : Window
     private async void ReportMaterialStock_Click(object s, RoutedEventArgs e)
     {
         if (cmbReportMatWarehouse.SelectedItem is not ProductionWarehouseItem wh) return;
-        var list = await _svc.GetMaterialsForWarehouseAsync(wh.Tip, wh.Sifra, _settings);
+        List<ProductionMaterialItem> list;
+        try { list = await _svc.GetMaterialsForWarehouseAsync(wh.Tip, wh.Sifra, _settings); }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); return; }
         var dt = new DataTable();
         foreach (var c in new[] { "Šifra", "Naziv", "JMJ", "Stanje", "Cijena", "Vrijednost", "Min. kol.", "Ispod minimuma" })
             dt.Columns.Add(c);
@@ -812,7 +830,9 @@ public partial class ProductionWindow : Window
 
         var (od, ddo) = ReportDates();
 
-        var dt = await _svc.GetKarticaMaterijalaAsync(wh.Tip, wh.Sifra, material.Sifra, od, ddo);
+        DataTable dt;
+        try { dt = await _svc.GetKarticaMaterijalaAsync(wh.Tip, wh.Sifra, material.Sifra, od, ddo); }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); return; }
 
         var title = $"Kartica materijala {material.Sifra} - {material.Naziv} • {wh.Naziv}";
 
@@ -824,7 +844,9 @@ public partial class ProductionWindow : Window
         if (cmbReportMatWarehouse.SelectedItem is not ProductionWarehouseItem wh) return;
         var (od, ddo) = ReportDates();
         var title = "Dokumenti materijala zbirno • " + wh.Naziv;
-        var dt = await _svc.GetDokumentiMaterijalaAsync(wh.Tip, wh.Sifra, od, ddo);
+        DataTable dt;
+        try { dt = await _svc.GetDokumentiMaterijalaAsync(wh.Tip, wh.Sifra, od, ddo); }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); return; }
         ShowReport(title, dt);
     }
 
@@ -833,7 +855,9 @@ public partial class ProductionWindow : Window
         if (cmbReportMatWarehouse.SelectedItem is not ProductionWarehouseItem wh) return;
         var (od, ddo) = ReportDates();
         var title = "Promet materijala po komitentu • " + wh.Naziv;
-        var dt = await _svc.MaterialByPartnerAsync(wh.Tip, wh.Sifra, od, ddo);
+        DataTable dt;
+        try { dt = await _svc.MaterialByPartnerAsync(wh.Tip, wh.Sifra, od, ddo); }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); return; }
         ShowReport(title, dt);
     }
 
@@ -842,20 +866,26 @@ public partial class ProductionWindow : Window
         if (cmbReportMatWarehouse.SelectedItem is not ProductionWarehouseItem wh) return;
         var (od, ddo) = ReportDates();
         var title = "Kontrola knjiženja materijala • " + wh.Naziv;
-        var dt = await _svc.MaterialPostingControlAsync(wh.Tip, wh.Sifra, od, ddo);
+        DataTable dt;
+        try { dt = await _svc.MaterialPostingControlAsync(wh.Tip, wh.Sifra, od, ddo); }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); return; }
         ShowReport(title, dt);
     }
 
     private async void ReportGpStock_Click(object s, RoutedEventArgs e)
     {
         if (cmbReportGpWarehouse.SelectedItem is not ProductionWarehouseItem wh) return;
-        var lines = await _svc.GetGpFlowLinesWithNcAsync(wh.Tip, wh.Sifra);
-        var dt = new DataTable();
-        foreach (var c in new[] { "Šifra", "Naziv", "JMJ", "Stanje", "NC/Cijena", "Vrijednost" })
-            dt.Columns.Add(c);
-        foreach (var l in lines)
-            dt.Rows.Add(l.Id, l.Naziv, l.Jmj, l.Stanje, l.Nc, l.Stanje * l.Nc);
-        ShowReport($"Lager gotovih proizvoda {wh.Tip}/{wh.Sifra} - {wh.Naziv}", dt, "GP_STOCK");
+        try
+        {
+            var lines = await _svc.GetGpFlowLinesWithNcAsync(wh.Tip, wh.Sifra);
+            var dt = new DataTable();
+            foreach (var c in new[] { "Šifra", "Naziv", "JMJ", "Stanje", "NC/Cijena", "Vrijednost" })
+                dt.Columns.Add(c);
+            foreach (var l in lines)
+                dt.Rows.Add(l.Id, l.Naziv, l.Jmj, l.Stanje, l.Nc, l.Stanje * l.Nc);
+            ShowReport($"Lager gotovih proizvoda {wh.Tip}/{wh.Sifra} - {wh.Naziv}", dt, "GP_STOCK");
+        }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); }
     }
 
     private async void ReportGpCard_Click(object s, RoutedEventArgs e)
@@ -882,7 +912,9 @@ public partial class ProductionWindow : Window
 
         var (od, ddo) = ReportDates();
 
-        var dt = await _svc.GetKarticaAsync(wh.Tip, wh.Sifra, gp.SifRob, od, ddo);
+        DataTable dt;
+        try { dt = await _svc.GetKarticaAsync(wh.Tip, wh.Sifra, gp.SifRob, od, ddo); }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); return; }
 
         var title = $"Kartica GP {gp.SifRob} - {gp.Naziv} • {wh.Naziv}";
 
@@ -893,14 +925,16 @@ public partial class ProductionWindow : Window
     {
     var unit = cmbReportUnit.SelectedItem as ProductionUnit;
     var (od, ddo) = ReportDates();
-    ShowReport("Proizvodnja plan / stvarno / odstupanje", await _svc.LoadOrderStandardCostTableAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId), "VARIANCE");
+    try { ShowReport("Proizvodnja plan / stvarno / odstupanje", await _svc.LoadOrderStandardCostTableAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId), "VARIANCE"); }
+    catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); }
     }
 
     private async void ReportByProduct_Click(object s, RoutedEventArgs e)
     {
     var unit = cmbReportUnit.SelectedItem as ProductionUnit;
     var (od, ddo) = ReportDates();
-    ShowReport("Proizvodnja po gotovom proizvodu", await _svc.GetPlannedCostsAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId), "BY_PRODUCT");
+    try { ShowReport("Proizvodnja po gotovom proizvodu", await _svc.GetPlannedCostsAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId), "BY_PRODUCT"); }
+    catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); }
     }
 
     private async void ReportRealization_Click(object s, RoutedEventArgs e)
@@ -908,7 +942,8 @@ public partial class ProductionWindow : Window
         if (cmbReportMatWarehouse.SelectedItem is not ProductionWarehouseItem wh) return;
     var (od, ddo) = ReportDates();
     var title = "Pregled realizacije proizvodnje / usluga • " + wh.Naziv;
-    ShowReport(title, await _svc.MaterialRealizationAsync(wh.Tip, wh.Sifra, od, ddo), "REALIZATION");
+    try { ShowReport(title, await _svc.MaterialRealizationAsync(wh.Tip, wh.Sifra, od, ddo), "REALIZATION"); }
+    catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); }
     }
 
     private async void ReportAutoOut_Click(object s, RoutedEventArgs e)
@@ -916,52 +951,60 @@ public partial class ProductionWindow : Window
         if (cmbReportMatWarehouse.SelectedItem is not ProductionWarehouseItem wh) return;
     var (od, ddo) = ReportDates();
     var title = "Autogenerirani izlazi materijala • " + wh.Naziv;
-    ShowReport(title, await _svc.AutoMaterialOutAsync(wh.Tip, wh.Sifra, od, ddo), "AUTO_OUT");
+    try { ShowReport(title, await _svc.AutoMaterialOutAsync(wh.Tip, wh.Sifra, od, ddo), "AUTO_OUT"); }
+    catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); }
     }
 
     private async void ReportMaterialUsage_Click(object s, RoutedEventArgs e)
     {
     var unit = cmbReportUnit.SelectedItem as ProductionUnit;
     var (od, ddo) = ReportDates();
-    ShowReport("Utrošak materijala po proizvodnim nalozima", await _svc.GetProductionOrderMaterialComparisonAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId), "USAGE");
+    try { ShowReport("Utrošak materijala po proizvodnim nalozima", await _svc.GetProductionOrderMaterialComparisonAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId), "USAGE"); }
+    catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); }
     }
 
     private async void ReportOrders_Click(object s, RoutedEventArgs e)
     {
     var unit = cmbReportUnit.SelectedItem as ProductionUnit;
     var (od, ddo) = ReportDates();
-    ShowReport("Pregled radnih naloga", await _svc.GetProductionOrderOverviewAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId, null), "ORDERS");
+    try { ShowReport("Pregled radnih naloga", await _svc.GetProductionOrderOverviewAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId, null), "ORDERS"); }
+    catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); }
     }
 
     private async void ReportOpenOrders_Click(object s, RoutedEventArgs e)
     {
         var unit = cmbReportUnit.SelectedItem as ProductionUnit;
         var (od, ddo) = ReportDates();
-        ShowReport("Otvoreni proizvodni nalozi", await _svc.GetProductionOrderOverviewAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId, "OTVOREN"), "ORDERS");
+        try { ShowReport("Otvoreni proizvodni nalozi", await _svc.GetProductionOrderOverviewAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId, "OTVOREN"), "ORDERS"); }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); }
     }
 
     private async void ReportClosedOrders_Click(object s, RoutedEventArgs e)
     {
         var unit = cmbReportUnit.SelectedItem as ProductionUnit;
         var (od, ddo) = ReportDates();
-        ShowReport("Zatvoreni proizvodni nalozi", await _svc.GetProductionOrderOverviewAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId, "ZATVOREN"), "ORDERS");
+        try { ShowReport("Zatvoreni proizvodni nalozi", await _svc.GetProductionOrderOverviewAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId, "ZATVOREN"), "ORDERS"); }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); }
     }
 
     private async void ReportProfitability_Click(object s, RoutedEventArgs e)
     {
         var (od, ddo) = ReportDates();
-        ShowReport("Profitabilnost GP / prodaje", await _svc.ProductionProfitabilityAsync(od, ddo), "PROFIT");
+        try { ShowReport("Profitabilnost GP / prodaje", await _svc.ProductionProfitabilityAsync(od, ddo), "PROFIT"); }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); }
     }
 
     private async void ReportSales_Click(object s, RoutedEventArgs e)
     {
         var (od, ddo) = ReportDates();
-        ShowReport("Prodaja GP / robe iz proizvodnje", await _svc.ProductionSalesReportAsync(od, ddo), "SALES");
+        try { ShowReport("Prodaja GP / robe iz proizvodnje", await _svc.ProductionSalesReportAsync(od, ddo), "SALES"); }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); }
     }
 
     private async void ReportControl_Click(object s, RoutedEventArgs e)
     {
-        ShowReport("Kontrola proizvodnje", await _svc.ProductionControlAsync(), "CONTROL");
+        try { ShowReport("Kontrola proizvodnje", await _svc.ProductionControlAsync(), "CONTROL"); }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); }
     }
 
     private void PrintReport_Click(object s, RoutedEventArgs e)
@@ -1170,8 +1213,15 @@ public partial class ProductionWindow : Window
             KontoOdstupanje = txtKontoOdst.Text.Trim()
         };
 
-        await _svc.SaveSettingsAsync(_settings);
-        MessageBox.Show("Podešavanja proizvodnje su sačuvana.", "talriNix", MessageBoxButton.OK, MessageBoxImage.Information);
+        try
+        {
+            await _svc.SaveSettingsAsync(_settings);
+            MessageBox.Show("Podešavanja proizvodnje su sačuvana.", "talriNix", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, "talriNix", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
         await LoadAllAsync();
     }
 }
