@@ -229,21 +229,35 @@ namespace FinansWpf.Views
                 PostaviKomitentFilterPoDokumentu();
                 _inicijalizacija = false;
             }
-            await UcitajDokumenteAsync();
-            if (ReferenceEquals(sender, cmbObjekat))
+            try
             {
-                _inicijalizacija = true;
-                PostaviKomitentFilterPoDokumentu();
-                _inicijalizacija = false;
-                await UcitajArtikleAsync();
-                await UcitajDashboardAsync();
+                await UcitajDokumenteAsync();
+                if (ReferenceEquals(sender, cmbObjekat))
+                {
+                    _inicijalizacija = true;
+                    PostaviKomitentFilterPoDokumentu();
+                    _inicijalizacija = false;
+                    await UcitajArtikleAsync();
+                    await UcitajDashboardAsync();
+                }
+                SacuvajUiStanje();
             }
-            SacuvajUiStanje();
+            catch (Exception ex)
+            {
+                txtStatus.Text = ex.Message;
+            }
         }
 
         private async void Broj_Changed(object sender, TextChangedEventArgs e)
         {
-            if (!_inicijalizacija) await UcitajDokumenteAsync();
+            try
+            {
+                if (!_inicijalizacija) await UcitajDokumenteAsync();
+            }
+            catch (Exception ex)
+            {
+                txtStatus.Text = ex.Message;
+            }
         }
 
         private async void OsvjeziDokumente_Click(object sender, RoutedEventArgs e) => await UcitajDokumenteAsync(true);
