@@ -468,10 +468,10 @@ ORDER BY TKM_BROJ", cn);
                 DatumKnjizenja=Convert.ToDateTime(r[12]), Korisnik=Convert.ToString(r[13])??"", StornoRazlog=Convert.ToString(r[14])??"", SourceKey=Convert.ToString(r[15])??""
             });
         }
-        var kandidatiPoIzvoru = kandidati.ToDictionary(x => x.SourceKey, StringComparer.OrdinalIgnoreCase);
+        var kandidatiPoIzvoru = kandidati.ToDictionary(x => $"{x.Datum.Year}|{x.SourceKey}", StringComparer.OrdinalIgnoreCase);
         foreach (var t in trajni)
         {
-            if (!kandidatiPoIzvoru.TryGetValue(t.SourceKey, out var novo))
+            if (!kandidatiPoIzvoru.TryGetValue($"{t.Datum.Year}|{t.SourceKey}", out var novo))
                 t.KontrolaIzvora = "IZVOR NESTAO";
             else
             {
@@ -480,8 +480,8 @@ ORDER BY TKM_BROJ", cn);
             }
         }
 
-        var used = trajni.Select(x=>x.SourceKey).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var rows = samoNeknjizeni ? kandidati.Where(x=>!used.Contains(x.SourceKey)).ToList() : trajni.Concat(kandidati.Where(x=>!used.Contains(x.SourceKey))).ToList();
+        var used = trajni.Select(x=>$"{x.Datum.Year}|{x.SourceKey}").ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var rows = samoNeknjizeni ? kandidati.Where(x=>!used.Contains($"{x.Datum.Year}|{x.SourceKey}")).ToList() : trajni.Concat(kandidati.Where(x=>!used.Contains($"{x.Datum.Year}|{x.SourceKey}"))).ToList();
 
         double saldo = 0;
         foreach (var red in rows.OrderBy(x => x.Datum.Date).ThenBy(x => x.TkmBroj ?? int.MaxValue).ThenBy(x => x.JePazar ? 3 : (x.TipDok == 30 || x.TipDok == 31) ? 2 : 1).ThenBy(x => x.Datum))
