@@ -73,7 +73,7 @@ namespace FinansWpf.Services
                         return @out;
                     }
 
-                    int? kufDio = null; string kufTip = ""; int? gkBr = null;
+                    int? kufDio = null; string kufTip = ""; int? gkBr = st.GkKnjizeno ? (int?)st.BrNalog : null;
                     switch (d.TipDok)
                     {
                         case 1:
@@ -81,38 +81,38 @@ namespace FinansWpf.Services
                             var s = await DajUlazSumAsync(cn, tx, d);
                             if (JeStorno(d)) s.PdvProc = -Math.Abs(s.PdvProc);
                             if (konf.Kuf) { kufTip = "KUF"; kufDio = await UpisiKufAsync(cn, tx, d, s); }
-                            if (konf.Gk) gkBr = await UpisiGkUlazAsync(cn, tx, d, s);
+                            if (konf.Gk && !st.GkKnjizeno) gkBr = await UpisiGkUlazAsync(cn, tx, d, s);
                             break;
                         }
                         case 5: case 56:
                         {
                             var s = await DajUlazSumAsync(cn, tx, d);
-                            if (konf.Gk) gkBr = await UpisiGkProizvodnjaAsync(cn, tx, d, s, d.TipDok == 56);
+                            if (konf.Gk && !st.GkKnjizeno) gkBr = await UpisiGkProizvodnjaAsync(cn, tx, d, s, d.TipDok == 56);
                             break;
                         }
                         case 2: case 6:
                         {
                             var s = await DajPrenosSumAsync(cn, tx, d);
-                            if (konf.Gk) gkBr = await UpisiGkPrenosUlazAsync(cn, tx, d, s);
+                            if (konf.Gk && !st.GkKnjizeno) gkBr = await UpisiGkPrenosUlazAsync(cn, tx, d, s);
                             break;
                         }
                         case 51: case 54: case 55:
                         {
                             var s = await DajPrenosSumAsync(cn, tx, d);
-                            if (konf.Gk) gkBr = await UpisiGkPrenosIzlazAsync(cn, tx, d, s);
+                            if (konf.Gk && !st.GkKnjizeno) gkBr = await UpisiGkPrenosIzlazAsync(cn, tx, d, s);
                             break;
                         }
                         case 30: case 31:
                         {
                             var s = await DajNivelacijuAsync(cn, tx, d);
-                            if (konf.Gk) gkBr = await UpisiGkNivelacijaAsync(cn, tx, d, s);
+                            if (konf.Gk && !st.GkKnjizeno) gkBr = await UpisiGkNivelacijaAsync(cn, tx, d, s);
                             break;
                         }
                         case 110: case 111:
                         {
                             var s = await DajIzlazSumAsync(cn, tx, d);
                             if (konf.Kif) { kufTip = "KIF"; kufDio = await UpisiKifAsync(cn, tx, d, s); }
-                            if (konf.Gk) gkBr = await UpisiGkInterniAsync(cn, tx, d, s);
+                            if (konf.Gk && !st.GkKnjizeno) gkBr = await UpisiGkInterniAsync(cn, tx, d, s);
                             break;
                         }
                         case 3:
@@ -120,13 +120,13 @@ namespace FinansWpf.Services
                             var s = await DajIzlazSumAsync(cn, tx, d);
                             Negiraj(s);
                             if (konf.Kif) { kufTip = "KIF"; kufDio = await UpisiKifAsync(cn, tx, d, s); }
-                            if (konf.Gk) gkBr = await UpisiGkPovratKupcaAsync(cn, tx, d, s);
+                            if (konf.Gk && !st.GkKnjizeno) gkBr = await UpisiGkPovratKupcaAsync(cn, tx, d, s);
                             break;
                         }
                         case 4: case 52:
                         {
                             var s = await DajPrenosSumAsync(cn, tx, d);
-                            if (konf.Gk) gkBr = await UpisiGkVisakOtpisAsync(cn, tx, d, s, d.TipDok == 52);
+                            if (konf.Gk && !st.GkKnjizeno) gkBr = await UpisiGkVisakOtpisAsync(cn, tx, d, s, d.TipDok == 52);
                             break;
                         }
                         case 53:
@@ -134,21 +134,21 @@ namespace FinansWpf.Services
                             var s = await DajUlazSumAsync(cn, tx, d);
                             Negiraj(s);
                             if (konf.Kuf) { kufTip = "KUF"; kufDio = await UpisiKufAsync(cn, tx, d, s); }
-                            if (konf.Gk) gkBr = await UpisiGkPovratDobavljacuAsync(cn, tx, d, s);
+                            if (konf.Gk && !st.GkKnjizeno) gkBr = await UpisiGkPovratDobavljacuAsync(cn, tx, d, s);
                             break;
                         }
                         case 101 when d.TipObj == "V":
                         {
                             var s = await DajIzlazSumAsync(cn, tx, d);
                             if (konf.Kif) { kufTip = "KIF"; kufDio = await UpisiKifAsync(cn, tx, d, s); }
-                            if (konf.Gk) gkBr = await UpisiGkIzlazVpAsync(cn, tx, d, s);
+                            if (konf.Gk && !st.GkKnjizeno) gkBr = await UpisiGkIzlazVpAsync(cn, tx, d, s);
                             break;
                         }
                         case 101 when d.TipObj == "M" && d.KomitId > 0:
                         {
                             var s = await DajIzlazSumAsync(cn, tx, d);
                             if (konf.Kif) { kufTip = "KIF"; kufDio = await UpisiKifAsync(cn, tx, d, s); }
-                            if (konf.Gk) gkBr = await UpisiGkIzlazMpAsync(cn, tx, d, s);
+                            if (konf.Gk && !st.GkKnjizeno) gkBr = await UpisiGkIzlazMpAsync(cn, tx, d, s);
                             break;
                         }
                     }
