@@ -213,8 +213,10 @@ namespace talriNix.Services
                         case LABEL when len >= 8:
                             {
                                 int r = U16(wb, p), c = U16(wb, p + 2);
-                                int n = Math.Min(U16(wb, p + 6), Math.Max(0, len - 8));
-                                Put(r, c, DecodeCompressed(wb, p + 8, n), cells, ref maxRow, ref maxCol);
+                                int cch = U16(wb, p + 6);
+                                bool high = len > 8 && (wb[p + 8] & 1) != 0;
+                                int n = Math.Min(high ? cch * 2 : cch, Math.Max(0, len - 9));
+                                Put(r, c, high ? Encoding.Unicode.GetString(wb, p + 9, n) : DecodeCompressed(wb, p + 9, n), cells, ref maxRow, ref maxCol);
                                 break;
                             }
                         case NUMBER when len >= 14:
