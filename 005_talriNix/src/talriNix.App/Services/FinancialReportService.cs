@@ -67,7 +67,7 @@ public sealed class FinancialReportService
             : 0;
         cmd.Parameters.Add("@sviKomit", SqlDbType.Int).Value = sviKomit;
         cmd.Parameters.Add("@odDatuma", SqlDbType.DateTime).Value = from.Date;
-        cmd.Parameters.Add("@doDatuma", SqlDbType.DateTime).Value = to.Date.AddDays(1).AddTicks(-1);
+        cmd.Parameters.Add("@doDatuma", SqlDbType.DateTime).Value = to.Date.AddDays(1).AddMilliseconds(-3);
 
         var naplata = cmd.Parameters.Add("@naplataDoDatuma", SqlDbType.Float);
         naplata.Direction = ParameterDirection.InputOutput;
