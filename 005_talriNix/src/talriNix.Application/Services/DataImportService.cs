@@ -186,7 +186,7 @@ public sealed class DataImportService
             if(id!=null)
             {
                 if(mode==DataImportMode.AddOnly){res.Skipped++;continue;}
-                await using var up=new SqlCommand("UPDATE dbo.Komitenti SET NAZ1=@n,NAZ3=@pdv,NAZ4=@a,POSTA=@p,NAZ5=@m,NAZ6=@tel,NAZ7=@mail,PDVBROJ=@j,KONTO=CASE WHEN @k='' THEN KONTO ELSE @k END,PROTUKONTO=CASE WHEN @pk='' THEN PROTUKONTO ELSE @pk END,SYNC=0 WHERE TIP='K' AND SIFRA=@id",cn,tx);AddKom(up,r,m,naziv,jib);up.Parameters.AddWithValue("@id",id.Value);await up.ExecuteNonQueryAsync();res.Updated++;
+                await using var up=new SqlCommand("UPDATE dbo.Komitenti SET NAZ1=@n,NAZ3=@pdv,NAZ4=@a,POSTA=@p,NAZ5=@m,NAZ6=@tel,NAZ7=@mail,PDVBROJ=CASE WHEN @j='0' THEN PDVBROJ ELSE @j END,KONTO=CASE WHEN @k='' THEN KONTO ELSE @k END,PROTUKONTO=CASE WHEN @pk='' THEN PROTUKONTO ELSE @pk END,SYNC=0 WHERE TIP='K' AND SIFRA=@id",cn,tx);AddKom(up,r,m,naziv,jib);up.Parameters.AddWithValue("@id",id.Value);await up.ExecuteNonQueryAsync();res.Updated++;
             }
             else
             {
@@ -277,7 +277,7 @@ public sealed class DataImportService
         await EnsureProductionExtrasAsync(cn,tx);
         foreach(var grp in table.Rows.Cast<DataRow>().GroupBy(r=>I(r,m,"GpSifra",0)))
         {
-            if(grp.Key<=0)continue; var first=grp.First();
+            if(grp.Key<=0){res.Skipped+=grp.Count();res.Messages.Add($"Preskočeno {grp.Count()} redova sastavnice bez ispravne numeričke šifre GP.");continue;} var first=grp.First();
             bool exists=await ScalarInt(cn,tx,"SELECT COUNT(*) FROM dbo.KPOpis WHERE SIFROB=@s",("@s",grp.Key))>0;if(exists&&mode==DataImportMode.AddOnly){res.Skipped+=grp.Count();continue;}
             if(await ScalarInt(cn,tx,"SELECT COUNT(*) FROM dbo.Robe WHERE SIFROB=@s",("@s",grp.Key))==0)throw new InvalidOperationException($"GP/roba šifra {grp.Key} ne postoji. Prvo uvezite gotove proizvode.");
             string naziv=V(first,m,"GpNaziv");if(string.IsNullOrWhiteSpace(naziv)){await using var c=new SqlCommand("SELECT ISNULL(NAZIV,'') FROM dbo.Robe WHERE SIFROB=@s",cn,tx);c.Parameters.AddWithValue("@s",grp.Key);naziv=Convert.ToString(await c.ExecuteScalarAsync())??$"GP {grp.Key}";}
