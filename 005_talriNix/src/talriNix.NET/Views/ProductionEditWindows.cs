@@ -74,8 +74,8 @@ public partial class ProductionSetupWindow : Window {
     }
 
     void Cost_Changed(object s, SelectionChangedEventArgs e) {
-        _selectedCost = gridCosts.SelectedItem as ProductionCostType;
-        if (_selectedCost == null) return;
+        if (gridCosts.SelectedItem is not ProductionCostType sel) return;
+        _selectedCost = sel;
         txtCostName.Text = _selectedCost.Naziv;
         txtCostAccount.Text = _selectedCost.Konto;
         chkCostActive.IsChecked = _selectedCost.Aktivan;
