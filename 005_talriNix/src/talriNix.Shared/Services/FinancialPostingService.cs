@@ -202,7 +202,7 @@ WHERE TIP=@tip AND TIPOBJ=@o AND SIFOBJ=@s AND DIO=@dio
         {
             string lockHint = lockRow ? " WITH (UPDLOCK,HOLDLOCK)" : "";
             FinancialDocumentHeader h = null;
-            using (var cmd = new SqlCommand("SELECT TOP 1 TIPBLAG,BLAGID,TIPDOK,BRDOK,TIPKOM,KOMITID,DATUM,ISNULL(DATDOK,DATUM) DATDOK,ISNULL(DATPRIJEMA,DATUM) DATPRIJEMA,ISNULL(ROKPL,0) ROKPL,OPIS,POZIV,DATUMPOZ,NAPOMENA,ISNULL(PDV,0) PDV,ISNULL(PLACANJE,0) PLACANJE,ISNULL(KNJIZENO,0) KNJIZENO,BRNAL FROM BlagajnaDokument" + lockHint + " WHERE TIPBLAG=@o AND BLAGID=@id AND TIPDOK=@t AND BRDOK=@n", cn, tx))
+            using (var cmd = new SqlCommand("SELECT TOP 1 TIPBLAG,BLAGID,TIPDOK,BRDOK,TIPKOM,KOMITID,DATUM,ISNULL(DATDOK,DATUM) DATDOK,ISNULL(DATPRIJEMA,DATUM) DATPRIJEMA,ISNULL(ROKPL,0) ROKPL,OPIS,POZIV,ISNULL(DATUMPOZ,ISNULL(DATDOK,DATUM)) DATUMPOZ,NAPOMENA,ISNULL(PDV,0) PDV,ISNULL(PLACANJE,0) PLACANJE,ISNULL(KNJIZENO,0) KNJIZENO,BRNAL FROM BlagajnaDokument" + lockHint + " WHERE TIPBLAG=@o AND BLAGID=@id AND TIPDOK=@t AND BRDOK=@n", cn, tx))
             {
                 cmd.Parameters.AddWithValue("@o", objectType); cmd.Parameters.AddWithValue("@id", objectId); cmd.Parameters.AddWithValue("@t", typeId); cmd.Parameters.AddWithValue("@n", number);
                 using var rd = await cmd.ExecuteReaderAsync();
