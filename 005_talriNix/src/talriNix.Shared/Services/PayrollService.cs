@@ -10,7 +10,7 @@ public sealed partial class PayrollService
 {
     public async Task SaveWorkerFixedDeductionAsync(int workerId, PayrollDeduction o)
     {
-        await ModuleAccess.DemandAsync("Ostalo2", RightAction.Delete);
+        await ModuleAccess.DemandAsync("Ostalo2", RightAction.Edit);
         int fid = await EnsureReadyAsync();
         await using SqlConnection cn = DbConnectionFactory.Create(AppSession.Config, PayrollDatabase);
         await cn.OpenAsync();
@@ -53,6 +53,7 @@ public sealed partial class PayrollService
 
     public async Task SetFundHoursAsync(int oid, int hours)
     {
+        await ModuleAccess.DemandAsync("Ostalo2", RightAction.Edit);
         await EnsureReadyAsync();
         if (hours <= 0) throw new InvalidOperationException("Fond sati mora biti veći od nule.");
         await using SqlConnection cn = DbConnectionFactory.Create(AppSession.Config, PayrollDatabase);
