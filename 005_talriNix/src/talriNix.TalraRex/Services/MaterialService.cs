@@ -65,7 +65,7 @@ public sealed partial class MaterialService
         try{
             if(item.Sifra>0){
                 int linked=await InventoryItemLinks.EnsureRobaForMaterialAsync(cn,tx,item.Sifra);
-                using var q=new SqlCommand("SELECT NAZIV,JMJ,ASORTIMAN,NC FROM dbo.Robe WHERE SIFROB=@s",cn,tx);q.Parameters.AddWithValue("@s",linked);ProductionGpItem result;using(var rd=await q.ExecuteReaderAsync()){await rd.ReadAsync();result=new ProductionGpItem{SifRob=linked,Naziv=Convert.ToString(rd[0])??"",Jmj=Convert.ToString(rd[1])??"",Asortiman=Convert.ToInt32(rd[2]),Cijena=Convert.ToDecimal(rd[3])};}
+                using var q=new SqlCommand("SELECT NAZIV,JMJ,ISNULL(ASORTIMAN,0),ISNULL(NC,0) FROM dbo.Robe WHERE SIFROB=@s",cn,tx);q.Parameters.AddWithValue("@s",linked);ProductionGpItem result;using(var rd=await q.ExecuteReaderAsync()){await rd.ReadAsync();result=new ProductionGpItem{SifRob=linked,Naziv=Convert.ToString(rd[0])??"",Jmj=Convert.ToString(rd[1])??"",Asortiman=Convert.ToInt32(rd[2]),Cijena=Convert.ToDecimal(rd[3])};}
                 await tx.CommitAsync();item.SifRob=linked;return result;
             }
             using(var t=new SqlCommand("SELECT COUNT(*) FROM dbo.Tarife WITH(HOLDLOCK) WHERE SIFTAR=@t",cn,tx)){t.Parameters.AddWithValue("@t",item.SifTar);if(Convert.ToInt32(await t.ExecuteScalarAsync())==0)throw new InvalidOperationException($"Odabrana tarifa {item.SifTar} ne postoji u bazi {cn.Database}. Odaberite postojeću PDV tarifu prije kreiranja Robe.");}
