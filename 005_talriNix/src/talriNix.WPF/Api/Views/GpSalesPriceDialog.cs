@@ -48,7 +48,7 @@ public sealed class GpSalesPriceDialog : Window
             if(fromMarkup){if(!Number(markup.Text,out decimal g)||g<0)return;value=GpPriceMath.Suggested(nc,g);net.Text=value.ToString("0.####");}
             else if(fromGross){if(!Number(gross.Text,out decimal g)||g<0)return;value=GpPriceMath.Net(g,vat);net.Text=value.ToString("0.####");}
             else if(!Number(net.Text,out value)||value<0)return;
-            gross.Text=GpPriceMath.Gross(value,vat).ToString("0.####");
+            if(!fromGross)gross.Text=GpPriceMath.Gross(value,vat).ToString("0.####");
         }finally{updating=false;}
     }
     public static async Task<bool> EditAsync(Window owner,ProductionService svc,int roba,string naziv,decimal nc,string tip,int site)
