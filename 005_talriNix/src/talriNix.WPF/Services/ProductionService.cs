@@ -388,7 +388,7 @@ ORDER BY pk.PackageNo, i.NazivProizvoda
 
           // Zatvoreni GP paketi koji nisu evidentirani na izabranom lageru/VP ne smiju da ulaze u dokument.
           // Dokument je povratnica na izabrano skladište; paket sa destinacijom M ili drugim SifObj ostaje za drugi tok.
-          if (destinationTip != tip || (destinationSifObj != 0 && destinationSifObj != sifObj))
+          if (destinationTip != (tip ?? "V") || (destinationSifObj != 0 && destinationSifObj != sifObj))
             continue;
 
           int inventoryId = Convert.ToInt32(rd["ProductionInventoryId"]);
