@@ -25,7 +25,7 @@ public sealed partial class AccessMigrationService
 
         foreach (var g in groups)
         {
-            var legacyKey = string.IsNullOrWhiteSpace(g.Key) ? $"NALOG-{nextOpisKey}" : g.Key;
+            var legacyKey = string.IsNullOrWhiteSpace(g.Key) ? $"NALOG-BEZ-KLJUCA-{g.First().Index}" : g.Key;
             await using (var chk = new SqlCommand("SELECT COUNT(*) FROM dbo.talriNix_LegacyJournalMap WHERE LegacyKey=@k AND ImportMode='FULL'", cn, tx))
             {
                 chk.Parameters.AddWithValue("@k", legacyKey);
