@@ -135,7 +135,7 @@ WHEN NOT MATCHED THEN INSERT(SourceFile,TargetObject,LegacyCode,LegacyName,Targe
         // Jedna legacy šifra može biti tekst u jednom CSV/MDB ekstraktu i broj u
         // drugom, često s različitim zarezom po regionalnom podešavanju. Ključ
         // mape mora biti jedan: cijeli broj bez decimalnog razdvajača.
-        if (decimal.TryParse(t, NumberStyles.Any, CultureInfo.InvariantCulture, out var d) && d == decimal.Truncate(d))
+        if (decimal.TryParse(t, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var d) && d == decimal.Truncate(d))
             return decimal.Truncate(d).ToString(CultureInfo.InvariantCulture);
         if (decimal.TryParse(t, NumberStyles.Any, CultureInfo.CurrentCulture, out d) && d == decimal.Truncate(d))
             return decimal.Truncate(d).ToString(CultureInfo.InvariantCulture);
@@ -206,7 +206,7 @@ END;
     {
         if (col == null) return 0;
         var s = System.Convert.ToString(r[col])?.Trim() ?? "";
-        if (int.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var i)) return i;
+        if (int.TryParse(s, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var i)) return i;
         if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out var d))
         {
             if (d < int.MinValue || d > int.MaxValue) return 0;
