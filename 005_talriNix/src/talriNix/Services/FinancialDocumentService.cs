@@ -572,7 +572,7 @@ VALUES(@o,@id,@t,@n,@r,@iz,@m,@opis,@rata,@vr,@odb,@k,@kn,@neo,@tk,@sk)
             PaymentTermDays = Convert.ToInt32(rd["ROKPL"]),
             Description = rd["OPIS"]?.ToString() ?? "",
             Reference = rd["POZIV"]?.ToString() ?? "",
-            ReferenceDate = Convert.ToDateTime(rd["DATUMPOZ"]),
+            ReferenceDate = rd["DATUMPOZ"] != DBNull.Value ? Convert.ToDateTime(rd["DATUMPOZ"]) : Convert.ToDateTime(rd["DATDOK"]),
             Note = rd["NAPOMENA"]?.ToString() ?? "",
             Pdv = Convert.ToInt32(rd["PDV"]) != 0,
             PaymentId = Convert.ToInt32(rd["PLACANJE"]),
