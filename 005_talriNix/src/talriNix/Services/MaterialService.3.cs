@@ -28,6 +28,7 @@ public sealed partial class MaterialService
         List<decimal> invoiceValues = d.Lines.Select(x => Math.Round(x.Kolicina * x.Cijena, 2)).ToList();
         decimal invoiceTotal = invoiceValues.Sum();
         decimal[] allocatedCosts = new decimal[d.Lines.Count];
+        decimal[] finalPrices = d.Lines.Select(x => x.Cijena).ToArray();
         if(d.IsImport) {
             decimal costTotal = Math.Round(d.ImportCosts.Where(x => x.UlaziUNabavnu).Sum(x => x.Osnovica), 2);
             if(costTotal != 0m) {
@@ -39,7 +40,7 @@ public sealed partial class MaterialService
                     assigned += allocatedCosts[i];
                     if(d.Lines[i].Kolicina <= 0m)
                         throw new InvalidOperationException("Količina uvozne stavke mora biti veća od nule.");
-                    d.Lines[i].Cijena = Math.Round((invoiceValues[i] + allocatedCosts[i]) / d.Lines[i].Kolicina, 4);
+                    finalPrices[i] = Math.Round((invoiceValues[i] + allocatedCosts[i]) / d.Lines[i].Kolicina, 4);
                 }
             }
         }
@@ -120,7 +121,7 @@ public sealed partial class MaterialService
                 }
                 if(mult < 0)
                     await issuePolicy.CheckAsync(cn, tx, key.TipMag, key.MagId, $"{line.MatId} - {line.Naziv}", stock, line.Kolicina);
-                decimal price = mult < 0 ? stockPrice : line.Cijena;
+                decimal price = mult < 0 ? stockPrice : finalPrices[rbr];
                 decimal value = Math.Round(line.Kolicina * price, 2);
                 await using(SqlCommand command = new("INSERT dbo.KarticaMaterijala(TIPMAG,MAGID,TIPDOK,BRDOK,RBR,TIPMAT,MATID,KOLICINA,CIJENA,VRIJEDNOST,MULT,FC) VALUES(@tm,@mi,@td,@bd,@r,@t,@m,@q,@c,@v,@x,@c)", cn, tx)) {
                     AddKeyParameters(command);
@@ -176,8 +177,8 @@ public sealed partial class MaterialService
                     command.Parameters.AddWithValue("@m", line.MatId);
                     command.Parameters.AddWithValue("@fv", invoiceValues[i]);
                     command.Parameters.AddWithValue("@tr", allocatedCosts[i]);
-                    command.Parameters.AddWithValue("@kv", Math.Round(line.Kolicina * line.Cijena, 2));
-                    command.Parameters.AddWithValue("@nc", line.Cijena);
+                    command.Parameters.AddWithValue("@kv", Math.Round(line.Kolicina * finalPrices[i], 2));
+                    command.Parameters.AddWithValue("@nc", finalPrices[i]);
                     await command.ExecuteNonQueryAsync();
                 }
             }
