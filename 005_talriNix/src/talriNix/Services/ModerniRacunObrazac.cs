@@ -53,7 +53,7 @@ public static class ModerniRacunObrazac
         return redovna * (1 - s.Rabat / 100);
     }
 
-    static double FinalnaNeto(RobnaStavka s) => s.PdvProc > 0 ? s.Cijena / (1 + s.PdvProc / 100) : s.Cijena;
+    static double FinalnaNeto(RobnaStavka s) { double v = FinalnaCijena(s); return s.PdvProc > 0 ? v / (1 + s.PdvProc / 100) : v; }
     static double RedovnaNeto(RobnaStavka s) { double v = RedovnaCijena(s); return s.PdvProc > 0 ? v / (1 + s.PdvProc / 100) : v; }
 
     public static FlowDocument Napravi(RobniDokument d, string nazivObjekta, IReadOnlyList<string> firma, Komitent kupac, string naslovOverride = null, string paymentName = null, string fiscalNumber = null, string fiscalStatus = null)
