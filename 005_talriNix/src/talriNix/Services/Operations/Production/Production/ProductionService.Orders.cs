@@ -60,7 +60,7 @@ public sealed partial class ProductionService
             var tipM = h["TipObjMaterijal"].ToString() ?? "K"; var sifM = Convert.ToInt32(h["SifObjMaterijal"]); int? magM = h["MagIDMaterijal"] == System.DBNull.Value ? null : Convert.ToInt32(h["MagIDMaterijal"]);
             var km = h["KM"]?.ToString()?.Trim() ?? ""; var kg = h["KG"]?.ToString()?.Trim() ?? ""; var kw = h["KW"]?.ToString()?.Trim() ?? "";
             h.Close();
-            if (!applied.Equals("POTROSNJA", System.StringComparison.OrdinalIgnoreCase))
+            if (applied.Length != 0)
             { posted = true; tx.Commit(); return; }
             using (var chk = new SqlCommand("SELECT M.MatID,M.Naziv,M.KolicinaZahtjev,ISNULL(cur.Kolicina,0),ISNULL(cur.NabCijena,0),@datFrom FROM ProizvodnjaNalogMaterijal P JOIN KarticaMaterijala M ON M.TipMag=@tm AND M.MagID=@mag AND M.MatID=P.MATID AND M.KONTO=@km AND M.Analitika=@a LEFT JOIN MaterijalKolicina cur ON cur.TipMag=M.TIPMAG AND cur.MagID=M.MAGID AND cur.MatID=M.MatID AND cur.Konto=M.KONTO AND cur.Analitika=M.Analitika WHERE P.NalogID=@id", cn, tx))
             {
@@ -77,7 +77,7 @@ public sealed partial class ProductionService
                     var stock = q.GetDecimal(3);
                     if (stock < qty)
                     {
-                        if (confirmShortage is null) throw new System.InvalidOperationException("Nema dovoljno robe na skladištu: " + q[1]);
+                        if (confirmShortage is null || !confirmShortage(Convert.ToString(q[1]) ?? "")) throw new System.InvalidOperationException("Nema dovoljno robe na skladištu: " + q[1]);
                         await SkladistaService.ReportShortageAsync(cn, tx, tipM, magM ?? 0, q.GetInt32(0), q.GetString(1), qty, stock, System.Convert.ToDateTime(q[5]), "PRODUKCIJA");
                     }
                 }
@@ -257,6 +257,7 @@ ORDER BY D.DATDOK,D.BRDOK,D.RBR";
     }
     public async System.Threading.Tasks.Task<DataTable> MaterialByPartnerAsync(string tip, int magId, System.DateTime from, System.DateTime to)
     {
+        await ModuleAccess.DemandAsync("Proizvodnja", RightAction.View);
         using var cn = CreateConnection(); await cn.OpenAsync();
         const string sql = "SELECT ISNULL(P.NAZ1,'') Partner,P.KONTO,ISNULL(M.NAZIV,'') Materijal,COUNT(*) BrojStavki,SUM(K.KOLICINA) Kolicina,SUM(K.VRIJEDNOST) Vrijednost FROM DokumentMaterijal D JOIN KarticaMaterijala K ON D.TIPMAG=K.TIPMAG AND D.MAGID=K.MAGID AND D.TIPDOK=K.TIPDOK AND D.BRDOK=K.BRDOK LEFT JOIN Komitenti P ON P.TIP=D.TIPKOM AND P.SIFRA=D.KOMITID LEFT JOIN Materijal M ON M.TIP=K.TIPMAT AND M.SIFRA=K.MATID WHERE D.TIPMAG=@t AND D.MAGID=@m AND K.TIPMAT='M' AND D.DATUM BETWEEN @f AND @d GROUP BY P.NAZ1,P.KONTO,M.NAZIV ORDER BY P.NAZ1,P.KONTO";
         using var cmd = new SqlCommand(sql, cn); cmd.Parameters.AddWithValue("@t", tip); cmd.Parameters.AddWithValue("@m", magId); cmd.Parameters.AddWithValue("@f", from); cmd.Parameters.AddWithValue("@d", to);
