@@ -98,6 +98,7 @@ VALUES(@r,@tu,@to,@pb,@nu,@cn,@sb,@db,@bs,@bd,@mr,@od,@do,@rm,@n)"
 
     public async Task DeactivateContractAsync(int id, DateTime datumDo)
     {
+        await ModuleAccess.DemandAsync("Ostalo2", talriNix.Shared.Security.RightAction.Create);
         await EnsureReadyAsync();
         await using var cn = DbConnectionFactory.Create(AppSession.Config, PayrollDatabase);
         await cn.OpenAsync();
