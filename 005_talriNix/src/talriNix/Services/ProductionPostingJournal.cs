@@ -69,7 +69,7 @@ public static partial class ProductionPostingJournal
             foreach (var stockRow in stored.Rows)
             {
                 var r = Copy(stockRow);
-                var source = op.Tables.First(x => x.Name == "RobaDokument").Rows.Single(x => N(x, "BRDOK") == N(r, "BRDOK"));
+                var source = op.Tables.First(x => x.Name == "RobaDokument").Rows.Single(x => N(x, "BRDOK") == N(r, "BRDOK") && S(x, "TIPOBJ") == S(r, "TIPMAG") && N(x, "SIFOBJ") == N(r, "MAGID"));
                 var reversalNo = numbers[DocumentKey("RobaDokument", source)];
                 numbers[DocumentKey("KPDokument", stockRow)] = reversalNo;
                 r["BRDOK"] = J(reversalNo);
