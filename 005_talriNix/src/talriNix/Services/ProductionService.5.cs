@@ -52,7 +52,7 @@ ISNULL(B.KOLIC_BRUTO,0),ISNULL(B.KOLIC_NETO,0),ISNULL(H.OPIS,''),
 CASE WHEN EXISTS(SELECT 1 FROM KarticaMaterijala K WHERE K.TIPMAG=H.TIPMAG AND K.MAGID=H.MAGID AND K.TIPDOK=H.TIPDOK AND K.BRDOK=H.BRDOKPRO AND K.GK_KNJIZENO=1) THEN 'DA' ELSE 'NE' END,
 (SELECT TOP(1) BRNALDOK FROM KarticaMaterijala K WHERE K.TIPMAG=H.TIPMAG AND K.MAGID=H.MAGID AND K.TIPDOK=H.TIPDOK AND K.BRDOK=H.BRDOKPRO AND ISNULL(K.BRNALDOK,'')<>'')
 FROM DokumentMaterijalPRO H LEFT JOIN batch_record B ON B.PRO_ID=H.PRO_ID
-WHERE (@u IS NULL OR H.MAGID=@u) AND H.DATUM>=@od AND H.DATUM<=@do ORDER BY H.DATUM,H.BRDOKPRO";
+WHERE (@u IS NULL OR H.MAGID=@u) AND H.DATUM>=@od AND H.DATUM<DATEADD(day,1,@do) ORDER BY H.DATUM,H.BRDOKPRO";
         await using var cmd = new SqlCommand(q, con);
         cmd.Parameters.AddWithValue("@u", unitId.HasValue ? unitId.Value : DBNull.Value);
         cmd.Parameters.AddWithValue("@od", from.Date); cmd.Parameters.AddWithValue("@do", to.Date);
