@@ -57,7 +57,7 @@ public sealed class UserService
         await using var s=DbConnectionFactory.Create(cfg,cfg.SettingsDatabase);await s.OpenAsync();
         using (var ensure=new SqlCommand("IF COL_LENGTH('dbo.Korisnici','PasswordV2') IS NULL ALTER TABLE dbo.Korisnici ADD PasswordV2 nvarchar(255) NULL;",s))
             await ensure.ExecuteNonQueryAsync();
-        using var up=new SqlCommand("UPDATE dbo.Korisnici\r\nSET PasswordV2=@v2, Changed=1\r\nWHERE KorisnikID=@id OR UserName=@u;",s);
+        using var up=new SqlCommand("UPDATE dbo.Korisnici\r\nSET PasswordV2=@v2, Changed=1\r\nWHERE KorisnikID=@id;",s);
         up.Parameters.AddWithValue("@v2",v2Hash);up.Parameters.AddWithValue("@id",userId);up.Parameters.AddWithValue("@u",userName);
         int n=await up.ExecuteNonQueryAsync();
         if(n==0)throw new InvalidOperationException("Korisnik nije pronađen u Settings bazi.");
