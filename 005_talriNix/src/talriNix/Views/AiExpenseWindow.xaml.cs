@@ -326,6 +326,11 @@ public partial class AiExpenseWindow : Window
             await ApplyAiAsync(ai, true);
             Activate();
         }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, "AI trošak", MessageBoxButton.OK, MessageBoxImage.Error);
+            txtStatus.Text = ex.Message;
+        }
         finally
         {
             progress.Visibility = Visibility.Collapsed;
