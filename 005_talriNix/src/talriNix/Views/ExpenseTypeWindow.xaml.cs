@@ -61,8 +61,15 @@ public partial class ExpenseTypeWindow : Window
     {
         if (dg.SelectedItem is not ExpenseTypeItem item) return;
         if (MessageBox.Show($"Obrisati trošak '{item.Naziv}'?", "Šifarnik troškova", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-        await _svc.DeleteExpenseAsync(item.Id);
-        await ReloadAsync();
+        try
+        {
+            await _svc.DeleteExpenseAsync(item.Id);
+            await ReloadAsync();
+        }
+        catch (System.Exception ex)
+        {
+            MessageBox.Show(ex.Message, "Šifarnik troškova", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private void Close_Click(object sender, RoutedEventArgs e) => Close();
