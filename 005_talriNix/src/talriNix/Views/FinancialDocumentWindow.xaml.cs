@@ -36,6 +36,7 @@ public partial class FinancialDocumentWindow : Window, INotifyPropertyChanged
     private readonly FinancialDocumentHeader? _draftHeader;
     private readonly IReadOnlyList<FinancialDocumentLine>? _draftLines;
     private bool _partnerDialogOpen;
+    private string? _numberOnFocus;
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -136,6 +137,7 @@ public partial class FinancialDocumentWindow : Window, INotifyPropertyChanged
                 }
             RefreshLineNumbersAndTotal();
         };
+        txtNumber.GotFocus += (_, _) => _numberOnFocus = txtNumber.Text;
         Loaded += async (_, _) => await InitializeAsync();
     }
 
@@ -1331,6 +1333,7 @@ public partial class FinancialDocumentWindow : Window, INotifyPropertyChanged
 
     private async void Number_LostFocus(object sender, RoutedEventArgs e)
     {
+        if (txtNumber.Text == _numberOnFocus) return;
         if (int.TryParse(txtNumber.Text, out int number) && number > 0)
         {
             try { await LoadDocumentAsync(number); } catch { }
