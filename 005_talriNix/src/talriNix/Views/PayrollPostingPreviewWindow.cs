@@ -22,7 +22,14 @@ public partial class PayrollPostingPreviewWindow : Window
     private async void LoadAsync(object s, RoutedEventArgs e)
     {
         title.Text = "Obračun " + _c.Period + " → GK " + AppSession.Firma?.Baza;
-        var rows = await _svc.GetPostingPreviewAsync(_c.ID);
+        System.Collections.Generic.IEnumerable<dynamic> rows;
+        try { rows = await _svc.GetPostingPreviewAsync(_c.ID); }
+        catch (Exception ex)
+        {
+            btnPost.IsEnabled = false;
+            MessageBox.Show("Greška pri učitavanju naloga: " + ex.Message, "Plate", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
         grid.ItemsSource = rows;
         decimal d = 0, p = 0;
         foreach (var r in rows) { d += r.Duguje; p += r.Potrazuje; }
@@ -34,7 +41,13 @@ public partial class PayrollPostingPreviewWindow : Window
     {
         if (MessageBox.Show("Knjižiti obračun " + _c.Period + " u GK?", "Plate",
                 MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-        var broj = await _svc.PostToGeneralLedgerAsync(_c.ID);
+        object broj;
+        try { broj = await _svc.PostToGeneralLedgerAsync(_c.ID); }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Knjiženje nije uspjelo: " + ex.Message, "Plate", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
         Posted = true;
         MessageBox.Show($"Proknjiženo. GK nalog: {broj}");
         DialogResult = true;
