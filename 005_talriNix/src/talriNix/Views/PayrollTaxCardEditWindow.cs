@@ -27,7 +27,8 @@ public partial class PayrollTaxCardEditWindow:Window
     {
         if(cmbWorker.SelectedValue is not int rid){MessageBox.Show("Odaberite radnika.");return;}
         var card=new PayrollTaxCard{ID=_edit?.ID??0,RadnikID=rid,OsnovniOdbitak=D(txtBase.Text),Faktor=D(txtFactor.Text),BrojDjece=(int)D(txtChildren.Text),FaktorDjeca=D(txtChildFactor.Text),BrojUzdrzavanih=(int)D(txtDependents.Text),FaktorUzdrzavani=D(txtDepFactor.Text),DatumOd=dpFrom.SelectedDate??DateTime.Today,DatumDo=dpTo.SelectedDate,Napomena=txtNote.Text.Trim()};
-        await _svc.SaveTaxCardAsync(card);DialogResult=true;
+        try{await _svc.SaveTaxCardAsync(card);DialogResult=true;}
+        catch(Exception ex){MessageBox.Show(ex.Message);}
     }
     private void Cancel_Click(object s,RoutedEventArgs e)=>DialogResult=false;
 }
