@@ -455,7 +455,7 @@ public partial class ProductionFlowWindow : Window
         foreach (var line in _lines) line.OdredisnaCijena = null;
         try
         {
-            foreach (var line in _lines)
+            foreach (var line in _lines.ToList())
             {
                 var price = await _svc.GetDestinationPriceAsync(dest.Tip, dest.Sifra, line);
                 if (version != _destinationRequest) return;
