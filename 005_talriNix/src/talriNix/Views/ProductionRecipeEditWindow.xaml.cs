@@ -67,6 +67,7 @@ public partial class ProductionRecipeEditWindow : Window
         }
         UpdateTotal();
         Loaded += async (_, _) => {
+            try {
             _tariffs = await _svc.GetTariffsAsync();
             cmbTarifa.ItemsSource = _tariffs;
             if (recipe != null)
@@ -78,6 +79,11 @@ public partial class ProductionRecipeEditWindow : Window
                 txtGpCode.Text = (await _svc.NextCompositeCodeAsync()).ToString();
             }
             UpdateGrossPrice();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "talriNix • Sastavnica", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         };
     }
 
