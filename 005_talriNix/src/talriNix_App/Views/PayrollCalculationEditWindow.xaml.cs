@@ -123,6 +123,7 @@ namespace talriNix.Views
             {
                 grid.CommitEdit(DataGridEditingUnit.Cell, true);
                 grid.CommitEdit(DataGridEditingUnit.Row, true);
+                PullDetailFields();
                 foreach (var x in _items)
                 {
                     await _svc.SaveCalculationItemAsync(x);
