@@ -23,6 +23,8 @@ namespace talriNix.Views
 
         private async void Calc_Click(object sender, RoutedEventArgs e)
         {
+            try
+            {
             var r = await _svc.CalculatePreviewAsync(D(txtGross.Text), D(txtMinuli.Text), D(txtOdbitak.Text));
             rBruto.Text = "Bruto sa minulim radom: " + r.Bruto.ToString("N2") + " KM (minuli " + r.MinuliRadIznos.ToString("N2") + ")";
             rDop.Text = "Doprinosi radnik: " + r.DoprinosiRadnik.ToString("N2") + " KM";
@@ -31,6 +33,11 @@ namespace talriNix.Views
             rNeto.Text = "NETO: " + r.Neto.ToString("N2") + " KM";
             rPosl.Text = "Doprinosi poslodavac: " + r.DoprinosiPoslodavac.ToString("N2") + " KM";
             rTrosak.Text = "UKUPNI TROŠAK: " + r.UkupniTrosak.ToString("N2") + " KM";
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, "Greška pri izračunu: " + ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
     }
 }
