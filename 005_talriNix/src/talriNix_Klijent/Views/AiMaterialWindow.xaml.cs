@@ -72,6 +72,7 @@ public partial class AiMaterialWindow : Window
     private async Task ApplyAiAsync(AiRezultat ai, bool mobile)
     {
         _ai = ai;
+        _rows.Clear(); UpdateStatus();
         if (!ai.Uspjeh) { MessageBox.Show(ai.Poruka, "AI materijal", MessageBoxButton.OK, MessageBoxImage.Warning); txtStatus.Text = ai.Poruka; return; }
         if (ai.Stavke.Count == 0) { MessageBox.Show("AI nije pročitao nijednu stavku."); return; }
         txtAiSupplier.Text = ai.Dobavljac == null ? "Nepoznat dobavljač" : $"{ai.Dobavljac.Naziv}   JIB: {ai.Dobavljac.Idb}   PDV: {ai.Dobavljac.Pdv}";
@@ -174,8 +175,12 @@ public partial class AiMaterialWindow : Window
         if (_ai == null || _rows.Count == 0) return;
         if (cmbSupplier.SelectedItem is not MaterialPartner supplier) { MessageBox.Show("Odaberite ili dodajte dobavljača."); return; }
         if (_rows.Any(x => x.Material == null)) { MessageBox.Show("Sve AI stavke moraju biti povezane sa materijalom."); return; }
-        await _target.ApplyAiMaterialDraftAsync(_ai, supplier, _rows.ToList());
-        DialogResult = true;
+        try
+        {
+            await _target.ApplyAiMaterialDraftAsync(_ai, supplier, _rows.ToList());
+            DialogResult = true;
+        }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "AI materijal", MessageBoxButton.OK, MessageBoxImage.Error); txtStatus.Text = ex.Message; }
     }
 
     private void SetBusy(bool busy, string status)
@@ -219,7 +224,7 @@ public partial class AiMaterialWindow : Window
 
     private async void MobileInbox_Primljeno(object? sender, EventArgs e)
     {
-        if (!Dispatcher.CheckAccess()) await Dispatcher.InvokeAsync(async () => await PreuzmiMobilniAsync());
+        if (!Dispatcher.CheckAccess()) await await Dispatcher.InvokeAsync(async () => await PreuzmiMobilniAsync());
         else await PreuzmiMobilniAsync();
     }
 
@@ -228,6 +233,7 @@ public partial class AiMaterialWindow : Window
         var ai = MobilniAiMaterijalInbox.Preuzmi();
         if (ai == null) return;
         try { progress.Visibility = Visibility.Visible; await ApplyAiAsync(ai, true); Activate(); }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "AI materijal", MessageBoxButton.OK, MessageBoxImage.Error); txtStatus.Text = ex.Message; }
         finally { progress.Visibility = Visibility.Collapsed; }
     }
 
