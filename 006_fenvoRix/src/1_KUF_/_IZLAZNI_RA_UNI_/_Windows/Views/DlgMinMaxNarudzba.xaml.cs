@@ -83,7 +83,7 @@ namespace FinansWpf.Views
         private async void Osvjezi_Click(object s, RoutedEventArgs e) { try { await UcitajAsync(); } catch (Exception ex) { MessageBox.Show(ex.Message); } }
         private async void Filter_Changed(object s, RoutedEventArgs e) { if (!_init) try { await UcitajAsync(); } catch (Exception ex) { MessageBox.Show(ex.Message); } }
         private async void Filter_TextChanged(object s, TextChangedEventArgs e) { if (!_init) try { await UcitajAsync(); } catch { } }
-        private async void Dana_LostFocus(object s, RoutedEventArgs e) { txtDana.Text = DanaPrometa.ToString(CultureInfo.InvariantCulture); if (!_init) await UcitajAsync(); }
+        private async void Dana_LostFocus(object s, RoutedEventArgs e) { txtDana.Text = DanaPrometa.ToString(CultureInfo.InvariantCulture); if (!_init) try { await UcitajAsync(); } catch (Exception ex) { MessageBox.Show(ex.Message); } }
 
         private async void SnimiMinMax_Click(object s, RoutedEventArgs e)
         {
