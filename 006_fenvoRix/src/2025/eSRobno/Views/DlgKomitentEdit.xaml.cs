@@ -125,7 +125,8 @@ public partial class DlgKomitentEdit : Window
 
         Loaded += async (_, _) =>
         {
-            await UcitajOpstine(k.SifOpst);
+            try { await UcitajOpstine(k.SifOpst); }
+            catch (Exception ex) { MessageBox.Show(ex.Message, "Učitavanje općina"); }
             if (!Novi) await UcitajMailAsync(k.Tip, k.Sifra); // učitaj trenutni mail
             if (_unosPoSifri) { txtSifra.Focus(); txtSifra.SelectAll(); }
             else txtNaziv.Focus();
@@ -161,13 +162,17 @@ public partial class DlgKomitentEdit : Window
     // Dugme Lokacija pored - dodaje novu opstinu/lokaciju i vraca je u combo
     private async void NovaOpstina_Click(object s, RoutedEventArgs e)
     {
-        var o = new Opstina { Sifra = await _repo.DajNovuSifruOpstineAsync() };
-        if (new DlgOpstinaEdit(o, true) { Owner = this }.ShowDialog() == true)
+        try
         {
-            // Odmah snima; tek onda osvjezava pregled.
-            await _repo.SnimiOpstinuAsync(o, true);
-            await UcitajOpstine(o.Sifra);
+            var o = new Opstina { Sifra = await _repo.DajNovuSifruOpstineAsync() };
+            if (new DlgOpstinaEdit(o, true) { Owner = this }.ShowDialog() == true)
+            {
+                // Odmah snima; tek onda osvjezava pregled.
+                await _repo.SnimiOpstinuAsync(o, true);
+                await UcitajOpstine(o.Sifra);
+            }
         }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "Nova općina"); }
     }
 
     private void Vozila_Click(object s, RoutedEventArgs e)
