@@ -12,7 +12,7 @@ public sealed partial class FinansRepository
         await new AutomatikaRepository(_cs).EnsureSchemaAsync();
         using var cn=new SqlConnection(_cs);await cn.OpenAsync();using SqlTransaction tr=(SqlTransaction)await cn.BeginTransactionAsync();
         try{
-            await using(var chk=new SqlCommand("SELECT TOP 1 CILJ_BRDOK FROM dbo.VezeDokumenata\r\nWHERE IZVOR_TIPOBJ=@to AND IZVOR_SIFOBJ=@so AND IZVOR_TIPDOK=102 AND IZVOR_BRDOK=@bd\r\n  AND CILJ_TIPOBJ=@to AND CILJ_SIFOBJ=@so AND CILJ_TIPDOK=101 AND VRSTAVEZE='PREDRACUN_RACUN'",cn,tr)){
+            await using(var chk=new SqlCommand("SELECT TOP 1 CILJ_BRDOK FROM dbo.VezeDokumenata WITH (UPDLOCK,HOLDLOCK)\r\nWHERE IZVOR_TIPOBJ=@to AND IZVOR_SIFOBJ=@so AND IZVOR_TIPDOK=102 AND IZVOR_BRDOK=@bd\r\n  AND CILJ_TIPOBJ=@to AND CILJ_SIFOBJ=@so AND CILJ_TIPDOK=101 AND VRSTAVEZE='PREDRACUN_RACUN'",cn,tr)){
                 chk.Parameters.AddWithValue("@to",izvor.TipObj);chk.Parameters.AddWithValue("@so",izvor.SifObj);chk.Parameters.AddWithValue("@bd",izvor.BrDok);
                 var old=await chk.ExecuteScalarAsync();if(old is not null and not DBNull)
                 {
