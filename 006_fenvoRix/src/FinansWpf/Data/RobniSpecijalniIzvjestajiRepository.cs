@@ -341,6 +341,13 @@ SET STATUS='STORNO',STORNO_DATUM=SYSDATETIME(),STORNO_KORISNIK=@kor,STORNO_RAZLO
 WHERE ID=@id AND STATUS<>'STORNO';
 IF @@ROWCOUNT=0 THROW 51001,'TK zapis ne postoji ili je već storniran.',1;";
             await using var cn=new SqlConnection(_cs);await cn.OpenAsync();
+            await using(var objCmd=new SqlCommand("SELECT SIFOBJ FROM dbo.FinansTKVEvidencija WHERE ID=@id",cn))
+            {
+                objCmd.Parameters.AddWithValue("@id",evidencijaId);
+                var so=await objCmd.ExecuteScalarAsync();
+                if(so==null || so==DBNull.Value) throw new InvalidOperationException("TK zapis ne postoji ili je već storniran.");
+                await UserAccess.DemandAsync(_cs, "V", Convert.ToInt32(so), RightAction.Edit);
+            }
             await using var cmd=new SqlCommand(sql,cn);
             cmd.Parameters.AddWithValue("@id",evidencijaId);
             cmd.Parameters.AddWithValue("@kor",(korisnik??"").Trim());
@@ -459,19 +466,19 @@ ORDER BY TKM_BROJ";
                     });
                 }
             }
-            var byKey=kandidati.ToDictionary(x=>x.SourceKey,StringComparer.OrdinalIgnoreCase);
+            var byKey=kandidati.ToDictionary(x=>$"{x.Datum.Year}|{x.SourceKey}",StringComparer.OrdinalIgnoreCase);
             foreach(var t in trajni)
             {
-                if(!byKey.TryGetValue(t.SourceKey,out var izvor)) t.KontrolaIzvora="IZVOR NESTAO";
+                if(!byKey.TryGetValue($"{t.Datum.Year}|{t.SourceKey}",out var izvor)) t.KontrolaIzvora="IZVOR NESTAO";
                 else
                 {
                     bool izmijenjen=Math.Abs(t.Ulaz-izvor.Ulaz)>0.005 || Math.Abs(t.Izlaz-izvor.Izlaz)>0.005 || Math.Abs(t.RabatKm-izvor.RabatKm)>0.005;
                     t.KontrolaIzvora=izmijenjen?"IZVOR PROMIJENJEN":"OK";
                 }
             }
-            var used=trajni.Select(x=>x.SourceKey).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            var svi=(samoNeknjizeni ? trajni.Where(x=>!x.ImaTkmBroj && !x.JeStorno).Concat(kandidati.Where(x=>!used.Contains(x.SourceKey)))
-                : trajni.Concat(kandidati.Where(x=>!used.Contains(x.SourceKey)))).ToList();
+            var used=trajni.Select(x=>$"{x.Datum.Year}|{x.SourceKey}").ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var svi=(samoNeknjizeni ? trajni.Where(x=>!x.ImaTkmBroj && !x.JeStorno).Concat(kandidati.Where(x=>!used.Contains($"{x.Datum.Year}|{x.SourceKey}")))
+                : trajni.Concat(kandidati.Where(x=>!used.Contains($"{x.Datum.Year}|{x.SourceKey}")))).ToList();
             double saldo=0;
             foreach(var x in svi.OrderBy(x=>x.Datum.Date).ThenBy(x=>x.TkmBroj??int.MaxValue).ThenBy(x=>x.JePazar?3:(x.TipDok==30||x.TipDok==31)?2:1).ThenBy(x=>x.Datum))
             { saldo += x.Ulaz-x.Izlaz; x.Saldo=saldo; }
@@ -483,6 +490,7 @@ ORDER BY TKM_BROJ";
             if(red.JeStorno) throw new InvalidOperationException("Storniranom TKM redu se ne dodjeljuje broj.");
             if(red.ImaTkmBroj) return red.TkmBroj!.Value;
             if(red.SifObj<=0 || string.IsNullOrWhiteSpace(red.SourceKey)) throw new InvalidOperationException("Neispravan izvor TKM reda.");
+            await UserAccess.DemandAsync(_cs, "M", red.SifObj, RightAction.Edit);
             const string brojacSql=@"
 DECLARE @z int;
 SELECT @z=ZADNJIBROJ FROM dbo.FinansTKMBrojac WITH(UPDLOCK,HOLDLOCK) WHERE TIPOBJ='M' AND SIFOBJ=@so AND GODINA=@g;
@@ -579,6 +587,13 @@ VALUES('M',@so,@g,@b,@sk,@td,@bd,@d,@u,@i,@r,@o,@k,'KNJIZENO',@kor)",cn,(SqlTran
         public async Task StornirajTkmAsync(long id,string razlog,string korisnik)
         {
             await using var cn=new SqlConnection(_cs);await cn.OpenAsync();
+            await using(var objCmd=new SqlCommand("SELECT SIFOBJ FROM dbo.FinansTKMEvidencija WHERE ID=@id",cn))
+            {
+                objCmd.Parameters.AddWithValue("@id",id);
+                var so=await objCmd.ExecuteScalarAsync();
+                if(so==null || so==DBNull.Value) throw new InvalidOperationException("TKM red nije pronađen ili je već storniran.");
+                await UserAccess.DemandAsync(_cs, "M", Convert.ToInt32(so), RightAction.Edit);
+            }
             await using var cmd=new SqlCommand("UPDATE dbo.FinansTKMEvidencija SET STATUS='STORNO',STORNO_DATUM=SYSDATETIME(),STORNO_KORISNIK=@k,STORNO_RAZLOG=@r WHERE ID=@id AND STATUS<>'STORNO'",cn);
             cmd.Parameters.AddWithValue("@id",id);cmd.Parameters.AddWithValue("@k",korisnik??"");cmd.Parameters.AddWithValue("@r",razlog??"");
             if(await cmd.ExecuteNonQueryAsync()==0) throw new InvalidOperationException("TKM red nije pronađen ili je već storniran.");
