@@ -86,7 +86,8 @@ public sealed partial class AutomatskoKnjizenjeService
         Add(rows, kup, d.TipKom, d.KomitId, s.Gross, 0, s.NazivKom);
         if (Abs(net)) Add(rows, await AutoKonto(cn, tr, 9), d.TipObj, d.SifObj, 0, net, "Prihod MP - povrat");
         if (Abs(s.Tax)) Add(rows, await AutoKonto(cn, tr, 11), d.TipObj, d.SifObj, 0, s.Tax, "PDV MP - povrat");
-        Add(rows, obj, d.TipObj, d.SifObj, 0, R2(net), "Roba MP - povrat");
+        Add(rows, obj, d.TipObj, d.SifObj, 0, R2(s.Gross), "Roba MP - povrat");
+        if (Abs(s.Tax)) Add(rows, await AutoKonto(cn, tr, 6), d.TipObj, d.SifObj, s.Tax, 0, "Ukalkulisani PDV - povrat");
         if (Abs(ruc)) Add(rows, await AutoKonto(cn, tr, 5), d.TipObj, d.SifObj, ruc, 0, "RUC - povrat");
         if (Abs(nc)) Add(rows, await AutoKonto(cn, tr, 32), d.TipObj, d.SifObj, nc, 0, "Trošak robe - povrat");
         return await UpisiNalogAsync(cn, tr, d, rows, "Povrat robe od kupca");
