@@ -136,7 +136,7 @@ ORDER BY D.DATUM,D.BRDOK;";
         var p=new MpPeriodicnoPregled();
         if(docs.Count==0)return p;
         p.UkupnoRacuna=docs.Count;p.OdBroja=docs.Min(x=>x.Brdok);p.DoBroja=docs.Max(x=>x.Brdok);p.Ukupno=R2(docs.Sum(x=>x.Gross));
-        foreach(var g in docs.Where(x=>x.TipKom=="K" && x.Komit==0).GroupBy(x=>x.Datum.Date).OrderBy(x=>x.Key))
+        foreach(var g in docs.Where(x=>x.TipKom=="K" && x.Komit<=0).GroupBy(x=>x.Datum.Date).OrderBy(x=>x.Key))
         {
             decimal gross=g.Sum(x=>x.Gross),tax=g.Sum(x=>x.Tax),goods=g.Sum(x=>x.Goods),gtax=g.Sum(x=>x.GTax),nc=g.Sum(x=>x.Nc),services=g.Sum(x=>x.Services);
             string rac=string.Join(" | ",g.GroupBy(x=>new{x.UplataId,x.Uplata}).OrderBy(x=>x.Key.Uplata).Select(x=>$"{x.Key.Uplata}: {R2(x.Sum(y=>y.Gross)):N2}"));
@@ -325,7 +325,7 @@ VALUES('I','M',@s,@dio,@r,@tf,@df,@bf,'K',0,@os,@pdv,@sa,0,0,@dat)",cn,tr);
         brf=await SkratiZaKolonuAsync(cn,tr,"dbo.KufKifKartica","BRFAK",brf);
         await AutomatskoKnjizenjeService.ProvjeriDaNemaNepovezanogKifAsync(cn,tr,"M",sifObj,brf);
         await using var c=new SqlCommand(@"INSERT dbo.KufKifKartica(TIP,TIPOBJ,SIFOBJ,DIO,RBR,TIPFAK,DATFAK,BRFAK,TIPKOM,SIFKOM,OSNOVICA,PDV,IZNOSSAPDV,PDVZAODBITI,PDVNEODBITI,DATUM,talriNix_RobniDokument)
-VALUES('I','M',@s,@dio,@r,@tf,@df,@bf,@tk,@sk,@os,@pdv,@sa,@rab,0,@dat,@owner)",cn,tr);
+VALUES('I','M',@s,@dio,@r,@tf,@df,@bf,@tk,@sk,@os,@pdv,@sa,0,0,@dat,@owner)",cn,tr);
         c.Parameters.AddWithValue("@owner",$"M{sifObj}/101-{brDok}");
         c.Parameters.AddWithValue("@s",sifObj);c.Parameters.AddWithValue("@dio",dio);c.Parameters.AddWithValue("@r",rbr);c.Parameters.AddWithValue("@tf",tipFak);
         c.Parameters.AddWithValue("@df",s.Datum);c.Parameters.AddWithValue("@bf",brf);
