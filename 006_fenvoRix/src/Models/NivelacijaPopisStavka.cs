@@ -26,7 +26,7 @@ public sealed class NivelacijaPopisStavka : System.ComponentModel.INotifyPropert
     public double Kolicina
     {
         get => _kolicina;
-        set { _kolicina = value; OnChanged(); OnChanged(nameof(RazlikaKolicine)); OnChanged(nameof(VrijednostRazlike)); }
+        set { _kolicina = value; OnChanged(); OnChanged(nameof(RazlikaKolicine)); OnChanged(nameof(VrijednostRazlike)); OnChanged(nameof(VrijednostNivelacije)); }
     }
 
     public double StvarnaKolicina
@@ -38,7 +38,7 @@ public sealed class NivelacijaPopisStavka : System.ComponentModel.INotifyPropert
     public double Nc
     {
         get => _nc;
-        set { _nc = value; OnChanged(); }
+        set { _nc = value; OnChanged(); OnChanged(nameof(VrijednostRazlike)); }
     }
 
     public double StaraCijena
