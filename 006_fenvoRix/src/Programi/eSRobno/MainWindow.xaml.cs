@@ -465,6 +465,11 @@ namespace FinansWpf
                 cmbKomitent.IsDropDownOpen = rezultati.Count > 0;
             }
             catch (OperationCanceledException) { }
+            catch (Exception ex)
+            {
+                if (cts.IsCancellationRequested) return;
+                txtStatus.Text = "Greška pretrage komitenata: " + ex.Message;
+            }
         }
 
         private static T? FindVisualParent<T>(DependencyObject? d) where T : DependencyObject
