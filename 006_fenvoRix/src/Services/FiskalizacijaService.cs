@@ -118,7 +118,7 @@ SELECT STATUS,ISNULL(FISKALNIBROJ,''),ISNULL(GRESKA,'') FROM dbo.FinansFiskalniS
                         existing = new() { Status = status, FiskalniBroj = fb, Sistem = p.Sistem };
                     else if (FiscalCorrection.ValidNumber(fb) || status == "FISKALIZIRAN")
                         throw new InvalidOperationException("Dokument već ima fiskalnu evidenciju. Provjerite postojeći broj na kasi prije ponavljanja.");
-                    else if (status is "U_TOKU" or "NEIZVJESTAN" or "STORNO" || (status is "NEFISKALIZIRAN" or "GRESKA" or "ODBIJEN" && !string.IsNullOrEmpty(r.GetString(2))))
+                    else if (status is "U_TOKU" or "NEIZVJESTAN" or "STORNO" || (status is "NEFISKALIZIRAN" or "GRESKA" && !string.IsNullOrEmpty(r.GetString(2))))
                         throw new InvalidOperationException("Prethodno fiskalno slanje je u toku ili njegov ishod nije potvrđen. Provjerite broj u logu kase prije ponovnog slanja; lager se ne knjiži ponovo.");
                 }
             }
@@ -202,6 +202,8 @@ UPDATE dbo.RobaDokument SET FISKAL=1,FISKRACUN=@legacy WHERE TIPOBJ=@to AND SIFO
             await audit.UpisiSigurnoAsync(d, auditOp, "FISKAL REFUND", "VEĆ IZVRŠEN", "Refund " + postojeciRefund.RefundFiskalniBroj);
             return postojeciRefund;
         }
+        if (string.Equals(postojeciRefund.Status, "U_TOKU", StringComparison.OrdinalIgnoreCase) || string.Equals(postojeciRefund.Status, "GRESKA", StringComparison.OrdinalIgnoreCase))
+            throw new InvalidOperationException("Prethodni REFUND je u toku ili njegov ishod nije potvrđen. Provjerite broj u logu kase prije ponovnog slanja.");
 
         var original = await _repo.DajStatusAsync(d.TipObj, d.SifObj, d.TipDok, d.BrDok);
         if (!string.Equals(original.Status, "FISKALIZIRAN", StringComparison.OrdinalIgnoreCase))
@@ -213,14 +215,15 @@ UPDATE dbo.RobaDokument SET FISKAL=1,FISKRACUN=@legacy WHERE TIPOBJ=@to AND SIFO
         if (p.Sistem == "NEMA") throw new InvalidOperationException("Fiskalizacija je isključena za ovaj objekat.");
         var referenca = string.IsNullOrWhiteSpace(original.FiskalniBroj) ? d.FiskRacun.ToString(Inv) : original.FiskalniBroj.Trim();
         await _repo.SnimiRefundStatusAsync(d.TipObj, d.SifObj, d.TipDok, d.BrDok, p.Sistem, "U_TOKU", referenca, "", "", false);
+        var poslano = false;
         try
         {
             var (_, nacin) = await _repo.DajNacinUplateDokumentaAsync(d.TipObj, d.SifObj, d.TipDok, d.BrDok);
             var refundBroj = p.Sistem switch
             {
-                "TRING" => await TringRefundAsync(p, d, referenca),
-                "CONFIG" => await ConfigRefundAsync(p, d, referenca),
-                "ESET_RS" => await EsetRsRefundAsync(p, d, nacin, referenca, original.DatumUspjeha),
+                "TRING" => await TringRefundAsync(p, d, referenca, () => poslano = true),
+                "CONFIG" => await ConfigRefundAsync(p, d, referenca, () => poslano = true),
+                "ESET_RS" => await EsetRsRefundAsync(p, d, nacin, referenca, original.DatumUspjeha, () => poslano = true),
                 _ => throw new InvalidOperationException("Nepodržan fiskalni sistem za REFUND: " + p.Sistem)
             };
             if (string.IsNullOrWhiteSpace(refundBroj))
@@ -232,7 +235,7 @@ UPDATE dbo.RobaDokument SET FISKAL=1,FISKRACUN=@legacy WHERE TIPOBJ=@to AND SIFO
         catch (Exception ex)
         {
             var poruka = ex.Message.Length > 950 ? ex.Message[..950] : ex.Message;
-            await _repo.SnimiRefundStatusAsync(d.TipObj, d.SifObj, d.TipDok, d.BrDok, p.Sistem, "GRESKA", referenca, "", poruka, false);
+            await _repo.SnimiRefundStatusAsync(d.TipObj, d.SifObj, d.TipDok, d.BrDok, p.Sistem, poslano && ex is not TringRejectedException ? "GRESKA" : "ODBIJEN", referenca, "", poruka, false);
             await audit.UpisiSigurnoAsync(d, auditOp, "FISKAL REFUND", "GREŠKA", null, poruka);
             throw;
         }
@@ -415,7 +418,7 @@ UPDATE dbo.RobaDokument SET FISKAL=1,FISKRACUN=@legacy WHERE TIPOBJ=@to AND SIFO
         return broj ?? throw new InvalidOperationException("CONFIG odgovor nema potvrđen broj fiskalnog računa. Provjerite uređaj prije ponavljanja.");
     }
 
-    private async Task<string> TringRefundAsync(FiskalnaPostavka p, RobniDokument d, string originalniBroj)
+    private async Task<string> TringRefundAsync(FiskalnaPostavka p, RobniDokument d, string originalniBroj, Action beforeSend)
     {
         static void ProvjeriOdgovor(XElement x, string opis)
         {
@@ -440,12 +443,13 @@ UPDATE dbo.RobaDokument SET FISKAL=1,FISKRACUN=@legacy WHERE TIPOBJ=@to AND SIFO
         ProvjeriOdgovor(await SendAsync("inicijalizacija", init), "TRING inicijalizacija");
         var buyer = await new FinansRepository(_cs).DajKomitentaDetaljnoAsync(d.TipKom, d.KomitId);
         var req = BuildTringRequest(p, d, "", 2, original, buyer);
+        beforeSend();
         var resp = await SendAsync("stampatireklamiraniracun", req);
         ProvjeriOdgovor(resp, $"TRING reklamirani račun za {original}");
         return resp.Element("Odgovori")?.Elements("Odgovor").FirstOrDefault(o => o.Element("Naziv")?.Value == "BrojFiskalnogRacuna")?.Element("Vrijednost")?.Value ?? "";
     }
 
-    private static async Task<string> EsetRsRefundAsync(FiskalnaPostavka p, RobniDokument d, string nacin, string originalniBroj, DateTime? originalniDatum)
+    private static async Task<string> EsetRsRefundAsync(FiskalnaPostavka p, RobniDokument d, string nacin, string originalniBroj, DateTime? originalniDatum, Action beforeSend)
     {
         if (string.IsNullOrWhiteSpace(p.OfsApiKljuc)) throw new InvalidOperationException("ESET RS / OFS API ključ nije podešen.");
         if (string.IsNullOrWhiteSpace(originalniBroj)) throw new InvalidOperationException("ESET RS Refund zahtijeva referentni broj originalnog fiskalnog računa.");
@@ -501,6 +505,7 @@ UPDATE dbo.RobaDokument SET FISKAL=1,FISKRACUN=@legacy WHERE TIPOBJ=@to AND SIFO
         using var req = new HttpRequestMessage(HttpMethod.Post, OfsBase(p) + "/api/invoices");
         req.Headers.Add("Authorization", "Bearer " + p.OfsApiKljuc.Trim());
         req.Content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
+        beforeSend();
         using var resp = await Http.SendAsync(req);
         var txt = await resp.Content.ReadAsStringAsync();
         if (!resp.IsSuccessStatusCode) throw new InvalidOperationException($"OFS ESIR REFUND odgovorio {(int)resp.StatusCode}: {txt}");
@@ -509,7 +514,7 @@ UPDATE dbo.RobaDokument SET FISKAL=1,FISKRACUN=@legacy WHERE TIPOBJ=@to AND SIFO
         return doc.RootElement.TryGetProperty("invoiceNumber", out var b) ? b.GetString() ?? "" : "";
     }
 
-    private static async Task<string> ConfigRefundAsync(FiskalnaPostavka p, RobniDokument d, string originalniBroj)
+    private static async Task<string> ConfigRefundAsync(FiskalnaPostavka p, RobniDokument d, string originalniBroj, Action beforeSend)
     {
         string Grupa(double pdv)
         {
@@ -532,6 +537,7 @@ UPDATE dbo.RobaDokument SET FISKAL=1,FISKRACUN=@legacy WHERE TIPOBJ=@to AND SIFO
         lines.Add(Komanda(53, "0", "0"));
         lines.Add(Komanda(56));
         var tekst = string.Join("\r\n", lines);
+        beforeSend();
         var na = string.Equals(p.ConfigNacin, "FOLDER", StringComparison.OrdinalIgnoreCase)
             ? await ConfigFolderAsync(p.ConfigFolder, tekst)
             : await ConfigComAsync(p.ConfigComPort, tekst);
