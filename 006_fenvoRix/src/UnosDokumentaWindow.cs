@@ -204,6 +204,8 @@ namespace FinansWpf
                 s.Cijena = n.Cijena; s.DuzCijena = n.DuzCijena; s.Rabat = 0; s.PdvProc = n.PdvProc;
                 PredloziGridMarzuAsync(s);
                 PreracunajGridStavku(s, nameof(RobnaStavka.Cijena));
+                if (_dok.TipDok is 51 or 54)
+                    _ = PrimijeniCijenuOdredistaGridAsync(s, r);
                 _snimljen = false;
                 grid.Items.Refresh();
                 Recalc(true);
