@@ -23,7 +23,11 @@ namespace FinansWpf.Views
             _cs = cs; _tipObj = tipObj; _sifObj = sifObj; _objNaziv = objNaziv;
             _repo = new FiskalizacijaRepository(cs);
             txtNaslov.Text = $"Fiskalizacija — {tipObj}{sifObj} {objNaziv}";
-            Loaded += async (_, __) => await UcitajAsync();
+            Loaded += async (_, __) =>
+            {
+                try { await UcitajAsync(); }
+                catch (Exception ex) { MessageBox.Show(ex.Message, "Fiskalizacija", MessageBoxButton.OK, MessageBoxImage.Error); }
+            };
         }
 
         private async System.Threading.Tasks.Task UcitajAsync()
