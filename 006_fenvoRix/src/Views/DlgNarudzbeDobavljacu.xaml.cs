@@ -19,6 +19,7 @@ public partial class DlgNarudzbeDobavljacu : Window
     private readonly int _sifObj;
     private readonly string _nazivObjekta;
     private List<NarudzbaDobavljacuStavka> _stavke = new();
+    private NarudzbaDobavljacuInfo? _stavkeZa;
 
     public DlgNarudzbeDobavljacu(string connectionString, string tipObj, int sifObj, string nazivObjekta)
     {
@@ -52,7 +53,10 @@ public partial class DlgNarudzbeDobavljacu : Window
         if (gridNarudzbe.SelectedItem is not NarudzbaDobavljacuInfo n) return;
         try
         {
-            _stavke = await _repo.DajStavkeNarudzbeAsync(n.Id);
+            var stavke = await _repo.DajStavkeNarudzbeAsync(n.Id);
+            if (!ReferenceEquals(gridNarudzbe.SelectedItem, n)) return;
+            _stavke = stavke;
+            _stavkeZa = n;
             gridStavke.ItemsSource = _stavke;
             txtStatus.Text = $"Narudžba {n.Broj} — {n.DobavljacNaziv} | {_stavke.Count} stavki | {_stavke.Sum(x => x.Vrijednost):N2} KM";
         }
@@ -70,6 +74,11 @@ public partial class DlgNarudzbeDobavljacu : Window
         if (gridNarudzbe.SelectedItem is not NarudzbaDobavljacuInfo n)
         {
             MessageBox.Show("Odaberi narudžbenicu.");
+            return;
+        }
+        if (!ReferenceEquals(_stavkeZa, n))
+        {
+            MessageBox.Show("Stavke narudžbenice se još učitavaju.");
             return;
         }
 
