@@ -101,12 +101,28 @@ namespace FinansWpf.Views
         private async void TipDok_Changed(object sender, SelectionChangedEventArgs e)
         {
             if (_init) return;
-            await UcitajListuAsync();
+            try
+            {
+                await UcitajListuAsync();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Nivelacije / popis",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private async void Osvjezi_Click(object sender, RoutedEventArgs e)
         {
-            await UcitajListuAsync();
+            try
+            {
+                await UcitajListuAsync();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Nivelacije / popis",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private async void Dokument_Changed(object sender, SelectionChangedEventArgs e)
