@@ -127,6 +127,12 @@ public partial class DlgTkm : Window
             return;
         }
 
+        try { await OsvjeziAsync(); }
+        catch (Exception ex)
+        {
+            txtStatus.Text = "Greška"; MessageBox.Show(ex.Message, "TKM", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
         List<TkmRed> neknjizeni = _redovi
             .Where(x => !x.ImaTkmBroj && !x.JeStorno)
             .OrderBy(x => x.Datum)
@@ -165,7 +171,8 @@ public partial class DlgTkm : Window
         catch (Exception ex)
         {
             MessageBox.Show(ex.Message, "TKM - knjiženje", MessageBoxButton.OK, MessageBoxImage.Error);
-            await OsvjeziAsync();
+            try { await OsvjeziAsync(); }
+            catch (Exception ex2) { txtStatus.Text = "Greška"; MessageBox.Show(ex2.Message, "TKM", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
         finally
         {
@@ -234,7 +241,8 @@ public partial class DlgTkm : Window
         if (sfd.ShowDialog(this) != true) return;
         var sb = new StringBuilder("TKMBroj;Datum;Dokument;Opis;Komitent;UlazKM;IzlazKM;RabatKM;Status;DatumKnjizenja;Korisnik;StornoRazlog\r\n");
         foreach (var x in knjizeni) sb.AppendLine($"{x.TkmBrojPrikaz};{x.Datum:dd.MM.yyyy};{x.DokumentPrikaz};{x.Opis};{x.Komitent};{x.Ulaz:0.00};{x.Izlaz:0.00};{x.RabatKm:0.00};{x.Status};{x.DatumKnjizenja:dd.MM.yyyy HH:mm};{x.Korisnik};{x.StornoRazlog}");
-        System.IO.File.WriteAllText(sfd.FileName, sb.ToString(), new UTF8Encoding(true));
+        try { System.IO.File.WriteAllText(sfd.FileName, sb.ToString(), new UTF8Encoding(true)); }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "Export", MessageBoxButton.OK, MessageBoxImage.Error); return; }
         MessageBox.Show("CSV trajne TKM evidencije je sačuvan.", "Export", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 }
