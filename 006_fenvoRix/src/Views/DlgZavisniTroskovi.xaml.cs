@@ -18,7 +18,11 @@ public partial class DlgZavisniTroskovi : Window
         txtNaslov.Text = $"Zavisni troškovi kalkulacija — {tipObj}{sifObj} {naziv}";
         dpOd.SelectedDate = DateTime.Today.AddMonths(-1);
         dpDo.SelectedDate = DateTime.Today;
-        Loaded += async (_, _) => await Ucitaj();
+        Loaded += async (_, _) =>
+        {
+            try { await Ucitaj(); }
+            catch (Exception ex) { MessageBox.Show(ex.Message, "Zavisni troškovi", MessageBoxButton.OK, MessageBoxImage.Error); }
+        };
     }
 
     private async Task Ucitaj()
