@@ -152,7 +152,7 @@ WHERE K.TIPOBJ=@o AND K.SIFOBJ=@s AND K.TIPDOK=@t AND K.BRDOK=@b";
     private static async Task<int> UpisiKufAsync(SqlConnection cn, SqlTransaction tr, RobniDokument d, UlazSum s, string? taxOwner = null) {
         var tipFak=await DajTipFaktureAsync(cn,tr,"U",d);
         int dio=await DajIliKreirajDioAsync(cn,tr,"U",d,$"Automatski KUF {d.Datum:yyyy}");int rbr=await SljedeciRbrAsync(cn,tr,"U",d,dio);
-        decimal od=s.PdvProc>0?Math.Min(Math.Abs(s.Pretporez),s.PdvProc):Math.Abs(s.Pretporez);decimal ne=R2(Math.Max(0,Math.Abs(s.Pretporez)-od));
+        decimal od=s.PdvProc>0?Math.Min(Math.Abs(s.Pretporez),R2(Math.Abs(s.Pretporez)*s.PdvProc/100)):Math.Abs(s.Pretporez);decimal ne=R2(Math.Max(0,Math.Abs(s.Pretporez)-od));
         if(s.Pretporez<0){od=-od;ne=-ne;}
         string brFak=!string.IsNullOrWhiteSpace(d.BrFak) && !(d.PolovnoVozilo!=null && d.TipDok==101)?d.BrFak.Trim():$"{d.TipObj}{d.SifObj}/{d.TipDok}-{d.BrDok}";
         const string sql=@"INSERT dbo.KufKifKartica(TIP,TIPOBJ,SIFOBJ,DIO,RBR,TIPFAK,DATFAK,BRFAK,TIPKOM,SIFKOM,OSNOVICA,PDV,IZNOSSAPDV,PDVZAODBITI,PDVNEODBITI,DATUM,talriNix_RobniDokument)
