@@ -159,7 +159,7 @@ public partial class MainWindow : Window
             btnPreuzmiPredracun.Content = _dok.TipObj == "M" ? "📋 Priprema KCM" : "📋 Priprema KCV";
             btnPreuzmiPredracun.ToolTip = "Preuzmi stavke iz pripreme kalkulacije TIP 21";
         }
-        btnPreuzmiPredracun.IsEnabled = _dok.TipDok == 1 || (_dok.TipDok == 101 && cmbKomitent.SelectedItem is Komitent);
+        btnPreuzmiPredracun.IsEnabled = _dok.TipDok is 1 or 5 || (_dok.TipDok == 101 && cmbKomitent.SelectedItem is Komitent);
         pnlNapomena.Visibility = _dok.TipDok >= 100 ? Visibility.Visible : Visibility.Collapsed;
         if (_dok.TipDok is 101 or 103)
         {
@@ -255,6 +255,13 @@ public partial class MainWindow : Window
             if (settings.Count == 0)
             {
                 KreirajFallbackGrid();
+                if (_dok.TipDok > 100)
+                    KreirajGridRacun();
+                else if (_dok.TipDok == 51 || _dok.TipDok == 54)
+                    KreirajGridPrenos();
+                else
+                    PrimijeniVidljivostGridKolona();
+                PrimijeniGridEditabilnost();
                 txtStatus.Text = $"Grid {gridId}: nema postavki u Settings bazi - korišten rezervni raspored.";
                 return;
             }
