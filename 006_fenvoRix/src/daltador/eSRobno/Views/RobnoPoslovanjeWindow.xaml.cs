@@ -272,13 +272,17 @@ public partial class RobnoPoslovanjeWindow : Window
             return;
         }
         if (_inicijalizacija) return;
-        _inicijalizacija = true;
-        await UcitajObjekteITipoveAsync();
-        _inicijalizacija = false;
-        await UcitajArtikleAsync();
-        await UcitajDokumenteAsync();
-        await UcitajDashboardAsync();
-        SacuvajUiStanje();
+        try
+        {
+            _inicijalizacija = true;
+            try { await UcitajObjekteITipoveAsync(); }
+            finally { _inicijalizacija = false; }
+            await UcitajArtikleAsync();
+            await UcitajDokumenteAsync();
+            await UcitajDashboardAsync();
+            SacuvajUiStanje();
+        }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "Robno poslovanje", MessageBoxButton.OK, MessageBoxImage.Error); }
     }
     private async void Filter_Changed(object sender, EventArgs e)
     {
@@ -291,18 +295,26 @@ public partial class RobnoPoslovanjeWindow : Window
             _inicijalizacija = false;
         }
 
-        await UcitajDokumenteAsync();
-        if (ReferenceEquals(sender, cmbObjekat))
+        try
         {
-            _inicijalizacija = true;
-            PostaviKomitentFilterPoDokumentu();
-            _inicijalizacija = false;
-            await UcitajArtikleAsync();
-            await UcitajDashboardAsync();
+            await UcitajDokumenteAsync();
+            if (ReferenceEquals(sender, cmbObjekat))
+            {
+                _inicijalizacija = true;
+                PostaviKomitentFilterPoDokumentu();
+                _inicijalizacija = false;
+                await UcitajArtikleAsync();
+                await UcitajDashboardAsync();
+            }
+            SacuvajUiStanje();
         }
-        SacuvajUiStanje();
+        catch (Exception ex) { MessageBox.Show(ex.Message, "Robno poslovanje", MessageBoxButton.OK, MessageBoxImage.Error); }
     }
-    private async void Broj_Changed(object sender, TextChangedEventArgs e) { if (!_inicijalizacija) await UcitajDokumenteAsync(); }
+    private async void Broj_Changed(object sender, TextChangedEventArgs e)
+    {
+        try { if (!_inicijalizacija) await UcitajDokumenteAsync(); }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "Robno poslovanje", MessageBoxButton.OK, MessageBoxImage.Error); }
+    }
     private async void OsvjeziDokumente_Click(object sender, RoutedEventArgs e) => await UcitajDokumenteAsync(true);
     private async void GridDokumenti_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
