@@ -54,27 +54,30 @@ BEGIN
 END;
 """, cn);
         cmd.CommandTimeout=60;await cmd.ExecuteNonQueryAsync();
+        bool tkmNova = false, nacinNova = false;
         // V3.1.0.40: TKM evidencija za robne dokumente koji ulaze u trgovačku knjigu.
         await using (var tkmAlter = new SqlCommand("""
 IF COL_LENGTH('dbo.AutomatikaDokumenta','KNJIZI_TKM') IS NULL
 BEGIN
     ALTER TABLE dbo.AutomatikaDokumenta
         ADD KNJIZI_TKM bit NOT NULL CONSTRAINT DF_AD_TKM2 DEFAULT(0);
+    SELECT 1;
 END;
-""", cn)) { await tkmAlter.ExecuteNonQueryAsync(); }
+""", cn)) { tkmNova = await tkmAlter.ExecuteScalarAsync() != null; }
         await using (var tkmDefaults = new SqlCommand("""
 UPDATE dbo.AutomatikaDokumenta SET KNJIZI_TKM=1
 WHERE TIPOBJ='M' AND TIPDOK IN (1,2,3,5,6,30,31,51,53,54,55,56,101,110,111)
   AND KNJIZI_TKM=0;
-""", cn)) { await tkmDefaults.ExecuteNonQueryAsync(); }
+""", cn)) { if (tkmNova) await tkmDefaults.ExecuteNonQueryAsync(); }
 
         await using (var nacin = new SqlCommand("""
 IF COL_LENGTH('dbo.AutomatikaDokumenta','NACIN_KNJIZENJA') IS NULL
 BEGIN
     ALTER TABLE dbo.AutomatikaDokumenta
         ADD NACIN_KNJIZENJA varchar(20) NOT NULL CONSTRAINT DF_AD_Nacin2 DEFAULT('ODMAH');
+    SELECT 1;
 END;
-""", cn)) { await nacin.ExecuteNonQueryAsync(); }
+""", cn)) { nacinNova = await nacin.ExecuteScalarAsync() != null; }
         await using (var nacinDefaults = new SqlCommand("""
 UPDATE dbo.AutomatikaDokumenta
 SET NACIN_KNJIZENJA='PERIODICNO'
@@ -83,7 +86,7 @@ WHERE TIPOBJ='M' AND TIPDOK=101 AND NACIN_KNJIZENJA='ODMAH';
 UPDATE dbo.AutomatikaDokumenta
 SET NACIN_KNJIZENJA='NE_KNJIZI'
 WHERE TIPDOK IN (102,122,132) AND NACIN_KNJIZENJA='ODMAH';
-""", cn)) { await nacinDefaults.ExecuteNonQueryAsync(); }
+""", cn)) { if (nacinNova) await nacinDefaults.ExecuteNonQueryAsync(); }
 
         // V3.1.0.12: MP račun od POS-a ne ide više u fiskalni režim. Finansijski se mapira kroz zaključak MP dana.
         await using (var mpIzlaz = new SqlCommand("""
