@@ -10,6 +10,7 @@ namespace FinansWpf.Data;
 public sealed class NivelacijaPopisRepository
 {
     private readonly string _cs;
+    private readonly HashSet<NivelacijaPopisDokument> _novi = new();
     public NivelacijaPopisRepository(string cs) { _cs = cs; }
 
     private static void AddKey(SqlCommand c, string tipObj, int sifObj, int tipDok, int brDok)
@@ -83,6 +84,7 @@ WHERE K.TIPOBJ=@to AND K.SIFOBJ=@so AND K.TIPDOK=@td AND K.BRDOK=@bd ORDER BY K.
             cmd.Parameters.AddWithValue("@to", tipObj); cmd.Parameters.AddWithValue("@so", sifObj); cmd.Parameters.AddWithValue("@td", tipDok);
             d.BrDok = Convert.ToInt32(await cmd.ExecuteScalarAsync());
         }
+        _novi.Add(d);
 
         if (tipDok > 100)
         {
@@ -120,6 +122,10 @@ WHERE K.TIPOBJ=@to AND K.SIFOBJ=@so AND K.TIPDOK=@td AND K.BRDOK=@bd ORDER BY K.
         await using SqlTransaction tr = (SqlTransaction)await cn.BeginTransactionAsync();
         try
         {
+            // Novi dokument dobija broj tek pri snimanju, da ne preuzme dokument koji je u međuvremenu snimio drugi korisnik.
+            if (_novi.Contains(d))
+                await using (var c = new SqlCommand("SELECT ISNULL(MAX(BRDOK),0)+1 FROM RobaNivelacijaDokument WITH (UPDLOCK, HOLDLOCK) WHERE TIPOBJ=@to AND SIFOBJ=@so AND TIPDOK=@td", cn, tr))
+                { AddKey(c, d.TipObj, d.SifObj, d.TipDok, 0); d.BrDok = Convert.ToInt32(await c.ExecuteScalarAsync()); }
             const string upZag = @"IF EXISTS(SELECT 1 FROM RobaNivelacijaDokument WHERE TIPOBJ=@to AND SIFOBJ=@so AND TIPDOK=@td AND BRDOK=@bd)
 UPDATE RobaNivelacijaDokument SET DATUM=@dat,OPIS=@op,POZIV=@poz,DATUMPOZIVA=@dp,SYNC=0 WHERE TIPOBJ=@to AND SIFOBJ=@so AND TIPDOK=@td AND BRDOK=@bd
 ELSE INSERT INTO RobaNivelacijaDokument(TIPOBJ,SIFOBJ,TIPDOK,BRDOK,DATUM,OPIS,POZIV,DATUMPOZIVA) VALUES(@to,@so,@td,@bd,@dat,@op,@poz,@dp)";
@@ -152,6 +158,7 @@ ELSE INSERT INTO RobaNivelacijaDokument(TIPOBJ,SIFOBJ,TIPDOK,BRDOK,DATUM,OPIS,PO
                 if (!d.JePopis) { c.CommandText = "UPDATE RobaKolicina SET CIJENA=@ncij WHERE TIPOBJ=@to AND SIFOBJ=@so AND SIFROB=@sr"; await c.ExecuteNonQueryAsync(); }
             }
             await tr.CommitAsync();
+            _novi.Remove(d);
         }
         catch { await tr.RollbackAsync(); throw; }
     }
