@@ -27,9 +27,13 @@ public partial class DlgPazar : Window
         dpDo.SelectedDate = DateTime.Today;
         Loaded += async (_, __) =>
         {
-            cmbUplata.ItemsSource = await _repo.DajNacineUplateAsync();
-            cmbUplata.SelectedIndex = 0;
-            await Ucitaj();
+            try
+            {
+                cmbUplata.ItemsSource = await _repo.DajNacineUplateAsync();
+                cmbUplata.SelectedIndex = 0;
+                await Ucitaj();
+            }
+            catch (Exception ex) { MessageBox.Show(ex.Message, "Pazar", MessageBoxButton.OK, MessageBoxImage.Error); }
         };
     }
 
