@@ -162,7 +162,15 @@ public partial class DlgPrometDobavljacaPoKupcima : Window
             sb.AppendLine($"{r.KupacId};\"{r.KupacNaziv.Replace("\"", "\"\"")}\";{r.BrojRacuna};" +
                           $"{r.UkupnaKolicina:0.###};{r.UkupanPromet:0.00};{r.PrviRacun:dd.MM.yyyy};{r.ZadnjiRacun:dd.MM.yyyy}");
         }
-        File.WriteAllText(dialog.FileName, sb.ToString(), new UTF8Encoding(true));
+        try
+        {
+            File.WriteAllText(dialog.FileName, sb.ToString(), new UTF8Encoding(true));
+        }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+        {
+            MessageBox.Show(ex.Message, "Export", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
         MessageBox.Show("CSV je sačuvan.", "Export", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 }
