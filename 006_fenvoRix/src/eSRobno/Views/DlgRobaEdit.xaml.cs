@@ -324,6 +324,8 @@ public partial class DlgRobaEdit : Window
     {
         if (_repo is null) return;
 
+        try
+        {
         var asort = new Asortiman { SifAsort = await _repo.DajNovuSifruAsortimanaAsync() };
         var dlg = new DlgAsortimanEdit(asort, true) { Owner = this };
         if (dlg.ShowDialog() != true) return;
@@ -332,6 +334,11 @@ public partial class DlgRobaEdit : Window
         var osvezene = await _repo.DajAsortimaneAsync();
         cmbAsortiman.ItemsSource = osvezene;
         cmbAsortiman.SelectedItem = osvezene.FirstOrDefault(x => x.SifAsort == asort.SifAsort);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, ex.Message, "Asortimani");
+        }
     }
     private async void UrediAsortiman_Click(object sender, RoutedEventArgs e)
     {
@@ -345,9 +352,16 @@ public partial class DlgRobaEdit : Window
         };
         var dlg = new DlgAsortimanEdit(copy, false) { Owner = this };
         if (dlg.ShowDialog() != true) return;
+        try
+        {
         await _repo.SnimiAsortimanAsync(copy, false);
         var lista = await _repo.DajAsortimaneAsync();
         cmbAsortiman.ItemsSource = lista;
         cmbAsortiman.SelectedItem = lista.FirstOrDefault(x => x.SifAsort == copy.SifAsort);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, ex.Message, "Asortimani");
+        }
     }
 }
