@@ -100,7 +100,19 @@ public partial class DlgAiUnosFakture : Window
     {
         var mobilni = MobilniAiInbox.Preuzmi();
         if (mobilni is null) return;
-        await PopuniSaMobilnogAsync(mobilni);
+        try
+        {
+            await PopuniSaMobilnogAsync(mobilni);
+        }
+        catch (Exception ex)
+        {
+            _ai = null;
+            OsvjeziStatus();
+            txtAiStatus.Text = "✖ Obrada dokumenta sa mobilnog nije završena.";
+            txtAiStatus.Foreground = Brushes.Firebrick;
+            MessageBox.Show(ex.Message, "eSRobno • Mobilni AI", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
         Activate();
         Topmost = true;
         Topmost = false;
