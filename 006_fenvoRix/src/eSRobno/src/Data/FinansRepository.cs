@@ -96,7 +96,7 @@ public sealed partial class FinansRepository
             {
                 await using var zadnji = new SqlCommand(
                     """
-                    SELECT TOP 1 ISNULL(TIPKOM,''),ISNULL(KOMITID,0),ISNULL(UPLATA,1),ISNULL(PLACENO,0),ISNULL(PDV,0)
+                    SELECT TOP 1 ISNULL(TIPKOM,''),ISNULL(KOMITID,0),ISNULL(UPLATA,1),ISNULL(PLACENO,0),ISNULL(PDV,0),DATUM
                     FROM dbo.RobaDokument WHERE TIPOBJ=@to AND SIFOBJ=@so AND TIPDOK=@td AND BRDOK=@bd
                     """, conn, transaction);
                 AddKey(zadnji, d);
@@ -108,6 +108,8 @@ public sealed partial class FinansRepository
                     var staroUid = Convert.ToInt32(zr.GetValue(2));
                     var staroPlaceno = Convert.ToInt32(zr.GetValue(3)) != 0;
                     var staroPdv = Convert.ToInt32(zr.GetValue(4)) != 0;
+                    if (!zr.IsDBNull(5))
+                        await new PeriodLockRepository(_cs).ProvjeriDozvoluAsync(zr.GetDateTime(5), "snimanje dokumenta");
                     var promjene = new List<string>();
                     if (staroKom != d.TipKom || staroKomId != d.KomitId)
                         promjene.Add($"komitent {staroKom}/{staroKomId} → {d.TipKom}/{d.KomitId}");
