@@ -5,7 +5,7 @@ using FinansWpf.Models;
 
 namespace FinansWpf.Data;
 
-public sealed class FinansRepository
+public sealed partial class FinansRepository
 {
     private readonly string _cs;
 
