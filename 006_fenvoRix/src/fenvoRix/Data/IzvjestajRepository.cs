@@ -219,7 +219,7 @@ FROM prod p LEFT JOIN zadnji z ON z.SIFROB=p.SIFROB AND z.rn=1 LEFT JOIN Komiten
 GROUP BY k.NAZ1 ORDER BY [Prodajna vrijednost] DESC;",
 
                 "nabavkadobavljac" => $@"
-SELECT ISNULL(k.NAZ1,'(bez dobavljača)') AS [Dobavljač],COUNT(DISTINCT rk.BRDOK) AS [Broj dokumenata],
+SELECT ISNULL(k.NAZ1,'(bez dobavljača)') AS [Dobavljač],COUNT(DISTINCT CONCAT(rk.TIPOBJ,'/',rk.SIFOBJ,'/',rk.TIPDOK,'/',rk.BRDOK)) AS [Broj dokumenata],
        SUM(ROUND(rk.KOLICINA*rk.FC,2)) AS [Fakturno],SUM(ROUND(rk.KOLICINA*rk.CIJENA,2)) AS [Prodajna vrijednost]
 FROM RobaKartica rk INNER JOIN RobaDokument rd ON rd.TIPOBJ=rk.TIPOBJ AND rd.SIFOBJ=rk.SIFOBJ AND rd.TIPDOK=rk.TIPDOK AND rd.BRDOK=rk.BRDOK
 LEFT JOIN Komitenti k ON k.TIP=rd.TIPKOM AND k.SIFRA=rd.KOMITID
