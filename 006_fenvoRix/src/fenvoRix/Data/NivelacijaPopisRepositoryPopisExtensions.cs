@@ -25,6 +25,7 @@ WHERE TIPOBJ=@to AND SIFOBJ=@so AND TIPDOK IN (4,52) AND ISNULL(BRFAK,'')=@ref A
   {
    if(!d.JePopis)throw new InvalidOperationException("Obrada viška/manjka je dozvoljena samo za popis.");
    if(d.Stavke.Count==0)throw new InvalidOperationException("Popis nema stavki.");
+   await new PeriodLockRepository(connectionString).ProvjeriDozvoluAsync(d.Datum,"obrada popisa");
    var rez=new PopisObradaRezultat();
    using var cn=new SqlConnection(connectionString);await cn.OpenAsync();
    using var tr=(SqlTransaction)await cn.BeginTransactionAsync();
