@@ -12,6 +12,7 @@ public partial class DlgMpPeriodicnoKnjizenje : Window
     private readonly int _sifObj;
     private readonly PeriodLockRepository _periodRepo;
     private MpPeriodicnoPregled? _pregled;
+    private DateTime _pregledOd, _pregledDo;
 
     public DlgMpPeriodicnoKnjizenje(string connectionString, int sifObj, string nazivObjekta)
     {
@@ -39,6 +40,8 @@ public partial class DlgMpPeriodicnoKnjizenje : Window
             txtStatus.Text = "Tražim robno knjižene, a finansijski neknjižene MP račune...";
             btnKnjizi.IsEnabled = false;
             _pregled = await _service.PregledAsync(_sifObj, od, d);
+            _pregledOd = od;
+            _pregledDo = d;
             grid.ItemsSource = _pregled.Redovi;
 
             if (_pregled.UkupnoRacuna == 0)
@@ -76,8 +79,8 @@ public partial class DlgMpPeriodicnoKnjizenje : Window
             return;
         }
 
-        var od = dpOd.SelectedDate ?? DateTime.Today;
-        var d = dpDo.SelectedDate ?? DateTime.Today;
+        var od = _pregledOd;
+        var d = _pregledDo;
         var najstariji = _pregled.Redovi.Min(x => x.Datum);
         try { await _periodRepo.ProvjeriDozvoluAsync(najstariji, "periodično knjiženje maloprodaje"); }
         catch (Exception exLock)
