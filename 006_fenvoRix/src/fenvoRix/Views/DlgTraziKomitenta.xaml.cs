@@ -34,7 +34,8 @@ public partial class DlgTraziKomitenta : Window
         Loaded += async (_, _) =>
         {
             txtTrazi.Focus();
-            await UcitajAsync("");
+            try { await UcitajAsync(""); }
+            catch (Exception ex) { MessageBox.Show(ex.Message, "Traženje komitenta", MessageBoxButton.OK, MessageBoxImage.Error); }
         };
     }
 
