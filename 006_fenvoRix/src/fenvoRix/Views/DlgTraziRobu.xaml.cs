@@ -232,7 +232,7 @@ public partial class DlgTraziRobu : Window
                 SifRob = await _repo.DajNovuSifruRobeAsync(),
                 Jmj = "kom"
             };
-            var dlg = new DlgRobaEdit(roba, tarife, asort, _repo, tarife[0].SifTar, 0d, 1d, 0, "", 0, false, true, "V", 1)
+            var dlg = new DlgRobaEdit(roba, tarife, asort, _repo, tarife[0].SifTar, 0d, 1d, 0, "", 0, false, true, _tipObj, _sifObj)
                 { Owner = this };
             if (dlg.ShowDialog() != true) return;
             await _repo.SnimiRobuAsync(roba, dlg.TarId, dlg.MinKol, dlg.Pak, dlg.Proizvod, dlg.KatId, true);
