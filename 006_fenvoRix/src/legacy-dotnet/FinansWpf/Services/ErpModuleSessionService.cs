@@ -49,7 +49,7 @@ WHERE TokenHash=@h AND ModuleName=N'Robno' AND Revoked=0
                 SettingsDatabase = Convert.ToString(r["SettingsBaza"])?.Trim() is { Length: > 0 } sb ? sb : boot.SettingsDatabase,
                 Database = s.Baza,
                 User = Convert.ToString(r["SqlUser"])?.Trim() is { Length: > 0 } su ? su : boot.User,
-                Password = Convert.ToString(r["SqlPassword"]) ?? boot.Password,
+                Password = r["SqlPassword"] is string pw ? pw : boot.Password,
                 IntegratedSecurity = r["IntegratedSecurity"] != DBNull.Value && Convert.ToBoolean(r["IntegratedSecurity"])
             };
             await r.CloseAsync();
