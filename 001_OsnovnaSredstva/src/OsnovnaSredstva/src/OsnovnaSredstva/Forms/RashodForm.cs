@@ -444,6 +444,7 @@ public class RashodForm : Form
             decimal pdvIznos  = Math.Round(cijena*numPDVStopa.Value/100m,2);
             decimal ukupnoFak = cijena+pdvIznos;
             string kSifra = txtKupacSifra.Text.Trim();
+            if (pdvIznos>0 && !_gk.KontoPostoji(txtKPDV.Text.Trim())) { MessageBox.Show($"Konto PDV izlaznog '{txtKPDV.Text.Trim()}' ne postoji u kontnom planu!","Upozorenje",MessageBoxButtons.OK,MessageBoxIcon.Warning); return; }
 
             if (MessageBox.Show(
                 $"Proknjižiti PRODAJU?\n\n" +
