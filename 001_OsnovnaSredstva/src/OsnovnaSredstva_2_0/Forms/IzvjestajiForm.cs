@@ -290,8 +290,7 @@ tbody tr:last-child td { font-weight:bold; background:#e8eeff; }
                     for (int c = 0; c < dt.Columns.Count; c++)
                     {
                         string val = row[c]?.ToString() ?? "";
-                        bool isNum = decimal.TryParse(val.Replace(" KM", "").Replace(",", "."),
-                            System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal dn);
+                        bool isNum = ParsirajBroj(row[c], out decimal dn);
                         if (isNum) { totals[c] += dn; hasNum[c] = true; }
                         string cls = isNum ? " style='text-align:right'" : "";
                         sb.AppendLine($"<td{cls}>{Esc(val)}</td>");
