@@ -515,7 +515,7 @@ BEGIN
         os.NabavnaVrijednost,
         ISNULL(SUM(CASE WHEN sa.Godina < @Godina THEN sa.IznosAmortizacije ELSE 0 END),0) AS IspravkaPocetak,
         ISNULL(SUM(CASE WHEN sa.Godina = @Godina THEN sa.IznosAmortizacije ELSE 0 END),0) AS GodisnjaAmortizacija,
-        os.NabavnaVrijednost - ISNULL(SUM(sa.IznosAmortizacije),0)                        AS SadašnjaVrijednostKraj,
+        os.NabavnaVrijednost - ISNULL(SUM(CASE WHEN sa.Godina <= @Godina THEN sa.IznosAmortizacije ELSE 0 END),0) AS SadašnjaVrijednostKraj,
         os.StopaAmortizacije,
         os.KontoAmortizacije,
         os.KontoIspravke
