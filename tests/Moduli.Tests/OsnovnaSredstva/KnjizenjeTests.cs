@@ -78,6 +78,25 @@ namespace Moduli.Tests.OsnovnaSredstva
         }
 
         [Fact]
+        public void Posting_the_checked_asset_of_a_sorted_depreciation_grid_posts_that_asset_only()
+        {
+            int oznacen = Os.NovoSredstvo(1200m, 20m), drugi = Os.NovoSredstvo(1200m, 20m);
+            var f = new AmortizacijaForm();
+            f.Show();
+            Os.Polje<NumericUpDown>(f, "numGodina").Value = 2026;
+            Os.Polje<ComboBox>(f, "cmbMjesec").SelectedIndex = 7;
+            Os.Klikni(f, "Izračunaj");
+            var grid = Os.Polje<DataGridView>(f, "_grid");
+            grid.Sort(grid.Columns["InvBroj"], System.ComponentModel.ListSortDirection.Descending);   // a click on the column header
+            foreach (DataGridViewRow r in grid.Rows)
+                r.Cells["Odaberi"].Value = Convert.ToInt32(((DataRowView)r.DataBoundItem)["ID"]) == oznacen;
+            Os.Odgovori(() => Os.Klikni(f, "Knjiži odabrane"));
+            f.Close();
+            Assert.Equal(1, _dal.DobaviStavkeAmortizacije(oznacen, 2026, 8).Rows.Count);
+            Assert.Equal(0, _dal.DobaviStavkeAmortizacije(drugi, 2026, 8).Rows.Count);
+        }
+
+        [Fact]
         public void A_purchase_goes_to_the_GK_as_a_balanced_NAB_nalog_with_its_VAT_line_and_shows_in_the_open_nalog_list()
         {
             var gkf = new KnjizenjUGKForm();   // opened before the purchase: its "Do" carries the time of day it opened
@@ -129,6 +148,33 @@ namespace Moduli.Tests.OsnovnaSredstva
             var bilans = _gk.ProvjeriBilans(Convert.ToInt32(rev["GK_BrNal"]));
             Assert.True(bilans.Balancirano);
             Assert.Equal(120m, bilans.Duguje);
+        }
+
+        [Fact]
+        public void A_purchase_whose_VAT_konto_is_not_in_the_chart_is_not_posted()
+        {
+            int id = Os.NovoSredstvo(5000m, 20m);
+            var f = new OsnovnoSredstvoForm(id);
+            Os.Polje<TextBox>(f, "_txtKontoDobTab5").Text = "4320";
+            Os.Polje<TextBox>(f, "_txtKontoPDVUlazniTab5").Text = "2799";
+            var poruke = Os.Odgovori(() => Os.Pozovi(f, "BtnKnjiziGK_Click", null, EventArgs.Empty));
+            Assert.Contains(poruke, p => p.Contains("'2799'"));
+            Assert.Empty(_gk.PregledNalogaOS(tipNal: "NAB").Select($"OPIS='Nabavka OS {_dal.DobaviSredstvoPoID(id)["InvBroj"]}'"));
+        }
+
+        [Fact]
+        public void Deleting_an_unposted_revaluation_gives_back_value_correction_and_reserve()
+        {
+            int id = Os.NovoSredstvo(1000m, 20m, ispravka: 200m);
+            _dal.KnjiziRevalorizaciju(id, new DateTime(2026, 7, 1), 1.1m, 1000m, 200m, "", "REV-7");
+            var gkf = new KnjizenjUGKForm();
+            gkf.Show();
+            var tab = Os.Polje<TabControl>(gkf, "_tab").TabPages[1];
+            Os.Odaberi(Os.Sve(tab).OfType<DataGridView>().First(), "InvBroj", _dal.DobaviSredstvoPoID(id)["InvBroj"]);
+            Os.Odgovori(() => Os.Klikni(tab, "Obriši odabranu"));
+            gkf.Close();
+            var os = _dal.DobaviSredstvoPoID(id);
+            Assert.Equal((1000m, 200m, 0m), (Convert.ToDecimal(os["NabavnaVrijednost"]), Convert.ToDecimal(os["IspravkaVrijednosti"]), Convert.ToDecimal(os["RevalorizacijskaRezerva"])));
         }
 
         [Fact]
@@ -241,6 +287,20 @@ namespace Moduli.Tests.OsnovnaSredstva
             var period = Izvjestaj(f, 12);
             f.Close();
             Assert.Contains(period.Rows.Cast<DataRow>(), r => r.ItemArray.Any(v => v.ToString() == inv) && r.ItemArray.Any(v => v is decimal d && d == 10m));
+        }
+
+        [Fact]
+        public void The_yearly_depreciation_report_of_a_past_year_ends_with_that_years_value()
+        {
+            int id = Os.NovoSredstvo(1200m, 10m, aktivacija: new DateTime(2025, 1, 10));
+            _dal.KnjiziAmortizaciju(id, 2025, 12, 10m, 1200m, 0m, "541", "0292", "AMO-2025-12");
+            _dal.KnjiziAmortizaciju(id, 2026, 1, 10m, 1200m, 10m, "541", "0292", "AMO-2026-01");
+            var f = new IzvjestajiForm();
+            f.Show();
+            Os.Polje<NumericUpDown>(f, "_numGodina").Value = 2025;
+            var red = RedZa(Izvjestaj(f, 5), "InvBroj", _dal.DobaviSredstvoPoID(id)["InvBroj"]);
+            f.Close();
+            Assert.Equal(1190m, Convert.ToDecimal(red["SadašnjaVrijednost"]));
         }
     }
 }
