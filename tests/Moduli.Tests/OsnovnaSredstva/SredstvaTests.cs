@@ -43,6 +43,9 @@ namespace Moduli.Tests.OsnovnaSredstva
             Assert.Equal("Laptop Dell", red["Naziv"]);
             Assert.Equal(25m, Convert.ToDecimal(red["StopaAmortizacije"]));
             Assert.Equal(2400m, Convert.ToDecimal(red["NabavnaVrijednost"]));
+            int drugo = Os.NovoSredstvo(1000m, 12m);   // a stored rate of 12 % with a life of 5 years
+            var ucitano = new OsnovnoSredstvoForm(drugo);
+            Assert.Equal((12m, 5m), (Os.Polje<NumericUpDown>(ucitano, "numStopa").Value, Os.Polje<NumericUpDown>(ucitano, "numVijek").Value));
 
             var lista = new OsnovnaSredstvaListaForm();
             lista.Show();
@@ -117,6 +120,11 @@ namespace Moduli.Tests.OsnovnaSredstva
             Os.Polje<TextBox>(f, "_txtAdresa").Text = "Titova 1";
             Os.Odgovori(() => Os.Pozovi(f, "BtnSpremi_Click", null, EventArgs.Empty));
             int id = Convert.ToInt32(Red("SELECT ID FROM OS_Lokacije WHERE Naziv=@p0", naziv)["ID"]);
+            string sljedeci = Os.Jedinstveno("Magacin ");   // the next one, typed right after the save
+            Os.Polje<TextBox>(f, "_txtNaziv").Text = sljedeci;
+            Os.Odgovori(() => Os.Pozovi(f, "BtnSpremi_Click", null, EventArgs.Empty));
+            Assert.Equal(naziv, Red("SELECT Naziv FROM OS_Lokacije WHERE ID=@p0", id)["Naziv"]);
+            Assert.NotNull(Red("SELECT ID FROM OS_Lokacije WHERE Naziv=@p0", sljedeci));
 
             Os.Odaberi(Os.Polje<DataGridView>(f, "_grid"), "ID", id);
             Os.Polje<TextBox>(f, "_txtAdresa").Text = "Titova 2";
