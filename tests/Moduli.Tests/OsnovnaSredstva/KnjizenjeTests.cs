@@ -97,6 +97,27 @@ namespace Moduli.Tests.OsnovnaSredstva
         }
 
         [Fact]
+        public void A_konto_typed_into_the_GK_posting_grid_is_the_one_posted()
+        {
+            int id = Os.NovoSredstvo(1200m, 20m);
+            _dal.KnjiziAmortizaciju(id, 2026, 9, 20m, 1200m, 0m, "541", "0292", "AMO-2026-09");
+            var f = new KnjizenjUGKForm();
+            f.Show();
+            Os.Sve(f).OfType<ComboBox>().First(c => c.Items.Count == 12).SelectedIndex = 8;
+            Os.Sve(f).OfType<NumericUpDown>().First().Value = 2026;
+            Os.Klikni(f, "Učitaj");
+            var grid = Os.Sve(Os.Polje<TabControl>(f, "_tab").TabPages[0]).OfType<DataGridView>().First();
+            grid.CurrentCell = grid.Rows[0].Cells["KontoAmortizacije"];   // as the hint under the grid says
+            grid.BeginEdit(true);
+            grid.EditingControl.Text = "542";
+            grid.EndEdit();
+            Os.Odgovori(() => Os.Klikni(f, "Knjiži SVE u GK"));
+            f.Close();
+            int brnal = Convert.ToInt32(_dal.DobaviStavkeAmortizacije(id, 2026, 9).Rows[0]["GK_BrNal"]);
+            Assert.Equal(20m, Convert.ToDecimal(_gk.StavkeNaloga(brnal).Select("Konto='542'")[0]["duguje"]));
+        }
+
+        [Fact]
         public void A_purchase_goes_to_the_GK_as_a_balanced_NAB_nalog_with_its_VAT_line_and_shows_in_the_open_nalog_list()
         {
             var gkf = new KnjizenjUGKForm();   // opened before the purchase: its "Do" carries the time of day it opened
