@@ -153,7 +153,7 @@ namespace NorneRia.Forms
             y=92;
             L(pnlGlava,"Dobavljač (obav.):",8,y);
             cmbKompObavTip = Cmb(pnlGlava,118,y,114);
-            cmbKompObavTip.SelectedIndexChanged+=(s,e)=>{_obavTip=cmbKompObavTip.SelectedValue?.ToString().Trim()??"-";txtKompObavSifra.Text="";lblKompObavNaziv.Text="";};
+            cmbKompObavTip.SelectedIndexChanged+=(s,e)=>{_obavTip=cmbKompObavTip.SelectedValue?.ToString().Trim()??"-";_obavSifra=0;_obavKonto="";txtKompObavSifra.Text="";lblKompObavNaziv.Text="";};
             L(pnlGlava,"Šifra:",242,y); txtKompObavSifra=TB(pnlGlava,283,y,60,""); txtKompObavSifra.Font=new Font("Consolas",9f);
             txtKompObavSifra.Leave+=(s,e)=>UcitajKomitenta(txtKompObavSifra,lblKompObavNaziv,cmbKompObavTip,(sif,t)=>{_obavSifra=sif;_obavTip=t;_obavKonto=txtKompObavSifra.Tag?.ToString()??"";AzurirajKontoInfo();});
             txtKompObavSifra.KeyDown+=(s,e)=>{if(e.KeyCode==Keys.Return||e.KeyCode==Keys.Tab){e.SuppressKeyPress=e.KeyCode==Keys.Return;UcitajKomitenta(txtKompObavSifra,lblKompObavNaziv,cmbKompObavTip,(sif,t)=>{_obavSifra=sif;_obavTip=t;_obavKonto=txtKompObavSifra.Tag?.ToString()??"";AzurirajKontoInfo();});}};
