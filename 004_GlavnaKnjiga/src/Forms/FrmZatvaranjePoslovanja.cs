@@ -363,9 +363,9 @@ ORDER BY LTRIM(RTRIM(gk.konto))";
                     string vrsta = r["Vrsta"].ToString();
                     decimal saldo = Convert.ToDecimal(r["Saldo"]);
                     if (vrsta == "PRIHOD")
-                        ukPrihodi += Math.Abs(saldo);
+                        ukPrihodi -= saldo;
                     else if (vrsta == "RASHOD")
-                        ukRashodi += Math.Abs(saldo);
+                        ukRashodi += saldo;
                 }
                 decimal rezultat = ukPrihodi - ukRashodi;
                 string vrstaRez  = rezultat > 0 ? "DOBITAK" :
