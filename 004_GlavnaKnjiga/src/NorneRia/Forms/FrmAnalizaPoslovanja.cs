@@ -255,7 +255,7 @@ SELECT MONTH(datnal) AS Mj,
     -- Rashodi: dugovna strana 6xx
     SUM(CASE WHEN LEFT(RTRIM(konto),1)='5' AND brnal<>0 THEN duguje-potrazuje ELSE 0 END) AS R
 FROM dbo.GlavnaKnjiga
-WHERE brnal<>0 AND brnal NOT IN (SELECT BRNAL FROM dbo.OpisNaloga WHERE TIPNAL='ZAK')
+WHERE brnal<>0 AND brnal NOT IN (SELECT BRNAL FROM dbo.OpisNaloga WHERE TIPNAL='ZAK')" + filterGod.Replace("WHERE", "AND") + @"
 GROUP BY MONTH(datnal)
 ORDER BY MONTH(datnal)");
                     foreach (DataRow row in rm.Rows)
