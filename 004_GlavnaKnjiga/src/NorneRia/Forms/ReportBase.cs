@@ -219,15 +219,18 @@ namespace NorneRia.Forms
             }
 
             // Negativne brojeve u crveno
-            grid.CellFormatting += (s, e) =>
-            {
-                if (e.Value is decimal d && d < 0)
-                    e.CellStyle.ForeColor = Color.FromArgb(163, 45, 45);
-            };
+            grid.CellFormatting -= ObojiNegativne;
+            grid.CellFormatting += ObojiNegativne;
 
             int brojRedova = dt.Rows.Count;
             lblBrojRedova.Text = $"Redova: {brojRedova:N0}";
             lblStatus.Text     = brojRedova > 0 ? $"{naslov} · učitano" : "Nema podataka";
+        }
+
+        private void ObojiNegativne(object s, DataGridViewCellFormattingEventArgs e)
+        {
+            if (e.Value is decimal d && d < 0)
+                e.CellStyle.ForeColor = Color.FromArgb(163, 45, 45);
         }
 
         private void StampajGrid()
