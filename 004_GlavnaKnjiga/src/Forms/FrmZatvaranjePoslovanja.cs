@@ -346,15 +346,8 @@ ORDER BY LTRIM(RTRIM(gk.konto))";
                 catch { }
 
                 // Bojanje
-                gridPregled.CellFormatting += (s, e) =>
-                {
-                    if (e.RowIndex < 0 || e.RowIndex >= _stavke.Rows.Count) return;
-                    string vrsta = _stavke.Rows[e.RowIndex]["Vrsta"].ToString();
-                    if (vrsta == "PRIHOD")
-                        e.CellStyle.ForeColor = Color.FromArgb(15, 109, 56);
-                    else if (vrsta == "RASHOD")
-                        e.CellStyle.ForeColor = Color.FromArgb(163, 45, 45);
-                };
+                gridPregled.CellFormatting -= ObojiVrstu;
+                gridPregled.CellFormatting += ObojiVrstu;
 
                 // Summary
                 decimal ukPrihodi = 0, ukRashodi = 0;
@@ -397,6 +390,16 @@ ORDER BY LTRIM(RTRIM(gk.konto))";
                 MessageBox.Show("Greška učitavanja:\n" + ex.Message,
                     "Greška", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
+        }
+
+        private void ObojiVrstu(object s, DataGridViewCellFormattingEventArgs e)
+        {
+            if (e.RowIndex < 0 || e.RowIndex >= _stavke.Rows.Count) return;
+            string vrsta = _stavke.Rows[e.RowIndex]["Vrsta"].ToString();
+            if (vrsta == "PRIHOD")
+                e.CellStyle.ForeColor = Color.FromArgb(15, 109, 56);
+            else if (vrsta == "RASHOD")
+                e.CellStyle.ForeColor = Color.FromArgb(163, 45, 45);
         }
 
         // ═════════════ IZVRŠAVANJE ZATVARANJA ══════════════════════════
