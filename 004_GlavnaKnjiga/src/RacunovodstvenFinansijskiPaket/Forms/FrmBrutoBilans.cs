@@ -122,17 +122,20 @@ ORDER BY gk.konto";
                 }
 
                 // Boja Saldo kolone — negativna crvena, pozitivna zelena
-                grid.CellFormatting += (s, e) =>
-                {
-                    if (e.ColumnIndex == grid.Columns.Count - 1 && e.Value is decimal v)
-                    {
-                        e.CellStyle.ForeColor = v < 0
-                            ? Color.FromArgb(163, 45, 45)
-                            : Color.FromArgb(15, 109, 56);
-                    }
-                };
+                grid.CellFormatting -= ObojiSaldo;
+                grid.CellFormatting += ObojiSaldo;
             }
             catch (Exception ex) { PrikaziGresku(ex); }
+        }
+
+        private void ObojiSaldo(object s, DataGridViewCellFormattingEventArgs e)
+        {
+            if (e.ColumnIndex == grid.Columns.Count - 1 && e.Value is decimal v)
+            {
+                e.CellStyle.ForeColor = v < 0
+                    ? Color.FromArgb(163, 45, 45)
+                    : Color.FromArgb(15, 109, 56);
+            }
         }
 
         protected override string[] DajFilterInfo() => new[]
