@@ -77,6 +77,8 @@ namespace Moduli.Tests.GlavnaKnjiga
                 Assert.Equal(br, Convert.ToInt32(Gk.Vrijednost("SELECT STORNOVEZA FROM dbo.OpisNaloga WHERE BRNAL=@p0", storno)));
                 var st = Gk.Upit("SELECT duguje,potrazuje FROM dbo.GlavnaKnjiga WHERE brnal=@p0 ORDER BY rbr", storno);
                 Assert.Equal(new[] { 0m, 250m, 250m, 0m }, st.Rows.Cast<DataRow>().SelectMany(r => new[] { Convert.ToDecimal(r[0]), Convert.ToDecimal(r[1]) }));
+                Assert.Equal("S", Gk.Vrijednost("SELECT STATUS FROM dbo.OpisNaloga WHERE BRNAL=@p0", br).ToString().Trim());
+                Assert.False(Gk.Klikni(f, "Storno"));   // a reversed nalog is not reversed a second time
             }
         }
 
