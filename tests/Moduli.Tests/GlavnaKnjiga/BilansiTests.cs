@@ -98,7 +98,10 @@ namespace Moduli.Tests.GlavnaKnjiga
                 Gk.Nalog(d, "ZAK", (prihod, "-", 0, 100m, 0m, "ZAK"), (Gk.NoviKonto("790", "Rezultat"), "-", 0, 0m, 100m, "ZAK"));
                 Gk.Klikni(f, "Izračunaj");
                 Assert.Equal(new[] { 100m, 0m }, polja().Select((v, i) => v - prije[i]));
+                decimal zaUplatu = (decimal)Gk.Pozovi(Gk.Polje(f, "p30"), "DajIznos");
                 Gk.Klikni(f, "PDV obavez");
+                Gk.Klikni(f, "Izračunaj");   // the form's own posting of the obligation does not change the return
+                Assert.Equal(zaUplatu, (decimal)Gk.Pozovi(Gk.Polje(f, "p30"), "DajIznos"));
                 int br = Convert.ToInt32(Gk.Vrijednost("SELECT MAX(BRNAL) FROM dbo.OpisNaloga WHERE TIPNAL='PDV'"));
                 Assert.Equal(0, Convert.ToInt32(Gk.Vrijednost("SELECT COUNT(*) FROM dbo.GlavnaKnjiga g WHERE g.brnal=@p0 AND NOT EXISTS (SELECT 1 FROM dbo.Konta k WHERE k.konto=g.konto)", br)));
             }
