@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows.Forms;
 using NorneRia.Forms;
 using Xunit;
@@ -57,6 +58,28 @@ namespace Moduli.Tests.GlavnaKnjiga
                 Gk.Klikni(f, "Zatvori godinu");
                 Assert.Equal(2, zak());
             }
+        }
+
+        [Fact]
+        public void The_close_zeroes_a_revenue_account_with_a_debit_balance_and_nets_it_in_the_profit()
+        {
+            DateTime d = new DateTime(_godina, 10, 15);
+            string prihod = Gk.NoviKonto("6110", "Prihod"), povrat = Gk.NoviKonto("6120", "Prihod, povrat"), banka = Gk.NoviKonto("1000", "Banka");
+            Gk.Nalog(d, "IZF", (banka, "-", 0, 300m, 0m, "Z-4"), (prihod, "-", 0, 0m, 300m, "Z-4"));
+            Gk.Nalog(d, "MEM", (povrat, "-", 0, 40m, 0m, "Z-5"), (banka, "-", 0, 0m, 40m, "Z-5"));
+            string rezultat = Gk.NoviKonto("790", "Rezultat"), dobitak = Gk.NoviKonto("340", "Dobitak");
+            using (new Dijalozi())
+            using (var f = Gk.Otvori(new FrmZatvaranjePoslovanja()))
+            {
+                ((NumericUpDown)Gk.Polje(f, "numGodina")).Value = _godina;
+                ((TextBox)Gk.Polje(f, "txtKontoRez")).Text = rezultat;
+                ((TextBox)Gk.Polje(f, "txtKontoDob")).Text = dobitak;
+                Gk.Klikni(f, "Učitaj pregled");
+                ((CheckBox)Gk.Polje(f, "chkSimulacija")).Checked = false;
+                Gk.Klikni(f, "Zatvori godinu");
+            }
+            Func<string, decimal> saldo = k => Convert.ToDecimal(Gk.Vrijednost("SELECT SUM(duguje-potrazuje) FROM dbo.GlavnaKnjiga WHERE YEAR(datnal)=@p0 AND LTRIM(RTRIM(konto))=@p1", _godina, k));
+            Assert.Equal(new[] { 0m, 0m, 0m, -260m }, new[] { prihod, povrat, rezultat, dobitak }.Select(saldo));
         }
     }
 }
