@@ -84,6 +84,18 @@ namespace Moduli.Tests.GlavnaKnjiga
         }
 
         [Fact]
+        public void A_comma_separated_CSV_keeps_the_decimal_point_of_its_amounts()
+        {
+            using (new Dijalozi())
+            using (var f = Gk.Otvori(new FrmPlatniPromet()))
+            {
+                var red = Ucitaj(f, ".csv", "Datum,Opis,Referenca,Iznos,Smjer", _datum.ToString("dd.MM.yyyy") + ",Uplata " + _oznaka + ",,1234.50,C").Rows.Cast<DataRow>().Single();
+                Assert.Equal("U", red["Smjer"]);
+                Assert.Equal(1234.50m, red["IzvodIznos"]);
+            }
+        }
+
+        [Fact]
         public void A_Helvetia_tab_export_is_read_with_its_sign_column()
         {
             using (new Dijalozi())
