@@ -250,7 +250,7 @@ ORDER BY LTRIM(RTRIM(gk.konto))",
                             P("@bd", $"ZAK{god}"),
                             P("@o",$"Zaklj.lista {god}: {zbrojS:#,##0.00}"));
                     }
-                    catch {}
+                    catch { throw; }
                 }
 
                 Helpers.AppHelper.UpisRegLog(
