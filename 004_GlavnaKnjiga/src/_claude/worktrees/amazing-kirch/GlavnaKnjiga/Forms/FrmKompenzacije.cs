@@ -466,6 +466,7 @@ ORDER BY gk.valuta", P("@tip",_cedentTip), P("@sifra",_cedentSifra));
         {
             if (_cedentSifra<=0||_cesionarSifra<=0){MessageBox.Show("Odaberite cedenta i cesionara.","Upozorenje",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
             if (!Dec(txtIznosCes.Text,out decimal iznos)||iznos<=0m){MessageBox.Show("Unesite iznos cesije.","Upozorenje",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
+            if (!GridZa(gridCesPotr,_cedentTip,_cedentSifra)){MessageBox.Show("Otvorene stavke ne pripadaju odabranom komitentu. Ponovo učitajte stavke.","Upozorenje",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
             if (MessageBox.Show(string.Format("Proknjižiti cesiju?\n\nCedent: {0}\nCesionar: {1}\nIznos: {2:#,##0.00} KM",lblCedentNaziv.Text,lblCesionarNaziv.Text,iznos),"Potvrda",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes) return;
             string konto=KontoDajGrid(gridCesPotr, !string.IsNullOrEmpty(_cedentKonto) ? _cedentKonto : "2000");
             var dat=dtpDatumCes.Value.Date; var val=dtpValutaCes.Value.Date;
