@@ -254,7 +254,7 @@ VALUES(@s,@b,@n,@a,@nc,@j,0,0,1,1,@tar,0,0,0,0,NULL,NULL,NULL,'D',1,0,0)";
             await using var tx=(SqlTransaction)await cn.BeginTransactionAsync(IsolationLevel.Serializable);
             try{
             int sif=await talriNix.Shared.Inventory.InventoryItemLinks.EnsureRobaForMaterialAsync(cn,tx,m.Sifra);
-            const string gpSql=@"SELECT NAZIV,JMJ,ASORTIMAN,NC FROM dbo.Robe WHERE SIFROB=@s";
+            const string gpSql=@"SELECT NAZIV,JMJ,ISNULL(ASORTIMAN,0),ISNULL(NC,0) FROM dbo.Robe WHERE SIFROB=@s";
             await using var gp=new SqlCommand(gpSql,cn,tx); gp.Parameters.AddWithValue("@s",sif);
             ProductionGpItem result; await using(var rd=await gp.ExecuteReaderAsync()){ await rd.ReadAsync(); result=new ProductionGpItem{SifRob=sif,Naziv=Convert.ToString(rd[0])??"",Jmj=Convert.ToString(rd[1])??"",Asortiman=Convert.ToInt32(rd[2]),Cijena=Convert.ToDecimal(rd[3])}; }
             await tx.CommitAsync(); m.SifRob=sif; return result;
