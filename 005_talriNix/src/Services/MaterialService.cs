@@ -18,6 +18,7 @@ namespace talriNix.Services
    if(d.Lines.Count==0) throw new InvalidOperationException("Dokument mora imati barem jednu stavku.");
    if(d.IsImport && d.TipDok!=1) throw new InvalidOperationException("Troškovi uvoza mogu se vezati samo za ulaz materijala TIPDOK=1.");
    if(d.IsImport && string.IsNullOrWhiteSpace(d.PozivNaBroj)) throw new InvalidOperationException("Uvozna primka mora imati Poziv na broj / broj fakture dobavljača. Taj broj je veza sa računima troška.");
+   var lines=d.Lines.Select(x=>new MaterialDocumentLine{Rbr=x.Rbr,TipMat=x.TipMat,MatId=x.MatId,Naziv=x.Naziv,Jmj=x.Jmj,Kolicina=x.Kolicina,Cijena=x.Cijena,Mult=x.Mult}).ToList();
    var purchaseValues=d.Lines.Select(x=>Math.Round(x.Kolicina*x.Cijena,2)).ToList();
    decimal invoiceValue=purchaseValues.Sum();
    var importTransfers=new decimal[d.Lines.Count];
@@ -34,7 +35,7 @@ namespace talriNix.Services
       countedTotal+=importTransfers[i];
       decimal qty=d.Lines[i].Kolicina;
       if(qty<=0m) throw new InvalidOperationException("Količina uvozne stavke mora biti veća od nule.");
-      d.Lines[i].Cijena=Math.Round((purchaseValues[i]+importTransfers[i])/qty,4);
+      lines[i].Cijena=Math.Round((purchaseValues[i]+importTransfers[i])/qty,4);
      }
     }
    }
@@ -59,7 +60,7 @@ namespace talriNix.Services
     var multiplier=MaterialDocumentTypes.Mult(d.TipDok);
     int rb=0;
     decimal correctionDifference=0m;
-    foreach(var line in d.Lines)
+    foreach(var line in lines)
     {
      decimal oldQty=0,oldCost=line.Cijena;bool exists=false;
      await using(var ex=new SqlCommand("SELECT KOLICINA,CIJENA FROM MaterijalKolicina WITH(UPDLOCK,HOLDLOCK) WHERE TIPMAG=@tm AND MAGID=@mi AND TIPMAT=@t AND MATID=@m",conn,tx))
@@ -119,7 +120,7 @@ namespace talriNix.Services
      }
      for(int i=0;i<d.Lines.Count;i++)
      {
-      var line=d.Lines[i];decimal finalValue=Math.Round(line.Kolicina*line.Cijena,2);
+      var line=lines[i];decimal finalValue=Math.Round(line.Kolicina*line.Cijena,2);
       await using var ins=new SqlCommand("INSERT dbo.talriNix_MaterijalUvozRaspodjela(TIPMAG,MAGID,TIPDOK,BRDOK,RBR,MATID,FakturnaVrijednost,DodijeljenTrosak,KonacnaVrijednost,KonacnaNC) VALUES(@tm,@mi,@td,@bd,@r,@m,@fv,@tr,@kv,@nc)",conn,tx);
       ins.Parameters.AddWithValue("@tm",d.TipMag);ins.Parameters.AddWithValue("@mi",d.MagId);ins.Parameters.AddWithValue("@td",d.TipDok);ins.Parameters.AddWithValue("@bd",doc);ins.Parameters.AddWithValue("@r",i+1);ins.Parameters.AddWithValue("@m",line.MatId);ins.Parameters.AddWithValue("@fv",purchaseValues[i]);ins.Parameters.AddWithValue("@tr",importTransfers[i]);ins.Parameters.AddWithValue("@kv",finalValue);ins.Parameters.AddWithValue("@nc",line.Cijena);
       await ins.ExecuteNonQueryAsync();
