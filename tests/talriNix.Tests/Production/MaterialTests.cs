@@ -157,6 +157,9 @@ public class MaterialTests : MaterialData
         var import = await Materials.GetImportInfoAsync(await DocumentAsync(wh, 1, br));
         Assert.Equal(100m, import!.FakturnaVrijednost);
         Assert.Equal(20m, Assert.Single(import.Troskovi).Osnovica);
+        // › Izmijeni dokument → UpdateDocumentAsync, saved twice with the same draft: the costs are spread once, not onto the last spread
+        for (int i = 0; i < 2; i++) await Materials.UpdateDocumentAsync(await DocumentAsync(wh, 1, br), d, null);
+        Assert.Equal((4.8m, 14.4m), ((await StockAsync(wh, a)).Cijena, (await StockAsync(wh, b)).Cijena));
     }
 
     [Fact]
