@@ -91,6 +91,17 @@ public class FinancialDocumentTests : FinanceDatabase
     }
 
     [Fact]
+    public async Task An_invoice_without_a_due_date_from_the_old_program_opens_and_posts()
+    {
+        var h = await SaveAsync(Header(104, Partner(), Day(3, 11), Unique("IRA-")), Line(117));
+        Scalar("UPDATE BlagajnaDokument SET DATUMPOZ=NULL WHERE TIPBLAG='F' AND BLAGID=0 AND TIPDOK=104 AND BRDOK=@n", ("@n", h.Number));
+
+        var (saved, _) = await new FinancialDocumentService().LoadAsync("F", 0, 104, h.Number);
+        Assert.Equal(Day(3, 11), saved!.ReferenceDate);
+        Balanced(Journal(await new FinancialPostingService().PostAsync("F", 0, 104, h.Number)));
+    }
+
+    [Fact]
     public async Task A_cash_desk_receipt_and_payment_change_its_balance_and_the_receipt_posts_to_the_cash_account()
     {
         var desk = Partner("B");
@@ -117,8 +128,10 @@ public class FinancialDocumentTests : FinanceDatabase
     {
         var kupac = Partner();
         var h = await SaveAsync(Header(104, kupac, Day(6, 15), Unique("IRA-")), Line(50), Line(25, "Druga usluga"));
+        var july = await SaveAsync(Header(104, kupac, Day(7, 1), Unique("IRA-")), Line(10));
         var journal = await new FinancialReportService().LoadJournalAsync("F", 0, 104, Day(6, 1), Day(6, 30), true, "K", 0);
         Assert.Contains(journal.Table.Rows.Cast<System.Data.DataRow>(), r => Convert.ToInt32(r["BRDOK"]) == h.Number && Convert.ToInt32(r["KOMITID"]) == kupac);
+        Assert.DoesNotContain(journal.Table.Rows.Cast<System.Data.DataRow>(), r => Convert.ToInt32(r["BRDOK"]) == july.Number);
 
         var desk = Partner("B");
         var uposlenik = Partner("U");
@@ -179,6 +192,7 @@ public class FinancialDocumentTests : FinanceDatabase
         Assert.All(back.Lines, x => Assert.Equal(17m, x.VatRate));
         Assert.Equal(140.40m, back.GrossTotal);
         Assert.Equal("Test firma d.o.o.", back.Supplier.Name);
+        Assert.Equal(("4200000000003", "200000000003"), (back.Customer.Jib, back.Customer.VatId));
         Assert.Equal(kupac, (await service.FindPartnerAsync(back.Customer))!.Sifra);
         Assert.Equal(1, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM dbo.talriNix_ERacunDokument WHERE BrojRacuna=@b AND Smjer='I'", ("@b", reference))));
     }
