@@ -54,6 +54,10 @@ public sealed class DataImportTests : FinanceDatabase, IDisposable
         Assert.Equal((jib, "Ferhadija 2", "Sarajevo"), Partner(name));
         var log = (await _svc.LoadHistoryAsync()).Rows[0];
         Assert.Equal(("kupci.csv", "AddAndUpdate", 1, "OK"), (log["Fajl"], log["Rezim"], log["Izmijenjeno"], log["Status"]));
+
+        data.Table.Rows[0]["JIB"] = "";
+        await _svc.ExecuteAsync(data.Table, target, map, DataImportMode.AddAndUpdate, "kupci.csv");
+        Assert.Equal(jib, Partner(name).Item1);
     }
 
     (string, string, string) Partner(string name)
