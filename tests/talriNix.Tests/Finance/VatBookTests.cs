@@ -56,6 +56,7 @@ public class VatBookTests : FinanceDatabase, IDisposable
         await CompanyAsync();
         await PostedAsync(104, Day(7, 3), Unique("IRA-"), Line(585));
         await PostedAsync(41, Day(7, 9), Unique("URA-"), Line(117, "Usluga", "5200", odbit: 50));
+        await PostedAsync(104, Day(8, 1), Unique("IRA-"), Line(117));
 
         var pdv = await new PdvReturnService().BuildAsync(2026, 7, "*", -1);
         Assert.Equal((500m, 85m), (pdv.P11, pdv.P51));
