@@ -61,7 +61,7 @@ public sealed class MigrationTests : FinanceDatabase, IDisposable
     public async Task The_general_ledger_comes_as_opening_balance_or_as_full_history()
     {
         var (cash, revenue, buyer, supplier) = (Account(), Account(), Account(), Account());
-        Xls("KontniPlan.xls", ["KONTO", "OPIS", "poc_duguje", "poc_potrazuje"], [cash, "Blagajna", 250.5, 0], [revenue, "Kapital", 0, 250.5]);
+        Xls("KontniPlan.xls", ["KONTO", "OPIS", "poc_duguje", "poc_potrazuje"], [cash, "Blagajna", "250,5", 0], [revenue, "Kapital", 0, 250.5]);
         Partners(buyer, supplier);
         var (n1, n2) = (Unique("N"), Unique("N"));
         var day = new DateTime(2026, 3, 15).ToOADate();
