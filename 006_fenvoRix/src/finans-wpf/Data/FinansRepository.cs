@@ -35,9 +35,9 @@ public sealed partial class FinansRepository
             }
         }
 
-        await using (var c = new SqlCommand("SELECT DATUM,TIPDOK,BRDOK,ISNULL(OPIS,''),ISNULL(KNJIZENO,0) FROM RobaDokument WHERE TIPOBJ=@to AND SIFOBJ=@so AND OPIS LIKE @st ORDER BY DATUM,BRDOK", cn))
+        await using (var c = new SqlCommand("SELECT DATUM,TIPDOK,BRDOK,ISNULL(OPIS,''),ISNULL(KNJIZENO,0) FROM RobaDokument WHERE TIPOBJ=@to AND SIFOBJ=@so AND OPIS+' ' LIKE @st ORDER BY DATUM,BRDOK", cn))
         {
-            c.Parameters.AddWithValue("@to", tipObj); c.Parameters.AddWithValue("@so", sifObj); c.Parameters.AddWithValue("@st", "%STORNO DOKUMENTA " + oznaka + "%");
+            c.Parameters.AddWithValue("@to", tipObj); c.Parameters.AddWithValue("@so", sifObj); c.Parameters.AddWithValue("@st", "%STORNO DOKUMENTA " + oznaka + "[^0-9]%");
             await using var r = await c.ExecuteReaderAsync();
             while (await r.ReadAsync())
             {
