@@ -179,7 +179,7 @@ public partial class MainWindow : Window
                 GridDodajRed_Click(sender, new RoutedEventArgs());
             return;
         }
-        if (e.Key == System.Windows.Input.Key.Delete && grid.SelectedItem is RobnaStavka deleteStavka)
+        if (e.Key == System.Windows.Input.Key.Delete && e.OriginalSource is not TextBox && grid.SelectedItem is RobnaStavka deleteStavka)
         {
             if (!_dok.Knjizeno && !_periodZakljucan)
             {
