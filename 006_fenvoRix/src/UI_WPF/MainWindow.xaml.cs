@@ -39,6 +39,8 @@ public partial class MainWindow : Window
         s.PdvProc = temp.PdvProc;
         PredloziGridMarzuAsync(s);
         PreracunajGridStavku(s, nameof(RobnaStavka.Cijena));
+        if (_dok.TipDok is 51 or 54)
+            _ = PrimijeniCijenuOdredistaGridAsync(s, r);
         _snimljen = false;
         _gridRobaPopup.IsOpen = false;
         Recalc(true);
@@ -119,6 +121,8 @@ public partial class MainWindow : Window
                     s.Fc = temp.Fc; s.UlaznaBaznaFc = temp.UlaznaBaznaFc; s.UlazniRabat = 0; s.Nc = temp.Nc; s.ZavisniTrosak = temp.ZavisniTrosak; s.Cijena = temp.Cijena; s.DuzCijena = temp.DuzCijena; s.Rabat = 0; s.PdvProc = temp.PdvProc;
                     PredloziGridMarzuAsync(s);
                     PreracunajGridStavku(s, nameof(RobnaStavka.Cijena));
+                    if (_dok.TipDok is 51 or 54)
+                        _ = PrimijeniCijenuOdredistaGridAsync(s, pronadjena);
                 }
             }
             else
