@@ -22,7 +22,7 @@ public sealed partial class AutomatskoKnjizenjeService
         var rab = R2(s.Duzi - s.Gross);
         await using var c = new SqlCommand("""
         INSERT dbo.KufKifKartica(TIP,TIPOBJ,SIFOBJ,DIO,RBR,TIPFAK,DATFAK,BRFAK,TIPKOM,SIFKOM,OSNOVICA,PDV,IZNOSSAPDV,PDVZAODBITI,PDVNEODBITI,DATUM,talriNix_RobniDokument)
-        VALUES('I',@o,@s,@dio,@r,@tf,@df,@bf,@tk,@sk,@os,@pdv,@sa,@rab,0,@dat,@owner)
+        VALUES('I',@o,@s,@dio,@r,@tf,@df,@bf,@tk,@sk,@os,@pdv,@sa,0,0,@dat,@owner)
         """, cn, tr);
         c.Parameters.AddWithValue("@owner", taxOwner ?? KufKifVlasnik(d));
         c.Parameters.AddWithValue("@o", d.TipObj); c.Parameters.AddWithValue("@s", d.SifObj);
