@@ -44,4 +44,27 @@ public class FiskalizacijaTests
         Assert.Contains(storno, r => r.BrDok == ispravka.BrDok);
         Assert.Equal("REFUNDIRAN", (await new FiskalizacijaService(data.Cs).DajRefundStatusAsync(racun)).Status);
     }
+
+    [Fact]
+    public async Task A_receipt_and_a_refund_the_device_refused_are_sent_again_once_it_accepts()
+    {
+        using var device = new TringDevice { Reject = "Nema papira." };
+        var data = new RobnoData(await RobnoSession.OpenAsync(_db));
+        var mp = await data.KomitentAsync("M");
+        var roba = await data.RobaAsync();
+        await data.PrimiAsync(mp, roba, 5, 4, 11.7);
+        await new FiskalizacijaRepository(data.Cs).SnimiPostavkuAsync(new FiskalnaPostavka { TipObj = "M", SifObj = mp.Sifra, Sistem = "TRING", Automatski = true, TringUrl = device.Url });
+        var racun = new RobniDokument { TipObj = "M", SifObj = mp.Sifra, TipDok = 101, TipKom = "K", KomitId = 0, UplataId = 1 };
+        racun.Stavke.Add(RobnoData.Stavka(roba, 2, 4, 11.7));
+        Assert.False((await data.SnimiIKnjiziAsync(racun)).FiskalizacijaUspjesna);
+        var fiskal = new FiskalizacijaService(data.Cs);
+
+        device.Reject = null;
+        Assert.Equal("FISKALIZIRAN", (await fiskal.FiskalizujAsync(racun, rucno: true)).Status);   // MainWindow Fiskalizuj
+        device.Reject = "Nema papira.";
+        await Assert.ThrowsAnyAsync<InvalidOperationException>(() => fiskal.RefundirajAsync(racun));
+        device.Reject = null;
+        Assert.Equal("REFUNDIRAN", (await fiskal.RefundirajAsync(racun)).Status);
+        Assert.Equal(2, device.Received.Count(c => c.Command == "stampatireklamiraniracun"));
+    }
 }
