@@ -57,6 +57,25 @@ public class EvidencijeTests
     }
 
     [Fact]
+    public async Task Two_price_level_documents_begun_at_once_in_two_windows_are_both_kept()
+    {
+        var data = new RobnoData(await RobnoSession.OpenAsync(_db));
+        var mp = await data.KomitentAsync("M");
+        var roba = await data.RobaAsync();
+        var (prvi, drugi) = (new NivelacijaPopisRepository(data.Cs), new NivelacijaPopisRepository(data.Cs));
+        var a = await prvi.NoviAsync("M", mp.Sifra, 30, false);
+        var b = await drugi.NoviAsync("M", mp.Sifra, 30, false);
+        (a.Opis, b.Opis) = ("Prva", "Druga");
+        a.Stavke.Add(new NivelacijaPopisStavka { SifRob = roba.SifRob, Kolicina = 1, Nc = 4, StaraCijena = 9, NovaCijena = 10 });
+        b.Stavke.Add(new NivelacijaPopisStavka { SifRob = roba.SifRob, Kolicina = 1, Nc = 4, StaraCijena = 10, NovaCijena = 11 });
+
+        await prvi.SnimiAsync(a);
+        await drugi.SnimiAsync(b);
+
+        Assert.Equal(new[] { "Druga", "Prva" }, (await prvi.DajDokumenteAsync("M", mp.Sifra, 30)).Select(x => x.Opis).ToArray());
+    }
+
+    [Fact]
     public async Task Daily_takings_list_the_shop_bills_of_the_day()
     {
         var data = new RobnoData(await RobnoSession.OpenAsync(_db));
