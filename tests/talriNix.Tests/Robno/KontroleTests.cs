@@ -64,6 +64,54 @@ public class KontroleTests
     }
 
     [Fact]
+    public async Task Locked_period_keeps_its_document_from_being_redated_out_and_its_stock_count_from_being_processed()
+    {
+        var data = new RobnoData(await RobnoSession.OpenAsync(_db));
+        var lockRepo = new PeriodLockRepository(data.Cs);
+        var vp = await data.KomitentAsync("V");
+        var roba = await data.RobaAsync();
+        await data.PrimiAsync(vp, roba, 4, 5, 8);
+        var d = new RobniDokument { TipObj = "V", SifObj = vp.Sifra, TipDok = 1, TipKom = "K", KomitId = (await data.KomitentAsync("K")).Sifra, Datum = new DateTime(2020, 3, 1) };
+        d.Stavke.Add(RobnoData.Stavka(roba, 1, 5, 8));
+        await data.Repo.SnimiDokumentAsync(d, 1, true);
+        var popisi = new NivelacijaPopisRepository(data.Cs);
+        var popis = await popisi.NoviAsync("V", vp.Sifra, 101, false);
+        popis.Datum = new DateTime(2020, 3, 1);
+        popis.Stavke.Single(s => s.SifRob == roba.SifRob).StvarnaKolicina = 3;
+        await popisi.SnimiAsync(popis);
+        var stari = await lockRepo.DajAsync();
+        const string pin = "1234";
+        try
+        {
+            await lockRepo.SnimiAsync(new DateTime(2020, 12, 31), pin, stari.ImaPin ? null : pin);
+            d.Datum = DateTime.Today;
+            Assert.Contains("zaključan", (await Assert.ThrowsAsync<InvalidOperationException>(() => data.Repo.SnimiDokumentAsync(d, 1))).Message);
+            Assert.Contains("zaključan", (await Assert.ThrowsAsync<InvalidOperationException>(() => popisi.ObradiPopisAsync(data.Cs, popis))).Message);
+            Assert.Equal(4, data.Stanje("V", vp.Sifra, roba.SifRob));
+        }
+        finally { await lockRepo.SnimiAsync(null, pin, null); }
+    }
+
+    [Fact]
+    public async Task A_posting_rule_switched_off_stays_off_when_the_rules_are_read_again()
+    {
+        // DlgAutomatskoKnjizenjePodesenja: untick TKM for MP calculations, Snimi, open again
+        var repo = new AutomatikaRepository(new RobnoData(await RobnoSession.OpenAsync(_db)).Cs);
+        var pravilo = (await repo.DajPraviloAsync("M", 1))!;
+        try
+        {
+            pravilo.KnjiziTkm = false;
+            await repo.SnimiDokumentaAsync(new[] { pravilo });
+            Assert.False((await repo.DajPraviloAsync("M", 1))!.KnjiziTkm);
+        }
+        finally
+        {
+            pravilo.KnjiziTkm = true;
+            await repo.SnimiDokumentaAsync(new[] { pravilo });
+        }
+    }
+
+    [Fact]
     public async Task Stock_control_mode_of_an_object_decides_whether_a_sale_may_go_below_zero()
     {
         var data = new RobnoData(await RobnoSession.OpenAsync(_db));
