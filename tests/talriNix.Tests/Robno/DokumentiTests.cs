@@ -86,6 +86,24 @@ public class DokumentiTests
     }
 
     [Fact]
+    public async Task Customer_return_to_a_shop_puts_the_goods_back_at_their_retail_value_with_VAT()
+    {
+        var data = new RobnoData(await RobnoSession.OpenAsync(_db));
+        var mp = await data.KomitentAsync("M");
+        var roba = await data.RobaAsync();
+        var povrat = new RobniDokument { TipObj = "M", SifObj = mp.Sifra, TipDok = 3, TipKom = "K", KomitId = (await data.KomitentAsync("K")).Sifra, UplataId = 1 };
+        povrat.Stavke.Add(RobnaStavka(roba, 1, 4, 11.7));
+
+        var rez = await data.SnimiIKnjiziAsync(povrat);
+
+        Assert.True(rez.RobnoKnjizeno && rez.Finansije.Uspjesno, rez.Poruka);
+        var konto = "SELECT SUM(duguje-potrazuje) FROM GlavnaKnjiga WHERE brojdok=@d AND konto=@k";
+        var oznaka = $"M{mp.Sifra}/3-{povrat.BrDok}";
+        Assert.Equal(11.7m, Convert.ToDecimal(data.Scalar(konto, ("@d", oznaka), ("@k", "1330"))));   // roba u prodavnici, at the retail price
+        Assert.Equal(-1.7m, Convert.ToDecimal(data.Scalar(konto, ("@d", oznaka), ("@k", "1380"))));   // its VAT back in ukalkulisani PDV
+    }
+
+    [Fact]
     public async Task Transfer_between_shops_posts_its_automatic_receipt_and_unposts_with_it()
     {
         var data = new RobnoData(await RobnoSession.OpenAsync(_db));
