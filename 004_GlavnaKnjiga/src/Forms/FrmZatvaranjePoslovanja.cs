@@ -346,15 +346,8 @@ ORDER BY LTRIM(RTRIM(gk.konto))";
                 catch { }
 
                 // Bojanje
-                gridPregled.CellFormatting += (s, e) =>
-                {
-                    if (e.RowIndex < 0 || e.RowIndex >= _stavke.Rows.Count) return;
-                    string vrsta = _stavke.Rows[e.RowIndex]["Vrsta"].ToString();
-                    if (vrsta == "PRIHOD")
-                        e.CellStyle.ForeColor = Color.FromArgb(15, 109, 56);
-                    else if (vrsta == "RASHOD")
-                        e.CellStyle.ForeColor = Color.FromArgb(163, 45, 45);
-                };
+                gridPregled.CellFormatting -= ObojiVrstu;
+                gridPregled.CellFormatting += ObojiVrstu;
 
                 // Summary
                 decimal ukPrihodi = 0, ukRashodi = 0;
@@ -363,9 +356,9 @@ ORDER BY LTRIM(RTRIM(gk.konto))";
                     string vrsta = r["Vrsta"].ToString();
                     decimal saldo = Convert.ToDecimal(r["Saldo"]);
                     if (vrsta == "PRIHOD")
-                        ukPrihodi += Math.Abs(saldo);
+                        ukPrihodi -= saldo;
                     else if (vrsta == "RASHOD")
-                        ukRashodi += Math.Abs(saldo);
+                        ukRashodi += saldo;
                 }
                 decimal rezultat = ukPrihodi - ukRashodi;
                 string vrstaRez  = rezultat > 0 ? "DOBITAK" :
@@ -397,6 +390,16 @@ ORDER BY LTRIM(RTRIM(gk.konto))";
                 MessageBox.Show("Greška učitavanja:\n" + ex.Message,
                     "Greška", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
+        }
+
+        private void ObojiVrstu(object s, DataGridViewCellFormattingEventArgs e)
+        {
+            if (e.RowIndex < 0 || e.RowIndex >= _stavke.Rows.Count) return;
+            string vrsta = _stavke.Rows[e.RowIndex]["Vrsta"].ToString();
+            if (vrsta == "PRIHOD")
+                e.CellStyle.ForeColor = Color.FromArgb(15, 109, 56);
+            else if (vrsta == "RASHOD")
+                e.CellStyle.ForeColor = Color.FromArgb(163, 45, 45);
         }
 
         // ═════════════ IZVRŠAVANJE ZATVARANJA ══════════════════════════
@@ -439,23 +442,26 @@ ORDER BY LTRIM(RTRIM(gk.konto))";
 
                 if (iznos < 0.005m) continue;
 
+                decimal dIzn = saldo < 0 ? iznos : 0m;
+                decimal pIzn = saldo > 0 ? iznos : 0m;
+
                 if (vrsta == "PRIHOD")
                 {
                     // Spis prihoda: posebna D na konto, P na 790
-                    stavke.Add((konto, iznos, 0,
+                    stavke.Add((konto, dIzn, pIzn,
                         $"Zatv.prihoda {konto} / {opis}"));
-                    stavke.Add((_kontoRezultat, 0, iznos,
+                    stavke.Add((_kontoRezultat, pIzn, dIzn,
                         $"Zatv.prihoda {konto} / {opis}"));
-                    ukDug += iznos;
+                    ukDug -= saldo;
                 }
                 else if (vrsta == "RASHOD")
                 {
                     // Spis rashoda: D na 790, posebna P na konto
-                    stavke.Add((_kontoRezultat, iznos, 0,
+                    stavke.Add((_kontoRezultat, pIzn, dIzn,
                         $"Zatv.rashoda {konto} / {opis}"));
-                    stavke.Add((konto, 0, iznos,
+                    stavke.Add((konto, dIzn, pIzn,
                         $"Zatv.rashoda {konto} / {opis}"));
-                    ukPot += iznos;
+                    ukPot += saldo;
                 }
             }
 

@@ -140,7 +140,7 @@ namespace NorneRia.Forms
             y=62;
             L(pnlGlava,"Kupac (potr.):",8,y);
             cmbKompPotrTip = Cmb(pnlGlava,102,y,130);
-            cmbKompPotrTip.SelectedIndexChanged+=(s,e)=>{_potrTip=cmbKompPotrTip.SelectedValue?.ToString().Trim()??"-";txtKompPotrSifra.Text="";lblKompPotrNaziv.Text="";};
+            cmbKompPotrTip.SelectedIndexChanged+=(s,e)=>{_potrTip=cmbKompPotrTip.SelectedValue?.ToString().Trim()??"-";_potrSifra=0;_potrKonto="";txtKompPotrSifra.Text="";lblKompPotrNaziv.Text="";};
             L(pnlGlava,"Šifra:",242,y); txtKompPotrSifra=TB(pnlGlava,283,y,60,""); txtKompPotrSifra.Font=new Font("Consolas",9f);
             txtKompPotrSifra.Leave+=(s,e)=>UcitajKomitenta(txtKompPotrSifra,lblKompPotrNaziv,cmbKompPotrTip,(sif,t)=>{_potrSifra=sif;_potrTip=t;_potrKonto=txtKompPotrSifra.Tag?.ToString()??"";AzurirajKontoInfo();});
             txtKompPotrSifra.KeyDown+=(s,e)=>{if(e.KeyCode==Keys.Return||e.KeyCode==Keys.Tab){e.SuppressKeyPress=e.KeyCode==Keys.Return;UcitajKomitenta(txtKompPotrSifra,lblKompPotrNaziv,cmbKompPotrTip,(sif,t)=>{_potrSifra=sif;_potrTip=t;_potrKonto=txtKompPotrSifra.Tag?.ToString()??"";AzurirajKontoInfo();});}};
@@ -153,7 +153,7 @@ namespace NorneRia.Forms
             y=92;
             L(pnlGlava,"Dobavljač (obav.):",8,y);
             cmbKompObavTip = Cmb(pnlGlava,118,y,114);
-            cmbKompObavTip.SelectedIndexChanged+=(s,e)=>{_obavTip=cmbKompObavTip.SelectedValue?.ToString().Trim()??"-";txtKompObavSifra.Text="";lblKompObavNaziv.Text="";};
+            cmbKompObavTip.SelectedIndexChanged+=(s,e)=>{_obavTip=cmbKompObavTip.SelectedValue?.ToString().Trim()??"-";_obavSifra=0;_obavKonto="";txtKompObavSifra.Text="";lblKompObavNaziv.Text="";};
             L(pnlGlava,"Šifra:",242,y); txtKompObavSifra=TB(pnlGlava,283,y,60,""); txtKompObavSifra.Font=new Font("Consolas",9f);
             txtKompObavSifra.Leave+=(s,e)=>UcitajKomitenta(txtKompObavSifra,lblKompObavNaziv,cmbKompObavTip,(sif,t)=>{_obavSifra=sif;_obavTip=t;_obavKonto=txtKompObavSifra.Tag?.ToString()??"";AzurirajKontoInfo();});
             txtKompObavSifra.KeyDown+=(s,e)=>{if(e.KeyCode==Keys.Return||e.KeyCode==Keys.Tab){e.SuppressKeyPress=e.KeyCode==Keys.Return;UcitajKomitenta(txtKompObavSifra,lblKompObavNaziv,cmbKompObavTip,(sif,t)=>{_obavSifra=sif;_obavTip=t;_obavKonto=txtKompObavSifra.Tag?.ToString()??"";AzurirajKontoInfo();});}};
@@ -427,6 +427,7 @@ ORDER BY gk.valuta", P("@tip",_cedentTip), P("@sifra",_cedentSifra));
         {
             if (_potrSifra<=0||_obavSifra<=0){MessageBox.Show("Odaberite kupca i dobavljača.","Upozorenje",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
             if (!Dec(txtIznosKomp.Text,out decimal iznos)||iznos<=0m){MessageBox.Show("Iznos mora biti > 0. Kliknite Izračunaj.","Upozorenje",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
+            if (!GridZa(gridPotr,_potrTip,_potrSifra)||!GridZa(gridObav,_obavTip,_obavSifra)){MessageBox.Show("Otvorene stavke ne pripadaju odabranom komitentu. Ponovo učitajte stavke.","Upozorenje",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
             if (MessageBox.Show("Proknjižiti kompenzaciju?\n\nKupac:      "+lblKompPotrNaziv.Text+"\nDobavljač:  "+lblKompObavNaziv.Text+"\n"+string.Format("Iznos:      {0:#,##0.00} KM\n",iznos)+string.Format("Datum:      {0:dd.MM.yyyy}",dtpDatumKomp.Value),"Potvrda",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes) return;
             // Koristi konto iz komitenta (učitano na loju sifre) ili fallback iz grid-a
             string kontoP = KontoDajGrid(gridPotr, !string.IsNullOrEmpty(_potrKonto) ? _potrKonto : "2000");
@@ -465,6 +466,7 @@ ORDER BY gk.valuta", P("@tip",_cedentTip), P("@sifra",_cedentSifra));
         {
             if (_cedentSifra<=0||_cesionarSifra<=0){MessageBox.Show("Odaberite cedenta i cesionara.","Upozorenje",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
             if (!Dec(txtIznosCes.Text,out decimal iznos)||iznos<=0m){MessageBox.Show("Unesite iznos cesije.","Upozorenje",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
+            if (!GridZa(gridCesPotr,_cedentTip,_cedentSifra)){MessageBox.Show("Otvorene stavke ne pripadaju odabranom komitentu. Ponovo učitajte stavke.","Upozorenje",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
             if (MessageBox.Show(string.Format("Proknjižiti cesiju?\n\nCedent: {0}\nCesionar: {1}\nIznos: {2:#,##0.00} KM",lblCedentNaziv.Text,lblCesionarNaziv.Text,iznos),"Potvrda",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes) return;
             string konto=KontoDajGrid(gridCesPotr, !string.IsNullOrEmpty(_cedentKonto) ? _cedentKonto : "2000");
             var dat=dtpDatumCes.Value.Date; var val=dtpValutaCes.Value.Date;
@@ -586,8 +588,16 @@ VALUES(@b,@r,@dn,@k,@ta,@a,@d,@p,@bd,@o,@v)",c,t);
                         ost=0;
                     }
                 }
-                catch {}
+                catch { throw; }
             }
+        }
+
+        // Provjerava da stavke u grid-u pripadaju zadanom komitentu
+        private static bool GridZa(DataGridView grid, string tip, int sifra)
+        {
+            foreach (DataGridViewRow r in grid.Rows)
+                if (ToD(r.Cells["Analitika"].Value) != sifra || (r.Cells["Tip"].Value?.ToString().Trim() ?? "") != (tip ?? "").Trim()) return false;
+            return true;
         }
 
         // Dobavlja konto iz selektiranog reda grid-a
