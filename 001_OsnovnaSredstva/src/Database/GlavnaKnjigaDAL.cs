@@ -12,7 +12,7 @@ namespace OsnovnaSredstva.Database
         // =================================================================
         // SLEDEĆI BROJ NALOGA
         // =================================================================
-        public int SledeciBreojNaloga()
+        public int SledeciBrojNaloga()
         {
             object rez = _db.IzvrsiUpit(
                 "SELECT ISNULL(MAX(BRNAL), 0) + 1 FROM OpisNaloga", null).Rows[0][0];
@@ -129,20 +129,19 @@ namespace OsnovnaSredstva.Database
                         "Provjerite kontni plan.");
             }
 
-            int brnal  = SledeciBreojNaloga();
+            int brnal  = SledeciBrojNaloga();
             string per = $"{mjesec:00}/{godina:0000}";
             string brojDok = $"AMO-{godina:0000}-{mjesec:00}";
 
             _db.IzvrsiUTransakciji((conn, tr) =>
             {
                 // OpisNaloga
-                brnal = SledeciBreojNaloga(conn, tr);
+                brnal = SledeciBrojNaloga(conn, tr);
                 UmetniOpisNaloga(conn, tr, brnal, datum,
                     $"Amortizacija OS {per}", "AMO", brojDok,
                     $"Amortizacija osnovnih sredstava za period {per}");
 
                 int rbr = 1;
-                decimal ukupno = 0;
                 foreach (DataRow r in stavke.Rows)
                 {
                     int    stavkaId  = Convert.ToInt32(r["ID"]);
@@ -165,8 +164,6 @@ namespace OsnovnaSredstva.Database
                         "UPDATE StavkeAmortizacije SET KnjizenoUGK=1, GK_BrNal=@brnal WHERE ID=@id",
                         Param("@brnal",brnal), Param("@id",stavkaId)); }
                     catch { /* kolona možda ne postoji */ }
-
-                    ukupno += iznos;
                 }
             });
 
@@ -187,14 +184,14 @@ namespace OsnovnaSredstva.Database
             ValidirajKonto(kontoIspravke,    "Konto ispravke vrijednosti");
             ValidirajKonto(kontoRevRezerve,  "Konto revalorizacijske rezerve");
 
-            int brnalRev = SledeciBreojNaloga();
+            int brnalRev = SledeciBrojNaloga();
             string opisNal = Trunc($"Revalorizacija OS {invBroj}", 80);
             string brojDok = $"REV-{datum:yyyyMMdd}";
             string opisStv = Trunc($"Rev {invBroj} {nazivSredstva}", 40);
 
             _db.IzvrsiUTransakciji((conn, tr) =>
             {
-                brnalRev = SledeciBreojNaloga(conn, tr);
+                brnalRev = SledeciBrojNaloga(conn, tr);
                 UmetniOpisNaloga(conn, tr, brnalRev, datum,
                     opisNal, "REV", brojDok,
                     $"Revalorizacija: {nazivSredstva}");
@@ -236,7 +233,7 @@ namespace OsnovnaSredstva.Database
             ValidirajKonto(kontoNabavkeOS,  "Konto nabavke OS");
             ValidirajKonto(kontoDobavljaca, "Konto dobavljača");
 
-            int brnal = SledeciBreojNaloga();
+            int brnal = SledeciBrojNaloga();
             string opisStv = Trunc($"Nab {invBroj} {naziv}", 40);
             string brojDok = !string.IsNullOrWhiteSpace(brojRacuna)
                 ? Trunc(brojRacuna, 30) : $"NAB-{datum:yyyyMMdd}";
@@ -248,7 +245,7 @@ namespace OsnovnaSredstva.Database
 
             _db.IzvrsiUTransakciji((conn, tr) =>
             {
-                brnal = SledeciBreojNaloga(conn, tr);
+                brnal = SledeciBrojNaloga(conn, tr);
                 UmetniOpisNaloga(conn, tr, brnal, datum,
                     Trunc($"Nabavka OS {invBroj}", 80), "NAB", brojDok,
                     $"Nabavka OS: {naziv}");
@@ -285,7 +282,7 @@ namespace OsnovnaSredstva.Database
             ValidirajKonto(kontoRashoda,   "Konto rashoda OS");
 
             decimal sadVrijednost = nabavnaVr - ispravkaVr;
-            int brnal = SledeciBreojNaloga();
+            int brnal = SledeciBrojNaloga();
             string opisStv = Trunc($"Ras {invBroj} {naziv}", 40);
             string brojDok = $"RAS-{invBroj}-{datum:yyyyMMdd}";
 
@@ -296,7 +293,7 @@ namespace OsnovnaSredstva.Database
 
             _db.IzvrsiUTransakciji((conn, tr) =>
             {
-                brnal = SledeciBreojNaloga(conn, tr);
+                brnal = SledeciBrojNaloga(conn, tr);
                 UmetniOpisNaloga(conn, tr, brnal, datum,
                     Trunc($"Rashod OS {invBroj}", 80), "RAS", brojDok,
                     $"Rashod/prodaja OS: {naziv}");
@@ -333,10 +330,10 @@ namespace OsnovnaSredstva.Database
                 // Označi GK_BrNal u RashodSredstava
                 try
                 {
-                    bool kolonaPostoiji = _db.IzvrsiUpit(
+                    bool kolonaPostoji = _db.IzvrsiUpit(
                         "SELECT 1 FROM sys.columns WHERE object_id=OBJECT_ID('RashodSredstava') AND name='KnjizenoUGK'", null)
                         .Rows.Count > 0;
-                    if (kolonaPostoiji && rashodID > 0)
+                    if (kolonaPostoji && rashodID > 0)
                         Exec(conn, tr,
                             "IF EXISTS(SELECT 1 FROM RashodSredstava WHERE ID=@id) UPDATE RashodSredstava SET KnjizenoUGK=1, GK_BrNal=@brnal WHERE ID=@id",
                             Param("@brnal", brnal), Param("@id", rashodID));
@@ -371,13 +368,13 @@ namespace OsnovnaSredstva.Database
             if (stavke.Rows.Count == 0)
                 throw new Exception($"Nalog broj {originalBrnal} nije pronađen u GK!");
 
-            int stornoBrnal = SledeciBreojNaloga();
+            int stornoBrnal = SledeciBrojNaloga();
             string origOpis = zagDt.Rows.Count > 0
                 ? zagDt.Rows[0]["OPIS"].ToString() : "";
 
             _db.IzvrsiUTransakciji((conn, tr) =>
             {
-                stornoBrnal = SledeciBreojNaloga(conn, tr);
+                stornoBrnal = SledeciBrojNaloga(conn, tr);
                 UmetniOpisNaloga(conn, tr, stornoBrnal, datumStorna,
                     Trunc($"STORNO: {origOpis}", 80), "STO",
                     $"STO-{originalBrnal}",
@@ -473,7 +470,7 @@ namespace OsnovnaSredstva.Database
             cmd.ExecuteNonQuery();
         }
 
-        private int SledeciBreojNaloga(SqlConnection c, SqlTransaction t)
+        private int SledeciBrojNaloga(SqlConnection c, SqlTransaction t)
         {
             var cmd = new SqlCommand(
                 "SELECT ISNULL(MAX(BRNAL), 0) + 1 FROM OpisNaloga WITH (UPDLOCK, HOLDLOCK)", c, t);
