@@ -342,13 +342,13 @@ namespace OsnovnaSredstva.Database
                 cmd.ExecuteNonQuery();
 
                 // Povećaj ispravku vrijednosti sredstva za iznos amortizacije
-                var udp = new SqlCommand(@"
+                var upd = new SqlCommand(@"
                     UPDATE OsnovnaSredstva
                     SET IspravkaVrijednosti = IspravkaVrijednosti + @iznos
                     WHERE ID = @osID", conn, tr);
-                udp.Parameters.AddWithValue("@iznos", iznos);
-                udp.Parameters.AddWithValue("@osID", osID);
-                udp.ExecuteNonQuery();
+                upd.Parameters.AddWithValue("@iznos", iznos);
+                upd.Parameters.AddWithValue("@osID", osID);
+                upd.ExecuteNonQuery();
             });
         }
 
@@ -420,7 +420,7 @@ namespace OsnovnaSredstva.Database
         // ════════════════════════════════════════════════════════════════
         // IZVJEŠTAJI
         // ════════════════════════════════════════════════════════════════
-        public DataTable IzvjestajiPoGruppama()
+        public DataTable IzvjestajiPoGrupama()
         {
             return _db.IzvrsiUpit(@"
                 SELECT
@@ -607,16 +607,16 @@ GO";
 
             // Vrati staru vrijednost u sredstvu
             int osID = Convert.ToInt32(chk.Rows[0]["OsnovnoSredstvoID"]);
-            decimal sv = Convert.ToDecimal(chk.Rows[0]["StariIznos"]);
-            decimal sa2 = Convert.ToDecimal(chk.Rows[0]["StaraIspravka"]);
+            decimal stariIznos = Convert.ToDecimal(chk.Rows[0]["StariIznos"]);
+            decimal staraIspravka = Convert.ToDecimal(chk.Rows[0]["StaraIspravka"]);
             _db.IzvrsiNaredbu(@"
                 UPDATE OsnovnaSredstva SET NabavnaVrijednost=@nv, IspravkaVrijednosti=@iv,
                     RevalorizacijskaRezerva = RevalorizacijskaRezerva -
                         (SELECT (r.NoviIznos - r.StariIznos) - (r.NovaIspravka - r.StaraIspravka)
                          FROM StavkeRevalorizacije r WHERE r.ID=@rid)
                 WHERE ID=@id",
-                new SqlParameter("@nv", sv),
-                new SqlParameter("@iv", sa2),
+                new SqlParameter("@nv", stariIznos),
+                new SqlParameter("@iv", staraIspravka),
                 new SqlParameter("@id", osID),
                 new SqlParameter("@rid", revID));
 

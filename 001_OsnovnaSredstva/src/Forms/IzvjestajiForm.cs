@@ -113,7 +113,7 @@ namespace OsnovnaSredstva.Forms
                 switch (sel)
                 {
                     case 0:  dt = IzvrsiKnjigaOS();                                       break;
-                    case 1:  dt = _dal.IzvjestajiPoGruppama();                            break;
+                    case 1:  dt = _dal.IzvjestajiPoGrupama();                            break;
                     case 2:  dt = IzvrsiPoLokaciji();                                     break;
                     case 3:  dt = IzvrsiPoOdgLicu();                                      break;
                     case 4:  dt = IzvrsiPoKontima();                                      break;
