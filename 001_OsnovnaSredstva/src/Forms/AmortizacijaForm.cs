@@ -221,7 +221,7 @@ namespace OsnovnaSredstva.Forms
         {
             try
             {
-                var perioda = DobaviBrojPerioda();
+                var perioda = DobaviPeriode();
                 if (perioda.Count == 0)
                 {
                     MessageBox.Show("Period 'Od' mora biti ≤ periodu 'Do'!",
@@ -384,7 +384,7 @@ namespace OsnovnaSredstva.Forms
             if (odg != DialogResult.Yes) return;
 
             // Izvrši
-            int uknjizeto = 0, greske = 0;
+            int uknjizeno = 0, greske = 0;
             var sbGreske  = new System.Text.StringBuilder();
 
             if (chkJednaTemeljnica.Checked)
@@ -397,7 +397,7 @@ namespace OsnovnaSredstva.Forms
                 {
                     int g = int.Parse(kvp.Key.Substring(0, 4));
                     int m = int.Parse(kvp.Key.Substring(5, 2));
-                    KnjiziGrupu(kvp.Value, g, m, brTem, ref uknjizeto, ref greske, sbGreske);
+                    KnjiziGrupu(kvp.Value, g, m, brTem, ref uknjizeno, ref greske, sbGreske);
                 }
             }
             else
@@ -407,11 +407,11 @@ namespace OsnovnaSredstva.Forms
                     int god = int.Parse(kvp.Key.Substring(0, 4));
                     int mj  = int.Parse(kvp.Key.Substring(5, 2));
                     string brTem = $"AMO-{god:0000}-{mj:00}";
-                    KnjiziGrupu(kvp.Value, god, mj, brTem, ref uknjizeto, ref greske, sbGreske);
+                    KnjiziGrupu(kvp.Value, god, mj, brTem, ref uknjizeno, ref greske, sbGreske);
                 }
             }
 
-            string rezultat = $"✅ Proknjiženo: {uknjizeto} stavaka";
+            string rezultat = $"✅ Proknjiženo: {uknjizeno} stavaka";
             if (greske > 0) rezultat += $"\n\n⚠️ Greške ({greske}):\n{sbGreske}";
             MessageBox.Show(rezultat, "Rezultat knjiženja",
                 MessageBoxButtons.OK, greske > 0 ? MessageBoxIcon.Warning : MessageBoxIcon.Information);
@@ -552,7 +552,7 @@ namespace OsnovnaSredstva.Forms
         // ── Pomoćne metode ───────────────────────────────────────────────────
 
         /// <summary>Vraća listu (godina, mjesec) za odabrani raspon</summary>
-        private List<(int godina, int mjesec)> DobaviBrojPerioda()
+        private List<(int godina, int mjesec)> DobaviPeriode()
         {
             var lista = new List<(int, int)>();
 
