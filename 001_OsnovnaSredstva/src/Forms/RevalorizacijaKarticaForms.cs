@@ -111,26 +111,26 @@ namespace OsnovnaSredstva.Forms
             y += 40;
 
             // Preračun panel
-            var pnlPrijra = new Panel
+            var pnlPreracun = new Panel
             {
                 Location = new Point(10, y),
                 Size = new Size(610, 155),
                 BackColor = Color.FromArgb(248, 250, 255),
                 BorderStyle = BorderStyle.FixedSingle
             };
-            pnlPrijra.Controls.Add(new Label
+            pnlPreracun.Controls.Add(new Label
             {
                 Text = "Preračun vrijednosti:",
                 Font = new Font("Segoe UI", 9, FontStyle.Bold),
                 Location = new Point(10, 8),
                 AutoSize = true
             });
-            DodajVrRed(pnlPrijra, "Nabavna vrijednost (stara):", ref lblNabavna, 0, 30);
-            DodajVrRed(pnlPrijra, "Ispravka vrijednosti (stara):", ref lblIspravka, 0, 50);
-            DodajVrRed(pnlPrijra, "Sadašnja vrijednost (stara):", ref lblSadašnja, 0, 70);
-            DodajVrRed(pnlPrijra, "Nova nabavna vrijednost:", ref lblNovaVr, 0, 100, bold: true);
-            DodajVrRed(pnlPrijra, "Razlika (revalorizacijska rezerva):", ref lblRazlika, 0, 122, bold: true);
-            c.Controls.Add(pnlPrijra);
+            DodajVrRed(pnlPreracun, "Nabavna vrijednost (stara):", ref lblNabavna, 0, 30);
+            DodajVrRed(pnlPreracun, "Ispravka vrijednosti (stara):", ref lblIspravka, 0, 50);
+            DodajVrRed(pnlPreracun, "Sadašnja vrijednost (stara):", ref lblSadašnja, 0, 70);
+            DodajVrRed(pnlPreracun, "Nova nabavna vrijednost:", ref lblNovaVr, 0, 100, bold: true);
+            DodajVrRed(pnlPreracun, "Razlika (revalorizacijska rezerva):", ref lblRazlika, 0, 122, bold: true);
+            c.Controls.Add(pnlPreracun);
             y += 168;
 
             // Temeljnica
@@ -423,7 +423,7 @@ namespace OsnovnaSredstva.Forms
                 if (!(cmbSredstvo.SelectedItem is ComboBoxItem cbi)) return;
                 var dt = _dal.KarticaSredstva(cbi.ID);
                 grid.DataSource = dt;
-                FormaatirajKolone(grid);
+                FormatirajKolone(grid);
 
                 var row = _dal.DobaviSredstvoPoID(cbi.ID);
                 if (row != null)
@@ -444,7 +444,7 @@ namespace OsnovnaSredstva.Forms
                 {
                     var dt = _dal.KarticaSredstva(cbi2.ID);
                     grid.DataSource = dt;
-                    FormaatirajKolone(grid);
+                    FormatirajKolone(grid);
                 }
             }
 
@@ -501,7 +501,7 @@ namespace OsnovnaSredstva.Forms
             }
         }
 
-        private void FormaatirajKolone(DataGridView grid)
+        private void FormatirajKolone(DataGridView grid)
         {
             if (grid.Columns.Count == 0) return;
 
