@@ -102,7 +102,7 @@ public class ImportOSForm : Form {
         }
         lblStatus.Text = "Analiziranje..."; Application.DoEvents();
         try {
-            _redovi = ParsirrajXLS(txtFajl.Text);
+            _redovi = ParsirajXLS(txtFajl.Text);
             PopuniGridPregled();
             int vecPostoji = BrojVecPostoji();
 
@@ -179,7 +179,7 @@ public class ImportOSForm : Form {
         }
     }
 
-    private List<OSImportRed> ParsirrajXLS(string putanja) {
+    private List<OSImportRed> ParsirajXLS(string putanja) {
         var result = new List<OSImportRed>();
         string currentLokacija = "";
 
@@ -241,7 +241,7 @@ public class ImportOSForm : Form {
             // Preskoči header red
             if (iInv >= 0 && iInv < cols.Count && cols[iInv] == "Inv.broj") continue;
 
-            var red = ParsirrajRed(cols, currentLokacija, iRb, iGrp, iInv, iNaz, iStopa, iDat, iNab, iIsp);
+            var red = ParsirajRed(cols, currentLokacija, iRb, iGrp, iInv, iNaz, iStopa, iDat, iNab, iIsp);
             if (red != null) result.Add(red);
         }
 
@@ -259,7 +259,7 @@ public class ImportOSForm : Form {
             && double.TryParse(inv, out double iv) && iv > 0;
     }
 
-    private OSImportRed? ParsirrajRed(List<string> cols, string lokacija,
+    private OSImportRed? ParsirajRed(List<string> cols, string lokacija,
         int iRb, int iGrp, int iInv, int iNaz, int iStopa, int iDat, int iNab, int iIsp) {
         try {
             if (cols.Count <= Math.Max(iInv, iNab)) return null;
