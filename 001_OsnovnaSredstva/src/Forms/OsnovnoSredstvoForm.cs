@@ -619,9 +619,9 @@ namespace OsnovnaSredstva.Forms
                 // Stopa se UVIJEK odnosi na GODIŠNJI obračun — nema auto-konverzije po mjesecima
                 if (numStopa.Value > 0 && !_sinkronizacijaStope)
                 {
-                    numVijek.ValueChanged -= ViijekChanged;
+                    numVijek.ValueChanged -= VijekChanged;
                     numVijek.Value = Math.Round(100 / numStopa.Value);
-                    numVijek.ValueChanged += ViijekChanged;
+                    numVijek.ValueChanged += VijekChanged;
                 }
                 AzurirajSadašnju();
             };
@@ -636,7 +636,7 @@ namespace OsnovnaSredstva.Forms
 
             pnl.Controls.Add(Lbl("Vijek trajanja (god.):", 10, y));
             numVijek = new NumericUpDown { Location = new Point(210, y), Width = 80, Maximum = 500, Minimum = 0 };
-            numVijek.ValueChanged += ViijekChanged;
+            numVijek.ValueChanged += VijekChanged;
             pnl.Controls.Add(numVijek);
             pnl.Controls.Add(new Label
             {
@@ -688,8 +688,8 @@ namespace OsnovnaSredstva.Forms
             tab.Controls.Add(pnl);
         }
 
-        // ViijekChanged = stopaChanged za režim GODIŠNJA: Stopa = 100 / Vijek
-        private void ViijekChanged(object sender, EventArgs e)
+        // VijekChanged = stopaChanged za režim GODIŠNJA: Stopa = 100 / Vijek
+        private void VijekChanged(object sender, EventArgs e)
         {
             if (numVijek.Value > 0 && !_sinkronizacijaStope)
             {
@@ -839,10 +839,10 @@ namespace OsnovnaSredstva.Forms
                     {
                         txtDobavljacNaziv.Text = red["Naziv"].ToString().Trim();
                         txtDobavljacPDV.Text = red["PDVBroj"].ToString().Trim();
-                        string intKonto = red["KontoDobavljaca"]?.ToString()?.Trim() ?? "";
-                        _dobavljacKonto = intKonto;
-                        if (!string.IsNullOrWhiteSpace(intKonto) && _txtKontoDobTab5 != null)
-                            _txtKontoDobTab5.Text = intKonto;
+                        string kontoDobavljaca = red["KontoDobavljaca"]?.ToString()?.Trim() ?? "";
+                        _dobavljacKonto = kontoDobavljaca;
+                        if (!string.IsNullOrWhiteSpace(kontoDobavljaca) && _txtKontoDobTab5 != null)
+                            _txtKontoDobTab5.Text = kontoDobavljaca;
                     }
                     else
                     {
@@ -954,12 +954,12 @@ namespace OsnovnaSredstva.Forms
         {
             decimal nabavna = numNabavna.Value;
             decimal ispravka = numIspravka.Value;
-            decimal sadap = nabavna - ispravka;
+            decimal sadasnja = nabavna - ispravka;
             decimal stopa = numStopa.Value;
 
-            lblSadašnja.Text = sadap.ToString("N2") + " KM";
-            lblSadašnja.ForeColor = sadap < nabavna * 0.1m ? Color.Red
-                                  : sadap < nabavna * 0.3m ? Color.DarkOrange : Color.DarkGreen;
+            lblSadašnja.Text = sadasnja.ToString("N2") + " KM";
+            lblSadašnja.ForeColor = sadasnja < nabavna * 0.1m ? Color.Red
+                                  : sadasnja < nabavna * 0.3m ? Color.DarkOrange : Color.DarkGreen;
 
             // Amortizacija live
             if (lblAmoGodisnja == null || lblAmoMjesecna == null) return;
@@ -968,7 +968,7 @@ namespace OsnovnaSredstva.Forms
             {
                 // Degresivna koristi neotpisanu (sadašnju) vrijednost kao osnovu
                 bool degresivna = cmbMetoda != null && cmbMetoda.SelectedIndex == 1;
-                decimal osnova  = degresivna ? sadap : nabavna;
+                decimal osnova  = degresivna ? sadasnja : nabavna;
 
                 // Stopa = uvijek GODIŠNJA — Godišnja amo. = Osnova × Stopa% / 100
                 decimal godisnja = Math.Round(osnova * stopa / 100m, 2);
@@ -1260,8 +1260,8 @@ namespace OsnovnaSredstva.Forms
                         var red = new Database.KomitentiDAL().DobaviDobavljacaPoSifri(sifra);
                         if (red != null)
                         {
-                            string proTu = red["KontoDobavljaca"]?.ToString()?.Trim();
-                            if (!string.IsNullOrWhiteSpace(proTu)) txtKontoDob.Text = proTu;
+                            string kontoDobavljaca = red["KontoDobavljaca"]?.ToString()?.Trim();
+                            if (!string.IsNullOrWhiteSpace(kontoDobavljaca)) txtKontoDob.Text = kontoDobavljaca;
                         }
                     }
                 }
@@ -1300,7 +1300,7 @@ namespace OsnovnaSredstva.Forms
             pnl.Controls.Add(btnKnjiziGK);
             var btnUlazni = new Button { Text = "🖨️  Ulazni dokument", Location = new Point(238, y), Size = new Size(170, 34), BackColor = Color.FromArgb(30, 64, 115), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 9, FontStyle.Bold) };
             btnUlazni.FlatAppearance.BorderSize = 0;
-            btnUlazni.Click += (s, e) => new UlazniDokumentForm { InvBroj = txtInvBroj.Text.Trim(), NazivOS = txtNaziv.Text.Trim(), OpisOS = txtOpis.Text.Trim(), DatNabavke = dtpNabavke.Value, DatAktivacije = dtpAktivacije.Value, LokacijaOS = txtLokacija.Text.Trim(), OdgovornoLice = txtOdgovornoLice.Text.Trim(), GrupaOS = cmbGrupa.Text, KategorijaOS = cmbKategorija.Text, StatusOS = cmbStatus.Text, NacinNabavkeOS = cmbNacinNabavke.Text, KontoNabavkeOS = txtKontoNabavke.Text.Trim(), KontoAmortizacijeOS = txtKontoAmortizacije.Text.Trim(), KontoIspravkeOS = txtKontoIspravke.Text.Trim(), DobavljacSifra = txtDobavljacSifra.Text.Trim(), DobavljacNaziv = txtDobavljacNaziv.Text.Trim(), DobavljacPDVBroj = txtDobavljacPDV.Text.Trim(), BrojRacuna = _txtBrojRacunaTab5.Text.Trim(), DatumRacuna = _dtpRacunTab5.Value, NapomenaOS = txtNapomena.Text.Trim(), NabavnaVr = numNabavna.Value, IspravkaVr = numIspravka.Value, SadanjaVr = numNabavna.Value - numIspravka.Value, StopaAmortizacije = numStopa.Value, VijekTrajanjaGod = (int)numVijek.Value }.ShowDialog(this);
+            btnUlazni.Click += (s, e) => new UlazniDokumentForm { InvBroj = txtInvBroj.Text.Trim(), NazivOS = txtNaziv.Text.Trim(), OpisOS = txtOpis.Text.Trim(), DatNabavke = dtpNabavke.Value, DatAktivacije = dtpAktivacije.Value, LokacijaOS = txtLokacija.Text.Trim(), OdgovornoLice = txtOdgovornoLice.Text.Trim(), GrupaOS = cmbGrupa.Text, KategorijaOS = cmbKategorija.Text, StatusOS = cmbStatus.Text, NacinNabavkeOS = cmbNacinNabavke.Text, KontoNabavkeOS = txtKontoNabavke.Text.Trim(), KontoAmortizacijeOS = txtKontoAmortizacije.Text.Trim(), KontoIspravkeOS = txtKontoIspravke.Text.Trim(), DobavljacSifra = txtDobavljacSifra.Text.Trim(), DobavljacNaziv = txtDobavljacNaziv.Text.Trim(), DobavljacPDVBroj = txtDobavljacPDV.Text.Trim(), BrojRacuna = _txtBrojRacunaTab5.Text.Trim(), DatumRacuna = _dtpRacunTab5.Value, NapomenaOS = txtNapomena.Text.Trim(), NabavnaVr = numNabavna.Value, IspravkaVr = numIspravka.Value, SadasnjaVr = numNabavna.Value - numIspravka.Value, StopaAmortizacije = numStopa.Value, VijekTrajanjaGod = (int)numVijek.Value }.ShowDialog(this);
             pnl.Controls.Add(btnUlazni);
 
             // Sinkronizuj broj računa Tab1 → Tab5

@@ -45,7 +45,7 @@ public class UlazniDokumentForm : Form
     // Vrijednost
     public decimal NabavnaVr       { get; set; }
     public decimal IspravkaVr      { get; set; }
-    public decimal SadanjaVr       { get; set; }
+    public decimal SadasnjaVr       { get; set; }
     public decimal StopaAmortizacije { get; set; }
     public int VijekTrajanjaGod    { get; set; }
 
@@ -126,7 +126,7 @@ public class UlazniDokumentForm : Form
 
         if (NabavnaVr > 0) numNabavna.Value = NabavnaVr;
         lblIspravka.Text    = $"{IspravkaVr:N2} KM";
-        lblSadVr.Text       = $"{SadanjaVr:N2} KM";
+        lblSadVr.Text       = $"{SadasnjaVr:N2} KM";
         lblStopa.Text       = $"{StopaAmortizacije:N2} %";
         lblVijek.Text       = $"{VijekTrajanjaGod} god.";
 
@@ -489,7 +489,7 @@ public class UlazniDokumentForm : Form
     </tr>
     <tr>
       <td class='lbl'>Ispravka vr.:</td><td>{IspravkaVr:N2} KM</td>
-      <td class='lbl'>Sadašnja vr.:</td><td><strong>{SadanjaVr:N2} KM</strong></td>
+      <td class='lbl'>Sadašnja vr.:</td><td><strong>{SadasnjaVr:N2} KM</strong></td>
     </tr>
     <tr>
       <td class='lbl'>Stopa amo. (god.):</td><td>{StopaAmortizacije:N2} %</td>
