@@ -577,8 +577,8 @@ namespace OsnovnaSredstva.Forms
                 var dt=grid.DataSource as DataTable; if(dt==null) return;
                 int br=Convert.ToInt32(((DataRowView)grid.SelectedRows[0].DataBoundItem).Row["BRNAL"]);
                 if(MessageBox.Show($"Stornirati nalog {br}?","Potvrda",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)==DialogResult.Yes)
-                {try{ int sb=_gk.StornoNaloga(br,DateTime.Today);
-                    MessageBox.Show($"✅ Storno kreiran! Novi BRNAL: {sb}","OK",MessageBoxButtons.OK,MessageBoxIcon.Information);
+                {try{ int stornoBrnal=_gk.StornoNaloga(br,DateTime.Today);
+                    MessageBox.Show($"✅ Storno kreiran! Novi BRNAL: {stornoBrnal}","OK",MessageBoxButtons.OK,MessageBoxIcon.Information);
                     btnP.PerformClick();}
                     catch(Exception ex){MessageBox.Show(ex.Message,"Greška",MessageBoxButtons.OK,MessageBoxIcon.Error);}}
             };

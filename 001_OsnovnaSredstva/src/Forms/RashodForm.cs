@@ -70,7 +70,7 @@ public class RashodForm : Form
         };
         grid.DataError += (s, e) => e.Cancel = true;
 
-        var db = _db.IzvrsiUpit(@"
+        var dt = _db.IzvrsiUpit(@"
               SELECT os.ID, os.InvBroj, os.Naziv,
                   os.NabavnaVrijednost, os.IspravkaVrijednosti,
                   os.NabavnaVrijednost - os.IspravkaVrijednosti AS SadVr,
@@ -78,7 +78,7 @@ public class RashodForm : Form
               FROM OsnovnaSredstva os
               WHERE os.Status = 1
               ORDER BY os.InvBroj", null);
-        grid.DataSource = db;
+        grid.DataSource = dt;
         if (grid.Columns.Count > 0)
         {
             grid.Columns["ID"].Visible = false;
