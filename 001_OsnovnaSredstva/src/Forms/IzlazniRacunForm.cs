@@ -74,7 +74,7 @@ namespace OsnovnaSredstva.Forms
             if (ProdajnaCijena > 0)
                 numCijena.Value = ProdajnaCijena;
 
-            numPDV.Value = (decimal)(int)PDVStopa;
+            numPDV.Value = (int)PDVStopa;
             IzAzurirajIznose();
         }
 

@@ -81,7 +81,7 @@ public class UlazniDokumentForm : Form
     private void PopuniPodatkeIzProperties()
     {
         // Properties se mogu set-ovati ili ostaviti prazne za rucni unos
-        txtBroj.Text = string.IsNullOrEmpty(BrojRacuna) ? $"PRIJ-{DateTime.Now.Year}-001".ToString() : BrojRacuna;
+        txtBroj.Text = string.IsNullOrEmpty(BrojRacuna) ? $"PRIJ-{DateTime.Now.Year}-001" : BrojRacuna;
         txtBrRacunaDob.Text = BrojRacuna;
 
         if (DatumRacuna != DateTime.MinValue && DatumRacuna.Year > 2000)
