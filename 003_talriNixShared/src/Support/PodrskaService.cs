@@ -298,8 +298,8 @@ namespace talriNix.Shared.Support
                 }
 
                 var linije = File.ReadAllLines(putanja);
-                var uzmi = Math.Max(0, linije.Length - koliko);
-                var sadrzaj = string.Join(Environment.NewLine, linije.Skip(uzmi));
+                var preskoci = Math.Max(0, linije.Length - koliko);
+                var sadrzaj = string.Join(Environment.NewLine, linije.Skip(preskoci));
 
                 // Šalje se najviše zadnjih 7500 znakova.
                 if (sadrzaj.Length > 7500) sadrzaj = "…" + sadrzaj[^7500..];
