@@ -103,7 +103,7 @@ public static class AiClient
 
             var fi = new FileInfo(p);
             if (fi.Length > MaxVelicina)
-                return (null, $"„{fi.Name}“ je veći od 12 MB.", false, 0);
+                return (null, $"„{fi.Name}“ je veći od {MaxVelicina / 1024 / 1024} MB.", false, 0);
 
             ukupno += fi.Length;
         }
@@ -143,8 +143,7 @@ public static class AiClient
                 return (null, "Server preusmjerava zahtjev na " + lokacija + ". "
                     + "Provjeri ServerUrl.", false, 0);
             }
-            string sadrzajTextv = await odgovor.Content.ReadAsStringAsync();
-            return (sadrzajTextv, null, odgovor.IsSuccessStatusCode, (int)odgovor.StatusCode);
+            return (await odgovor.Content.ReadAsStringAsync(), null, odgovor.IsSuccessStatusCode, (int)odgovor.StatusCode);
         }
         catch (TaskCanceledException)
         {
@@ -398,10 +397,10 @@ public static class AiClient
 
     private static string PorukaZaNeispravanJson(string tekst, int httpKod)
     {
-        string odJednaCa = (tekst ?? "").Replace("\r", " ").Replace("\n", " ").Trim();
-        if (odJednaCa.Length > 400) odJednaCa = odJednaCa[..400] + "…";
-        if (odJednaCa.Length == 0) odJednaCa = "(prazan odgovor)";
-        return $"Server je vratio odgovor koji nije JSON (HTTP {httpKod}).\n\n{odJednaCa}";
+        string uJednomRedu = (tekst ?? "").Replace("\r", " ").Replace("\n", " ").Trim();
+        if (uJednomRedu.Length > 400) uJednomRedu = uJednomRedu[..400] + "…";
+        if (uJednomRedu.Length == 0) uJednomRedu = "(prazan odgovor)";
+        return $"Server je vratio odgovor koji nije JSON (HTTP {httpKod}).\n\n{uJednomRedu}";
     }
 
     /// <summary>
@@ -438,11 +437,11 @@ public static class AiClient
             izlaz.Paket = zadnji.Paket;
         }
 
-        int brojk = 1;
+        int redniBroj = 1;
         foreach (var r in rezultati)
             foreach (var t in r.Stavke)
             {
-                t.RedniBroj = brojk++;
+                t.RedniBroj = redniBroj++;
                 izlaz.Stavke.Add(t);
             }
 
