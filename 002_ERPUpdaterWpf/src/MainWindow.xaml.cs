@@ -89,14 +89,14 @@ public partial class MainWindow : Window
             Https(download.RequestMessage!.RequestUri!.ToString());
             var length = download.Content.Headers.ContentLength;
             if (length > 2147483648) throw new InvalidDataException("ZIP je prevelik.");
-            using var wait2 = new CancellationTokenSource(TimeSpan.FromMinutes(10));
-            await using (var input = await download.Content.ReadAsStreamAsync(wait2.Token))
+            using var downloadTimeout = new CancellationTokenSource(TimeSpan.FromMinutes(10));
+            await using (var input = await download.Content.ReadAsStreamAsync(downloadTimeout.Token))
             await using (var output = File.Create(zipPath))
             {
                 var buffer = new byte[81920]; long read = 0; int n;
-                while ((n = await input.ReadAsync(buffer, wait2.Token)) > 0)
+                while ((n = await input.ReadAsync(buffer, downloadTimeout.Token)) > 0)
                 {
-                    read += n; if (read > 2147483648) throw new InvalidDataException("ZIP je prevelik."); await output.WriteAsync(buffer.AsMemory(0, n), wait2.Token);
+                    read += n; if (read > 2147483648) throw new InvalidDataException("ZIP je prevelik."); await output.WriteAsync(buffer.AsMemory(0, n), downloadTimeout.Token);
                     if (length > 0) { Progress.IsIndeterminate = false; Progress.Value = 100.0 * read / length.Value; }
                 }
             }
