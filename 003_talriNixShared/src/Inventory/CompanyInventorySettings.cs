@@ -57,8 +57,8 @@ public static class CompanyInventorySettings
             if (Convert.ToInt32(await exists.ExecuteScalarAsync()) != 0)
             {
                 await using var command = Cmd(cn, tx, "SELECT TOP 1 FIRMA5 FROM dbo.Podesenja");
-                var measure = await command.ExecuteScalarAsync();
-                var digits = new string(Convert.ToString(measure) is { } text ? text.Where(char.IsDigit).ToArray() : []);
+                var vatNumber = await command.ExecuteScalarAsync();
+                var digits = new string(Convert.ToString(vatNumber) is { } text ? text.Where(char.IsDigit).ToArray() : []);
                 if (digits.Length == 12) return true;
             }
         }
@@ -67,8 +67,8 @@ public static class CompanyInventorySettings
             if (Convert.ToInt32(await exists.ExecuteScalarAsync()) != 0)
             {
                 await using var command = Cmd(cn, tx, "SELECT TOP 1 NAZ3 FROM dbo.Komitenti WHERE TIP='F' AND SIFRA=0");
-                var measure = await command.ExecuteScalarAsync();
-                var digits = new string(Convert.ToString(measure) is { } text ? text.Where(char.IsDigit).ToArray() : []);
+                var vatNumber = await command.ExecuteScalarAsync();
+                var digits = new string(Convert.ToString(vatNumber) is { } text ? text.Where(char.IsDigit).ToArray() : []);
                 if (digits.Length == 12) return true;
             }
         }
