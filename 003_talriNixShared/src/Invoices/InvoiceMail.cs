@@ -77,7 +77,7 @@ public static class InvoiceMail
         string password = SmtpSecret.Read(SmtpSecret.Key(cn, o));
         if (!Configured(o, password)) return new DeliveryResult("SKIPPED", "Nema podešenog slanja.", null);
         if (!await InvoiceDb.ExistsAsync(cn, "talriNix_InvoiceMail")) return new DeliveryResult("SKIPPED", "Tabela slanja još nije instalirana.", null);
-        Guid id; string customerType, subject, body, fileName, messageId; int ct; byte[] pdf;
+        Guid id; string customerType, subject, body, fileName, messageId; int customerId; byte[] pdf;
         await using (DbTransaction tx = await cn.BeginTransactionAsync(IsolationLevel.ReadCommitted, cancellationToken))
         {
             await using (DbCommand q = InvoiceDb.Cmd(cn, tx, ";WITH Q AS(SELECT TOP(1) * FROM dbo.talriNix_InvoiceMail WITH(UPDLOCK,READPAST,READCOMMITTEDLOCK) WHERE State='PENDING' AND (@id IS NULL OR ID=@id) ORDER BY QueuedAt,ID)\nUPDATE Q SET State='SENDING',LastError='' OUTPUT inserted.ID,inserted.CustomerType,inserted.CustomerId,inserted.Subject,inserted.Body,inserted.FileName,inserted.Pdf,inserted.MessageId;", ("@id", onlyId)))
@@ -85,7 +85,7 @@ public static class InvoiceMail
                 await using (DbDataReader r = await q.ExecuteReaderAsync(cancellationToken))
                 {
                     if (!await r.ReadAsync(cancellationToken)) return new DeliveryResult("EMPTY", "Nema računa na čekanju.", null);
-                    id = r.GetGuid(0); customerType = r.GetString(1); ct = r.GetInt32(2); subject = r.GetString(3); body = r.GetString(4); fileName = r.GetString(5); pdf = (byte[])r.GetValue(6); messageId = r.GetString(7);
+                    id = r.GetGuid(0); customerType = r.GetString(1); customerId = r.GetInt32(2); subject = r.GetString(3); body = r.GetString(4); fileName = r.GetString(5); pdf = (byte[])r.GetValue(6); messageId = r.GetString(7);
                 }
                 await tx.CommitAsync(cancellationToken);
             }
@@ -93,7 +93,7 @@ public static class InvoiceMail
         bool mayHaveReachedServer = false;
         try
         {
-            string to = await CustomerContact.ReadAsync(cn, customerType, ct);
+            string to = await CustomerContact.ReadAsync(cn, customerType, customerId);
             if (!ValidAddress(to))
             {
                 await StateAsync(cn, id, "SKIPPED", "Kupac više nema ispravnu MAIL adresu.");
