@@ -44,7 +44,7 @@ namespace NorneRia.Forms
         private void Izgradi()
         {
             var ts = new ToolStrip { BackColor = Color.White, GripStyle = ToolStripGripStyle.Hidden, Padding = new Padding(5), RenderMode = ToolStripRenderMode.System };
-            TsBtn(ts, "📂  Učitaj izvod", Color.FromArgb(24,95,165), Color.White).Click += (s, e) => OtvoriDijalogg();
+            TsBtn(ts, "📂  Učitaj izvod", Color.FromArgb(24,95,165), Color.White).Click += (s, e) => OtvoriDijalog();
             TsBtn(ts, "🔍  Parsiraj", Color.FromArgb(60,100,160), Color.White).Click += (s, e) => Parsiraj();
             ts.Items.Add(new ToolStripSeparator());
             TsBtn(ts, "✔  Knjizi u GK", Color.FromArgb(15,109,56), Color.White).Click += (s, e) => Knjizi();
@@ -75,7 +75,7 @@ namespace NorneRia.Forms
             txtFajl = new TextBox { Location=new Point(0,18), Width=500, Font=new Font("Segoe UI",8.5f), ReadOnly=true, BackColor=Color.FromArgb(248,248,248) };
             pnlFilter.Controls.Add(txtFajl);
             var btnBrowse = new Button { Text="📂 Odaberi fajl...", Location=new Point(508,16), AutoSize=true, Height=26, BackColor=Color.FromArgb(24,95,165), ForeColor=Color.White, FlatStyle=FlatStyle.Flat, Font=new Font("Segoe UI",8.5f) };
-            btnBrowse.FlatAppearance.BorderSize=0; btnBrowse.Click += (s,e)=>OtvoriDijalogg();
+            btnBrowse.FlatAppearance.BorderSize=0; btnBrowse.Click += (s,e)=>OtvoriDijalog();
             pnlFilter.Controls.Add(btnBrowse);
 
             Lb("Format:", 640, 4);
@@ -128,7 +128,7 @@ namespace NorneRia.Forms
         // DETEKCIJA FORMATA — podržava više bankovnih standarda
         // ==============================================================
 
-        private void OtvoriDijalogg()
+        private void OtvoriDijalog()
         {
             var ofd = new OpenFileDialog
             {
@@ -140,7 +140,7 @@ namespace NorneRia.Forms
             txtFajl.Text = ofd.FileName;
 
             // Automatska detekcija formata po ekstenziji i sadržaju
-            _detektovanFormat = DetekcijFormata(ofd.FileName);
+            _detektovanFormat = DetektujFormat(ofd.FileName);
             lblFormat.Text = _detektovanFormat;
             lblFormat.ForeColor = _detektovanFormat.StartsWith("⚠") ? Color.FromArgb(163,45,45) : Color.FromArgb(15,109,56);
             lblInfo.Text = $"  Učitan fajl: {Path.GetFileName(ofd.FileName)}  ·  Format: {_detektovanFormat}  ·  Klikni 🔍 Parsiraj";
@@ -149,7 +149,7 @@ namespace NorneRia.Forms
             Parsiraj();
         }
 
-        private string DetekcijFormata(string putanja)
+        private string DetektujFormat(string putanja)
         {
             try
             {
@@ -440,7 +440,7 @@ namespace NorneRia.Forms
                 string linija = lines[i].Trim();
                 if (string.IsNullOrWhiteSpace(linija)) continue;
 
-                var parts = RastojiCsvLiniju(linija, sep);
+                var parts = RastaviCsvLiniju(linija, sep);
                 if (parts.Length < 2) continue;
 
                 try
@@ -724,7 +724,7 @@ namespace NorneRia.Forms
             return ',';
         }
 
-        private static string[] RastojiCsvLiniju(string linija, char sep)
+        private static string[] RastaviCsvLiniju(string linija, char sep)
         {
             var result  = new List<string>();
             bool unutar = false;
