@@ -26,8 +26,8 @@ namespace NorneRia.Forms
         private KpiKartica kpiPotrazKupci, kpiObavDob;
 
         // podaci za grafikon
-        private decimal[] _prihodiMjeSec = new decimal[12];
-        private decimal[] _rashodiMjeSec = new decimal[12];
+        private decimal[] _prihodiMjesec = new decimal[12];
+        private decimal[] _rashodiMjesec = new decimal[12];
 
         public FrmPregledPoslovanja()
         {
@@ -319,8 +319,8 @@ ORDER BY MONTH(datnal), RTRIM(konto)",
                     new SqlParameter("@od", od), new SqlParameter("@do", do_));
 
                 // Reset mjesečnih nizova
-                Array.Clear(_prihodiMjeSec, 0, 12);
-                Array.Clear(_rashodiMjeSec, 0, 12);
+                Array.Clear(_prihodiMjesec, 0, 12);
+                Array.Clear(_rashodiMjesec, 0, 12);
 
                 foreach (DataRow r in dtMjesecni.Rows)
                 {
@@ -332,10 +332,10 @@ ORDER BY MONTH(datnal), RTRIM(konto)",
 
                     // Prihodi: konto je u maski prihoda → potraživanje je prihod
                     if (DashboardPostavke.KontoOdgovara(k, pos.Prihodi))
-                        _prihodiMjeSec[mj] += (pot - dug);
+                        _prihodiMjesec[mj] += (pot - dug);
                     // Rashodi: konto je u maski rashoda → duguje je rashod
                     if (DashboardPostavke.KontoOdgovara(k, pos.Rashodi))
-                        _rashodiMjeSec[mj] += (dug - pot);
+                        _rashodiMjesec[mj] += (dug - pot);
                 }
 
                 // Prikaži mjesečni pregled u gridu
@@ -349,11 +349,11 @@ ORDER BY MONTH(datnal), RTRIM(konto)",
                 var cult = System.Globalization.CultureInfo.CurrentCulture;
                 for (int i = 0; i < 12; i++)
                 {
-                    if (_prihodiMjeSec[i] == 0 && _rashodiMjeSec[i] == 0) continue;
-                    string mjeseseNaziv = cult.DateTimeFormat.GetMonthName(i + 1);
-                    dtMjes.Rows.Add(i+1, mjeseseNaziv,
-                        _prihodiMjeSec[i], _rashodiMjeSec[i],
-                        _prihodiMjeSec[i] - _rashodiMjeSec[i]);
+                    if (_prihodiMjesec[i] == 0 && _rashodiMjesec[i] == 0) continue;
+                    string mjesecNaziv = cult.DateTimeFormat.GetMonthName(i + 1);
+                    dtMjes.Rows.Add(i+1, mjesecNaziv,
+                        _prihodiMjesec[i], _rashodiMjesec[i],
+                        _prihodiMjesec[i] - _rashodiMjesec[i]);
                 }
                 gridMjeseci.DataSource = dtMjes;
 
@@ -478,8 +478,8 @@ ORDER BY MONTH(datnal), RTRIM(konto)",
             decimal maxVal = 0;
             for (int i = 0; i < 12; i++)
             {
-                if (Math.Abs(_prihodiMjeSec[i]) > maxVal) maxVal = Math.Abs(_prihodiMjeSec[i]);
-                if (Math.Abs(_rashodiMjeSec[i]) > maxVal) maxVal = Math.Abs(_rashodiMjeSec[i]);
+                if (Math.Abs(_prihodiMjesec[i]) > maxVal) maxVal = Math.Abs(_prihodiMjesec[i]);
+                if (Math.Abs(_rashodiMjesec[i]) > maxVal) maxVal = Math.Abs(_rashodiMjesec[i]);
             }
             if (maxVal == 0)
             {
@@ -519,7 +519,7 @@ ORDER BY MONTH(datnal), RTRIM(konto)",
                 float xBase = x0 + m * gW + gW * 0.05f;
 
                 // Prihodi — zelena cijev
-                float hP = (float)(Math.Abs(_prihodiMjeSec[m]) / maxVal * chartH);
+                float hP = (float)(Math.Abs(_prihodiMjesec[m]) / maxVal * chartH);
                 if (hP > 0)
                 {
                     using var lgP = new LinearGradientBrush(
@@ -528,7 +528,7 @@ ORDER BY MONTH(datnal), RTRIM(konto)",
                     g.FillRectangle(lgP, xBase, baseY - hP, barW, hP);
                 }
                 // Rashodi — crvena cijev
-                float hR = (float)(Math.Abs(_rashodiMjeSec[m]) / maxVal * chartH);
+                float hR = (float)(Math.Abs(_rashodiMjesec[m]) / maxVal * chartH);
                 if (hR > 0)
                 {
                     using var lgR = new LinearGradientBrush(
