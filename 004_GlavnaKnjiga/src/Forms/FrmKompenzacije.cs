@@ -419,11 +419,11 @@ ORDER BY gk.valuta", P("@tip",_cedentTip), P("@sifra",_cedentSifra));
 
         private void Proknjizi()
         {
-            if (tabTip.SelectedIndex==0) ProkniziKompenzaciju();
-            else ProkniziCesiju();
+            if (tabTip.SelectedIndex==0) ProknjiziKompenzaciju();
+            else ProknjiziCesiju();
         }
 
-        private void ProkniziKompenzaciju()
+        private void ProknjiziKompenzaciju()
         {
             if (_potrSifra<=0||_obavSifra<=0){MessageBox.Show("Odaberite kupca i dobavljača.","Upozorenje",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
             if (!Dec(txtIznosKomp.Text,out decimal iznos)||iznos<=0m){MessageBox.Show("Iznos mora biti > 0. Kliknite Izračunaj.","Upozorenje",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
@@ -462,7 +462,7 @@ ORDER BY gk.valuta", P("@tip",_cedentTip), P("@sifra",_cedentSifra));
             catch (Exception ex){MessageBox.Show("Greška:\n"+ex.Message,"Greška",MessageBoxButtons.OK,MessageBoxIcon.Error);}
         }
 
-        private void ProkniziCesiju()
+        private void ProknjiziCesiju()
         {
             if (_cedentSifra<=0||_cesionarSifra<=0){MessageBox.Show("Odaberite cedenta i cesionara.","Upozorenje",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
             if (!Dec(txtIznosCes.Text,out decimal iznos)||iznos<=0m){MessageBox.Show("Unesite iznos cesije.","Upozorenje",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
