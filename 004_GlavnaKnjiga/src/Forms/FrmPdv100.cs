@@ -52,7 +52,7 @@ namespace NorneRia.Forms
             TsBtn(pnlTool, "📄  Export u PDF", Color.FromArgb(180, 0, 0))
                 .Click += (s, e) => ExportPdf();
             TsBtn(pnlTool, "✔  Proknji PDV obavezu", Color.FromArgb(80, 40, 120))
-                .Click += (s, e) => ProkniziObavezu();
+                .Click += (s, e) => ProknjiziObavezu();
             // Toolbar — dijagnostika
             pnlTool.Items.Add(new ToolStripSeparator());
             TsBtn(pnlTool, "🔍 Dijagnoza konta", Color.FromArgb(100, 60, 160), Color.White)
@@ -501,7 +501,7 @@ namespace NorneRia.Forms
         }
 
         // ─── Proknji PDV obavezu ───────────────────────────────────────────
-        private void ProkniziObavezu()
+        private void ProknjiziObavezu()
         {
             decimal pdvZaUplatu = p30.DajIznos();
             decimal pdvZaPovrat = p31.DajIznos();
