@@ -118,7 +118,7 @@ namespace NorneRia.Forms
             pnlLbl.Controls.Add(lbl);
             tbl.Controls.Add(pnlLbl, 0, 2);
 
-            gridStavke = GrId(24);
+            gridStavke = Grid(24);
             gridStavke.SelectionChanged += (s,e) => OnStavkaSel();
             gridStavke.CellDoubleClick += (s,e) => { if (e.RowIndex>=0 && _status=="N") OnStavkaSel(); };
             tbl.Controls.Add(gridStavke, 0, 3);
@@ -1157,7 +1157,7 @@ VALUES(@b,@rbr,@dn,@k,@ta,@a,@d,@p,@bd,@o,@v,0,0,1,0)",
         // ==========================================================
         // GRADITELJI KONTROLA
         // ==========================================================
-        private DataGridView GrId(int rh) => new DataGridView
+        private DataGridView Grid(int rh) => new DataGridView
         {
             Dock=DockStyle.Fill, ReadOnly=true, AllowUserToAddRows=false,
             AllowUserToDeleteRows=false, AllowUserToResizeRows=false,

@@ -112,7 +112,7 @@ namespace NorneRia.Forms
             tlp.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));  // gridStavke
 
             // Row 0: Grid nalozi
-            gridNalozi = GrId(21);
+            gridNalozi = Grid(21);
             gridNalozi.SelectionChanged += (s, e) => OnNalogSel();
             tlp.Controls.Add(gridNalozi, 0, 0);
 
@@ -168,7 +168,7 @@ namespace NorneRia.Forms
             tlp.Controls.Add(pnlSaldo, 0, 3);
 
             // Row 4: Grid stavke
-            gridStavke = GrId(20);
+            gridStavke = Grid(20);
             gridStavke.SelectionChanged += (s, e) => OnStavkaSel();
             tlp.Controls.Add(gridStavke, 0, 4);
 
@@ -1525,7 +1525,7 @@ WHERE gk.brnal=@b ORDER BY gk.rbr", P("@b", _aktBrNal));
             return s != null && s.Length > max ? s.Substring(0, max) + ".." : (s ?? "");
         }
 
-        private DataGridView GrId(int rh)
+        private DataGridView Grid(int rh)
         {
             return new DataGridView
             {
