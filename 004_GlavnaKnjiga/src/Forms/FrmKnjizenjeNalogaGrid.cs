@@ -1462,7 +1462,7 @@ ORDER BY CASE WHEN CAST(SIFRA AS varchar(20)) LIKE @q+'%' THEN 0 ELSE 1 END, SIF
                     string komitent = Convert.ToString(r["Komitent"]).Trim();
                     string brDok = Convert.ToString(r["BrDok"]).Trim();
                     string opis = Convert.ToString(r["IzvodOpis"]).Trim();
-                    string tipArxGk = "-";
+                    string tipAnalitikeGk = "-";
                     int analitikaGk = 0;
                     string nazivAnal = komitent;
                     bool uplata;
@@ -1484,8 +1484,8 @@ WHERE g.brnal=@b AND g.rbr=@r",
                                 P("@b", brNalIzvor), P("@r", rbrIzvor));
                             if (stavkaBanke.Rows.Count > 0)
                             {
-                                tipArxGk = Convert.ToString(stavkaBanke.Rows[0]["TipAnalitike"]).Trim();
-                                if (string.IsNullOrWhiteSpace(tipArxGk)) tipArxGk = "-";
+                                tipAnalitikeGk = Convert.ToString(stavkaBanke.Rows[0]["TipAnalitike"]).Trim();
+                                if (string.IsNullOrWhiteSpace(tipAnalitikeGk)) tipAnalitikeGk = "-";
                                 analitikaGk = Convert.ToInt32(stavkaBanke.Rows[0]["analitika"]);
                                 string naziv = Convert.ToString(stavkaBanke.Rows[0]["NazivAnal"]).Trim();
                                 if (!string.IsNullOrWhiteSpace(naziv)) nazivAnal = naziv;
@@ -1501,8 +1501,8 @@ WHERE g.brnal=@b AND g.rbr=@r",
                     {
                         // Direktan izvodni red nema vezu sa sparenom stavkom.
                         if (r.Table.Columns.Contains("TipAnalitike"))
-                            tipArxGk = Convert.ToString(r["TipAnalitike"]).Trim();
-                        if (string.IsNullOrWhiteSpace(tipArxGk)) tipArxGk = "-";
+                            tipAnalitikeGk = Convert.ToString(r["TipAnalitike"]).Trim();
+                        if (string.IsNullOrWhiteSpace(tipAnalitikeGk)) tipAnalitikeGk = "-";
                         if (r.Table.Columns.Contains("AnalitikaDirekt") && r["AnalitikaDirekt"] != DBNull.Value)
                             analitikaGk = Convert.ToInt32(r["AnalitikaDirekt"]);
                         if (r.Table.Columns.Contains("NazivAnalDirekt"))
@@ -1522,7 +1522,7 @@ WHERE g.brnal=@b AND g.rbr=@r",
                     var row = grid.Rows[i];
                     row.Cells["Konto"].Value = konto;
                     row.Cells["NazivKonta"].Value = NazivKontaZa(konto);
-                    row.Cells["Tip"].Value = tipArxGk;
+                    row.Cells["Tip"].Value = tipAnalitikeGk;
                     row.Cells["Analitika"].Value = analitikaGk;
                     row.Cells["NazivAnal"].Value = nazivAnal;
 
