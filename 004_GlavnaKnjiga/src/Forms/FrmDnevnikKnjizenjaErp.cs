@@ -40,7 +40,7 @@ namespace NorneRia.Forms {
             r2.Controls.Add(L("Tekst:")); txtTekst.Width = 260; r2.Controls.Add(txtTekst);
             Setup(lblDug, "Duguje"); Setup(lblPot, "Potražuje"); Setup(lblRazlika, "Razlika");
             r2.Controls.AddRange(new Control[] { lblDug, lblPot, lblRazlika });
-            txtDok.KeyDown += Enter; txtTekst.KeyDown += Enter; txtKonto.KeyDown += Enter;
+            txtDok.KeyDown += FilterEnter; txtTekst.KeyDown += FilterEnter; txtKonto.KeyDown += FilterEnter;
             pnlFilter.Controls.Add(r2); pnlFilter.Controls.Add(r1);
             PuniTipove();
         }
@@ -59,7 +59,7 @@ namespace NorneRia.Forms {
             } catch (Exception ex) { MessageBox.Show("Greška učitavanja dnevnika:\n\n" + ex.Message); }
         }
         private void Otvori() { if (grid.CurrentRow == null || grid.CurrentRow.Cells["Br.nal."].Value == null) return; if (int.TryParse(Convert.ToString(grid.CurrentRow.Cells["Br.nal."].Value), out int b) && b > 0) { using (var f = new FrmKnjizenjeNalogaGrid(b)) f.ShowDialog(this); UcitajPodatke(); } }
-        private void Enter(object s, KeyEventArgs e) { if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; UcitajPodatke(); } }
+        private void FilterEnter(object s, KeyEventArgs e) { if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; UcitajPodatke(); } }
         protected override string[] DajFilterInfo() { return new[] { "Period: " + dtOd.Value.ToString("dd.MM.yyyy") + " - " + dtDo.Value.ToString("dd.MM.yyyy"), "Tip: " + cmbTip.Text + "  Konto: " + txtKonto.Text }; }
         private Label L(string t) => new Label { Text = t, AutoSize = true, Height = 28, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(3, 6, 0, 0) };
         private Button B(string t, Color c) => new Button { Text = t, AutoSize = true, Height = 28, BackColor = c, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, FlatAppearance = { BorderSize = 0 } };
