@@ -459,7 +459,7 @@ namespace NorneRia.AI
 
         private static DateTime? Datum(JsonElement e, string ime)
         {
-            return DateTime.TryParse(Tekst(e, ime), out var d) ? d : (DateTime?)null;
+            return DateTime.TryParse(Tekst(e, ime), out var d) ? d : null;
         }
 
         // Nepoznati format se šalje kao JPEG.

@@ -559,7 +559,7 @@ ORDER BY MONTH(datnal)");
 
             using var gridPen = new Pen(Color.FromArgb(220,225,240));
             for(int i=0;i<=4;i++){
-                int lineY = zeroY - (int)((float)i/4f*chartH);
+                int lineY = zeroY - (int)(i/4f*chartH);
                 g.DrawLine(gridPen,area.Left+padL,lineY,area.Left+padL+chartW,lineY);
                 using var lf=new Font("Segoe UI",7f);
                 string lbl = (maxV*i/4/1000).ToString("#,##0")+"K";

@@ -173,7 +173,7 @@ namespace NorneRia.Forms
       box.Width = 145;
       box.Search = analytic
         ? (q => SearchLookupBox.Analytics(_lookupTip, q))
-        : (Func<string, DataTable>)SearchLookupBox.Accounts;
+        : SearchLookupBox.Accounts;
       box.SearchRequested += (s, e) => Pick(box, analytic);
       box.ChoiceCommitted += (s, e) => Names();
       box.Leave += (s, e) => Names();

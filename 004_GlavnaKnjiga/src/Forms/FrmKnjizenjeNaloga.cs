@@ -695,7 +695,7 @@ WHERE gk.brnal=@b ORDER BY gk.rbr", P("@b", brnal));
                             cmd.Parameters.Add(P("@d",  dtpDatumNal.Value.Date));
                             cmd.Parameters.Add(P("@o",  txtOpisNal.Text));
                             cmd.Parameters.Add(P("@t",  cmbTipNal.Text));
-                            cmd.Parameters.Add(P("@n",  string.IsNullOrWhiteSpace(txtNapomena.Text) ? (object)DBNull.Value : txtNapomena.Text));
+                            cmd.Parameters.Add(P("@n",  string.IsNullOrWhiteSpace(txtNapomena.Text) ? DBNull.Value : txtNapomena.Text));
                             if (_imaErpKolone)
                             {
                                 cmd.Parameters.Add(P("@ko", AppHelper.AktivniKorisnik()));
@@ -714,7 +714,7 @@ WHERE gk.brnal=@b ORDER BY gk.rbr", P("@b", brnal));
                             cmd.Parameters.Add(P("@d", dtpDatumNal.Value.Date));
                             cmd.Parameters.Add(P("@o", txtOpisNal.Text));
                             cmd.Parameters.Add(P("@t", cmbTipNal.Text));
-                            cmd.Parameters.Add(P("@n", string.IsNullOrWhiteSpace(txtNapomena.Text) ? (object)DBNull.Value : txtNapomena.Text));
+                            cmd.Parameters.Add(P("@n", string.IsNullOrWhiteSpace(txtNapomena.Text) ? DBNull.Value : txtNapomena.Text));
                             cmd.ExecuteNonQuery();
                         }
                     }
@@ -852,7 +852,7 @@ VALUES(@b,@rbr,@dn,@k,@ta,@a,@d,@p,@bd,@o,@v,0,0,1,0)", conn, tran))
                             cmd.Parameters.Add(P("@p",  sr["duguje"]));
                             cmd.Parameters.Add(P("@bd", sr["brojdok"]));
                             cmd.Parameters.Add(P("@o",  "STORNO: " + sr["opis"]?.ToString()));
-                            cmd.Parameters.Add(P("@v",  sr["valuta"] == DBNull.Value ? (object)DateTime.Today : sr["valuta"]));
+                            cmd.Parameters.Add(P("@v",  sr["valuta"] == DBNull.Value ? DateTime.Today : sr["valuta"]));
                             cmd.ExecuteNonQuery();
                         }
                     }

@@ -704,8 +704,8 @@ WHERE gk.brnal=@b ORDER BY gk.rbr",
                     : Convert.ToInt32(row.Cells["Analitika"].Value);
                 txtAnSifra.Text = s > 0 ? s.ToString() : "";
                 UcitajNazivAnalitike();
-                txtDuguje.Text = Convert.ToDecimal(row.Cells["Duguje"].Value ?? (object)0).ToString("N2");
-                txtPotrazuje.Text = Convert.ToDecimal(row.Cells["Potražuje"].Value ?? (object)0).ToString("N2");
+                txtDuguje.Text = Convert.ToDecimal(row.Cells["Duguje"].Value ?? 0).ToString("N2");
+                txtPotrazuje.Text = Convert.ToDecimal(row.Cells["Potražuje"].Value ?? 0).ToString("N2");
                 txtBrojDok.Text = row.Cells["Br.dok."].Value?.ToString() ?? "";
                 txtOpisStavke.Text = row.Cells["Opis"].Value?.ToString() ?? "";
                 if (row.Cells["Valuta"].Value != DBNull.Value)
@@ -778,7 +778,7 @@ WHERE gk.brnal=@b ORDER BY gk.rbr",
                             "VALUES(@b,@d,@o,@t,@n,0)",
                             P("@b", br), P("@d", dtpDatumNal.Value.Date), P("@o", txtOpisNal.Text),
                             P("@t", cmbTipNal.Text),
-                            P("@n", string.IsNullOrWhiteSpace(txtNapomena?.Text) ? (object)DBNull.Value : txtNapomena.Text));
+                            P("@n", string.IsNullOrWhiteSpace(txtNapomena?.Text) ? DBNull.Value : txtNapomena.Text));
                     }
                     catch
                     {
@@ -795,7 +795,7 @@ WHERE gk.brnal=@b ORDER BY gk.rbr",
                         DatabaseManager.Instance.IzvrsiNaredbu(
                             "UPDATE dbo.OpisNaloga SET DATUM=@d,OPIS=@o,TIPNAL=@t,NAPOMENA=@n,SYNC=0 WHERE BRNAL=@b",
                             P("@b", br), P("@d", dtpDatumNal.Value.Date), P("@o", txtOpisNal.Text), P("@t", cmbTipNal.Text),
-                            P("@n", string.IsNullOrWhiteSpace(txtNapomena?.Text) ? (object)DBNull.Value : txtNapomena.Text));
+                            P("@n", string.IsNullOrWhiteSpace(txtNapomena?.Text) ? DBNull.Value : txtNapomena.Text));
                     }
                     catch
                     {

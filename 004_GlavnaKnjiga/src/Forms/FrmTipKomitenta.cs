@@ -194,12 +194,12 @@ ORDER BY TIP",
                     DatabaseManager.Instance.IzvrsiNaredbu(
                         "UPDATE dbo.TipKomitenta SET OPIS=@o,KOMITENTZAKUF=@km,OBJEKATZAKUF=@ob,OBJASNJENJE=@obj WHERE TIP=@t",
                         P("@t",tip), P("@o",txtOpis.Text), P("@km",km), P("@ob",ob),
-                        P("@obj", txtObjasnjenje.Text==""?(object)DBNull.Value:txtObjasnjenje.Text));
+                        P("@obj", txtObjasnjenje.Text==""?DBNull.Value:txtObjasnjenje.Text));
                 else
                     DatabaseManager.Instance.IzvrsiNaredbu(
                         "INSERT INTO dbo.TipKomitenta(TIP,OPIS,KOMITENTZAKUF,OBJEKATZAKUF,OBJASNJENJE)VALUES(@t,@o,@km,@ob,@obj)",
                         P("@t",tip),P("@o",txtOpis.Text),P("@km",km),P("@ob",ob),
-                        P("@obj", txtObjasnjenje.Text==""?(object)DBNull.Value:txtObjasnjenje.Text));
+                        P("@obj", txtObjasnjenje.Text==""?DBNull.Value:txtObjasnjenje.Text));
 
                 UcitajListu(); PostaviStanjeForma(false);
                 lblStatus.Text = $"Sačuvano: {tip} – {txtOpis.Text}";
