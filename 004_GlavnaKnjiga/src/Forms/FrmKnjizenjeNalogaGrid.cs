@@ -911,8 +911,7 @@ ORDER BY CASE WHEN CAST(SIFRA AS varchar(20)) LIKE @q+'%' THEN 0 ELSE 1 END, SIF
         {
             if (columnIndex < 0 || (grid.Columns[columnIndex].Name != "Duguje" && grid.Columns[columnIndex].Name != "Potrazuje")) return true;
             if (string.IsNullOrWhiteSpace(input)) return true;
-            decimal tmp;
-            if (talriNix.Shared.Numbers.DecimalInput.TryParse(input, out tmp)) return true;
+            if (talriNix.Shared.Numbers.DecimalInput.TryParse(input, out _)) return true;
             lblStatus.Text = "Unesite ispravan iznos. Primjer: 702,20.";
             return false;
         }
@@ -960,7 +959,7 @@ ORDER BY CASE WHEN CAST(SIFRA AS varchar(20)) LIKE @q+'%' THEN 0 ELSE 1 END, SIF
             else if (colName == "DatumDok")
             {
                 string s = row.Cells["DatumDok"].Value?.ToString();
-                if (!string.IsNullOrWhiteSpace(s) && !DateTime.TryParse(s, out DateTime tmpD))
+                if (!string.IsNullOrWhiteSpace(s) && !DateTime.TryParse(s, out _))
                 {
                     MessageBox.Show("Datum dokumenta nije ispravan. Primjer: 28.08.2026");
                     row.Cells["DatumDok"].Value = dtpDatum.Value.ToString("dd.MM.yyyy");
@@ -969,7 +968,7 @@ ORDER BY CASE WHEN CAST(SIFRA AS varchar(20)) LIKE @q+'%' THEN 0 ELSE 1 END, SIF
             else if (colName == "Valuta")
             {
                 string s = row.Cells["Valuta"].Value?.ToString();
-                if (!string.IsNullOrWhiteSpace(s) && !DateTime.TryParse(s, out DateTime tmpD))
+                if (!string.IsNullOrWhiteSpace(s) && !DateTime.TryParse(s, out _))
                 {
                     MessageBox.Show("Datum valute nije ispravan. Primjer: 28.08.2026");
                     row.Cells["Valuta"].Value = dtpDatum.Value.ToString("dd.MM.yyyy");

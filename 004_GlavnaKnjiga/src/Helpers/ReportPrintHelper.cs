@@ -269,9 +269,7 @@ namespace NorneRia.Helpers
 
                     // Whole-result total after the last row. It is omitted when
                     // the table already contains its own grand-total row.
-                    bool omit;
-                    object hasGrand = dt.ExtendedProperties["HasGrandTotal"];
-                    if (hasGrand is bool && (bool)hasGrand) omit = true; else omit = false;
+                    bool omit = dt.ExtendedProperties["HasGrandTotal"] is bool hasGrand && hasGrand;
                     ukupnoCeka = redIndex >= dt.Rows.Count && !omit && dt.Columns.Cast<DataColumn>().Any(JeBroj) && top + 18 >= bottomLimit;
                     if (redIndex >= dt.Rows.Count && !omit && dt.Columns.Cast<DataColumn>().Any(JeBroj) && top + 18 < bottomLimit)
                     {
