@@ -134,14 +134,14 @@ namespace NorneRia.Services
                 }
             }
             if (fajlovi.Count == 0) { await VratiJsonAsync(ctx, 400, new { ok = false, poruka = "fajlBase64 je obavezan." }); return; }
-            if (fajlovi.Count>5) { await VratiJsonAsync(ctx, 400, new { ok = false, poruka = $"Najviše {5} strana po izvodu." }); return; }
+            if (fajlovi.Count>AiClient.MaxStrana) { await VratiJsonAsync(ctx, 400, new { ok = false, poruka = $"Najviše {AiClient.MaxStrana} strana po izvodu." }); return; }
 
             var staza = new List<string>();
             try
             {
                 foreach (var f in fajlovi)
                 {
-                    if (f.Item1.Length > 12582912) throw new InvalidOperationException("Jedna strana prelazi maksimalnu dozvoljenu veličinu.");
+                    if (f.Item1.Length > AiClient.MaxVelicina) throw new InvalidOperationException("Jedna strana prelazi maksimalnu dozvoljenu veličinu.");
                     var p = Path.Combine(Path.GetTempPath(), "talrinix_gk_izvod_" + Guid.NewGuid().ToString("N") + Ekstenzija(f.Item2));
                     await Task.Run(() => File.WriteAllBytes(p, f.Item1));
                     staza.Add(p);
