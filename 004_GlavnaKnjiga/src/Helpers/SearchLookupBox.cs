@@ -31,7 +31,7 @@ namespace NorneRia.Helpers
             DropDownStyle = ComboBoxStyle.DropDown; AutoCompleteMode = AutoCompleteMode.None; DropDownWidth = 480; IntegralHeight = false; DropDownHeight = 240;
             _timer.Tick += async (s, e) => { _timer.Stop(); await SearchAsync(); };
             TextUpdate += (s, e) => { if (_refreshing) return; _version++; _timer.Stop(); _timer.Start(); };
-            SelectionChangeCommitted += (s, e) => { if (_refreshing || !(SelectedItem is Choice c)) return; _ = c.Code; _version++; _timer.Stop(); _refreshing = true; base.Text = c.ToString(); _refreshing = false; ChoiceCommitted?.Invoke(this, EventArgs.Empty); };
+            SelectionChangeCommitted += (s, e) => { if (_refreshing || !(SelectedItem is Choice c)) return; _version++; _timer.Stop(); _refreshing = true; base.Text = c.ToString(); _refreshing = false; ChoiceCommitted?.Invoke(this, EventArgs.Empty); };
             DropDown += async (s, e) => { if (!_refreshing && Items.Count == 0) await SearchAsync(); };
         }
         public void ResetSearch()
@@ -56,7 +56,7 @@ namespace NorneRia.Helpers
         {
             if (e.KeyCode == Keys.Escape && DroppedDown) { DroppedDown = false; e.Handled = e.SuppressKeyPress = true; return; }
             if (e.KeyCode == Keys.F4) { e.Handled = e.SuppressKeyPress = true; SearchRequested?.Invoke(this, EventArgs.Empty); return; }
-            if (e.KeyCode == Keys.Return && DroppedDown && SelectedItem is Choice c) { _ = c.Code; _version++; _timer.Stop(); DroppedDown = false; _refreshing = true; base.Text = c.ToString(); SelectionStart = base.Text.Length; _refreshing = false; e.Handled = e.SuppressKeyPress = true; ChoiceCommitted?.Invoke(this, EventArgs.Empty); return; }
+            if (e.KeyCode == Keys.Return && DroppedDown && SelectedItem is Choice c) { _version++; _timer.Stop(); DroppedDown = false; _refreshing = true; base.Text = c.ToString(); SelectionStart = base.Text.Length; _refreshing = false; e.Handled = e.SuppressKeyPress = true; ChoiceCommitted?.Invoke(this, EventArgs.Empty); return; }
             base.OnKeyDown(e);
         }
         protected override void Dispose(bool disposing) { if (disposing) { _version++; _timer.Dispose(); } base.Dispose(disposing); }
