@@ -118,7 +118,7 @@ namespace NorneRia.Forms
             pnlLbl.Controls.Add(lbl);
             tbl.Controls.Add(pnlLbl, 0, 2);
 
-            gridStavke = GrId(24);
+            gridStavke = Grid(24);
             gridStavke.SelectionChanged += (s,e) => OnStavkaSel();
             gridStavke.CellDoubleClick += (s,e) => { if (e.RowIndex>=0 && _status=="N") OnStavkaSel(); };
             tbl.Controls.Add(gridStavke, 0, 3);
@@ -695,7 +695,7 @@ WHERE gk.brnal=@b ORDER BY gk.rbr", P("@b", brnal));
                             cmd.Parameters.Add(P("@d",  dtpDatumNal.Value.Date));
                             cmd.Parameters.Add(P("@o",  txtOpisNal.Text));
                             cmd.Parameters.Add(P("@t",  cmbTipNal.Text));
-                            cmd.Parameters.Add(P("@n",  string.IsNullOrWhiteSpace(txtNapomena.Text) ? (object)DBNull.Value : txtNapomena.Text));
+                            cmd.Parameters.Add(P("@n",  string.IsNullOrWhiteSpace(txtNapomena.Text) ? DBNull.Value : txtNapomena.Text));
                             if (_imaErpKolone)
                             {
                                 cmd.Parameters.Add(P("@ko", AppHelper.AktivniKorisnik()));
@@ -714,7 +714,7 @@ WHERE gk.brnal=@b ORDER BY gk.rbr", P("@b", brnal));
                             cmd.Parameters.Add(P("@d", dtpDatumNal.Value.Date));
                             cmd.Parameters.Add(P("@o", txtOpisNal.Text));
                             cmd.Parameters.Add(P("@t", cmbTipNal.Text));
-                            cmd.Parameters.Add(P("@n", string.IsNullOrWhiteSpace(txtNapomena.Text) ? (object)DBNull.Value : txtNapomena.Text));
+                            cmd.Parameters.Add(P("@n", string.IsNullOrWhiteSpace(txtNapomena.Text) ? DBNull.Value : txtNapomena.Text));
                             cmd.ExecuteNonQuery();
                         }
                     }
@@ -852,7 +852,7 @@ VALUES(@b,@rbr,@dn,@k,@ta,@a,@d,@p,@bd,@o,@v,0,0,1,0)", conn, tran))
                             cmd.Parameters.Add(P("@p",  sr["duguje"]));
                             cmd.Parameters.Add(P("@bd", sr["brojdok"]));
                             cmd.Parameters.Add(P("@o",  "STORNO: " + sr["opis"]?.ToString()));
-                            cmd.Parameters.Add(P("@v",  sr["valuta"] == DBNull.Value ? (object)DateTime.Today : sr["valuta"]));
+                            cmd.Parameters.Add(P("@v",  sr["valuta"] == DBNull.Value ? DateTime.Today : sr["valuta"]));
                             cmd.ExecuteNonQuery();
                         }
                     }
@@ -1157,7 +1157,7 @@ VALUES(@b,@rbr,@dn,@k,@ta,@a,@d,@p,@bd,@o,@v,0,0,1,0)",
         // ==========================================================
         // GRADITELJI KONTROLA
         // ==========================================================
-        private DataGridView GrId(int rh) => new DataGridView
+        private DataGridView Grid(int rh) => new DataGridView
         {
             Dock=DockStyle.Fill, ReadOnly=true, AllowUserToAddRows=false,
             AllowUserToDeleteRows=false, AllowUserToResizeRows=false,
