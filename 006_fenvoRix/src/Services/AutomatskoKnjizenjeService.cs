@@ -1,128 +1,304 @@
-using Microsoft.Data.SqlClient;
+using System;
+using System.Threading.Tasks;
 using FinansWpf.Data;
 using FinansWpf.Models;
+using Microsoft.Data.SqlClient;
+using System.Data;
 
 namespace FinansWpf.Services;
 
+/// <summary>
+/// Automatsko finansijsko knjiženje robnih dokumenata (GK, KUF, KIF) po pravilima dokumenta.
+/// </summary>
 public sealed partial class AutomatskoKnjizenjeService
 {
+    private readonly string _cs;
+
+    public AutomatskoKnjizenjeService(string connectionString) => _cs = connectionString;
+
     /// <summary>
-    /// Knjiži otkup ili prodaju polovnog vozila: GK nalog i, za PDV obveznika, KUF ili KIF zapis.
+    /// Otvara SQL transakciju, provjerava pravila i knjiži dokument.
+    /// Povezani par prenosa (izlaz i prijem) knjiži se u istoj transakciji.
     /// </summary>
-    private static async Task<(int? Dio, string Knjiga, int? NalogId)> KnjiziVoziloAsync(
-        SqlConnection cn, SqlTransaction tr, RobniDokument d, Konfig cfg, string? taxOwner)
+    public async Task<AutomatskoKnjizenjeRezultat> KnjiziAsync(
+        RobniDokument d,
+        FinansijskiStatusDokumenta? obrnutiStatus = null)
     {
-        FinansWpf.Data.PolovnaVozilaRepository.Validate(d);
-        var vozilo = d.PolovnoVozilo!;
-        var izr = PolovnaVozilaObracun.Izracunaj(vozilo);
-        decimal kol = (decimal)d.Stavke[0].Kolicina;
-
-        string konto = await AnalitickiKonto(cn, tr, d.TipObj, d.SifObj, "KONTO");
-        if (IsZero(konto))
-            konto = await AutoKonto(cn, tr, d.TipObj == "M" ? 1 : 16);
-
-        int? nalogId = null;
-        int? dio = null;
-        string info = "";
-        var redovi = new List<GkRed>();
-
-        if (d.TipDok == 1)
+        var (prvi, drugi) = await KnjiziDokumentIParAsync(d, obrnutiStatus);
+        if (drugi != null)
         {
-            if (cfg.Gk)
-            {
-                string protuKonto = await AnalitickiKonto(cn, tr, d.TipKom, d.KomitId, "PROTUKONTO");
-                if (IsZero(protuKonto))
-                    protuKonto = await AutoKonto(cn, tr, 4);
-                Add(redovi, konto, d.TipObj, d.SifObj, kol * izr.KnjigovodstvenaNc, 0m, "Otkup vozila — nabavna vrijednost");
-                Add(redovi, protuKonto, d.TipKom, d.KomitId, 0m, kol * izr.Otkup, "Obaveza po ugovoru o otkupu");
-                decimal zavisni = R2(izr.KnjigovodstvenaNc - izr.Otkup);
-                if (Abs(zavisni))
-                    Add(redovi, await AutoKonto(cn, tr, 7), d.TipObj, d.SifObj, 0m, kol * zavisni, "Zavisni troškovi uključeni u NC vozila");
-                nalogId = await UpisiNalogAsync(cn, tr, d, redovi, "Otkup polovnog vozila");
-            }
+            // Objediniti poruke, kako korisnik ne bi mislio da je par ostao nepotpun.
+            prvi.Poruka = $"{prvi.Poruka} Povezani dokument: {drugi.Poruka}";
+        }
+        return prvi;
+    }
 
-            if (cfg.Kuf && vozilo.FirmaPdvObveznik)
+    internal async Task<(AutomatskoKnjizenjeRezultat Prvi, AutomatskoKnjizenjeRezultat? Drugi)> KnjiziDokumentIParAsync(
+        RobniDokument d,
+        FinansijskiStatusDokumenta? obrnutiStatus = null)
+    {
+        var rez = new AutomatskoKnjizenjeRezultat();
+        try
+        {
+            await new DokumentAuditRepository(_cs).OsigurajShemuAsync();
+            await new AutomatikaRepository(_cs).EnsureSchemaAsync();
+            await using var cn = new SqlConnection(_cs);
+            await cn.OpenAsync();
+            await using var tr = (SqlTransaction)await cn.BeginTransactionAsync(IsolationLevel.Serializable);
+
+            try
             {
-                var ulaz = new UlazSum
+                var linked = await NadjiParPrenosaAsync(cn, tr, d);
+                if (linked == null)
                 {
-                    Fi = kol * izr.Otkup,
-                    Ni = kol * izr.Otkup,
-                    Iznos = kol * izr.Otkup,
-                    PdvProc = 0m,
-                    Pretporez = 0m,
-                    Porez = 0m
-                };
-                if (!await TipFakturePostoji(cn, tr, "U", "N"))
-                    throw new InvalidOperationException("Nedostaje KUF tip N za nabavku od neobveznika.");
-                dio = await UpisiKufAsync(cn, tr, d, ulaz, taxOwner);
-                info = "KUF";
-                await using var cmd = new SqlCommand(
-                    "UPDATE dbo.KufKifKartica SET TIPFAK='N' WHERE TIP='U' AND TIPOBJ=@o AND SIFOBJ=@s AND DIO=@dio AND talriNix_RobniDokument=@owner", cn, tr);
-                PDoc(cmd, d);
-                cmd.Parameters.AddWithValue("@dio", dio.Value);
-                cmd.Parameters.AddWithValue("@owner", taxOwner ?? KufKifVlasnik(d));
-                await cmd.ExecuteNonQueryAsync();
+                    await KnjiziJedanAsync(cn, tr, d, rez, obrnutiStatus);
+                    await tr.CommitAsync();
+                    return (rez, null);
+                }
+
+                var (izlaz, prijem) = linked.Value;
+                await ProvjeriFinansijskiParAsync(cn, tr, izlaz, prijem);
+                var rezIzlaz = new AutomatskoKnjizenjeRezultat();
+                var rezPrijem = new AutomatskoKnjizenjeRezultat();
+
+                await KnjiziJedanAsync(cn, tr, izlaz, rezIzlaz, null);
+                await KnjiziJedanAsync(cn, tr, prijem, rezPrijem, null);
+
+                var statusIzlaz = await DajStatusAsync(cn, tr, izlaz);
+                var statusPrijem = await DajStatusAsync(cn, tr, prijem);
+                if (statusIzlaz.GkKnjizeno != statusPrijem.GkKnjizeno)
+                {
+                    throw new InvalidOperationException("Za GK knjiženje prenosa moraju biti uključeni i izlaz i prijem.");
+                }
+
+                await tr.CommitAsync();
+                return RobniDocumentRules.RequiresSeparateReceiptJournal(d.TipDok)
+                    ? (rezIzlaz, rezPrijem)
+                    : (rezPrijem, rezIzlaz);
             }
+            catch
+            {
+                if (tr.Connection != null) await tr.RollbackAsync();
+                throw;
+            }
+        }
+        catch (Exception ex)
+        {
+            rez.Pokusano = true;
+            rez.Greska = ex.Message;
+            rez.Poruka = $"Finansijsko knjiženje nije uspjelo: {ex.Message}";
+            try { await UpisiGreskuAsync(d, ex.Message); } catch { }
+            return (rez, null);
+        }
+    }
+
+    // ========================================================================
+    // JEZGRO — ulaz u transakciju s već određenim parametrima
+    // ========================================================================
+
+    private static async Task<AutomatskoKnjizenjeRezultat> KnjiziJedanAsync(
+        SqlConnection cn, SqlTransaction tr, RobniDokument d,
+        AutomatskoKnjizenjeRezultat rez,
+        FinansijskiStatusDokumenta? obrnutiStatus)
+    {
+        // Robno knjižen proizvodni RN ne smije se finansijski knjižiti kao trgovačka otprema.
+        if (RobniDocumentRules.RequiresProductionLinkCheck(d.TipObj, d.TipDok))
+        {
+            await FinansRepository.EnsureNotProductionLinkedAsync(cn, tr, d);
+        }
+
+        // Provjera smije li se fiskalni dokument knjižiti.
+        await talriNix.Shared.Fiscal.FiscalCorrection.AssertCanPostAsync(
+            cn, tr,
+            talriNix.Shared.Fiscal.FiscalCorrection.DocumentKey(
+                "ROB", d.TipObj, d.SifObj, d.TipDok, d.BrDok));
+
+        d.PolovnoVozilo = await PolovnaVozilaRepository.LoadAsync(cn, tr, d);
+
+        var cfg = await DajKonfigAsync(cn, tr, d);
+        if (obrnutiStatus != null)
+        {
+            cfg ??= new Konfig();
+            cfg.Aktivan = true;
+            cfg.Nacin = "ODMAH";
+            cfg.Gk = obrnutiStatus.GkKnjizeno;
+            cfg.Kif = obrnutiStatus.KufKifKnjizeno && obrnutiStatus.KufKifTip == "KIF";
+            cfg.Kuf = obrnutiStatus.KufKifKnjizeno && obrnutiStatus.KufKifTip == "KUF";
+        }
+        if (cfg == null || !cfg.Aktivan || (!cfg.Gk && !cfg.Kuf && !cfg.Kif))
+        {
+            rez.Poruka = "Za ovaj dokument finansijska automatika nije uključena.";
+            return rez;                 // "nije ni pokušano"
+        }
+        if (string.Equals(cfg.Nacin, "NE_KNJIZI", StringComparison.OrdinalIgnoreCase))
+        {
+            rez.Poruka = "Pravilo dokumenta je podešeno na NE_KNJIZI.";
+            return rez;
+        }
+
+        var mpRacunUPripremi =
+            string.Equals(d.TipObj, "M", StringComparison.OrdinalIgnoreCase) &&
+            d.TipDok == 101 && d.PolovnoVozilo == null;
+        if (mpRacunUPripremi ||
+            (d.PolovnoVozilo == null && string.Equals(cfg.Nacin, "PERIODICNO", StringComparison.OrdinalIgnoreCase)))
+        {
+            rez.Poruka = mpRacunUPripremi
+                ? "MP račun je robno knjižen; finansijsko knjiženje ide kroz Zaključi MP dan."
+                : "Dokument je podešen za PERIODIČNO finansijsko knjiženje — direktni GK/KUF/KIF nije pokrenut.";
+            return rez;
+        }
+
+        // Tipovi dokumenata koje ovaj servis podržava.
+        var podrzano = d.TipDok is 1 or 2 or 3 or 4 or 5 or 6 or 30 or 31
+            or 51 or 52 or 53 or 54 or 55 or 56 or 110 or 111
+            || (d.TipObj == "V" && d.TipDok == 101)
+            || d.PolovnoVozilo != null;
+        if (!podrzano)
+        {
+            rez.Poruka = "Finansijska pravila za ovaj tip dokumenta još nisu aktivirana.";
+            return rez;
+        }
+        rez.Pokusano = true;
+
+        await ZakljucajStatusAsync(cn, tr, d);
+        var postojeci = await DajStatusAsync(cn, tr, d);
+
+        // Za vozilo firme koja nije PDV obveznik ne knjiže se KUF ni KIF.
+        var vozilo = d.PolovnoVozilo;
+        if (vozilo != null && !vozilo.FirmaPdvObveznik)
+        {
+            cfg.Kuf = false;
+            cfg.Kif = false;
+        }
+
+        var potrebniGk = cfg.Gk ? postojeci.GkKnjizeno : true;
+        var potrebniPdv = (cfg.Kuf || cfg.Kif) ? postojeci.KufKifKnjizeno : true;
+        if (potrebniGk && potrebniPdv)
+        {
+            await using (var clr = new SqlCommand(@"
+UPDATE dbo.DokumentFinansijskiStatus SET LASTERROR=NULL,UPDATED=SYSDATETIME()
+WHERE TIPOBJ=@o AND SIFOBJ=@s AND TIPDOK=@t AND BRDOK=@b AND LASTERROR IS NOT NULL", cn, tr))
+            {
+                PDoc(clr, d);
+                await clr.ExecuteNonQueryAsync();
+            }
+            rez.Uspjesno = true; rez.GkKnjizeno = postojeci.GkKnjizeno; rez.BrNalog = postojeci.BrNalog;
+            rez.KufKifKnjizeno = postojeci.KufKifKnjizeno; rez.KufKifTip = postojeci.KufKifTip;
+            rez.KufKifDio = postojeci.KufKifId.HasValue ? (int)postojeci.KufKifId.Value : (int?)null;
+            rez.Poruka = "Finansijsko knjiženje je već provedeno — nema dupliranja.";
+            return rez;
+        }
+
+        // Već provedeni dijelovi se ne ponavljaju; knjiži se samo ono što nedostaje.
+        int? dio = postojeci.KufKifKnjizeno && postojeci.KufKifId.HasValue
+            ? checked((int)postojeci.KufKifId.Value)
+            : null;
+        var kkTip = postojeci.KufKifKnjizeno ? postojeci.KufKifTip : "";
+        var brNal = postojeci.GkKnjizeno ? postojeci.BrNalog : null;
+        cfg.Gk = cfg.Gk && !postojeci.GkKnjizeno;
+        cfg.Kuf = cfg.Kuf && !postojeci.KufKifKnjizeno;
+        cfg.Kif = cfg.Kif && !postojeci.KufKifKnjizeno;
+
+        // Polovna vozila knjiže se posebnim postupkom.
+        if (d.PolovnoVozilo != null)
+        {
+            var (dioVozilo, kkTipVozilo, brNalVozilo) = await KnjiziVoziloAsync(cn, tr, d, cfg, null);
+            dio = dioVozilo ?? dio;
+            if (!string.IsNullOrEmpty(kkTipVozilo)) kkTip = kkTipVozilo!;
+            brNal = brNalVozilo ?? brNal;
         }
         else
         {
-            if (cfg.Gk)
+            switch (d.TipDok)
             {
-                string kupacKonto = await AnalitickiKonto(cn, tr, d.TipKom, d.KomitId, "KONTO");
-                if (IsZero(kupacKonto))
-                    kupacKonto = await AutoKonto(cn, tr, 15);
-                Add(redovi, kupacKonto, d.TipKom, d.KomitId, kol * izr.Naplata, 0m, "Kupac — polovno vozilo");
-                Add(redovi, await AutoKonto(cn, tr, d.TipObj == "M" ? 9 : 10), d.TipObj, d.SifObj, 0m, kol * izr.PrihodBezPdv, "Prihod prodaje vozila");
-                if (Abs(izr.Pdv))
-                    Add(redovi, await AutoKonto(cn, tr, d.TipObj == "M" ? 11 : 12), d.TipObj, d.SifObj, 0m, kol * izr.Pdv, "PDV sadržan u pozitivnoj razlici");
-                Add(redovi, await AutoKonto(cn, tr, d.TipObj == "M" ? 13 : 32), d.TipObj, d.SifObj, kol * izr.KnjigovodstvenaNc, 0m, "Nabavna vrijednost prodatog vozila");
-                Add(redovi, konto, d.TipObj, d.SifObj, 0m, kol * izr.KnjigovodstvenaNc, "Razduženje vozila po NC");
-                nalogId = await UpisiNalogAsync(cn, tr, d, redovi, "Prodaja vozila — poseban postupak");
-            }
+                case 1:                  // prijemnica/faktura dobavljača
+                    var uv = await DajUlazSumAsync(cn, tr, d);
+                    if (JeStorno(d)) uv.PdvProc = -Math.Abs(uv.PdvProc);
+                    if (cfg.Kuf) { kkTip = "KUF"; dio = await UpisiKufUvozIliRedovniAsync(cn, tr, d, uv); }
+                    if (cfg.Gk) brNal = await UpisiGkUlazAsync(cn, tr, d, uv);
+                    break;
+                case 5:                  // ulaz u proizvodnju
+                case 56:                 // povrat iz proizvodnje
+                    var up = await DajUlazSumAsync(cn, tr, d);
+                    if (cfg.Gk) brNal = await UpisiGkProizvodnjaAsync(cn, tr, d, up, d.TipDok == 56);
+                    break;
+                case 2:                  // prenos — ulaz
+                case 6:
+                    var pr = await DajPrenosSumAsync(cn, tr, d);
+                    if (cfg.Gk) brNal = await UpisiGkPrenosUlazAsync(cn, tr, d, pr);
+                    break;
+                case 51: case 54: case 55:   // prenos — izlaz
+                    var izS = await DajPrenosSumAsync(cn, tr, d);
+                    if (cfg.Gk) brNal = await UpisiGkPrenosIzlazAsync(cn, tr, d, izS);
+                    break;
+                case 30:
+                case 31:
+                    var nv = await DajNivelacijuAsync(cn, tr, d);
+                    if (cfg.Gk) brNal = await UpisiGkNivelacijaAsync(cn, tr, d, nv);
+                    break;
+                case 110:
+                case 111:
+                    var nf = await DajIzlazSumAsync(cn, tr, d);
+                    if (cfg.Kif) { kkTip = "KIF"; dio = await UpisiKifAsync(cn, tr, d, nf); }
+                    if (cfg.Gk) brNal = await UpisiGkInterniAsync(cn, tr, d, nf);
+                    break;
+                case 3:                  // povrat kupca
+                    var pk = await DajIzlazSumAsync(cn, tr, d);
+                    // Storno mora stornirati originalnu iznos/PDV strukturu.
+                    Negiraj(pk);
+                    if (cfg.Kif) { kkTip = "KIF"; dio = await UpisiKifAsync(cn, tr, d, pk); }
+                    if (cfg.Gk) brNal = await UpisiGkPovratKupcaAsync(cn, tr, d, pk);
+                    break;
+                case 4: case 52:         // visak/otpis
+                    var vo = await DajPrenosSumAsync(cn, tr, d);
+                    if (cfg.Gk) brNal = await UpisiGkVisakOtpisAsync(cn, tr, d, vo, d.TipDok == 52);
+                    break;
+                case 53:                 // povrat dobavljaču → KUF
+                    var pd = await DajUlazSumAsync(cn, tr, d);
+                    Negiraj(pd);
+                    if (cfg.Kuf) { kkTip = "KUF"; dio = await UpisiKufAsync(cn, tr, d, pd); }
+                    if (cfg.Gk) brNal = await UpisiGkPovratDobavljacuAsync(cn, tr, d, pd);
+                    break;
 
-            if (cfg.Kif && vozilo.FirmaPdvObveznik)
-            {
-                if (taxOwner is null)
-                    await ProvjeriDaNemaNepovezanogKifAsync(cn, tr, d.TipObj, d.SifObj, KufKifVlasnik(d));
-                var (kupacPoznat, kupacId) = await DajVoziloKupcaAsync(cn, tr, d);
-                string tipFakture = await DajTipFaktureAsync(cn, tr, "I", d, kupacPoznat, kupacId);
-                if (tipFakture is not ("R" or "N" or "G"))
-                    throw new InvalidOperationException("Za domaću prodaju vozila nedostaje odgovarajući domaći KIF tip (R/N/G).");
-                dio = await DajIliKreirajDioAsync(cn, tr, "I", d, $"KIF vozila {d.Datum:yyyy}");
-                int rbr = await SljedeciRbrAsync(cn, tr, "I", d, dio.Value);
+                // ------------------- DIREKTNA PRODAJA --------------------------
+                case 101:                // VP račun, MP račun... → KIF + GK
+                    if (d.TipObj == "V")
+                    {
+                        var izV = await DajIzlazSumAsync(cn, tr, d);
+                        if (cfg.Kif) { kkTip = "KIF"; dio = await UpisiKifAsync(cn, tr, d, izV); }
+                        if (cfg.Gk) brNal = await UpisiGkIzlazVpAsync(cn, tr, d, izV);
+                    }
+                    else if (d.TipObj == "M" && d.KomitId > 0) // MP dokument sa komitentom
+                    {
+                        var izK = await DajIzlazSumAsync(cn, tr, d);
+                        if (cfg.Kif) { kkTip = "KIF"; dio = await UpisiKifAsync(cn, tr, d, izK); }
+                        if (cfg.Gk) brNal = await UpisiGkIzlazMpAsync(cn, tr, d, izK);
+                    }
+                    break;
 
-                await using (var cmd = new SqlCommand(
-                    @"INSERT dbo.KufKifKartica(TIP,TIPOBJ,SIFOBJ,DIO,RBR,TIPFAK,DATFAK,BRFAK,TIPKOM,SIFKOM,OSNOVICA,PDV,IZNOSSAPDV,PDVZAODBITI,PDVNEODBITI,DATUM,talriNix_RobniDokument)
-VALUES('I',@o,@s,@dio,@r,@tf,@dt,@br,@tk,@sk,@os,@pdv,@iz,0,0,@dt,@owner)", cn, tr))
-                {
-                    PDoc(cmd, d);
-                    cmd.Parameters.AddWithValue("@owner", taxOwner ?? KufKifVlasnik(d));
-                    cmd.Parameters.AddWithValue("@dio", dio.Value);
-                    cmd.Parameters.AddWithValue("@r", rbr);
-                    cmd.Parameters.AddWithValue("@tf", tipFakture);
-                    cmd.Parameters.AddWithValue("@dt", d.Datum);
-                    cmd.Parameters.AddWithValue("@br", $"{d.TipObj}{d.SifObj}/{d.TipDok}-{d.BrDok}");
-                    cmd.Parameters.AddWithValue("@tk", d.TipKom);
-                    cmd.Parameters.AddWithValue("@sk", d.KomitId);
-                    cmd.Parameters.AddWithValue("@os", kol * izr.PoreskaOsnovica);
-                    cmd.Parameters.AddWithValue("@pdv", kol * izr.Pdv);
-                    cmd.Parameters.AddWithValue("@iz", kol * izr.Naplata);
-                    await cmd.ExecuteNonQueryAsync();
-                }
-
-                await using (var cmd = new SqlCommand(
-                    "UPDATE dbo.FinansVoziloDokument SET KIF_DIO=@dio,KIF_RBR=@r WHERE TIPOBJ=@o AND SIFOBJ=@s AND TIPDOK=@t AND BRDOK=@b", cn, tr))
-                {
-                    PDoc(cmd, d);
-                    cmd.Parameters.AddWithValue("@dio", dio.Value);
-                    cmd.Parameters.AddWithValue("@r", rbr);
-                    await cmd.ExecuteNonQueryAsync();
-                }
-
-                info = "KIF";
+                default:
+                    // nema pravila za ovaj tip dok.
+                    break;
             }
         }
 
-        return (dio, info, nalogId);
+        // Povezani dokumenti knjiže se zajedno s osnovnim GK nalogom (ne za vozila).
+        if (cfg.Gk && d.PolovnoVozilo == null)
+            await BookLinkedLevelsAsync(cn, tr, d);
+
+        await SnimiStatusAsync(cn, tr, d, dio, kkTip, brNal);
+        if (dio.HasValue || brNal.HasValue)
+            await DokumentAuditRepository.UpisiUTransakcijiAsync(cn, tr, d,
+                Guid.NewGuid(), "KNJIŽI FIN", "USPJEH",
+                $"GK nalog {brNal}; {kkTip} dio {dio}");
+
+        rez.Uspjesno = true;
+        rez.KufKifKnjizeno = dio.HasValue;
+        rez.KufKifTip = kkTip;
+        rez.KufKifDio = dio;
+        rez.GkKnjizeno = brNal.HasValue;
+        rez.BrNalog = brNal;
+        rez.Poruka = SastaviPoruku(rez);
+        return rez;
     }
 }
