@@ -81,17 +81,17 @@ VALUES(@to,@so,@td,@bd,@dat,@tk,@kom,0,@veza,@brf,@dat,@dat,-1,1,@opis,0,0,@nap,
         if (komitTip == "G")
             await InsertGpReturnLegacyHeaderAsync(cn, tr, izvor, brdok, brojVeze);
 
-        var original = (izvor.Opis ?? "").StartsWith("STORNO DOKUMENTA ", StringComparison.OrdinalIgnoreCase);
+        var jeStorno = (izvor.Opis ?? "").StartsWith("STORNO DOKUMENTA ", StringComparison.OrdinalIgnoreCase);
         int rb = 0;
         var inventoryDoc = new RobniDokument { TipObj = komitTip, SifObj = komitId, TipDok = tipDok, BrDok = brdok, Datum = izvor.Datum };
         await ClearInventorySnapshotsAsync(cn, tr, inventoryDoc);
         int nextNiv = 0, nivRB = 0;
         foreach (var stavka in izvor.Stavke)
         {
-            var ukupnoProsla = komitTip == "G"
+            var gpPovrat = komitTip == "G"
                 ? await ReadUniqueGpReturnPriceAsync(cn, tr, stavka.SifRob)
                 : (0, stavka.Cijena);
-            var novaStignuFaktura = ukupnoProsla.Item2;
+            var prijemnaCijena = gpPovrat.Item2;
 
             await using (var script = new SqlCommand(@"INSERT INTO RobaKartica
 (TIPOBJ,SIFOBJ,TIPDOK,BRDOK,RBR,SIFROB,KOLICINA,FC,NC,CIJENA,DUZCIJENA,MULT,RABAT)
@@ -106,13 +106,13 @@ VALUES(@to,@so,@td,@bd,@rbr,@sr,@kol,@fc,@nc,@cij,@duz,1,0)", cn, tr))
                 script.Parameters.AddWithValue("@kol", stavka.Kolicina);
                 script.Parameters.AddWithValue("@fc", stavka.Fc);
                 script.Parameters.AddWithValue("@nc", stavka.Nc);
-                script.Parameters.AddWithValue("@cij", novaStignuFaktura);
+                script.Parameters.AddWithValue("@cij", prijemnaCijena);
                 script.Parameters.AddWithValue("@duz", stavka.DuzCijena > 0 ? stavka.DuzCijena : stavka.Cijena);
                 await script.ExecuteNonQueryAsync();
             }
 
             if (komitTip == "G")
-                await InsertGpReturnLegacyLineAsync(cn, tr, komitId, brdok, rb, ukupnoProsla.Item1, stavka.Kolicina, novaStignuFaktura, stavka.Nc);
+                await InsertGpReturnLegacyLineAsync(cn, tr, komitId, brdok, rb, gpPovrat.Item1, stavka.Kolicina, prijemnaCijena, stavka.Nc);
 
             await SaveInventorySnapshotAsync(cn, tr, inventoryDoc, stavka.SifRob);
 
@@ -135,18 +135,18 @@ WHERE TIPOBJ=@to AND SIFOBJ=@so AND SIFROB=@sr", cn, tr))
 WHERE TIPOBJ=@to AND SIFOBJ=@so AND SIFROB=@sr", cn, tr);
                 up.Parameters.AddWithValue("@to", komitTip); up.Parameters.AddWithValue("@so", komitId); up.Parameters.AddWithValue("@sr", stavka.SifRob);
                 up.Parameters.AddWithValue("@kol", novoStanje);
-                up.Parameters.AddWithValue("@fc", original ? staraFc : stavka.Fc);
+                up.Parameters.AddWithValue("@fc", jeStorno ? staraFc : stavka.Fc);
                 up.Parameters.AddWithValue("@nc", Services.InventoryCost.WeightedAverage(stanje, staraNc, stavka.Kolicina, stavka.Nc));
-                up.Parameters.AddWithValue("@cij", (original || komitTip == "G") ? staraCijena : stavka.Cijena); await up.ExecuteNonQueryAsync();
+                up.Parameters.AddWithValue("@cij", (jeStorno || komitTip == "G") ? staraCijena : stavka.Cijena); await up.ExecuteNonQueryAsync();
             }
             else
             {
                 await using var ins = new SqlCommand(@"INSERT INTO RobaKolicina(TIPOBJ,SIFOBJ,SIFROB,KOLICINA,FC,NC,CIJENA)
 VALUES(@to,@so,@sr,@kol,@fc,@nc,@cij)", cn, tr);
-                ins.Parameters.AddWithValue("@to", komitTip); ins.Parameters.AddWithValue("@so", komitId); ins.Parameters.AddWithValue("@sr", stavka.SifRob); ins.Parameters.AddWithValue("@kol", novoStanje); ins.Parameters.AddWithValue("@fc", stavka.Fc); ins.Parameters.AddWithValue("@nc", stavka.Nc); ins.Parameters.AddWithValue("@cij", novaStignuFaktura); await ins.ExecuteNonQueryAsync();
+                ins.Parameters.AddWithValue("@to", komitTip); ins.Parameters.AddWithValue("@so", komitId); ins.Parameters.AddWithValue("@sr", stavka.SifRob); ins.Parameters.AddWithValue("@kol", novoStanje); ins.Parameters.AddWithValue("@fc", stavka.Fc); ins.Parameters.AddWithValue("@nc", stavka.Nc); ins.Parameters.AddWithValue("@cij", prijemnaCijena); await ins.ExecuteNonQueryAsync();
             }
 
-            if ((komitTip == "M" || komitTip == "V") && !original && postoji && stanje > 0.0008 && Math.Abs(staraCijena - stavka.Cijena) > 0.00008)
+            if ((komitTip == "M" || komitTip == "V") && !jeStorno && postoji && stanje > 0.0008 && Math.Abs(staraCijena - stavka.Cijena) > 0.00008)
             {
                 if (nextNiv == 0)
                 {

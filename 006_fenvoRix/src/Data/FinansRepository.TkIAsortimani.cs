@@ -49,7 +49,7 @@ public sealed partial class FinansRepository
     return o != null && o != DBNull.Value ? Convert.ToInt32(o) : (int?)null;
 }
 
-    public async Task<List<Asortiman>> LoadAsortimenAsync()
+    public async Task<List<Asortiman>> LoadAsortimanAsync()
     {
         var list = new List<Asortiman>();
 
