@@ -67,13 +67,13 @@ public sealed partial class AutomatskoKnjizenjeService
         Add(rows, kontoDob, d.TipKom, d.KomitId, 0, s.Fi, s.NazivKom);
         var kontoZt = await AutoKonto(cn, tr, 7);
         var uvozni = await DajUvozneTroskoveAsync(cn, tr, d);
-        foreach (var ztZaveseno in KalkulacijaTrosakKonta.Protukonta(
+        foreach (var protukonto in KalkulacijaTrosakKonta.Protukonta(
                     s.Zt,
                     uvozni.Where(x => x.UNc).Select(x => (x.KontoTroska, x.Iznos)),
                     kontoZt))
         {
-            if (Abs(ztZaveseno.Value))
-                Add(rows, ztZaveseno.Key, d.TipObj, d.SifObj, 0, ztZaveseno.Value, "Zavisni troškovi");
+            if (Abs(protukonto.Value))
+                Add(rows, protukonto.Key, d.TipObj, d.SifObj, 0, protukonto.Value, "Zavisni troškovi");
         }
         var kontoDobTroska = await AutoKonto(cn, tr, 4);
         var kontoPretporezTroska = await AutoKonto(cn, tr, 2);

@@ -40,13 +40,13 @@ public sealed partial class AutomatskoKnjizenjeService
     private static async Task UkloniLegacyKufKifAsync(SqlConnection cn,SqlTransaction tr,RobniDokument d,string tip,long dio)
     {
         var uvozni=tip=="U"&&d.TipDok==1&&d.PolovnoVozilo==null?await DajUvozneTroskoveAsync(cn,tr,d):new();
-        var tazbe=new List<(string Broj,DateTime Datum,string TipKom,int Sifra)>();
-        if(tip=="I") tazbe.Add((KufKifVlasnik(d),d.Datum,d.TipKom,d.KomitId));
-        else{if(!uvozni.Any(x=>x.DokVrsta=="JCI")) tazbe.Add((string.IsNullOrWhiteSpace(d.BrFak)?KufKifVlasnik(d):d.BrFak.Trim(),d.FakDat,d.TipKom,d.KomitId));
+        var zapisi=new List<(string Broj,DateTime Datum,string TipKom,int Sifra)>();
+        if(tip=="I") zapisi.Add((KufKifVlasnik(d),d.Datum,d.TipKom,d.KomitId));
+        else{if(!uvozni.Any(x=>x.DokVrsta=="JCI")) zapisi.Add((string.IsNullOrWhiteSpace(d.BrFak)?KufKifVlasnik(d):d.BrFak.Trim(),d.FakDat,d.TipKom,d.KomitId));
             foreach(var row in uvozni.Where(x=>x.DokVrsta=="JCI"||(x.PosebanKuf&&!x.UJci)))
-            tazbe.Add((string.IsNullOrWhiteSpace(row.Broj)?row.DokVrsta+"-"+d.BrDok:row.Broj,row.Datum,
+            zapisi.Add((string.IsNullOrWhiteSpace(row.Broj)?row.DokVrsta+"-"+d.BrDok:row.Broj,row.Datum,
                 string.IsNullOrWhiteSpace(row.TipKom)?d.TipKom:row.TipKom,row.SifKom>0?row.SifKom:d.KomitId));}
-        foreach(var(broj,datum,tipKom,sifra)in tazbe){
+        foreach(var(broj,datum,tipKom,sifra)in zapisi){
             await using var read=new SqlCommand("\nSELECT RBR FROM dbo.KufKifKartica WITH(UPDLOCK,HOLDLOCK)\nWHERE TIP=@tip AND TIPOBJ=@o AND SIFOBJ=@s AND DIO=@dio AND talriNix_RobniDokument IS NULL\nAND BRFAK=@bf AND DATFAK=CONVERT(smalldatetime,@df) AND TIPKOM=@tk AND SIFKOM=@sk;\n",cn,tr);
             PDoc(read,d);read.Parameters.AddWithValue("@tip",tip);read.Parameters.AddWithValue("@dio",dio);read.Parameters.AddWithValue("@bf",broj);read.Parameters.AddWithValue("@df",datum);read.Parameters.AddWithValue("@tk",tipKom);read.Parameters.AddWithValue("@sk",sifra);
             int rbr;

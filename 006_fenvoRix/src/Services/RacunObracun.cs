@@ -21,10 +21,10 @@ public static class RacunObracun
         decimal duza = (decimal)s.DuzCijena;
         decimal rabat = (decimal)s.Rabat;
         if (rabat < 0 || rabat > 100) throw new InvalidOperationException("Neispravna stopa rabata.");
-        bool hanaNeto = rabat > 0 && duza > prodajna &&
+        bool vecNeto = rabat > 0 && duza > prodajna &&
                         Math.Abs(duza * (1m - rabat / 100m) - prodajna) < 0.00001m;
-        decimal bruto = hanaNeto ? duza : prodajna;
-        decimal isporuka = hanaNeto ? prodajna : prodajna * (1m - rabat / 100m);
+        decimal bruto = vecNeto ? duza : prodajna;
+        decimal isporuka = vecNeto ? prodajna : prodajna * (1m - rabat / 100m);
         return (bruto, isporuka, rabat);
     }
 

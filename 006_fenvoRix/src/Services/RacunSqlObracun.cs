@@ -10,8 +10,8 @@ public static class RacunSqlObracun
         string gross = $"CAST(ISNULL({alias}.DUZCIJENA,0) AS decimal(19,10))";
         string rabat = $"CAST(ISNULL({alias}.RABAT,0) AS decimal(9,6))";
         string factor = $"CAST((1-{rabat}/100) AS decimal(12,10))";
-        string hanaNettoPrice = $"CASE WHEN {rabat}>0 AND {gross}>{price} AND ABS({gross}*{factor}-{price})<0.00001 THEN {price} ELSE {price}*{factor} END";
-        return $"CAST((CASE WHEN {alias}.TIPDOK IN (3,101,102,103) THEN {hanaNettoPrice} ELSE {price} END) AS decimal(19,10))";
+        string discountedPrice = $"CASE WHEN {rabat}>0 AND {gross}>{price} AND ABS({gross}*{factor}-{price})<0.00001 THEN {price} ELSE {price}*{factor} END";
+        return $"CAST((CASE WHEN {alias}.TIPDOK IN (3,101,102,103) THEN {discountedPrice} ELSE {price} END) AS decimal(19,10))";
     }
 
     public static string Gross(string alias) => $"ROUND(CAST({alias}.KOLICINA AS decimal(18,6))*{UnitPrice(alias)},2)";

@@ -39,13 +39,13 @@ public sealed class RobnoKnjizenjeService
             throw new InvalidOperationException(
                 $"Stavka #{invalidStavka.Rbr} nije ispravna. Artikal i količina moraju biti uneseni prije knjiženja.");
 
-        var dopustiNaprogramiranuIzlaz =
+        var dopustiKupcaBezSifre =
             d.TipObj == "M" &&
             d.TipKom == "K" &&
             d.KomitId == 0 &&
             d.TipDok is 101 or 102 or 103;
 
-        if (!dopustiNaprogramiranuIzlaz &&
+        if (!dopustiKupcaBezSifre &&
             !string.Equals(d.TipKom, "-", StringComparison.OrdinalIgnoreCase) &&
             d.KomitId <= 0)
             throw new InvalidOperationException("Dokument zahtijeva odabranog komitenta/objekat.");

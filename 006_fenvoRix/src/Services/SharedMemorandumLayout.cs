@@ -36,9 +36,9 @@ public static class SharedMemorandumLayout
             break;
             // Default (1): proporcionalno, ograničeno na visinu bloka.
             default:
-            var natViso=targetWidth*ratio;
-            if(natViso>maxVisina){natViso=maxVisina;targetWidth=maxVisina/Math.Max(ratio,.01);}
-            img.Width=targetWidth;img.Height=natViso;img.Stretch=System.Windows.Media.Stretch.Uniform;break;
+            var visina=targetWidth*ratio;
+            if(visina>maxVisina){visina=maxVisina;targetWidth=maxVisina/Math.Max(ratio,.01);}
+            img.Width=targetWidth;img.Height=visina;img.Stretch=System.Windows.Media.Stretch.Uniform;break;
         }
         return img;
     }
