@@ -103,7 +103,7 @@ namespace FinansWpf.Data
                         {
                             rebuild.Parameters.AddWithValue("@to",item.TipObj);rebuild.Parameters.AddWithValue("@so",item.SifObj);rebuild.Parameters.AddWithValue("@sr",sifrob);
                             await using var rr=await rebuild.ExecuteReaderAsync();
-                            if(await rr.ReadAsync()) {stock=Convert.ToDouble(rr.GetValue(0));Convert.ToInt32(rr.GetValue(1));}
+                            if(await rr.ReadAsync()) {stock=Convert.ToDouble(rr.GetValue(0));}
                         }
                         if(item.TipDok<50 && item.TipDok!=0)
                         {

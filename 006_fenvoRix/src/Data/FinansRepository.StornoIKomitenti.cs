@@ -74,7 +74,7 @@ ORDER BY D.DATUM,D.TIPDOK,D.BRDOK",cn);
                 q.Parameters.AddWithValue("@xtd",x.TipDok);q.Parameters.AddWithValue("@xbd",x.BrDok);
                 q.Parameters.AddWithValue("@datum",x.Datum.Date);q.Parameters.AddWithValue("@pkey",parKey);
                 await using (var r=await q.ExecuteReaderAsync())
-                    if(await r.ReadAsync())throw new InvalidOperationException($"Rasknjižavanje je blokirano: artikal {Convert.ToInt32(r.GetValue(5))} ima drugi knjižen promet {((string)r.GetString(0)).Trim()}{Convert.ToInt32(r.GetValue(1))}/{Convert.ToInt32(r.GetValue(2))}-{Convert.ToInt32(r.GetValue(3))} na datum {Convert.ToDateTime(r.GetValue(4)):dd.MM.yyyy}. Prvo rasknjiži kasnije/zavisne dokumente.");
+                    if(await r.ReadAsync())throw new InvalidOperationException($"Rasknjižavanje je blokirano: artikal {Convert.ToInt32(r.GetValue(5))} ima drugi knjižen promet {r.GetString(0).Trim()}{Convert.ToInt32(r.GetValue(1))}/{Convert.ToInt32(r.GetValue(2))}-{Convert.ToInt32(r.GetValue(3))} na datum {Convert.ToDateTime(r.GetValue(4)):dd.MM.yyyy}. Prvo rasknjiži kasnije/zavisne dokumente.");
                 await using var n = new SqlCommand(
 @"SELECT TOP 1 N.TIPDOK,N.BRDOK,N.DATUM,K.SIFROB
 FROM RobaNivelacijaDokument N JOIN RobaNivelacijaKartica K

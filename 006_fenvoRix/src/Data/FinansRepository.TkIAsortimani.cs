@@ -46,7 +46,7 @@ public sealed partial class FinansRepository
     cmdTk.Parameters.AddWithValue("@dat", datum.Date);
 
     var o = await cmdTk.ExecuteScalarAsync();
-    return o != null && o != DBNull.Value ? Convert.ToInt32(o) : (int?)null;
+    return o != null && o != DBNull.Value ? Convert.ToInt32(o) : null;
 }
 
     public async Task<List<Asortiman>> LoadAsortimanAsync()

@@ -50,9 +50,9 @@ IF OBJECT_ID('dbo.FinansVoziloDokument','U') IS NULL
   if(l.SifRob!=v.SifRob||Math.Abs(l.Kolicina)!=1||l.Rabat!=0||Math.Abs((decimal)l.Nc-o.KnjigovodstvenaNc)>0.00001m||Math.Abs((decimal)l.Cijena-o.Naplata)>0.00001m)throw new InvalidOperationException("Stavka se ne slaže s kalkulacijom vozila. Izmjenu radi kroz modul Polovna vozila.");
  }
  internal static async Task ValidatePostingAsync(SqlConnection cn,SqlTransaction tr,RobniDokument d)
- { var v0=await LoadAsync(cn,tr,d); if(v0==null){ if(d.PolovnoVozilo!=null)throw new InvalidOperationException("Prvo snimi podatke vozila."); await SaveAsync(cn,tr,d); return; }
-  if(d.PolovnoVozilo==null||JsonSerializer.Serialize(v0)!=JsonSerializer.Serialize(d.PolovnoVozilo))throw new InvalidOperationException("Podaci vozila su promijenjeni; ponovo učitaj dokument.");
-  Validate(d);var v=v0;
+ { var v=await LoadAsync(cn,tr,d); if(v==null){ if(d.PolovnoVozilo!=null)throw new InvalidOperationException("Prvo snimi podatke vozila."); await SaveAsync(cn,tr,d); return; }
+  if(d.PolovnoVozilo==null||JsonSerializer.Serialize(v)!=JsonSerializer.Serialize(d.PolovnoVozilo))throw new InvalidOperationException("Podaci vozila su promijenjeni; ponovo učitaj dokument.");
+  Validate(d);
   await using(var l=new SqlCommand("SELECT SIFROB FROM dbo.FinansPolovnaVozila WITH(UPDLOCK,HOLDLOCK) WHERE SIFROB=@r",cn,tr)){l.Parameters.AddWithValue("@r",v.SifRob);await l.ExecuteScalarAsync();}
   if(d.TipDok==101&&d.Stavke[0].Kolicina>0)
   { await using var l=new SqlCommand("SELECT ISNULL(KOLICINA,0),ISNULL(NC,0) FROM dbo.RobaKolicina WITH(UPDLOCK,HOLDLOCK) WHERE TIPOBJ=@o AND SIFOBJ=@s AND SIFROB=@r",cn,tr);

@@ -184,7 +184,7 @@ WHERE TIPOBJ=@o AND SIFOBJ=@s AND TIPDOK=@t AND BRDOK=@b AND LASTERROR IS NOT NU
             }
             rez.Uspjesno = true; rez.GkKnjizeno = postojeci.GkKnjizeno; rez.BrNalog = postojeci.BrNalog;
             rez.KufKifKnjizeno = postojeci.KufKifKnjizeno; rez.KufKifTip = postojeci.KufKifTip;
-            rez.KufKifDio = postojeci.KufKifId.HasValue ? (int)postojeci.KufKifId.Value : (int?)null;
+            rez.KufKifDio = postojeci.KufKifId.HasValue ? (int)postojeci.KufKifId.Value : null;
             rez.Poruka = "Finansijsko knjiženje je već provedeno — nema dupliranja.";
             return rez;
         }

@@ -144,21 +144,20 @@ public static class ModerniRacunObrazac
         doc.PagePadding = new Thickness(38, 30, 38, 34);
         doc.FontFamily = new FontFamily("Segoe UI");
         doc.FontSize = 9.3;
-        var companyHeader = companySettings;
-        if (companyHeader?.KoristiMemorandum == true && companyHeader.Memorandum is { Length: > 0 } shapkaBytes)
+        if (companySettings?.KoristiMemorandum == true && companySettings.Memorandum is { Length: > 0 } shapkaBytes)
         {
             try
             {
-                double availableWidth = Math.Max(100, doc.PageWidth - doc.PagePadding.Left - doc.PagePadding.Right - companyHeader.MemorandumMarginaL - companyHeader.MemorandumMarginaR);
-                var memorandumImage = SharedMemorandumLayout.CreateImage(companyHeader.Memorandum, companyHeader.MemorandumNacin,
-                    companyHeader.MemorandumSirinaPct, companyHeader.MemorandumVisina,
-                    companyHeader.MemorandumZadrziProporcije, availableWidth);
+                double availableWidth = Math.Max(100, doc.PageWidth - doc.PagePadding.Left - doc.PagePadding.Right - companySettings.MemorandumMarginaL - companySettings.MemorandumMarginaR);
+                var memorandumImage = SharedMemorandumLayout.CreateImage(companySettings.Memorandum, companySettings.MemorandumNacin,
+                    companySettings.MemorandumSirinaPct, companySettings.MemorandumVisina,
+                    companySettings.MemorandumZadrziProporcije, availableWidth);
                 doc.Blocks.Add(new BlockUIContainer(memorandumImage)
                 {
                     Margin = new Thickness(
-                        companyHeader.MemorandumMarginaL,
+                        companySettings.MemorandumMarginaL,
                         0,
-                        companyHeader.MemorandumMarginaR,
+                        companySettings.MemorandumMarginaR,
                         10)
                 });
             }

@@ -7,8 +7,7 @@ public static class UlaznaKalkulacijaTrosak
     {
         // Ulazna kalkulacija: NC se formira iz FC i OSTALIH troškova po stavci.
         if(tipDok is not(1 or 21))return nc - fc;
-        var baza=fc;
-        var r=nc-baza;
+        var r=nc-fc;
         return Math.Abs(r)<5e-9?0:Math.Round(r,8);
     }
 }
