@@ -92,14 +92,14 @@ public sealed partial class FinansRepository
                         staraCij=Convert.ToDouble(r.GetValue(1));
                         staraNc=Convert.ToDouble(r.GetValue(2));
                     }
-                int b=d.TipDok>50?-1:1;
-                double c=Math.Round(staraKol+s.Kolicina*b,3);
+                int mult=d.TipDok>50?-1:1;
+                double novaKol=Math.Round(staraKol+s.Kolicina*mult,3);
                 if(imaStanje)
                 {
                     if(!jeStorno && d.TipDok<50 && d.TipDok!=0){
                         await using var upd=new SqlCommand("UPDATE RobaKolicina SET KOLICINA=@kol,FC=@fc,NC=@nc,CIJENA=@cij\r\nWHERE TIPOBJ=@to AND SIFOBJ=@so AND SIFROB=@sif",cn,tr);
                         AddKeyObj(upd,d);upd.Parameters.AddWithValue("@sif",s.SifRob);
-                        upd.Parameters.AddWithValue("@kol",c);
+                        upd.Parameters.AddWithValue("@kol",novaKol);
                         upd.Parameters.AddWithValue("@fc",s.Fc);
                         upd.Parameters.AddWithValue("@nc",Services.RobniDocumentRules.IsAverageCostReceipt(d.TipDok)
                             ? Services.InventoryCost.WeightedAverage(staraKol,staraNc,s.Kolicina,s.Nc)
@@ -111,20 +111,20 @@ public sealed partial class FinansRepository
                     {
                         await using var upd=new SqlCommand("UPDATE RobaKolicina SET KOLICINA=@kol,NC=@nc\r\nWHERE TIPOBJ=@to AND SIFOBJ=@so AND SIFROB=@sif",cn,tr);
                         AddKeyObj(upd,d);upd.Parameters.AddWithValue("@sif",s.SifRob);
-                        upd.Parameters.AddWithValue("@kol",c);
+                        upd.Parameters.AddWithValue("@kol",novaKol);
                         double nova=staraNc;
                         if(jeStorno)
                         {
                             try
                             {
                                 nova=Services.InventoryCost.WeightedAverage(
-                                    staraKol,staraNc,s.Kolicina*b,s.Nc);
+                                    staraKol,staraNc,s.Kolicina*mult,s.Nc);
                             }
                             catch(InvalidOperationException ex)
                             {
                                 throw new InvalidOperationException(
                                     $"Artikal {s.SifRob}: storno nije knjižen. Stanje {staraKol}, "
-                                    +$"NC lagera {staraNc}, povrat {s.Kolicina*b}, NC originala {s.Nc}. {ex.Message}",ex);
+                                    +$"NC lagera {staraNc}, povrat {s.Kolicina*mult}, NC originala {s.Nc}. {ex.Message}",ex);
                             }
                         }
                         upd.Parameters.AddWithValue("@nc",nova);
@@ -135,7 +135,7 @@ public sealed partial class FinansRepository
                 {
                     await using var ins=new SqlCommand("INSERT INTO RobaKolicina(TIPOBJ,SIFOBJ,SIFROB,KOLICINA,FC,NC,CIJENA)\r\nVALUES(@to,@so,@sif,@kol,@fc,@nc,@cij)",cn,tr);
                     AddKeyObj(ins,d);ins.Parameters.AddWithValue("@sif",s.SifRob);
-                    ins.Parameters.AddWithValue("@kol",c);
+                    ins.Parameters.AddWithValue("@kol",novaKol);
                     ins.Parameters.AddWithValue("@fc",s.Fc);
                     ins.Parameters.AddWithValue("@nc",s.Nc);ins.Parameters.AddWithValue("@cij",s.Cijena);
                     await ins.ExecuteNonQueryAsync();

@@ -36,9 +36,9 @@ public sealed partial class FinansRepository
             d.TipKom = "K";
             d.KomitId = 0;
             d.VoziloId = 0;
-            await using var transferKupac = new SqlConnection(_cs);
-            await transferKupac.OpenAsync();
-            await RetailCustomerRules.EnsurePhysicalPersonAsync(transferKupac);
+            await using var buyer = new SqlConnection(_cs);
+            await buyer.OpenAsync();
+            await RetailCustomerRules.EnsurePhysicalPersonAsync(buyer);
         }
 
         await OsigurajDefaultVoziloAsync(d.TipKom, d.KomitId);

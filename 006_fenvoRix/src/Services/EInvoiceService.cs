@@ -37,7 +37,7 @@ public sealed class EInvoiceService
         int ln=0;
         foreach(var x in d.Stavke)
         {
-            var priceBeforeDiscount=(decimal)Math.Max(0,x.Cijena*(1-x.Rabat/100)); decimal net=priceBeforeDiscount; if(d.Pdv&&x.PdvProc>0) net=priceBeforeDiscount/(1m+(decimal)x.PdvProc/100);
+            var priceAfterDiscount=(decimal)Math.Max(0,x.Cijena*(1-x.Rabat/100)); decimal net=priceAfterDiscount; if(d.Pdv&&x.PdvProc>0) net=priceAfterDiscount/(1m+(decimal)x.PdvProc/100);
             var amount=Math.Round((decimal)x.Kolicina*net,2);
             inv.Lines.Add(new EInvoiceLine{LineNo=++ln,SellerItemId=x.SifRob.ToString(),Name=x.NazivRobe,Quantity=(decimal)x.Kolicina,UnitCode=UnitCode(x.Jmj),UnitNetPrice=net,NetAmount=amount,VatRate=d.Pdv?(decimal)Math.Max(0,x.PdvProc):0});
         }
