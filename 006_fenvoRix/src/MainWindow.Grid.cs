@@ -1,4 +1,3 @@
-using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -18,8 +17,7 @@ public partial class MainWindow
         var b = VeziGridPolje(putanja);
         if (!string.IsNullOrWhiteSpace(format))
             b.StringFormat = format;
-        ObservableCollection<DataGridColumn> c = grid.Columns;
-        c.Add(new DataGridTextColumn
+        grid.Columns.Add(new DataGridTextColumn
         {
             Header = naslov,
             Binding = b,

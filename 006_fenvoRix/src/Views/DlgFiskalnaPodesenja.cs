@@ -78,7 +78,7 @@ namespace FinansWpf.Views
 
         private FiskalnaPostavka Procitaj()
         {
-            var p = new FiskalnaPostavka
+            return new FiskalnaPostavka
             {
                 TipObj = _tipObj, SifObj = _sifObj, Sistem = Sistem,
                 Automatski = chkAutomatski.IsChecked ?? false,
@@ -100,7 +100,6 @@ namespace FinansWpf.Views
                 OfsLabelaOslobodjeno = txtOfsOslob.Text.Trim(),
                 OfsLabelaNijeObveznik = txtOfsNije.Text.Trim()
             };
-            return p;
         }
 
         private async void Snimi_Click(object sender, RoutedEventArgs e)

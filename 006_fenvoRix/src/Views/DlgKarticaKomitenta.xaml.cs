@@ -32,8 +32,7 @@ public partial class DlgKarticaKomitenta : Window
                 MessageBox.Show("Datum DO ne može biti prije datuma OD.");
                 return;
             }
-            var rows = await _repo.DajKarticuKomitentaAsync(_komitent.Tip, _komitent.Sifra, od, kraj, SamoKnjizeniBox.IsChecked == true);
-            _redovi = rows;
+            _redovi = await _repo.DajKarticuKomitentaAsync(_komitent.Tip, _komitent.Sifra, od, kraj, SamoKnjizeniBox.IsChecked == true);
             GridPodaci.ItemsSource = _redovi;
             var ulaz = System.Linq.Enumerable.Sum(_redovi, x => x.Ulaz);
             var izlaz = System.Linq.Enumerable.Sum(_redovi, x => x.Izlaz);

@@ -365,7 +365,7 @@ namespace FinansWpf.Views
             g.Children.Add(kodLine);
 
             // 3. element: Evid. broj TK
-            int? brojTk = int.TryParse(BrojTkBox.Text?.Trim(), out var tkv) && tkv > 0 ? tkv : (int?)null;
+            int? brojTk = int.TryParse(BrojTkBox.Text?.Trim(), out var tkv) && tkv > 0 ? tkv : null;
             var evidText = brojTk.HasValue ? $"Evid. broj TK: {brojTk.Value}/{_datum:yyyy}" : $"Evid. broj TK: ______/{_datum:yyyy}";
             var evidBroj = Line(new TextBlock { Text = evidText, FontSize = 7, FontWeight = FontWeights.Bold });
             Grid.SetRow(evidBroj, 2);

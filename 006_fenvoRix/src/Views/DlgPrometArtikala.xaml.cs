@@ -83,8 +83,7 @@ namespace FinansWpf.Views
                 var obj = ObjekatBox.SelectedItem as Objekat;
                 if (!CijelaFirma && obj == null) { MessageBox.Show("Odaberi objekat."); return false; }
                 int so = Int(SifraOdBox.Text, 1), sd = Int(SifraDoBox.Text, int.MaxValue); if (sd < so) (so, sd) = (sd, so);
-                var dt = await _repo.DajIzvjestajAsync(_vrsta, od, doD, CijelaFirma, TipObj, obj?.Sifra ?? 0, SveSifreBox.IsChecked == true, so, sd);
-                _podaci = dt;
+                _podaci = await _repo.DajIzvjestajAsync(_vrsta, od, doD, CijelaFirma, TipObj, obj?.Sifra ?? 0, SveSifreBox.IsChecked == true, so, sd);
                 PrimijeniNazivFilter();
                 GridPodaci.ItemsSource = _podaci.DefaultView;
                 string obl = TipObj == "M" ? "Maloprodaja" : "Veleprodaja";

@@ -71,8 +71,7 @@ public partial class DlgTraziKomitenta : Window
             if (dlg.ShowDialog() != true) return;
             await _repo.SnimiKomitentaAsync(komitent, true);
             await _repo.OsigurajDefaultVoziloAsync(komitent.Tip, komitent.Sifra);
-            var sifra = komitent.Sifra;
-            await UcitajAsync(sifra.ToString());
+            await UcitajAsync(komitent.Sifra.ToString());
         }
         catch (Exception ex) { MessageBox.Show(ex.Message, "Novi komitent", MessageBoxButton.OK, MessageBoxImage.Error); }
     }

@@ -202,8 +202,7 @@ SELECT COUNT(*) FROM dbo.FinansFiskalnaPostavka WHERE TIPOBJ=@o AND SIFOBJ=@s;",
 
     private async Task UcitajVoziloAsync(RobniDokument d)
     {
-        bool ok = await Repo.UcitajDokumentAsync(d);
-        if (!ok || d.PolovnoVozilo == null)
+        if (!await Repo.UcitajDokumentAsync(d) || d.PolovnoVozilo == null)
             throw new InvalidOperationException("Dokument vozila nije pronađen.");
         _voziloDok = d;
         PrikaziVozilo(d.PolovnoVozilo);
@@ -413,7 +412,7 @@ SELECT COUNT(*) FROM dbo.FinansFiskalnaPostavka WHERE TIPOBJ=@o AND SIFOBJ=@s;",
         v.Rezim = _sistemskiPdv
             ? PoreskiRezimVozila.Marza
             : PoreskiRezimVozila.FirmaVanPdv;
-        v.StopaPdv = (decimal)(double)artikal.PdvProc;
+        v.StopaPdv = (decimal)artikal.PdvProc;
         v.Fiskalizovati = false;
         if (_sistemskiPdv && v.StopaPdv != 17)
             throw new InvalidOperationException(

@@ -715,8 +715,7 @@ public partial class RobnoPoslovanjeWindow : Window
         try
         {
             const string noviTip = "K";
-            var noviKomitent = new Komitent { Tip = noviTip, Sifra = await _repo.DajNovuSifruKomitentaAsync(noviTip) };
-            var k = noviKomitent;
+            var k = new Komitent { Tip = noviTip, Sifra = await _repo.DajNovuSifruKomitentaAsync(noviTip) };
             var dlg = new DlgKomitentEdit(_repo, k, true) { Owner = this };
             if (dlg.ShowDialog() != true) return;
             await _repo.SnimiKomitentaAsync(k, dlg.Novi);
