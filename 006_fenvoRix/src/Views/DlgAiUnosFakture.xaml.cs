@@ -60,9 +60,9 @@ public partial class DlgAiUnosFakture : Window
         };
         if (dlg.ShowDialog() != true) return;
         var putanje = dlg.FileNames.OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList();
-        if (putanje.Count > 5)
+        if (putanje.Count > AiClient.MaxStrana)
         {
-            MessageBox.Show("Najviše 5 strana jedne fakture.", "eSRobno • AI", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show($"Najviše {AiClient.MaxStrana} strana jedne fakture.", "eSRobno • AI", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         await ObradiAsync(putanje);
