@@ -302,11 +302,11 @@ namespace FinansWpf
                 await OsvjeziZakljucavanjeAsync();
                 _snimljen = true;
 
-                var opisI = string.IsNullOrWhiteSpace(_opisTipa) ? NazivTipaDokumenta(_dok.TipObj, _dok.TipDok) : _opisTipa;
+                var opisTipa = string.IsNullOrWhiteSpace(_opisTipa) ? NazivTipaDokumenta(_dok.TipObj, _dok.TipDok) : _opisTipa;
                 var komitent = _komitenti.FirstOrDefault(x => x.Tip == _dok.TipKom && x.Sifra == _dok.KomitId)?.Naziv ?? "";
 
                 var ui = UiStateSettings.Load();
-                ui.RememberDocument(_dok.TipObj, _dok.SifObj, _dok.TipDok, _dok.BrDok, opisI, komitent);
+                ui.RememberDocument(_dok.TipObj, _dok.SifObj, _dok.TipDok, _dok.BrDok, opisTipa, komitent);
 
                 txtStatus.Text = $"Učitan dokument {_dok.BrDok} | {_dok.Stavke.Count} stavki";
             }

@@ -21,22 +21,22 @@ public partial class MainWindow : Window
     private void PopuniGridRedRobom(RobnaStavka s, Roba r)
     {
         var postojecaKolicina = s.Kolicina > 0 ? s.Kolicina : 1;
-        var temp = GridStavkaIzRobe(r);
-        s.SifRob = temp.SifRob;
-        s.BarKod = temp.BarKod;
-        s.NazivRobe = temp.NazivRobe;
-        s.Jmj = temp.Jmj;
+        var izRobe = GridStavkaIzRobe(r);
+        s.SifRob = izRobe.SifRob;
+        s.BarKod = izRobe.BarKod;
+        s.NazivRobe = izRobe.NazivRobe;
+        s.Jmj = izRobe.Jmj;
         s.Kolicina = postojecaKolicina;
-        s.GridArtikalUpit = $"{temp.SifRob} — {temp.NazivRobe}";
-        s.Fc = temp.Fc;
-        s.UlaznaBaznaFc = temp.UlaznaBaznaFc;
+        s.GridArtikalUpit = $"{izRobe.SifRob} — {izRobe.NazivRobe}";
+        s.Fc = izRobe.Fc;
+        s.UlaznaBaznaFc = izRobe.UlaznaBaznaFc;
         s.UlazniRabat = 0;
-        s.Nc = temp.Nc;
-        s.ZavisniTrosak = temp.ZavisniTrosak;
-        s.Cijena = temp.Cijena;
-        s.DuzCijena = temp.DuzCijena;
+        s.Nc = izRobe.Nc;
+        s.ZavisniTrosak = izRobe.ZavisniTrosak;
+        s.Cijena = izRobe.Cijena;
+        s.DuzCijena = izRobe.DuzCijena;
         s.Rabat = 0;
-        s.PdvProc = temp.PdvProc;
+        s.PdvProc = izRobe.PdvProc;
         PredloziGridMarzuAsync(s);
         PreracunajGridStavku(s, nameof(RobnaStavka.Cijena));
         if (_dok.TipDok is 51 or 54)
@@ -116,9 +116,9 @@ public partial class MainWindow : Window
                 else
                 {
                     var kolicina = s.Kolicina > 0 ? s.Kolicina : 1;
-                    var temp = GridStavkaIzRobe(pronadjena);
-                    s.SifRob = temp.SifRob; s.BarKod = temp.BarKod; s.NazivRobe = temp.NazivRobe; s.Jmj = temp.Jmj; s.Kolicina = kolicina;
-                    s.Fc = temp.Fc; s.UlaznaBaznaFc = temp.UlaznaBaznaFc; s.UlazniRabat = 0; s.Nc = temp.Nc; s.ZavisniTrosak = temp.ZavisniTrosak; s.Cijena = temp.Cijena; s.DuzCijena = temp.DuzCijena; s.Rabat = 0; s.PdvProc = temp.PdvProc;
+                    var izRobe = GridStavkaIzRobe(pronadjena);
+                    s.SifRob = izRobe.SifRob; s.BarKod = izRobe.BarKod; s.NazivRobe = izRobe.NazivRobe; s.Jmj = izRobe.Jmj; s.Kolicina = kolicina;
+                    s.Fc = izRobe.Fc; s.UlaznaBaznaFc = izRobe.UlaznaBaznaFc; s.UlazniRabat = 0; s.Nc = izRobe.Nc; s.ZavisniTrosak = izRobe.ZavisniTrosak; s.Cijena = izRobe.Cijena; s.DuzCijena = izRobe.DuzCijena; s.Rabat = 0; s.PdvProc = izRobe.PdvProc;
                     PredloziGridMarzuAsync(s);
                     PreracunajGridStavku(s, nameof(RobnaStavka.Cijena));
                     if (_dok.TipDok is 51 or 54)

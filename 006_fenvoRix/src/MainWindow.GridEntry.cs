@@ -26,17 +26,17 @@ namespace FinansWpf
             if (!grid.Columns.Any(c => c.SortMemberPath == nameof(RobnaStavka.UlazniRabat)))
             {
                 var rabatKol = Dodaj("Rabat dob. %", nameof(RobnaStavka.UlazniRabat), 88, "N2");
-                var ref1 = grid.Columns.FirstOrDefault(c => c.SortMemberPath == nameof(RobnaStavka.Fc));
+                var prethodna = grid.Columns.FirstOrDefault(c => c.SortMemberPath == nameof(RobnaStavka.Fc));
                 grid.Columns.Add(rabatKol);
-                rabatKol.DisplayIndex = ref1 == null ? grid.Columns.Count - 1 : Math.Min(grid.Columns.Count - 1, ref1.DisplayIndex + 1);
+                rabatKol.DisplayIndex = prethodna == null ? grid.Columns.Count - 1 : Math.Min(grid.Columns.Count - 1, prethodna.DisplayIndex + 1);
             }
 
             if (!grid.Columns.Any(c => c.SortMemberPath == nameof(RobnaStavka.FakturnaVrijednost)))
             {
                 var fakturaKol = Dodaj("Fakt. ukupno", nameof(RobnaStavka.FakturnaVrijednost), 105, "N2");
-                var ref1 = grid.Columns.FirstOrDefault(c => c.SortMemberPath == nameof(RobnaStavka.UlazniRabat));
+                var prethodna = grid.Columns.FirstOrDefault(c => c.SortMemberPath == nameof(RobnaStavka.UlazniRabat));
                 grid.Columns.Add(fakturaKol);
-                fakturaKol.DisplayIndex = ref1 == null ? grid.Columns.Count - 1 : Math.Min(grid.Columns.Count - 1, ref1.DisplayIndex + 1);
+                fakturaKol.DisplayIndex = prethodna == null ? grid.Columns.Count - 1 : Math.Min(grid.Columns.Count - 1, prethodna.DisplayIndex + 1);
             }
 
             DataGridTextColumn Dodaj(string header, string prop, double width, string format)
@@ -198,10 +198,10 @@ namespace FinansWpf
                 var r = await IzaberiRobuZaGridAsync();
                 if (r is null) return;
                 if (s.SifRob != 0 && s.SifRob != r.SifRob && MessageBox.Show($"Promijeniti artikal {s.SifRob} — {s.NazivRobe} u {r.SifRob} — {r.Naziv}?\n\nCijene reda će biti preuzete iz šifarnika.", "Grid unos", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
-                var n = GridStavkaIzRobe(r);
-                s.SifRob = n.SifRob; s.BarKod = n.BarKod; s.NazivRobe = n.NazivRobe; s.Jmj = n.Jmj;
-                s.Fc = n.Fc; s.UlaznaBaznaFc = n.UlaznaBaznaFc; s.UlazniRabat = 0; s.Nc = n.Nc; s.ZavisniTrosak = n.ZavisniTrosak;
-                s.Cijena = n.Cijena; s.DuzCijena = n.DuzCijena; s.Rabat = 0; s.PdvProc = n.PdvProc;
+                var izRobe = GridStavkaIzRobe(r);
+                s.SifRob = izRobe.SifRob; s.BarKod = izRobe.BarKod; s.NazivRobe = izRobe.NazivRobe; s.Jmj = izRobe.Jmj;
+                s.Fc = izRobe.Fc; s.UlaznaBaznaFc = izRobe.UlaznaBaznaFc; s.UlazniRabat = 0; s.Nc = izRobe.Nc; s.ZavisniTrosak = izRobe.ZavisniTrosak;
+                s.Cijena = izRobe.Cijena; s.DuzCijena = izRobe.DuzCijena; s.Rabat = 0; s.PdvProc = izRobe.PdvProc;
                 PredloziGridMarzuAsync(s);
                 PreracunajGridStavku(s, nameof(RobnaStavka.Cijena));
                 if (_dok.TipDok is 51 or 54)
@@ -341,11 +341,11 @@ namespace FinansWpf
 
         private void GridRobaLista_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            var stavka = (FindVisualParent<ListBoxItem>(e.OriginalSource as DependencyObject))?.DataContext as GridRobaPredlog;
-            if (stavka is null || _gridRobaStavka is null) return;
+            var predlog = (FindVisualParent<ListBoxItem>(e.OriginalSource as DependencyObject))?.DataContext as GridRobaPredlog;
+            if (predlog is null || _gridRobaStavka is null) return;
             e.Handled = true;
-            _gridRobaLista.SelectedItem = stavka;
-            PotvrdiGridRobaPredlog(stavka.Roba, _gridRobaStavka);
+            _gridRobaLista.SelectedItem = predlog;
+            PotvrdiGridRobaPredlog(predlog.Roba, _gridRobaStavka);
         }
 
         private void GridRobaLista_PreviewKeyDown(object sender, KeyEventArgs e)
@@ -357,9 +357,9 @@ namespace FinansWpf
         private void PrihvatiGridRobaPredlog()
         {
             if (_gridRobaStavka is null) return;
-            var roba = (_gridRobaLista.SelectedItem as GridRobaPredlog) ?? _gridRobaLista.Items.Cast<object>().OfType<GridRobaPredlog>().FirstOrDefault();
-            if (roba is null) return;
-            PotvrdiGridRobaPredlog(roba.Roba, _gridRobaStavka);
+            var predlog = (_gridRobaLista.SelectedItem as GridRobaPredlog) ?? _gridRobaLista.Items.Cast<object>().OfType<GridRobaPredlog>().FirstOrDefault();
+            if (predlog is null) return;
+            PotvrdiGridRobaPredlog(predlog.Roba, _gridRobaStavka);
         }
 
         private void PotvrdiGridRobaPredlog(Roba roba, RobnaStavka stavka)

@@ -85,10 +85,10 @@ public partial class MainWindow : Window
     {
         try
         {
-            if (cmbRoba.SelectedItem is not Roba zoom) { MessageBox.Show("Prvo odaberi artikal."); return; }
+            if (cmbRoba.SelectedItem is not Roba izabrana) { MessageBox.Show("Prvo odaberi artikal."); return; }
             var tarife = await _repo.DajTarifeAsync();
-            var det = await _repo.DajDetaljeRobeAsync(zoom.SifRob);
-            var roba = new Roba { SifRob = zoom.SifRob, BarKod = zoom.BarKod, Naziv = zoom.Naziv, Jmj = zoom.Jmj, Nc = zoom.Nc, Tarifa = zoom.Tarifa, PdvProc = zoom.PdvProc };
+            var det = await _repo.DajDetaljeRobeAsync(izabrana.SifRob);
+            var roba = new Roba { SifRob = izabrana.SifRob, BarKod = izabrana.BarKod, Naziv = izabrana.Naziv, Jmj = izabrana.Jmj, Nc = izabrana.Nc, Tarifa = izabrana.Tarifa, PdvProc = izabrana.PdvProc };
             var asort = await _repo.DajAsortimaneAsync();
             var dlg = new DlgRobaEdit(roba, tarife, asort, _repo, det.TarifaId, det.MinKol, det.Pak, det.Proizvod, det.KatId, det.Asortiman, det.Zaustavi, false, _dok.TipObj, _dok.SifObj) { Owner = this };
             if (dlg.ShowDialog() != true) return;

@@ -26,8 +26,8 @@ namespace FinansWpf
                 if (_dok.Knjizeno) throw new InvalidOperationException("Dokument je već knjižen.");
                 if (_dok.Stavke.Count == 0) throw new InvalidOperationException("Dokument nema stavki.");
                 ProvjeriGridStavkeZaSnimanje();
-                int tipObj = _dok.TipDok;
-                if (tipObj == 21 || tipObj == 102 || tipObj == 122 || tipObj == 132)
+                int tipDok = _dok.TipDok;
+                if (tipDok == 21 || tipDok == 102 || tipDok == 122 || tipDok == 132)
                 {
                     if (MessageBox.Show("Ovaj dokument nema robni efekat. Knjiženje će ga samo označiti kao završen/knjižen i zaključati za izmjene.\n\nNastaviti?", "Knjiži dokument", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
                 }

@@ -326,7 +326,7 @@ namespace FinansWpf
 
                 // Rn računa kao round(FC * Kol, 2)
                 double rn = Math.Round(s.Kolicina * s.Fc, 2);
-                double raaBezPdv = Math.Round(s.Kolicina * cijenaBezPdv, 2);
+                double raBezPdv = Math.Round(s.Kolicina * cijenaBezPdv, 2);
                 double raPdv = Math.Round(s.Kolicina * pdv, 2);
                 double raZavisni = Math.Round(s.Kolicina * s.ZavisniTrosak, 2);
                 double raNc = Math.Round(s.Kolicina * s.Nc, 2);
@@ -335,7 +335,7 @@ namespace FinansWpf
                 double raPdvPoJmj = s.PdvIznos;
                 double raC = s.Vrijednost;
 
-                sumaBezPdv += raaBezPdv;
+                sumaBezPdv += raBezPdv;
                 sumaPdv += raPdv;
                 sumaVrijednost += rn;
                 sumaZavisni += raZavisni;
@@ -384,7 +384,7 @@ namespace FinansWpf
         $"{s.SifRob}   {s.BarKod}",
         s.Jmj,
 
-        N(raaBezPdv, 2),
+        N(raBezPdv, 2),
         N(raPdv, 2),
         N(rn, 2),
         N(raZavisni, 2),
@@ -548,7 +548,7 @@ namespace FinansWpf
 
             doc.Blocks.Add(KreirajTabelu(cols, _dok.Stavke));
 
-            double ukPdv = _dok.Stavke.Sum(s =>
+            double ukBezPdv = _dok.Stavke.Sum(s =>
                 dobavljac
                     ? Math.Round(s.Kolicina * (s.PdvProc > 0 && _dok.Pdv ? s.Fc / (1 + s.PdvProc / 100) : s.Fc), 2)
                     : Math.Round(s.Kolicina * s.CijenaBezPdv, 2));
@@ -557,10 +557,10 @@ namespace FinansWpf
                     ? (Math.Round(s.Kolicina * s.Fc, 2) - Math.Round(s.Kolicina * (s.PdvProc > 0 && _dok.Pdv ? s.Fc / (1 + s.PdvProc / 100) : s.Fc), 2))
                     : s.PdvIznos);
 
-            double sumaUkupno = ukPdv + ukPdvIznos;
+            double sumaUkupno = ukBezPdv + ukPdvIznos;
 
             DodajUkupno(doc,
-                $"UKUPNO bez PDV: {ukPdv:N2}    PDV: {ukPdvIznos:N2}    UKUPNO sa PDV: {sumaUkupno:N2}");
+                $"UKUPNO bez PDV: {ukBezPdv:N2}    PDV: {ukPdvIznos:N2}    UKUPNO sa PDV: {sumaUkupno:N2}");
         }
     }
 }

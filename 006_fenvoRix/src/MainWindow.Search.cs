@@ -532,15 +532,15 @@ namespace FinansWpf
         {
             try
             {
-                var sljedeci = await _repo.DajPrethodniBrojAsync(_dok.TipObj, _dok.SifObj, _dok.TipDok, _dok.BrDok);
+                var prethodni = await _repo.DajPrethodniBrojAsync(_dok.TipObj, _dok.SifObj, _dok.TipDok, _dok.BrDok);
 
-                if (!sljedeci.HasValue)
+                if (!prethodni.HasValue)
                 {
                     MessageBox.Show("Nema prethodnog dokumenta.");
                     return;
                 }
 
-                await UcitajBrojAsync(sljedeci.Value, true);
+                await UcitajBrojAsync(prethodni.Value, true);
             }
             catch (Exception ex)
             {
