@@ -73,16 +73,16 @@ namespace FinansWpf.Views
         }
 
         private static double Cm(double cm) => cm * 96.0 / 2.54;
-        private static double B(string s, double def) => double.TryParse((s ?? "").Trim().Replace(',', '.'), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out var v) && v >= 0 ? v : def;
+        private static double ProcitajBroj(string s, double def) => double.TryParse((s ?? "").Trim().Replace(',', '.'), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out var v) && v >= 0 ? v : def;
 
         private NaljepnicaPodesavanja PostavkeIzForme() => new()
         {
-            PoRedu = Math.Max(1, (int)B(PoReduBox.Text, 5)),
-            VisinaCm = Math.Max(1, B(VisinaBox.Text, 2.0)),
-            RazmakXcm = B(RazmakXBox.Text, 0.20),
-            RazmakYcm = B(RazmakYBox.Text, 0.30),
-            GornjaMarginaCm = B(GornjaMarginaBox.Text, 1.0),
-            DonjaMarginaCm = B(DonjaMarginaBox.Text, 2.0),
+            PoRedu = Math.Max(1, (int)ProcitajBroj(PoReduBox.Text, 5)),
+            VisinaCm = Math.Max(1, ProcitajBroj(VisinaBox.Text, 2.0)),
+            RazmakXcm = ProcitajBroj(RazmakXBox.Text, 0.20),
+            RazmakYcm = ProcitajBroj(RazmakYBox.Text, 0.30),
+            GornjaMarginaCm = ProcitajBroj(GornjaMarginaBox.Text, 1.0),
+            DonjaMarginaCm = ProcitajBroj(DonjaMarginaBox.Text, 2.0),
             Sitna = SitnaBox.IsChecked == true
         };
 

@@ -43,15 +43,15 @@ namespace FinansWpf.Views
                 if (!int.TryParse(sif.Text, out var sifra) || sifra is < 0 or > 32767 || string.IsNullOrWhiteSpace(tar.Text) ||
                     !int.TryParse(f.Text, out var fisk) || fisk is < 0 or > 99 ||
                     !double.TryParse(pdv.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out var ppp) ||
-                    !double.TryParse(ppu.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out var ppu3) ||
-                    !double.IsFinite(ppp) || !double.IsFinite(ppu3) ||
-                    ppp is < 0 or > 100 || ppu3 is < 0 or > 100)
+                    !double.TryParse(ppu.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out var stopaPpu) ||
+                    !double.IsFinite(ppp) || !double.IsFinite(stopaPpu) ||
+                    ppp is < 0 or > 100 || stopaPpu is < 0 or > 100)
                 {
                     MessageBox.Show(this, "Provjeri šifru, oznaku, stope i fiskalnu oznaku.");
                     return;
                 }
                 Tarifa.SifTar = sifra; Tarifa.Tar = tar.Text.Trim(); Tarifa.Opis = opis.Text.Trim();
-                Tarifa.Ppp = ppp; Tarifa.Ppu = ppu3; Tarifa.Konto = k.Text.Trim(); Tarifa.KontoOb = ob.Text.Trim();
+                Tarifa.Ppp = ppp; Tarifa.Ppu = stopaPpu; Tarifa.Konto = k.Text.Trim(); Tarifa.KontoOb = ob.Text.Trim();
                 Tarifa.ZiroPpp = z.Text.Trim(); Tarifa.ZiroPpu = w.Text.Trim(); Tarifa.FiskId = fisk; DialogResult = true;
             };
         }

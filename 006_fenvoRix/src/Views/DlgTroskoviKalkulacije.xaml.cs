@@ -250,13 +250,13 @@ public partial class DlgTroskoviKalkulacije : Window
     {
         try
         {
-            var osnovicaNaslov = !PdvJeJci() ? txtIznos : FindName("txtJciOsnovica") as TextBox ?? txtIznos;
-            var targetUnos = string.IsNullOrWhiteSpace(osnovicaNaslov.Text) ? 0m : FinansWpf.Services.PdvTroskaObracun.Procitaj(osnovicaNaslov.Text);
+            var osnovicaPolje = !PdvJeJci() ? txtIznos : FindName("txtJciOsnovica") as TextBox ?? txtIznos;
+            var targetUnos = string.IsNullOrWhiteSpace(osnovicaPolje.Text) ? 0m : FinansWpf.Services.PdvTroskaObracun.Procitaj(osnovicaPolje.Text);
             var pdvTekst = FindName("txtPdv") as TextBox;
             decimal? unesenPdv = pdvTekst is not null && !string.IsNullOrWhiteSpace(pdvTekst.Text) ? FinansWpf.Services.PdvTroskaObracun.Procitaj(pdvTekst.Text) : null;
             var dlg = new DlgPdvTroska(targetUnos, unesenPdv, PdvJeJci()) { Owner = this };
             if (dlg.ShowDialog() != true) return;
-            osnovicaNaslov.Text = dlg.Rezultat.Osnovica.ToString("N2");
+            osnovicaPolje.Text = dlg.Rezultat.Osnovica.ToString("N2");
             if (pdvTekst is not null) pdvTekst.Text = dlg.Rezultat.Pdv.ToString("N2");
         }
         catch (Exception ex) { MessageBox.Show(this, ex.Message, "Preračun PDV-a", MessageBoxButton.OK, MessageBoxImage.Warning); }

@@ -203,10 +203,10 @@ public partial class RobnoPoslovanjeWindow : Window
     {
         if (_inicijalizacija || Objekat == null) return;
         var tip = cmbTipDok.SelectedItem is TipDokumenta td && td.TipDoku >= 0 ? td.TipDoku : (int?)null;
-        string? komentTip = null; int? komentSif = null;
-        if (cmbKomitentFilter.SelectedItem is Komitent ko && ko.Sifra >= 0) { komentTip = ko.Tip; komentSif = ko.Sifra; }
+        string? komitentTip = null; int? komitentSif = null;
+        if (cmbKomitentFilter.SelectedItem is Komitent ko && ko.Sifra >= 0) { komitentTip = ko.Tip; komitentSif = ko.Sifra; }
         var status = cmbStatus.SelectedItem is System.Windows.Controls.ComboBoxItem si && int.TryParse(si.Tag?.ToString(), out var s) ? s : 0;
-        var rows = await _repo.DajListuDokumenataAsync(TipObj, Objekat.Sifra, dpOd.SelectedDate ?? DateTime.Today.AddMonths(-1), dpDo.SelectedDate ?? DateTime.Today, tip, komentTip, komentSif, status, txtBroj.Text);
+        var rows = await _repo.DajListuDokumenataAsync(TipObj, Objekat.Sifra, dpOd.SelectedDate ?? DateTime.Today.AddMonths(-1), dpDo.SelectedDate ?? DateTime.Today, tip, komitentTip, komitentSif, status, txtBroj.Text);
         gridDokumenti.ItemsSource = rows;
         txtStatus.Text = $"Prikazano {rows.Count} dokumenata";
         DokumentListaRed? restored = null;
@@ -604,7 +604,7 @@ public partial class RobnoPoslovanjeWindow : Window
     private void DashboardArtikli_DoubleClick(object sender, MouseButtonEventArgs e)
     {
         if (Objekat == null || gridDashboardArtikli.SelectedItem is not RobnoDashboardArtikal a) return;
-        var robaLista = _artikli.FirstOrDefault(x => x.SifRob == a.SifRob) ?? new Roba
+        var roba = _artikli.FirstOrDefault(x => x.SifRob == a.SifRob) ?? new Roba
         {
             SifRob = a.SifRob,
             BarKod = a.BarKod,
@@ -614,7 +614,7 @@ public partial class RobnoPoslovanjeWindow : Window
             Cijena = a.Cijena,
             Kolicina = a.Stanje
         };
-        new DlgKarticaArtikla(_registry.MainConnectionString, robaLista, TipObj, Objekat.Sifra) { Owner = this }.ShowDialog();
+        new DlgKarticaArtikla(_registry.MainConnectionString, roba, TipObj, Objekat.Sifra) { Owner = this }.ShowDialog();
     }
 
     private void DashboardDokumenti_DoubleClick(object sender, MouseButtonEventArgs e)
