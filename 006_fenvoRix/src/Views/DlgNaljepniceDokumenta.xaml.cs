@@ -174,7 +174,7 @@ namespace FinansWpf.Views
 
                     if (p.Sitna)
                     {
-                        // siti natpisi
+                        // sitni natpisi
                         box.Blocks.Add(new Paragraph(new Run(s.Naziv))
                         {
                             FontSize = 7,

@@ -7,7 +7,7 @@ public partial class DlgUnosTeksta : Window
     public string Vrijednost => txtVrijednost.Text.Trim();
 
     /// <param name="naslov">Naslov prozora.</param>
-    /// <param name="opis">Kratki opis polja (objaśnjenje konteksta).</param>
+    /// <param name="opis">Kratki opis polja (objašnjenje konteksta).</param>
     /// <param name="pocetnaVrijednost">Predpopunjena vrijednost.</param>
     public DlgUnosTeksta(string naslov, string opis, string pocetnaVrijednost)
     {
