@@ -4,7 +4,7 @@ using System.Xml.Serialization;
 namespace FinansWpf.Models;
 
 /// <summary>
-/// Predstavlja jedan red u tabeli ERoba.
+/// Predstavlja jedan red u tabeli ROBA.
 /// </summary>
 public sealed class Roba
 {
