@@ -11,7 +11,7 @@ public class DocumentChoiceTests
     [Fact]
     public void Each_type_button_of_the_chooser_opens_a_document_type_of_the_catalogue()
     {
-        var xaml = Xaml.Load("005_talriNix/src/talriNix/Views/FinancialDocumentChoiceWindow.xaml");
+        var xaml = Xaml.Load("005_talriNix/src/Views/FinancialDocumentChoiceWindow.xaml");
         var buttons = xaml.Descendants().Where(e => (string?)e.Attribute("Click") == "Choose_Click").ToList();
 
         var chosen = buttons.Select(b => FinancialDocumentType.FinancialDocuments.Single(t => t.TypeId == int.Parse((string)b.Attribute("Tag")!))).ToList();
