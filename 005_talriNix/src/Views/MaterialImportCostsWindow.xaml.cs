@@ -39,7 +39,7 @@ namespace talriNix.Views
  try
  {
  var unesenaOsnovica=string.IsNullOrWhiteSpace(txtBase.Text)?0m:PdvTroskaObracun.Procitaj(txtBase.Text);
- decimal? unesenPdv=string.IsNullOrWhiteSpace(txtVat.Text)?(decimal?)null:PdvTroskaObracun.Procitaj(txtVat.Text);
+ decimal? unesenPdv=string.IsNullOrWhiteSpace(txtVat.Text)?null:PdvTroskaObracun.Procitaj(txtVat.Text);
  var dijalog=new DlgPdvTroska(unesenaOsnovica,unesenPdv,PdvJeUvoz()) { Owner=this };
  if(dijalog.ShowDialog()!=true) return;
  txtBase.Text=dijalog.Rezultat.Osnovica.ToString("0.00");

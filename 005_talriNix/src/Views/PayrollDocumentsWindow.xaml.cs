@@ -139,7 +139,7 @@ namespace talriNix.Views
         private static System.Windows.Documents.TableCell Cell(string text, bool bold = false, System.Windows.TextAlignment align = System.Windows.TextAlignment.Left)
         {
             var p = new System.Windows.Documents.Paragraph { Margin = new System.Windows.Thickness(3), TextAlignment = align };
-            p.Inlines.Add(bold ? (System.Windows.Documents.Inline)new System.Windows.Documents.Bold(new System.Windows.Documents.Run(text)) : new System.Windows.Documents.Run(text));
+            p.Inlines.Add(bold ? new System.Windows.Documents.Bold(new System.Windows.Documents.Run(text)) : new System.Windows.Documents.Run(text));
             return new System.Windows.Documents.TableCell(p) { BorderBrush = System.Windows.Media.Brushes.Transparent, Padding = new System.Windows.Thickness(2) };
         }
 

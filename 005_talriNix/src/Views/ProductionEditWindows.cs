@@ -33,7 +33,7 @@ public sealed class ProductionReversalDialog : Window {
 
     public static async System.Threading.Tasks.Task ShowHistoryAsync(Window owner, ProductionService svc, int journal) {
         var t = await svc.ProductionHistoryAsync(journal);
-        var g = new DataGrid { IsReadOnly = true, AutoGenerateColumns = true, ItemsSource = (System.Collections.IEnumerable)t.DefaultView, Margin = new Thickness(12), CanUserAddRows = false };
+        var g = new DataGrid { IsReadOnly = true, AutoGenerateColumns = true, ItemsSource = t.DefaultView, Margin = new Thickness(12), CanUserAddRows = false };
         var w = new Window { Title = $"Historija proizvodnog knjiženja — GK {journal}", Width = 1050, Height = 430, Owner = owner, WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = g }; w.ShowDialog();
     }
 }

@@ -925,7 +925,7 @@ public partial class ProductionWindow : Window
     {
     var unit = cmbReportUnit.SelectedItem as ProductionUnit;
     var (od, ddo) = ReportDates();
-    try { ShowReport("Proizvodnja plan / stvarno / odstupanje", await _svc.LoadOrderStandardCostTableAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId), "VARIANCE"); }
+    try { ShowReport("Proizvodnja plan / stvarno / odstupanje", await _svc.LoadOrderStandardCostTableAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? null : unit.JedinicaId), "VARIANCE"); }
     catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); }
     }
 
@@ -933,7 +933,7 @@ public partial class ProductionWindow : Window
     {
     var unit = cmbReportUnit.SelectedItem as ProductionUnit;
     var (od, ddo) = ReportDates();
-    try { ShowReport("Proizvodnja po gotovom proizvodu", await _svc.GetPlannedCostsAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId), "BY_PRODUCT"); }
+    try { ShowReport("Proizvodnja po gotovom proizvodu", await _svc.GetPlannedCostsAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? null : unit.JedinicaId), "BY_PRODUCT"); }
     catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); }
     }
 
@@ -959,7 +959,7 @@ public partial class ProductionWindow : Window
     {
     var unit = cmbReportUnit.SelectedItem as ProductionUnit;
     var (od, ddo) = ReportDates();
-    try { ShowReport("Utrošak materijala po proizvodnim nalozima", await _svc.GetProductionOrderMaterialComparisonAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId), "USAGE"); }
+    try { ShowReport("Utrošak materijala po proizvodnim nalozima", await _svc.GetProductionOrderMaterialComparisonAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? null : unit.JedinicaId), "USAGE"); }
     catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); }
     }
 
@@ -967,7 +967,7 @@ public partial class ProductionWindow : Window
     {
     var unit = cmbReportUnit.SelectedItem as ProductionUnit;
     var (od, ddo) = ReportDates();
-    try { ShowReport("Pregled radnih naloga", await _svc.GetProductionOrderOverviewAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId, null), "ORDERS"); }
+    try { ShowReport("Pregled radnih naloga", await _svc.GetProductionOrderOverviewAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? null : unit.JedinicaId, null), "ORDERS"); }
     catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); }
     }
 
@@ -975,7 +975,7 @@ public partial class ProductionWindow : Window
     {
         var unit = cmbReportUnit.SelectedItem as ProductionUnit;
         var (od, ddo) = ReportDates();
-        try { ShowReport("Otvoreni proizvodni nalozi", await _svc.GetProductionOrderOverviewAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId, "OTVOREN"), "ORDERS"); }
+        try { ShowReport("Otvoreni proizvodni nalozi", await _svc.GetProductionOrderOverviewAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? null : unit.JedinicaId, "OTVOREN"), "ORDERS"); }
         catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); }
     }
 
@@ -983,7 +983,7 @@ public partial class ProductionWindow : Window
     {
         var unit = cmbReportUnit.SelectedItem as ProductionUnit;
         var (od, ddo) = ReportDates();
-        try { ShowReport("Zatvoreni proizvodni nalozi", await _svc.GetProductionOrderOverviewAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? (int?)null : unit.JedinicaId, "ZATVOREN"), "ORDERS"); }
+        try { ShowReport("Zatvoreni proizvodni nalozi", await _svc.GetProductionOrderOverviewAsync(od, ddo, unit == null || unit.JedinicaId <= 0 ? null : unit.JedinicaId, "ZATVOREN"), "ORDERS"); }
         catch (Exception ex) { MessageBox.Show(ex.Message, "talriNix"); }
     }
 
