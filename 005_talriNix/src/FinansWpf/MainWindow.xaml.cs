@@ -1,441 +1,414 @@
-using FinansWpf.Data;
-using FinansWpf.Models;
-using FinansWpf.Services;
-using FinansWpf.Views;
-using talriNix.Shared.AI;
-using talriNix.Shared.Fiscal;
 using System;
 using System.Collections.Generic;
+using System.Text.Json;
+using System.Security.Cryptography;
+using System.Net.Http;
 using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using System.Windows.Media;
+using FinansWpf.Data;
+using FinansWpf.Models;
+using FinansWpf.Services;
+using FinansWpf.UserControls;
+using talriNix.Shared.Numbers;
 
 namespace FinansWpf
 {
     public partial class MainWindow : Window
     {
-        private async Task OsvjeziZakljucavanjeAsync()
+        private readonly RegistrySettings _registry;
+        private readonly FinansRepository _repo;
+        private readonly PeriodLockRepository _periodRepo;
+        private readonly GridSettingsRepository _gridRepo;
+        private readonly KalkulacijaTroskoviRepository _kalkTroskoviRepo;
+        private readonly RobniDokument _dok = new();
+        private List<Roba> _robe = [];
+        private List<Komitent> _komitenti = [];
+        private CancellationTokenSource? _komitentSearchCts;
+        private RobnaStavka? _edit;
+        private readonly int _mult;
+        private readonly int _proizvodZaDokument;
+        private bool _snimljen;
+        private readonly string _nazivObjekta;
+        private readonly string _opisTipa;
+        private bool _brzaPretragaPopunjava;
+        private readonly int? _pocetniBrojDokumenta;
+        private CancellationTokenSource? _brzaRobaCts;
+        private CancellationTokenSource? _cijenaOdredistaCts;
+        private Roba? _odabranaRoba;
+        private bool _periodZakljucan;
+        private List<KalkulacijaTrosak> _troskoviKalkulacije = [];
+
+        private bool _gridUnosAktivan;
+        private readonly Popup _gridRobaPopup = new()
+        {
+            StaysOpen = false,
+            AllowsTransparency = true,
+            Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom
+        };
+        private readonly ListBox _gridRobaLista = new()
+        {
+            MinWidth = 520,
+            MaxHeight = 260
+        };
+        private TextBox? _gridRobaEditor;
+        private string _gridRobaPolje = "";
+        private RobnaStavka? _gridRobaStavka;
+        private bool _ucitavaDug;
+
+        public MainWindow(string tipObj, int sifObj, int tipDok, string opisTipa, string nazivObjekta = "", int? brojDokumenta = null)
+        {
+            _registry = RegistrySettings.Load();
+            InitializeComponent();
+            _gridRobaLista.DisplayMemberPath = "Prikaz";
+            _gridRobaLista.MouseDoubleClick += (_, _) => PrihvatiGridRobaPredlog();
+            _gridRobaPopup.Child = new Border
+            {
+                Background = Brushes.White,
+                BorderBrush = new SolidColorBrush(Color.FromRgb(180, 190, 202)),
+                BorderThickness = new Thickness(1),
+                Padding = new Thickness(3),
+                Child = _gridRobaLista
+            };
+            OsvjeziStilStampeMeni();
+            _nazivObjekta = nazivObjekta;
+            _pocetniBrojDokumenta = brojDokumenta;
+            _opisTipa = opisTipa;
+            PostaviNaslovForme(tipObj, sifObj, tipDok, opisTipa, nazivObjekta);
+            _repo = new FinansRepository(_registry.MainConnectionString);
+            _periodRepo = new PeriodLockRepository(_registry.MainConnectionString);
+            _gridRepo = new GridSettingsRepository(_registry.SettingsConnectionString);
+            _kalkTroskoviRepo = new KalkulacijaTroskoviRepository(_registry.MainConnectionString);
+            _dok.TipObj = tipObj; _dok.SifObj = sifObj; _dok.TipDok = tipDok;
+            _dok.TipKom = OdrediTipKomitenta(tipObj, tipDok);
+            _mult = tipDok > 50 ? -1 : 1;
+            _proizvodZaDokument = (tipDok == 1 || tipDok == 21 || tipDok == 53) ? 0 : (tipDok == 5 || tipDok == 56 ? 1 : 2);
+            btnTroskoviKalkulacije.Visibility = (tipDok == 1 || tipDok == 21) ? Visibility.Visible : Visibility.Collapsed;
+            btnAiUnosFakture.Visibility = tipDok == 1 ? Visibility.Visible : Visibility.Collapsed;
+            btnAiMobilni.Visibility = tipDok == 1 ? Visibility.Visible : Visibility.Collapsed;
+            grid.ItemsSource = _dok.Stavke;
+            dpDatum.SelectedDate = dpFaktura.SelectedDate = dpIsporuka.SelectedDate = DateTime.Today;
+            Loaded += async (_, _) => await InitAsync();
+        }
+
+        private void PostaviNaslovForme(string tipObj, int sifObj, int tipDok, string opisTipa, string nazivObjekta)
+        {
+            string naslov = string.IsNullOrWhiteSpace(opisTipa)
+                ? NazivTipaDokumenta(tipObj, tipDok)
+                : opisTipa.Trim();
+
+            txtNazivDokumenta.Text = naslov;
+
+            string objekatTekst = tipObj == "M"
+                ? "Maloprodaja"
+                : tipObj == "V"
+                    ? "Veleprodaja"
+                    : "Objekat " + tipObj;
+
+            if (!string.IsNullOrWhiteSpace(nazivObjekta))
+                objekatTekst += $" {sifObj} — {nazivObjekta}";
+            else
+                objekatTekst += $" {sifObj}";
+
+            txtOpisDokumentaForme.Text =
+                $"{objekatTekst}   •   TIPDOK {tipDok}";
+
+            Title = $"eSRobno — {naslov} — {tipObj}{sifObj}";
+        }
+
+
+        private static string NazivTipaDokumenta(string tipObj, int tipDok)
+        {
+            return tipDok switch
+            {
+                0 => "Početno stanje robe",
+                1 => tipObj == "M" ? "Kalkulacija cijene — KCM" : "Kalkulacija cijene — KCV",
+                2 => tipObj == "V" ? "Povrat robe iz maloprodaje" : "Ulaz robe iz veleprodaje",
+                3 => "Povrat robe od kupca",
+                4 => "Višak robe",
+                5 => "Ulaz robe iz vlastite proizvodnje",
+                6 => "Ulaz robe iz vlastitog objekta",
+                21 => tipObj == "M" ? "Predkalkulacija cijene — KCM" : "Predkalkulacija cijene — KCV",
+                51 => "Prenos robe u vlastiti objekat",
+                52 => "Otpis robe",
+                53 => "Povrat robe dobavljaču",
+                54 => "Prenos robe u vlastiti objekat istog tipa",
+                55 => "Relokacija robe",
+                56 => "Povrat robe u proizvodnju",
+                101 => "Račun / otpremnica",
+                102 => "Predračun",
+                103 => "Račun / otpremnica",
+                110 => "Interni račun poslovne svrhe",
+                111 => "Interna faktura",
+                122 => "Ponuda",
+                132 => "Narudžba",
+                _ => $"Robni dokument — TIPDOK {tipDok}",
+            };
+        }
+
+
+        private static string OdrediTipKomitenta(string tipObj, int tipDok)
+        {
+            if (tipDok is 0 or 4 or 52) return "-";
+            if (tipDok is 1 or 21 or 53) return "K";
+            if (tipDok is 2 or 51 or 132) return tipObj == "V" ? "M" : "V";
+            if (tipDok is 110 or 111) return "F";
+            if (tipDok > 100) return "K";
+            if (tipDok == 56) return "G";
+            if (tipDok == 5) return "R";
+            if (tipDok is 6 or 54) return tipObj == "V" ? "V" : "M";
+            if (tipDok == 55) return "S";
+            return "K";
+        }
+
+        private async Task InitAsync()
         {
             try
             {
-                DateTime datum = dpDatum.SelectedDate ?? _dok.Datum;
-                _periodZakljucan = await _periodRepo.JeZakljucanAsync(datum);
-                var info = await _periodRepo.DajAsync();
-                txtPeriodLock.Text = info.ZakljucanoDo.HasValue
-                    ? "PERIOD: zaključano do " + info.ZakljucanoDo.Value.ToString("dd.MM.yyyy")
-                      + (PeriodLockSession.PrivremenoOtkljucano ? " — PRIVREMENO OTKLJUČANO" : "")
-                    : "PERIOD: otvoren";
-                txtPeriodLock.Foreground = _periodZakljucan ? Brushes.Firebrick : Brushes.SlateGray;
+                txtStatus.Text = "Povezivanje sa SQL Serverom...";
+                await _repo.TestConnectionAsync();
+                if (_dok.TipDok == 0 && (_dok.TipObj == "M" || _dok.TipObj == "V"))
+                    await _repo.OsigurajDefaultVoziloAsync(_dok.TipObj, _dok.SifObj);
+                await _repo.OsigurajOsnovnaVozilaZaSveAsync();
+                await _periodRepo.OsigurajShemuAsync();
+                PodesiPoljaPoDokumentu();
+                await UcitajNapomeneAsync(null);
 
-                cardZaglavlje.IsEnabled = !_periodZakljucan;
-                cardUnosStavke.IsEnabled = !_periodZakljucan;
-                btnSnimi.IsEnabled = !_periodZakljucan && !_dok.Knjizeno;
-                btnDodajStavku.IsEnabled = !_periodZakljucan;
-                btnIzmijeniStavku.IsEnabled = !_periodZakljucan;
-                btnNovaStavka.IsEnabled = !_periodZakljucan;
-                btnBrisiStavku.IsEnabled = !_periodZakljucan;
-                btnBrisiSve.IsEnabled = !_periodZakljucan;
-                if (FindName("btnRasknjiziFinansije") is Button btnRasknjiziFinansije)
-                    btnRasknjiziFinansije.IsEnabled = !_periodZakljucan && _dok.Knjizeno && _dok.BrDok > 0;
-                AzurirajStatusKnjizenja();
-            }
-            catch (Exception ex)
-            {
-                txtPeriodLock.Text = "PERIOD: " + ex.Message;
-            }
-        }
-
-        private async Task ProvjeriPeriodAsync(string akcija)
-        {
-            DateTime datum = dpDatum.SelectedDate ?? _dok.Datum;
-            await _periodRepo.ProvjeriDozvoluAsync(datum, akcija);
-        }
-
-        private void MeniZakljucavanjePerioda_Click(object sender, RoutedEventArgs e)
-        {
-            var dlg = new Views.DlgZakljucavanjePerioda(_registry.MainConnectionString) { Owner = this };
-            dlg.ShowDialog();
-            _ = OsvjeziZakljucavanjeAsync();
-        }
-
-        private void KarticaArtikla_Click(object sender, RoutedEventArgs e)
-        {
-            int sif = grid.SelectedItem is RobnaStavka s ? s.SifRob : _odabranaRoba?.SifRob ?? 0;
-            if (sif <= 0) { MessageBox.Show("Označi stavku dokumenta ili odaberi artikal.", "Kartica artikla"); return; }
-            var roba = _robe.FirstOrDefault(x => x.SifRob == sif) ?? new Roba { SifRob = sif, Naziv = (grid.SelectedItem as RobnaStavka)?.NazivRobe ?? "", BarKod = (grid.SelectedItem as RobnaStavka)?.BarKod ?? "", Jmj = (grid.SelectedItem as RobnaStavka)?.Jmj ?? "" };
-            new DlgKarticaArtikla(_registry.MainConnectionString, roba, _dok.TipObj, _dok.SifObj) { Owner = this }.ShowDialog();
-        }
-
-        private async void Datum_SelectedDateChanged(object sender, SelectionChangedEventArgs e)
-        {
-            if (_periodRepo == null || !IsLoaded) return;
-            await OsvjeziZakljucavanjeAsync();
-        }
-
-        private async Task OsvjeziFinansijskiStatusAsync()
-        {
-            try
-            {
-                var s = await new AutomatikaRepository(_registry.MainConnectionString).DajStatusAsync(_dok);
-                if (!IsLoaded && _dok.BrDok <= 0) return;
-                txtFinansijskiStatus.Text = "ROBNO: " + (_dok.Knjizeno ? "✓ knjiženo" : "radni")
-                    + "   |   " + s.Poruka;
-            }
-            catch (Exception ex) { txtFinansijskiStatus.Text = "Finansijski status nije učitan: " + ex.Message; }
-        }
-
-        private async Task OsvjeziFiskalniStatusAsync()
-        {
-            try
-            {
-                if (_dok.TipDok != 101 || _dok.BrDok <= 0) { txtFiskalniStatus.Text = "FISKAL: —"; return; }
-                var svc = new FiskalizacijaService(_registry.MainConnectionString);
-                var p = await svc.DajPostavkuAsync(_dok.TipObj, _dok.SifObj);
-                var status = await svc.DajStatusAsync(_dok);
-                txtFiskalniStatus.Text = p.Sistem == "NEMA" ? "FISKAL: isključen"
-                    : "FISKAL " + p.Sistem + ": " + status.Status + (string.IsNullOrWhiteSpace(status.FiskalniBroj) ? "" : "  |  broj " + status.FiskalniBroj);
-            }
-            catch (Exception ex) { txtFiskalniStatus.Text = "FISKAL status: " + ex.Message; }
-        }
-
-        private async void Fiskalizuj_Click(object sender, RoutedEventArgs e)
-        {
-            try
-            {
-                var svc = new FiskalizacijaService(_registry.MainConnectionString);
-                var status = await svc.FiskalizujAsync(_dok, true);
-                await OsvjeziFiskalniStatusAsync();
-                MessageBox.Show(status.Status == "FISKALIZIRAN"
-                    ? "Račun je fiskaliziran. Fiskalni broj: " + status.FiskalniBroj
-                    : "Fiskalni status: " + status.Status, "Fiskalizacija", MessageBoxButton.OK, MessageBoxImage.Information);
-            }
-            catch (Exception ex)
-            {
-                await OsvjeziFiskalniStatusAsync();
-                MessageBox.Show(ex.Message + "\n\nRačun nije ponovo automatski poslan. Provjeri uređaj/status prije ponovnog pokušaja.", "Fiskalizacija", MessageBoxButton.OK, MessageBoxImage.Warning);
-            }
-        }
-
-        private async Task UcitajBrojAsync(int broj, bool ucitajPuneSifarnike = true)
-        {
-            int stari = _dok.BrDok;
-            _dok.BrDok = broj;
-
-            try
-            {
-                bool ucitan = await _repo.UcitajDokumentAsync(_dok);
-                if (!ucitan)
+                if (_pocetniBrojDokumenta != null)
                 {
-                    _dok.BrDok = stari;
-                    MessageBox.Show($"Dokument broj {broj} ne postoji.", "Dokument", MessageBoxButton.OK, MessageBoxImage.Information);
+                    await UcitajBrojAsync(_pocetniBrojDokumenta.Value, false);
+                    txtStatus.Text = $"Dokument {_dok.BrDok} prikazan | učitavam šifrarnike...";
+                    await Task.Yield();
+                    await UcitajGridSettingsAsync();
+                }
+                else
+                {
+                    await PripremiLazySifarnikeAsync();
+                    await UcitajGridSettingsAsync();
+                    await NoviDokumentAsync();
+                }
+                if (_pocetniBrojDokumenta != null)
+                {
+                    txtStatus.Text = $"Učitan dokument {_dok.BrDok} | {_dok.Stavke.Count} stavki | SQL OK | šifrarnici po potrebi";
+                }
+                else
+                {
+                    txtStatus.Text = $"SQL OK | {_dok.TipObj}{_dok.SifObj} | Tip {_dok.TipDok} | MULT {_mult}";
+                }
+            }
+            catch (Exception ex) { txtStatus.Text = "Greška pri učitavanju"; MessageBox.Show(ex.Message, "Učitavanje dokumenta", MessageBoxButton.OK, MessageBoxImage.Warning); }
+        }
+
+        private async Task PripremiLazySifarnikeAsync()
+        {
+            _dok.TipKom = OdrediTipKomitenta(_dok.TipObj, _dok.TipDok);
+            cmbKomitent.IsEnabled = _dok.TipKom != "-";
+
+            _komitenti = new List<Komitent>();
+            cmbKomitent.ItemsSource = _komitenti;
+
+            _robe = [];
+            cmbRoba.ItemsSource = _robe;
+
+            await Task.CompletedTask;
+        }
+
+        private async Task OsvjeziSifarnikeAsync() { await PripremiLazySifarnikeAsync(); if (_dok.TipKom != "-" && _dok.KomitId > 0) { var k = await _repo.DajKomitentaDetaljnoAsync(_dok.TipKom, _dok.KomitId); if (k != null) { _komitenti.Add(k); cmbKomitent.Items.Refresh(); cmbKomitent.SelectedItem = k; } } }
+
+        private bool JeCijenaOdredistaDokument()
+        {
+            return _dok.TipDok == 5 || _dok.TipDok == 51 || _dok.TipDok == 54;
+        }
+
+        private string TipObjZaCijenu()
+        {
+            if (_dok.TipDok == 5) return _dok.TipObj;
+            if (_dok.TipDok == 51 || _dok.TipDok == 54)
+            {
+                var k = cmbKomitent.SelectedItem as Komitent;
+                if (k != null && (k.Tip == "M" || k.Tip == "V")) return k.Tip;
+            }
+            return _dok.TipObj;
+        }
+
+        private async Task PrimijeniCijenuOdredistaAsync(Roba r)
+        {
+            if (!JeCijenaOdredistaDokument()) return;
+
+            string tipOdredista;
+            int sifOdredista;
+            string nazivOdredista;
+            if (_dok.TipDok == 5)
+            {
+                tipOdredista = _dok.TipObj;
+                sifOdredista = _dok.SifObj;
+                nazivOdredista = _nazivObjekta;
+            }
+            else
+            {
+                var k = cmbKomitent.SelectedItem as Komitent;
+                if (k == null || (k.Tip != "M" && k.Tip != "V"))
+                {
+                    txtStatus.Text = "Za prenos prvo odaberi odredišni MP/VP objekat.";
                     return;
                 }
+                tipOdredista = k.Tip;
+                sifOdredista = k.Sifra;
+                nazivOdredista = k.Naziv;
+            }
 
-                _troskoviKalkulacije = (_dok.TipDok == 1 || _dok.TipDok == 21)
-                    ? await _kalkTroskoviRepo.UcitajAsync(_dok)
-                    : [];
+            _cijenaOdredistaCts?.Cancel();
+            var cts = _cijenaOdredistaCts = new CancellationTokenSource();
+            try
+            {
+                var info = await _repo.DajCijenuOdredistaAsync(tipOdredista, sifOdredista, r.SifRob, r.Asortiman);
+                if (cts.IsCancellationRequested) return;
+                if (cmbRoba.SelectedItem is not Roba trenutna || trenutna.SifRob != r.SifRob) return;
 
-                if (ucitajPuneSifarnike)
+                double nc = D(txtNc);
+                if (nc <= 0) nc = r.Nc > 0 ? r.Nc : r.Fc;
+                double cijena;
+                string izvor;
+                if (info.Postoji && info.Cijena > 0.000001)
                 {
-                    await OsvjeziSifarnikeAsync();
+                    cijena = info.Cijena;
+                    izvor = "postojeća cijena odredišnog objekta";
+                }
+                else if (info.ImaMinMarzu)
+                {
+                    double bezPdv = nc * (1 + info.MinMarza / 100.0);
+                    cijena = tipOdredista == "M" && r.PdvProc > 0 ? bezPdv * (1 + r.PdvProc / 100.0) : bezPdv;
+                    izvor = $"MINMARZ asortimana {info.MinMarza:N2}%";
                 }
                 else
                 {
-                    _komitenti = new List<Komitent>();
-                    if (_dok.TipKom != "-" && _dok.KomitId > 0)
-                    {
-                        var k = await _repo.DajKomitentaDetaljnoAsync(_dok.TipKom, _dok.KomitId);
-                        if (k != null) _komitenti.Add(k);
-                    }
-                    cmbKomitent.ItemsSource = _komitenti;
-                    cmbKomitent.IsEnabled = _dok.TipKom != "-";
+                    cijena = r.Cijena;
+                    izvor = "izvorna cijena — MINMARZ kolona ne postoji u ovoj bazi";
                 }
 
-                PrikaziDokumentNaFormi();
-                await OsvjeziZakljucavanjeAsync();
-                _snimljen = true;
-                var ui = UiStateSettings.Load();
-                string partnerNaziv = _komitenti.FirstOrDefault(x => x.Tip == _dok.TipKom && x.Sifra == _dok.KomitId)?.Naziv ?? "";
-                ui.RememberDocument(_dok.TipObj, _dok.SifObj, _dok.TipDok, _dok.BrDok,
-                    string.IsNullOrWhiteSpace(_opisTipa) ? NazivTipaDokumenta(_dok.TipObj, _dok.TipDok) : _opisTipa, partnerNaziv);
-                txtStatus.Text = $"Učitan dokument {_dok.BrDok} | {_dok.Stavke.Count} stavki";
-            }
-            catch
-            {
-                _dok.BrDok = stari;
-                throw;
-            }
-        }
-
-        private async void Novi_Click(object sender, RoutedEventArgs e)
-        {
-            try { await NoviDokumentAsync(); }
-            catch (Exception ex) { MessageBox.Show(ex.Message, "Novi dokument", MessageBoxButton.OK, MessageBoxImage.Error); }
-        }
-
-        private void ProvjeriGridStavkeZaSnimanje()
-        {
-            if (_gridUnosAktivan)
-            {
-                bool cellOk = grid.CommitEdit(DataGridEditingUnit.Cell, true);
-                bool rowOk = cellOk && grid.CommitEdit(DataGridEditingUnit.Row, true);
-                if (!cellOk || !rowOk)
-                    throw new InvalidOperationException("Provjeri brojčani unos u stavci. Primjer: 702,20.");
-            }
-
-            if (!_gridUnosAktivan) return;
-
-            var nedovrsen = _dok.Stavke.FirstOrDefault(x => x.SifRob <= 0 || string.IsNullOrWhiteSpace(x.NazivRobe) || x.Kolicina <= 0);
-            if (nedovrsen != null)
-                throw new InvalidOperationException($"Grid sadrži nedovršen red #{nedovrsen.Rbr}. Unesi važeću šifru/barkod i količinu ili obriši red prije Snimi.");
-        }
-
-        private async void Snimi_Click(object sender, RoutedEventArgs e)
-        {
-            try
-            {
-                await ProvjeriPeriodAsync("snimanje ili izmjena dokumenta");
-                if (_dok.Knjizeno) throw new InvalidOperationException("Dokument je već knjižen i ne može se mijenjati običnim Snimi.");
-                if (_dok.Stavke.Count == 0) throw new InvalidOperationException("Dokument nema stavki.");
-                ProvjeriGridStavkeZaSnimanje();
-                if (_dok.TipKom != "-" && !(cmbKomitent.SelectedItem is Komitent) && !RetailCustomerRules.IsSalesDocument(_dok.TipDok)) throw new InvalidOperationException("Odaberi komitenta.");
-                if (_dok.TipDok == 54)
-                {
-                    if (cmbKomitent.SelectedItem is Komitent dest && dest.Tip == _dok.TipObj && dest.Sifra == _dok.SifObj)
-                        throw new InvalidOperationException("Izvorni i odredišni objekat prenosa ne mogu biti isti.");
-                }
-                SyncHeader();
-                await _repo.SnimiDokumentAsync(_dok, _mult);
-                if (_dok.TipDok == 1 || _dok.TipDok == 21)
-                    await _kalkTroskoviRepo.SnimiAsync(_dok, _troskoviKalkulacije);
-                _snimljen = true;
-                _dok.Knjizeno = false;
-                AzurirajStatusKnjizenja();
-                txtStatus.Text = $"Dokument {_dok.BrDok} snimljen kao RADNI — nije knjižen.";
-                MessageBox.Show("Dokument i stavke su snimljeni. Robno stanje i cijene još NISU provedeni. Za završetak klikni KNJIŽI.", "Finans", MessageBoxButton.OK, MessageBoxImage.Information);
-            }
-            catch (Exception ex) { MessageBox.Show(ex.Message, "Snimanje", MessageBoxButton.OK, MessageBoxImage.Error); }
-        }
-
-        private async void KontrolaCijena_Click(object sender, RoutedEventArgs e)
-        {
-            try
-            {
-                if (_dok.Stavke.Count == 0) throw new InvalidOperationException("Dokument nema stavki za kontrolu.");
-                SyncHeader();
-                var rows = await _repo.DajKontroluCijenaAsync(_dok);
-                new DlgPregledKnjizenja(_dok, rows, true) { Owner = this }.ShowDialog();
-            }
-            catch (Exception ex) { MessageBox.Show(ex.Message, "Kontrola cijena", MessageBoxButton.OK, MessageBoxImage.Error); }
-        }
-
-        private async void Knjizi_Click(object sender, RoutedEventArgs e)
-        {
-            try
-            {
-                await ProvjeriPeriodAsync("knjiženje dokumenta");
-                if (!_snimljen) throw new InvalidOperationException("Prvo klikni Snimi da se sačuva konačna radna verzija dokumenta.");
-                if (_dok.Knjizeno) throw new InvalidOperationException("Dokument je već knjižen.");
-                if (_dok.Stavke.Count == 0) throw new InvalidOperationException("Dokument nema stavki.");
-                ProvjeriGridStavkeZaSnimanje();
-
-                bool nemaRobniEfekat = _dok.TipDok is 21 or 102 or 122 or 132;
-                if (nemaRobniEfekat)
-                {
-                    if (MessageBox.Show("Ovaj dokument nema robni efekat. Knjiženje će ga samo označiti kao završen/knjižen i zaključati za izmjene.\n\nNastaviti?", "Knjiži dokument", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
-                }
-                else
-                {
-                    var kn = new RobnoKnjizenjeService(_registry.MainConnectionString, _repo);
-                    var rows = await kn.PregledRobnogKnjizenjaAsync(_dok);
-                    var prethodni = new DlgPregledKnjizenja(_dok, rows, false) { Owner = this };
-                    if (prethodni.ShowDialog() != true) return;
-                    var finRows = await kn.PregledFinansijskogKnjizenjaAsync(_dok);
-                    if (finRows.Count > 0)
-                    {
-                        var finPregled = new DlgFinansijskiPregled(_dok, finRows, false) { Owner = this };
-                        if (finPregled.ShowDialog() != true) return;
-                    }
-                }
-
-                var rezultat = await new RobnoKnjizenjeService(_registry.MainConnectionString, _repo).KnjiziAsync(_dok);
-
-                _snimljen = true;
-                foreach (var st in _dok.Stavke)
-                {
-                    int idx = _robe.FindIndex(x => x.SifRob == st.SifRob);
-                    if (idx >= 0)
-                    {
-                        var osvjez = await _repo.DajRobuDetaljnoAsync(_dok.TipObj, _dok.SifObj, st.SifRob);
-                        if (osvjez != null) _robe[idx] = osvjez;
-                    }
-                }
-                cmbRoba.Items.Refresh();
-                AzurirajStatusKnjizenja();
-                await OsvjeziFinansijskiStatusAsync();
-                if (_dok.TipDok == 101) await OsvjeziFiskalniStatusAsync();
-                txtStatus.Text = rezultat.Poruka;
-                bool finUpozorenje = (rezultat.Finansije.Pokusano && !rezultat.Finansije.Uspjesno)
-                    || (rezultat.FinansijePrijem.Pokusano && !rezultat.FinansijePrijem.Uspjesno);
-                if (finUpozorenje)
-                    MessageBox.Show(txtStatus.Text + "\n\nRobni izlaz i automatski robni prijem ostaju provedeni. Ispravi konta/podešenja pa ponovi finansijsko knjiženje odgovarajućeg dokumenta.", "eSRobno — finansijsko knjiženje", MessageBoxButton.OK, MessageBoxImage.Warning);
-                else if (rezultat.FiskalizacijaPokusana && !rezultat.FiskalizacijaUspjesna)
-                    MessageBox.Show(txtStatus.Text, "eSRobno — fiskalizacija", MessageBoxButton.OK, MessageBoxImage.Warning);
-                else MessageBox.Show(txtStatus.Text, "eSRobno", MessageBoxButton.OK, MessageBoxImage.Information);
-            }
-            catch (Exception ex) { MessageBox.Show(ex.Message, "Knjiženje", MessageBoxButton.OK, MessageBoxImage.Error); }
-        }
-
-        private async void PregledFinansija_Click(object sender, RoutedEventArgs e)
-        {
-            try
-            {
-                if (_dok.BrDok <= 0) throw new InvalidOperationException("Dokument prvo mora biti snimljen.");
-                SyncHeader();
-                var fin = new AutomatskoKnjizenjeService(_registry.MainConnectionString);
-                var rows = await fin.PregledAsync(_dok);
-                new DlgFinansijskiPregled(_dok, rows, true) { Owner = this }.ShowDialog();
-            }
-            catch (Exception ex) { MessageBox.Show(ex.Message, "Pregled finansija", MessageBoxButton.OK, MessageBoxImage.Error); }
-        }
-
-        private async void RasknjiziFinansije_Click(object sender, RoutedEventArgs e)
-        {
-            try
-            {
-                await ProvjeriPeriodAsync("rasknjižavanje finansija");
-                if (!_dok.Knjizeno || _dok.BrDok <= 0) throw new InvalidOperationException("Dokument prvo mora biti robno knjižen.");
-                if (MessageBox.Show("Rasknjižiti KUF/KIF i GK za ovaj dokument?\n\nRobno stanje se NEĆE mijenjati. Nakon korekcije konta možeš ponovo kliknuti Finansije.",
-                        "Rasknjiži finansije", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-                var fin = new AutomatskoKnjizenjeService(_registry.MainConnectionString);
-                string poruka = await fin.RasknjiziFinansijeAsync(_dok);
-                await OsvjeziFinansijskiStatusAsync();
-                txtStatus.Text = poruka;
-                MessageBox.Show(poruka, "Rasknjiži finansije", MessageBoxButton.OK, MessageBoxImage.Information);
-            }
-            catch (Exception ex) { MessageBox.Show(ex.Message, "Rasknjiži finansije", MessageBoxButton.OK, MessageBoxImage.Error); }
-        }
-
-        private async void Finansije_Click(object sender, RoutedEventArgs e)
-        {
-            try
-            {
-                await ProvjeriPeriodAsync("finansijsko knjiženje dokumenta");
-                if (!_dok.Knjizeno || _dok.BrDok <= 0) throw new InvalidOperationException("Dokument prvo mora biti robno knjižen.");
-                var fin = new AutomatskoKnjizenjeService(_registry.MainConnectionString);
-                var rez = await fin.KnjiziAsync(_dok);
-                await OsvjeziFinansijskiStatusAsync();
-                txtStatus.Text = rez.Poruka;
-                MessageBox.Show(rez.Poruka, "Finans — KUF/KIF + GK", MessageBoxButton.OK,
-                    rez.Pokusano && !rez.Uspjesno ? MessageBoxImage.Warning : MessageBoxImage.Information);
-            }
-            catch (Exception ex) { MessageBox.Show(ex.Message, "Finansijsko knjiženje", MessageBoxButton.OK, MessageBoxImage.Error); }
-        }
-
-        private void AiUnosFakture_Click(object sender, RoutedEventArgs e)
-        {
-            if (_dok.TipDok != 1)
-            {
-                MessageBox.Show("AI unos je dostupan samo za kalkulaciju TIPDOK 1.", "eSRobno • AI", MessageBoxButton.OK, MessageBoxImage.Information);
-                return;
-            }
-
-            if (_dok.Knjizeno || _periodZakljucan)
-            {
-                MessageBox.Show("Knjižen ili zaključan dokument se ne može popunjavati AI unosom.", "eSRobno • AI", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-
-            if (_dok.Stavke.Count > 0 && MessageBox.Show(
-                    "Kalkulacija već ima stavke. Prenos iz AI pregleda zamijenit će postojeće stavke u trenutno otvorenom dokumentu.\n\nNastaviti?",
-                    "eSRobno • AI", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
-                return;
-
-            try
-            {
-                var owner = new DlgAiUnosFakture(_repo, _dok.TipObj, _dok.SifObj, _proizvodZaDokument) { Owner = this };
-                if (owner.ShowDialog() != true || owner.AiRezultat == null || owner.Dobavljac == null) return;
-
-                AiRezultat ai = owner.AiRezultat;
-                Komitent dobavljac = owner.Dobavljac;
-
-                _komitenti.RemoveAll(k => k.Tip == dobavljac.Tip && k.Sifra == dobavljac.Sifra);
-                _komitenti.Add(dobavljac);
-                cmbKomitent.ItemsSource = _komitenti;
-                cmbKomitent.Items.Refresh();
-                cmbKomitent.SelectedItem = dobavljac;
-
-                chkPdv.IsChecked = dobavljac.Pdv;
-
-                if (ai.Faktura != null)
-                {
-                    txtBrFak.Text = ai.Faktura.Broj ?? "";
-                    if (ai.Faktura.Datum.HasValue) dpFaktura.SelectedDate = ai.Faktura.Datum.Value;
-                    if (ai.Faktura.DatumValute.HasValue) dpIsporuka.SelectedDate = ai.Faktura.DatumValute.Value;
-                }
-
-                var noveStavke = new List<RobnaStavka>();
-                foreach (var red in owner.Stavke)
-                {
-                    AiStavka ai1 = red.Ai;
-                    Roba r = red.Roba
-                        ?? throw new InvalidOperationException($"Stavka '{ai1.Naziv}' nije povezana sa artiklom.");
-                    double stopa = (double)(ai1.PdvStopa > 0 ? ai1.PdvStopa : (decimal)r.PdvProc);
-                    double nc1 = (double)ai1.CijenaZaKalkulaciju;
-                    double fc1 = dobavljac.Pdv && stopa > 0 ? nc1 * (1 + stopa / 100.0) : nc1;
-                    double planska = r.Cijena > 0 ? r.Cijena : (_dok.TipObj == "M" && stopa > 0 ? nc1 * (1 + stopa / 100.0) : nc1);
-
-                    var rs = new RobnaStavka
-                    {
-                        Rbr = noveStavke.Count + 1,
-                        SifRob = r.SifRob,
-                        BarKod = r.BarKod,
-                        NazivRobe = r.Naziv,
-                        Jmj = string.IsNullOrWhiteSpace(ai1.Jm) ? r.Jmj : ai1.Jm,
-                        Kolicina = (double)(ai1.Kolicina > 0 ? ai1.Kolicina : 1),
-                        Fc = fc1,
-                        ZavisniTrosak = 0,
-                        Nc = nc1,
-                        Cijena = planska,
-                        DuzCijena = planska,
-                        Rabat = 0,
-                        PdvProc = stopa
-                    };
-                    rs.Ruc = IzracunajRucPoTipu(rs.Nc, rs.Cijena, rs.PdvProc, 0);
-                    noveStavke.Add(rs);
-                }
-
-                // AI unos mora zamijeniti sve postojeće stavke dokumenta prije snimanja.
-                // Dodavanje ovdje bi moglo pomiješati stari i novi sadržaj fakture.
-                _dok.Stavke.Clear();
-                foreach (var rs in noveStavke) _dok.Stavke.Add(rs);
-                RenumerisiGridStavke();
-
-                _snimljen = false;
-                grid.Items.Refresh();
+                txtCijena.Text = cijena.ToString("N4");
+                if (_dok.TipDok != 51 && _dok.TipDok != 54) txtDuzCijena.Text = cijena.ToString("N4");
+                txtKrajnjaCijena.Text = cijena.ToString("N4");
                 Recalc(true);
-                NoviStavak();
-
-                txtStatus.Text = $"AI pregled potvrđen: {noveStavke.Count} stavki preneseno u kalkulaciju. Dokument još NIJE snimljen niti knjižen.";
+                txtStatus.Text = $"Odredište {tipOdredista}{sifOdredista} {nazivOdredista}: {izvor}. Cijenu/RUC možeš promijeniti prije Dodaj i Knjiži.";
             }
             catch (Exception ex)
             {
-                MessageBox.Show(ex.Message, "eSRobno • AI unos", MessageBoxButton.OK, MessageBoxImage.Error);
-                txtStatus.Text = "AI unos nije završen: " + ex.Message;
+                if (!cts.IsCancellationRequested)
+                    txtStatus.Text = "Cijena odredišta nije učitana: " + ex.Message;
             }
         }
 
-        private void AiMobilni_Click(object sender, RoutedEventArgs e)
+        private static double D(TextBox t) => DecimalInput.TryParseDouble(t.Text, out var value) ? value : 0;
+        private static int I(TextBox t) => int.TryParse(t.Text, out var value) ? value : 0;
+
+        private void Recalc(bool osvjeziKrajnju = true)
         {
-            if (_dok.TipDok != 1)
+            double nc = D(txtNc), c = D(txtCijena), pdv = D(txtPdvProc), rabat = D(txtRabat);
+            txtRuc.Text = nc == 0 ? "0,00" : IzracunajRucPoTipu(nc, c, pdv, rabat).ToString("N2");
+
+            if (osvjeziKrajnju && _dok.TipDok > 100)
             {
-                MessageBox.Show("Mobilni AI prijem je dostupan samo za kalkulaciju TIPDOK 1.", "eSRobno • AI", MessageBoxButton.OK, MessageBoxImage.Information);
-                return;
+                txtKrajnjaCijena.Text = (c * (100 - rabat) / 100).ToString("N4");
             }
 
-            AiUnosFakture_Click(sender, e);
+            txtFakUk.Text = _dok.Stavke.Sum(x => x.FakturnaVrijednost).ToString("N2");
+            txtNabUk.Text = _dok.Stavke.Sum(x => x.NabavnaVrijednost).ToString("N2");
+            txtPdvUk.Text = (_dok.TipDok > 100 ? _dok.Stavke.Sum(x => x.PdvIznosNakonRabata) : _dok.Stavke.Sum(x => x.PdvIznos)).ToString("N2");
+            txtUkupno.Text = (_dok.TipDok > 100 ? _dok.Stavke.Sum(x => x.VrijednostNakonRabata) : _dok.Stavke.Sum(x => x.Vrijednost)).ToString("N2");
+        }
+
+        private bool DobavljacJePdvObveznik()
+        {
+            return cmbKomitent.SelectedItem is Komitent k && k.Pdv;
+        }
+
+        private double IzracunajNcIzFcIZt(double fc, double zt, double pdvProc)
+        {
+            bool ulazniDok = _dok.TipDok == 1 || _dok.TipDok == 21;
+            bool izbrisiPdv = ulazniDok ? DobavljacJePdvObveznik() : chkPdv.IsChecked == true;
+            double fcNeto = izbrisiPdv && pdvProc > 0 ? fc / (1 + pdvProc / 100) : fc;
+            return fcNeto + zt;
+        }
+
+        private double IzracunajRucPoTipu(double nc, double cijena, double pdvProc, double rabat)
+        {
+            string tipObj = TipObjZaCijenu();
+            double marzaInputBezPdv =
+                (_dok.TipDok == 1 || _dok.TipDok == 21 || tipObj == "M") && pdvProc > 0
+                    ? cijena / (1 + pdvProc / 100)
+                    : cijena;
+
+            double marzaNakonRabata = _dok.TipDok > 100
+                ? marzaInputBezPdv * (100 - Math.Clamp(rabat, 0, 100)) / 100
+                : marzaInputBezPdv;
+
+            return nc == 0 ? 0 : 100.0 * (marzaNakonRabata - nc) / nc;
+        }
+
+        private void PreracunajPolja(object? sender = null)
+        {
+            if (sender == txtFc || sender == txtZt)
+            {
+                txtNc.Text = IzracunajNcIzFcIZt(D(txtFc), D(txtZt), D(txtPdvProc)).ToString("N4");
+            }
+            else if (sender == txtRuc)
+            {
+                if (_dok.TipDok == 1 || _dok.TipDok == 21 || JeCijenaOdredistaDokument())
+                {
+                    double nc = D(txtNc);
+                    double ruc = D(txtRuc);
+                    double pdv = D(txtPdvProc);
+                    if (nc > 0)
+                    {
+                        double bezPdv = nc * (1 + ruc / 100);
+                        double cijena = (_dok.TipDok == 1 || _dok.TipDok == 21 || TipObjZaCijenu() == "M") && pdv > 0 ? bezPdv * (1 + pdv / 100) : bezPdv;
+                        txtCijena.Text = cijena.ToString("N4");
+                        if (_dok.TipDok != 51 && _dok.TipDok != 54) txtDuzCijena.Text = cijena.ToString("N4");
+                    }
+                    Recalc();
+                    return;
+                }
+            }
+            else if (sender == txtKrajnjaCijena && _dok.TipDok > 100)
+            {
+                double cijena = D(txtCijena);
+                double krajnja = D(txtKrajnjaCijena);
+                if (cijena > 0)
+                {
+                    double rabat = 100.0 * (1.0 - krajnja / cijena);
+                    if (rabat < 0) rabat = 0;
+                    if (rabat > 100) rabat = 100;
+                    txtRabat.Text = rabat.ToString("N2");
+                }
+                Recalc(false);
+                return;
+            }
+            Recalc();
+        }
+
+        private void Calc_LostFocus(object sender, RoutedEventArgs e) => PreracunajPolja(sender);
+        private void PrenosMarza_LostFocus(object sender, RoutedEventArgs e) => PreracunajPolja(sender);
+
+        private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key != Key.Enter) return;
+            if (Keyboard.FocusedElement == txtBarKod || Keyboard.FocusedElement == txtBrzaPretraga || Keyboard.FocusedElement == lstBrzaRezultati || Keyboard.FocusedElement is ListBoxItem)
+                return;
+            if (Keyboard.FocusedElement is Button)
+                return;
+            if (Keyboard.FocusedElement is TextBox tx)
+            {
+                e.Handled = true;
+                PreracunajPolja(tx);
+                IdiNaSljedecePoljeUnosa(tx);
+            }
         }
     }
 }
