@@ -122,10 +122,10 @@ WHEN NOT MATCHED THEN INSERT(SourceFile,TargetObject,LegacyCode,LegacyName,Targe
     }
 
     private static async Task<bool> RobaCodeExistsAsync(SqlConnection cn, SqlTransaction tx, int code) =>
-        await ScalarIntAsync(cn, tx, "SELECT COUNT(*) FROM dbo.Robe WHERE SIFROB=@s", ("@s", (object)code)) > 0;
+        await ScalarIntAsync(cn, tx, "SELECT COUNT(*) FROM dbo.Robe WHERE SIFROB=@s", ("@s", code)) > 0;
 
     private static async Task<bool> MaterialCodeExistsAsync(SqlConnection cn, SqlTransaction tx, int code) =>
-        await ScalarIntAsync(cn, tx, "SELECT COUNT(*) FROM dbo.Materijal WHERE TIP='M' AND SIFRA=@s", ("@s", (object)code)) > 0;
+        await ScalarIntAsync(cn, tx, "SELECT COUNT(*) FROM dbo.Materijal WHERE TIP='M' AND SIFRA=@s", ("@s", code)) > 0;
 
 
     private static string NormalizeLegacyCode(string? value)

@@ -97,7 +97,7 @@ namespace talriNix.Services
 
                 if (firstMini != ENDOFCHAIN && firstMini != FREESECT && numMini > 0)
                 {
-                    var mf = ReadNormalChain(firstMini, (long)numMini * _sectorSize);
+                    var mf = ReadNormalChain(firstMini, numMini * _sectorSize);
                     var miniFat = new uint[mf.Length / 4];
                     for (int i = 0; i < miniFat.Length; i++) miniFat[i] = BitConverter.ToUInt32(mf, i * 4);
                     _miniFat = miniFat;
@@ -133,7 +133,7 @@ namespace talriNix.Services
                 var seen = new HashSet<uint>();
                 for (uint cur = start; cur != ENDOFCHAIN && cur != FREESECT && cur < _miniFat.Length && seen.Add(cur) && ms.Length < maxBytes; cur = _miniFat[cur])
                 {
-                    long off = (long)cur * _miniSectorSize;
+                    long off = cur * _miniSectorSize;
                     if (off < 0 || off >= _miniStream.Length) break;
                     int take = (int)Math.Min(Math.Min(_miniSectorSize, _miniStream.Length - off), maxBytes - ms.Length);
                     ms.Write(_miniStream, (int)off, take);
@@ -143,7 +143,7 @@ namespace talriNix.Services
 
             private byte[] Sector(uint sector)
             {
-                long off = 512L + (long)sector * _sectorSize;
+                long off = 512L + sector * _sectorSize;
                 if (off < 0 || off + _sectorSize > _file.Length) throw new InvalidOperationException("Neispravan OLE sektor u .xls fajlu.");
                 var b = new byte[_sectorSize];
                 Buffer.BlockCopy(_file, (int)off, b, 0, _sectorSize);
@@ -251,7 +251,7 @@ namespace talriNix.Services
                             {
                                 int r = U16(wb, p), c = U16(wb, p + 2);
                                 bool err = wb[p + 7] != 0;
-                                Put(r, c, err ? "#ERR" + wb[p + 6] : (object)(wb[p + 6] != 0), cells, ref maxRow, ref maxCol);
+                                Put(r, c, err ? "#ERR" + wb[p + 6] : wb[p + 6] != 0, cells, ref maxRow, ref maxCol);
                                 break;
                             }
                         case FORMULA when len >= 14:

@@ -28,7 +28,7 @@ namespace talriNix.Services
 
         private static async Task<decimal> AutoMinuliAsync(SqlConnection cn, SqlTransaction tr, PayrollWorker w, DateTime datum, decimal stopa)
         {
-            decimal ranijiDani = (decimal)w.RanijiStazGodina * 365m + (decimal)w.RanijiStazMjeseci * 30.416666666666666666666666667m + (decimal)w.RanijiStazDana;
+            decimal ranijiDani = w.RanijiStazGodina * 365m + w.RanijiStazMjeseci * 30.416666666666666666666666667m + w.RanijiStazDana;
             decimal daniUFirmi = 0m;
 
             await using var c = new SqlCommand(

@@ -59,7 +59,7 @@ public sealed partial class PayrollService
         int fid=await EnsureReadyAsync();
         await using var cn=DbConnectionFactory.Create(AppSession.Config,PayrollDatabase);await cn.OpenAsync();
         await using var c=new SqlCommand("UPDATE dbo.PlateVirmani SET Status=@s,DatumUplate=@d WHERE ID=@id AND FirmaID=@f",cn);
-        c.Parameters.AddWithValue("@s",paid?"Plaćeno":"Nova");c.Parameters.AddWithValue("@d",paid?(object)DateTime.Today:DBNull.Value);c.Parameters.AddWithValue("@id",id);c.Parameters.AddWithValue("@f",fid);
+        c.Parameters.AddWithValue("@s",paid?"Plaćeno":"Nova");c.Parameters.AddWithValue("@d",paid?DateTime.Today:DBNull.Value);c.Parameters.AddWithValue("@id",id);c.Parameters.AddWithValue("@f",fid);
         await c.ExecuteNonQueryAsync();
     }
 }

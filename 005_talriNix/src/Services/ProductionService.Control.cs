@@ -16,7 +16,7 @@ public async Task<DataTable> GetPlannedCostsAsync(DateTime from, DateTime to, in
     await using var cmd=new SqlCommand(sql,cn);
     cmd.Parameters.AddWithValue("@od",from.Date);
     cmd.Parameters.AddWithValue("@do",to.Date);
-    cmd.Parameters.AddWithValue("@j",unitId.HasValue?unitId.Value:(object)DBNull.Value);
+    cmd.Parameters.AddWithValue("@j",unitId.HasValue?unitId.Value:DBNull.Value);
     await using var r=await cmd.ExecuteReaderAsync();
     while(await r.ReadAsync())
         dt.Rows.Add(r[0],r[1],r[2],r[3],r[4],r[5],r[6]);
@@ -36,7 +36,7 @@ public async Task<DataTable> GetManufacturingPostingLogAsync(
     await using var cmd=new SqlCommand(sql,cn);
     cmd.Parameters.AddWithValue("@od",from.Date);
     cmd.Parameters.AddWithValue("@do",to.Date);
-    cmd.Parameters.AddWithValue("@j",unitId.HasValue?unitId.Value:(object)DBNull.Value);
+    cmd.Parameters.AddWithValue("@j",unitId.HasValue?unitId.Value:DBNull.Value);
     await using var r=await cmd.ExecuteReaderAsync();
     while(await r.ReadAsync())
         dt.Rows.Add(r[0],r[1],r[2],r[3],r[4],r[5],r[6],r[7],r[8],r[9],r[10],r[11],r[12],r[13],r[14]);

@@ -49,7 +49,7 @@ ORDER BY K.NAZIV,K.SIFROB
         while (await reader.ReadAsync())
         {
             int kpSif = Convert.ToInt32(reader["KPSIFRA"]);
-            int? robaSif = reader["ROBASIFRA"] != DBNull.Value ? Convert.ToInt32(reader["ROBASIFRA"]) : (int?)null;
+            int? robaSif = reader["ROBASIFRA"] != DBNull.Value ? Convert.ToInt32(reader["ROBASIFRA"]) : null;
             decimal kol = Convert.ToDecimal(reader["STANJE"]);
             decimal nc = Convert.ToDecimal(reader["NC"]);
             decimal robaCijBez = Convert.ToDecimal(reader["CIJENABEZPDV"]);

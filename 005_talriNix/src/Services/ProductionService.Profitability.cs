@@ -31,7 +31,7 @@ public sealed partial class ProductionService {
         var dt = new DataTable(); foreach (var c in new[] { "Nalog", "Datum", "Proizvodnja", "Status", "Planski trošak", "Stvarni trošak", "Odstupanje", "GK" }) dt.Columns.Add(c);
         await using var cn = CreateConnection(); await cn.OpenAsync();
         var sql = "SELECT N.BrNalog,N.Datum,J.Naziv,N.Status,N.PlanskiTrosak,N.StvarniTrosak,(N.StvarniTrosak-N.PlanskiTrosak) ODST,N.BrNalGK FROM ProizvodnjaNalog N JOIN ProizvodnjaJedinica J ON J.JedinicaID=N.JedinicaID WHERE N.Datum>=@od AND N.Datum<DATEADD(day,1,@do) AND (@j IS NULL OR N.JedinicaID=@j) ORDER BY N.Datum,N.BrNalog";
-        await using var cmd = new SqlCommand(sql, cn); cmd.Parameters.AddWithValue("@od", from.Date); cmd.Parameters.AddWithValue("@do", to.Date); cmd.Parameters.AddWithValue("@j", unitId.HasValue ? (object)unitId.Value : DBNull.Value);
+        await using var cmd = new SqlCommand(sql, cn); cmd.Parameters.AddWithValue("@od", from.Date); cmd.Parameters.AddWithValue("@do", to.Date); cmd.Parameters.AddWithValue("@j", unitId.HasValue ? unitId.Value : DBNull.Value);
         await using var r = await cmd.ExecuteReaderAsync(); while (await r.ReadAsync()) dt.Rows.Add($"P-{r[0]}", r[1], r[2], r[3], r[4], r[5], r[6], r[7]);
         return dt;
     }
