@@ -215,7 +215,7 @@ WHERE k.F8=0 AND k.KpSifKom=@s ORDER BY k.Datum DESC,k.ID DESC
     public async Task<List<ProductionFlowLine>> GetGpFlowLinesWithNcAsync(
         string tip, int sifObj, int? orderId = null)
     {
-        var lines = await GetGpPredmnijevaFromNalogAsync(tip, sifObj, orderId);
+        var lines = await GetGpStockLinesAsync(tip, sifObj, orderId);
         await using var cn = CreateConnection();
         await cn.OpenAsync();
         foreach (var x in lines)

@@ -12,7 +12,7 @@ public sealed partial class ProductionService
     /// Čita GP artikle iz KPOpis sa zalihom za zadani tip+sif_obj.
     /// Ako je dan nalog, artikli iz ProizvodnjaNalogGP su označeni kao odabrani s količinom iz naloga.
     /// </summary>
-    public async Task<List<ProductionFlowLine>> GetGpPredmnijevaFromNalogAsync(
+    public async Task<List<ProductionFlowLine>> GetGpStockLinesAsync(
         string tip, int sifObj, int? orderId = null)
     {
         await using var connection = CreateConnection();
@@ -57,7 +57,7 @@ ORDER BY K.NAZIV,K.SIFROB
             decimal robaCij = Convert.ToDecimal(reader["ROBACIJENA"]);
             decimal priceSP = robaCijBez > 0 ? Math.Round(robaCijBez * (100 + pdv) / 100, 4)
                 : (robaCij > 0 ? robaCij : 0);
-            decimal ospBr = gpFromOrder.TryGetValue(kpSif, out decimal ob) ? Math.Min(ob, kol) : 0;
+            decimal kolIzNaloga = gpFromOrder.TryGetValue(kpSif, out decimal ob) ? Math.Min(ob, kol) : 0;
             items.Add(new ProductionFlowLine
             {
                 SourceKind = "GP",
@@ -67,7 +67,7 @@ ORDER BY K.NAZIV,K.SIFROB
                 Naziv = reader["NAZIV"]?.ToString()?.Trim() ?? "",
                 Jmj = reader["JMJ"]?.ToString()?.Trim() ?? "KOM",
                 Stanje = kol,
-                Kolicina = ospBr,
+                Kolicina = kolIzNaloga,
                 Nc = nc,
                 CijenaSaPdv = priceSP,
                 PdvStopa = pdv,
@@ -82,8 +82,8 @@ ORDER BY K.NAZIV,K.SIFROB
         var priceMap = gpSifRobs
             .GroupBy(x => x.SifRob).ToDictionary(x => x.Key, x => x.First().ProdajnaBezPdv);
         foreach (var it in items)
-            if (it.SifRob is > 0 && priceMap.TryGetValue(it.Id, out decimal pNab) && pNab > 0)
-                it.CijenaSaPdv = GpPriceMath.Gross(pNab, it.PdvStopa);
+            if (it.SifRob is > 0 && priceMap.TryGetValue(it.Id, out decimal prodajnaBezPdv) && prodajnaBezPdv > 0)
+                it.CijenaSaPdv = GpPriceMath.Gross(prodajnaBezPdv, it.PdvStopa);
 
         return items;
     }
