@@ -144,7 +144,7 @@ ORDER BY DatumOd DESC", cn);
                 if (w.DatumZaposlenja > date || (w.DatumPrestanka is not null && w.DatumPrestanka.Value < new DateTime(year, month, 1))) continue;
                 var contract = await LoadContract(cn, (SqlTransaction)tr, w.ID, date);
                 if (contract == null) { missingContracts.Add(w.ImePrezime); continue; }
-                decimal licniOdbitak = await RadnikasaniOsnovaAsync(cn, (SqlTransaction)tr, w.ID, date);
+                decimal licniOdbitak = await LicniOdbitakAsync(cn, (SqlTransaction)tr, w.ID, date);
                 decimal minuliProcenat = payrollSettings.AutomatskiMinuliRad
                     ? await AutoMinuliAsync(cn, (SqlTransaction)tr, w, date, payrollSettings.MinuliRadStopaGodisnje)
                     : (contract.MinuliRadProcenat ?? w.MinuliRad);
