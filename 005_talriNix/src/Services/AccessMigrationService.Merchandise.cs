@@ -6,10 +6,6 @@ using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
 using talriNix.Data;
 using talriNix.Models;
-using DbSql = Microsoft.Data.SqlClient.SqlCommand;
-using DbConn = Microsoft.Data.SqlClient.SqlConnection;
-using DbTran = Microsoft.Data.SqlClient.SqlTransaction;
-using DbProvider = Microsoft.Data.SqlClient.SqlClientFactory;
 
 namespace talriNix.Services;
 
@@ -27,7 +23,7 @@ public sealed partial class AccessMigrationService
         var result = new AccessArticleImportResult();
         await using var cn = DbConnectionFactory.Create(AppSession.Config, AppSession.Firma.Baza);
         await cn.OpenAsync();
-        await using var tx = (DbTran)await cn.BeginTransactionAsync(IsolationLevel.Serializable);
+        await using var tx = (SqlTransaction)await cn.BeginTransactionAsync(IsolationLevel.Serializable);
         try
         {
             await EnsureArticleMigrationSchemaAsync(cn, tx);
@@ -123,7 +119,7 @@ public sealed partial class AccessMigrationService
                         }
                         if (await RobaCodeExistsAsync(cn, tx, code))
                         {
-                            await using var upd = new DbSql("UPDATE dbo.Robe SET\n" +
+                            await using var upd = new SqlCommand("UPDATE dbo.Robe SET\n" +
                                 "BARKOD=CASE WHEN @b='' THEN BARKOD ELSE @b END,\n" +
                                 "NAZIV=@n,JMJ=@j,NC=@nc,MINKOL=@min,TARID=@tar,KATID=CASE WHEN @kat='' THEN KATID ELSE @kat END,ASORTIMAN=CASE WHEN @as=0 THEN ASORTIMAN ELSE @as END,SYNC=0\nWHERE SIFROB=@s", cn, tx);
                             AddRobaMigrationParams(upd, code, barkod, naziv, jmj, nc, min, asort, tariffId);
@@ -133,7 +129,7 @@ public sealed partial class AccessMigrationService
                         }
                         else
                         {
-                            await using var ins = new DbSql("INSERT dbo.Robe\n(SIFROB,BARKOD,NAZIV,ASORTIMAN,NC,JMJ,MINKOL,NOVSIF,PAK,PROIZVOD,TARID,ZAVTR,TIPTROSKA,TROSAKID,ZAUSTAVI,ESENC,IDESENC,KATID,TIPPROIZV,SIFPROIZV,FIXNAESENC,SYNC)\nVALUES(@s,@b,@n,@as,@nc,@j,@min,@s,1,0,@tar,0,@tt,@ti,0,0,0,NULLIF(@kat,''),'D',1,0,0)", cn, tx);
+                            await using var ins = new SqlCommand("INSERT dbo.Robe\n(SIFROB,BARKOD,NAZIV,ASORTIMAN,NC,JMJ,MINKOL,NOVSIF,PAK,PROIZVOD,TARID,ZAVTR,TIPTROSKA,TROSAKID,ZAUSTAVI,ESENC,IDESENC,KATID,TIPPROIZV,SIFPROIZV,FIXNAESENC,SYNC)\nVALUES(@s,@b,@n,@as,@nc,@j,@min,@s,1,0,@tar,0,@tt,@ti,0,0,0,NULLIF(@kat,''),'D',1,0,0)", cn, tx);
                             AddRobaMigrationParams(ins, code, barkod, naziv, jmj, nc, min, asort, tariffId);
                             ins.Parameters.AddWithValue("@kat", katId);
                             ins.Parameters.AddWithValue("@tt", defaultCost.Item1);
@@ -164,9 +160,9 @@ public sealed partial class AccessMigrationService
         catch { await tx.RollbackAsync(); throw; }
     }
 
-    private static async Task<int> ScalarIntAsync(DbConn cn, DbTran tx, string sql, params (string, object)[] ps)
+    private static async Task<int> ScalarIntAsync(SqlConnection cn, SqlTransaction tx, string sql, params (string, object)[] ps)
     {
-        await using var cmd = new DbSql(sql, cn, tx);
+        await using var cmd = new SqlCommand(sql, cn, tx);
         foreach (var p in ps) cmd.Parameters.AddWithValue(p.Item1, p.Item2);
         return Convert.ToInt32(await cmd.ExecuteScalarAsync());
     }
