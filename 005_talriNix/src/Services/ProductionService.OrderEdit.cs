@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
 using talriNix.Models;
 using talriNix.Shared.Security;
-using CoreSecurity = talriNix.Shared.Security;
 
 namespace talriNix.Services;
 public sealed partial class ProductionService
