@@ -361,14 +361,14 @@ WHERE TIP='U' AND TIPKOM='K' AND SIFKOM=@k AND BRFAK=@bf", cn);
                     if(s.D.TipKom!="K"||s.D.KomitId<=0)throw new InvalidOperationException("Ulaz materijala za KUF mora imati dobavljača tip K.");
                     var import=await LoadImportAsync(cn,tx,s.D);
                     if(import==null){
-                        G(stock,"S",stockAn,b,0,"Zalihe materijala");if(s.Vat!=0)G(Auto(auto,21,"Pretporez"),"-",0,s.Vat,0,"Pretporez");
+                        G(stock,"S",stockAn,b,0,"Zalihe materijala");if(s.Vat!=0)G(Auto(auto,PRETPOREZ,"Pretporez"),"-",0,s.Vat,0,"Pretporez");
                         var ap=await PartnerAccountAsync(cn,tx,s.D.TipKom,s.D.KomitId);
-                        var acc=string.IsNullOrWhiteSpace(ap.Konto)?Auto(auto,ap.Country==3?44:4,ap.Country==3?"Obaveze prema INO dobavljaču":"Obaveze prema dobavljaču"):ap.Konto;
+                        var acc=string.IsNullOrWhiteSpace(ap.Konto)?Auto(auto,ap.Country==3?INO_DOBAVLJACI:OBAVEZE_DOBAVLJACI,ap.Country==3?"Obaveze prema INO dobavljaču":"Obaveze prema dobavljaču"):ap.Konto;
                         G(acc,"K",s.D.KomitId,0,s.Gross,"Dobavljač");
                     }
                     else{
                         var nc=Math.Round(import.FakturnaVrijednost+import.Troskovi.Where(t=>t.UlaziUNabavnu).Sum(t=>t.Osnovica),2);G(stock,"S",stockAn,nc,0,"Uvoz - zalihe materijala");
-                        var ap=await PartnerAccountAsync(cn,tx,s.D.TipKom,s.D.KomitId);var acc=string.IsNullOrWhiteSpace(ap.Konto)?Auto(auto,ap.Country==3?44:4,ap.Country==3?"Obaveze prema INO dobavljaču":"Obaveze prema dobavljaču"):ap.Konto;
+                        var ap=await PartnerAccountAsync(cn,tx,s.D.TipKom,s.D.KomitId);var acc=string.IsNullOrWhiteSpace(ap.Konto)?Auto(auto,ap.Country==3?INO_DOBAVLJACI:OBAVEZE_DOBAVLJACI,ap.Country==3?"Obaveze prema INO dobavljaču":"Obaveze prema dobavljaču"):ap.Konto;
                         G(acc,"K",s.D.KomitId,0,import.FakturnaVrijednost,"Uvoz - strani dobavljač");
                         foreach(var t in import.Troskovi){
                             if(t.IsFinancialLinked){
@@ -380,15 +380,15 @@ WHERE TIP='U' AND TIPKOM='K' AND SIFKOM=@k AND BRFAK=@bf", cn);
                             bool vatLike=t.Vrsta.Contains("UVOZNI PDV",StringComparison.OrdinalIgnoreCase);
                             if(customsLike||vatLike){
                                 if(Math.Abs(t.Osnovica)>=.005m){
-                                    if(!t.UlaziUNabavnu)G(Auto(auto,18,"Troškovi"),"-",0,t.Osnovica,0,t.Vrsta);
-                                    G(Auto(auto,41,"Obaveza za carinu"),t.TipKom,t.KomitId,0,t.Osnovica,t.Vrsta+" - carina/davanje");
+                                    if(!t.UlaziUNabavnu)G(Auto(auto,TROSKOVI,"Troškovi"),"-",0,t.Osnovica,0,t.Vrsta);
+                                    G(Auto(auto,OBAVEZA_CARINA,"Obaveza za carinu"),t.TipKom,t.KomitId,0,t.Osnovica,t.Vrsta+" - carina/davanje");
                                 }
-                                if(Math.Abs(t.Pdv)>=.005m){G(Auto(auto,40,"Uvozni pretporez / PDV po JCI"),"-",0,t.Pdv,0,t.Vrsta+" - uvozni PDV");G(Auto(auto,42,"Obaveza za PDV pri uvozu"),t.TipKom,t.KomitId,0,t.Pdv,t.Vrsta+" - obaveza PDV");}
+                                if(Math.Abs(t.Pdv)>=.005m){G(Auto(auto,UVOZNI_PRETPOREZ,"Uvozni pretporez / PDV po JCI"),"-",0,t.Pdv,0,t.Vrsta+" - uvozni PDV");G(Auto(auto,OBAVEZA_UVOZNI_PDV,"Obaveza za PDV pri uvozu"),t.TipKom,t.KomitId,0,t.Pdv,t.Vrsta+" - obaveza PDV");}
                                 continue;
                             }
-                            if(t.KomitId<=0)throw new InvalidOperationException("Trošak uvoza '"+t.Vrsta+"' nema komitenta.");if(!t.UlaziUNabavnu&&Math.Abs(t.Osnovica)>=.005m)G(Auto(auto,18,"Troškovi"),"-",0,t.Osnovica,0,t.Vrsta);
-                            if(Math.Abs(t.Pdv)>=.005m)G(Auto(auto,21,"Pretporez"),"-",0,t.Pdv,0,t.Vrsta+" - PDV");
-                            var tp=await PartnerAccountAsync(cn,tx,t.TipKom,t.KomitId);var tacc=string.IsNullOrWhiteSpace(tp.Konto)?Auto(auto,tp.Country==3?44:4,tp.Country==3?"Obaveze prema INO dobavljaču":"Obaveze prema dobavljaču"):tp.Konto;
+                            if(t.KomitId<=0)throw new InvalidOperationException("Trošak uvoza '"+t.Vrsta+"' nema komitenta.");if(!t.UlaziUNabavnu&&Math.Abs(t.Osnovica)>=.005m)G(Auto(auto,TROSKOVI,"Troškovi"),"-",0,t.Osnovica,0,t.Vrsta);
+                            if(Math.Abs(t.Pdv)>=.005m)G(Auto(auto,PRETPOREZ,"Pretporez"),"-",0,t.Pdv,0,t.Vrsta+" - PDV");
+                            var tp=await PartnerAccountAsync(cn,tx,t.TipKom,t.KomitId);var tacc=string.IsNullOrWhiteSpace(tp.Konto)?Auto(auto,tp.Country==3?INO_DOBAVLJACI:OBAVEZE_DOBAVLJACI,tp.Country==3?"Obaveze prema INO dobavljaču":"Obaveze prema dobavljaču"):tp.Konto;
                             G(tacc,t.TipKom,t.KomitId,0,t.Ukupno,t.Vrsta);
                         }
                     }break;
@@ -402,8 +402,8 @@ WHERE TIP='U' AND TIPKOM='K' AND SIFKOM=@k AND BRFAK=@bf", cn);
                     break;
                 case 51:G(s.D.TipKom is "R" or "P" ? set.KontoPovratProizvodnje : set.KontoIzlaz,"-",0,b,0,s.D.TipKom is "R" or "P" ? "Materijal u proizvodnju" : "Izlaz materijala");G(stock,"S",stockAn,0,b,"Zalihe materijala");break;
                 case 52:if(s.D.TipKom!="K"||s.D.KomitId<=0)throw new InvalidOperationException("Povrat dobavljaču mora imati dobavljača tip K.");
-                    var rp=await PartnerAccountAsync(cn,tx,s.D.TipKom,s.D.KomitId);var racc=string.IsNullOrWhiteSpace(rp.Konto)?Auto(auto,rp.Country==3?44:4,rp.Country==3?"Obaveze prema INO dobavljaču":"Obaveze prema dobavljaču"):rp.Konto;
-                    G(racc,"K",s.D.KomitId,s.Gross,0,"Povrat dobavljaču");G(stock,"S",stockAn,0,b,"Zalihe materijala");if(s.Vat!=0)G(Auto(auto,21,"Pretporez"),"-",0,0,s.Vat,"Storno pretporeza");break;
+                    var rp=await PartnerAccountAsync(cn,tx,s.D.TipKom,s.D.KomitId);var racc=string.IsNullOrWhiteSpace(rp.Konto)?Auto(auto,rp.Country==3?INO_DOBAVLJACI:OBAVEZE_DOBAVLJACI,rp.Country==3?"Obaveze prema INO dobavljaču":"Obaveze prema dobavljaču"):rp.Konto;
+                    G(racc,"K",s.D.KomitId,s.Gross,0,"Povrat dobavljaču");G(stock,"S",stockAn,0,b,"Zalihe materijala");if(s.Vat!=0)G(Auto(auto,PRETPOREZ,"Pretporez"),"-",0,0,s.Vat,"Storno pretporeza");break;
                 case 53:G(set.KontoOtpis,"-",0,b,0,"Otpis / manjak materijala");G(stock,"S",stockAn,0,b,"Zalihe materijala");break;
                 case 81:throw new InvalidOperationException("Autogenerirani izlaz RN se knjiži pri zatvaranju proizvodnje.");
                 case 101:throw new InvalidOperationException("Faktura materijala se knjiži zajedno sa GK + KIF u trenutku kreiranja fakture.");
