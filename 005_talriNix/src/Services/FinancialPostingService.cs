@@ -317,7 +317,7 @@ WHERE TIP=@tip AND TIPOBJ=@o AND SIFOBJ=@s AND DIO=@dio
                     if (neop < 0 || neop > gross) throw new InvalidOperationException($"Stavka {l.Rbr}: neoporezivi dio mora biti između 0 i ukupnog iznosa.");
                     if (l.Odbit < 0 || l.Odbit > 100) throw new InvalidOperationException($"Stavka {l.Rbr}: procenat odbitka PDV-a mora biti 0-100%.");
                     decimal taxable = Math.Round(gross - neop, 2);
-                    decimal pdv = h.Pdv ? Math.Round(taxable * REALIZOVANI_PDV / 117m, 2) : 0;
+                    decimal pdv = h.Pdv ? Math.Round(taxable * 17 / 117m, 2) : 0;
                     decimal baseAmount = Math.Round(taxable - pdv, 2);
                     decimal pct = (decimal)l.Odbit;
                     decimal deductible = Math.Round(pdv * pct / 100m, 2);
@@ -345,7 +345,7 @@ WHERE TIP=@tip AND TIPOBJ=@o AND SIFOBJ=@s AND DIO=@dio
                 foreach (var l in lines)
                 {
                     decimal gross = Math.Round((decimal)l.Iznos * sign, 2);
-                    decimal pdv = h.Pdv ? Math.Round(gross * REALIZOVANI_PDV / 117m, 2) : 0;
+                    decimal pdv = h.Pdv ? Math.Round(gross * 17 / 117m, 2) : 0;
                     decimal bez = Math.Round(gross - pdv, 2);
                     if (h.TypeId == 102)
                     {
@@ -377,7 +377,7 @@ WHERE TIP=@tip AND TIPOBJ=@o AND SIFOBJ=@s AND DIO=@dio
                 foreach (var l in lines)
                 {
                     decimal gross = Math.Round((decimal)l.Iznos * sign, 2);
-                    decimal pdv = h.Pdv ? Math.Round(gross * REALIZOVANI_PDV / 117m, 2) : 0;
+                    decimal pdv = h.Pdv ? Math.Round(gross * 17 / 117m, 2) : 0;
                     decimal bez = Math.Round(gross - pdv, 2);
                     if (string.IsNullOrWhiteSpace(l.Konto)) throw new InvalidOperationException("Za avans dobavljača unesite Konto datog avansa na svakoj stavci.");
                     A(l.Konto, h.PartnerType, h.PartnerId, bez, 0, l.Opis);
@@ -465,7 +465,7 @@ WHERE TIP=@tip AND TIPOBJ=@o AND SIFOBJ=@s AND DIO=@dio
                 decimal gross=Math.Round(q.Sum(x=>(decimal)x.Iznos),2), neop=Math.Round(q.Sum(x=>(decimal)x.Neop),2);
                 int sign = h.TypeId is 3 or 22 or 72 or 102 ? -1 : 1;
                 gross *= sign; neop *= sign;
-                decimal taxable=Math.Round(gross-neop,2), pdv=h.Pdv?Math.Round(taxable*REALIZOVANI_PDV/117m,2):0, bez=Math.Round(gross-pdv,2);
+                decimal taxable=Math.Round(gross-neop,2), pdv=h.Pdv?Math.Round(taxable*17/117m,2):0, bez=Math.Round(gross-pdv,2);
                 if (h.TypeId == 102)
                 {
                     var rows = q.Select(x => CreditNoteRules.Amounts(x, h.Pdv)).ToList();
