@@ -140,8 +140,7 @@ public static class PayrollReportsService
 
     private static Paragraph P(string s, double fs = 9, bool bold = false, TextAlignment a = TextAlignment.Left)
     {
-        var p = new Paragraph(new Run(s)) { FontSize = fs, FontWeight = bold ? FontWeights.Bold : FontWeights.Normal, TextAlignment = a, Margin = new Thickness(0, 2, 0, 2) };
-        return p;
+        return new Paragraph(new Run(s)) { FontSize = fs, FontWeight = bold ? FontWeights.Bold : FontWeights.Normal, TextAlignment = a, Margin = new Thickness(0, 2, 0, 2) };
     }
 
     private static void Signatures(FlowDocument doc, PayrollCompanyPrintInfo f)
