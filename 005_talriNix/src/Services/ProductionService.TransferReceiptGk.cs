@@ -462,7 +462,7 @@ ORDER BY pk.PackageNo, i.NazivProizvoda
       }
     }
 
-    // Docissue #58: paket sa kutijama iste artikle prodaje se kao kutija.
+    // Paket sa kutijama iste artikle prodaje se kao kutija.
     // Ako se ista SifApi pojavi kao komad i kao kutija, spajamo ih u jednu kutijsku stavku.
     // Artikl bez kutijske veze ostaje komad.
     var apiCodes = gpItems

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace talriNix.Tests.Finance;
 
-/// <summary>Partners, expense types and the service catalogue as AnalyticsWindow, PartnerEditWindow, ExpenseTypeWindow and ServiceCatalogWindow keep them (issue 9).</summary>
+/// <summary>Partners, expense types and the service catalogue as AnalyticsWindow, PartnerEditWindow, ExpenseTypeWindow and ServiceCatalogWindow keep them.</summary>
 [Collection(DatabaseCollection.Name)]
 public class CatalogueTests : FinanceDatabase
 {

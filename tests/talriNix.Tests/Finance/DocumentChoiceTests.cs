@@ -5,7 +5,7 @@ using Xunit;
 
 namespace talriNix.Tests.Finance;
 
-/// <summary>FinancialDocumentChoiceWindow → FinancialDocumentWindow: every type button leads to a document type (issue 9).</summary>
+/// <summary>FinancialDocumentChoiceWindow → FinancialDocumentWindow: every type button leads to a document type.</summary>
 public class DocumentChoiceTests
 {
     [Fact]

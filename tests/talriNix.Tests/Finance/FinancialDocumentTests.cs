@@ -8,7 +8,7 @@ using Xunit;
 
 namespace talriNix.Tests.Finance;
 
-/// <summary>Financial documents and the cash desk as FinancialDocumentWindow saves, posts, reports and fiscalises them (issue 9).</summary>
+/// <summary>Financial documents and the cash desk as FinancialDocumentWindow saves, posts, reports and fiscalises them.</summary>
 [Collection(DatabaseCollection.Name)]
 public class FinancialDocumentTests : FinanceDatabase
 {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace talriNix.Tests.Finance;
 
-/// <summary>KIF/KUF book, PDV return, TKU book and periodic invoices as VatBookWindow, PdvReturnWindow, TkuBookWindow and PeriodicInvoicesWindow load them (issue 9).</summary>
+/// <summary>KIF/KUF book, PDV return, TKU book and periodic invoices as VatBookWindow, PdvReturnWindow, TkuBookWindow and PeriodicInvoicesWindow load them.</summary>
 [Collection(DatabaseCollection.Name)]
 public class VatBookTests : FinanceDatabase, IDisposable
 {

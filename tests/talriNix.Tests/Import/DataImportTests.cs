@@ -9,7 +9,7 @@ using Xunit;
 namespace talriNix.Tests.Import;
 
 /// <summary>Podešavanja › Uvoz podataka: DataImportWindow reads the file with TabularImportReader, maps its columns with
-/// DataImportService.AutoMap, checks it with Validate and imports it with ExecuteAsync in the mode chosen (issue 12).</summary>
+/// DataImportService.AutoMap, checks it with Validate and imports it with ExecuteAsync in the mode chosen.</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class DataImportTests : FinanceDatabase, IDisposable
 {

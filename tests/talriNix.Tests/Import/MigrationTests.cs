@@ -8,7 +8,7 @@ using Xunit;
 namespace talriNix.Tests.Import;
 
 /// <summary>Podešavanja › Migracija: AccessMigrationWindow points AccessMigrationService at a folder of legacy .xls exports
-/// and imports the chart of accounts, partners, the general ledger, goods and material with their opening stock (issue 12).</summary>
+/// and imports the chart of accounts, partners, the general ledger, goods and material with their opening stock.</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class MigrationTests : FinanceDatabase, IDisposable
 {

@@ -8,7 +8,7 @@ using Xunit;
 namespace talriNix.Tests.Payroll;
 
 /// <summary>
-/// The payroll jobs of PayrollWindow (issue 11) through the services its windows call. The expected figures are worked
+/// The payroll jobs of PayrollWindow through the services its windows call. The expected figures are worked
 /// by hand from the stored rates (see PayrollDatabase): gross → worker contributions → tax base after the allowance → tax → net.
 /// </summary>
 [Collection(DatabaseCollection.Name)]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace talriNix.Tests.Production;
 
-/// <summary>The jobs of the material warehouse (MaterialWindow and its dialogs), through the services the windows call (issue 10).</summary>
+/// <summary>The jobs of the material warehouse (MaterialWindow and its dialogs), through the services the windows call.</summary>
 [Collection(DatabaseCollection.Name)]
 public class MaterialTests : MaterialData
 {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace talriNix.Tests.Production;
 
-/// <summary>The jobs of production (ProductionWindow and its dialogs), through ProductionService and ProductionPostingJournal (issue 10).</summary>
+/// <summary>The jobs of production (ProductionWindow and its dialogs), through ProductionService and ProductionPostingJournal.</summary>
 [Collection(DatabaseCollection.Name)]
 public class ProductionTests : MaterialData
 {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace talriNix.Tests.Start;
 
-/// <summary>The jobs of the start and administration, through the services the windows call (issue 8).</summary>
+/// <summary>The jobs of the start and administration, through the services the windows call.</summary>
 [Collection(DatabaseCollection.Name)]
 public class StartTests
 {
