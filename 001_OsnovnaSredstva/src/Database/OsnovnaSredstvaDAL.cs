@@ -167,7 +167,7 @@ namespace OsnovnaSredstva.Database
                 new SqlParameter("@NabavnaVrijednost",      os.NabavnaVrijednost),
                 new SqlParameter("@IspravkaVrijednosti",    os.IspravkaVrijednosti),
                 new SqlParameter("@RevalorizacijskaRezerva",os.RevalorizacijskaRezerva),
-                new SqlParameter("@StopaAmortizacije",      os.StopаAmortizacije),
+                new SqlParameter("@StopaAmortizacije",      os.StopaAmortizacije),
                 new SqlParameter("@MetodaAmortizacije",     (int)os.Metoda),
                 new SqlParameter("@VijekTrajanja",          os.VijekTrajanja),
                 new SqlParameter("@Status",                 (int)os.Status),

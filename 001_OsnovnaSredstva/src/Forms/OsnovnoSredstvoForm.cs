@@ -918,7 +918,7 @@ namespace OsnovnaSredstva.Forms
                 DatumAktivacije = dtpAktivacije.Value.Date,
                 NabavnaVrijednost = numNabavna.Value,
                 IspravkaVrijednosti = numIspravka.Value,
-                StopаAmortizacije = numStopa.Value,
+                StopaAmortizacije = numStopa.Value,
                 VijekTrajanja = (int)numVijek.Value,
                 Metoda = (MetodaAmortizacije)(cmbMetoda.SelectedIndex + 1),
                 Status = (StatusSredstva)(cmbStatus.SelectedIndex > 0 ? cmbStatus.SelectedIndex : 1),

@@ -43,7 +43,7 @@ namespace OsnovnaSredstva.Models
         public decimal NabavnaVrijednost { get; set; }
         public decimal IspravkaVrijednosti { get; set; }
         public decimal RevalorizacijskaRezerva { get; set; }
-        public decimal StopаAmortizacije { get; set; }
+        public decimal StopaAmortizacije { get; set; }
         public int VijekTrajanja { get; set; }
         public MetodaAmortizacije Metoda { get; set; } = MetodaAmortizacije.Proporcionalna;
         public StatusSredstva Status { get; set; } = StatusSredstva.Aktivno;

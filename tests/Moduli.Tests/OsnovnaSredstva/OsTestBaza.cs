@@ -117,7 +117,7 @@ namespace Moduli.Tests.OsnovnaSredstva
             {
                 InvBroj = Jedinstveno("T"), Naziv = "Test sredstvo", GrupaID = Convert.ToInt32(grupa["ID"]),
                 DatumNabavke = aktivacija ?? new DateTime(2026, 1, 10), DatumAktivacije = aktivacija ?? new DateTime(2026, 1, 10),
-                NabavnaVrijednost = nabavna, IspravkaVrijednosti = ispravka, StopаAmortizacije = stopa, VijekTrajanja = 5, Metoda = metoda,
+                NabavnaVrijednost = nabavna, IspravkaVrijednosti = ispravka, StopaAmortizacije = stopa, VijekTrajanja = 5, Metoda = metoda,
                 KontoNabavke = "022", KontoAmortizacije = "541", KontoIspravke = "0292"
             };
             return (int)new OsnovnaSredstvaDAL().DodajSredstvo(os);
