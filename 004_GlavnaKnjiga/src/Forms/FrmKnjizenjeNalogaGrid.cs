@@ -911,8 +911,7 @@ ORDER BY CASE WHEN CAST(SIFRA AS varchar(20)) LIKE @q+'%' THEN 0 ELSE 1 END, SIF
         {
             if (columnIndex < 0 || (grid.Columns[columnIndex].Name != "Duguje" && grid.Columns[columnIndex].Name != "Potrazuje")) return true;
             if (string.IsNullOrWhiteSpace(input)) return true;
-            decimal tmp;
-            if (talriNix.Shared.Numbers.DecimalInput.TryParse(input, out tmp)) return true;
+            if (talriNix.Shared.Numbers.DecimalInput.TryParse(input, out _)) return true;
             lblStatus.Text = "Unesite ispravan iznos. Primjer: 702,20.";
             return false;
         }
@@ -960,7 +959,7 @@ ORDER BY CASE WHEN CAST(SIFRA AS varchar(20)) LIKE @q+'%' THEN 0 ELSE 1 END, SIF
             else if (colName == "DatumDok")
             {
                 string s = row.Cells["DatumDok"].Value?.ToString();
-                if (!string.IsNullOrWhiteSpace(s) && !DateTime.TryParse(s, out DateTime tmpD))
+                if (!string.IsNullOrWhiteSpace(s) && !DateTime.TryParse(s, out _))
                 {
                     MessageBox.Show("Datum dokumenta nije ispravan. Primjer: 28.08.2026");
                     row.Cells["DatumDok"].Value = dtpDatum.Value.ToString("dd.MM.yyyy");
@@ -969,7 +968,7 @@ ORDER BY CASE WHEN CAST(SIFRA AS varchar(20)) LIKE @q+'%' THEN 0 ELSE 1 END, SIF
             else if (colName == "Valuta")
             {
                 string s = row.Cells["Valuta"].Value?.ToString();
-                if (!string.IsNullOrWhiteSpace(s) && !DateTime.TryParse(s, out DateTime tmpD))
+                if (!string.IsNullOrWhiteSpace(s) && !DateTime.TryParse(s, out _))
                 {
                     MessageBox.Show("Datum valute nije ispravan. Primjer: 28.08.2026");
                     row.Cells["Valuta"].Value = dtpDatum.Value.ToString("dd.MM.yyyy");
@@ -1462,7 +1461,7 @@ ORDER BY CASE WHEN CAST(SIFRA AS varchar(20)) LIKE @q+'%' THEN 0 ELSE 1 END, SIF
                     string komitent = Convert.ToString(r["Komitent"]).Trim();
                     string brDok = Convert.ToString(r["BrDok"]).Trim();
                     string opis = Convert.ToString(r["IzvodOpis"]).Trim();
-                    string tipArxGk = "-";
+                    string tipAnalitikeGk = "-";
                     int analitikaGk = 0;
                     string nazivAnal = komitent;
                     bool uplata;
@@ -1484,8 +1483,8 @@ WHERE g.brnal=@b AND g.rbr=@r",
                                 P("@b", brNalIzvor), P("@r", rbrIzvor));
                             if (stavkaBanke.Rows.Count > 0)
                             {
-                                tipArxGk = Convert.ToString(stavkaBanke.Rows[0]["TipAnalitike"]).Trim();
-                                if (string.IsNullOrWhiteSpace(tipArxGk)) tipArxGk = "-";
+                                tipAnalitikeGk = Convert.ToString(stavkaBanke.Rows[0]["TipAnalitike"]).Trim();
+                                if (string.IsNullOrWhiteSpace(tipAnalitikeGk)) tipAnalitikeGk = "-";
                                 analitikaGk = Convert.ToInt32(stavkaBanke.Rows[0]["analitika"]);
                                 string naziv = Convert.ToString(stavkaBanke.Rows[0]["NazivAnal"]).Trim();
                                 if (!string.IsNullOrWhiteSpace(naziv)) nazivAnal = naziv;
@@ -1501,8 +1500,8 @@ WHERE g.brnal=@b AND g.rbr=@r",
                     {
                         // Direktan izvodni red nema vezu sa sparenom stavkom.
                         if (r.Table.Columns.Contains("TipAnalitike"))
-                            tipArxGk = Convert.ToString(r["TipAnalitike"]).Trim();
-                        if (string.IsNullOrWhiteSpace(tipArxGk)) tipArxGk = "-";
+                            tipAnalitikeGk = Convert.ToString(r["TipAnalitike"]).Trim();
+                        if (string.IsNullOrWhiteSpace(tipAnalitikeGk)) tipAnalitikeGk = "-";
                         if (r.Table.Columns.Contains("AnalitikaDirekt") && r["AnalitikaDirekt"] != DBNull.Value)
                             analitikaGk = Convert.ToInt32(r["AnalitikaDirekt"]);
                         if (r.Table.Columns.Contains("NazivAnalDirekt"))
@@ -1522,7 +1521,7 @@ WHERE g.brnal=@b AND g.rbr=@r",
                     var row = grid.Rows[i];
                     row.Cells["Konto"].Value = konto;
                     row.Cells["NazivKonta"].Value = NazivKontaZa(konto);
-                    row.Cells["Tip"].Value = tipArxGk;
+                    row.Cells["Tip"].Value = tipAnalitikeGk;
                     row.Cells["Analitika"].Value = analitikaGk;
                     row.Cells["NazivAnal"].Value = nazivAnal;
 

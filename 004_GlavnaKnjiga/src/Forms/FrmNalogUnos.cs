@@ -112,7 +112,7 @@ namespace NorneRia.Forms
             tlp.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));  // gridStavke
 
             // Row 0: Grid nalozi
-            gridNalozi = GrId(21);
+            gridNalozi = Grid(21);
             gridNalozi.SelectionChanged += (s, e) => OnNalogSel();
             tlp.Controls.Add(gridNalozi, 0, 0);
 
@@ -168,7 +168,7 @@ namespace NorneRia.Forms
             tlp.Controls.Add(pnlSaldo, 0, 3);
 
             // Row 4: Grid stavke
-            gridStavke = GrId(20);
+            gridStavke = Grid(20);
             gridStavke.SelectionChanged += (s, e) => OnStavkaSel();
             tlp.Controls.Add(gridStavke, 0, 4);
 
@@ -704,8 +704,8 @@ WHERE gk.brnal=@b ORDER BY gk.rbr",
                     : Convert.ToInt32(row.Cells["Analitika"].Value);
                 txtAnSifra.Text = s > 0 ? s.ToString() : "";
                 UcitajNazivAnalitike();
-                txtDuguje.Text = Convert.ToDecimal(row.Cells["Duguje"].Value ?? (object)0).ToString("N2");
-                txtPotrazuje.Text = Convert.ToDecimal(row.Cells["Potražuje"].Value ?? (object)0).ToString("N2");
+                txtDuguje.Text = Convert.ToDecimal(row.Cells["Duguje"].Value ?? 0).ToString("N2");
+                txtPotrazuje.Text = Convert.ToDecimal(row.Cells["Potražuje"].Value ?? 0).ToString("N2");
                 txtBrojDok.Text = row.Cells["Br.dok."].Value?.ToString() ?? "";
                 txtOpisStavke.Text = row.Cells["Opis"].Value?.ToString() ?? "";
                 if (row.Cells["Valuta"].Value != DBNull.Value)
@@ -778,7 +778,7 @@ WHERE gk.brnal=@b ORDER BY gk.rbr",
                             "VALUES(@b,@d,@o,@t,@n,0)",
                             P("@b", br), P("@d", dtpDatumNal.Value.Date), P("@o", txtOpisNal.Text),
                             P("@t", cmbTipNal.Text),
-                            P("@n", string.IsNullOrWhiteSpace(txtNapomena?.Text) ? (object)DBNull.Value : txtNapomena.Text));
+                            P("@n", string.IsNullOrWhiteSpace(txtNapomena?.Text) ? DBNull.Value : txtNapomena.Text));
                     }
                     catch
                     {
@@ -795,7 +795,7 @@ WHERE gk.brnal=@b ORDER BY gk.rbr",
                         DatabaseManager.Instance.IzvrsiNaredbu(
                             "UPDATE dbo.OpisNaloga SET DATUM=@d,OPIS=@o,TIPNAL=@t,NAPOMENA=@n,SYNC=0 WHERE BRNAL=@b",
                             P("@b", br), P("@d", dtpDatumNal.Value.Date), P("@o", txtOpisNal.Text), P("@t", cmbTipNal.Text),
-                            P("@n", string.IsNullOrWhiteSpace(txtNapomena?.Text) ? (object)DBNull.Value : txtNapomena.Text));
+                            P("@n", string.IsNullOrWhiteSpace(txtNapomena?.Text) ? DBNull.Value : txtNapomena.Text));
                     }
                     catch
                     {
@@ -1525,7 +1525,7 @@ WHERE gk.brnal=@b ORDER BY gk.rbr", P("@b", _aktBrNal));
             return s != null && s.Length > max ? s.Substring(0, max) + ".." : (s ?? "");
         }
 
-        private DataGridView GrId(int rh)
+        private DataGridView Grid(int rh)
         {
             return new DataGridView
             {
