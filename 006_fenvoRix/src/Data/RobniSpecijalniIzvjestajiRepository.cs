@@ -466,19 +466,20 @@ ORDER BY TKM_BROJ";
                     });
                 }
             }
-            var byKey=kandidati.ToDictionary(x=>$"{x.Datum.Year}|{x.SourceKey}",StringComparer.OrdinalIgnoreCase);
+            static string Kljuc(TkmRed x)=>$"{x.Datum.Year}|{x.SourceKey}";
+            var byKey=kandidati.ToDictionary(Kljuc,StringComparer.OrdinalIgnoreCase);
             foreach(var t in trajni)
             {
-                if(!byKey.TryGetValue($"{t.Datum.Year}|{t.SourceKey}",out var izvor)) t.KontrolaIzvora="IZVOR NESTAO";
+                if(!byKey.TryGetValue(Kljuc(t),out var izvor)) t.KontrolaIzvora="IZVOR NESTAO";
                 else
                 {
                     bool izmijenjen=Math.Abs(t.Ulaz-izvor.Ulaz)>0.005 || Math.Abs(t.Izlaz-izvor.Izlaz)>0.005 || Math.Abs(t.RabatKm-izvor.RabatKm)>0.005;
                     t.KontrolaIzvora=izmijenjen?"IZVOR PROMIJENJEN":"OK";
                 }
             }
-            var used=trajni.Select(x=>$"{x.Datum.Year}|{x.SourceKey}").ToHashSet(StringComparer.OrdinalIgnoreCase);
-            var svi=(samoNeknjizeni ? trajni.Where(x=>!x.ImaTkmBroj && !x.JeStorno).Concat(kandidati.Where(x=>!used.Contains($"{x.Datum.Year}|{x.SourceKey}")))
-                : trajni.Concat(kandidati.Where(x=>!used.Contains($"{x.Datum.Year}|{x.SourceKey}")))).ToList();
+            var used=trajni.Select(Kljuc).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var svi=(samoNeknjizeni ? trajni.Where(x=>!x.ImaTkmBroj && !x.JeStorno).Concat(kandidati.Where(x=>!used.Contains(Kljuc(x))))
+                : trajni.Concat(kandidati.Where(x=>!used.Contains(Kljuc(x))))).ToList();
             double saldo=0;
             foreach(var x in svi.OrderBy(x=>x.Datum.Date).ThenBy(x=>x.TkmBroj??int.MaxValue).ThenBy(x=>x.JePazar?3:(x.TipDok==30||x.TipDok==31)?2:1).ThenBy(x=>x.Datum))
             { saldo += x.Ulaz-x.Izlaz; x.Saldo=saldo; }
