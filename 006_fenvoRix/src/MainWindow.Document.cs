@@ -299,8 +299,8 @@ namespace FinansWpf
 
                 PrikaziDokumentNaFormi();
 
-                await OsvjeziZakljucavanjeAsync();
                 _snimljen = true;
+                await OsvjeziZakljucavanjeAsync();
 
                 var opisTipa = string.IsNullOrWhiteSpace(_opisTipa) ? NazivTipaDokumenta(_dok.TipObj, _dok.TipDok) : _opisTipa;
                 var komitent = _komitenti.FirstOrDefault(x => x.Tip == _dok.TipKom && x.Sifra == _dok.KomitId)?.Naziv ?? "";
