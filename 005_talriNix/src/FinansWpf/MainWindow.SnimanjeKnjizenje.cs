@@ -154,8 +154,8 @@ namespace FinansWpf
                 }
 
                 PrikaziDokumentNaFormi();
-                await OsvjeziZakljucavanjeAsync();
                 _snimljen = true;
+                await OsvjeziZakljucavanjeAsync();
                 var ui = UiStateSettings.Load();
                 string partnerNaziv = _komitenti.FirstOrDefault(x => x.Tip == _dok.TipKom && x.Sifra == _dok.KomitId)?.Naziv ?? "";
                 ui.RememberDocument(_dok.TipObj, _dok.SifObj, _dok.TipDok, _dok.BrDok,
