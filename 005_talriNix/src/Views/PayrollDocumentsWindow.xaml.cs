@@ -30,14 +30,18 @@ namespace talriNix.Views
 
         private async void LoadedAsync(object s, RoutedEventArgs e)
         {
-            _company = await PayrollReportsService.GetCompanyInfoAsync();
-            var workers = await _svc.GetWorkersAsync(true);
-            _worker = workers.FirstOrDefault(x => x.ID == _contract.RadnikID);
-            await LoadPrimanjaAsync();
-            txtWorker.Text = $"{_contract.Radnik} • {_contract.TipUgovora} • {_contract.Status}";
-            txtNumber.Text = $"{DateTime.Today.Year}-{_contract.ID:000}";
-            lstDocs.SelectedIndex = 0;
-            Build();
+            try
+            {
+                _company = await PayrollReportsService.GetCompanyInfoAsync();
+                var workers = await _svc.GetWorkersAsync(true);
+                _worker = workers.FirstOrDefault(x => x.ID == _contract.RadnikID);
+                await LoadPrimanjaAsync();
+                txtWorker.Text = $"{_contract.Radnik} • {_contract.TipUgovora} • {_contract.Status}";
+                txtNumber.Text = $"{DateTime.Today.Year}-{_contract.ID:000}";
+                lstDocs.SelectedIndex = 0;
+                Build();
+            }
+            catch (Exception ex) { MessageBox.Show(ex.Message); }
         }
 
         internal static System.Windows.Documents.TableRow Row(string a, string b, string c, bool bold = false)
