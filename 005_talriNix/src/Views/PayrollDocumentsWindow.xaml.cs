@@ -439,7 +439,7 @@ namespace talriNix.Views
                 ("2) Naziv obveznika", _company?.Naziv ?? ""),
                 ("3) Adresa obveznika", _company?.Adresa ?? ""),
                 ("4) Grad i poštanski broj", _company?.Mjesto ?? ""),
-                ("5) Šifra općine", _worker?.SifraOpcine ?? ""),
+                ("5) Šifra općine", ""),
                 ("6) Vrsta prijave", vrstaPoziv),
                 ("7) Telefon", _company?.Telefon ?? ""),
                 ("8) E-mail", "")
