@@ -72,7 +72,7 @@ public sealed class InvoiceOptionsWindow : Window
         tabs.Items.Add(new TabItem { Header = "Evidencija slanja", Content = log });
         log.Children.Add(deliveries);
         var refresh = new Button { Content = "Osvježi evidenciju", Margin = new(0, 8, 0, 0), Padding = new(8) };
-        refresh.Click += async (s, e) => await RefreshAsync(); log.Children.Add(refresh);
+        refresh.Click += async (s, e) => { try { await RefreshAsync(); } catch (Exception x) { MessageBox.Show(this, x.Message); } }; log.Children.Add(refresh);
         var process = new Button { Content = "Obradi račune na čekanju", Margin = new(0, 8, 0, 0), Padding = new(8) };
         process.Click += async (s, e) =>
         {
