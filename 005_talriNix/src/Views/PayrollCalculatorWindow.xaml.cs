@@ -17,7 +17,7 @@ namespace talriNix.Views
 
         private static decimal D(string s)
         {
-            if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out var v)) return v;
+            if (talriNix.Shared.Numbers.DecimalInput.TryParse(s, out var v)) return v;
             return 0;
         }
 

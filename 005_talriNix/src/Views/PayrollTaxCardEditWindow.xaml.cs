@@ -21,7 +21,7 @@ public partial class PayrollTaxCardEditWindow:Window
         }
         Update();
     }
-    private static decimal D(string s)=>decimal.TryParse(s,NumberStyles.Any,CultureInfo.CurrentCulture,out var d)?d:0;
+    private static decimal D(string s)=>talriNix.Shared.Numbers.DecimalInput.TryParse(s,out var d)?d:0;
     private void Update()=>txtMonthly.Text=$"Mjesečni odbitak: {D(txtBase.Text)*(D(txtFactor.Text)+D(txtChildFactor.Text)+D(txtDepFactor.Text))/12:N2} KM";
     private async void Save_Click(object s,RoutedEventArgs e)
     {
