@@ -13,7 +13,7 @@ public partial class PayrollTaxCardEditWindow:Window
     public PayrollTaxCardEditWindow(PayrollTaxCard? e=null){InitializeComponent();_edit=e;Loaded+=LoadAsync;}
     private async void LoadAsync(object s,RoutedEventArgs e)
     {
-        cmbWorker.ItemsSource=await _svc.GetWorkersAsync(true);
+        try{cmbWorker.ItemsSource=await _svc.GetWorkersAsync(true);}catch(Exception ex){MessageBox.Show(ex.Message);}
         dpFrom.SelectedDate=DateTime.Today;
         if(_edit!=null)
         {
