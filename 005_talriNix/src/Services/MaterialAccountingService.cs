@@ -178,10 +178,11 @@ END;";
             var a20 = await AutoAccountAsync(cn, 20);
             var a22 = await AutoAccountAsync(cn, 22);
             var oth = await AutoAccountAsync(cn, 39);
+            var a38 = await AutoAccountAsync(cn, 38);
             return new MaterialAccountingSettings
             {
-                KontoZalihe = "", KontoPocetno = a20, KontoPovratProizvodnje = a22,
-                KontoVisak = a20, KontoIspravka = a20, KontoIzlaz = a22,
+                KontoZalihe = "", KontoPocetno = a38, KontoPovratProizvodnje = a22,
+                KontoVisak = a38, KontoIspravka = a38, KontoIzlaz = a22,
                 KontoOtpis = oth, KontoTrosakProdaje = a20
             };
         }
@@ -305,8 +306,8 @@ WHERE TIP='U' AND TIPKOM='K' AND SIFKOM=@k AND BRFAK=@bf", cn);
         static async Task<MaterialAccountingSettings> LoadSettingsAsync(SqlConnection cn, SqlTransaction? tx)
         {
             async Task<string> ac(int id) { await using var c=new SqlCommand("SELECT TOP 1 RTRIM(konto) FROM dbo.PodesenjaAutomatskogKnjizenja WHERE sifra=@s",cn,tx); c.Parameters.AddWithValue("@s",id); return (await c.ExecuteScalarAsync() as string)?.Trim() ?? ""; }
-            var a20=await ac(20);var a22=await ac(22);var oth=await ac(39);
-            return new MaterialAccountingSettings { KontoZalihe="", KontoPocetno=a20, KontoPovratProizvodnje=a22, KontoVisak=a20, KontoIspravka=a20, KontoIzlaz=a22, KontoOtpis=oth, KontoTrosakProdaje=a20 };
+            var a20=await ac(20);var a22=await ac(22);var oth=await ac(39);var a38=await ac(38);
+            return new MaterialAccountingSettings { KontoZalihe="", KontoPocetno=a38, KontoPovratProizvodnje=a22, KontoVisak=a38, KontoIspravka=a38, KontoIzlaz=a22, KontoOtpis=oth, KontoTrosakProdaje=a20 };
         }
 
         static async Task<Dictionary<int,string>> LoadAutoAsync(SqlConnection cn, SqlTransaction? tx)

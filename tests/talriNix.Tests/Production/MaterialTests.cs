@@ -141,6 +141,23 @@ public class MaterialTests : MaterialData
     }
 
     [Fact]
+    public async Task Opening_balance_surplus_and_value_correction_of_a_warehouse_without_own_account_change_the_stock_account()
+    {
+        // MaterialWindow › SNIMI DOKUMENT (0 početno stanje, 3 višak, 4 ispravka vrijednosti) › KNJIŽI → MaterialAccountingService.PostAsync;
+        // the warehouse has no KONTO in Komitenti, so its stock account is the automatic one (šifra 20, 1010)
+        var wh = await WarehouseAsync();
+        var m = await MaterialAsync("Kukuruz");
+        var opening = await Materials.CreateDocumentAsync(Draft(0, wh.Tip, wh.Sifra, Day(1, 2), Line(m, 10m, 2m)), null);
+        var surplus = await Materials.CreateDocumentAsync(Draft(3, wh.Tip, wh.Sifra, Day(1, 3), Line(m, 5m, 2m)), null);
+        var correction = await Materials.CreateDocumentAsync(Draft(4, wh.Tip, wh.Sifra, Day(1, 4), Line(m, 0m, 3m)), null);
+
+        decimal StockChange(int gk) => Number("SELECT SUM(duguje-potrazuje) FROM dbo.GlavnaKnjiga WHERE brnal=@g AND RTRIM(konto)='1010'", ("@g", gk));
+        Assert.Equal(20m, StockChange(await Accounting.PostAsync(await DocumentAsync(wh, 0, opening))));
+        Assert.Equal(10m, StockChange(await Accounting.PostAsync(await DocumentAsync(wh, 3, surplus))));
+        Assert.Equal(15m, StockChange(await Accounting.PostAsync(await DocumentAsync(wh, 4, correction))));
+    }
+
+    [Fact]
     public async Task Import_costs_are_spread_onto_the_receipt_by_invoice_value()
     {
         // MaterialWindow › Troškovi uvoza → MaterialImportCostsWindow → CreateDocumentAsync (IsImport)
