@@ -184,8 +184,8 @@ FROM Komitenti WHERE TIP='K' AND (@q='' OR CAST(SIFRA AS varchar(20)) LIKE '%'+@
         await cn.OpenAsync();
         await using var cmd = new SqlCommand("""
 SELECT k.ID,k.F3 RN,k.KpSifRob SifRob,k.F4 Artikal,k.F5 Naziv,ISNULL(r.F3,'') Jmj,k.KpKolOst Kol,0 NcSaPDV,
-ISNULL(NULLIF(w.CijenaSaPdv,0),k.KpIznosPrc) CijenaSaPdv,k.KpDatOtp
-FROM Kalk4 k LEFT JOIN KpRobe r ON r.SifRob=k.KpSifRob LEFT JOIN dbo.talriNix_GpSalesPrice w ON w.SIFROB=k.KpSifRob
+ISNULL(NULLIF(ROUND(w.NetPrice*(1+ISNULL(t.PPP,0)/100.0),4),0),k.KpIznosPrc) CijenaSaPdv,k.KpDatOtp
+FROM Kalk4 k LEFT JOIN KpRobe r ON r.SifRob=k.KpSifRob LEFT JOIN dbo.talriNix_GpSalesPrice w ON w.SIFROB=k.KpSifRob LEFT JOIN dbo.vwRobeTarife t ON t.SIFROB=w.SIFROB
 """ + "\n" + (orderId is not null ? """
 JOIN KalkCatsSaved s ON s.KpSifKom=k.KpSifKom
 JOIN KalkRadniNal n ON n.SifStavNa=s.KntRnSifra AND n.KpSifRob=k.KpSifRob

@@ -230,4 +230,20 @@ IF COL_LENGTH('dbo.KomitentiVozila','SYNC') IS NULL ALTER TABLE dbo.KomitentiVoz
         Assert.Equal(0m, Number("SELECT SUM(duguje-potrazuje) FROM dbo.GlavnaKnjiga WHERE TipAnalitike='K' AND analitika=@k", ("@k", customer)));
         await Assert.ThrowsAsync<InvalidOperationException>(() => Production.ReverseProductionAsync(journal, true, Day(10, 5), "Opet", ""));
     }
+
+    [Fact]
+    public async Task GP_flow_lines_of_a_site_carry_the_saved_GP_sales_price_with_VAT()
+    {
+        // ProductionService.GetGpFlowLinesAsync over the legacy Kalk4, which has F8, KpSifKom and Datum there;
+        // ProductionGpEditWindow › CreateGpItemAsync saves the net sales price 2 of a new GP (tariff PDV 17 %)
+        Scalar("IF COL_LENGTH('dbo.Kalk4','F8') IS NULL ALTER TABLE dbo.Kalk4 ADD F8 int NULL; IF COL_LENGTH('dbo.Kalk4','KpSifKom') IS NULL ALTER TABLE dbo.Kalk4 ADD KpSifKom int NULL; IF COL_LENGTH('dbo.Kalk4','Datum') IS NULL ALTER TABLE dbo.Kalk4 ADD Datum datetime NULL;");
+        await Production.EnsureSchemaAsync();
+        var gp = await Production.CreateGpItemAsync("Kifla " + NextId(), "KOM", "", 0, 2m);
+        var site = NextId();
+        Scalar("INSERT dbo.Kalk4(ID,F3,F4,F5,KpSifRob,KpDatOtp,KpIznosPrc,KpKolOst,F8,KpSifKom,Datum) VALUES(@i,'RN-1',@a,@n,@r,@d,5,3,0,@s,@d)",
+            ("@i", NextId()), ("@a", gp.SifRob.ToString()), ("@n", gp.Naziv), ("@r", gp.SifRob), ("@d", Day(10, 1)), ("@s", site));
+
+        var line = Assert.Single(await Production.GetGpFlowLinesAsync("G", site));
+        Assert.Equal((gp.SifRob, 3m, 2.34m), (line.SifRob, line.Kolicina, line.CijenaSaPdv));
+    }
 }
