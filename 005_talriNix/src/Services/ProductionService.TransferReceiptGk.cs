@@ -530,9 +530,21 @@ WHERE SifApi IN (" + string.Join(",", apiCodes.Select((_, i) => "@a" + i)) + @")
       if (packageInventoryId <= 0)
         continue;
 
+      decimal piecesPerBox;
+      using (var cmd = new SqlCommand(
+      "SELECT ISNULL(PAK,0) FROM Robe WHERE SIFROB=@s",
+      cn))
+      {
+        cmd.Parameters.AddWithValue("@s", packageInventoryId);
+        piecesPerBox = Convert.ToDecimal(await cmd.ExecuteScalarAsync() ?? 0m);
+      }
+
+      if (piecesPerBox <= 0m)
+        continue;
+
       decimal packageQty =
           g.Sum(x => x.QtyRemaining)
-          / g.Key.Package;
+          / piecesPerBox;
 
       string barcode = string.Join(
           ",",
@@ -599,7 +611,7 @@ WHERE SifApi IN (" + string.Join(",", apiCodes.Select((_, i) => "@a" + i)) + @")
             Parametri = 0,
             NParam = 0,
             KolicinaTezina = 0,
-            BrojKomadaKutija = g.Key.IsCarinskiPaket ? 0 : g.Key.Package,
+            BrojKomadaKutija = g.Key.IsCarinskiPaket ? 0 : piecesPerBox,
             PdvRate = 0,
             StampParameters = "",
             AkcizaUkupno = 0,
