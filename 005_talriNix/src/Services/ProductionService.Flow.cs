@@ -112,7 +112,7 @@ WHERE R.SIFROB=@r
                 req.Quantity,
                 c.VatRate);
             string sql = """
-UPDATE RobaKolicina SET KOLICINA=KOLICINA+@q,NC=@n,CIJENA=@c,DatumPromjene=GETDATE(),KorIme=@kor
+UPDATE RobaKolicina SET KOLICINA=KOLICINA+@q,NC=CASE WHEN @q=0 THEN NC ELSE @n END,CIJENA=@c,DatumPromjene=GETDATE(),KorIme=@kor
 WHERE TIPOBJ=@t AND SIFOBJ=@s AND SIFROB=@i
 IF @@ROWCOUNT=0
 INSERT RobaKolicina(SkladIspostava,TIPOBJ,SIFOBJ,SIFROB,KOLICINA,MINKOLICINA,NC,CIJENA,UVIJEK,DatumKreiranja,DatumPromjene,KorIme)

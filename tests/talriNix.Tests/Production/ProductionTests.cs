@@ -179,6 +179,8 @@ IF COL_LENGTH('dbo.KomitentiVozila','SYNC') IS NULL ALTER TABLE dbo.KomitentiVoz
         Assert.Equal(7m, GpStock("G", unit.SifObjGp, recipe));
         Assert.Equal(3m, GpStock("M", shop.Sifra, recipe));
         Assert.Equal(2.34m, Number("SELECT CIJENA FROM dbo.RobaKolicina WHERE TIPOBJ='M' AND SIFOBJ=@s AND SIFROB=@r", ("@s", shop.Sifra), ("@r", recipe.SifProizv!)));
+        // the shop keeps the goods at the cost they left the GP warehouse with, not at the cost it had before the receipt
+        Assert.Equal(Number("SELECT NC FROM dbo.RobaKolicina WHERE TIPOBJ='G' AND SIFOBJ=@s AND SIFROB=@r", ("@s", unit.SifObjGp), ("@r", recipe.SifProizv!)), Number("SELECT NC FROM dbo.RobaKolicina WHERE TIPOBJ='M' AND SIFOBJ=@s AND SIFROB=@r", ("@s", shop.Sifra), ("@r", recipe.SifProizv!)));
         Assert.Equal(Number("SELECT SUM(duguje) FROM dbo.GlavnaKnjiga WHERE brnal=@g", ("@g", result.JournalNumber!)), Number("SELECT SUM(potrazuje) FROM dbo.GlavnaKnjiga WHERE brnal=@g", ("@g", result.JournalNumber!)));
         Assert.Equal(1m, Number("SELECT COUNT(*) FROM dbo.talriNix_ZalihePromjene WHERE TIPOBJ='M' AND SIFOBJ=@s AND Vrsta=602 AND BrNal=@g", ("@s", shop.Sifra), ("@g", result.JournalNumber!)));
     }
