@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using talriNix.Shared.AI;
@@ -20,10 +21,11 @@ public static class MobilniAiMaterijalInbox
     public static AiRezultat? Preuzmi() { lock (Sync) { var r = _zadnji; _zadnji = null; return r; } }
 }
 
-/// <summary>Lokalni HTTP API za telefon (GET /api/status, POST /api/dokument sa stranama fakture u base64): AI čita fakturu dobavljača materijala i rezultat ide u MobilniAiMaterijalInbox (obrazac mobilnog GK izvoda).</summary>
+/// <summary>Lokalni HTTP API za telefon (GET /{ključ}/api/status, POST /{ključ}/api/dokument sa stranama fakture u base64): AI čita fakturu dobavljača materijala i rezultat ide u MobilniAiMaterijalInbox (obrazac mobilnog GK izvoda). Ključ je slučajan za svako pokretanje i dio je adrese koju DajAdresuZaTelefon daje telefonu.</summary>
 public sealed class MobilniAiMaterijalServer : IDisposable
 {
     private HttpListener? _listener;
+    private string _kljuc = "";
     public int Port { get; private set; } = 8080;
     public bool Pokrenut => _listener is { IsListening: true };
     public string ZadnjaGreska { get; private set; } = "";
@@ -47,6 +49,7 @@ public sealed class MobilniAiMaterijalServer : IDisposable
     {
         try
         {
+            _kljuc = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
             _listener = new HttpListener();
             _listener.Prefixes.Add($"http://+:{Port}/");
             _listener.Start();
@@ -70,6 +73,7 @@ public sealed class MobilniAiMaterijalServer : IDisposable
         try
         {
             var put = (ctx.Request.Url?.AbsolutePath ?? "").TrimEnd('/').ToLowerInvariant();
+            put = put.StartsWith("/" + _kljuc, StringComparison.Ordinal) ? put[(_kljuc.Length + 1)..] : "";
             if (ctx.Request.HttpMethod == "GET" && put == "/api/status")
                 await JsonAsync(ctx, 200, new { ok = true, poruka = "talriNix mobilni AI ulaz materijala aktivan", aplikacija = "talriNix", funkcija = "MATERIJAL", port = Port });
             else if (ctx.Request.HttpMethod == "POST" && put is "/api/dokument" or "/api/materijal")
@@ -115,7 +119,7 @@ public sealed class MobilniAiMaterijalServer : IDisposable
         ctx.Response.Close();
     }
 
-    /// <summary>Adresa za telefon: privatna IPv4 adresa aktivnog LAN/Wi-Fi interfejsa sa gatewayom.</summary>
+    /// <summary>Adresa za telefon: privatna IPv4 adresa aktivnog LAN/Wi-Fi interfejsa sa gatewayom i ključ ovog pokretanja.</summary>
     public string DajAdresuZaTelefon()
     {
         var ip = NetworkInterface.GetAllNetworkInterfaces()
@@ -123,7 +127,7 @@ public sealed class MobilniAiMaterijalServer : IDisposable
                         && n.GetIPProperties().GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork))
             .SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address)
             .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a))?.ToString();
-        return $"http://{ip ?? "PC-IP"}:{Port}";
+        return $"http://{ip ?? "PC-IP"}:{Port}/{_kljuc}";
     }
 
     public void Dispose() { try { _listener?.Stop(); _listener?.Close(); } catch { } _listener = null; }

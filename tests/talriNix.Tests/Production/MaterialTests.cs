@@ -1,4 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
 using talriNix.Models;
+using talriNix.Services;
 using talriNix.Tests.Common;
 using Xunit;
 
@@ -216,5 +219,24 @@ public class MaterialTests : MaterialData
         var archived = Assert.Single(await Production.GetMaterialInvoiceArchiveAsync(wh.Tip, wh.Sifra, Day(11, 1), Day(11, 30)));
         Assert.Equal((result.DocumentNumber, true, true, 23.4m), (archived.BrDok, archived.Knjizeno, archived.U_Kif, archived.Ukupno));
         Assert.True((await DocumentAsync(wh, 101, result.DocumentNumber)).IsInvoice);
+    }
+
+    [Fact]
+    public async Task The_phone_receiver_of_the_AI_material_input_answers_at_the_address_shown_for_the_phone_and_only_there()
+    {
+        // MaterialWindow › Mobilni AI ulaz → AiMaterialWindow.StartMobile → PokreniSaAutomatskimPodesavanjem; › 📱 Mobilni shows the phone
+        // DajAdresuZaTelefon() with adresa + "/api/status" and adresa + "/api/dokument"
+        var slobodan = new TcpListener(IPAddress.Loopback, 0); slobodan.Start();
+        var port = ((IPEndPoint)slobodan.LocalEndpoint).Port; slobodan.Stop();
+        using var server = new MobilniAiMaterijalServer();
+        Assert.True(server.PokreniSaAutomatskimPodesavanjem(port), server.ZadnjaGreska);
+        var adresa = new Uri(server.DajAdresuZaTelefon()).AbsolutePath.TrimEnd('/');
+        using var http = new HttpClient();
+
+        var telefon = await http.GetAsync($"http://127.0.0.1:{port}{adresa}/api/status");
+        Assert.Equal(HttpStatusCode.OK, telefon.StatusCode);
+        Assert.Contains("\"ok\":true", await telefon.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"http://127.0.0.1:{port}/api/status")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.PostAsync($"http://127.0.0.1:{port}/api/dokument", new StringContent("{}"))).StatusCode);
     }
 }
