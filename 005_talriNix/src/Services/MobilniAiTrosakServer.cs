@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
@@ -10,11 +11,12 @@ using talriNix.Shared.AI;
 
 namespace talriNix.Services;
 
-/// <summary>Lokalni HTTP API za telefon: prima slike/PDF računa troška, AI ih čita, a rezultat ide u MobilniAiTrosakInbox (isti obrazac kao GK izvod).</summary>
+/// <summary>Lokalni HTTP API za telefon: prima slike/PDF računa troška, AI ih čita, a rezultat ide u MobilniAiTrosakInbox (isti obrazac kao GK izvod). Odgovara samo pod adresom koju DajAdresuZaTelefon daje telefonu: ona nosi ključ, slučajan za svako pokretanje.</summary>
 public sealed class MobilniAiTrosakServer : IDisposable
 {
     private HttpListener? _listener;
     private CancellationTokenSource? _cts;
+    private string _kljuc = "";
     public int Port { get; private set; } = 8080;
     public bool Pokrenut => _listener is { IsListening: true };
     public string ZadnjaGreska { get; private set; } = "";
@@ -40,6 +42,7 @@ public sealed class MobilniAiTrosakServer : IDisposable
         if (Pokrenut) return;
         try
         {
+            _kljuc = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
             _listener = new HttpListener();
             _listener.Prefixes.Add(UrlPrefix(port));
             _listener.Start();
@@ -75,6 +78,7 @@ public sealed class MobilniAiTrosakServer : IDisposable
         try
         {
             var put = (ctx.Request.Url?.AbsolutePath ?? "").TrimEnd('/').ToLowerInvariant();
+            put = put.StartsWith("/" + _kljuc, StringComparison.Ordinal) ? put[(_kljuc.Length + 1)..] : "";
             if (ctx.Request.HttpMethod == "OPTIONS") { DodajCors(ctx.Response); ctx.Response.StatusCode = 200; ctx.Response.Close(); return; }
             if (ctx.Request.HttpMethod == "GET" && put == "/api/status")
                 await VratiJsonAsync(ctx, 200, new { ok = true, poruka = "talriNix mobilni AI trošak server aktivan", aplikacija = "talriNix", funkcija = "TROSAK", port = Port });
@@ -158,7 +162,7 @@ public sealed class MobilniAiTrosakServer : IDisposable
     public string DajAdresuZaTelefon()
     {
         var ip = DajLokalniIpv4();
-        return $"http://{(ip.Length > 0 ? ip : "PC-IP")}:{Port}";
+        return $"http://{(ip.Length > 0 ? ip : "PC-IP")}:{Port}/{_kljuc}";
     }
 
     /// <summary>Privatna IPv4 adresa glavnog Wi-Fi/LAN interfejsa (sa gatewayom; bez virtualnih i VPN adaptera).</summary>

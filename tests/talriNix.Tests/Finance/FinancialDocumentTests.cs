@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using FiscalDevice;
 using talriNix.Models;
 using talriNix.Services;
@@ -195,5 +197,25 @@ public class FinancialDocumentTests : FinanceDatabase
         Assert.Equal(("4200000000003", "200000000003"), (back.Customer.Jib, back.Customer.VatId));
         Assert.Equal(kupac, (await service.FindPartnerAsync(back.Customer))!.Sifra);
         Assert.Equal(1, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM dbo.talriNix_ERacunDokument WHERE BrojRacuna=@b AND Smjer='I'", ("@b", reference))));
+    }
+
+    [Fact]
+    public async Task The_phone_receiver_of_the_AI_expense_input_answers_at_the_address_shown_for_the_phone_and_only_there()
+    {
+        // FinancialDocumentWindow › AI trošak → AiExpenseWindow.StartMobile: once Windows has the URL reservation, Pokreni(port); › 📱 Mobilni
+        // shows the phone DajAdresuZaTelefon() with adresa + "/api/status" and adresa + "/api/dokument"
+        var slobodan = new TcpListener(IPAddress.Loopback, 0); slobodan.Start();
+        var port = ((IPEndPoint)slobodan.LocalEndpoint).Port; slobodan.Stop();
+        using var server = new MobilniAiTrosakServer();
+        server.Pokreni(port);
+        Assert.True(server.Pokrenut, server.ZadnjaGreska);
+        var adresa = new Uri(server.DajAdresuZaTelefon()).AbsolutePath.TrimEnd('/');
+        using var http = new HttpClient();
+
+        var telefon = await http.GetAsync($"http://127.0.0.1:{port}{adresa}/api/status");
+        Assert.Equal(HttpStatusCode.OK, telefon.StatusCode);
+        Assert.Contains("\"ok\":true", await telefon.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"http://127.0.0.1:{port}/api/status")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.PostAsync($"http://127.0.0.1:{port}/api/dokument", new StringContent("{}"))).StatusCode);
     }
 }
