@@ -55,7 +55,7 @@ VALUES
         cmd.Parameters.AddWithValue("@srv", AppSession.Config.Server ?? "");
         cmd.Parameters.AddWithValue("@sdb", AppSession.Config.SettingsDatabase ?? "Settings");
         cmd.Parameters.AddWithValue("@sqlu", AppSession.Config.IntegratedSecurity ? "" : (AppSession.Config.SqlUser ?? ""));
-        cmd.Parameters.AddWithValue("@sqlp", AppSession.Config.IntegratedSecurity ? "" : (AppSession.Config.SqlPassword ?? ""));
+        cmd.Parameters.AddWithValue("@sqlp", DBNull.Value);
         cmd.Parameters.AddWithValue("@isec", AppSession.Config.IntegratedSecurity);
         cmd.Parameters.AddWithValue("@mach", Environment.MachineName);
         cmd.Parameters.AddWithValue("@exp", expires);

@@ -217,6 +217,19 @@ public class StartTests
     }
 
     [Fact]
+    public async Task A_module_session_keeps_no_database_password_and_the_module_still_connects()
+    {
+        // MainWindow › Robno → ExternalModuleLauncher.StartWithSession gives the module the password in TALRINIX_SQL_PASSWORD;
+        // the session row in the shared Settings database keeps none
+        var token = await new ExternalModuleSessionService().CreateAsync("Robno");
+        var hash = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(token));
+
+        Assert.Equal(DBNull.Value, Scalar(_db.Config.SettingsDatabase, "SELECT SqlPassword FROM dbo.talriNix_ModuleSessions WHERE TokenHash=@h", ("@h", hash)));
+        var robno = await new FinansWpf.Services.ErpModuleSessionService().ValidateAsync(token);
+        Assert.True(robno.ok, robno.error);
+    }
+
+    [Fact]
     public async Task Company_scripts_leave_the_document_settings_to_the_settings_database()
     {
         // CreateCompanyAsync runs BazaScript.sql with skipDocumentSettings: rows of dbo.Dokumenta are not written there
