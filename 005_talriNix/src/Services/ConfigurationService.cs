@@ -62,9 +62,9 @@ public sealed class ConfigurationService
         if (string.IsNullOrWhiteSpace(user)) user = key.GetValue("SqlUser")?.ToString();
         if (string.IsNullOrWhiteSpace(user)) user = key.GetValue("sa")?.ToString();    // stari legacy kljuc
         user ??= "";
-        var pwd = key.GetValue("Sifra")?.ToString();
-        if (string.IsNullOrWhiteSpace(pwd)) pwd = key.GetValue("SqlPassword")?.ToString();
-        if (string.IsNullOrWhiteSpace(pwd)) pwd = key.GetValue("dba05")?.ToString();   // stari legacy kljuc
+        var pwd = UnprotectPassword(key.GetValue("Sifra")?.ToString());
+        if (string.IsNullOrWhiteSpace(pwd)) pwd = UnprotectPassword(key.GetValue("SqlPassword")?.ToString());
+        if (string.IsNullOrWhiteSpace(pwd)) pwd = UnprotectPassword(key.GetValue("dba05")?.ToString());   // stari legacy kljuc
         pwd ??= "";
         return new()
         {
@@ -86,7 +86,19 @@ public sealed class ConfigurationService
         key.SetValue("SettingsBaza", cfg.SettingsDatabase);
         key.SetValue("IntegratedSecurity", cfg.IntegratedSecurity ? 1 : 0, RegistryValueKind.DWord);
         key.SetValue("Korisnik", cfg.SqlUser ?? "");
-        key.SetValue("Sifra", cfg.SqlPassword ?? "");
+        key.SetValue("Sifra", ProtectPassword(cfg.SqlPassword ?? ""));
+    }
+
+    /// <summary>Lozinka u registru: DPAPI blob trenutnog Windows korisnika, u base64.</summary>
+    internal static string ProtectPassword(string password) =>
+        Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser));
+
+    /// <summary>Vrijednost koja nije DPAPI blob (starija, upisana kao obični tekst) vraća se kakva jeste.</summary>
+    private static string? UnprotectPassword(string? value)
+    {
+        if (string.IsNullOrEmpty(value)) return value;
+        try { return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value), null, DataProtectionScope.CurrentUser)); }
+        catch (Exception ex) when (ex is FormatException or CryptographicException) { return value; }
     }
 
     private static string CompanyHistoryPath(DatabaseConfig cfg)

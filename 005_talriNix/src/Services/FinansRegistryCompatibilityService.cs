@@ -20,8 +20,8 @@ public static class FinansRegistryCompatibilityService
         using var key = Registry.CurrentUser.CreateSubKey(TalrinixPath);
         key.SetValue("Baza", snapshot.Database, RegistryValueKind.String);
         key.SetValue("sa", snapshot.SqlUser, RegistryValueKind.String);
-        key.SetValue("dba05", snapshot.SqlPassword, RegistryValueKind.String);
+        key.SetValue("dba05", ConfigurationService.ProtectPassword(snapshot.SqlPassword), RegistryValueKind.String);
         key.SetValue("SqlUser", snapshot.SqlUser, RegistryValueKind.String);
-        key.SetValue("SqlPassword", snapshot.SqlPassword, RegistryValueKind.String);
+        key.SetValue("SqlPassword", ConfigurationService.ProtectPassword(snapshot.SqlPassword), RegistryValueKind.String);
     }
 }
