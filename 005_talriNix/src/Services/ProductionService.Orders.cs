@@ -152,6 +152,7 @@ public sealed partial class ProductionService
     }
     public async System.Threading.Tasks.Task<ProductionWarehouseItem> CreateWarehouseAsync(string tip, string naziv, string konto = "0")
     {
+        await ModuleAccess.DemandAsync("Materijalno", talriNix.Shared.Security.RightAction.Create);
         tip = (tip.Trim() + "S")[..1]; naziv = naziv.Trim();
         if (naziv.Length == 0) throw new System.InvalidOperationException("Unesi naziv skladišta.");
         using var cn = CreateConnection(); await cn.OpenAsync();

@@ -1,4 +1,6 @@
 using talriNix.Models;
+using talriNix.Services;
+using talriNix.Shared.Security;
 using talriNix.Tests.Common;
 using Xunit;
 
@@ -247,5 +249,27 @@ IF COL_LENGTH('dbo.KomitentiVozila','SYNC') IS NULL ALTER TABLE dbo.KomitentiVoz
 
         var line = Assert.Single(await Production.GetGpFlowLinesAsync("G", site));
         Assert.Equal((gp.SifRob, 3m, 2.34m), (line.SifRob, line.Kolicina, line.CijenaSaPdv));
+    }
+
+    [Fact]
+    public async Task A_new_warehouse_needs_the_right_to_create_in_the_material_module()
+    {
+        // ProductionWindow › Novo skladište → ProductionWarehouseEditWindow › Sačuvaj → CreateWarehouseAsync, as a user whose rights UserRightsWindow set
+        var users = new UserService();
+        var name = "skl" + NextId();
+        await users.CreateAsync(Db.Config, name, "lozinka1", "Ime", "Prezime", false);
+        var user = (await new LoginService().LoginAsync(Db.Config, name, "lozinka1")).User!;
+        await users.SaveRightsAsync(Db.Config, Db.BusinessDatabase, user.ID, 1, LegacyRights.Encode(1, 3), 0, 0, 0, 0, 0, 0, 0, 0, 0);
+        AppSession.User = user;
+
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => Production.CreateWarehouseAsync("S", "Samo pregled " + name));
+        Assert.Equal(0m, Number("SELECT COUNT(*) FROM dbo.Komitenti WHERE NAZ1=@n", ("@n", "Samo pregled " + name)));
+
+        Db.UseAdmin();
+        await users.SaveRightsAsync(Db.Config, Db.BusinessDatabase, user.ID, 1, LegacyRights.Encode(1, 2), 0, 0, 0, 0, 0, 0, 0, 0, 0);
+        AppSession.User = user;
+        var wh = await Production.CreateWarehouseAsync("S", "Do kreiranja " + name);
+        Assert.Equal("Do kreiranja " + name, Scalar("SELECT NAZ1 FROM dbo.Komitenti WHERE TIP='S' AND SIFRA=@s", ("@s", wh.Sifra)));
+        Db.UseAdmin();
     }
 }
