@@ -157,8 +157,8 @@ public sealed partial class ProductionService
         if (naziv.Length == 0) throw new System.InvalidOperationException("Unesi naziv skladišta.");
         using var cn = CreateConnection(); await cn.OpenAsync();
         int sifra; using (var c = new SqlCommand("SELECT ISNULL(MAX(SIFRA),0)+1 FROM dbo.Komitenti WITH(UPDLOCK,HOLDLOCK)", cn)) sifra = Convert.ToInt32(await c.ExecuteScalarAsync());
-        using (var c = new SqlCommand("INSERT INTO dbo.Komitenti(TIP,SIFRA,NAZ1,NAZ2,KONTO,ZIP,ZiroRačun,RBROJ,IDBR,POREZBR,TELEFON,TELEFAKS,EMAIL,DATKREIRANJA,DATZATVARANJA,DATMODIFIKOVANJA,KorisnikKojiJeKreirao,KorisnikKojiJeNajnovijeModifikovao,KorisnikKojiJeZatvorio) VALUES(@t,@s,@naz,'',0,0,'','','',0,'','','',GETDATE(),NULL,GETDATE(),'1','1','1')", cn))
-        { c.Parameters.AddWithValue("@t", tip); c.Parameters.AddWithValue("@s", sifra); c.Parameters.AddWithValue("@naz", naziv); c.Parameters.AddWithValue("@konto", 0L); try { await c.ExecuteNonQueryAsync(); } catch (SqlException ex) { throw new System.InvalidOperationException("Nije moguće sačuvati skladište. Provjeri da je tabela Komitenti dostupna u bazi.", ex); } }
+        using (var c = new SqlCommand("INSERT INTO dbo.Komitenti(TIP,SIFRA,NAZ1,NAZ2,KONTO,ZIP,ZiroRačun,RBROJ,IDBR,POREZBR,TELEFON,TELEFAKS,EMAIL,DATKREIRANJA,DATZATVARANJA,DATMODIFIKOVANJA,KorisnikKojiJeKreirao,KorisnikKojiJeNajnovijeModifikovao,KorisnikKojiJeZatvorio) VALUES(@t,@s,@naz,'',@konto,0,'','','',0,'','','',GETDATE(),NULL,GETDATE(),'1','1','1')", cn))
+        { c.Parameters.AddWithValue("@t", tip); c.Parameters.AddWithValue("@s", sifra); c.Parameters.AddWithValue("@naz", naziv); c.Parameters.AddWithValue("@konto", string.IsNullOrWhiteSpace(konto) ? "0" : konto.Trim()); try { await c.ExecuteNonQueryAsync(); } catch (SqlException ex) { throw new System.InvalidOperationException("Nije moguće sačuvati skladište. Provjeri da je tabela Komitenti dostupna u bazi.", ex); } }
         return new ProductionWarehouseItem { Tip = tip, Sifra = sifra, Naziv = naziv };
     }
     public async System.Threading.Tasks.Task<ProductionWarehouseItem> UpdateWarehouseAsync(string tip, int sifra, string naziv, string konto)

@@ -239,4 +239,14 @@ public class MaterialTests : MaterialData
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"http://127.0.0.1:{port}/api/status")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await http.PostAsync($"http://127.0.0.1:{port}/api/dokument", new StringContent("{}"))).StatusCode);
     }
+
+    [Fact]
+    public async Task A_new_warehouse_keeps_the_account_chosen_for_it()
+    {
+        // MaterialWindow › Novo skladište → ProductionWarehouseEditWindow: naziv, Konto from AccountSearchWindow, Sačuvaj → CreateWarehouseAsync;
+        // Uredi skladište shows it again (GetWarehouseAccountAsync)
+        var wh = await Production.CreateWarehouseAsync("S", "Skladište " + NextId(), "1010");
+
+        Assert.Equal("1010", await Production.GetWarehouseAccountAsync(wh.Tip, wh.Sifra));
+    }
 }
