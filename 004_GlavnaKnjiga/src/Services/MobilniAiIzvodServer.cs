@@ -9,6 +9,7 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
@@ -21,6 +22,7 @@ namespace NorneRia.Services
     {
         private HttpListener? _listener;
         private CancellationTokenSource? _cts;
+        private string _kljuc = "";
         public int Port { get; private set; } = 8080;
         public bool Pokrenut => _listener != null && _listener.IsListening;
         public string ZadnjaGreska { get; private set; } = "";
@@ -33,6 +35,9 @@ namespace NorneRia.Services
             if (Pokrenut) return;
             try
             {
+                var bajti = new byte[16];
+                using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(bajti);
+                _kljuc = BitConverter.ToString(bajti).Replace("-", "").ToLowerInvariant();
                 _listener = new HttpListener();
                 _listener.Prefixes.Add($"http://+:{port}/");
                 _listener.Start();
@@ -78,6 +83,7 @@ namespace NorneRia.Services
             {
                 DodajCors(ctx.Response);
                 var put = (ctx.Request.Url?.AbsolutePath ?? "").TrimEnd('/').ToLowerInvariant();
+                put = put.StartsWith("/" + _kljuc + "/", StringComparison.Ordinal) ? put.Substring(_kljuc.Length + 1) : "";
                 if (string.Equals(ctx.Request.HttpMethod, "OPTIONS", StringComparison.OrdinalIgnoreCase))
                 { ctx.Response.StatusCode = 200; ctx.Response.Close(); return; }
 
@@ -200,8 +206,8 @@ namespace NorneRia.Services
         public string DajAdresuZaTelefon()
         {
             string ip = DajLokalniIpv4();
-            if (!string.IsNullOrWhiteSpace(ip)) return $"http://{ip}:{Port}";
-            return $"http://PC-IP:{Port}";
+            if (!string.IsNullOrWhiteSpace(ip)) return $"http://{ip}:{Port}/{_kljuc}";
+            return $"http://PC-IP:{Port}/{_kljuc}";
         }
 
         private static string DajLokalniIpv4()

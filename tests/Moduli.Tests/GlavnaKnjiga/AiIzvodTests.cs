@@ -1,12 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using NorneRia.AI;
+using NorneRia.Services;
 using Xunit;
 
 namespace Moduli.Tests.GlavnaKnjiga
 {
-    /// <summary>GRID › AI Izvod: what FrmAiIzvod does with an AI result, through AiIzvodService.</summary>
+    /// <summary>GRID › AI Izvod: what FrmAiIzvod does with an AI result, through AiIzvodService, and its listener for the phone.</summary>
     [Collection("GlavnaKnjiga")]
     public class AiIzvodTests
     {
@@ -44,6 +47,29 @@ namespace Moduli.Tests.GlavnaKnjiga
             Assert.Equal(prenos.Redovi.Sum(r => r.Duguje), prenos.Redovi.Sum(r => r.Potrazuje));
             Assert.Equal(new[] { 150m, 40m }, prenos.Redovi.Where(r => r.Konto == banka).Select(r => r.Duguje + r.Potrazuje));
             Assert.All(prenos.Redovi, r => Assert.Equal(d, r.Valuta));
+        }
+
+        private static int Status(string url)
+        {
+            try { using (var r = (HttpWebResponse)WebRequest.Create(url).GetResponse()) return (int)r.StatusCode; }
+            catch (WebException ex) when (ex.Response is HttpWebResponse r) { using (r) return (int)r.StatusCode; }
+        }
+
+        [Fact]
+        public void The_mobile_listener_answers_at_the_address_shown_for_the_phone_and_nowhere_else()
+        {
+            var slobodan = new TcpListener(IPAddress.Loopback, 0);
+            slobodan.Start();
+            int port = ((IPEndPoint)slobodan.LocalEndpoint).Port;
+            slobodan.Stop();
+            using (var server = new MobilniAiIzvodServer())
+            {
+                server.Pokreni(port);
+                Assert.True(server.Pokrenut, server.ZadnjaGreska);
+                string put = new Uri(server.DajAdresuZaTelefon()).AbsolutePath.TrimEnd('/');
+                Assert.Equal(200, Status("http://127.0.0.1:" + port + put + "/api/status"));
+                Assert.Equal(404, Status("http://127.0.0.1:" + port + "/api/status"));
+            }
         }
     }
 }
