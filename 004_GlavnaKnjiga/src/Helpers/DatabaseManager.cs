@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.SqlClient;
 using Microsoft.Win32;
 using System.Text.RegularExpressions;
+using NorneRia.Services;
 
 namespace NorneRia.Helpers
 {
@@ -70,7 +71,7 @@ namespace NorneRia.Helpers
                 string server = key.GetValue(REG_SERVER)?.ToString();
                 string baza = key.GetValue(REG_DB)?.ToString();
                 string user = key.GetValue(REG_SQL_USER)?.ToString();
-                string pass = key.GetValue(REG_SQL_PASS)?.ToString();
+                string pass = string.IsNullOrEmpty(ErpModuleSessionService.SqlPassword) ? key.GetValue(REG_SQL_PASS)?.ToString() : ErpModuleSessionService.SqlPassword;
                 if (string.IsNullOrWhiteSpace(user)) user = key.GetValue(REG_USER)?.ToString();
                 if (string.IsNullOrWhiteSpace(pass)) pass = key.GetValue(REG_PASS)?.ToString();
                 bool integrated = Convert.ToInt32(key.GetValue(REG_INTEGRATED, 0)) != 0;

@@ -32,6 +32,8 @@ namespace NorneRia.Services
 
     public sealed class ErpModuleSessionService
     {
+        internal static string SqlPassword { get; private set; }
+
         public static void ApplyBootstrapConnectionFromEnvironment()
         {
             string server = Environment.GetEnvironmentVariable("TALRINIX_SQL_SERVER");
@@ -49,11 +51,10 @@ namespace NorneRia.Services
                 if (!string.IsNullOrWhiteSpace(baza)) key.SetValue("Baza", baza.Trim());
                 key.SetValue("IntegratedSecurity", integrated ? 1 : 0, RegistryValueKind.DWord);
                 key.SetValue("SqlUser", integrated ? "" : (user ?? ""));
-                key.SetValue("SqlPassword", integrated ? "" : (pass ?? ""));
+                SqlPassword = integrated ? "" : (pass ?? "");
                 if (!integrated)
                 {
                     key.SetValue("sa", user ?? "");
-                    key.SetValue("dba05", pass ?? "");
                 }
             }
             Environment.SetEnvironmentVariable("TALRINIX_SQL_PASSWORD", null);
@@ -133,7 +134,7 @@ WHERE TokenHash=@h AND ModuleName=N'GlavnaKnjiga' AND Revoked=0
             {
                 string Get(string name, string fallback) { string v = Convert.ToString(key == null ? null : key.GetValue(name, fallback)); return string.IsNullOrWhiteSpace(v) ? fallback : v.Trim(); }
                 string server = Get("Lokacija", "localhost"); string db = Get("SettingsBaza", "Settings");
-                string user = Get("SqlUser", Get("sa", "sa")); string pass = Get("SqlPassword", Get("dba05", "<sql-password>"));
+                string user = Get("SqlUser", Get("sa", "sa")); string pass = string.IsNullOrEmpty(SqlPassword) ? Get("SqlPassword", Get("dba05", "<sql-password>")) : SqlPassword;
                 bool integrated = Get("IntegratedSecurity", "0") == "1";
                 var b = new SqlConnectionStringBuilder { DataSource=server, InitialCatalog=db, MultipleActiveResultSets=true, ConnectTimeout=30 };
                 if (integrated) b.IntegratedSecurity = true; else { b.UserID = user; b.Password = pass; }

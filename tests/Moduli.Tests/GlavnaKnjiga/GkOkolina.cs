@@ -19,7 +19,7 @@ namespace Moduli.Tests.GlavnaKnjiga
 
     /// <summary>
     /// What Program.Main does before the main menu: the connection from the TALRINIX_* variables into the
-    /// registry key DatabaseManager reads, an admin session, AiIzvodSchema. WinForms needs an X display:
+    /// registry key DatabaseManager reads (the password kept in memory), an admin session, AiIzvodSchema. WinForms needs an X display:
     /// without DISPLAY an Xvfb is started for the run. Mono's file dialogs open in the Desktop folder and refuse to save while it is missing.
     /// </summary>
     public sealed class GkOkolina : IDisposable
