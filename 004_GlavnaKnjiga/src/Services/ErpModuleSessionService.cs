@@ -123,8 +123,8 @@ WHERE TokenHash=@h AND ModuleName=N'GlavnaKnjiga' AND Revoked=0
                 if (!string.IsNullOrWhiteSpace(s.SettingsBaza)) key.SetValue("SettingsBaza", s.SettingsBaza);
                 key.SetValue("IntegratedSecurity", s.IntegratedSecurity ? 1 : 0, RegistryValueKind.DWord);
                 key.SetValue("SqlUser", s.SqlUser ?? "");
-                key.SetValue("SqlPassword", s.SqlPassword ?? "");
-                if (!s.IntegratedSecurity) { key.SetValue("sa", s.SqlUser ?? ""); key.SetValue("dba05", s.SqlPassword ?? ""); }
+                if (!string.IsNullOrEmpty(s.SqlPassword)) SqlPassword = s.SqlPassword;
+                if (!s.IntegratedSecurity) { key.SetValue("sa", s.SqlUser ?? ""); }
             }
         }
 
