@@ -743,7 +743,16 @@ ORDER BY rd.BRDOK";
                         }
                     }
                     try { DatabaseManager.Instance.IzvrsiNaredbu("UPDATE dbo.RobaDokument SET KNJIZENO=1 WHERE TIPOBJ=@to AND SIFOBJ=@so AND TIPDOK=@td AND BRDOK=@b",
-                        P("@to", _tipObj), P("@so", _sifObj), P("@td", _tipDoku), P("@b", brdok)); } catch { }
+                        P("@to", _tipObj), P("@so", _sifObj), P("@td", _tipDoku), P("@b", brdok)); }
+                    catch
+                    {
+                        if (ImaRdKol("KNJIZENO"))
+                        {
+                            DatabaseManager.Instance.IzvrsiNaredbu("DELETE FROM dbo.GlavnaKnjiga WHERE brnal=@b", P("@b", brnal));
+                            DatabaseManager.Instance.IzvrsiNaredbu("DELETE FROM dbo.OpisNaloga WHERE BRNAL=@b", P("@b", brnal));
+                            throw;
+                        }
+                    }
 
                     dr.DefaultCellStyle.BackColor = Color.FromArgb(230, 248, 230);
                     dr.Cells["KNJIZENO"].Value = "✔";
