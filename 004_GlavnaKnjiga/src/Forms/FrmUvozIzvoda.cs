@@ -750,7 +750,7 @@ namespace NorneRia.Forms
         {
             if (string.IsNullOrWhiteSpace(s)) return DateTime.Today;
             s = s.Trim('"', ' ');
-            var formati = new[] { "dd.MM.yyyy", "d.M.yyyy", "yyyy-MM-dd", "MM/dd/yyyy", "dd/MM/yyyy", "yyyyMMdd", "ddMMyyyy", "d.M.yy", "dd.MM.yy", "yyyy.MM.dd" };
+            var formati = new[] { "dd.MM.yyyy", "d.M.yyyy", "yyyy-MM-dd", "dd/MM/yyyy", "MM/dd/yyyy", "yyyyMMdd", "ddMMyyyy", "d.M.yy", "dd.MM.yy", "yyyy.MM.dd" };
             foreach (var f in formati)
                 if (DateTime.TryParseExact(s, f, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime dt))
                     return dt;

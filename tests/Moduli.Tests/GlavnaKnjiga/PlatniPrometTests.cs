@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Moduli.Tests.GlavnaKnjiga
 {
-    /// <summary>Platni promet › Platni promet (MT940/CSV): statement → open items → GRID nalog.</summary>
+    /// <summary>Platni promet › Platni promet (MT940/CSV): statement → open items → GRID nalog; the bank statement import of FrmUvozIzvoda.</summary>
     [Collection("GlavnaKnjiga")]
     public class PlatniPrometTests
     {
@@ -107,6 +107,25 @@ namespace Moduli.Tests.GlavnaKnjiga
                 Assert.Equal("I", red["Smjer"]);
                 Assert.Equal(55.50m, red["IzvodIznos"]);
                 Assert.Equal("Zakup " + _oznaka, red["IzvodOpis"]);
+            }
+        }
+
+        [Fact]
+        public void Uvoz_izvoda_reads_a_slashed_date_day_first()
+        {
+            string put = Path.Combine(Path.GetTempPath(), "izvod_" + _oznaka + ".csv");
+            File.WriteAllLines(put, new[] { "Datum;Opis;Iznos;Referenca", "05/03/" + _datum.Year + ";Uplata " + _oznaka + ";100,00;R-1" }, Encoding.GetEncoding(1250));
+            using (new Dijalozi())
+            using (var f = Gk.Otvori(new FrmUvozIzvoda()))
+            {
+                try
+                {
+                    ((TextBox)Gk.Polje(f, "txtFajl")).Text = put;
+                    typeof(FrmUvozIzvoda).GetField("_detektovanFormat", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(f, Gk.Pozovi(f, "DetektujFormat", put));
+                    Gk.Pozovi(f, "Parsiraj");
+                }
+                finally { File.Delete(put); }
+                Assert.Equal(new DateTime(_datum.Year, 3, 5), ((System.Collections.Generic.List<IzvodStavka>)Gk.Polje(f, "_stavke")).Single().Datum);
             }
         }
     }
