@@ -61,6 +61,8 @@ namespace NorneRia
                         MessageBoxIcon.Warning);
 
                     if (result != DialogResult.Yes) return;
+                    using (var setup = new FrmSetupRegistry())
+                        if (setup.ShowDialog() != DialogResult.OK || !DatabaseManager.Instance.TestKonekcije(out greskaKonekcije)) return;
                 }
 
                 try

@@ -65,6 +65,8 @@ namespace Moduli.Tests.GlavnaKnjiga
         private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 40 };
         public readonly List<string> Poruke = new List<string>();
         public DialogResult Odgovor = DialogResult.Yes;
+        /// <summary>Where set, answers every dialog that is not a MessageBox in place of its OK button.</summary>
+        public Action<Form> Drugi;
 
         public Dijalozi()
         {
@@ -81,6 +83,7 @@ namespace Moduli.Tests.GlavnaKnjiga
                         continue;
                     }
                     Poruke.Add("[" + f.Text + "]");   // any other dialog: its OK button, as a user confirms it
+                    if (Drugi != null) { Drugi(f); continue; }
                     var ok = Gk.Kontrole(f).OfType<Button>().FirstOrDefault(b => b.DialogResult == DialogResult.OK);
                     if (ok != null) ok.PerformClick(); else f.DialogResult = DialogResult.OK;
                 }

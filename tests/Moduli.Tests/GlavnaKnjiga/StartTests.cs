@@ -1,17 +1,21 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Windows.Forms;
 using Microsoft.Win32;
+using NorneRia.Forms;
 using NorneRia.Helpers;
 using NorneRia.Services;
 using Xunit;
 
 namespace Moduli.Tests.GlavnaKnjiga
 {
-    /// <summary>The start as talriNix launches the module: the TALRINIX_* variables, the one-time session.</summary>
+    /// <summary>The start as talriNix launches the module: the TALRINIX_* variables, the one-time session, Program.Main.</summary>
     [Collection("GlavnaKnjiga")]
     public class StartTests
     {
@@ -101,6 +105,45 @@ VALUES (@h,N'GlavnaKnjiga',1,N'admin',N'Test',N'Administrator',1,1,@b,2026,1,1,1
             Assert.True(r.Item1, r.Item2);
             Assert.DoesNotContain(Env("TALRINIX_SQL_PASSWORD"), VrijednostiKljuca());
             NaBazuSeStize();
+        }
+
+        [Fact]
+        public void A_failed_connection_test_answered_Yes_opens_the_connection_setup_before_the_main_menu()
+        {
+            var sesija = ErpModuleSession.Current;
+            string lozinka = Env("TALRINIX_SQL_PASSWORD");
+            var vidjeno = new List<string>();
+            var timer = new Timer { Interval = 40 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (var f in Application.OpenForms.OfType<FrmGlavniMeni>().Where(f => f.Visible).ToList()) { vidjeno.Add(nameof(FrmGlavniMeni)); f.Close(); }
+            };
+            try
+            {
+                using (var d = new Dijalozi())
+                {
+                    d.Drugi = f =>   // the user puts the right database in and saves
+                    {
+                        vidjeno.Add(f.GetType().Name);
+                        ((TextBox)Gk.Polje(f, "txtBaza")).Text = Env("TALRINIX_BUSINESS_DB");
+                        Gk.Kontrole(f).OfType<Button>().First(b => b.Text.StartsWith("Sačuvaj")).PerformClick();
+                    };
+                    timer.Start();
+                    typeof(DatabaseManager).Assembly.GetType("NorneRia.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)
+                        .Invoke(null, new object[] { new[] { "--session", UpisiSesiju("NEMA" + Guid.NewGuid().ToString("N").Substring(0, 8), lozinka) } });
+                    Assert.Contains(d.Poruke, p => p.Contains("Pokrenuti postavljanje konekcije?"));
+                }
+                Assert.Equal(new[] { nameof(FrmSetupRegistry), nameof(FrmGlavniMeni) }, vidjeno);
+                Assert.Equal(Env("TALRINIX_BUSINESS_DB"), Registry.CurrentUser.OpenSubKey(Kljuc).GetValue("Baza"));
+            }
+            finally
+            {
+                timer.Dispose();
+                Environment.SetEnvironmentVariable("TALRINIX_SQL_PASSWORD", lozinka);
+                DatabaseManager.UpisiRegistry(Env("TALRINIX_SQL_SERVER"), Env("TALRINIX_BUSINESS_DB"));
+                DatabaseManager.ResetInstance();
+                typeof(ErpModuleSession).GetProperty("Current").GetSetMethod(true).Invoke(null, new object[] { sesija });
+            }
         }
     }
 }
