@@ -565,7 +565,7 @@ namespace NorneRia.Forms
                 if (idx >= 0) cmbTipNal.SelectedIndex = idx;
                 txtOpisNal.Text  = r["OPIS"]?.ToString() ?? "";
                 txtNapomena.Text = r["NAPOMENA"]?.ToString() ?? "";
-                PostaviBadge(r["STATUS"]?.ToString()?.Trim() ?? "N");
+                PostaviBadge(r["STATUS"] == DBNull.Value ? "K" : r["STATUS"].ToString().Trim());
 
                 UcitajStavke(brnal);
                 PocistiStavkuFormu();

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Moduli.Tests.GlavnaKnjiga
 {
-    /// <summary>Unos › Novi knjižni nalog (GRID), storno, and Unos › Knjižni nalozi.</summary>
+    /// <summary>Unos › Novi knjižni nalog (GRID), storno, Unos › Knjižni nalozi, and the older nalog form FrmKnjizenjeNaloga.</summary>
     [Collection("GlavnaKnjiga")]
     public class NalogTests
     {
@@ -79,6 +79,19 @@ namespace Moduli.Tests.GlavnaKnjiga
                 Assert.Equal(new[] { 0m, 250m, 250m, 0m }, st.Rows.Cast<DataRow>().SelectMany(r => new[] { Convert.ToDecimal(r[0]), Convert.ToDecimal(r[1]) }));
                 Assert.Equal("S", Gk.Vrijednost("SELECT STATUS FROM dbo.OpisNaloga WHERE BRNAL=@p0", br).ToString().Trim());
                 Assert.False(Gk.Klikni(f, "Storno"));   // a reversed nalog is not reversed a second time
+            }
+        }
+
+        [Fact]
+        public void A_nalog_written_without_a_status_by_another_module_opens_as_posted_and_locked()
+        {
+            Gk.Otvori(new FrmKnjizenjeNalogaGrid()).Dispose();   // its first opening adds the STATUS column
+            int br = Gk.Nalog(_datum, "ORD", (_kupci, "K", _kupac, 30m, 0m, "ST-1"), (_prihod, "-", 0, 0m, 30m, "ST-1"));
+            using (new Dijalozi())
+            using (var f = Gk.Otvori(new FrmKnjizenjeNaloga(br)))
+            {
+                Assert.Equal("K", Gk.Polje(f, "_status"));
+                Assert.False(((TextBox)Gk.Polje(f, "txtKonto")).Enabled);
             }
         }
 
