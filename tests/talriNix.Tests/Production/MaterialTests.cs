@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using talriNix.Models;
 using talriNix.Services;
 using talriNix.Tests.Common;
@@ -226,18 +224,10 @@ public class MaterialTests : MaterialData
     {
         // MaterialWindow › Mobilni AI ulaz → AiMaterialWindow.StartMobile → PokreniSaAutomatskimPodesavanjem; › 📱 Mobilni shows the phone
         // DajAdresuZaTelefon() with adresa + "/api/status" and adresa + "/api/dokument"
-        var slobodan = new TcpListener(IPAddress.Loopback, 0); slobodan.Start();
-        var port = ((IPEndPoint)slobodan.LocalEndpoint).Port; slobodan.Stop();
+        var port = MobilniPrijem.SlobodanPort();
         using var server = new MobilniAiMaterijalServer();
         Assert.True(server.PokreniSaAutomatskimPodesavanjem(port), server.ZadnjaGreska);
-        var adresa = new Uri(server.DajAdresuZaTelefon()).AbsolutePath.TrimEnd('/');
-        using var http = new HttpClient();
-
-        var telefon = await http.GetAsync($"http://127.0.0.1:{port}{adresa}/api/status");
-        Assert.Equal(HttpStatusCode.OK, telefon.StatusCode);
-        Assert.Contains("\"ok\":true", await telefon.Content.ReadAsStringAsync());
-        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"http://127.0.0.1:{port}/api/status")).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await http.PostAsync($"http://127.0.0.1:{port}/api/dokument", new StringContent("{}"))).StatusCode);
+        await MobilniPrijem.OdgovaraSamoPodAdresomAsync(port, server.DajAdresuZaTelefon());
     }
 
     [Fact]

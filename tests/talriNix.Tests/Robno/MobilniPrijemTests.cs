@@ -1,6 +1,5 @@
-using System.Net;
-using System.Net.Sockets;
 using FinansWpf.Services;
+using talriNix.Tests.Common;
 using Xunit;
 
 namespace talriNix.Tests.Robno;
@@ -16,8 +15,7 @@ public class MobilniPrijemTests
     [Fact]
     public async Task The_receiver_answers_at_the_address_given_to_the_phone_and_only_there()
     {
-        var slobodan = new TcpListener(IPAddress.Loopback, 0); slobodan.Start();
-        var port = ((IPEndPoint)slobodan.LocalEndpoint).Port; slobodan.Stop();
+        var port = MobilniPrijem.SlobodanPort();
         // netsh (Windows) reports the URL reservation the receiver checks before it listens
         var bin = Directory.CreateTempSubdirectory("netsh").FullName;
         var netsh = Path.Combine(bin, "netsh.exe");
@@ -31,14 +29,7 @@ public class MobilniPrijemTests
             Assert.True(server.PokreniSaAutomatskimPodesavanjem(port), server.ZadnjaGreska);
 
             // DlgAiUnosFakture shows the phone adresa + "/api/status" and adresa + "/api/dokument"
-            var adresa = new Uri(server.DajAdresuZaTelefon());
-            using var http = new HttpClient();
-            var kodTelefona = await http.GetAsync($"http://127.0.0.1:{port}{adresa.AbsolutePath.TrimEnd('/')}/api/status");
-            Assert.Equal(HttpStatusCode.OK, kodTelefona.StatusCode);
-            Assert.Contains("\"ok\":true", await kodTelefona.Content.ReadAsStringAsync());
-
-            var bezAdrese = await http.GetAsync($"http://127.0.0.1:{port}/api/status");
-            Assert.Equal(HttpStatusCode.NotFound, bezAdrese.StatusCode);
+            await MobilniPrijem.OdgovaraSamoPodAdresomAsync(port, server.DajAdresuZaTelefon());
         }
         finally
         {
